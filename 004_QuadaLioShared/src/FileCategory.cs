@@ -1,0 +1,39 @@
+namespace QuadaLio.Shared;
+
+/// <summary>
+/// Members carry no explicit values, so inserting or reordering them shifts the numbers of later
+/// ones.
+/// </summary>
+public enum FileCategory
+{
+    Unknown,
+    OfficeDocument,
+    Ebook,
+    PlainText,
+    RasterImage,
+    VectorImage,
+    CameraRaw,
+    IconCursor,
+    Video,
+    Audio,
+    Subtitle,
+    Archive,
+    DiskImage,
+    WindowsProgram,
+    UnixProgram,
+    MobilePackage,
+    Java,
+    SourceCode,
+    WebFile,
+    Configuration,
+    TabularData,
+    LogTemporary,
+    Database,
+    Font,
+    Model3D,
+    Cad,
+    SystemLibrary,
+    Firmware,
+    Certificate,
+    Other
+}
