@@ -10,6 +10,16 @@ public static class AppDebugLog
         Write($"[info] {message}");
     }
 
+    public static void Warn(string message)
+    {
+        Write($"[warn] {message}");
+    }
+
+    public static void Error(string message)
+    {
+        Write($"[error] {message}");
+    }
+
     public static void RedPacket(string message)
     {
         // Red-packet lines are written only when the variable is exactly "1", compared

@@ -35,5 +35,21 @@ public enum FileCategory
     SystemLibrary,
     Firmware,
     Certificate,
-    Other
+    Other,
+
+    // Names the program's views use for the same categories.
+    Document = OfficeDocument,
+    Text = PlainText,
+    Image = RasterImage,
+    Vector = VectorImage,
+    RawImage = CameraRaw,
+    Icon = IconCursor,
+    Automation = UnixProgram,
+    JavaMobileProgram = MobilePackage,
+    Development = SourceCode,
+    Web = WebFile,
+    Table = TabularData,
+    DeveloperLog = LogTemporary,
+    CadEngineering = Cad,
+    Library = SystemLibrary
 }

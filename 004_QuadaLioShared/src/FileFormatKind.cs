@@ -24,5 +24,7 @@ public enum FileFormatKind
     Design,
     Database,
     Font,
-    Executable
+    Executable,
+    Voice,
+    SvgImage
 }

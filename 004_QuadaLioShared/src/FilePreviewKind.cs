@@ -8,5 +8,6 @@ public enum FilePreviewKind
     None,
     Image,
     Video,
-    System
+    System,
+    External
 }
