@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using UserProfile = QuadaLio.Infrastructure.Users.CurrentUserProfile;
 
 namespace QuadaLio.Infrastructure.Auth;
 

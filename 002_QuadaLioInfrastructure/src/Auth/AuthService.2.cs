@@ -9,6 +9,7 @@ using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Runtime;
 using QuadaLio.Infrastructure.Security;
+using UserProfile = QuadaLio.Infrastructure.Users.CurrentUserProfile;
 
 namespace QuadaLio.Infrastructure.Auth;
 
@@ -623,7 +624,7 @@ public sealed class AuthService
             PooledConnectionLifetime = TimeSpan.FromSeconds(30),
             PooledConnectionIdleTimeout = TimeSpan.FromSeconds(10)
         };
-        return SecureHttpClientFactory.Create(timeout: TimeSpan.FromSeconds(10), innerHandler: handler);
+        return SecureHttpClientFactory.Create(timeout: TimeSpan.FromSeconds(10), transport: handler);
     }
 
     private static string NormalizeApiBaseUrl(string rawAddress)

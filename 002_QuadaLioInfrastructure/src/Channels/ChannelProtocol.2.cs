@@ -218,12 +218,18 @@ public static class ChannelProtocol
         // The with expression leaves Subscription and Pending as they were.
         return state with { EventSeq = cur, PostSeq = page.PostSeq, Messages = Merge(state.Messages, page.Messages, state.ChannelId) };
     }
+
+    /// <summary>URL-safe base64 of the UTF-8 text, without padding.</summary>
+    public static string Encode(string value) =>
+        Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    public static long UnixSeconds() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 }
 
 public sealed record ChannelChanges(int Protocol, ChannelChange[] Changes, ChannelSubscription[] Subscriptions, ChannelInfo[] Channels, string NextCursor, bool HasMore);
 
 /// <summary>仅驻留内存的本地发送意图；回包 Posts 前不会冒充远端帖子。</summary>
-public sealed record ChannelPending(string Id, string Text, int MsgType = 1);
+public sealed record ChannelPending(string Id, int MsgType, string Text, long CreatedAt);
 
 /// <summary>某个私聊频道最新固定 100 帖 + 两个单调游标 + 本地发送。</summary>
 public sealed record ChannelReplica(string ChannelId, string EventSeq, string PostSeq,

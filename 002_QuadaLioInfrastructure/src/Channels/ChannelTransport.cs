@@ -23,7 +23,7 @@ public interface IChannelRealtimeTransport
 }
 public interface IChannelTransport
 {
-    Task<JsonElement> RequestAsync(HttpMethod method,string path,object? body,CancellationToken token);
+    Task<JsonElement> RequestAsync(HttpMethod method,string path,object? body=null,CancellationToken token=default);
     Task<ChannelEvents> EventsAsync(string cid,string after,CancellationToken token);
     /// <summary>
     /// Zero means there is no pending busy backoff.

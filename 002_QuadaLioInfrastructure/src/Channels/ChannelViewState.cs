@@ -1,4 +1,3 @@
-using QuadaLio.Core.Models;
 
 namespace QuadaLio.Infrastructure.Channels;
 

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using FlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
 
 namespace QuadaLio.Infrastructure.Friends;
 

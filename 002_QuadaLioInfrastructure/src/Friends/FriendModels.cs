@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using FlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
 using QuadaLio.Infrastructure.Http;
 
 namespace QuadaLio.Infrastructure.Friends;

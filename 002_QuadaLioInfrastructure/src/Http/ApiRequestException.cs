@@ -31,4 +31,9 @@ public sealed class ApiRequestException : Exception
     /// 业务层返回码
     /// </summary>
     public int? BusinessCode { get; }
+
+    /// <summary>
+    /// Wait the server asked for in its Retry-After header, null when it sent none.
+    /// </summary>
+    public TimeSpan? RetryAfter { get; init; }
 }

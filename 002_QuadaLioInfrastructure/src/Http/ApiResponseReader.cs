@@ -57,7 +57,10 @@ public static class ApiResponseReader
             var failureException = new ApiRequestException(
                 ResolveFailureMessage(payload, rawContent, $"{operationName}失败，服务器返回 HTTP {(int)response.StatusCode}"),
                 response.StatusCode,
-                payload?.Code);
+                payload?.Code)
+            {
+                RetryAfter = ReadRetryAfter(response)
+            };
             NotifyIfAuthenticationExpired(response, payload, rawContent, failureException);
             throw failureException;
         }
@@ -83,6 +86,21 @@ public static class ApiResponseReader
         }
 
         return payload;
+    }
+
+    private static TimeSpan? ReadRetryAfter(HttpResponseMessage response)
+    {
+        // Retry-After is either a number of seconds or an HTTP date; a date in the past means no
+        // wait.
+        var retryAfter = response.Headers.RetryAfter;
+        if (retryAfter?.Delta is { } delta)
+        {
+            return delta;
+        }
+
+        return retryAfter?.Date is { } date
+            ? TimeSpan.FromTicks(Math.Max(0, (date - DateTimeOffset.UtcNow).Ticks))
+            : null;
     }
 
     private static void NotifyIfAuthenticationExpired<T>(

@@ -10,6 +10,7 @@ using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Shared;
+using CallType = QuadaLio.Infrastructure.Calls.PrivateCallTypes;
 
 namespace QuadaLio.Infrastructure.Messages;
 

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Http;
+using PrettyFlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
 
 namespace QuadaLio.Infrastructure.PrettyNumbers;
 
@@ -64,6 +65,58 @@ public sealed class PrettyNumberPrice
     public string OriginalPrice { get; set; } = "0.00";
 
     [JsonPropertyName("status")] public int Status { get; set; }
+}
+
+/// <summary>
+/// What shop and owned numbers share. Permanent numbers never expire; otherwise ExpiresAt, when
+/// set, is the end of the term.
+/// </summary>
+public class PrettyNumberItem
+{
+    [JsonPropertyName("id")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("number")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Number { get; set; } = string.Empty;
+
+    [JsonPropertyName("title")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Title { get; set; } = string.Empty;
+
+    [JsonPropertyName("description")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Description { get; set; } = string.Empty;
+
+    [JsonPropertyName("status")] public int Status { get; set; }
+
+    [JsonPropertyName("status_text")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string StatusText { get; set; } = string.Empty;
+
+    [JsonPropertyName("tag")] public PrettyNumberTag? Tag { get; set; }
+
+    [JsonPropertyName("permanent")] public bool Permanent { get; set; }
+
+    [JsonPropertyName("expires_at")] public DateTimeOffset? ExpiresAt { get; set; }
+}
+
+public sealed class PrettyNumberTag
+{
+    [JsonPropertyName("id")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("color")]
+    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
+    public string Color { get; set; } = string.Empty;
+
+    [JsonPropertyName("sort")] public int Sort { get; set; }
 }
 
 public sealed class PrettyNumberShopItem : PrettyNumberItem

@@ -5,6 +5,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Http;
+using QrCodeFlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
+using QrCodeJoinResult = QuadaLio.Infrastructure.Groups.JoinGroupResult;
 
 namespace QuadaLio.Infrastructure.QrCodes;
 

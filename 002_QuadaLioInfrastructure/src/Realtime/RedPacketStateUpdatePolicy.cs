@@ -1,4 +1,3 @@
-using QuadaLio.Infrastructure.Environment;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuadaLio.Infrastructure.Http;
-using QuadaLio.Shared.Models;
 
 namespace QuadaLio.Infrastructure.Runtime;
 

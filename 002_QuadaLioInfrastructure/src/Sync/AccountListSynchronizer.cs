@@ -53,7 +53,7 @@ public sealed partial class AccountListSynchronizer : IDisposable
         Store=new(current,directory);_transport=transport??new ListSyncTransport(null,realtime);
         _ownsTransport=transport is null;_lifetime=CancellationTokenSource.CreateLinkedTokenSource(lifetime);_token=_lifetime.Token;
     }
-    public Task<ListSyncState> ReadAsync(string domain)=>Task.Run(()=>Read(domain));
+    public Task<ListSyncState?> ReadAsync(string domain)=>Task.Run(()=>Read(domain));
     private ListSyncState? Read(string domain){lock(_cacheReadGate)return ReadCache(domain);}
     public Task<ListSyncState> RefreshAsync(string domain,bool rebuild=false)
     {

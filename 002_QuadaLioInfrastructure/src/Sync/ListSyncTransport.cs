@@ -5,6 +5,7 @@ using System.Text.Json;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.LocalData;
+using Log = QuadaLio.Shared.AppDebugLog;
 
 namespace QuadaLio.Infrastructure.Sync;
 

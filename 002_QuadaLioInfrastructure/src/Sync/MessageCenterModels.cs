@@ -39,6 +39,19 @@ public interface IListRealtimeTransport
         string cursor,
         int limit,
         CancellationToken token);
+
+    /// <summary>True when the realtime connection answers list requests within the timeout.</summary>
+    Task<bool> ProbeAsync(Auth.LoginSession session, TimeSpan timeout, CancellationToken token);
+
+    /// <summary>
+    /// Runs a list GET (the same path as over HTTP) on the realtime connection; the answer holds
+    /// the envelope members, "data" among them.
+    /// </summary>
+    Task<IReadOnlyDictionary<string, JsonElement>> ListHydrateAsync(
+        Auth.LoginSession session,
+        string path,
+        TimeSpan timeout,
+        CancellationToken token);
 }
 
 public interface IListSyncCommitObserver

@@ -1,6 +1,7 @@
 using QuadaLio.Infrastructure.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
 
 namespace QuadaLio.Infrastructure.Wallet;
 
