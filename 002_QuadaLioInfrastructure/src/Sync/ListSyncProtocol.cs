@@ -78,10 +78,18 @@ public static class ListSyncProtocol
     }
 
     /// <summary>
-    /// A session delete carries the last message sequence it removes, a non-negative integer.
+    /// A session delete carries the last message sequence it removes, a non-negative integer; a
+    /// friend delete may leave it out (null).
     /// </summary>
-    public static long DeletedThroughSeq(JsonElement change)
+    public static long? DeletedThroughSeq(JsonElement change)
     {
+        Require(change.ValueKind == JsonValueKind.Object, "deletion is not an object");
+        if (!change.TryGetProperty("deleted_through_seq", out _))
+        {
+            Require(!change.TryGetProperty("chat_type", out _), "session delete without deleted_through_seq");
+            return null;
+        }
+
         var text = Scalar(change, "deleted_through_seq");
         long seq = 0;
         Require(text.Length > 0 && long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out seq),
