@@ -21,7 +21,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
 using AvaloniaWebView;
 using Avalonia.Threading;
-using FluentAvalonia.UI.Windowing;
 using QuadaLio.Controls;
 using QuadaLio.Media;
 using QuadaLio.ViewModels;
