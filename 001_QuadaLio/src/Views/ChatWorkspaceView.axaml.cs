@@ -15,8 +15,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Avalonia.WebView.Desktop;
-using Avalonia.WebView.Desktop.WebKit;
 using QuadaLio.Controls;
 using QuadaLio.Infrastructure;
 using QuadaLio.Localization;

@@ -25,7 +25,6 @@ using QuadaLio.Media;
 using QuadaLio.Shared;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using WebViewCore.Controls;
 using WebViewCore.Events;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
