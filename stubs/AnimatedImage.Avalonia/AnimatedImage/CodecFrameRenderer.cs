@@ -9,8 +9,8 @@ namespace AnimatedImage;
 
 internal sealed class CodecFrameRenderer : FrameRenderer
 {
-    // Frames shorter than this play at 100 ms, as browsers do.
-    private static readonly TimeSpan MinimumDelay = TimeSpan.FromMilliseconds(20);
+    // Frames of 10 ms or less play at 100 ms, as browsers do.
+    private static readonly TimeSpan ShortestDelay = TimeSpan.FromMilliseconds(10);
     private static readonly TimeSpan DefaultDelay = TimeSpan.FromMilliseconds(100);
 
     private readonly byte[] _data;
@@ -37,7 +37,7 @@ internal sealed class CodecFrameRenderer : FrameRenderer
         for (int index = 0; index < count; index++)
         {
             var delay = index < _frameInfo.Length ? TimeSpan.FromMilliseconds(_frameInfo[index].Duration) : TimeSpan.Zero;
-            if (count > 1 && delay < MinimumDelay)
+            if (count > 1 && delay <= ShortestDelay)
             {
                 delay = DefaultDelay;
             }
