@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using QuadaLio.Infrastructure.Http;
+using FlexibleStringJsonConverter = QuadaLio.Infrastructure.Users.FlexibleStringJsonConverter;
 
 namespace QuadaLio.Infrastructure.Points;
 

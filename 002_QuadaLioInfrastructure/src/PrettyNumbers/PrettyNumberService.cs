@@ -145,27 +145,6 @@ public sealed class PrettyNumberBillItem
 
 #region Service DTOs
 
-public sealed class PrettyNumberTag
-{
-    [JsonPropertyName("id")]
-    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
-    public string Id { get; set; } = string.Empty;
-
-    [JsonPropertyName("name")]
-    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
-    public string Name { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Chip colour as #RRGGBB; blank lets the client use its own.
-    /// </summary>
-    [JsonPropertyName("color")]
-    [JsonConverter(typeof(PrettyFlexibleStringJsonConverter))]
-    public string Color { get; set; } = string.Empty;
-
-    [JsonPropertyName("sort")] public int Sort { get; set; }
-    [JsonPropertyName("status")] public int Status { get; set; }
-}
-
 /// <summary>
 /// A sale term: DurationType 3 is permanent, otherwise Months gives the length. Only status 1 is
 /// offered.

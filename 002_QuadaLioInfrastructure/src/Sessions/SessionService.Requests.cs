@@ -15,6 +15,25 @@ public sealed partial class SessionService
     private static readonly JsonSerializerOptions RequestJsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient = SecureHttpClientFactory.Create();
 
+    /// <summary>
+    /// One page of the conversation list, or of one folder's conversations when a folder id is
+    /// given.
+    /// </summary>
+    public async Task<SessionPage> GetSessionsPageAsync(LoginSession session, int page, int pageSize, string? sessionGroupId, CancellationToken cancellationToken = default)
+    {
+        page = Math.Max(1, page);
+        pageSize = Math.Clamp(pageSize, 1, 100);
+        var query = $"/sessions?page={page}&page_size={pageSize}";
+        if (!string.IsNullOrWhiteSpace(sessionGroupId))
+        {
+            query += "&session_group_id=" + Uri.EscapeDataString(sessionGroupId.Trim());
+        }
+
+        using var request = CreateRequest(session, HttpMethod.Get, query);
+        var data = await SendAsync<JsonElement>(request, "获取会话列表", cancellationToken);
+        return ParseSessionsPage(data, session.ApiBaseUrl, page, pageSize);
+    }
+
     public async Task<IReadOnlyList<SessionGroupItem>> GetSessionGroupsAsync(LoginSession session, CancellationToken cancellationToken = default)
     {
         using var request = CreateRequest(session, HttpMethod.Get, "/sessions/groups");
