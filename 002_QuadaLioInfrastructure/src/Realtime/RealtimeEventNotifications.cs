@@ -2,9 +2,7 @@ using System.Text.Json;
 
 namespace QuadaLio.Infrastructure.Realtime;
 
-/// <summary>
-/// Group call event (call.group.*); the payload shape depends on EventName.
-/// </summary>
+/// <summary>A group call event; the payload shape depends on EventName.</summary>
 public sealed class GroupCallEventNotification
 {
   public string EventName { get; init; } = string.Empty;
@@ -13,9 +11,7 @@ public sealed class GroupCallEventNotification
   public JsonElement Payload { get; init; }
 }
 
-/// <summary>
-/// A Gomoku game changed: the game payload plus the game message's id and its new content.
-/// </summary>
+/// <summary>A Gomoku game change; Payload holds the game, Content the invitation message content.</summary>
 public sealed class GomokuGameEventNotification
 {
   public string EventName { get; init; } = string.Empty;
@@ -25,25 +21,23 @@ public sealed class GomokuGameEventNotification
   public JsonElement Payload { get; init; }
 }
 
-/// <summary>
-/// Role 1 is member, 2 admin, 3 owner; RoleLabel is the server's text for it.
-/// </summary>
 public sealed class GroupMemberRoleUpdatedNotification
 {
   public string GroupId { get; init; } = string.Empty;
   public string UserId { get; init; } = string.Empty;
+  public string OperatorUserId { get; init; } = string.Empty;
+  /// <summary>1 member, 2 admin, 3 owner.</summary>
   public int Role { get; init; }
   public string RoleLabel { get; init; } = string.Empty;
+  public long Timestamp { get; init; }
 }
 
-/// <summary>
-/// Nickname is the member's own group nickname (may be empty); DisplayNickname is the name to
-/// show, falling back to the user's nickname.
-/// </summary>
 public sealed class GroupMemberNicknameUpdatedNotification
 {
   public string GroupId { get; init; } = string.Empty;
   public string UserId { get; init; } = string.Empty;
   public string Nickname { get; init; } = string.Empty;
-  public string? DisplayNickname { get; init; }
+  /// <summary>The name shown in the group: the group nickname, else the user's nickname.</summary>
+  public string DisplayNickname { get; init; } = string.Empty;
+  public long Timestamp { get; init; }
 }
