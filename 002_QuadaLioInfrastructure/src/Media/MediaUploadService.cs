@@ -56,10 +56,10 @@ public sealed class MediaUploadService
     public Task<UploadedMediaResult> UploadImageAsync(
         LoginSession session,
         string filePath,
-        IProgress<double>? progress,
-        CancellationToken cancellationToken,
-        string purpose = "chat")
-        => UploadPreparedImageAsync(session, filePath, "/files/images", "上传图片", progress, cancellationToken, purpose);
+        IProgress<double>? progress = null,
+        CancellationToken cancellationToken = default,
+        string scene = "chat")
+        => UploadPreparedImageAsync(session, filePath, "/files/images", "上传图片", progress, cancellationToken, scene);
 
     public async Task<QuadaLio.Infrastructure.Groups.GroupListItem> UploadGroupAvatarAsync(
         LoginSession session,
@@ -144,38 +144,38 @@ public sealed class MediaUploadService
     public async Task<UploadedMediaResult> UploadVideoAsync(
         LoginSession session,
         string filePath,
-        IProgress<double>? progress,
-        CancellationToken cancellationToken,
-        string purpose = "chat")
+        IProgress<double>? progress = null,
+        CancellationToken cancellationToken = default,
+        string scene = "chat")
     {
         using var preparedFile = await _compressionService.PrepareVideoForUploadAsync(filePath, cancellationToken);
         // Video and common file uploads report 0.05 rather than 0.08 after preparation.
         progress?.Report(0.05);
-        return await UploadMultipartAsync(session, "/files/videos", preparedFile, "上传视频", null, progress, cancellationToken, purpose);
+        return await UploadMultipartAsync(session, "/files/videos", preparedFile, "上传视频", null, progress, cancellationToken, scene);
     }
 
     public async Task<UploadedMediaResult> UploadCommonFileAsync(
         LoginSession session,
         string filePath,
-        IProgress<double>? progress,
-        CancellationToken cancellationToken,
-        string purpose = "chat")
+        IProgress<double>? progress = null,
+        CancellationToken cancellationToken = default,
+        string scene = "chat")
     {
         using var preparedFile = await _compressionService.PrepareCommonFileForUploadAsync(filePath, cancellationToken);
         progress?.Report(0.05);
-        return await UploadMultipartAsync(session, "/files/common", preparedFile, "上传文件", null, progress, cancellationToken, purpose);
+        return await UploadMultipartAsync(session, "/files/common", preparedFile, "上传文件", null, progress, cancellationToken, scene);
     }
 
     public async Task<UploadedMediaResult> UploadVoiceAsync(
         LoginSession session,
         string filePath,
-        IProgress<double>? progress,
-        CancellationToken cancellationToken,
-        string purpose = "chat")
+        IProgress<double>? progress = null,
+        CancellationToken cancellationToken = default,
+        string scene = "chat")
     {
         using var preparedFile = await _compressionService.PrepareVoiceForUploadAsync(filePath, cancellationToken);
         progress?.Report(0.08);
-        return await UploadMultipartAsync(session, "/files/voices", preparedFile, "上传语音", null, progress, cancellationToken, purpose);
+        return await UploadMultipartAsync(session, "/files/voices", preparedFile, "上传语音", null, progress, cancellationToken, scene);
     }
 
     public Task<ImageMetadata> ReadImageMetadataAsync(string filePath, CancellationToken cancellationToken)
