@@ -304,8 +304,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     {
         _listSync = new QuadaLio.Infrastructure.Sync.AccountListSynchronizer(
             () => _session, ShellLifetimeToken,
-            listTransport: null, apiBaseUrl: null,
-            listRealtime: _tcpMessageClient);
+            transport: null, directory: null,
+            realtime: _tcpMessageClient);
         _listSync.StatePublished += OnListStatePublished;
         _listSync.SessionFirstPagePublished += OnSessionFirstPagePublished;
         _listSync.SessionRecoveryChanged += OnSessionRecoveryChanged;
