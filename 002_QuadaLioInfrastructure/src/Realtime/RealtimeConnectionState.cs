@@ -10,7 +10,11 @@ public enum RealtimeConnectionState
     Connected,
     Reconnecting,
     AuthKicked,
-    Disposed
+    Disposed,
+
+    // Names the program's views use: ready for requests once connected, offline when idle.
+    Ready = Connected,
+    Offline = Idle
 }
 
 /// <summary>状态变化事件参数。</summary>
