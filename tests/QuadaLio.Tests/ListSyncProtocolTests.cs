@@ -157,3 +157,59 @@ public class AccountListSyncTests : IDisposable
         Assert.Throws<InvalidDataException>(() => store.Read("friends", default));
     }
 }
+
+public class ListSyncTransportTests
+{
+    private static readonly LoginSession Session = new() { ApiBaseUrl = "http://127.0.0.1:1/api/v1", UserId = "u1", DeviceId = "d1", Token = "t" };
+
+    private sealed class Handler(System.Net.HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        public int Calls;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body), RequestMessage = request });
+        }
+    }
+
+    private sealed class Realtime(Func<JsonElement> hydrate) : IListRealtimeTransport
+    {
+        public Task<JsonElement?> TryPullListDeltaAsync(LoginSession session, string domain, string cursor, int limit, CancellationToken token)
+            => Task.FromResult<JsonElement?>(null);
+
+        public Task<bool> ProbeAsync(LoginSession session, TimeSpan timeout, CancellationToken token) => Task.FromResult(true);
+
+        public Task<IReadOnlyDictionary<string, JsonElement>> ListHydrateAsync(LoginSession session, string path, TimeSpan timeout, CancellationToken token)
+            => Task.FromResult<IReadOnlyDictionary<string, JsonElement>>(new Dictionary<string, JsonElement> { ["data"] = hydrate() });
+    }
+
+    private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
+
+    [Fact]
+    public async Task GetAsync_UsesTheRealtimeAnswerAndFallsBackToHttpOnlyWhenNoAnswerCame()
+    {
+        var http = new Handler(System.Net.HttpStatusCode.OK, "{\"code\":0,\"data\":{\"from\":\"http\"}}");
+        using var realtime = new ListSyncTransport(new HttpClient(http), new Realtime(() => Json("{\"from\":\"tcp\"}")));
+        Assert.Equal("tcp", (await realtime.GetAsync(Session, "/friends/sync?cursor=a", default)).GetProperty("from").GetString());
+
+        using var timedOut = new ListSyncTransport(new HttpClient(http), new Realtime(() => throw new TimeoutException()));
+        Assert.Equal("http", (await timedOut.GetAsync(Session, "/friends/sync?cursor=a", default)).GetProperty("from").GetString());
+        Assert.Equal(1, http.Calls);
+
+        using var garbled = new ListSyncTransport(new HttpClient(http), new Realtime(() => throw new JsonException()));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => garbled.GetAsync(Session, "/friends/sync?cursor=a", default));
+        Assert.Equal(1, http.Calls);
+    }
+
+    [Fact]
+    public async Task GetAsync_LetsA404ThroughSoCapabilitiesCanFallBackToLegacyPaging()
+    {
+        var http = new Handler(System.Net.HttpStatusCode.NotFound, "{\"code\":404,\"message\":\"no\"}");
+        using var transport = new ListSyncTransport(new HttpClient(http));
+
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => transport.GetAsync(Session, "/sync/capabilities", default));
+        Assert.Equal(404, QuadaLio.Infrastructure.ExceptionHttpStatusExtensions.HttpStatus(error));
+        Assert.Equal(1, http.Calls);
+    }
+}

@@ -89,10 +89,17 @@ public sealed class ListSyncTransport : IListSyncTransport, IListSyncCommitObser
     {
         // The probe runs until realtime is marked supported; a failed probe blocks realtime for 30
         // seconds.
-        if (!_realtimeSupported && !await _realtime!.ProbeAsync(session, TimeSpan.FromSeconds(5), token))
+        if (!_realtimeSupported)
         {
-            Interlocked.Exchange(ref _realtimeRetryAfter, Environment.TickCount64 + 30000);
-            return null;
+            if (!await _realtime!.ProbeAsync(session, TimeSpan.FromSeconds(5), token))
+            {
+                Interlocked.Exchange(ref _realtimeRetryAfter, Environment.TickCount64 + 30000);
+                return null;
+            }
+            // A passed probe marks realtime supported, and push too when the transport can take
+            // commits.
+            _realtimeSupported = true;
+            _pushSupported = _realtime is IListPushTransport;
         }
         // With push support the request also asks for messages, by inserting include_messages
         // before high_water.
