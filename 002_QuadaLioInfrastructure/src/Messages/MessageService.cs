@@ -938,7 +938,7 @@ public sealed class MessageService
         return null;
     }
 
-    private static MessageReactionNotification? ParseReactionNotification(JsonElement data, string apiBaseUrl)
+    internal static MessageReactionNotification? ParseReactionNotification(JsonElement data, string apiBaseUrl)
     {
         if (data.ValueKind != JsonValueKind.Object)
         {
@@ -1120,7 +1120,7 @@ public sealed class MessageService
             .ToArray();
     }
 
-    private static HistoryMessageItem ParseMessageItem(
+    internal static HistoryMessageItem ParseMessageItem(
         JsonElement item,
         LoginSession session,
         int fallbackChatType,

@@ -1,0 +1,137 @@
+// Stand-in backend for the QuadaLio client: startup, ports and the plain (unprotected) routes.
+using System.Net;
+using System.Net.Sockets;
+using QuadaLio.Shared;
+
+namespace QuadaLio.Server;
+
+public sealed class StandInServerOptions
+{
+    /// <summary>0 picks a free loopback port.</summary>
+    public int ApiPort { get; set; } = AppConfig.ApiPort;
+    public int StaticPort { get; set; } = AppConfig.StaticPort;
+    public int TcpPort { get; set; } = AppConfig.TcpPort;
+    /// <summary>Holds the server identity key and uploaded files.</summary>
+    public string DataDirectory { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), ".server-data");
+    /// <summary>Where SMS codes are "sent" (printed); tests may hook it.</summary>
+    public Action<string> Console { get; set; } = System.Console.WriteLine;
+}
+
+public sealed class StandInServer : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+    private readonly RealtimeHub _hub;
+
+    private StandInServer(WebApplication app, RealtimeHub hub, Store store, StandInServerOptions options)
+    {
+        _app = app;
+        _hub = hub;
+        Store = store;
+        ApiPort = options.ApiPort;
+        StaticPort = options.StaticPort;
+        TcpPort = options.TcpPort;
+    }
+
+    public Store Store { get; }
+    public int ApiPort { get; }
+    public int StaticPort { get; }
+    public int TcpPort { get; }
+    public string EntryUrl => $"http://127.0.0.1:{ApiPort}";
+    public string ApiBaseUrl => $"http://127.0.0.1:{ApiPort}/api/v1";
+    public string StaticBaseUrl => $"http://127.0.0.1:{StaticPort}/static";
+    public string TcpBaseUrl => $"tcp://127.0.0.1:{TcpPort}";
+
+    public static async Task<StandInServer> StartAsync(StandInServerOptions? options = null)
+    {
+        options ??= new StandInServerOptions();
+        if (options.ApiPort == 0) options.ApiPort = FreePort();
+        if (options.StaticPort == 0) options.StaticPort = FreePort();
+        if (options.TcpPort == 0) options.TcpPort = FreePort();
+        Directory.CreateDirectory(options.DataDirectory);
+
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, options.ApiPort);
+            kestrel.Listen(IPAddress.Loopback, options.StaticPort);
+            kestrel.Limits.MaxRequestBodySize = 200L * 1024 * 1024;
+        });
+        var app = builder.Build();
+        var urls = new Urls(options.ApiPort, options.StaticPort, options.TcpPort);
+        var hub = new RealtimeHub();
+        var store = new Store(options, urls, hub);
+        hub.Store = store;
+        var secure = new SecureLayer(ServerIdentity.LoadOrCreate(options.DataDirectory));
+
+        // Static files (uploads, avatars, stickers) on the static port.
+        app.Use(async (context, next) =>
+        {
+            if (context.Connection.LocalPort == options.StaticPort)
+            {
+                await StaticFiles.ServeAsync(context, store);
+                return;
+            }
+            await next();
+        });
+        app.Use(secure.InvokeAsync);
+        // The bootstrap entry: the address the user types at the startup screen.
+        app.MapGet("/", () => Results.Json(Api.Envelope(store.EndpointInfo()), Api.Json));
+        app.MapGet("/bootstrap", () => Results.Json(Api.Envelope(store.EndpointInfo()), Api.Json));
+        app.MapPost("/api/v1/security/handshake", secure.HandshakeAsync);
+        // The Doudizhu web game stand-in: a plain page, no game runs here.
+        app.MapGet("/games/doudizhu", () => Results.Content(
+            "<!doctype html><html><head><meta charset=\"utf-8\"><title>斗地主</title></head><body><p>斗地主（本地替身服务，暂无游戏）</p></body></html>",
+            "text/html; charset=utf-8"));
+        app.MapGet("/api/v1/version/latest", (HttpContext context) => Results.Json(Api.Envelope(new
+        {
+            has_update = false,
+            version_name = AppConfig.Version,
+            version_code = AppConfig.InternalVersion,
+            build_version = AppConfig.BuildVersion,
+            internal_version = AppConfig.InternalVersion,
+            release_notes = "",
+            download_url = "",
+            update_mode = 0,
+            force_update = false
+        }), Api.Json));
+
+        var api = new Api(app, store);
+        AuthEndpoints.Map(api);
+        MessageEndpoints.Map(api);
+        SocialEndpoints.Map(api);
+        WalletEndpoints.Map(api);
+        MiscEndpoints.Map(api);
+
+        await app.StartAsync();
+        hub.Start(options.TcpPort);
+        options.Console($"QuadaLio stand-in server: entry {urls.Entry}, api {urls.Api}, static {urls.Static}, tcp {urls.Tcp}");
+        return new StandInServer(app, hub, store, options);
+    }
+
+    public async Task WaitForShutdownAsync() => await _app.WaitForShutdownAsync();
+
+    public async ValueTask DisposeAsync()
+    {
+        _hub.Stop();
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+public sealed record Urls(int ApiPort, int StaticPort, int TcpPort)
+{
+    public string Entry => $"http://127.0.0.1:{ApiPort}";
+    public string Api => $"http://127.0.0.1:{ApiPort}/api/v1";
+    public string Static => $"http://127.0.0.1:{StaticPort}/static";
+    public string Tcp => $"tcp://127.0.0.1:{TcpPort}";
+}

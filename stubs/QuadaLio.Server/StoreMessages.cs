@@ -1,0 +1,234 @@
+// Stand-in backend for the QuadaLio client: conversations, messages with sequence numbers,
+// sessions and their realtime pushes.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using QuadaLio.Shared;
+
+namespace QuadaLio.Server;
+
+public sealed partial class Store
+{
+    public static string PrivateConversationId(long a, long b) => $"p_{Math.Min(a, b)}_{Math.Max(a, b)}";
+
+    /// <summary>The conversation between the caller and a target (1 private, 2 group).</summary>
+    public Conversation Conversation(User me, int chatType, string targetId)
+    {
+        if (!long.TryParse(targetId, out var target)) throw new ApiError("会话目标无效");
+        string key;
+        if (chatType == 2)
+        {
+            var group = RequireGroup(target);
+            if (!group.Members.ContainsKey(me.Id)) throw new ApiError("你不是群成员", 403, 403);
+            key = "g_" + target;
+        }
+        else if (chatType == 1)
+        {
+            RequireUser(target);
+            key = PrivateConversationId(me.Id, target);
+        }
+        else throw new ApiError("会话类型无效");
+        if (!Conversations.TryGetValue(key, out var conversation))
+        {
+            conversation = new Conversation { Id = NextId().ToString(), Key = key, ChatType = chatType, GroupId = chatType == 2 ? target : 0, Pair = chatType == 1 ? [me.Id, target] : [] };
+            Conversations[key] = conversation;
+        }
+        return conversation;
+    }
+
+    public IEnumerable<long> Participants(Conversation c)
+        => c.ChatType == 2 ? Groups.GetValueOrDefault(c.GroupId)?.Members.Keys.ToArray() ?? [] : c.Pair.Distinct();
+
+    /// <summary>The id the given user sees the conversation under.</summary>
+    public string TargetFor(Conversation c, long viewer)
+        => c.ChatType == 2 ? c.GroupId.ToString() : (c.Pair.FirstOrDefault(id => id != viewer, viewer)).ToString();
+
+    public Message Post(User from, int chatType, string targetId, int type, string content, string clientMsgId = "", long operatorId = 0)
+    {
+        var conversation = Conversation(from, chatType, targetId);
+        if (chatType == 1 && from.SystemType.Length == 0)
+        {
+            var peer = long.Parse(targetId);
+            if (Friends.TryGetValue((peer, from.Id), out var reverse) && reverse.Black) throw new ApiError("消息已发出，但被对方拒收了");
+        }
+        if (chatType == 2)
+        {
+            var group = Groups[conversation.GroupId];
+            var member = group.Members[from.Id];
+            if (member.MutedUntil > Now()) throw new ApiError("你已被禁言");
+            if (group.Settings["all_muted"]?.GetValue<bool>() == true && member.Role == 1) throw new ApiError("全员禁言中");
+        }
+        if (clientMsgId.Length > 0 && conversation.Messages.FirstOrDefault(m => m.ClientMsgId == clientMsgId && m.From == from.Id) is { } existing)
+            return existing;
+        var message = new Message
+        {
+            Id = NextId(), From = from.Id, ConversationId = conversation.Id, Conv = conversation, Seq = conversation.LastSeq + 1, ChatType = chatType,
+            ToId = targetId, Type = type, Content = content, ClientMsgId = clientMsgId, OperatorId = operatorId
+        };
+        conversation.Messages.Add(message);
+        Messages[message.Id] = message;
+        foreach (var uid in Participants(conversation))
+        {
+            if (Sessions.TryGetValue((uid, conversation.Id), out var state)) state.Hidden = false;
+            if (uid != from.Id) Hub.Push(uid, "message.new", MessageJson(message, uid));
+            ListChanged("sessions", uid);
+        }
+        return message;
+    }
+
+    public Message RequireMessage(Call call, long messageId)
+    {
+        var message = Messages.GetValueOrDefault(messageId) ?? throw new ApiError("消息不存在", 404, 404);
+        if (!Participants(message.Conv).Contains(call.Me.Id)) throw new ApiError("消息不存在", 404, 404);
+        return message;
+    }
+
+    public object ReactionSummary(Message m, long viewer) => new
+    {
+        msg_id = m.Id.ToString(),
+        counts = m.Reactions.GroupBy(r => r.Value).Select(g => new { reaction = g.Key, count = g.Count().ToString() }).ToList(),
+        my_reaction = m.Reactions.GetValueOrDefault(viewer, "")
+    };
+
+    public object MessageJson(Message m, long viewer)
+    {
+        var from = Users.GetValueOrDefault(m.From);
+        var conversation = m.Conv;
+        var member = m.ChatType == 2 ? Groups.GetValueOrDefault(conversation.GroupId)?.Members.GetValueOrDefault(m.From) : null;
+        var peerRead = conversation.ReadSeq.Where(r => r.Key != viewer).Select(r => r.Value).DefaultIfEmpty(0).Max();
+        return new
+        {
+            msg_id = m.Id.ToString(), id = m.Id.ToString(), conversation_id = m.ConversationId, conversation_seq = m.Seq.ToString(),
+            chat_type = m.ChatType, to_id = m.ToId, target_id = TargetFor(conversation, viewer),
+            group_id = m.ChatType == 2 ? conversation.GroupId.ToString() : null,
+            msg_type = m.Type, from_uid = m.From.ToString(), from_nickname = member?.Nickname is { Length: > 0 } nick ? nick : from?.Nickname ?? "",
+            from_avatar = AvatarUrl(from?.Avatar ?? ""), from_system_type = from?.SystemType ?? "",
+            from_role = member?.Role ?? 0, from_role_label = RoleLabel(member?.Role ?? 0),
+            operator_uid = m.OperatorId == 0 ? "" : m.OperatorId.ToString(), operator_nickname = Users.GetValueOrDefault(m.OperatorId)?.Nickname ?? "",
+            content = m.Revoked ? "" : m.Content, send_time = m.SendTime, is_read = m.From == viewer ? peerRead >= m.Seq : conversation.ReadSeq.GetValueOrDefault(viewer) >= m.Seq,
+            is_revoke = m.Revoked, version = m.Version.ToString(), client_msg_id = m.ClientMsgId,
+            reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer)
+        };
+    }
+
+    public static string RoleLabel(int role) => role switch { 3 => "群主", 2 => "管理员", _ => "" };
+
+    /// <summary>Messages the viewer may see (after their clear point), in sequence order.</summary>
+    public List<Message> Visible(Conversation c, long viewer)
+    {
+        var clear = c.ClearSeq.GetValueOrDefault(viewer);
+        return c.Messages.Where(m => m.Seq > clear).ToList();
+    }
+
+    public object HistoryPage(Conversation c, long viewer, IEnumerable<Message> page, bool hasMore, bool withGroupInfo)
+    {
+        var list = page.OrderBy(m => m.Seq).ToList();
+        return new
+        {
+            messages = list.Select(m => MessageJson(m, viewer)).ToList(),
+            chat_type = c.ChatType,
+            target_id = TargetFor(c, viewer),
+            group_info = withGroupInfo && c.ChatType == 2 ? GroupJson(Groups[c.GroupId], viewer) : null,
+            peer_last_read_seq = c.ReadSeq.Where(r => r.Key != viewer).Select(r => r.Value).DefaultIfEmpty(0).Max().ToString(),
+            next_seq = (list.Count == 0 ? 0 : list[^1].Seq).ToString(),
+            total = Visible(c, viewer).Count,
+            has_more = hasMore,
+            response_truncated = false,
+            clear_seq = c.ClearSeq.GetValueOrDefault(viewer).ToString()
+        };
+    }
+
+    public int Unread(Conversation c, long viewer)
+    {
+        var read = Math.Max(c.ReadSeq.GetValueOrDefault(viewer), c.ClearSeq.GetValueOrDefault(viewer));
+        return c.Messages.Count(m => m.Seq > read && m.From != viewer && !m.Revoked);
+    }
+
+    /// <summary>Session rows of a user: every conversation with messages they can see, unless deleted.</summary>
+    public List<object> SessionRows(User me)
+    {
+        var rows = new List<(long Time, bool Pinned, object Row)>();
+        foreach (var c in Conversations.Values)
+        {
+            if (!Participants(c).Contains(me.Id)) continue;
+            var state = Sessions.GetValueOrDefault((me.Id, c.Id)) ?? new SessionState();
+            var visible = Visible(c, me.Id);
+            if (state.Hidden || visible.Count == 0 && !state.Pinned) continue;
+            var last = visible.LastOrDefault();
+            var target = TargetFor(c, me.Id);
+            string name, avatar;
+            if (c.ChatType == 2)
+            {
+                var group = Groups[c.GroupId];
+                (name, avatar) = (group.Name, AvatarUrl(group.Avatar));
+            }
+            else
+            {
+                var peer = Users[long.Parse(target)];
+                var remark = Friends.GetValueOrDefault((me.Id, peer.Id))?.Remark ?? "";
+                (name, avatar) = (remark.Length > 0 ? remark : peer.Nickname, AvatarUrl(peer.Avatar));
+            }
+            var time = last?.SendTime ?? 0;
+            rows.Add((time, state.Pinned, new
+            {
+                id = c.Id, session_id = c.Id, conversation_id = c.Id, chat_type = c.ChatType, target_id = target, name, avatar,
+                last_message = last is null ? null : MessageJson(last, me.Id),
+                last_msg_id = last?.Id.ToString() ?? "", last_msg_type = last?.Type ?? 0, last_msg_content = last?.Content ?? "",
+                last_msg_time = time, unread_count = Unread(c, me.Id), is_pinned = state.Pinned, is_muted = state.Muted,
+                session_group_id = state.GroupId, last_seq = c.LastSeq.ToString(),
+                read_seq = c.ReadSeq.GetValueOrDefault(me.Id).ToString(), updated_at = Iso(time == 0 ? Now() : time),
+                system_type = c.ChatType == 1 ? Users[long.Parse(target)].SystemType : ""
+            }));
+        }
+        return rows.OrderByDescending(r => r.Pinned).ThenByDescending(r => r.Time).Select(r => r.Row).ToList();
+    }
+
+    public SessionState SessionState(long userId, string conversationId)
+    {
+        if (!Sessions.TryGetValue((userId, conversationId), out var state)) Sessions[(userId, conversationId)] = state = new SessionState();
+        return state;
+    }
+
+    /// <summary>Marks the conversation read up to seq and tells the reader's devices and the peer.</summary>
+    public void MarkRead(User me, Conversation c, long readSeq, IEnumerable<string> messageIds)
+    {
+        var before = c.ReadSeq.GetValueOrDefault(me.Id);
+        readSeq = Math.Min(readSeq, c.LastSeq);
+        if (readSeq > before) c.ReadSeq[me.Id] = readSeq;
+        var target = TargetFor(c, me.Id);
+        Hub.Push(me.Id, "session.unread.synced", new
+        {
+            target_id = target, conversation_id = c.Id, chat_type = c.ChatType, unread_count = Unread(c, me.Id),
+            read_seq = c.ReadSeq.GetValueOrDefault(me.Id), ack_seq = c.ReadSeq.GetValueOrDefault(me.Id),
+            delivered_seq = c.LastSeq, timestamp = Now()
+        });
+        if (readSeq <= before) return;
+        var last = c.Messages.LastOrDefault(m => m.Seq <= readSeq);
+        foreach (var uid in Participants(c).Where(uid => uid != me.Id))
+            Hub.Push(uid, "message.read", new
+            {
+                from_uid = me.Id.ToString(), to_id = TargetFor(c, uid), chat_type = c.ChatType, conversation_id = c.Id,
+                last_read_msg_id = last?.Id.ToString() ?? "", last_read_seq = readSeq,
+                msg_ids = c.Messages.Where(m => m.Seq > before && m.Seq <= readSeq && m.From == uid).Select(m => m.Id.ToString()).Concat(messageIds).Distinct().ToList()
+            });
+    }
+
+    public void PresenceChanged(long userId, bool online)
+    {
+        foreach (var friend in FriendIds(userId))
+            Hub.Push(friend, "user.presence", new { target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), last_seen_at = Now() });
+    }
+
+    public static string Preview(Message m) => m.Type switch
+    {
+        1 or 7 => TextOf(m.Content), 3 => "[图片]", 4 => "[语音]", 5 => "[视频]", 6 => "[文件]", 8 => "[红包]", 9 => "[转账]",
+        10 => "[名片]", 11 => "[表情]", 12 => "[通话]", 13 => "[骰子]", 14 => "[石头剪刀布]", 15 => TextOf(m.Content), 16 => "[聊天记录]", _ => "[消息]"
+    };
+
+    public static string TextOf(string content)
+    {
+        try { return JsonNode.Parse(content)?["text"]?.GetValue<string>() ?? content; }
+        catch (Exception) { return content; }
+    }
+
+    public static string Json(object value) => JsonSerializer.Serialize(value, Api.Json);
+}
