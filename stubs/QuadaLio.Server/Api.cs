@@ -104,7 +104,7 @@ public sealed class Api(WebApplication app, Store store)
     /// <summary>Maps a route under /api/v1; the handler runs under the store lock.</summary>
     public void On(string method, string pattern, Func<Call, object?> handler, bool anonymous = false)
     {
-        app.MapMethods("/api/v1" + pattern, [method], async (HttpContext context) =>
+        app.MapMethods("/api/v1" + pattern, [method], async Task (HttpContext context) =>
         {
             var body = new JsonObject();
             IFormCollection? form = null;
@@ -124,11 +124,11 @@ public sealed class Api(WebApplication app, Store store)
                     if (me is null && !anonymous) throw new ApiError("登录已失效，请重新登录", 401, 401);
                     result = handler(new Call(context, body, form, me));
                 }
-                return result as IResult ?? Results.Json(Envelope(result), Json);
+                await (result as IResult ?? Results.Json(Envelope(result), Json)).ExecuteAsync(context);
             }
             catch (ApiError error)
             {
-                return Results.Json(new { code = error.Code, message = error.Message, data = (object?)null }, Json, statusCode: error.Status);
+                await Results.Json(new { code = error.Code, message = error.Message, data = (object?)null }, Json, statusCode: error.Status).ExecuteAsync(context);
             }
         });
     }

@@ -17,7 +17,7 @@ public static class AuthEndpoints
             {
                 input_mode = 0, register_method = 0, allow_username_register = true, allow_mobile_register = true,
                 register_ip_limit_enabled = false, register_ip_limit_count = 0, register_ip_limit_window_hours = 0,
-                sms_verification_enabled = true, register_sms_required = false, sms_code_resend_interval_seconds = 60
+                sms_verification_enabled = true, register_sms_required = true, sms_code_resend_interval_seconds = 60
             },
             policy_links = new { user_agreement_title = "用户协议", user_agreement_url = "", privacy_policy_title = "隐私政策", privacy_policy_url = "" }
         }, anonymous: true);

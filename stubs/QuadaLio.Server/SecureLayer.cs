@@ -54,7 +54,9 @@ public sealed class SecureLayer(ServerIdentity identity)
     private const long SessionLifetimeMs = 2 * 60 * 60 * 1000;
     private readonly ConcurrentDictionary<string, (SecureHttpProtocol.SessionKeys Keys, long ExpiresAtMs)> _sessions = new();
 
-    public async Task<IResult> HandshakeAsync(HttpContext context)
+    public async Task HandshakeAsync(HttpContext context) => await (await HandshakeResultAsync(context)).ExecuteAsync(context);
+
+    private async Task<IResult> HandshakeResultAsync(HttpContext context)
     {
         JsonElement request;
         try { request = (await JsonDocument.ParseAsync(context.Request.Body)).RootElement; }

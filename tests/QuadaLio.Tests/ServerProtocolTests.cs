@@ -1,0 +1,150 @@
+using System.Net;
+using System.Text.Json;
+using QuadaLio.Infrastructure.Auth;
+using QuadaLio.Infrastructure.Http;
+using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Infrastructure.Realtime;
+using QuadaLio.Infrastructure.Users;
+using QuadaLio.Server;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Starts the stand-in server in-process on free loopback ports for the tests.</summary>
+public static class TestServer
+{
+    // One folder across runs keeps the server identity stable, so the client's pin store stays valid.
+    public static Task<StandInServer> StartAsync() => StandInServer.StartAsync(new StandInServerOptions
+    {
+        ApiPort = 0,
+        StaticPort = 0,
+        TcpPort = 0,
+        DataDirectory = Path.Combine(Path.GetTempPath(), "quadalio-stand-in-tests"),
+        Console = _ => { }
+    });
+
+    public static async Task<LoginSession> RegisterAndLoginAsync(StandInServer server, AuthService auth, string mobile, string password = "secret123")
+    {
+        await auth.SendRegisterSmsCodeAsync(server.EntryUrl, mobile, CancellationToken.None);
+        var code = server.Store.LastSmsCode(mobile, "register")!;
+        await auth.RegisterAsync(server.EntryUrl, mobile, "U" + mobile[^4..], password, useMobile: true, code, CancellationToken.None);
+        var session = await auth.LoginAsync(server.EntryUrl, mobile, password, CancellationToken.None);
+        return new LoginSession
+        {
+            ApiBaseUrl = session.ApiBaseUrl,
+            TcpBaseUrl = server.TcpBaseUrl,
+            Token = session.Token,
+            UserId = session.UserId,
+            Username = session.Username,
+            DisplayName = session.DisplayName,
+            DeviceId = session.DeviceId
+        };
+    }
+}
+
+public class ServerProtocolTests
+{
+    private static string NewMobile() => "139" + Random.Shared.Next(10000000, 99999999);
+
+    [Fact]
+    public async Task Register_login_and_me_go_through_the_secure_protocol()
+    {
+        await using var server = await TestServer.StartAsync();
+        var auth = new AuthService();
+        var mobile = NewMobile();
+
+        // A wrong SMS code is refused before any account exists.
+        await auth.SendRegisterSmsCodeAsync(server.EntryUrl, mobile, CancellationToken.None);
+        await Assert.ThrowsAsync<ApiRequestException>(() => auth.RegisterAsync(server.EntryUrl, mobile, "N", "secret123", true, "000000x", CancellationToken.None));
+
+        var session = await TestServer.RegisterAndLoginAsync(server, auth, mobile);
+        var me = await new UserService().GetMeAsync(session, CancellationToken.None);
+        Assert.Equal(session.UserId, me.Id);
+        Assert.Equal(mobile, me.Mobile);
+        await Assert.ThrowsAsync<ApiRequestException>(() => auth.LoginAsync(server.EntryUrl, mobile, "wrong-password", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Qr_login_is_confirmed_by_a_logged_in_user()
+    {
+        await using var server = await TestServer.StartAsync();
+        var auth = new AuthService();
+        var phone = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+
+        var qr = await auth.CreateQrLoginAsync(server.EntryUrl, CancellationToken.None);
+        Assert.Equal("pending", (await auth.PollQrLoginAsync(server.EntryUrl, qr, CancellationToken.None)).Status);
+        server.Store.ConfirmQrLogin(qr.Ticket, long.Parse(phone.UserId));
+        var outcome = await auth.PollQrLoginAsync(server.EntryUrl, qr, CancellationToken.None);
+
+        Assert.Equal("confirmed", outcome.Status);
+        Assert.Equal(phone.UserId, outcome.Session!.UserId);
+        Assert.NotEqual(phone.Token, outcome.Session.Token);
+    }
+
+    [Fact]
+    public async Task Unknown_session_and_bad_signature_get_a_plain_401()
+    {
+        await using var server = await TestServer.StartAsync();
+        using var http = new HttpClient();
+        var uri = new Uri(server.ApiBaseUrl + "/users/me");
+
+        using var unknown = new HttpRequestMessage(HttpMethod.Get, uri);
+        unknown.Headers.TryAddWithoutValidation("X-IM-Session-ID", SecureHttpProtocol.NewHexId());
+        var unknownResponse = await http.SendAsync(unknown);
+        Assert.Equal(HttpStatusCode.Unauthorized, unknownResponse.StatusCode);
+        Assert.Contains("SECURE_SESSION_INVALID", await unknownResponse.Content.ReadAsStringAsync());
+
+        // A real session, but a signature made with the wrong key.
+        var session = await SecureHttpSessionManager.Shared.AcquireAsync(uri, "", CancellationToken.None);
+        var timestamp = session.AdjustedNow(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var requestId = SecureHttpProtocol.NewHexId();
+        var nonce = SecureHttpProtocol.NewHexId();
+        var body = SecureHttpProtocol.Sha256Base64Url([]);
+        var canonical = SecureHttpProtocol.CanonicalRequestV3("GET", uri.AbsolutePath, "", timestamp, requestId, nonce,
+            session.SessionId, "dev", SecureHttpProtocol.TokenSha256(""), body, 1);
+        using var forged = new HttpRequestMessage(HttpMethod.Get, uri);
+        foreach (var (name, value) in new[]
+                 {
+                     ("X-IM-Session-ID", session.SessionId), ("X-IM-Request-ID", requestId), ("X-IM-Nonce", nonce),
+                     ("X-IM-Timestamp", timestamp.ToString()), ("X-IM-Sequence", "1"), ("X-IM-Body-SHA256", body), ("X-Device-Id", "dev"),
+                     ("X-IM-Signature", SecureHttpProtocol.SignHmac(session.ResponseMac, canonical))
+                 })
+            forged.Headers.TryAddWithoutValidation(name, value);
+        var forgedResponse = await http.SendAsync(forged);
+        Assert.Equal(HttpStatusCode.Unauthorized, forgedResponse.StatusCode);
+        Assert.Contains("SECURE_SESSION_INVALID", await forgedResponse.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Realtime_message_reaches_the_peer()
+    {
+        await using var server = await TestServer.StartAsync();
+        var auth = new AuthService();
+        var alice = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        var bob = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        var aliceClient = new TcpMessageClient();
+        var bobClient = new TcpMessageClient();
+        var received = new TaskCompletionSource<HistoryMessageItem>(TaskCreationOptions.RunContinuationsAsynchronously);
+        bobClient.MessageReceived += (_, message) => received.TrySetResult(message);
+        try
+        {
+            await aliceClient.StartAsync(alice);
+            await bobClient.StartAsync(bob);
+            var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            bobClient.ConnectionStateChanged += (_, e) => { if (e.State == RealtimeConnectionState.Connected) connected.TrySetResult(); };
+            if (!bobClient.IsConnected) await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            var sent = await aliceClient.SendMessageAsync(alice, 1, bob.UserId, 1, JsonSerializer.Serialize(new { text = "你好" }), "c-1", CancellationToken.None);
+            var got = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.Equal("1", sent!.ConversationSeq);
+            Assert.Equal(sent.MessageId, got.MessageId);
+            Assert.Equal(alice.UserId, got.FromUserId);
+            Assert.Equal("你好", got.ContentText);
+        }
+        finally
+        {
+            await aliceClient.StopAsync();
+            await bobClient.StopAsync();
+        }
+    }
+}
