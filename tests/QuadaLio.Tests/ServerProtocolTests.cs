@@ -4,6 +4,7 @@ using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
+using QuadaLio.Infrastructure.Runtime;
 using QuadaLio.Infrastructure.Users;
 using QuadaLio.Server;
 
@@ -44,6 +45,16 @@ public static class TestServer
 public class ServerProtocolTests
 {
     private static string NewMobile() => "139" + Random.Shared.Next(10000000, 99999999);
+
+    [Fact]
+    public async Task Entry_address_resolves_to_this_machines_endpoints()
+    {
+        await using var server = await TestServer.StartAsync();
+        var result = await new EndpointBootstrapService().ResolveAsync(server.EntryUrl, null, CancellationToken.None);
+        Assert.Equal(server.ApiBaseUrl, result.Config.ApiBaseUrl);
+        Assert.Equal(server.StaticBaseUrl, result.Config.StaticBaseUrl);
+        Assert.Equal(server.TcpBaseUrl, result.Config.TcpBaseUrl);
+    }
 
     [Fact]
     public async Task Register_login_and_me_go_through_the_secure_protocol()
