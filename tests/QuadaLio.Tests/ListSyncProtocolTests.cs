@@ -142,6 +142,25 @@ public class AccountListSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task Sessions_WithoutSnapshotSupportAreReadPageByPageAsALegacyList()
+    {
+        var transport = new ScriptedTransport(path => path switch
+        {
+            "/sync/capabilities" => "{\"protocol\":1,\"domains\":{\"protocol\":1,\"sessions\":{\"snapshot\":false},\"friends\":{\"snapshot\":false}}}",
+            "/sessions?page=1&page_size=100" => "{\"total\":3,\"page\":1,\"page_size\":2,\"has_more\":true,\"list\":[" +
+                "{\"chat_type\":1,\"target_id\":\"5\",\"name\":\"a\"},{\"chat_type\":2,\"target_id\":\"5\",\"name\":\"g\"}]}",
+            "/sessions?page=2&page_size=100" => "{\"total\":3,\"page\":2,\"page_size\":2,\"list\":[{\"chat_type\":1,\"target_id\":\"6\"}]}",
+            _ => throw new InvalidOperationException(path)
+        });
+        using var sync = new AccountListSynchronizer(() => _session, CancellationToken.None, transport, _directory);
+
+        var state = await sync.RefreshAsync("sessions");
+
+        Assert.True(state.Legacy);
+        Assert.Equal(["1:5", "2:5", "1:6"], state.Items.Select(x => ListSyncProtocol.Id(x, "sessions")));
+    }
+
+    [Fact]
     public async Task Store_RefusesATamperedRow()
     {
         var store = new AccountListSyncStore(_session, _directory);

@@ -53,7 +53,7 @@ public sealed partial class SessionService
 
     /// <summary>
     /// Parses one session row: {chat_type, target_id, conversation_id, name, avatar, unread_count,
-    /// is_pinned, is_muted, is_system_notice, session_group_id, last_seq, updated_at,
+    /// is_pinned, is_muted, is_system_notice or system_type, session_group_id, last_seq, updated_at,
     /// last_message{msg_id, msg_type, content, content_text, from_uid, from_nickname, send_time}}.
     /// Null when the row names no chat type (1 or 2) or target.
     /// </summary>
@@ -82,7 +82,7 @@ public sealed partial class SessionService
             UnreadCount = (int)Math.Clamp(ReadInt64(row, "unread_count") ?? 0, 0, int.MaxValue),
             IsPinned = ReadBool(row, "is_pinned"),
             IsMuted = ReadBool(row, "is_muted"),
-            IsSystemNotice = ReadBool(row, "is_system_notice"),
+            IsSystemNotice = ReadBool(row, "is_system_notice") || ReadString(row, "system_type").Length > 0,
             SessionGroupId = ReadString(row, "session_group_id"),
             LastSeq = ReadInt64(row, "last_seq") ?? 0,
             LatestMessageId = ReadString(last, "msg_id"),
