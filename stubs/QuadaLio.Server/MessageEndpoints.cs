@@ -185,6 +185,8 @@ public static class MessageEndpoints
         api.On("GET", "/sync/capabilities", _ => new { protocol = 1, domains = new { sessions = new { snapshot = false }, friends = new { snapshot = false } } });
 
         api.On("GET", "/sessions", c => Api.Page(c, s.SessionRows(c.Me), 100));
+        // The first-page preview the list sync asks for at startup (full sync stays on the paged list).
+        api.On("GET", "/sessions/sync", c => new { mode = "recent_history", changes = s.SessionRows(c.Me).Take(c.QueryInt("page_size", 50)).ToList() });
         api.On("GET", "/search", c =>
         {
             var keyword = c.Query("keyword").Trim();

@@ -100,12 +100,7 @@ public static class RealtimeCommands
             case "gomoku":
                 return Gomoku(s, me, data);
             case "channel.control":
-            {
-                var subscription = Str("subscription_id");
-                if (Str("event") == "channel.sync.subscribe" && subscription.Length > 0) connection.ChannelWatches[subscription] = Str("channel_id");
-                if (Str("event") == "channel.sync.unsubscribe") connection.ChannelWatches.Remove(subscription);
-                return new { ok = true };
-            }
+                return ChannelEndpoints.Control(s, connection, data);
         }
         throw new ApiError("unsupported", 404, 404);
     }

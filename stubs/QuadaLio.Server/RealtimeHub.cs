@@ -57,14 +57,16 @@ public sealed class RealtimeHub
     }
 
     /// <summary>Pushes a channel frame to every watch on the channel.</summary>
-    public void PushChannel(string channelId, Func<string, object> frameForSubscription)
+    public void PushChannel(string channelId, string eventName, Func<string, object> frameForSubscription)
     {
         foreach (var connection in _connections.Keys)
             foreach (var (subscription, cid) in connection.ChannelWatches.ToArray())
                 if (cid == channelId)
-                    connection.Outbox.Writer.TryWrite(TcpFrameCodec.Encode(JsonSerializer.SerializeToUtf8Bytes(
-                        new { @event = "channel.changed", data = frameForSubscription(subscription) }, Api.Json)));
+                    Send(connection, eventName, frameForSubscription(subscription));
     }
+
+    public void Send(Connection connection, string eventName, object data)
+        => connection.Outbox.Writer.TryWrite(TcpFrameCodec.Encode(JsonSerializer.SerializeToUtf8Bytes(new { @event = eventName, data }, Api.Json)));
 
     public void Kick(string token, string reason, string message)
     {

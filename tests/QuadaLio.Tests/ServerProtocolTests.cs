@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using QuadaLio.Infrastructure.Auth;
+using QuadaLio.Infrastructure.Channels;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
@@ -157,5 +158,27 @@ public class ServerProtocolTests
             await aliceClient.StopAsync();
             await bobClient.StopAsync();
         }
+    }
+
+    [Fact]
+    public async Task Channel_post_reaches_the_reader_and_the_conversation_head()
+    {
+        await using var server = await TestServer.StartAsync();
+        var owner = await TestServer.RegisterAndLoginAsync(server, new AuthService(), NewMobile());
+        using var transport = new ChannelTransport(() => owner, null);
+        var created = ChannelProtocol.Parse<ChannelInfo>(await transport.RequestAsync(HttpMethod.Post, "",
+            new { id = "pc-create-1", name = "公告", description = "", @public = true }, CancellationToken.None));
+        using var store = new ChannelStore(owner, Path.Combine(Path.GetTempPath(), "quadalio-channel-test-" + Guid.NewGuid().ToString("N")));
+        await using var reader = new ChannelReader(() => owner, created.Id, store, transport, null);
+
+        await reader.StartAsync();
+        await reader.PublishAsync("第一条");
+        await reader.RefreshAsync();
+        var entries = await new ChannelDirectory(transport, owner.UserId).RefreshAsync(CancellationToken.None, conversations: true);
+
+        Assert.Equal("第一条", Assert.Single(reader.View.Replica!.Messages).Text);
+        var entry = Assert.Single(entries);
+        Assert.Equal(created.Id, entry.Channel.Id);
+        Assert.Equal("第一条", entry.Conversation!.LatestContent);
     }
 }
