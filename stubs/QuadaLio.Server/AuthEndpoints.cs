@@ -106,22 +106,6 @@ public static class AuthEndpoints
             return new { status = qr.Status };
         }, anonymous: true);
 
-        // A logged-in phone scanning and confirming the code (also what tests call).
-        api.On("POST", "/auth/qr-login/scan", c =>
-        {
-            var qr = s.QrTickets.GetValueOrDefault(c.Str("ticket")) ?? throw new ApiError("二维码已失效");
-            if (qr.Status == "pending") qr.Status = "scanned";
-            return new { status = qr.Status };
-        });
-        api.On("POST", "/auth/qr-login/confirm", c =>
-        {
-            var qr = s.QrTickets.GetValueOrDefault(c.Str("ticket")) ?? throw new ApiError("二维码已失效");
-            if (qr.Status is not ("pending" or "scanned") || qr.ExpiresAt < Store.Now()) throw new ApiError("二维码已失效");
-            qr.UserId = c.Me.Id;
-            qr.Status = "confirmed";
-            return new { status = qr.Status };
-        });
-
         api.On("POST", "/auth/logout", c =>
         {
             s.Tokens.Remove(c.Token);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Channels;
+using QuadaLio.Infrastructure.Games;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
@@ -180,5 +181,42 @@ public class ServerProtocolTests
         var entry = Assert.Single(entries);
         Assert.Equal(created.Id, entry.Channel.Id);
         Assert.Equal("第一条", entry.Conversation!.LatestContent);
+    }
+
+    [Fact]
+    public async Task Gomoku_five_in_a_row_wins_and_turns_are_enforced()
+    {
+        await using var server = await TestServer.StartAsync();
+        var auth = new AuthService();
+        var alice = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        var bob = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        var aliceClient = new TcpMessageClient();
+        var bobClient = new TcpMessageClient();
+        try
+        {
+            await aliceClient.StartAsync(alice);
+            await bobClient.StartAsync(bob);
+            var black = new GomokuService(aliceClient);
+            var white = new GomokuService(bobClient);
+            var game = await black.InviteAsync(alice, bob.UserId, CancellationToken.None);
+            game = await white.AcceptAsync(bob, game.Id, CancellationToken.None);
+            Assert.Equal(alice.UserId, game.CurrentTurnUserId);
+            await Assert.ThrowsAsync<ApiRequestException>(() => white.MoveAsync(bob, game.Id, 0, 0, game.Version, CancellationToken.None));
+
+            for (var column = 0; column < 5; column++)
+            {
+                game = await black.MoveAsync(alice, game.Id, 7, column, game.Version, CancellationToken.None);
+                if (column < 4) game = await white.MoveAsync(bob, game.Id, 8, column, game.Version, CancellationToken.None);
+            }
+
+            Assert.Equal("black_won", game.Status);
+            Assert.Equal(alice.UserId, game.WinnerUserId);
+            Assert.Equal(9, game.MoveCount);
+        }
+        finally
+        {
+            await aliceClient.StopAsync();
+            await bobClient.StopAsync();
+        }
     }
 }
