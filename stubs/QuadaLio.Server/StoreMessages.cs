@@ -176,7 +176,9 @@ public sealed partial class Store
                 last_msg_time = time, unread_count = Unread(c, me.Id), is_pinned = state.Pinned, is_muted = state.Muted,
                 session_group_id = state.GroupId, last_seq = c.LastSeq.ToString(),
                 read_seq = c.ReadSeq.GetValueOrDefault(me.Id).ToString(), updated_at = Iso(time == 0 ? Now() : time),
-                system_type = c.ChatType == 1 ? Users[long.Parse(target)].SystemType : ""
+                // Only the notice-style accounts count as system notices (read-only, no calls).
+                system_type = c.ChatType == 1 && Users[long.Parse(target)].SystemType is AppConfig.SystemNoticeType or AppConfig.PaymentAssistantType
+                    ? Users[long.Parse(target)].SystemType : ""
             }));
         }
         return rows.OrderByDescending(r => r.Pinned).ThenByDescending(r => r.Time).Select(r => r.Row).ToList();
