@@ -182,9 +182,15 @@ public static class MessageEndpoints
                 receipt_version = 1, read_receipts_applied = (int)Math.Max(0, now - before), message = ""
             };
         });
-        api.On("GET", "/sync/capabilities", _ => new { protocol = 1, domains = new { sessions = new { snapshot = false }, friends = new { snapshot = false } } });
+        // No revision snapshots: both lists use the legacy paged reads. The client reads "protocol"
+        // on the envelope data and again on the domains object.
+        api.On("GET", "/sync/capabilities", _ => new
+        {
+            protocol = 1,
+            domains = new { protocol = 1, sessions = new { snapshot = false, recent_preview = true }, friends = new { snapshot = false } }
+        });
 
-        api.On("GET", "/sessions", c => Api.Page(c, s.SessionRows(c.Me), 100));
+        api.On("GET", "/sessions", c => Api.Page(c, s.SessionRows(c.Me, c.Query("session_group_id")), 100));
         // The first-page preview the list sync asks for at startup (full sync stays on the paged list).
         api.On("GET", "/sessions/sync", c => new { mode = "recent_history", changes = s.SessionRows(c.Me).Take(c.QueryInt("page_size", 50)).ToList() });
         api.On("GET", "/search", c =>
@@ -227,7 +233,9 @@ public static class MessageEndpoints
         object GroupRow(Call c, (string Id, string Name, int Sort) g) => new
         {
             id = g.Id, name = g.Name, sort = g.Sort,
-            session_count = s.Sessions.Count(kv => kv.Key.Item1 == c.Me.Id && kv.Value.GroupId == g.Id && !kv.Value.Hidden)
+            session_count = s.Sessions.Count(kv => kv.Key.Item1 == c.Me.Id && kv.Value.GroupId == g.Id && !kv.Value.Hidden),
+            unread_count = s.Conversations.Values.Where(conv => s.Sessions.GetValueOrDefault((c.Me.Id, conv.Id)) is { Hidden: false } st && st.GroupId == g.Id)
+                .Sum(conv => s.Unread(conv, c.Me.Id))
         };
         api.On("GET", "/sessions/groups", c => Api.Page(c, Groups(c).OrderBy(g => g.Sort).Select(g => GroupRow(c, g)), 100));
         api.On("POST", "/sessions/groups", c =>

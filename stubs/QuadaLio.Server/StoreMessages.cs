@@ -144,7 +144,7 @@ public sealed partial class Store
     }
 
     /// <summary>Session rows of a user: every conversation with messages they can see, unless deleted.</summary>
-    public List<object> SessionRows(User me)
+    public List<object> SessionRows(User me, string sessionGroupId = "")
     {
         var rows = new List<(long Time, bool Pinned, object Row)>();
         foreach (var c in Conversations.Values)
@@ -152,7 +152,7 @@ public sealed partial class Store
             if (!Participants(c).Contains(me.Id)) continue;
             var state = Sessions.GetValueOrDefault((me.Id, c.Id)) ?? new SessionState();
             var visible = Visible(c, me.Id);
-            if (state.Hidden || visible.Count == 0 && !state.Pinned) continue;
+            if (state.Hidden || visible.Count == 0 && !state.Pinned || sessionGroupId.Length > 0 && state.GroupId != sessionGroupId) continue;
             var last = visible.LastOrDefault();
             var target = TargetFor(c, me.Id);
             string name, avatar;

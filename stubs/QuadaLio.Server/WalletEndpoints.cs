@@ -126,7 +126,7 @@ public static class WalletEndpoints
             {
                 id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = o.Channel, amount = Store.Money(o.Amount), payment_url = "",
                 remark = "", status = o.Status, payment_status = o.Kind == "recharge" && o.Status == 2 ? 1 : 0, payout_status = o.Kind == "withdraw" && o.Status == 2 ? 1 : 0,
-                provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status,
+                provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status switch { 2 => "completed", 1 => "reviewing", _ => "pending" },
                 expire_at = Store.Iso(o.CreatedAt + 1800), completed_at = o.CompletedAt == 0 ? null : Store.Iso(o.CompletedAt),
                 created_at = Store.Iso(o.CreatedAt), updated_at = Store.Iso(o.CreatedAt), payout_mode = "manual",
                 fee_amount = Store.Money(o.Fee), net_amount = Store.Money(o.Amount - o.Fee), withdraw_account_id = o.AccountId.ToString(),

@@ -153,6 +153,13 @@ public class ServerProtocolTests
             Assert.Equal(sent.MessageId, got.MessageId);
             Assert.Equal(alice.UserId, got.FromUserId);
             Assert.Equal("你好", got.ContentText);
+
+            // Bob's conversation list, through the client's list sync, shows the unread chat.
+            using var sync = new QuadaLio.Infrastructure.Sync.AccountListSynchronizer(() => bob, CancellationToken.None,
+                directory: Path.Combine(Path.GetTempPath(), "quadalio-list-test-" + Guid.NewGuid().ToString("N")));
+            var row = Assert.Single((await sync.RefreshAsync("sessions")).Items);
+            Assert.Equal(alice.UserId, row.GetProperty("target_id").GetString());
+            Assert.Equal(1, row.GetProperty("unread_count").GetInt32());
         }
         finally
         {
