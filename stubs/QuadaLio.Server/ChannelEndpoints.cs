@@ -97,7 +97,6 @@ public static class ChannelEndpoints
                 @event = "channel.changed", protocol = 1, channel_id = N(ch.Id), subscription_id = subscription, generation = Generation,
                 event_seq = N(ch.EventSeq), post_seq = N(ch.PostSeq)
             });
-            foreach (var uid in ch.Subs.Values.Where(x => x.Status == 1).Select(x => x.UserId)) s.ListChanged("channels", uid);
         }
         void Updated(ChannelState ch)
         {
@@ -136,7 +135,6 @@ public static class ChannelEndpoints
             sub ??= ch.Subs[userId] = new ChannelSub { UserId = userId };
             (sub.Status, sub.Role, sub.Permissions, sub.JoinedAt, sub.ReadPostSeq) = (1, role, permissions, Store.Now(), ch.PostSeq);
             Touch(sub);
-            s.ListChanged("channels", userId);
         }
 
         // Lists: active subscriptions by falling channel id; the change feed by revision.
@@ -364,7 +362,6 @@ public static class ChannelEndpoints
             sub.Muted = c.Bool("muted", "is_muted") ?? sub.Muted;
             sub.Pinned = c.Bool("pinned", "is_pinned") ?? sub.Pinned;
             Touch(sub);
-            s.ListChanged("channels", c.Me.Id);
             return Sub(ch, sub);
         });
         api.On("DELETE", "/channels/{cid:long}/subscribe", c =>
@@ -385,7 +382,6 @@ public static class ChannelEndpoints
             foreach (var sub in ch.Subs.Values.Where(x => x.Status == 1))
             {
                 Touch(sub);
-                s.ListChanged("channels", sub.UserId);
             }
             return new { };
         });
