@@ -157,7 +157,16 @@ public static class MiscEndpoints
             }
             return Results.File(zip.ToArray(), "application/zip", "pack-1.zip");
         });
-        api.On("GET", "/stickers/items/{id}", c => new { id = c.Route("id"), pack_id = "1", title = "表情" + c.Route("id"), file_name = c.Route("id") + ".png", download_url = "", url = "" });
+        // The built-in pack's images are also served as static files, for sticker messages.
+        var packFolder = Path.Combine(StaticFiles.Root(s), "stickers", "pack-1");
+        Directory.CreateDirectory(packFolder);
+        for (var i = 1; i <= 3; i++) File.WriteAllBytes(Path.Combine(packFolder, $"{i}.png"), BlankPng);
+        api.On("GET", "/stickers/items/{id:int}", c =>
+        {
+            if (c.RouteLong("id") is < 1 or > 3) throw new ApiError("表情不存在", 404, 404);
+            var url = s.Urls.Static + $"/stickers/pack-1/{c.Route("id")}.png";
+            return new { id = c.Route("id"), pack_id = "1", title = "表情" + c.Route("id"), file_name = c.Route("id") + ".png", download_url = url, url };
+        });
 
         MapMoments(api, s);
         MapCalls(api, s);

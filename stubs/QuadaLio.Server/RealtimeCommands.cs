@@ -36,8 +36,9 @@ public static class RealtimeCommands
             {
                 var type = int.TryParse(Str("msg_type"), out var t) ? t : 1;
                 var content = Str("content");
-                if (type == 13) content = Store.Json(new { value = Random.Shared.Next(1, 7) });
-                if (type == 14) content = Store.Json(new { value = Random.Shared.Next(1, 4) });
+                // Dice and rock-paper-scissors are rolled here, not by the sender.
+                if (type == 13) content = Store.Json(new { point = Random.Shared.Next(1, 7), sides = 6 });
+                if (type == 14) content = Store.Json(new { gesture = new[] { "rock", "paper", "scissors" }[Random.Shared.Next(3)] });
                 var message = s.Post(me, int.TryParse(Str("chat_type"), out var ct) ? ct : 1, Str("target_id"), type, content, Str("client_msg_id"));
                 return s.MessageJson(message, me.Id);
             }
