@@ -170,11 +170,14 @@ public static class MiscEndpoints
 
         MapMoments(api, s);
         MapCalls(api, s);
-        api.On("GET", "/game/config", _ => new { enabled = true, system = "game:doudizhu", game_url = s.Urls.Entry + "/games/doudizhu", url = s.Urls.Entry + "/games/doudizhu", origin = s.Urls.Entry });
-        api.On("POST", "/game/launch", c => new
+        // Doudizhu: a stand-in page on the https game port; launch issues a one-time code for the
+        // transaction the page asked for.
+        const string projectId = "6f1c2d3e-4b5a-4c6d-8e7f-901234567890";
+        api.On("GET", "/game/config", _ => new { enabled = true, projectId, gameOrigin = s.Urls.GameOrigin, gameURL = s.Urls.GameOrigin + "/games/doudizhu" });
+        api.On("POST", "/game/launch", c =>
         {
-            ticket = Store.Secret(), code = Store.Secret(), transactionId = c.Str("transactionId"), state = c.Str("state"),
-            expiresAt = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeMilliseconds(), system = "game:doudizhu"
+            if (c.Str("system") != "game:doudizhu") throw new ApiError("游戏不存在", 404, 404);
+            return new { code = Store.Secret() + Store.Secret(), transactionId = c.Str("transactionId"), state = c.Str("state"), projectId };
         });
         ChannelEndpoints.Map(api);
     }

@@ -11,6 +11,8 @@ public sealed class StandInServerOptions
     public int ApiPort { get; set; } = AppConfig.ApiPort;
     public int StaticPort { get; set; } = AppConfig.StaticPort;
     public int TcpPort { get; set; } = AppConfig.TcpPort;
+    /// <summary>HTTPS port of the Doudizhu stand-in page (the game contract needs an https origin); 0 = free port.</summary>
+    public int GamePort { get; set; }
     /// <summary>Holds the server identity key and uploaded files.</summary>
     public string DataDirectory { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), ".server-data");
     /// <summary>Where SMS codes are "sent" (printed); tests may hook it.</summary>
@@ -47,6 +49,7 @@ public sealed class StandInServer : IAsyncDisposable
         if (options.ApiPort == 0) options.ApiPort = FreePort();
         if (options.StaticPort == 0) options.StaticPort = FreePort();
         if (options.TcpPort == 0) options.TcpPort = FreePort();
+        if (options.GamePort == 0) options.GamePort = FreePort();
         Directory.CreateDirectory(options.DataDirectory);
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -55,10 +58,11 @@ public sealed class StandInServer : IAsyncDisposable
         {
             kestrel.Listen(IPAddress.Loopback, options.ApiPort);
             kestrel.Listen(IPAddress.Loopback, options.StaticPort);
+            kestrel.Listen(IPAddress.Loopback, options.GamePort, listen => listen.UseHttps(SelfSignedCertificate()));
             kestrel.Limits.MaxRequestBodySize = 200L * 1024 * 1024;
         });
         var app = builder.Build();
-        var urls = new Urls(options.ApiPort, options.StaticPort, options.TcpPort);
+        var urls = new Urls(options.ApiPort, options.StaticPort, options.TcpPort, options.GamePort);
         var hub = new RealtimeHub();
         var store = new Store(options, urls, hub);
         hub.Store = store;
@@ -118,6 +122,16 @@ public sealed class StandInServer : IAsyncDisposable
         await _app.DisposeAsync();
     }
 
+    /// <summary>A throwaway certificate for the loopback game page.</summary>
+    private static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSignedCertificate()
+    {
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        var request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=127.0.0.1", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        return System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), null);
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -128,8 +142,9 @@ public sealed class StandInServer : IAsyncDisposable
     }
 }
 
-public sealed record Urls(int ApiPort, int StaticPort, int TcpPort)
+public sealed record Urls(int ApiPort, int StaticPort, int TcpPort, int GamePort)
 {
+    public string GameOrigin => $"https://127.0.0.1:{GamePort}";
     public string Entry => $"http://127.0.0.1:{ApiPort}";
     public string Api => $"http://127.0.0.1:{ApiPort}/api/v1";
     public string Static => $"http://127.0.0.1:{StaticPort}/static";
