@@ -217,7 +217,7 @@ public sealed partial class Store
     public void PresenceChanged(long userId, bool online)
     {
         foreach (var friend in FriendIds(userId))
-            Hub.Push(friend, "user.presence", new { target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), last_seen_at = Now() });
+            Hub.Push(friend, "user.presence", new { recipient = friend.ToString(), target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(), last_seen_at = Now() });
     }
 
     public static string Preview(Message m) => m.Type switch
