@@ -144,7 +144,7 @@ public sealed partial class Store
     }
 
     /// <summary>Session rows of a user: every conversation with messages they can see, unless deleted.</summary>
-    public List<object> SessionRows(User me)
+    public List<object> SessionRows(User me, string sessionGroupId = "")
     {
         var rows = new List<(long Time, bool Pinned, object Row)>();
         foreach (var c in Conversations.Values)
@@ -152,7 +152,7 @@ public sealed partial class Store
             if (!Participants(c).Contains(me.Id)) continue;
             var state = Sessions.GetValueOrDefault((me.Id, c.Id)) ?? new SessionState();
             var visible = Visible(c, me.Id);
-            if (state.Hidden || visible.Count == 0 && !state.Pinned) continue;
+            if (state.Hidden || visible.Count == 0 && !state.Pinned || sessionGroupId.Length > 0 && state.GroupId != sessionGroupId) continue;
             var last = visible.LastOrDefault();
             var target = TargetFor(c, me.Id);
             string name, avatar;
@@ -176,7 +176,9 @@ public sealed partial class Store
                 last_msg_time = time, unread_count = Unread(c, me.Id), is_pinned = state.Pinned, is_muted = state.Muted,
                 session_group_id = state.GroupId, last_seq = c.LastSeq.ToString(),
                 read_seq = c.ReadSeq.GetValueOrDefault(me.Id).ToString(), updated_at = Iso(time == 0 ? Now() : time),
-                system_type = c.ChatType == 1 ? Users[long.Parse(target)].SystemType : ""
+                // Only the notice-style accounts count as system notices (read-only, no calls).
+                system_type = c.ChatType == 1 && Users[long.Parse(target)].SystemType is AppConfig.SystemNoticeType or AppConfig.PaymentAssistantType
+                    ? Users[long.Parse(target)].SystemType : ""
             }));
         }
         return rows.OrderByDescending(r => r.Pinned).ThenByDescending(r => r.Time).Select(r => r.Row).ToList();
@@ -215,7 +217,7 @@ public sealed partial class Store
     public void PresenceChanged(long userId, bool online)
     {
         foreach (var friend in FriendIds(userId))
-            Hub.Push(friend, "user.presence", new { target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), last_seen_at = Now() });
+            Hub.Push(friend, "user.presence", new { recipient = friend.ToString(), target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(), last_seen_at = Now() });
     }
 
     public static string Preview(Message m) => m.Type switch
