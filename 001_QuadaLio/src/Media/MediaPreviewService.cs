@@ -17,15 +17,15 @@ public static class MediaPreviewService
 
     public static void OpenImage(Control source, string? url)
     {
-        Open(source, url, MediaPreviewKind.Image);
+        Open(source, url, Shared.FilePreviewKind.Image);
     }
 
     public static void OpenVideo(Control source, string? url)
     {
-        Open(source, url, MediaPreviewKind.Video);
+        Open(source, url, Shared.FilePreviewKind.Video);
     }
 
-    private static void Open(Control source, string? url, MediaPreviewKind kind)
+    private static void Open(Control source, string? url, Shared.FilePreviewKind kind)
     {
         if (string.IsNullOrWhiteSpace(url))
         {

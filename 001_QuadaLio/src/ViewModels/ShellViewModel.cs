@@ -849,7 +849,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private string _momentsStatusText = string.Empty;
     private string _momentCommentText = string.Empty;
     private string _momentComposerText = string.Empty;
-    private int _momentComposerVisibility = MomentVisibility.Public;
+    private int _momentComposerVisibility = MomentVisibilityTypes.Public;
     private int _momentNotificationUnreadCount;
     private bool _isMarkingMomentNotificationsRead;
     private bool _isMyProfileLoading;

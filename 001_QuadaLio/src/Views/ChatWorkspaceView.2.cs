@@ -326,7 +326,7 @@ public partial class ChatWorkspaceView : UserControl
             return;
         }
 
-        if (capture.Status != ScreenshotCaptureStatus.Success || string.IsNullOrWhiteSpace(capture.FilePath))
+        if (capture.Status != ScreenshotCaptureStatus.Captured || string.IsNullOrWhiteSpace(capture.FilePath))
         {
             vm.ShowUserMessage(string.IsNullOrWhiteSpace(capture.ErrorMessage)
                 ? LocalizedText.T("截图失败，请稍后重试")

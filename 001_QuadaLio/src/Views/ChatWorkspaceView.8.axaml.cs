@@ -232,7 +232,7 @@ public partial class ChatWorkspaceView : UserControl
             return;
         }
 
-        if (item.Kind == ComposerExpressionItemKind.UploadLocal)
+        if (item.Kind == ComposerExpressionKind.AddLocal)
         {
             await PickAndUploadLocalExpressionAsync(shell);
             e.Handled = true;

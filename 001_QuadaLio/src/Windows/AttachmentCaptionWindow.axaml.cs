@@ -172,7 +172,7 @@ public partial class AttachmentCaptionWindow : Window
         if (_closed || !File.Exists(_filePath)) return;
         // Only type 5 opens as video; any other type opens as an image.
         new MediaPreviewWindow(new Uri(Path.GetFullPath(_filePath)).AbsoluteUri,
-            _messageType == 5 ? MediaPreviewKind.Video : MediaPreviewKind.Image, null).Show(this);
+            _messageType == 5 ? Shared.FilePreviewKind.Video : Shared.FilePreviewKind.Image, null).Show(this);
     }
 
     private void OnCancel(object? sender, RoutedEventArgs e) => Close();

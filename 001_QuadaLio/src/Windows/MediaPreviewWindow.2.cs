@@ -637,19 +637,19 @@ public partial class MediaPreviewWindow : Window
         }
 
         // Key 0 fits the image to the viewport and key 1 shows it at 100 percent, for images only.
-        if (_kind == MediaPreviewKind.Image && e.Key is Key.D0 or Key.NumPad0)
+        if (_kind == Shared.FilePreviewKind.Image && e.Key is Key.D0 or Key.NumPad0)
         {
             FitImageToViewport();
             return;
         }
 
-        if (_kind == MediaPreviewKind.Image && e.Key is Key.D1 or Key.NumPad1)
+        if (_kind == Shared.FilePreviewKind.Image && e.Key is Key.D1 or Key.NumPad1)
         {
             SetImageZoom(1d);
             return;
         }
 
-        if (_kind == MediaPreviewKind.Video && e.Key == Key.Space)
+        if (_kind == Shared.FilePreviewKind.Video && e.Key == Key.Space)
         {
             OnVideoPlayPauseClicked(this, new RoutedEventArgs());
             // Marking Space as handled keeps a focused button from also reacting to it.
@@ -780,7 +780,7 @@ public partial class MediaPreviewWindow : Window
     private void RebuildPreviewMenuItems()
     {
         var items = new List<FloatingContextMenuItem>();
-        if (_kind == MediaPreviewKind.Image && !string.IsNullOrWhiteSpace(_detectedQrContent))
+        if (_kind == Shared.FilePreviewKind.Image && !string.IsNullOrWhiteSpace(_detectedQrContent))
         {
             // The QR entry is shown only for images with decoded content and always precedes the
             // file actions.

@@ -25,7 +25,7 @@ namespace QuadaLio.Windows;
 public partial class MediaPreviewWindow : Window
 {
     private readonly string _url;
-    private readonly MediaPreviewKind _kind;
+    private readonly Shared.FilePreviewKind _kind;
     private readonly ShellViewModel _shellViewModel;
     private readonly DispatcherTimer _videoTimer;
     private WebView? _videoWebView;
@@ -64,7 +64,7 @@ public partial class MediaPreviewWindow : Window
     private static bool _isLibVlcInitialized;
 
     public MediaPreviewWindow()
-        : this(string.Empty, MediaPreviewKind.Image, null)
+        : this(string.Empty, Shared.FilePreviewKind.Image, null)
     {
     }
 
@@ -74,7 +74,7 @@ public partial class MediaPreviewWindow : Window
     /// </summary>
     private async void OnOpened(object? sender, EventArgs e)
     {
-        if (_kind == MediaPreviewKind.Video)
+        if (_kind == Shared.FilePreviewKind.Video)
         {
             await OpenVideoAsync();
             return;
@@ -194,7 +194,7 @@ public partial class MediaPreviewWindow : Window
 
     private bool ShouldCloseImagePreviewFromLeftClick(PointerReleasedEventArgs e)
     {
-        if (_kind != MediaPreviewKind.Image)
+        if (_kind != Shared.FilePreviewKind.Image)
         {
             return false;
         }
