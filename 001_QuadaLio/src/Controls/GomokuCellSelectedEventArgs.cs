@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using QuadaLio.Models;
 using System;
 
 namespace QuadaLio.Controls;

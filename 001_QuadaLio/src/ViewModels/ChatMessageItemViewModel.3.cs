@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AnimatedImage;
 using QuadaLio.Infrastructure.Media;
-using QuadaLio.Services;
 using QuadaLio.Appearance;
 
 namespace QuadaLio.ViewModels

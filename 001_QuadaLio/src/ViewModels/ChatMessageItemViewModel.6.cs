@@ -13,10 +13,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using QuadaLio.Appearance;
-using QuadaLio.Assets;
-using QuadaLio.Desktop.Constants;
-using QuadaLio.Infrastructure.Services;
-using QuadaLio.Infrastructure.Shared;
 
 namespace QuadaLio.ViewModels;
 

@@ -3,11 +3,8 @@ using System.Text;
 using System.Text.Json;
 using Avalonia.Media.Imaging;
 using QuadaLio.Appearance;
-using QuadaLio.Infrastructure.Localization;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Messages;
-using QuadaLio.Infrastructure.Session;
-using QuadaLio.Infrastructure.Voice;
 
 namespace QuadaLio.ViewModels;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using QuadaLio.Appearance;
-using QuadaLio.Infrastructure.Appearance;
 using QuadaLio.Infrastructure.Media;
 
 namespace QuadaLio.ViewModels;

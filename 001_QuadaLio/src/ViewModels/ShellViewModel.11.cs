@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using QuadaLio.Infrastructure.Services;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;

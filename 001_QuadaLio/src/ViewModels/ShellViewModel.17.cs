@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using QuadaLio.Infrastructure;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Wallet;

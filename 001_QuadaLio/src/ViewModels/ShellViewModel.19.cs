@@ -13,13 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using QuadaLio.Infrastructure.Auth;
-using QuadaLio.Infrastructure.Contacts;
-using QuadaLio.Infrastructure.Files;
-using QuadaLio.Infrastructure.Logging;
-using QuadaLio.Infrastructure.MessageHistory;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Sessions;
-using QuadaLio.Infrastructure.Setup;
 
 namespace QuadaLio.ViewModels;
 

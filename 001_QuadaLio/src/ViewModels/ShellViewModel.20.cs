@@ -6,14 +6,10 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using QuadaLio.Appearance;
-using QuadaLio.Infrastructure;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.Media;
-using QuadaLio.Premium;
 using QuadaLio.Shared;
-using QuadaLio.Shared.Hosting;
 using Avalonia.Threading;
-using QuadaLio.Stickers;
 using QRCoder;
 namespace QuadaLio.ViewModels;
 public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable

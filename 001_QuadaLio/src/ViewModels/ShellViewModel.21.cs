@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using QuadaLio.Infrastructure.Auth;
-using QuadaLio.Infrastructure.Api;
-using QuadaLio.Infrastructure.Avatar;
 using QuadaLio.Infrastructure.Channels;
-using QuadaLio.Infrastructure.Channels.Dto;
-using QuadaLio.Infrastructure.Files;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Http;
@@ -14,7 +10,6 @@ using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.Infrastructure.Users;
 using QuadaLio.Media;
-using QuadaLio.Presentation.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,12 +13,10 @@ using Avalonia.Threading;
 using Avalonia.Media;
 using QuadaLio.Controls;
 using QuadaLio.Infrastructure.Auth;
-using QuadaLio.Infrastructure.Expressions;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Moments;
 using QuadaLio.Infrastructure.Realtime;
-using QuadaLio.Infrastructure.Storage;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Media;
-using QuadaLio.Shared.Text;
 
 namespace QuadaLio.ViewModels;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using QuadaLio.Infrastructure.Http;
-using QuadaLio.Infrastructure.Voice;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;

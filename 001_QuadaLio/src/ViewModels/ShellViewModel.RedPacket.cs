@@ -4,15 +4,11 @@ using System.Text;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using QuadaLio.Infrastructure.Files;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
-using QuadaLio.Infrastructure.Services;
-using QuadaLio.Infrastructure.Storage;
 using QuadaLio.Infrastructure.Wallet;
 using System.Text.Json.Nodes;
-using QuadaLio.Presentation.Services;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;

@@ -5,7 +5,6 @@ using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Wallet;
-using QuadaLio.Presentation.Services;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;

@@ -4,10 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using QuadaLio.Models;
 using QuadaLio.ViewModels;
-using QuadaLio.Infrastructure;
-using QuadaLio.Themes;
 using System;
 
 namespace QuadaLio.Views

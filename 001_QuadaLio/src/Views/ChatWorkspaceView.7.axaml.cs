@@ -15,7 +15,6 @@ using Avalonia.VisualTree;
 using System.Net.Http;
 using QuadaLio.Appearance;
 using QuadaLio.Controls;
-using QuadaLio.Resources;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views;

@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using QuadaLio.Controls;
 using QuadaLio.Localization;
 using QuadaLio.Media;
-using QuadaLio.Models;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using QuadaLio.Infrastructure.Services;
 using QuadaLio.ViewModels;
 using System;
 using System.Collections.Specialized;

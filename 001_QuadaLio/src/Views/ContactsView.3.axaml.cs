@@ -5,11 +5,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using QuadaLio.Infrastructure.Core;
-using QuadaLio.Infrastructure.Phone;
-using QuadaLio.Shared.Interfaces;
-using QuadaLio.Shared.Models;
-using QuadaLio.Shared.ViewModels;
 
 namespace QuadaLio.Views
 {

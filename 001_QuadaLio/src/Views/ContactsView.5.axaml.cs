@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using QuadaLio.Infrastructure.Managers;
-using QuadaLio.Infrastructure.Events;
-using QuadaLio.Infrastructure.Models;
 
 namespace QuadaLio.Views;
 

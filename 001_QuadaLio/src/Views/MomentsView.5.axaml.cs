@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using QuadaLio.Controls;
-using QuadaLio.Infrastructure.Services;
 
 namespace QuadaLio.Views;
 

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using QuadaLio.Infrastructure;
 using QuadaLio.Shared;
 
 namespace QuadaLio.Views;

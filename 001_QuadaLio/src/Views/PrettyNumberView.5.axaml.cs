@@ -5,8 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using QuadaLio.Presentation.ViewModels;
-using QuadaLio.Shared.Controls;
 
 namespace QuadaLio.Views;
 

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using FluentAvalonia.UI.Controls;
 using QuadaLio.Localization;
-using QuadaLio.Models;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Gallery;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace QuadaLio.Views;

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using QuadaLio.Controls;
-using QuadaLio.Services;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views;

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
-using QuadaLio.Models;
 
 namespace QuadaLio.Views;
 

@@ -5,8 +5,6 @@ using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using QuadaLio.Infrastructure.Wallet;
-using QuadaLio.Resources.Localization;
-using QuadaLio.Services.Infrastructure;
 
 namespace QuadaLio.Views;
 

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using QuadaLio.Infrastructure.Wallet;
-using QuadaLio.Shared.Services;
 
 namespace QuadaLio.Views;
 public sealed class WalletOrderRow
