@@ -25,22 +25,6 @@ namespace QuadaLio.ViewModels;
 
 public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 {
-    private static readonly string[] AIAssistantSuggestionPool =
-    {
-        "帮我规划今天最重要的三件事",
-        "用简单的话解释一个我不懂的概念",
-        "帮我润色一段文字",
-        "给我一个提升工作效率的建议",
-        "推荐一本适合近期阅读的书",
-        "帮我制定一周学习计划",
-        "分析一个选择的利弊",
-        "教我如何更清晰地表达想法",
-        "帮我写一份简洁的工作总结",
-        "给我几个周末放松的建议",
-        "帮我把复杂任务拆成步骤",
-        "和我一起头脑风暴一个新点子",
-    };
-
     private static readonly TimeSpan AIAssistantDrawerAnimationDuration = TimeSpan.FromMilliseconds(180);
     private static readonly TimeSpan BackgroundConversationWarmupDelay = TimeSpan.FromMilliseconds(1800);
     private static readonly TimeSpan BackgroundConversationSpacing = TimeSpan.FromMilliseconds(700);

@@ -6,19 +6,6 @@ using QuadaLio.Infrastructure.Wallet;
 
 namespace QuadaLio.ViewModels;
 
-/// <summary>
-/// Carries which wallet drawer the view should open: true for top-up, false for withdrawal.
-/// </summary>
-internal sealed class WalletDrawerRequestedEventArgs : EventArgs
-{
-    public WalletDrawerRequestedEventArgs(bool isRecharge)
-    {
-        IsRecharge = isRecharge;
-    }
-
-    public bool IsRecharge { get; }
-}
-
 public sealed partial class ShellViewModel
 {
     /// <summary>

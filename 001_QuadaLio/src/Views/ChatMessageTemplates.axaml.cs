@@ -19,24 +19,6 @@ namespace QuadaLio.Views
     /// </summary>
     public partial class ChatMessageTemplates : ResourceDictionary
     {
-        public ChatMessageTemplates()
-        {
-            InitializeComponent();
-        }
-
-        public void OnFileMessagePointerPressed(object? sender, PointerPressedEventArgs e)
-        {
-            // Only a left press on a bubble whose DataContext is a FileMessageViewModel opens the
-            // file; other buttons and other data contexts fall through unhandled, so context menus
-            // on the "message-context-surface" class still receive right presses.
-            if (e.GetCurrentPoint(null).Properties.IsLeftButtonPressed
-                && sender is Border { DataContext: QuadaLio.ViewModels.File.FileMessageViewModel file })
-            {
-                file.OpenFile();
-                e.Handled = true;
-            }
-        }
-
         /// <summary>
         /// 文件消息气泡：图标、文件名、大小、上传遮罩与附带文字
         /// </summary>

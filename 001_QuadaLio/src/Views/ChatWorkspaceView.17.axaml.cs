@@ -17,11 +17,6 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    public ChatWorkspaceView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the three mutually exclusive views of the picker, each shown only while its
     /// ExpressionPanel flag is true. All three share one Grid cell, so if two flags are true

@@ -498,16 +498,6 @@ public partial class ChatWorkspaceView : UserControl
         }, DispatcherPriority.Background);
     }
 
-    private void FocusMessageInputIfReady()
-    {
-        if (DataContext is ShellViewModel viewModel
-            && viewModel.HasSelectedConversation
-            && viewModel.IsComposerInputEnabled)
-        {
-            FocusMessageInput();
-        }
-    }
-
     private void RestoreMessageInputWatermark()
     {
         if (string.IsNullOrWhiteSpace(MessageInput.Text))

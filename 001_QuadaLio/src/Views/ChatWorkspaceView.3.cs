@@ -62,24 +62,6 @@ public partial class ChatWorkspaceView : UserControl
             e.Handled = true;
     }
 
-    private async void OnVoiceMessagePointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not Control card
-            || card.DataContext is not ChatMessageItemViewModel message
-            || !message.IsVoiceMessage
-            || string.IsNullOrWhiteSpace(message.VoiceUrl))
-        {
-            return;
-        }
-
-        var point = e.GetCurrentPoint(card);
-        if (!point.Properties.IsLeftButtonPressed)
-            return;
-
-        e.Handled = true;
-        await ToggleVoicePlaybackAsync(message);
-    }
-
     private async void OnVoiceRecordHoldPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(VoiceRecordHoldButton);

@@ -244,27 +244,6 @@ public partial class ChatWorkspaceView : UserControl
         UpdateComposerSelectionState();
     }
 
-    private async Task CopyMessageInputSelectionAsync()
-    {
-        var topLevel = TopLevel.GetTopLevel(this);
-        var clipboard = topLevel?.Clipboard;
-        if (clipboard is null)
-        {
-            return;
-        }
-
-        var editor = MessageInput;
-        var selectionStart = Math.Min(editor.SelectionStart, editor.SelectionEnd);
-        var selectionLength = Math.Abs(editor.SelectionEnd - editor.SelectionStart);
-
-        // With no selection the whole box is copied, not nothing.
-        var textToCopy = selectionLength > 0
-            ? (editor.Text ?? string.Empty).Substring(selectionStart, selectionLength)
-            : editor.Text;
-
-        await clipboard.SetTextAsync(textToCopy ?? string.Empty);
-    }
-
     private void SelectAllMessageInput()
     {
         MessageInput.Focus();

@@ -18,14 +18,6 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    private const double OlderMessagesMinPrefetchOffset = 360;
-    private bool _isOlderPagingFromScroll;
-    private bool _isNewerPagingFromScroll;
-    private bool _isChatScrollPointerPressed;
-    private DateTimeOffset _lastChatScrollInputAtUtc;
-    private DateTimeOffset _lastChatScrollUpIntentAtUtc;
-    private DateTimeOffset _suppressOlderHistoryPagingUntilUtc;
-
     private static string SanitizeFileName(string fileName, string extension)
     {
         // Runs of invalid characters collapse into single underscores, and empty pieces are

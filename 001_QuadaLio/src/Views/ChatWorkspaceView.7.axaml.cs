@@ -68,69 +68,6 @@ public partial class ChatWorkspaceView : UserControl
     private static readonly TimeSpan ProgrammaticScrollPagingQuietWindow = TimeSpan.FromMilliseconds(650);
     private sealed record MessageScrollAnchor(object Item, double Y, double AverageItemHeight);
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.18.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        global::Avalonia.Controls.INameScope? __nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-        RootSurface = __nameScope?.Find<global::Avalonia.Controls.Grid>("RootSurface");
-        StandardChatSurface = __nameScope?.Find<global::Avalonia.Controls.Grid>("StandardChatSurface");
-        ChatPeerNameTextBlock = __nameScope?.Find<global::Avalonia.Controls.SelectableTextBlock>("ChatPeerNameTextBlock");
-        GroupNoticeTickerClip = __nameScope?.Find<global::Avalonia.Controls.Border>("GroupNoticeTickerClip");
-        GroupNoticeTickerContent = __nameScope?.Find<global::Avalonia.Controls.StackPanel>("GroupNoticeTickerContent");
-        GroupNoticeTickerTextBlock = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("GroupNoticeTickerTextBlock");
-        GroupNoticeTickerGap = __nameScope?.Find<global::Avalonia.Controls.Border>("GroupNoticeTickerGap");
-        GroupNoticeTickerCloneTextBlock = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("GroupNoticeTickerCloneTextBlock");
-        MessagesListBox = __nameScope?.Find<global::Avalonia.Controls.ListBox>("MessagesListBox");
-        NewMessagesTipButton = __nameScope?.Find<global::Avalonia.Controls.Button>("NewMessagesTipButton");
-        NewMessagesTipText = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("NewMessagesTipText");
-        JumpLatestButton = __nameScope?.Find<global::Avalonia.Controls.Button>("JumpLatestButton");
-        ExpressionButton = __nameScope?.Find<global::Avalonia.Controls.Button>("ExpressionButton");
-        ExpressionPopup = __nameScope?.Find<global::Avalonia.Controls.Primitives.Popup>("ExpressionPopup");
-        ExpressionPopupRoot = __nameScope?.Find<global::Avalonia.Controls.Border>("ExpressionPopupRoot");
-        UserExpressionPreviewPopup = __nameScope?.Find<global::Avalonia.Controls.Primitives.Popup>("UserExpressionPreviewPopup");
-        UserExpressionPreviewRoot = __nameScope?.Find<global::Avalonia.Controls.Border>("UserExpressionPreviewRoot");
-        ScreenshotButton = __nameScope?.Find<global::Avalonia.Controls.Button>("ScreenshotButton");
-        ScreenshotOptionsButton = __nameScope?.Find<global::Avalonia.Controls.Button>("ScreenshotOptionsButton");
-        ScreenshotOptionsPopup = __nameScope?.Find<global::Avalonia.Controls.Primitives.Popup>("ScreenshotOptionsPopup");
-        VoiceToolButton = __nameScope?.Find<global::Avalonia.Controls.Button>("VoiceToolButton");
-        ComposerInputDropSurface = __nameScope?.Find<global::Avalonia.Controls.Grid>("ComposerInputDropSurface");
-        MessageInput = __nameScope?.Find<global::Avalonia.Controls.TextBox>("MessageInput");
-        ComposerRestrictionNotice = __nameScope?.Find<global::Avalonia.Controls.Border>("ComposerRestrictionNotice");
-        DropUploadOverlay = __nameScope?.Find<global::Avalonia.Controls.Border>("DropUploadOverlay");
-        DropUploadIconShell = __nameScope?.Find<global::Avalonia.Controls.Border>("DropUploadIconShell");
-        DropUploadIconPath = __nameScope?.Find<global::Avalonia.Controls.Shapes.Path>("DropUploadIconPath");
-        DropUploadTitle = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("DropUploadTitle");
-        DropUploadSubtitle = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("DropUploadSubtitle");
-        AttachmentSaveProgressOverlay = __nameScope?.Find<global::Avalonia.Controls.Border>("AttachmentSaveProgressOverlay");
-        AttachmentSaveProgressTitle = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("AttachmentSaveProgressTitle");
-        AttachmentSaveProgressSubtitle = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("AttachmentSaveProgressSubtitle");
-        AttachmentSaveProgressPercent = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("AttachmentSaveProgressPercent");
-        AttachmentSaveProgressBar = __nameScope?.Find<global::Avalonia.Controls.ProgressBar>("AttachmentSaveProgressBar");
-        VoiceRecordOverlay = __nameScope?.Find<global::Avalonia.Controls.Grid>("VoiceRecordOverlay");
-        VoiceRecordCard = __nameScope?.Find<global::Avalonia.Controls.Border>("VoiceRecordCard");
-        VoiceRecordCloseButton = __nameScope?.Find<global::Avalonia.Controls.Button>("VoiceRecordCloseButton");
-        VoiceRecorderTitle = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("VoiceRecorderTitle");
-        VoiceRecordHoldButton = __nameScope?.Find<global::Avalonia.Controls.Button>("VoiceRecordHoldButton");
-        VoiceRecordingPulse = __nameScope?.Find<global::Avalonia.Controls.Shapes.Ellipse>("VoiceRecordingPulse");
-        VoiceRecordingDot = __nameScope?.Find<global::Avalonia.Controls.Border>("VoiceRecordingDot");
-        VoiceRecordCancelTarget = __nameScope?.Find<global::Avalonia.Controls.Border>("VoiceRecordCancelTarget");
-        VoiceRecordCancelIcon = __nameScope?.Find<global::Avalonia.Controls.Shapes.Path>("VoiceRecordCancelIcon");
-        VoiceRecorderWaveform = __nameScope?.Find<global::QuadaLio.Controls.VoiceWaveformControl>("VoiceRecorderWaveform");
-        VoiceRecorderDurationText = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("VoiceRecorderDurationText");
-        VoiceRecordStatusPill = __nameScope?.Find<global::Avalonia.Controls.Border>("VoiceRecordStatusPill");
-        VoiceRecorderStatusText = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("VoiceRecorderStatusText");
-        VoiceRecordCancelHint = __nameScope?.Find<global::Avalonia.Controls.Border>("VoiceRecordCancelHint");
-        VoiceRecordCancelHintText = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("VoiceRecordCancelHintText");
-        GroupQrCard = __nameScope?.Find<global::Avalonia.Controls.Border>("GroupQrCard");
-        GroupMemberMenuHost = __nameScope?.Find<global::QuadaLio.Controls.FloatingContextMenuHost>("GroupMemberMenuHost");
-    }
-
     private void HideFloatingMenus()
     {
         GroupMemberMenuHost.Hide();

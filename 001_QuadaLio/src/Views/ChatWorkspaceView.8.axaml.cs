@@ -70,35 +70,6 @@ public partial class ChatWorkspaceView : UserControl
         }
     }
 
-    private async Task CutMessageInputSelectionAsync()
-    {
-        try
-        {
-            var text = GetMessageInputSelectedText();
-            if (string.IsNullOrEmpty(text))
-            {
-                return;
-            }
-
-            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            if (clipboard is not null)
-            {
-                await clipboard.SetTextAsync(text);
-            }
-
-            // The selection is removed even when no clipboard is available, so the cut text can be
-            // lost in that case.
-            ReplaceMessageInputSelection(string.Empty);
-        }
-        catch
-        {
-        }
-        finally
-        {
-            MessageInput.Focus();
-        }
-    }
-
     private async Task ToggleVoiceRecordingAsync(bool send)
     {
         // A release that arrives while not recording but while a start is still in progress is
@@ -284,7 +255,7 @@ public partial class ChatWorkspaceView : UserControl
         GroupMemberMenuHost.ShowAt(rootPosition, items);
     }
 
-    private async void OnMessageAvatarContextRequested(object? sender, ContextRequestedEventArgs e)
+    internal async void OnMessageAvatarContextRequested(object? sender, ContextRequestedEventArgs e)
     {
         // The event is marked handled before any checks, so the default context menu never opens,
         // even when the data contexts do not match.

@@ -30,7 +30,6 @@ public partial class ChatWorkspaceView : UserControl
     private const double OlderPageMeasureTailPadding = 96;
     private const double OlderPageAlignmentTolerance = 2;
 
-    private ChatWorkspaceViewModel? _viewModel;
     private ScrollViewer? _messageScrollViewer;
     private AvaloniaList<ChatMessage>? _trackedMessages;
     private INotifyCollectionChanged? _chatMessageNotifier;
@@ -41,16 +40,6 @@ public partial class ChatWorkspaceView : UserControl
     private ChatAttachment? _pressedAttachment;
     private Point _lastMessageContextPoint;
     private bool _messageContextKeyboardOpen;
-
-    public ChatWorkspaceView()
-    {
-        AvaloniaXamlLoader.Load(this);
-        DataContextChanged += OnViewModelChanged;
-        Loaded += OnViewLoaded;
-        Unloaded += OnViewUnloaded;
-        AddHandler(PointerWheelChangedEvent, OnMessageViewportPointerWheelChanged, RoutingStrategies.Tunnel);
-
-    }
 
     private void OnViewModelChanged(object? sender, EventArgs e)
     {
@@ -71,7 +60,7 @@ public partial class ChatWorkspaceView : UserControl
         UnsubscribeExpandedVideoTileResize();
         UnsubscribeChatListNavigation();
 
-        _viewModel = DataContext as ChatWorkspaceViewModel;
+        _viewModel = DataContext as ShellViewModel;
         if (_viewModel is not null)
         {
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
@@ -117,16 +106,6 @@ public partial class ChatWorkspaceView : UserControl
         // Bumping the generation cancels any alignment run still awaiting, so it cannot touch a
         // detached scroll viewer after unload.
         _olderHistoryAlignmentGeneration++;
-    }
-
-    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName != nameof(ChatWorkspaceViewModel.CurrentMessages))
-            return;
-
-        _observedMessageCount = CurrentMessages?.Count ?? 0;
-        SubscribeMessageChanges();
-        PrepareInitialMessageBottom();
     }
 
     private void OnChatMessagesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -333,18 +333,4 @@ public partial class ChatWorkspaceView : UserControl
         await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point.Position);
         e.Handled = true;
     }
-
-    internal async void OnMessageAvatarContextRequested(object? sender, ContextRequestedEventArgs e)
-    {
-        if (sender is not Control { DataContext: ChatMessageItemViewModel chatMessage } control ||
-            DataContext is not ShellViewModel shell ||
-            e.TryGetPosition(control, out var point) != true)
-        {
-            return;
-        }
-
-        _messageFocus.Begin(chatMessage);
-        await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point);
-        e.Handled = true;
-    }
 }

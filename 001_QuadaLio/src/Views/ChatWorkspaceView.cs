@@ -318,20 +318,6 @@ public partial class ChatWorkspaceView : UserControl
         HideVoiceRecordOverlay();
     }
 
-    private async Task HideVoiceRecordOverlayAfterAsync(int delayMilliseconds)
-    {
-        await Task.Delay(delayMilliseconds);
-        // Posted to the UI thread, and skipped if a new recording began during the delay, so a
-        // late hide cannot close a live session.
-        Dispatcher.UIThread.Post(() =>
-        {
-            if (!_isVoiceRecording)
-            {
-                HideVoiceRecordOverlay();
-            }
-        });
-    }
-
     private void HideVoiceRecordOverlay()
     {
         _voiceRecorderOverlayVersion++;

@@ -9,16 +9,6 @@ namespace QuadaLio.Views;
 
 public partial class ContactsView : UserControl
 {
-    public ContactsView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static class ContactTemplates
     {
         public static StackPanel BuildItemsPanel()

@@ -14,21 +14,6 @@ namespace QuadaLio.Views;
 
 public partial class MomentsView : UserControl
 {
-    public MomentsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private async void OnMomentImagePressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Only a Border whose DataContext is a string opens the preview; presses on anything else
-        // are ignored.
-        if (sender is Border { DataContext: string imageUrl })
-        {
-            await ImagePreviewService.ShowAsync(this, imageUrl);
-        }
-    }
-
     private static string GetMarkdownSource(object? value)
     {
         // Null or any non-string value becomes an empty string, so callers always get a string.

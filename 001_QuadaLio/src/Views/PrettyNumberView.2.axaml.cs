@@ -33,11 +33,6 @@ public partial class PrettyNumberView : UserControl
     internal static readonly ITemplate<Panel?> TwoColumnPanelTemplate =
         new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 2 });
 
-    public PrettyNumberView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Panel CreateHorizontalPanel()
     {
         return new StackPanel

@@ -10,11 +10,6 @@ namespace QuadaLio.Views;
 
 public partial class PrettyNumberView : UserControl
 {
-    public PrettyNumberView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one renewal-length button; its DataContext must be an option exposing Name, SubText
     /// and ForegroundBrush.

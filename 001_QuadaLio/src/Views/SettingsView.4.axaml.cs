@@ -15,13 +15,7 @@ public partial class SettingsView : UserControl
     /// Cached lookup of the search box; stays null if the template has no control by that name, and
     /// is looked up again on each focus attempt.
     /// </summary>
-    private SearchTextBox? _protocolSearchBox;
-
-    public SettingsView()
-    {
-        InitializeComponent();
-        _protocolSearchBox = this.FindControl<SearchTextBox>("ProtocolSearchBox");
-    }
+    private TextBox? _protocolSearchBox;
 
     protected override void OnPointerMoved(PointerEventArgs e)
     {
@@ -45,7 +39,7 @@ public partial class SettingsView : UserControl
     {
         // The constructor lookup can miss, so this retries until the box is found; once found, the
         // reference is kept.
-        _protocolSearchBox ??= this.FindControl<SearchTextBox>("ProtocolSearchBox");
+        _protocolSearchBox ??= this.FindControl<TextBox>("ProtocolSearchBox");
 
         // Skips a hidden box, since focusing it would send input nowhere visible, and skips one
         // that already holds focus, so repeated pointer events don't refocus it.
