@@ -21,45 +21,45 @@ namespace QuadaLio.ViewModels;
 
 public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 {
-    private sealed partial class ObservablePickerProjection<T>
+    private sealed partial class PickerRenderState<T>
         where T : class
     {
         internal void Apply()
         {
             // A projection built for an older version is dropped so a slower rebuild cannot
             // overwrite a newer one.
-            if (version != gja.gic._pickerProjectionVersion) return;
+            if (version != projection.owner._pickerProjectionVersion) return;
             // Items without an isFriend test count as friends; only friend items are replaced, the
             // rest are kept after them.
-            var oldFriends = gja.items.Where(x => gja.isFriend?.Invoke(x) ?? true).ToArray();
+            var oldFriends = projection.items.Where(x => projection.isFriend?.Invoke(x) ?? true).ToArray();
             // Selected ids are captured before the swap so selection can be carried onto the new
             // item instances by key.
-            var selectedIds = oldFriends.Where(gja.selected).Select(gja.key).ToHashSet(StringComparer.Ordinal);
-            var others = gja.items.Where(x => !(gja.isFriend?.Invoke(x) ?? true)).ToArray();
-            gja.gic.ApplyPickerSelectionUpdate(
+            var selectedIds = oldFriends.Where(projection.selected).Select(projection.key).ToHashSet(StringComparer.Ordinal);
+            var others = projection.items.Where(x => !(projection.isFriend?.Invoke(x) ?? true)).ToArray();
+            projection.owner.ApplyPickerSelectionUpdate(
                 () =>
                 {
                     // Old friend items are deselected first so the selection never holds instances
                     // that are about to leave the list.
-                    foreach (var item in oldFriends.Where(gja.selected))
-                        gja.select(item, false);
+                    foreach (var item in oldFriends.Where(projection.selected))
+                        projection.select(item, false);
                     // The index is rebuilt from the new set; duplicate keys in it make
                     // ToDictionary throw.
-                    gja.index = next.ToDictionary(gja.key, StringComparer.Ordinal);
+                    projection.index = next.ToDictionary(projection.key, StringComparer.Ordinal);
                     // A selected friend absent from the new set is reported as invalidated rather
                     // than dropped silently.
-                    foreach (var id in selectedIds.Where(id => !gja.index.ContainsKey(id)))
-                        gja.gic.MarkPickerSelectionInvalidated(gja.scope.Kind, id);
+                    foreach (var id in selectedIds.Where(id => !projection.index.ContainsKey(id)))
+                        projection.owner.MarkPickerSelectionInvalidated(projection.scope.Kind, id);
                     // New friends go first, then the non-friend items in their previous order.
-                    ReplacePickerItems(gja.items, next.Concat(others));
+                    ReplacePickerItems(projection.items, next.Concat(others));
                     foreach (var item in next)
-                        if (selectedIds.Contains(gja.key(item)))
-                            gja.select(item, true);
+                        if (selectedIds.Contains(projection.key(item)))
+                            projection.select(item, true);
                 });
             // The filter reruns after the swap so it sees the new items.
-            gja.filtered();
+            projection.filtered();
             // Only a projection that got past the version check records itself as rendered.
-            gja.renderedVersion = version;
+            projection.renderedVersion = version;
             applied = true;
         }
     }
@@ -68,7 +68,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         where T : class
     {
         public string[] ids;
-        public us<T> picker;
+        public FriendPickerProjection<T> picker;
 
         internal void Upsert()
         {
@@ -79,12 +79,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 picker.index.TryGetValue(id, out var old);
                 // A friend no longer available for this picker scope is removed, and a selection
                 // on it is reported first.
-                if (!picker.gic.IsPickerFriendAvailable(picker.scope.Kind, id))
+                if (!picker.owner.IsPickerFriendAvailable(picker.scope.Kind, id))
                 {
                     if (old != null)
                     {
                         if (picker.selected(old))
-                            picker.gic.MarkPickerSelectionInvalidated(picker.scope.Kind, id);
+                            picker.owner.MarkPickerSelectionInvalidated(picker.scope.Kind, id);
                         // Deselecting before removal keeps the selection from pointing at an item
                         // outside the list.
                         picker.select(old, false);
@@ -96,7 +96,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 }
 
                 // This indexer throws if an available id has no entry in _pickerFriends.
-                var profile = picker.gic.MergeListFriendProfile(picker.gic._pickerFriends[id]);
+                var profile = picker.owner.MergeListFriendProfile(picker.owner._pickerFriends[id]);
                 var nextItem = picker.create(profile);
                 if (old == null)
                     picker.items.Add(nextItem);
@@ -120,11 +120,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         where T : class
     {
         public string[] ids;
-        public us<T> picker;
+        public FriendPickerProjection<T> picker;
 
         internal void Remove()
         {
-            picker.gin(ids);
+            picker.ApplyDirtyIds(ids);
         }
     }
 
@@ -132,7 +132,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         where T : class
     {
         public IReadOnlyCollection<string>? ids;
-        public us<T> picker;
+        public FriendPickerProjection<T> picker;
 
         internal void Sync()
         {
@@ -142,9 +142,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             {
                 // Only selected items whose friend became unavailable are touched; available or
                 // unselected ones stay as they are.
-                if (!picker.index.TryGetValue(id, out var item) || !picker.selected(item) || picker.gic.IsPickerFriendAvailable(picker.scope.Kind, id))
+                if (!picker.index.TryGetValue(id, out var item) || !picker.selected(item) || picker.owner.IsPickerFriendAvailable(picker.scope.Kind, id))
                     continue;
-                picker.gic.MarkPickerSelectionInvalidated(picker.scope.Kind, id);
+                picker.owner.MarkPickerSelectionInvalidated(picker.scope.Kind, id);
                 picker.select(item, false);
             }
         }
@@ -186,8 +186,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         /// </summary>
         internal ContactFriendItemViewModel[] BuildRows()
             => input!.Select(rowMerger ??= MergeRow)
-                .OrderBy(up.fsh.gcl, StringComparer.OrdinalIgnoreCase)
-                .ThenBy(up.fsh.gcm, StringComparer.CurrentCulture)
+                .OrderBy(Selectors.Instance.Initial, StringComparer.OrdinalIgnoreCase)
+                .ThenBy(Selectors.Instance.Name, StringComparer.CurrentCulture)
                 .ToArray();
 
         internal ContactFriendItemViewModel MergeRow((ContactFriendItemViewModel Row, JsonElement? Raw) entry)

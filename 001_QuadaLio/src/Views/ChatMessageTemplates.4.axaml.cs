@@ -9,8 +9,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CompiledAvaloniaXaml;
 using QuadaLio.Controls;
+using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views;
 
@@ -60,8 +60,8 @@ public partial class ChatMessageTemplates : ResourceDictionary
                 CornerRadius = new CornerRadius(999.0, 999.0, 999.0, 999.0)
             };
             button.Content = border;
-            border.Bind(Border.BackgroundProperty, CreatePropertyBinding(XamlIlHelpers.mdw()));
-            border.Bind(Border.BorderBrushProperty, CreatePropertyBinding(XamlIlHelpers.mdy()));
+            border.Bind(Border.BackgroundProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.BackgroundBrush)));
+            border.Bind(Border.BorderBrushProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.BorderBrush)));
             border.BorderThickness = new Thickness(1.0, 1.0, 1.0, 1.0);
 
             var row = new StackPanel
@@ -73,17 +73,17 @@ public partial class ChatMessageTemplates : ResourceDictionary
 
             var avatar = new AvatarView();
             row.Children.Add(avatar);
-            avatar.Bind(Visual.IsVisibleProperty, CreatePropertyBinding(XamlIlHelpers.mea()));
+            avatar.Bind(Visual.IsVisibleProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.HasUserAvatar)));
             avatar.Width = 14.0;
             avatar.Height = 14.0;
-            avatar.Bind(AvatarView.ImageUrlProperty, CreatePropertyBinding(XamlIlHelpers.med()));
+            avatar.Bind(AvatarView.ImageUrlProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.UserAvatarUrl)));
             // The same property feeds this fallback text and the symbol text below, so both always
             // show the same value.
-            avatar.Bind(AvatarView.FallbackTextProperty, CreatePropertyBinding(XamlIlHelpers.mef()));
+            avatar.Bind(AvatarView.FallbackTextProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.Reaction)));
 
             var symbolText = new TextBlock();
             row.Children.Add(symbolText);
-            symbolText.Bind(TextBlock.TextProperty, CreatePropertyBinding(XamlIlHelpers.mef()));
+            symbolText.Bind(TextBlock.TextProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.Reaction)));
             // Dynamic resources let font size and line height follow runtime changes to these
             // resource keys.
             symbolText.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize12"));
@@ -92,25 +92,23 @@ public partial class ChatMessageTemplates : ResourceDictionary
 
             var countText = new TextBlock();
             row.Children.Add(countText);
-            countText.Bind(TextBlock.TextProperty, CreatePropertyBinding(XamlIlHelpers.mei()));
+            countText.Bind(TextBlock.TextProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.CountText)));
             countText.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize10"));
             countText.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight14"));
             countText.FontWeight = FontWeight.SemiBold;
-            countText.Bind(TextBlock.ForegroundProperty, CreatePropertyBinding(XamlIlHelpers.mek()));
+            countText.Bind(TextBlock.ForegroundProperty, CreatePropertyBinding(nameof(ChatMessageReactionItemViewModel.CountBrush)));
             countText.VerticalAlignment = VerticalAlignment.Center;
 
             return button;
         }
 
         /// <summary>
-        /// Builds a one-step path off the DataContext. The INotifyPropertyChanged accessor makes
-        /// the target update when the reaction raises PropertyChanged for that property.
+        /// Builds a one-step path off the DataContext; the target updates when the reaction raises
+        /// PropertyChanged for that property.
         /// </summary>
-        private static CompiledBindingExtension CreatePropertyBinding(IPropertyInfo property)
+        private static Binding CreatePropertyBinding(string property)
         {
-            return new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
-                .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build());
+            return new Binding(property);
         }
     }
 }
