@@ -18,15 +18,9 @@ using Avalonia.VisualTree;
 using Avalonia.WebView.Desktop;
 using Avalonia.WebView.Desktop.WebKit;
 using QuadaLio.Controls;
-using QuadaLio.Infrastructure;
 using QuadaLio.Localization;
 using QuadaLio.Media;
-using QuadaLio.Models;
-using QuadaLio.Native;
-using QuadaLio.Runtime;
-using QuadaLio.Services;
 using QuadaLio.ViewModels;
-using IMPCKit.Core.Services;
 using FluentAvalonia.UI.Controls;
 using QRCoder;
 using LibVLCSharp.Avalonia;
@@ -337,20 +331,6 @@ public partial class ChatWorkspaceView : UserControl
         _messageFocus.Begin(chatMessage);
         var point = e.GetCurrentPoint(this);
         await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point.Position);
-        e.Handled = true;
-    }
-
-    internal async void OnMessageAvatarContextRequested(object? sender, ContextRequestedEventArgs e)
-    {
-        if (sender is not Control { DataContext: ChatMessageItemViewModel chatMessage } control ||
-            DataContext is not ShellViewModel shell ||
-            e.TryGetPosition(control, out var point) != true)
-        {
-            return;
-        }
-
-        _messageFocus.Begin(chatMessage);
-        await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point);
         e.Handled = true;
     }
 }

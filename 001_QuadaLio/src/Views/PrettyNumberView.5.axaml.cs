@@ -5,18 +5,11 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using QuadaLio.Presentation.ViewModels;
-using QuadaLio.Shared.Controls;
 
 namespace QuadaLio.Views;
 
 public partial class PrettyNumberView : UserControl
 {
-    public PrettyNumberView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one renewal-length button; its DataContext must be an option exposing Name, SubText
     /// and ForegroundBrush.

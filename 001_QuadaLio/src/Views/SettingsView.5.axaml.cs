@@ -2,13 +2,13 @@ using Avalonia;
 using Avalonia.Data;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using QuadaLio.Controls;
-using QuadaLio.Services;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views;
