@@ -30,6 +30,8 @@ public partial class ConversationGroupsView : UserControl
     public ConversationGroupsView()
     {
         BuildLayout();
+        Loaded += OnLoaded;
+        DetachedFromVisualTree += OnDetachedFromVisualTree;
     }
 
     private void BuildLayout()

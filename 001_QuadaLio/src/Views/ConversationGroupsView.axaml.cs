@@ -11,6 +11,9 @@ public partial class ConversationGroupsView : UserControl
 {
     private bool _isLoadingMore;
 
+    // Built and registered in code by BuildLayout.
+    private ScrollViewer SessionGroupScrollViewer => this.FindControl<ScrollViewer>("SessionGroupScrollViewer")!;
+
     private void OnLoaded(object? sender, RoutedEventArgs e)
     {
         // Removing first keeps repeated Loaded events from subscribing twice.
