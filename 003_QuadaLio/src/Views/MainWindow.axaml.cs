@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using QuadaLio.Behaviors;
 using QuadaLio.Controls;
+using QuadaLio.Platform;
 using QuadaLio.Media;
 using QuadaLio.Shared;
 using QuadaLio.ViewModels;
