@@ -1,0 +1,10 @@
+namespace QuadaLio.Windows;
+
+public enum PrivateCallWindowState
+{
+    OutgoingRinging,
+    IncomingRinging,
+    Connecting,
+    Connected,
+    Ended
+}
