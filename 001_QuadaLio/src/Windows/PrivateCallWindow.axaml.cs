@@ -20,6 +20,7 @@ public partial class PrivateCallWindow : Window
     private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(1) };
     private DateTimeOffset _stateStartedAt = DateTimeOffset.Now;
     private bool _closed;
+    private bool _connected;
 
     public PrivateCallWindow(PrivateCallCoordinator coordinator, PrivateCallInfo call, PrivateCallWindowState state)
     {
@@ -58,9 +59,10 @@ public partial class PrivateCallWindow : Window
             return Task.CompletedTask;
         }
 
-        if (State != PrivateCallWindowState.Connected)
+        if (!_connected)
         {
-            State = PrivateCallWindowState.Connected;
+            _connected = true;
+            State = PrivateCallWindowState.Connecting;
             _stateStartedAt = DateTimeOffset.Now;
         }
 
@@ -105,7 +107,6 @@ public partial class PrivateCallWindow : Window
         }
 
         IsTerminal = true;
-        State = PrivateCallWindowState.Ended;
         _clock.Stop();
         StatusText.Text = LocalizedText.T(text);
         AcceptButton.IsVisible = false;
@@ -122,16 +123,15 @@ public partial class PrivateCallWindow : Window
 
     private void UpdateView()
     {
-        var ringing = State is PrivateCallWindowState.IncomingRinging;
+        var ringing = !_connected && State is PrivateCallWindowState.IncomingRinging;
         AcceptButton.IsVisible = !IsTerminal && ringing;
         RejectButton.IsVisible = !IsTerminal && ringing;
         HangupButton.IsVisible = !IsTerminal && !ringing;
-        StatusText.Text = State switch
+        StatusText.Text = _connected ? FormatDuration(DateTimeOffset.Now - _stateStartedAt) : State switch
         {
             PrivateCallWindowState.OutgoingRinging => LocalizedText.T("等待对方接听..."),
             PrivateCallWindowState.IncomingRinging => LocalizedText.T(_call.IsVideo ? "邀请你视频通话" : "邀请你语音通话"),
             PrivateCallWindowState.Connecting => LocalizedText.T("连接中"),
-            PrivateCallWindowState.Connected => FormatDuration(DateTimeOffset.Now - _stateStartedAt),
             _ => StatusText.Text
         };
     }
@@ -145,7 +145,7 @@ public partial class PrivateCallWindow : Window
 
         // A ringing call that nobody answers within the server's timeout is given up: the caller
         // cancels it, the callee just closes its window.
-        var ringing = State is PrivateCallWindowState.OutgoingRinging or PrivateCallWindowState.IncomingRinging;
+        var ringing = !_connected && State is PrivateCallWindowState.OutgoingRinging or PrivateCallWindowState.IncomingRinging;
         if (ringing && DateTimeOffset.Now - _stateStartedAt >= TimeSpan.FromSeconds(Math.Max(1, _call.NoAnswerTimeoutSeconds)))
         {
             if (State == PrivateCallWindowState.OutgoingRinging)
