@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using QuadaLio.Controls;
+using QuadaLio.Media;
 
 namespace QuadaLio.Windows;
 
