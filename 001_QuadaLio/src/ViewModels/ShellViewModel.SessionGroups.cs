@@ -1,0 +1,257 @@
+using System.Collections.ObjectModel;
+using QuadaLio.Infrastructure.Sessions;
+
+namespace QuadaLio.ViewModels;
+
+/// <summary>
+/// State of the session groups page: the group tabs, the selected group, its dialog and the
+/// loading of groups from the server.
+/// </summary>
+public sealed partial class ShellViewModel
+{
+    public ObservableCollection<SessionGroupItemViewModel> SessionGroupItems { get; } = [];
+
+    public ObservableCollection<ConversationItemViewModel> SessionGroupConversations { get; }
+
+    public SessionGroupItemViewModel? SelectedSessionGroup
+    {
+        get => _selectedSessionGroup;
+        set
+        {
+            if (SetProperty(ref _selectedSessionGroup, value))
+            {
+                RefreshSessionGroupPageState();
+            }
+        }
+    }
+
+    public bool IsSessionGroupsPageVisible => ReferenceEquals(SelectedMenuItem, SessionGroupsMenuItem);
+
+    /// <summary>
+    /// The navigation root is highlighted while the groups page shows no particular group.
+    /// </summary>
+    public bool IsSessionGroupNavRootActive => IsSessionGroupsPageVisible && SelectedSessionGroup is null;
+
+    public bool IsSessionGroupsLoading
+    {
+        get => _isSessionGroupsLoading;
+        private set
+        {
+            if (SetProperty(ref _isSessionGroupsLoading, value))
+            {
+                RefreshSessionGroupsCommand?.NotifyCanExecuteChanged();
+                RefreshSessionGroupPageState();
+            }
+        }
+    }
+
+    public bool IsSessionGroupConversationLoading
+    {
+        get => _isSessionGroupConversationLoading;
+        private set
+        {
+            if (SetProperty(ref _isSessionGroupConversationLoading, value))
+            {
+                RefreshSessionGroupPageState();
+            }
+        }
+    }
+
+    public bool IsSessionGroupActionBusy
+    {
+        get => _isSessionGroupActionBusy;
+        private set
+        {
+            if (SetProperty(ref _isSessionGroupActionBusy, value))
+            {
+                RefreshSessionGroupPageState();
+            }
+        }
+    }
+
+    public bool IsSessionGroupDialogOpen
+    {
+        get => _isSessionGroupDialogOpen;
+        set
+        {
+            if (SetProperty(ref _isSessionGroupDialogOpen, value))
+            {
+                RefreshSessionGroupCommands();
+            }
+        }
+    }
+
+    public bool IsSessionGroupNavExpanded
+    {
+        get => _isSessionGroupNavExpanded;
+        set => SetProperty(ref _isSessionGroupNavExpanded, value);
+    }
+
+    public string SessionGroupDialogTitle
+    {
+        get => _sessionGroupDialogTitle;
+        private set => SetProperty(ref _sessionGroupDialogTitle, value ?? string.Empty);
+    }
+
+    public string SessionGroupDialogSubtitle
+    {
+        get => _sessionGroupDialogSubtitle;
+        private set => SetProperty(ref _sessionGroupDialogSubtitle, value ?? string.Empty);
+    }
+
+    public string SessionGroupDialogName
+    {
+        get => _sessionGroupDialogName;
+        set
+        {
+            if (SetProperty(ref _sessionGroupDialogName, value ?? string.Empty))
+            {
+                OnPropertyChanged(nameof(CanSubmitSessionGroupDialog));
+                RefreshSessionGroupCommands();
+            }
+        }
+    }
+
+    public string SessionGroupStatusText
+    {
+        get => _sessionGroupStatusText;
+        private set => SetProperty(ref _sessionGroupStatusText, value ?? string.Empty);
+    }
+
+    public bool CanSubmitSessionGroupDialog =>
+        IsSessionGroupDialogOpen && !IsSessionGroupActionBusy && !string.IsNullOrWhiteSpace(SessionGroupDialogName);
+
+    public bool HasSessionGroups => SessionGroupItems.Count > 0;
+
+    public int SessionGroupNavUnreadCount => SessionGroupItems.Sum(group => group.UnreadCount);
+
+    public bool HasSessionGroupNavUnread => SessionGroupNavUnreadCount > 0;
+
+    public string SessionGroupNavUnreadText => SessionGroupNavUnreadCount > 99 ? "99+" : SessionGroupNavUnreadCount.ToString();
+
+    public bool IsSessionGroupWelcomeVisible => SelectedSessionGroup is null;
+
+    public bool IsSessionGroupContentVisible => SelectedSessionGroup is not null;
+
+    public bool HasSessionGroupConversations => SelectedSessionGroup?.Conversations.Count > 0;
+
+    public bool IsSessionGroupConversationEmptyVisible =>
+        SelectedSessionGroup is { HasLoadedConversations: true } && !HasSessionGroupConversations && !IsSessionGroupConversationLoading;
+
+    public bool IsSessionGroupListEmptyVisible => !HasSessionGroups && !IsSessionGroupsLoading;
+
+    public bool IsSessionGroupManageActionsVisible => SelectedSessionGroup is { CanManage: true };
+
+    public bool CanManageSelectedSessionGroup => SelectedSessionGroup is { CanManage: true } && !IsSessionGroupActionBusy;
+
+    public string SelectedSessionGroupTitle => SelectedSessionGroup?.Name ?? T("会话分组");
+
+    public string SelectedSessionGroupSubtitle => SelectedSessionGroup?.CountText ?? T("选择一个分组查看会话");
+
+    public string SelectedSessionGroupEmptyText => T("暂无会话");
+
+    public bool IsMoreSessionGroupConversationsVisible =>
+        SelectedSessionGroup is { HasMoreConversations: true } && !IsSessionGroupConversationLoading;
+
+    /// <summary>
+    /// Sets the conversation's group from the known session-to-group map; a conversation in no
+    /// group gets an empty id.
+    /// </summary>
+    private void ApplySessionGroupBindingToConversation(ConversationItemViewModel conversation)
+    {
+        conversation.SessionGroupId = _conversationSessionGroupByKey.TryGetValue(GetConversationCacheKey(conversation), out var groupId)
+            ? groupId
+            : string.Empty;
+    }
+
+    /// <summary>
+    /// Loads the group list once, or again when forced; concurrent callers share one load.
+    /// </summary>
+    private Task EnsureSessionGroupsLoadedAsync(bool forceReload = false, bool showErrors = true)
+    {
+        if (_sessionGroupsLoaded && !forceReload)
+        {
+            return Task.CompletedTask;
+        }
+
+        if (_sessionGroupLoadTask is { IsCompleted: false } running && !forceReload)
+        {
+            return running;
+        }
+
+        _sessionGroupLoadTask = LoadSessionGroupsCoreAsync(showErrors);
+        return _sessionGroupLoadTask;
+    }
+
+    private async Task LoadSessionGroupsCoreAsync(bool showErrors)
+    {
+        try
+        {
+            var groups = await _sessionService.GetSessionGroupsAsync(_session, ShellLifetimeToken);
+            await RunOnUiThreadAsync(() =>
+            {
+                _sessionGroups.Clear();
+                _sessionGroups.AddRange(groups);
+                _sessionGroupNameById.Clear();
+                foreach (var group in groups)
+                {
+                    _sessionGroupNameById[group.Id] = group.Name;
+                }
+
+                _sessionGroupsLoaded = true;
+                SessionGroupStatusText = groups.Count == 0 ? T("暂无分组") : string.Empty;
+            });
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            var message = FormatExceptionMessage(exception);
+            await RunOnUiThreadAsync(() => SessionGroupStatusText = message);
+            if (showErrors)
+            {
+                _showToast(message);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reloads the group tabs of the groups page from the server, keeping the selection.
+    /// </summary>
+    private async Task LoadSessionGroupsPageAsync(bool forceRefresh = false, bool showErrors = true, bool translateErrors = true)
+    {
+        if (IsSessionGroupsLoading && !forceRefresh)
+        {
+            return;
+        }
+
+        CancelAndDispose(ref _sessionGroupsPageCts);
+        _sessionGroupsPageCts = CancellationTokenSource.CreateLinkedTokenSource(ShellLifetimeToken);
+        var token = _sessionGroupsPageCts.Token;
+        await RunOnUiThreadAsync(() =>
+        {
+            IsSessionGroupsLoading = true;
+            SessionGroupStatusText = T("正在加载分组...");
+        });
+        try
+        {
+            await EnsureSessionGroupsLoadedAsync(forceReload: forceRefresh || !_sessionGroupsLoaded, showErrors: showErrors && translateErrors);
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
+
+            await RunOnUiThreadAsync(() =>
+            {
+                _hasLoadedSessionGroupsPage = true;
+                RebuildSessionGroupTabs(SelectedSessionGroup?.Id ?? string.Empty);
+                RefreshSessionGroupPageState();
+            });
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() => IsSessionGroupsLoading = false);
+        }
+    }
+}
