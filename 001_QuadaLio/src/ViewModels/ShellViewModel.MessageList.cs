@@ -1,0 +1,170 @@
+using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Shared;
+
+namespace QuadaLio.ViewModels;
+
+/// <summary>
+/// The open conversation's message list: which messages are known, their row view models, the
+/// history end tip and the requests the chat view listens to.
+/// </summary>
+public sealed partial class ShellViewModel
+{
+    public event EventHandler? ScrollMessagesToBottomRequested;
+
+    public event EventHandler? ShowMessagesRequested;
+
+    public event EventHandler? RealtimeMessageAppendedRequested;
+
+    public event EventHandler<MessageScrollTargetEventArgs>? ScrollMessageIntoViewRequested;
+
+    public event EventHandler? PrepareMessagesReloadRequested;
+
+    public event EventHandler? AIAssistantStreamUpdatedRequested;
+
+    /// <summary>
+    /// Raises every state the message pane derives from the message list.
+    /// </summary>
+    private void RefreshMessageState()
+    {
+        OnPropertyChanged(nameof(HasMessages));
+        OnPropertyChanged(nameof(IsMessageStatusVisible));
+        OnPropertyChanged(nameof(IsChatPlaceholderVisible));
+        OnPropertyChanged(nameof(IsComposerVisible));
+    }
+
+    /// <summary>
+    /// Records the message as shown; false when it was already known, so callers add each
+    /// message once.
+    /// </summary>
+    private bool RememberMessage(HistoryMessageItem message)
+    {
+        var key = GetMessageKey(message);
+        return string.IsNullOrWhiteSpace(key) || _loadedMessageKeys.Add(key);
+    }
+
+    private ChatMessageItemViewModel CreateChatMessageViewModel(HistoryMessageItem message, string currentUserId)
+    {
+        return new ChatMessageItemViewModel(message, currentUserId);
+    }
+
+    /// <summary>
+    /// Builds the row off the UI thread; the constructor parses the message's content.
+    /// </summary>
+    private Task<ChatMessageItemViewModel> BuildMessageViewModelAsync(HistoryMessageItem message, string currentUserId)
+    {
+        return Task.Run(() => CreateChatMessageViewModel(message, currentUserId));
+    }
+
+    /// <summary>
+    /// Builds rows for the messages in order, from the given index on.
+    /// </summary>
+    private Task<List<ChatMessageItemViewModel>> BuildMessageViewModelsAsync(IReadOnlyList<HistoryMessageItem> messages, string currentUserId, int startIndex)
+    {
+        return Task.Run(() => messages
+            .Skip(Math.Max(0, startIndex))
+            .Select(message => CreateChatMessageViewModel(message, currentUserId))
+            .ToList());
+    }
+
+    /// <summary>
+    /// Inserts the row by conversation sequence, after every row with a lower or equal one; rows
+    /// without a sequence go to the end.
+    /// </summary>
+    private void InsertMessageInConversationOrder(ChatMessageItemViewModel message)
+    {
+        var sequence = ParseConversationSeq(message.ConversationSeq);
+        var index = Messages.Count;
+        if (sequence > 0)
+        {
+            while (index > 0)
+            {
+                var previous = Messages[index - 1];
+                var previousSequence = ParseConversationSeq(previous.ConversationSeq);
+                if (previous.IsTipMessage && previousSequence == 0 || previousSequence > sequence)
+                {
+                    index--;
+                    continue;
+                }
+
+                break;
+            }
+        }
+
+        Messages.Insert(index, message);
+    }
+
+    /// <summary>
+    /// Shows the message as its conversation's latest; with promote the conversation also moves to
+    /// its place at the top of the list.
+    /// </summary>
+    private void UpdateConversationPreview(HistoryMessageItem message, bool promote = false)
+    {
+        var conversation = FindConversationForMessage(message);
+        if (conversation is null || message.SuppressSessionPreview)
+        {
+            return;
+        }
+
+        conversation.ApplyLatest(
+            BuildConversationPreview(message),
+            TimeLabelFormatter.FormatConversationTime(message.SendTimestamp),
+            message.SendTimestamp,
+            BuildMessageHighlightedMentions(message, _session.UserId),
+            ParseConversationSeq(message.ConversationSeq));
+        conversation.ApplyGameSummary(message.MessageType, message.RawContent);
+        if (promote)
+        {
+            MoveConversationToTop(conversation);
+        }
+
+        RefreshConversationState();
+    }
+
+    private void RemoveHistoryEndTip()
+    {
+        if (!_isHistoryEndTipVisible)
+        {
+            return;
+        }
+
+        for (var index = Messages.Count - 1; index >= 0; index--)
+        {
+            if (string.Equals(Messages[index].MessageId, "history-end-tip", StringComparison.Ordinal))
+            {
+                Messages.RemoveAt(index);
+            }
+        }
+
+        _isHistoryEndTipVisible = false;
+        RefreshMessageState();
+    }
+
+    /// <summary>
+    /// Puts the "all history loaded" tip above the oldest message, once.
+    /// </summary>
+    private void EnsureHistoryEndTip()
+    {
+        if (_isHistoryEndTipVisible || Messages.Count == 0 || SelectedConversation is null)
+        {
+            return;
+        }
+
+        Messages.Insert(0, ChatMessageItemViewModel.CreateHistoryEndTip());
+        _isHistoryEndTipVisible = true;
+        RefreshMessageState();
+    }
+
+    /// <summary>
+    /// Clears the conversation's unread count and mention reminder in the list.
+    /// </summary>
+    private void ClearUnreadLocally(ConversationItemViewModel conversation)
+    {
+        if (!conversation.HasUnread)
+        {
+            return;
+        }
+
+        conversation.SetUnreadCount(0);
+        RefreshConversationState();
+    }
+}
