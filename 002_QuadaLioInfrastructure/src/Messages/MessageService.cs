@@ -10,6 +10,7 @@ using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Shared;
+using CallType = QuadaLio.Infrastructure.Calls.PrivateCallTypes;
 
 namespace QuadaLio.Infrastructure.Messages;
 
@@ -938,7 +939,7 @@ public sealed class MessageService
         return null;
     }
 
-    private static MessageReactionNotification? ParseReactionNotification(JsonElement data, string apiBaseUrl)
+    internal static MessageReactionNotification? ParseReactionNotification(JsonElement data, string apiBaseUrl)
     {
         if (data.ValueKind != JsonValueKind.Object)
         {
@@ -1120,7 +1121,7 @@ public sealed class MessageService
             .ToArray();
     }
 
-    private static HistoryMessageItem ParseMessageItem(
+    internal static HistoryMessageItem ParseMessageItem(
         JsonElement item,
         LoginSession session,
         int fallbackChatType,
