@@ -519,36 +519,6 @@ nameScope.Register(name, element);
 return element;
 }
 
-// Elements built and registered by InitializeComponent, looked up by name.
-private Grid PreviewRoot => this.FindControl<Grid>("PreviewRoot")!;
-private TextBlock TitleTextBlock => this.FindControl<TextBlock>("TitleTextBlock")!;
-private TextBlock SubtitleTextBlock => this.FindControl<TextBlock>("SubtitleTextBlock")!;
-private TextBlock LoadingTextBlock => this.FindControl<TextBlock>("LoadingTextBlock")!;
-private Border LoadingHost => this.FindControl<Border>("LoadingHost")!;
-private Grid ImageCanvas => this.FindControl<Grid>("ImageCanvas")!;
-private Image PreviewImage => this.FindControl<Image>("PreviewImage")!;
-private ScrollViewer ImageScrollViewer => this.FindControl<ScrollViewer>("ImageScrollViewer")!;
-private Grid VideoHost => this.FindControl<Grid>("VideoHost")!;
-private Grid VideoSurfaceHost => this.FindControl<Grid>("VideoSurfaceHost")!;
-private Border BottomToolbarHost => this.FindControl<Border>("BottomToolbarHost")!;
-private StackPanel ImageToolbar => this.FindControl<StackPanel>("ImageToolbar")!;
-private TextBlock ImageZoomTextBlock => this.FindControl<TextBlock>("ImageZoomTextBlock")!;
-private Grid VideoToolbar => this.FindControl<Grid>("VideoToolbar")!;
-private TextBlock VideoCurrentTimeTextBlock => this.FindControl<TextBlock>("VideoCurrentTimeTextBlock")!;
-private Slider VideoPositionSlider => this.FindControl<Slider>("VideoPositionSlider")!;
-private TextBlock VideoDurationTextBlock => this.FindControl<TextBlock>("VideoDurationTextBlock")!;
-private Path VideoPlayPauseIcon => this.FindControl<Path>("VideoPlayPauseIcon")!;
-private Path VideoFullscreenIcon => this.FindControl<Path>("VideoFullscreenIcon")!;
-private ComboBox VideoRateComboBox => this.FindControl<ComboBox>("VideoRateComboBox")!;
-private FloatingContextMenuHost PreviewMenuHost => this.FindControl<FloatingContextMenuHost>("PreviewMenuHost")!;
-private Grid QrResultDialog => this.FindControl<Grid>("QrResultDialog")!;
-private TextBlock QrDialogTitleTextBlock => this.FindControl<TextBlock>("QrDialogTitleTextBlock")!;
-private TextBlock QrDialogMessageTextBlock => this.FindControl<TextBlock>("QrDialogMessageTextBlock")!;
-private TextBox QrDialogContentTextBox => this.FindControl<TextBox>("QrDialogContentTextBox")!;
-private ProgressBar QrDialogProgressBar => this.FindControl<ProgressBar>("QrDialogProgressBar")!;
-private Button QrDialogCancelButton => this.FindControl<Button>("QrDialogCancelButton")!;
-private Button QrDialogConfirmButton => this.FindControl<Button>("QrDialogConfirmButton")!;
-
 private static IBrush Solid(uint argb) => new ImmutableSolidColorBrush(argb);
 
 /// <summary>
