@@ -15,7 +15,6 @@ using QuadaLio.Infrastructure.Sessions;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.Infrastructure.Stickers;
 using QuadaLio.Infrastructure.Users;
-using LocalFileSelection = QuadaLio.Presentation.Services.Media.LocalFileSelection;
 using QuadaLio.Shared;
 using FluentAvalonia.UI.Controls;
 

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using QuadaLio.ViewModels;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
