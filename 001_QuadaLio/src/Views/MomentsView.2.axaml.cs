@@ -44,6 +44,7 @@ namespace QuadaLio.Views
             public DispatcherTimer timer;
             public EventHandler tick;
             public MomentsView owner;
+            public Control chip;
 
             internal void OnTick(object sender, EventArgs e)
             {
