@@ -13,6 +13,11 @@ public partial class WalletView : UserControl
     private ScrollViewer? _walletBillsScrollViewer;
     private bool _isWalletBillsPagingFromScroll;
 
+    public WalletView()
+    {
+        InitializeComponent();
+    }
+
     private void OnWalletBillsSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (sender is ListBox listBox && listBox.SelectedIndex >= 0)
