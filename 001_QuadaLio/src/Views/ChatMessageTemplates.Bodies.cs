@@ -1,0 +1,107 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using QuadaLio.Controls;
+using QuadaLio.ViewModels;
+
+namespace QuadaLio.Views;
+
+// The message bodies and the row layout the constructor registers.
+public partial class ChatMessageTemplates
+{
+    private const RoutingStrategies BodyHandlerRoutes = RoutingStrategies.Direct | RoutingStrategies.Bubble;
+
+    /// <summary>
+    /// Holds the plain text body under "StandardMessageBodyTemplate", which the selector falls
+    /// back to for every message without a layout of its own.
+    /// </summary>
+    private static ResourceDictionary CreateSharedMessageResources()
+    {
+        return new ResourceDictionary
+        {
+            ["StandardMessageBodyTemplate"] = new FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildStandardMessageBody())
+        };
+    }
+
+    private static Control BuildStandardMessageBody()
+    {
+        var bubble = CreateBubble();
+        var text = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 420 };
+        text.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.Content)));
+        text.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
+        bubble.Child = text;
+        return bubble;
+    }
+
+    private Control BuildMediaMessageBody()
+    {
+        var image = new RemoteImageView();
+        image.Bind(RemoteImageView.ImageUrlProperty, new Binding(nameof(ChatMessageItemViewModel.MediaPreviewUrl)));
+        image.Bind(RemoteImageView.ImageStretchProperty, new Binding(nameof(ChatMessageItemViewModel.MediaImageStretch)));
+        image.Bind(Layoutable.WidthProperty, new Binding(nameof(ChatMessageItemViewModel.MediaWidth)));
+        image.Bind(Layoutable.HeightProperty, new Binding(nameof(ChatMessageItemViewModel.MediaHeight)));
+        image.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleAlignment)));
+        image.Bind(InputElement.CursorProperty, new Binding(nameof(ChatMessageItemViewModel.MediaCursor)));
+        image.AddHandler(InputElement.PointerPressedEvent, OnMediaPreviewPointerPressed, BodyHandlerRoutes);
+        return image;
+    }
+
+    private Control BuildVoiceMessageBody()
+    {
+        var bubble = CreateBubble();
+        bubble.Cursor = new Cursor(StandardCursorType.Hand);
+        bubble.Bind(Layoutable.WidthProperty, new Binding(nameof(ChatMessageItemViewModel.VoiceBubbleWidth)));
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var progress = new ProgressBar { Minimum = 0, Maximum = 1, Width = 60, VerticalAlignment = VerticalAlignment.Center };
+        progress.Bind(RangeBase.ValueProperty, new Binding(nameof(ChatMessageItemViewModel.VoiceProgress)));
+        var duration = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        duration.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.VoiceDurationText)));
+        duration.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
+        row.Children.Add(progress);
+        row.Children.Add(duration);
+        bubble.Child = row;
+        bubble.AddHandler(InputElement.PointerPressedEvent, OnVoiceMessagePointerPressed, BodyHandlerRoutes);
+        return bubble;
+    }
+
+    private Control BuildFileMessageBody() => BuildFileMessageTemplate(NoServices.Instance);
+
+    private Control BuildCardMessageBody() => BuildPersonalCardMessageTemplate();
+
+    private Control BuildChatMessageRowLayout() => (Control)XamlClosure_9.Build_5(new RootServices(this));
+
+    private static Border CreateBubble()
+    {
+        var bubble = new Border
+        {
+            Padding = new Thickness(12, 8),
+            CornerRadius = new CornerRadius(12)
+        };
+        bubble.Classes.Add("message-context-surface");
+        bubble.Bind(Border.BackgroundProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleBrush)));
+        bubble.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleAlignment)));
+        return bubble;
+    }
+
+    /// <summary>Gives the row builder this dictionary as its root object.</summary>
+    private sealed class RootServices(ChatMessageTemplates root) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => root;
+        public object IntermediateRootObject => root;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
+    private sealed class NoServices : IServiceProvider
+    {
+        public static readonly NoServices Instance = new();
+        public object? GetService(Type serviceType) => null;
+    }
+}
