@@ -188,7 +188,7 @@ public partial class ChatWorkspaceView : UserControl
         {
             // ResponseHeadersRead returns once headers arrive, letting the body stream in 128 KiB
             // chunks instead of being buffered whole before progress starts.
-            using var response = await ConvertAvatarsPage.SharedHttp.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            using var response = await MessageAttachmentHttpClient.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var totalBytes = response.Content.Headers.ContentLength;

@@ -128,7 +128,7 @@ public partial class ChatWorkspaceView : UserControl
         {
             new("剪切", InputCutIcon, () => _ = CutMessageInputSelectionAsync()),
             new("复制", InputCopyIcon, () => _ = CopyMessageInputSelectionAsync()),
-            new("粘贴", InputPasteIcon, () => _ = PasteFromClipboardByMenuAsync()),
+            new("粘贴", InputPasteIcon, () => _ = PasteAndRefocusInputAsync()),
             new("全选", InputSelectAllIcon, SelectAllMessageInput)
         };
 

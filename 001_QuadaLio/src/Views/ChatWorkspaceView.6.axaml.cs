@@ -483,7 +483,7 @@ public partial class ChatWorkspaceView : UserControl
     private async void OnScreenshotClicked(object? sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        await CaptureAndSendScreenshotAsync();
+        await CaptureScreenshotAsync();
     }
 
     private void OnScreenshotOptionsClicked(object? sender, RoutedEventArgs e)
@@ -500,7 +500,7 @@ public partial class ChatWorkspaceView : UserControl
         }
 
         e.Handled = true;
-        _ = CaptureAndSendScreenshotAsync();
+        _ = CaptureScreenshotAsync();
     }
 
     private async System.Threading.Tasks.Task CopyScreenshotToClipboardAsync(IClipboard clipboard, string filePath)

@@ -328,7 +328,7 @@ public partial class ChatWorkspaceView : UserControl
         // focus overlay again when the focus ends.
         _messageFocus.Begin(chatMessage);
         var point = e.GetCurrentPoint(this);
-        await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point.Position);
+        await ShowMessageAvatarMenuAsync(shell, chatMessage, point.Position);
         e.Handled = true;
     }
 }
