@@ -35,7 +35,7 @@ public partial class FloatingContextMenuHost : UserControl
         // raises MenuClosed once before the new menu opens.
         Hide();
 
-        var screenPosition = PointToScreen(pointerPosition);
+        var screenPosition = this.PointToScreen(pointerPosition);
         // A new window is made on every call, so no per-menu state is carried over from the last
         // one.
         _window = new FloatingContextMenuWindow();

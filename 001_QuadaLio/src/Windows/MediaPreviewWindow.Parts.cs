@@ -1,6 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using QuadaLio.Controls;
 using QuadaLio.Media;
+using QuadaLio.ViewModels;
 
 namespace QuadaLio.Windows;
 
@@ -10,6 +13,38 @@ namespace QuadaLio.Windows;
 /// </summary>
 public partial class MediaPreviewWindow
 {
+    /// <summary>
+    /// Opens url as an image or a video. shellViewModel resolves this app's friend and group QR
+    /// codes; a window opened without one (such as from the attachment caption) cannot.
+    /// </summary>
+    public MediaPreviewWindow(string url, Shared.FilePreviewKind kind, ShellViewModel? shellViewModel)
+    {
+        _url = url ?? string.Empty;
+        _kind = kind;
+        _shellViewModel = shellViewModel!;
+        _qrCodeDetectionCts = new CancellationTokenSource();
+        _videoTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _videoTimer.Tick += OnVideoTimerTick;
+
+        InitializeComponent();
+        RebuildPreviewMenuItems();
+
+        Opened += OnOpened;
+        Closed += OnClosed;
+        KeyDown += OnKeyDown;
+        PreviewRoot.AddHandler(PointerReleasedEvent, OnPreviewPointerReleased, RoutingStrategies.Bubble);
+        // The slider takes the pointer for itself, so its press and release are caught on the way
+        // down.
+        VideoPositionSlider.AddHandler(PointerPressedEvent, OnVideoPositionSliderPointerPressed, RoutingStrategies.Tunnel);
+        VideoPositionSlider.AddHandler(PointerReleasedEvent, OnVideoPositionSliderPointerReleased, RoutingStrategies.Tunnel);
+        VideoPositionSlider.PointerCaptureLost += OnVideoPositionSliderPointerCaptureLost;
+    }
+
+    private async Task OpenImageAsync()
+    {
+        await LoadImagePreviewAsync();
+    }
+
     private Grid PreviewRoot => Part<Grid>(nameof(PreviewRoot));
     private TextBlock TitleTextBlock => Part<TextBlock>(nameof(TitleTextBlock));
     private TextBlock SubtitleTextBlock => Part<TextBlock>(nameof(SubtitleTextBlock));

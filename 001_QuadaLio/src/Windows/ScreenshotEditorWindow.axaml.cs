@@ -29,6 +29,7 @@ public partial class ScreenshotEditorWindow : Window
     private bool _hasDialogResult;
     private bool _isSaving;
     private int _annotationFocusGeneration;
+    private readonly List<Control> _annotations = new();
 
     public string? OutputFilePath { get; private set; }
 
