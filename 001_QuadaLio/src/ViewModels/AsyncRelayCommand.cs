@@ -8,6 +8,11 @@ namespace QuadaLio.ViewModels;
 /// </summary>
 public sealed class AsyncRelayCommand : ICommand
 {
+    /// <summary>
+    /// Window in which a repeated click on a submit or open command is dropped.
+    /// </summary>
+    public const int SubmitCooldownMilliseconds = 500;
+
     private readonly Func<Task> _execute;
     private readonly Func<bool>? _canExecute;
     private readonly Action<Exception>? _onError;

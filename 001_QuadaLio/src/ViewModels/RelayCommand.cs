@@ -18,23 +18,23 @@ public sealed class RelayCommand : ICommand
     public RelayCommand(
         Action execute,
         Func<bool>? canExecute = null,
-        int duplicateWindowMilliseconds = 0)
+        int initialCooldownMilliseconds = 0)
         : this(
             _ => execute(),
             canExecute is null ? null : _ => canExecute(),
-            duplicateWindowMilliseconds)
+            initialCooldownMilliseconds)
     {
     }
 
     public RelayCommand(
         Action<object?> execute,
         Predicate<object?>? canExecute = null,
-        int duplicateWindowMilliseconds = 0)
+        int initialCooldownMilliseconds = 0)
     {
         _execute = execute;
         _canExecute = canExecute;
         // Negative windows are clamped to 0, which turns duplicate suppression off.
-        _duplicateWindowMilliseconds = Math.Max(0, duplicateWindowMilliseconds);
+        _duplicateWindowMilliseconds = Math.Max(0, initialCooldownMilliseconds);
     }
 
     public event EventHandler? CanExecuteChanged;
