@@ -975,27 +975,27 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
                 if (IsSessionGroupsPageVisible && !_hasLoadedSessionGroupsPage)
                 {
-                    _ = LoadSessionGroupsPageAsync(showErrors: false);
+                    _ = LoadSessionGroupsPageAsync(false);
                 }
 
                 if (IsMyProfilePageVisible && !_hasLoadedMyProfile)
                 {
-                    _ = LoadMyProfileAsync(showErrors: false);
+                    _ = LoadMyProfileAsync(false);
                 }
 
                 if (IsWalletPageVisible && !_hasLoadedWallet)
                 {
-                    _ = LoadWalletAsync(showErrors: false);
+                    _ = LoadWalletAsync(false);
                 }
 
                 if (IsPointsPageVisible && !_hasLoadedPoints)
                 {
-                    _ = LoadPointsAsync(showErrors: false);
+                    _ = LoadPointsAsync(false);
                 }
 
                 if (IsPrettyNumberPageVisible && !_hasLoadedPrettyNumbers)
                 {
-                    _ = LoadPrettyNumbersAsync(showErrors: false);
+                    _ = LoadPrettyNumbersAsync(false);
                 }
 
                 if (IsMomentsPageVisible && !_hasLoadedMoments)

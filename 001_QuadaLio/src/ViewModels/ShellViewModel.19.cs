@@ -109,7 +109,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         // The groups page is fetched lazily, on the first time the navigation is expanded; errors
         // are not shown for this background load.
         if (IsSessionGroupNavExpanded && !_hasLoadedSessionGroupsPage)
-            LoadSessionGroupsPageAsync(showErrors: false);
+            LoadSessionGroupsPageAsync(false);
     }
 
     private void OpenSessionGroupFromNavigation(object? parameter)

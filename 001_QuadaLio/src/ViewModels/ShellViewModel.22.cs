@@ -546,11 +546,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         _tcpMessageClient.StartAsync(_session);
         // Initial loads run concurrently without being awaited. Each passes translateErrors false,
         // so startup failures stay quieter than manual refreshes.
-        _ = LoadConversationsAsync(translateErrors: false);
-        _ = RefreshAccountListAsync("friends", translateErrors: false);
+        _ = LoadConversationsAsync(false);
+        _ = RefreshAccountListAsync("friends", false);
         _ = LoadFriendApplicationUnreadCountAsync();
         _ = LoadMomentUnreadCountAsync();
-        _ = LoadSessionGroupsPageAsync(translateErrors: false);
-        _ = LoadMyProfileAsync(translateErrors: false);
+        _ = LoadSessionGroupsPageAsync(false);
+        _ = LoadMyProfileAsync(false);
     }
 }

@@ -278,7 +278,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             _showToast(T("支付密码已重置"));
             IsWalletResetPayPasswordDialogOpen = false;
             ResetWalletResetPayPasswordForm(clearCooldown: true);
-            await LoadWalletAsync(force: false);
+            await LoadWalletAsync(false);
         }
         catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -579,7 +579,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             await _walletService.SetPayPasswordAsync(_session, payPassword, cancellationToken);
             _showToast(T("支付密码已设置"));
             IsWalletPayPasswordDialogOpen = false;
-            await LoadWalletAsync(force: false);
+            await LoadWalletAsync(false);
         }
         catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -609,7 +609,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             await _walletService.ChangePayPasswordAsync(_session, oldPayPassword, newPayPassword, cancellationToken);
             _showToast(T("支付密码已修改"));
             IsWalletPayPasswordDialogOpen = false;
-            await LoadWalletAsync(force: false);
+            await LoadWalletAsync(false);
         }
         catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
         {

@@ -243,13 +243,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         => CanClearStorageCache;
 
     private Task RefreshConversationsAsync()
-        => LoadConversationsAsync(forceRefresh: true);
+        => LoadConversationsAsync(true);
 
     private bool CanRefreshConversations()
         => !IsConversationLoading;
 
     private Task RefreshSessionGroupsAsync()
-        => LoadSessionGroupsPageAsync(forceRefresh: true);
+        => LoadSessionGroupsPageAsync(true);
 
     private bool CanRefreshSessionGroups()
         => !IsSessionGroupsLoading;
@@ -272,13 +272,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         => !IsContactLoading;
 
     private Task RefreshMyProfileAsync()
-        => LoadMyProfileAsync(forceRefresh: true);
+        => LoadMyProfileAsync(true);
 
     private bool CanRefreshMyProfile()
         => !IsMyProfileLoading;
 
     private Task RefreshWalletAsync()
-        => LoadWalletAsync(forceRefresh: true);
+        => LoadWalletAsync(true);
 
     private bool CanRefreshWallet()
         => !IsWalletLoading;
@@ -303,7 +303,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         => CanSubmitWalletResetPayPassword;
 
     private Task RefreshPointsAsync()
-        => LoadPointsAsync(forceRefresh: true);
+        => LoadPointsAsync(true);
 
     private bool CanRefreshPoints()
         => !IsPointsLoading;

@@ -48,11 +48,20 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Builds the row off the UI thread; the constructor parses the message's content.
+    /// Builds the row off the UI thread, where the constructor parses the message's content; the
+    /// optional mutation (e.g. marking it as sending) runs before the row is handed out.
     /// </summary>
-    private Task<ChatMessageItemViewModel> BuildMessageViewModelAsync(HistoryMessageItem message, string currentUserId)
+    private Task<ChatMessageItemViewModel> BuildMessageViewModelAsync(
+        HistoryMessageItem message,
+        string currentUserId,
+        Action<ChatMessageItemViewModel>? mutateViewModel = null)
     {
-        return Task.Run(() => CreateChatMessageViewModel(message, currentUserId));
+        return Task.Run(() =>
+        {
+            var viewModel = CreateChatMessageViewModel(message, currentUserId);
+            mutateViewModel?.Invoke(viewModel);
+            return viewModel;
+        });
     }
 
     /// <summary>

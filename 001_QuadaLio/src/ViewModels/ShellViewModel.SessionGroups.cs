@@ -217,11 +217,12 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Reloads the group tabs of the groups page from the server, keeping the selection.
+    /// Reloads the group tabs of the groups page from the server, keeping the selection. Only a
+    /// manual refresh shows its errors as a toast.
     /// </summary>
-    private async Task LoadSessionGroupsPageAsync(bool forceRefresh = false, bool showErrors = true, bool translateErrors = true)
+    private async Task LoadSessionGroupsPageAsync(bool isManualRefresh)
     {
-        if (IsSessionGroupsLoading && !forceRefresh)
+        if (IsSessionGroupsLoading && !isManualRefresh)
         {
             return;
         }
@@ -236,7 +237,7 @@ public sealed partial class ShellViewModel
         });
         try
         {
-            await EnsureSessionGroupsLoadedAsync(forceReload: forceRefresh || !_sessionGroupsLoaded, showErrors: showErrors && translateErrors);
+            await EnsureSessionGroupsLoadedAsync(forceReload: isManualRefresh || !_sessionGroupsLoaded, showErrors: isManualRefresh);
             if (token.IsCancellationRequested)
             {
                 return;
