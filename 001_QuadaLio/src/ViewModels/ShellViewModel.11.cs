@@ -60,7 +60,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             // continue with a target picked in a different chat.
             if (IsForwardSelectionMode || IsForwardDialogOpen)
             {
-                CancelForwardSelection(restoreForwardDialog: true);
+                CancelForwardSelection(clearDialog: true);
             }
 
             // The old item is marked inactive before the swap. If SetProperty reports no change,

@@ -484,7 +484,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable {
             return;
         }
 
-        _ = _showToast(message);
+        _showToast(message);
     }
 
     private void OnRealtimeMessageReceived(object? sender, HistoryMessageItem message) {

@@ -148,9 +148,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             });
             // Shop, mine and bills are reloaded one after another after success. The wallet
             // reloads only if it was loaded before.
-            await LoadPrettyNumberShopPageAsync(true);
-            await LoadPrettyNumberMinePageAsync(true);
-            await LoadPrettyNumberBillsPageAsync(true);
+            await LoadPrettyNumberShopPageAsync(true, CancellationToken.None);
+            await LoadPrettyNumberMinePageAsync(true, CancellationToken.None);
+            await LoadPrettyNumberBillsPageAsync(true, CancellationToken.None);
             if (_hasLoadedWallet)
             {
                 LoadWalletAsync(false);

@@ -866,8 +866,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
                 ReplaceRenderedMessage(
                     message,
-                    CreateLocalEditedMessage(conversation, message, text),
-                    persistCursor: false);
+                    CreateLocalEditedMessage(conversation, message, text));
                 ClearComposerEditing();
                 ComposerText = string.Empty;
                 RefreshMessageState();

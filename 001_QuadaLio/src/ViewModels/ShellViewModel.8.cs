@@ -121,7 +121,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
     private async Task SetMessageReactionAsync(ChatMessageItemViewModel message, string reaction)
     {
-        await SetMessageReactionInternalAsync(message, reaction, sendToServer: true);
+        await SetMessageReactionInternalAsync(message, reaction, toggleIfSame: true);
     }
 
     public string GetPinMessageMenuText(ChatMessageItemViewModel message)
