@@ -970,7 +970,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 // shows no error dialog just because the user navigated there.
                 if (IsContactsPageVisible && !_hasLoadedContacts)
                 {
-                    _ = RefreshContactsAsync(showErrors: false);
+                    _ = RefreshContactsAsync(false);
                 }
 
                 if (IsSessionGroupsPageVisible && !_hasLoadedSessionGroupsPage)

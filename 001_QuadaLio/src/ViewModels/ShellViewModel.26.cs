@@ -266,7 +266,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private bool CanExecuteSubmitSessionGroupDialog() => CanSubmitSessionGroupDialog;
 
     private Task ExecuteRefreshContactsAsync()
-        => RefreshContactsAsync(forceRefresh: true);
+        => RefreshContactsAsync(true);
 
     private bool CanRefreshContacts()
         => !IsContactLoading;

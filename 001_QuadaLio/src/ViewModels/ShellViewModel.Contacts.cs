@@ -257,7 +257,7 @@ public sealed partial class ShellViewModel
             {
                 // Not awaited; approving triggers a background refresh so the new friend appears
                 // in the contact lists.
-                RefreshContactsAsync(showToast: false);
+                RefreshContactsAsync(false);
             }
         }
         catch (Exception ex)
@@ -637,7 +637,7 @@ public sealed partial class ShellViewModel
                 RefreshContactState();
             });
             // Not awaited; the server refresh reconciles the optimistic local removal.
-            RefreshContactsAsync(showToast: false);
+            RefreshContactsAsync(false);
         }
         catch (Exception ex)
         {
@@ -801,7 +801,7 @@ public sealed partial class ShellViewModel
                 ContactDetailStatusText = "选择一位好友查看资料";
                 RefreshContactState();
             });
-            RefreshContactsAsync(showToast: false);
+            RefreshContactsAsync(false);
         }
         catch (Exception ex)
         {
