@@ -1,3 +1,4 @@
+using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Shared;
 
@@ -9,6 +10,8 @@ namespace QuadaLio.ViewModels;
 /// </summary>
 public sealed partial class ShellViewModel
 {
+    private static readonly HttpClient MediaDownloadHttpClient = new() { Timeout = TimeSpan.FromSeconds(60) };
+
     public event EventHandler? ScrollMessagesToBottomRequested;
 
     public event EventHandler? ShowMessagesRequested;
@@ -175,5 +178,38 @@ public sealed partial class ShellViewModel
 
         conversation.SetUnreadCount(0);
         RefreshConversationState();
+    }
+
+    /// <summary>
+    /// Fetches the message's media into the local cache; returns the local path, or an empty
+    /// string when the download failed.
+    /// </summary>
+    public async Task<string> RetryMessageMediaDownloadAsync(ChatMessageItemViewModel message)
+    {
+        if (!message.CanRetryMediaDownload)
+        {
+            return string.Empty;
+        }
+
+        message.BeginMediaDownload();
+        string? path = null;
+        try
+        {
+            path = await MediaDiskCache.GetFilePathAsync(message.DownloadableMediaUrl, MediaDownloadHttpClient, ShellLifetimeToken);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            message.CompleteMediaDownload(path);
+        }
+
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            _showToast(T("下载失败，请稍后重试"));
+        }
+
+        return path ?? string.Empty;
     }
 }
