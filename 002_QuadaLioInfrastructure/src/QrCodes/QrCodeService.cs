@@ -62,6 +62,32 @@ public sealed class QrCodeService
       => SendAsync<QrCodeJoinResult>(
           session, "/groups/qr-code/join", token, message, "申请加入群聊", cancellationToken);
 
+  /// <summary>
+  /// The signed-in user's own friend QR code, for others to scan and add them.
+  /// </summary>
+  public async Task<MyFriendQrCode> GetMyFriendCodeAsync(
+      LoginSession session,
+      CancellationToken cancellationToken)
+  {
+    using var request = new HttpRequestMessage(HttpMethod.Get, session.ApiBaseUrl + "/friends/qr-code");
+    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
+    try
+    {
+      using var response = await _httpClient.SendAsync(request, cancellationToken);
+      var apiResponse = await ApiResponseReader.ReadAsync<MyFriendQrCode>(
+          response, JsonOptions, "获取我的二维码", cancellationToken);
+      return apiResponse.Data ?? throw new ApiRequestException("获取我的二维码失败，服务器未返回有效数据");
+    }
+    catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+    {
+      throw new ApiRequestException("获取我的二维码超时，请稍后重试");
+    }
+    catch (HttpRequestException ex)
+    {
+      throw new ApiRequestException("网络连接失败：" + ex.Message);
+    }
+  }
+
   private async Task<T> SendAsync<T>(
       LoginSession session, string path, string token, string? message,
       string operationName, CancellationToken cancellationToken)
@@ -179,4 +205,21 @@ public sealed class GroupQrCodeResult
   [JsonPropertyName("apply_blocked_reason")]
   [JsonConverter(typeof(QrCodeFlexibleStringJsonConverter))]
   public string ApplyBlockedReason { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The user's own friend QR code (GET /friends/qr-code).
+/// </summary>
+public sealed class MyFriendQrCode
+{
+  [JsonPropertyName("qr_token")]
+  [JsonConverter(typeof(QrCodeFlexibleStringJsonConverter))]
+  public string QrToken { get; set; } = string.Empty;
+
+  [JsonPropertyName("qr_content")]
+  [JsonConverter(typeof(QrCodeFlexibleStringJsonConverter))]
+  public string QrContent { get; set; } = string.Empty;
+
+  [JsonPropertyName("expires_at")]
+  public DateTimeOffset? ExpiresAt { get; set; }
 }
