@@ -1,4 +1,6 @@
+using Avalonia.Media.Imaging;
 using QuadaLio.Infrastructure.Media;
+using QuadaLio.Media;
 using QuadaLio.Infrastructure.Users;
 
 namespace QuadaLio.ViewModels;
@@ -381,5 +383,87 @@ public sealed partial class ShellViewModel
         {
             await RunOnUiThreadAsync(() => IsMyProfileAvatarUploading = false);
         }
+    }
+
+    public bool IsMyProfileQrDrawerOpen
+    {
+        get => _isMyProfileQrDrawerOpen;
+        private set => SetProperty(ref _isMyProfileQrDrawerOpen, value);
+    }
+
+    public bool IsMyProfileQrDrawerVisible => _isMyProfileQrDrawerHostVisible;
+
+    public double MyProfileQrDrawerOffset
+    {
+        get => _myProfileQrDrawerOffset;
+        private set => SetProperty(ref _myProfileQrDrawerOffset, value);
+    }
+
+    public Bitmap? MyProfileQrImage
+    {
+        get => _myProfileQrImage;
+        private set
+        {
+            if (SetProperty(ref _myProfileQrImage, value))
+            {
+                OnPropertyChanged(nameof(IsMyProfileQrContentVisible));
+            }
+        }
+    }
+
+    public bool IsMyProfileQrContentVisible => MyProfileQrImage is not null;
+
+    public string MyProfileQrDownloadFileName => $"my-qr-{FirstNonEmpty(_myProfileUsername, _myProfileUserId, "user")}.png";
+
+    /// <summary>
+    /// Slides the QR drawer in and fetches the user's friend QR code for it.
+    /// </summary>
+    private async void OpenMyProfileQrDrawer()
+    {
+        _isMyProfileQrDrawerHostVisible = true;
+        IsMyProfileQrDrawerOpen = true;
+        OnPropertyChanged(nameof(IsMyProfileQrDrawerVisible));
+        MyProfileQrDrawerOffset = PeerDetailDrawerWidth;
+        await Task.Yield();
+        if (!_isMyProfileQrDrawerOpen)
+        {
+            return;
+        }
+
+        MyProfileQrDrawerOffset = 0;
+        try
+        {
+            var code = await _qrCodeService.GetMyFriendCodeAsync(_session, ShellLifetimeToken);
+            var content = FirstNonEmpty(
+                code.QrContent,
+                string.IsNullOrWhiteSpace(code.QrToken) ? string.Empty : $"{QrCodePayloadParser.Scheme}://friend?token={Uri.EscapeDataString(code.QrToken.Trim())}");
+            var bitmap = CreateGroupQrBitmap(content);
+            await RunOnUiThreadAsync(() => MyProfileQrImage = bitmap);
+        }
+        catch (Exception exception)
+        {
+            var message = FormatExceptionMessage(exception);
+            await RunOnUiThreadAsync(() => MyProfileStatusText = message);
+            _showToast(message);
+        }
+    }
+
+    private async void CloseMyProfileQrDrawer()
+    {
+        if (!_isMyProfileQrDrawerHostVisible)
+        {
+            return;
+        }
+
+        IsMyProfileQrDrawerOpen = false;
+        MyProfileQrDrawerOffset = PeerDetailDrawerWidth;
+        await Task.Delay(PeerDetailDrawerAnimationDuration);
+        if (_isMyProfileQrDrawerOpen)
+        {
+            return;
+        }
+
+        _isMyProfileQrDrawerHostVisible = false;
+        OnPropertyChanged(nameof(IsMyProfileQrDrawerVisible));
     }
 }
