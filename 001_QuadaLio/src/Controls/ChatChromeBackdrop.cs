@@ -94,7 +94,7 @@ public sealed partial class ChatChromeBackdrop : Control {
       _wallpaper = ChatAppearanceManager.Wallpaper(
          ChatAppearanceManager.Current,
          ChatAppearanceManager.UserId,
-         preview: false, frosted: IsFrosted);
+         thumbnail: false, frosted: IsFrosted);
       _tint = ThemeSurface
                  ? ChatAppearanceManager.ApplicationThemeTint
                  : ChatAppearanceManager.ApplicationChromeTint;

@@ -25,6 +25,8 @@ public partial class ScreenshotEditorWindow : Window
     private Color _selectedColor = Color.Parse("#FF3B30");
     private Point _arrowStart;
     private Canvas? _activeArrow;
+    // Committed annotations, oldest first; undo removes from the end.
+    private readonly List<Control> _annotations = new();
     private bool _isDrawingArrow;
     private bool _hasDialogResult;
     private bool _isSaving;
@@ -41,6 +43,18 @@ public partial class ScreenshotEditorWindow : Window
             InvalidateAnnotationFocus();
             _sourceBitmap?.Dispose();
         };
+    }
+
+    /// <summary>
+    /// Opens the capture at imagePath for editing; the surface takes the image's pixel size, so
+    /// the saved output keeps the capture's resolution.
+    /// </summary>
+    public ScreenshotEditorWindow(string imagePath) : this()
+    {
+        _sourceBitmap = new Bitmap(imagePath);
+        ScreenshotImage.Source = _sourceBitmap;
+        EditorSurface.Width = _sourceBitmap.PixelSize.Width;
+        EditorSurface.Height = _sourceBitmap.PixelSize.Height;
     }
 
     private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
