@@ -25,8 +25,6 @@ public partial class ScreenshotEditorWindow : Window
     private Color _selectedColor = Color.Parse("#FF3B30");
     private Point _arrowStart;
     private Canvas? _activeArrow;
-    // Committed annotations, oldest first; undo removes from the end.
-    private readonly List<Control> _annotations = new();
     private bool _isDrawingArrow;
     private bool _hasDialogResult;
     private bool _isSaving;
