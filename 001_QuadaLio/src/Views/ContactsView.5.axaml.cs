@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using QuadaLio.Infrastructure.Events;
 
 namespace QuadaLio.Views;
 
