@@ -37,7 +37,7 @@ public partial class ChatWorkspaceView : UserControl
                 // passing false skips events already marked handled.
                 rowBorder.AddHandler(
                     InputElement.PointerReleasedEvent,
-                    new EventHandler<PointerReleasedEventArgs>(view.OnGroupMemberRowPointerReleased),
+                    new EventHandler<PointerReleasedEventArgs>(view.OnGroupMemberListPointerReleased),
                     RoutingStrategies.Direct | RoutingStrategies.Bubble,
                     false);
             }

@@ -33,7 +33,7 @@ public partial class ChatWorkspaceView : UserControl
         // offers admin or mute actions based on stale status.
         if (viewModel.ShouldQueryGroupMemberStatusForMenu(member))
         {
-            GroupMemberItemViewModel? refreshedMember = await viewModel.RefreshGroupMemberStatusForMenuAsync(member);
+            GroupMemberItemViewModel? refreshedMember = await viewModel.RefreshGroupMemberStatusForMenuAsync(member, true);
             if (refreshedMember is not null)
             {
                 member = refreshedMember;

@@ -68,7 +68,7 @@ public partial class ChatWorkspaceView : UserControl
                         // The anchor item's top moved by delta relative to the viewport. Adding
                         // delta to the offset puts it back at the Y it had when captured, so the
                         // visible text stays still.
-                        var delta = point.Value.Y - anchor.ViewportY;
+                        var delta = point.Value.Y - anchor.Y;
                         _chatScrollViewer.Offset = ClampChatOffset(new Vector(
                             _chatScrollViewer.Offset.X,
                             _chatScrollViewer.Offset.Y + delta));

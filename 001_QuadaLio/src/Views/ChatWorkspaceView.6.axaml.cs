@@ -463,7 +463,7 @@ public partial class ChatWorkspaceView : UserControl
         viewModel.UpdateConversationReadViewport(
             this,
             viewModel.SelectedConversation,
-            windowActive: true,
+            active: true,
             maxVisibleSeq,
             messageIds,
             nearBottom);

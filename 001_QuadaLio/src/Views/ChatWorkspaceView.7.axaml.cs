@@ -139,8 +139,8 @@ public partial class ChatWorkspaceView : UserControl
         SyncExpressionPopups();
         DetachChatScrollViewer();
         HideMessageContextFocusOverlay(immediate: true);
-        StopVoicePlayback(silent: true);
-        CancelVoiceRecording(silent: true);
+        StopVoicePlayback(resetProgress: true);
+        CancelVoiceRecording(deleteRecordedFile: true);
         SetDropUploadOverlayVisible(false, false);
         _dropUploadWatchdogTimer.Stop();
         _noticeTickerTimer.Stop();

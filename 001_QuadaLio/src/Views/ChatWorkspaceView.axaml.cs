@@ -326,7 +326,7 @@ public partial class ChatWorkspaceView : UserControl
 
         // The message is focused before the menu is shown. The controller's callback hides the
         // focus overlay again when the focus ends.
-        _messageFocus.Begin(chatMessage);
+        ShowMessageContextFocus(chatMessage, control);
         var point = e.GetCurrentPoint(this);
         await ShowMessageAvatarMenuAsync(shell, chatMessage, point.Position);
         e.Handled = true;
