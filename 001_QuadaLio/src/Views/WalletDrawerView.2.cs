@@ -396,7 +396,7 @@ public partial class WalletDrawerView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             };
-            button.Click += OnOpenOrderDetail;
+            button.Click += OnOpenOrderDetailClick;
 
             var card = new Border
             {

@@ -144,9 +144,9 @@ public partial class WalletDrawerView : UserControl
         Grid.SetColumn(actions, 1);
         // The set-default action is offered only on accounts that are not already the default.
         if (!account.IsDefault)
-            actions.Children.Add(CreateAccountActionButton("设为默认", account, OnSetDefaultAccount));
+            actions.Children.Add(CreateAccountActionButton("设为默认", account, SetDefaultWithdrawAccount_Click));
         actions.Children.Add(CreateAccountActionButton("编辑", account, OnEditAccount));
-        var deleteButton = CreateAccountActionButton("删除", account, OnDeleteAccount);
+        var deleteButton = CreateAccountActionButton("删除", account, OnDeleteWithdrawAccountClick);
         deleteButton.Foreground = new SolidColorBrush(Color.Parse("#D14343"));
         actions.Children.Add(deleteButton);
         root.Children.Add(actions);
@@ -180,55 +180,6 @@ public partial class WalletDrawerView : UserControl
         UpdateSelectedWithdrawAccount();
         // Picking an account also closes the secondary panel, returning to the previous view.
         CloseSecondary();
-    }
-
-    private async void OnSetDefaultAccount(object? sender, RoutedEventArgs e)
-    {
-        // Without loaded settings, setting a default does nothing.
-        if (_settings == null || sender is not Button { Tag: WalletWithdrawAccount account })
-            return;
-
-        AccountsStatusText.Text = "正在更新默认账户。";
-        // The record is resent in full with only IsDefault changed. Every other field is copied
-        // from the row's account, so a field added to the account type must be added here too.
-        await _client.SaveWithdrawAccountAsync(new WalletWithdrawAccount
-        {
-            Id = account.Id,
-            Channel = account.Channel,
-            BankCode = account.BankCode,
-            BankName = account.BankName,
-            BankLogoUrl = account.BankLogoUrl,
-            AccountName = account.AccountName,
-            AccountNo = account.AccountNo,
-            Mobile = account.Mobile,
-            BranchName = account.BranchName,
-            Username = account.Username,
-            QrUrl = account.QrUrl,
-            IsDefault = true
-        });
-        // The status text is cleared and the view refreshed only after the save has finished.
-        AccountsStatusText.Text = string.Empty;
-        RefreshVisualState(_focusedField);
-    }
-
-    private async void OnDeleteAccount(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: WalletWithdrawAccount account })
-            return;
-
-        // Declining the dialog returns before any status text is shown or anything is deleted.
-        var confirmed = await ShowConfirmationAsync("删除收款账户", $"确认删除“{account.DisplayName}”？", "确认删除", FluentIconSymbol.Delete);
-        if (!confirmed)
-            return;
-
-        AccountsStatusText.Text = "正在删除账户。";
-        await _client.DeleteWithdrawAccountAsync(account.Id);
-        // If the deleted account was the one in use, the selection is dropped so a removed account
-        // is not kept as current.
-        if (string.Equals(_selectedWithdrawAccount?.Id, account.Id, StringComparison.Ordinal))
-            _selectedWithdrawAccount = null;
-        AccountsStatusText.Text = string.Empty;
-        RefreshVisualState(_focusedField);
     }
 
     private void OnAddAccount(object? sender, RoutedEventArgs e)

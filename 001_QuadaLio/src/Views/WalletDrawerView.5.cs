@@ -181,7 +181,7 @@ public partial class WalletDrawerView : UserControl
     {
         if (sender is Button { Tag: WalletDrawerOrderRow row })
         {
-            await OpenOrderDetailAsync(row.OrderId);
+            await LoadOrderDetailPanelAsync(row.OrderId);
         }
     }
 

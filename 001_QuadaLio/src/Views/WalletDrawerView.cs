@@ -256,7 +256,7 @@ public partial class WalletDrawerView
 
         if (_isRecharge)
         {
-            await HandleRechargeAsync();
+            await RunPrimaryActionAsync();
         }
         else
         {
@@ -360,7 +360,7 @@ public partial class WalletDrawerView
             }
 
             _rechargeOrder = order;
-            await ApplyRechargeStatusAsync(_rechargeOrder);
+            await ApplyRechargeOrderStatusAsync(_rechargeOrder);
         }
         catch (OperationCanceledException)
         {
