@@ -14,6 +14,9 @@ namespace QuadaLio.Views {
     /// ContactsView
     /// </summary>
     public partial class ContactsView : UserControl {
+
+        // Height of the drawer action buttons.
+        private const double DrawerAnimationOffset = 30d;
         
         private partial class XamlClosure_12
         {
