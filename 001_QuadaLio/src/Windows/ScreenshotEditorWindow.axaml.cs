@@ -44,6 +44,18 @@ public partial class ScreenshotEditorWindow : Window
         };
     }
 
+    /// <summary>
+    /// Opens the capture at imagePath for editing; the surface takes the image's pixel size, so
+    /// the saved output keeps the capture's resolution.
+    /// </summary>
+    public ScreenshotEditorWindow(string imagePath) : this()
+    {
+        _sourceBitmap = new Bitmap(imagePath);
+        ScreenshotImage.Source = _sourceBitmap;
+        EditorSurface.Width = _sourceBitmap.PixelSize.Width;
+        EditorSurface.Height = _sourceBitmap.PixelSize.Height;
+    }
+
     private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
