@@ -1,5 +1,6 @@
 using System.Text.Json;
 using QuadaLio.Infrastructure.Media;
+using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;
@@ -110,12 +111,13 @@ public sealed partial class ShellViewModel
     /// <summary>
     /// Sends the composer text: an edit when a message is being edited, a quote when one is
     /// quoted, a mention message (type 7) when it mentions group members, plain text (type 1)
-    /// otherwise.
+    /// otherwise. The bubble shows as sending at once and is swapped for the server's copy; a
+    /// transient failure leaves it pending in the outbox for replay.
     /// </summary>
     public async Task<bool> SendTextMessageAsync()
     {
         var text = (ComposerText ?? string.Empty).Trim();
-        if (text.Length == 0)
+        if (text.Length == 0 || IsTextSending)
         {
             return false;
         }
@@ -137,13 +139,88 @@ public sealed partial class ShellViewModel
         }
 
         TryBuildMentionMessagePayload(conversation!, text, out var messageType, out var rawContent);
-        var sent = await SendTypedMessageAsync(messageType, text, conversation, rawContent: rawContent);
-        if (sent)
+        var locals = new SendTextMessageAsyncLocal { vm = this, conversation = conversation };
+        IsTextSending = true;
+        try
         {
-            ClearComposerMentionDrafts();
-        }
+            locals.pendingMessage = CreatePendingOutgoingMessage(conversation!, messageType, text, rawContent);
+            locals.pendingViewModel = await BuildMessageViewModelAsync(
+                locals.pendingMessage,
+                _session.UserId,
+                mutateViewModel: viewModel => viewModel.SetSending());
+            await RunOnUiThreadAsync(() =>
+            {
+                ComposerText = string.Empty;
+                ClearComposerMentionDrafts();
+                locals.ShowPending();
+            });
+            _firstPageMessageCache.Remove(GetConversationCacheKey(conversation!));
 
-        return sent;
+            HistoryMessageItem message;
+            try
+            {
+                await EnqueueOutboxAsync(conversation!, locals.pendingMessage, messageType, rawContent, text, CancellationToken.None);
+                message = await _tcpMessageClient.SendMessageAsync(
+                    _session,
+                    conversation!.ChatType,
+                    conversation.TargetId,
+                    messageType,
+                    rawContent,
+                    locals.pendingMessage.MessageId,
+                    CancellationToken.None);
+                await DeleteOutboxAndListOverlayAsync(locals.pendingMessage.MessageId, CancellationToken.None);
+            }
+            catch (Exception exception) when (IsTransientSendException(exception))
+            {
+                await _localMessageStore.MarkOutboxAttemptAsync(
+                    _session,
+                    locals.pendingMessage.MessageId,
+                    FormatExceptionMessage(exception),
+                    CancellationToken.None);
+                StartOutboxReplay();
+                return true;
+            }
+
+            message = EnsureGroupMessageRoleBadgeData(message, conversation!);
+            var sent = new SendTextMessageAsyncLocal0
+            {
+                locals = locals,
+                message = message,
+                viewModel = await BuildMessageViewModelAsync(message, _session.UserId),
+            };
+            var bodyCommit = StoreLocalMessageAsync(message, ShellLifetimeToken);
+            await RunOnUiThreadAsync(sent.ShowSent);
+            if (await bodyCommit)
+            {
+                await PersistMessageCursorAsync(message, ShellLifetimeToken, forceCursorUpdate: true);
+            }
+
+            return true;
+        }
+        catch (Exception exception)
+        {
+            if (locals.pendingMessage is not null)
+            {
+                await DeleteOutboxAndListOverlayAsync(locals.pendingMessage.MessageId, CancellationToken.None);
+                await RunOnUiThreadAsync(() =>
+                {
+                    locals.DiscardPending();
+                    // The text goes back into the composer only when it is still empty, so a new
+                    // draft is never overwritten.
+                    if (string.IsNullOrWhiteSpace(ComposerText) && ReferenceEquals(SelectedConversation, conversation))
+                    {
+                        ComposerText = text;
+                    }
+                });
+            }
+
+            NotifySendFailure(exception);
+            return false;
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(locals.ResetSending);
+        }
     }
 
     /// <summary>
