@@ -182,7 +182,7 @@ public partial class ChatWorkspaceView : UserControl
             // and no slide-cancel is pending.
             if (_voiceReleaseRequested || !_isVoicePressActive)
             {
-                await FinishHoldVoiceRecordingAsync(_voiceReleaseShouldSend && !_voiceSlideCancelRequested);
+                await ToggleVoiceRecordingAsync(_voiceReleaseShouldSend && !_voiceSlideCancelRequested);
             }
         }
         catch (OperationCanceledException)

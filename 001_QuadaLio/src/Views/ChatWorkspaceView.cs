@@ -82,7 +82,7 @@ public partial class ChatWorkspaceView : UserControl
             return;
         }
 
-        await FinishHoldVoiceRecordingAsync(shouldSend);
+        await ToggleVoiceRecordingAsync(shouldSend);
     }
 
     private async void OnVoiceRecordHoldPointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
@@ -102,7 +102,7 @@ public partial class ChatWorkspaceView : UserControl
             return;
         }
 
-        await FinishHoldVoiceRecordingAsync(shouldSend);
+        await ToggleVoiceRecordingAsync(shouldSend);
     }
 
     private async Task BeginHoldVoiceRecordingAsync()
@@ -147,11 +147,11 @@ public partial class ChatWorkspaceView : UserControl
             _voiceRecordStartedAt = DateTimeOffset.UtcNow;
             _isVoiceRecording = true;
             // The pointer was released while the microphone was starting.
-            // FinishHoldVoiceRecordingAsync stored that intent instead of acting on it, so it is
+            // ToggleVoiceRecordingAsync stored that intent instead of acting on it, so it is
             // applied now that recording has really begun.
             if (_voiceReleaseRequested)
             {
-                await FinishHoldVoiceRecordingAsync(_voiceReleaseShouldSend);
+                await ToggleVoiceRecordingAsync(_voiceReleaseShouldSend);
                 return;
             }
             VoiceRecorderTitle.Text = LocalizedText.T("正在录音");
@@ -204,31 +204,6 @@ public partial class ChatWorkspaceView : UserControl
         }
     }
 
-    private async Task FinishHoldVoiceRecordingAsync(bool send)
-    {
-        // Not recording yet, so there is nothing to stop. The release intent is stored for
-        // BeginHoldVoiceRecordingAsync to apply once startup completes.
-        if (!_isVoiceRecording)
-        {
-            _voiceReleaseRequested = true;
-            _voiceReleaseShouldSend = send;
-            SetVoiceRecorderStatus(send
-                ? LocalizedText.T("已松开，录音取消")
-                : LocalizedText.T("录音已取消"));
-            return;
-        }
-
-        // Bumping the id makes any start still in flight treat itself as stale.
-        _voiceRecordingRequestId++;
-        _voiceRecordTimer.Stop();
-        // The result of Stop is discarded here; only the cancel flag decides whether the clip is
-        // kept.
-        _ = _voiceRecorder.Stop(cancel: !send);
-        _isVoiceRecording = false;
-        ResetVoiceOverlayVisuals();
-        await HideVoiceRecordOverlayAfterAsync(650);
-    }
-
     private void OnVoiceRecordTimerTick(object? sender, EventArgs e)
     {
         if (!_isVoiceRecording)
@@ -242,7 +217,7 @@ public partial class ChatWorkspaceView : UserControl
         if (elapsed.TotalSeconds >= 60)
         {
             _isVoicePressActive = false;
-            _ = FinishHoldVoiceRecordingAsync(!_voiceSlideCancelRequested);
+            _ = ToggleVoiceRecordingAsync(!_voiceSlideCancelRequested);
             return;
         }
 
