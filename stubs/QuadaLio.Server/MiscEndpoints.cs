@@ -157,15 +157,27 @@ public static class MiscEndpoints
             }
             return Results.File(zip.ToArray(), "application/zip", "pack-1.zip");
         });
-        api.On("GET", "/stickers/items/{id}", c => new { id = c.Route("id"), pack_id = "1", title = "表情" + c.Route("id"), file_name = c.Route("id") + ".png", download_url = "", url = "" });
+        // The built-in pack's images are also served as static files, for sticker messages.
+        var packFolder = Path.Combine(StaticFiles.Root(s), "stickers", "pack-1");
+        Directory.CreateDirectory(packFolder);
+        for (var i = 1; i <= 3; i++) File.WriteAllBytes(Path.Combine(packFolder, $"{i}.png"), BlankPng);
+        api.On("GET", "/stickers/items/{id:int}", c =>
+        {
+            if (c.RouteLong("id") is < 1 or > 3) throw new ApiError("表情不存在", 404, 404);
+            var url = s.Urls.Static + $"/stickers/pack-1/{c.Route("id")}.png";
+            return new { id = c.Route("id"), pack_id = "1", title = "表情" + c.Route("id"), file_name = c.Route("id") + ".png", download_url = url, url };
+        });
 
         MapMoments(api, s);
         MapCalls(api, s);
-        api.On("GET", "/game/config", _ => new { enabled = true, system = "game:doudizhu", game_url = s.Urls.Entry + "/games/doudizhu", url = s.Urls.Entry + "/games/doudizhu", origin = s.Urls.Entry });
-        api.On("POST", "/game/launch", c => new
+        // Doudizhu: a stand-in page on the https game port; launch issues a one-time code for the
+        // transaction the page asked for.
+        const string projectId = "6f1c2d3e-4b5a-4c6d-8e7f-901234567890";
+        api.On("GET", "/game/config", _ => new { enabled = true, projectId, gameOrigin = s.Urls.GameOrigin, gameURL = s.Urls.GameOrigin + "/games/doudizhu" });
+        api.On("POST", "/game/launch", c =>
         {
-            ticket = Store.Secret(), code = Store.Secret(), transactionId = c.Str("transactionId"), state = c.Str("state"),
-            expiresAt = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeMilliseconds(), system = "game:doudizhu"
+            if (c.Str("system") != "game:doudizhu") throw new ApiError("游戏不存在", 404, 404);
+            return new { code = Store.Secret() + Store.Secret(), transactionId = c.Str("transactionId"), state = c.Str("state"), projectId };
         });
         ChannelEndpoints.Map(api);
     }
