@@ -13,24 +13,24 @@ public partial class PrettyNumberView : UserControl
     /// Both tab and chip panels share one factory, which returns a new horizontal StackPanel per
     /// call so controls never share a panel instance.
     /// </summary>
-    internal static readonly ITemplate<Panel?> SectionTabsPanelTemplate =
+    public static readonly ITemplate<Panel?> SectionTabsPanelTemplate =
         new FuncTemplate<Panel?>(CreateHorizontalPanel);
 
-    internal static readonly IDataTemplate SectionTabTemplate =
+    public static readonly IDataTemplate SectionTabTemplate =
         new FuncDataTemplate<object>((_, _) =>
             CreateSelectButton("pretty-section-tab", "Title", "DataContext.SelectPrettyNumberSectionCommand"));
 
-    internal static readonly ITemplate<Panel?> TagChipsPanelTemplate =
+    public static readonly ITemplate<Panel?> TagChipsPanelTemplate =
         new FuncTemplate<Panel?>(CreateHorizontalPanel);
 
-    internal static readonly IDataTemplate TagChipTemplate =
+    public static readonly IDataTemplate TagChipTemplate =
         new FuncDataTemplate<object>((_, _) =>
             CreateSelectButton("pretty-chip", "Name", "DataContext.SelectPrettyNumberTagCommand"));
 
     /// <summary>
     /// Results wrap into rows of two equal-width cells.
     /// </summary>
-    internal static readonly ITemplate<Panel?> TwoColumnPanelTemplate =
+    public static readonly ITemplate<Panel?> TwoColumnPanelTemplate =
         new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 2 });
 
     private static Panel CreateHorizontalPanel()

@@ -14,7 +14,7 @@ public partial class WalletView : UserControl
     /// CacheLength 1.15 keeps realized cards for about 1.15 viewport heights beyond each visible
     /// edge, so short scrolls reuse built cards instead of rebuilding them.
     /// </summary>
-    internal static readonly FuncTemplate<Panel?> BillsItemsPanelTemplate =
+    public static readonly FuncTemplate<Panel?> BillsItemsPanelTemplate =
         new(() => new VirtualizingStackPanel
         {
             CacheLength = 1.15
@@ -24,7 +24,7 @@ public partial class WalletView : UserControl
     /// The data parameter is ignored: every card is built the same way and gets its values through
     /// bindings to the item's DataContext, so recycled containers rebind without rebuilding.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> BillCardTemplate =
+    public static readonly FuncDataTemplate<object> BillCardTemplate =
         new((_, _) => BuildBillCard());
 
     /// <summary>
