@@ -378,16 +378,10 @@ public partial class ChatWorkspaceView : UserControl
 
         FloatingContextMenuItem BuildReaction(string emoji)
         {
-            return new FloatingContextMenuItem(
+            return FloatingContextMenuItem.QuickReaction(
                 emoji,
-                null,
-                () => _ = viewModel.ToggleMessageReactionAsync(message, emoji),
-                closeOnClick: false,
-                iconOffsetY: CompactHorizontalReactionMenu ? 4.15d : 0d,
-                isSelected: string.Equals(myReaction, emoji, StringComparison.Ordinal),
-                groupKey: UseWinUiCustomReactionMenu ? HorizontalReactionMenuGroupKey : null,
-                autoCloseGroup: !UseWinUiCustomReactionMenu,
-                prefersHorizontalGroup: UseWinUiCustomReactionMenu);
+                string.Equals(myReaction, emoji, StringComparison.Ordinal),
+                () => _ = viewModel.ToggleMessageReactionAsync(message, emoji));
         }
 
         return

@@ -16,13 +16,6 @@ namespace QuadaLio.Views;
 // Item and section builders the expression pickers and the message list template call.
 public partial class ChatWorkspaceView
 {
-    private const string HorizontalReactionMenuGroupKey = "reactions";
-
-    /// <summary>The quick reactions sit in one horizontal row on Windows.</summary>
-    private static bool UseWinUiCustomReactionMenu => OperatingSystem.IsWindows();
-
-    private static bool CompactHorizontalReactionMenu => UseWinUiCustomReactionMenu;
-
     /// <summary>
     /// The emoji a picker cell shows: its text content, or the first text inside it; empty for an
     /// image cell.
