@@ -421,4 +421,70 @@ public sealed partial class ShellViewModel
 
         RefreshConversationFilter();
     }
+
+    /// <summary>
+    /// Fetches the sessions' current names and avatars and applies them to the conversation list
+    /// and the friend rows. Automatic refreshes run at most every 30 minutes; one runs at a time.
+    /// </summary>
+    private async Task RefreshListDisplayProfilesAsync(bool manual)
+    {
+        if (!manual && DateTimeOffset.UtcNow - _lastListProfileRefresh < TimeSpan.FromMinutes(ListProfileRefreshMinutes))
+        {
+            return;
+        }
+
+        if (Interlocked.CompareExchange(ref _listProfilesInFlight, 1, 0) != 0)
+        {
+            return;
+        }
+
+        try
+        {
+            var sessionProfiles = new Dictionary<string, SessionItem>(StringComparer.Ordinal);
+            var page = 1;
+            while (!ShellLifetimeToken.IsCancellationRequested)
+            {
+                var result = await _sessionService.GetSessionsPageAsync(_session, page, 100, null, ShellLifetimeToken);
+                foreach (var item in result.Sessions.Where(item => item.ChatType > 0 && !string.IsNullOrWhiteSpace(item.TargetId)))
+                {
+                    sessionProfiles[$"{item.ChatType}:{item.TargetId.Trim()}"] = item;
+                }
+
+                if (!result.HasMore || result.Sessions.Count == 0)
+                {
+                    break;
+                }
+
+                page++;
+            }
+
+            var locals = new MergeOpenFriendsProfileLocal
+            {
+                vm = this,
+                friendProfiles = new Dictionary<string, FriendListItem>(_listFriendProfiles, StringComparer.Ordinal),
+                sessionProfiles = sessionProfiles,
+            };
+            var rows = new MergeOpenFriendsProfileLocal0 { locals = locals, api = _session.ApiBaseUrl };
+            await RunOnUiThreadAsync(rows.CaptureInput);
+            if (rows.input is null)
+            {
+                return;
+            }
+
+            rows.rows = rows.BuildRows();
+            await RunOnUiThreadAsync(rows.ApplyRows);
+            _lastListProfileRefresh = DateTimeOffset.UtcNow;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            AppDebugLog.Exception("list-profiles", exception);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _listProfilesInFlight, 0);
+        }
+    }
 }
