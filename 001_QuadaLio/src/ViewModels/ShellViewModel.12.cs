@@ -324,9 +324,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable {
         }
 
         if (Dispatcher.UIThread.CheckAccess()) {
-            SaveSessionTokenIfAllowed();
+            SaveSessionTokenIfAllowed(e);
         } else {
-            Dispatcher.UIThread.Post(SaveSessionTokenIfAllowed);
+            Dispatcher.UIThread.Post(() => SaveSessionTokenIfAllowed(e));
         }
     }
 
