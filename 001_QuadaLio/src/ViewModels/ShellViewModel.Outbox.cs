@@ -75,7 +75,7 @@ public sealed partial class ShellViewModel
         bool persistAuthoritativeBundle = false)
     {
         var sequence = ParseConversationSeq(message.ConversationSeq);
-        var targetId = ResolveMessageConversationTargetId(message);
+        var targetId = ResolveRealtimeConversationTargetId(message);
         if (sequence <= 0 || message.ChatType is not (1 or 2) || string.IsNullOrWhiteSpace(targetId))
         {
             return;
@@ -111,7 +111,7 @@ public sealed partial class ShellViewModel
     /// The conversation a message belongs to from this user's side: the group, or the peer of a
     /// private message.
     /// </summary>
-    private string ResolveMessageConversationTargetId(HistoryMessageItem message)
+    private string ResolveRealtimeConversationTargetId(HistoryMessageItem message)
     {
         if (message.ChatType == 2)
         {
