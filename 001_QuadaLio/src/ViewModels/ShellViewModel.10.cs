@@ -970,32 +970,32 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 // shows no error dialog just because the user navigated there.
                 if (IsContactsPageVisible && !_hasLoadedContacts)
                 {
-                    _ = RefreshContactsAsync(showErrors: false);
+                    _ = RefreshContactsAsync(false);
                 }
 
                 if (IsSessionGroupsPageVisible && !_hasLoadedSessionGroupsPage)
                 {
-                    _ = LoadSessionGroupsPageAsync(showErrors: false);
+                    _ = LoadSessionGroupsPageAsync(false);
                 }
 
                 if (IsMyProfilePageVisible && !_hasLoadedMyProfile)
                 {
-                    _ = LoadMyProfileAsync(showErrors: false);
+                    _ = LoadMyProfileAsync(false);
                 }
 
                 if (IsWalletPageVisible && !_hasLoadedWallet)
                 {
-                    _ = LoadWalletAsync(showErrors: false);
+                    _ = LoadWalletAsync(false);
                 }
 
                 if (IsPointsPageVisible && !_hasLoadedPoints)
                 {
-                    _ = LoadPointsAsync(showErrors: false);
+                    _ = LoadPointsAsync(false);
                 }
 
                 if (IsPrettyNumberPageVisible && !_hasLoadedPrettyNumbers)
                 {
-                    _ = LoadPrettyNumbersAsync(showErrors: false);
+                    _ = LoadPrettyNumbersAsync(false);
                 }
 
                 if (IsMomentsPageVisible && !_hasLoadedMoments)

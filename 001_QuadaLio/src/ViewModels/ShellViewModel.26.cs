@@ -243,13 +243,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         => CanClearStorageCache;
 
     private Task RefreshConversationsAsync()
-        => LoadConversationsAsync(forceRefresh: true);
+        => LoadConversationsAsync(true);
 
     private bool CanRefreshConversations()
         => !IsConversationLoading;
 
     private Task RefreshSessionGroupsAsync()
-        => LoadSessionGroupsPageAsync(forceRefresh: true);
+        => LoadSessionGroupsPageAsync(true);
 
     private bool CanRefreshSessionGroups()
         => !IsSessionGroupsLoading;
@@ -266,19 +266,19 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private bool CanExecuteSubmitSessionGroupDialog() => CanSubmitSessionGroupDialog;
 
     private Task ExecuteRefreshContactsAsync()
-        => RefreshContactsAsync(forceRefresh: true);
+        => RefreshContactsAsync(true);
 
     private bool CanRefreshContacts()
         => !IsContactLoading;
 
     private Task RefreshMyProfileAsync()
-        => LoadMyProfileAsync(forceRefresh: true);
+        => LoadMyProfileAsync(true);
 
     private bool CanRefreshMyProfile()
         => !IsMyProfileLoading;
 
     private Task RefreshWalletAsync()
-        => LoadWalletAsync(forceRefresh: true);
+        => LoadWalletAsync(true);
 
     private bool CanRefreshWallet()
         => !IsWalletLoading;
@@ -303,7 +303,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         => CanSubmitWalletResetPayPassword;
 
     private Task RefreshPointsAsync()
-        => LoadPointsAsync(forceRefresh: true);
+        => LoadPointsAsync(true);
 
     private bool CanRefreshPoints()
         => !IsPointsLoading;
