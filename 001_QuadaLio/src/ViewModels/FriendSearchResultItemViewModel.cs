@@ -16,8 +16,8 @@ public sealed class FriendSearchResultItemViewModel : ViewModelBase
     public FriendSearchResultItemViewModel(
         FriendSearchUser user,
         string apiBaseUrl,
-        bool isSelf,
-        bool isFriend)
+        bool isSelf = false,
+        bool isFriend = false)
     {
         UserId = user.Id;
         // A blank display name is replaced by a localized placeholder, so the avatar text below is
