@@ -97,6 +97,17 @@ public sealed class FloatingContextMenuItem
         SecondaryText = string.Empty;
     }
 
+    /// <summary>
+    /// An entry that can stay open after its click (closeOnClick false) and show as the selected
+    /// choice among its siblings.
+    /// </summary>
+    public FloatingContextMenuItem(string header, Geometry? icon, Action action, bool closeOnClick, bool isSelected = false)
+        : this(header, icon, action)
+    {
+        CloseOnClick = closeOnClick;
+        IsSelected = isSelected;
+    }
+
     public FloatingContextMenuItem(string header, Geometry? icon, IReadOnlyList<FloatingContextMenuItem> children)
     {
         Header = QuadaLio.Localization.LocalizedText.T(header);
@@ -156,6 +167,8 @@ public sealed class FloatingContextMenuItem
     public bool IsQuickReaction { get; }
     public bool IsQuickReactionSelected { get; }
     public bool IsInfoHeader { get; }
+    public bool CloseOnClick { get; } = true;
+    public bool IsSelected { get; }
     /// <summary>
     /// Info headers are display-only; every other kind of row is clickable.
     /// </summary>
@@ -170,7 +183,8 @@ public sealed class FloatingContextMenuItem
     public IBrush HeaderForegroundBrush => IsInfoHeader ? HeaderTitleBrush : DefaultHeaderBrush;
     public IBrush SecondaryForegroundBrush => HeaderSubtitleBrush;
     public IBrush IconBrush => IsInfoHeader ? HeaderIconBrush : DefaultIconBrush;
-    public IBrush MenuItemBackgroundBrush => IsInfoHeader ? HeaderMenuItemBackgroundBrush : DefaultMenuItemBackgroundBrush;
+    public IBrush MenuItemBackgroundBrush => IsInfoHeader ? HeaderMenuItemBackgroundBrush
+        : IsSelected ? SelectedQuickReactionBackgroundBrush : DefaultMenuItemBackgroundBrush;
     public IBrush QuickReactionBackgroundBrush => IsQuickReactionSelected ? SelectedQuickReactionBackgroundBrush : TransparentBrush;
     public IBrush QuickReactionBorderBrush => IsQuickReactionSelected ? SelectedQuickReactionBorderBrush : TransparentBrush;
     /// <summary>

@@ -139,6 +139,14 @@ public partial class FloatingContextMenuWindow : Window
             return;
         }
 
+        if (!item.CloseOnClick)
+        {
+            // The menu stays open, so the action runs at once.
+            item.Action();
+            e.Handled = true;
+            return;
+        }
+
         var action = item.Action;
         var owner = _owner;
         // Action and owner are read into locals before Close, and the action is posted at
