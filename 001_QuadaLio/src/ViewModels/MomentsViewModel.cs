@@ -126,6 +126,10 @@ public sealed class MomentItemViewModel : ViewModelBase
     /// </summary>
     public bool HasEngagement => LikeCount > 0 || CommentCount > 0;
     public bool IsMine => string.Equals(UserId, _currentUserId, StringComparison.Ordinal);
+    /// <summary>
+    /// Only the author deletes a moment.
+    /// </summary>
+    public bool CanDelete => IsMine;
     public string TimeText => FormatMomentTime(CreatedAt);
     public string LikeButtonText => IsLiked ? "已赞" : "点赞";
     public string LikeText => LikeCount > 0 ? $"{LikeCount} 赞" : "点赞";
