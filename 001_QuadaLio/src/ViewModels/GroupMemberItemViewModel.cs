@@ -81,6 +81,48 @@ public sealed class GroupMemberItemViewModel : ViewModelBase
     /// Rebuilding through the constructor re-derives every display field; a null reason becomes
     /// empty.
     /// </summary>
+    /// <summary>
+    /// A mute that ends more than ten years ahead is a permanent one (the server stores those far
+    /// in the future).
+    /// </summary>
+    public bool IsPermanentlyMuted => IsMuted && SendMutedUntil!.Value - DateTimeOffset.Now > TimeSpan.FromDays(3650);
+
+    /// <summary>
+    /// The rest of the mute as a duration code ("45m", "6h", "3d"), rounded to the largest whole
+    /// unit; "permanent" for a permanent mute and empty when not muted.
+    /// </summary>
+    public string MuteExpireTime => !IsMuted
+        ? string.Empty
+        : IsPermanentlyMuted
+            ? "permanent"
+            : MapMuteExpiresAt(SendMutedUntil!.Value - DateTimeOffset.Now);
+
+    public static bool HasMuteExpireValue(string? muteExpireTime) => !string.IsNullOrWhiteSpace(muteExpireTime);
+
+    /// <summary>
+    /// The duration code of a mute length: whole days from one day, whole hours from one hour,
+    /// else minutes rounded up; "permanent" without a length.
+    /// </summary>
+    public static string MapMuteExpiresAt(TimeSpan? duration)
+    {
+        if (duration is not { } value)
+        {
+            return "permanent";
+        }
+
+        if (value >= TimeSpan.FromDays(1))
+        {
+            return $"{Math.Round(value.TotalDays):0}d";
+        }
+
+        if (value >= TimeSpan.FromHours(1))
+        {
+            return $"{Math.Round(value.TotalHours):0}h";
+        }
+
+        return $"{Math.Max(1, Math.Ceiling(value.TotalMinutes)):0}m";
+    }
+
     public GroupMemberItemViewModel WithSendMute(DateTimeOffset? sendMutedUntil, string sendMuteReason)
     {
         return new GroupMemberItemViewModel(new GroupMemberItem
