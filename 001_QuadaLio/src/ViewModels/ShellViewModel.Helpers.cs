@@ -38,7 +38,7 @@ public sealed partial class ShellViewModel
     /// <summary>
     /// Runs the action on the UI thread; runs it at once when already there.
     /// </summary>
-    private static Task RunOnUiThreadAsync(Action action)
+    private Task RunOnUiThreadAsync(Action action)
     {
         if (Dispatcher.UIThread.CheckAccess())
         {

@@ -90,7 +90,10 @@ public sealed partial class ShellViewModel
         }
     }
 
-    private Task LoadMomentsAsync(bool isManualRefresh) => LoadMomentsPageAsync(reset: true, showErrors: isManualRefresh);
+    /// <summary>
+    /// Loads the feed from its start (reset) or, before anything is loaded, its first page.
+    /// </summary>
+    private Task LoadMomentsAsync(bool reset, bool showErrors = true) => LoadMomentsPageAsync(reset: reset || !_hasLoadedMoments, showErrors);
 
     private Task LoadMoreMomentsAsync() => LoadMomentsPageAsync(reset: false, showErrors: true);
 

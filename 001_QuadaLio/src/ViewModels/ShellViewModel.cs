@@ -624,9 +624,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     /// Each entry pairs the raw JSON row with its parsed item. A row can then be compared with the
     /// one already parsed before parsing it again.
     /// </summary>
-    private Dictionary<string, (JsonElement Row, SessionItem Item)> _parsedSessions =
+    private Dictionary<string, (JsonElement Payload, SessionItem Item)> _parsedSessions =
         new(StringComparer.Ordinal);
-    private Dictionary<string, (JsonElement Row, FriendListItem Item)> _parsedFriends =
+    private Dictionary<string, (JsonElement Payload, FriendListItem Item)> _parsedFriends =
         new(StringComparer.Ordinal);
     private long _sessionDataVersion;
     private long _friendDataVersion;

@@ -619,7 +619,7 @@ public sealed partial class ShellViewModel
         _walletPayPasswordInput = string.Empty;
         _walletPayPasswordOldValue = string.Empty;
         _walletPayPasswordFirstValue = string.Empty;
-        ResetWalletResetPayPasswordForm(resetComplete: true);
+        ResetWalletResetPayPasswordForm(clearCooldown: true);
         RefreshWalletVisualState();
         RefreshWalletPayPasswordState();
         RefreshWalletResetPayPasswordState();
@@ -681,7 +681,7 @@ public sealed partial class ShellViewModel
         }
 
         _walletPayPasswordResetCts?.Cancel();
-        ResetWalletResetPayPasswordForm(resetComplete: true);
+        ResetWalletResetPayPasswordForm(clearCooldown: true);
         WalletResetPayPasswordStatusText = T("通过短信验证码验证身份后，可重新设置支付密码");
         IsWalletResetPayPasswordDialogOpen = true;
         RefreshWalletResetPayPasswordState();
@@ -698,7 +698,7 @@ public sealed partial class ShellViewModel
         // Closing also stops the code cooldown countdown.
         _walletPayPasswordResetCountdownCts?.Cancel();
         IsWalletResetPayPasswordDialogOpen = false;
-        ResetWalletResetPayPasswordForm(resetComplete: true);
+        ResetWalletResetPayPasswordForm(clearCooldown: true);
         RefreshWalletResetPayPasswordState();
     }
 }
