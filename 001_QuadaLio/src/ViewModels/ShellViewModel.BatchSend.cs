@@ -1,0 +1,246 @@
+using System.Collections.ObjectModel;
+
+namespace QuadaLio.ViewModels;
+
+/// <summary>
+/// State of the contacts' batch send assistant: the friends and groups to send to, the text or
+/// attachment, the progress of a send and the list of past batch tasks with their details.
+/// </summary>
+public sealed partial class ShellViewModel
+{
+    public ObservableCollection<BatchSendTargetItemViewModel> BatchSendTargets { get; } = [];
+
+    public ObservableCollection<BatchSendTargetItemViewModel> FilteredBatchSendTargets { get; } = [];
+
+    public ObservableCollection<BatchSendTaskItemViewModel> BatchSendTasks { get; } = [];
+
+    public ObservableCollection<BatchSendTaskDetailItemViewModel> BatchSendTaskDetails { get; } = [];
+
+    public BatchSendTaskItemViewModel? SelectedBatchSendTask
+    {
+        get => _selectedBatchSendTask;
+        set
+        {
+            var previous = _selectedBatchSendTask;
+            if (SetProperty(ref _selectedBatchSendTask, value))
+            {
+                if (previous is not null)
+                {
+                    previous.IsActive = false;
+                }
+
+                if (value is not null)
+                {
+                    value.IsActive = true;
+                }
+
+                RefreshBatchSendState();
+            }
+        }
+    }
+
+    public string BatchSendTargetSearchText
+    {
+        get => _batchSendTargetSearchText;
+        set
+        {
+            if (SetProperty(ref _batchSendTargetSearchText, value ?? string.Empty))
+            {
+                ApplyBatchSendTargetFilter();
+            }
+        }
+    }
+
+    public string BatchSendText
+    {
+        get => _batchSendText;
+        set
+        {
+            if (SetProperty(ref _batchSendText, value ?? string.Empty))
+            {
+                RefreshBatchSendState();
+            }
+        }
+    }
+
+    public string BatchSendStatusText
+    {
+        get => _batchSendStatusText ?? string.Empty;
+        private set => SetProperty(ref _batchSendStatusText, value);
+    }
+
+    public string BatchSendResultText
+    {
+        get => _batchSendResultText ?? string.Empty;
+        private set => SetProperty(ref _batchSendResultText, value);
+    }
+
+    public double BatchSendProgress
+    {
+        get => _batchSendProgress;
+        private set
+        {
+            if (SetProperty(ref _batchSendProgress, Math.Clamp(value, 0d, 1d)))
+            {
+                OnPropertyChanged(nameof(IsBatchSendProgressVisible));
+            }
+        }
+    }
+
+    public bool IsBatchSendTargetDialogOpen
+    {
+        get => _isBatchSendTargetDialogOpen;
+        private set => SetProperty(ref _isBatchSendTargetDialogOpen, value);
+    }
+
+    public bool IsBatchSendTargetsLoading
+    {
+        get => _isBatchSendTargetsLoading;
+        private set
+        {
+            if (SetProperty(ref _isBatchSendTargetsLoading, value))
+            {
+                RefreshBatchSendState();
+            }
+        }
+    }
+
+    public bool IsBatchSendSubmitting
+    {
+        get => _isBatchSendSubmitting;
+        private set
+        {
+            if (SetProperty(ref _isBatchSendSubmitting, value))
+            {
+                RefreshBatchSendState();
+            }
+        }
+    }
+
+    public bool IsBatchSendTaskDetailLoading
+    {
+        get => _isBatchSendTaskDetailLoading;
+        private set
+        {
+            if (SetProperty(ref _isBatchSendTaskDetailLoading, value))
+            {
+                RefreshBatchSendState();
+            }
+        }
+    }
+
+    public bool IsBatchSendFriendsTabSelected => string.Equals(_selectedBatchSendTargetTab, "friends", StringComparison.Ordinal);
+
+    public bool IsBatchSendGroupsTabSelected => string.Equals(_selectedBatchSendTargetTab, "groups", StringComparison.Ordinal);
+
+    public bool HasBatchSendTargets => !IsBatchSendTargetsLoading && FilteredBatchSendTargets.Count > 0;
+
+    public bool IsBatchSendTargetsEmptyVisible => !IsBatchSendTargetsLoading && FilteredBatchSendTargets.Count == 0;
+
+    public bool HasBatchSendTasks => BatchSendTasks.Count > 0;
+
+    public bool IsBatchSendTasksEmptyVisible => BatchSendTasks.Count == 0;
+
+    public string BatchSendTargetStatusText => IsBatchSendTargetsLoading
+        ? T("正在加载群发对象...")
+        : FilteredBatchSendTargets.Count == 0
+            ? string.IsNullOrWhiteSpace(_batchSendTargetSearchText) ? T("暂无可选择的对象") : T("没有匹配的对象")
+            : string.Empty;
+
+    public int SelectedBatchSendTargetCount => BatchSendTargets.Count(target => target.IsSelected);
+
+    public string SelectedBatchSendTargetCountText => $"{T("已选择")} {SelectedBatchSendTargetCount}";
+
+    public bool AreAllVisibleBatchSendTargetsSelected => FilteredBatchSendTargets.Count > 0 && FilteredBatchSendTargets.All(target => target.IsSelected);
+
+    /// <summary>
+    /// The first few chosen names, then how many more.
+    /// </summary>
+    public string BatchSendSelectedTargetPreviewText
+    {
+        get
+        {
+            var selected = BatchSendTargets.Where(target => target.IsSelected).Select(target => target.Name).ToList();
+            if (selected.Count == 0)
+            {
+                return T("尚未选择群发对象");
+            }
+
+            var preview = string.Join("、", selected.Take(3));
+            return selected.Count > 3 ? $"{preview} {T("等")} {selected.Count}" : preview;
+        }
+    }
+
+    public bool HasBatchSendAttachment => !string.IsNullOrWhiteSpace(_batchSendAttachmentPath);
+
+    public string BatchSendAttachmentTypeText => _batchSendAttachmentMessageType switch
+    {
+        3 => T("图片"),
+        5 => T("视频"),
+        _ => string.Empty
+    };
+
+    public string BatchSendAttachmentSummaryText => HasBatchSendAttachment
+        ? $"{BatchSendAttachmentTypeText} · {_batchSendAttachmentName}"
+        : string.Empty;
+
+    public string BatchSendComposerHintText => HasBatchSendAttachment
+        ? T("将把附件逐一发送给已选择的对象")
+        : T("输入内容后逐一发送给已选择的对象");
+
+    public string BatchSendSubmitButtonText => IsBatchSendSubmitting ? T("发送中...") : T("开始群发");
+
+    public bool IsBatchSendProgressVisible => IsBatchSendSubmitting || (BatchSendProgress > 0d && BatchSendProgress < 1d);
+
+    public bool CanSubmitBatchSend =>
+        !IsBatchSendSubmitting
+        && SelectedBatchSendTargetCount > 0
+        && (HasBatchSendAttachment || !string.IsNullOrWhiteSpace(_batchSendText));
+
+    public bool HasSelectedBatchSendTask => SelectedBatchSendTask is not null;
+
+    public bool IsBatchSendTaskPlaceholderVisible => SelectedBatchSendTask is null;
+
+    public bool HasBatchSendTaskDetails => BatchSendTaskDetails.Count > 0;
+
+    public bool CanLoadMoreBatchSendTaskDetails => SelectedBatchSendTask is not null && _hasMoreBatchSendTaskDetails && !IsBatchSendTaskDetailLoading;
+
+    /// <summary>
+    /// The assistant starts on the friends tab with nothing chosen and the task list on page one.
+    /// </summary>
+    private void InitializeBatchSendAssistant()
+    {
+        _selectedBatchSendTargetTab = "friends";
+        _batchSendTaskPage = 1;
+        _batchSendTaskDetailPage = 1;
+        _hasMoreBatchSendTasks = true;
+        _batchSendStatusText = "选择好友或群聊后输入内容";
+        BatchSendTargets.CollectionChanged += (_, _) => ApplyBatchSendTargetFilter();
+        BatchSendTasks.CollectionChanged += (_, _) => RefreshBatchSendState();
+        BatchSendTaskDetails.CollectionChanged += (_, _) => RefreshBatchSendState();
+    }
+
+    private void ClearBatchSendAttachment()
+    {
+        _batchSendAttachmentPath = null;
+        _batchSendAttachmentName = null;
+        _batchSendAttachmentMessageType = 0;
+        RefreshBatchSendState();
+    }
+
+    /// <summary>
+    /// Shows the targets of the open tab that match the search.
+    /// </summary>
+    private void ApplyBatchSendTargetFilter()
+    {
+        var keyword = _batchSendTargetSearchText.Trim();
+        var chatType = IsBatchSendGroupsTabSelected ? 2 : 1;
+        ReplaceItems(FilteredBatchSendTargets, BatchSendTargets.Where(target =>
+            target.ChatType == chatType
+            && (keyword.Length == 0
+                || ContainsKeyword(target.Name, keyword)
+                || ContainsKeyword(target.TargetId, keyword)
+                || ContainsKeyword(target.MetaText, keyword))));
+        RefreshBatchSendState();
+    }
+}
