@@ -25,7 +25,7 @@ public sealed partial class ShellViewModel
         RefreshFriendSearchState();
     }
 
-    private void CloseAddFriendDialog()
+    public void CloseAddFriendDialog()
     {
         CancelAndDispose(ref _friendSearchCts);
         IsAddFriendDialogOpen = false;
@@ -250,7 +250,7 @@ public sealed partial class ShellViewModel
         IsCreateGroupDialogOpen = true;
     }
 
-    private void CloseCreateGroupDialog()
+    public void CloseCreateGroupDialog()
     {
         if (IsCreateGroupSubmitting)
         {

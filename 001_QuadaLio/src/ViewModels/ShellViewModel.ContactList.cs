@@ -158,4 +158,26 @@ public sealed partial class ShellViewModel
             UpdatedAt = profile.UpdatedAt ?? raw.UpdatedAt,
         };
     }
+
+    /// <summary>
+    /// Leaving the contacts page drops what was transient there: pending loads and searches are
+    /// cancelled, the search box is emptied and no friend, group, tag or application stays
+    /// selected. The loaded lists themselves are kept, so returning shows them at once.
+    /// </summary>
+    private void ResetContactsPageState()
+    {
+        CancelAndDispose(ref _contactLoadCts);
+        CancelAndDispose(ref _contactSearchCts);
+        IsContactLoading = false;
+        _isMoreContactsLoading = false;
+        if (!string.IsNullOrEmpty(ContactSearchText))
+        {
+            ContactSearchText = string.Empty;
+        }
+
+        SelectedContactFriend = null;
+        SelectedContactGroup = null;
+        SelectedContactTag = null;
+        SelectedContactApplication = null;
+    }
 }

@@ -99,6 +99,18 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
+    /// Background work for a conversation (sync, history repair) may apply its result only while
+    /// its token is live, the message load it was started for is still the current one and the
+    /// conversation is still the one on screen.
+    /// </summary>
+    private bool CanApplyConversationWork(int version, ConversationItemViewModel conversation, CancellationToken token)
+    {
+        return !token.IsCancellationRequested
+            && version == Volatile.Read(ref _messageLoadVersion)
+            && ReferenceEquals(SelectedConversation, conversation);
+    }
+
+    /// <summary>
     /// Runs one catch-up sync; failures are logged and never thrown, so callers may fire and
     /// forget it.
     /// </summary>

@@ -95,7 +95,7 @@ public sealed partial class ShellViewModel
     /// </summary>
     private Task LoadMomentsAsync(bool reset, bool showErrors = true) => LoadMomentsPageAsync(reset: reset || !_hasLoadedMoments, showErrors);
 
-    private Task LoadMoreMomentsAsync() => LoadMomentsPageAsync(reset: false, showErrors: true);
+    public Task LoadMoreMomentsAsync() => LoadMomentsPageAsync(reset: false, showErrors: true);
 
     /// <summary>
     /// Loads the first page of the selected section, or the next page after the cursor.
