@@ -255,4 +255,115 @@ public sealed partial class ShellViewModel
             await RunOnUiThreadAsync(() => IsSessionGroupsLoading = false);
         }
     }
+
+    /// <summary>
+    /// Loads one page of a group's conversations from the server: the first page when resetPage
+    /// is set (replacing what the group held), otherwise the page after the last one loaded. Each
+    /// row is merged into the main conversation list as well, so opening it from the group page
+    /// opens the same conversation. A newer load for any group cancels this one.
+    /// </summary>
+    private async Task LoadSessionGroupConversationsAsync(SessionGroupItemViewModel group, bool resetPage)
+    {
+        CancelAndDispose(ref _sessionGroupConversationLoadCts);
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(ShellLifetimeToken);
+        _sessionGroupConversationLoadCts = cts;
+        var token = cts.Token;
+        var page = resetPage ? 1 : group.ConversationPage + 1;
+        await RunOnUiThreadAsync(() =>
+        {
+            group.IsLoadingConversations = true;
+            if (ReferenceEquals(SelectedSessionGroup, group))
+            {
+                IsSessionGroupConversationLoading = true;
+            }
+        });
+        try
+        {
+            var result = await _sessionService.GetSessionsPageAsync(_session, page, SessionGroupConversationPageSize, group.Id, token);
+            await RunOnUiThreadAsync(() =>
+            {
+                if (token.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                if (resetPage)
+                {
+                    group.Conversations.Clear();
+                }
+
+                foreach (var item in result.Sessions)
+                {
+                    var key = UpsertSessionConversation(item);
+                    if (key.Length == 0 || FindSessionGroupConversationIndex(group, key) >= 0)
+                    {
+                        continue;
+                    }
+
+                    if (FindConversationByIdentity(key) is { } conversation)
+                    {
+                        group.Conversations.Add(conversation);
+                    }
+                }
+
+                group.ConversationPage = page;
+                // An empty page ends paging even if the server still reports more, so scrolling
+                // cannot request the same empty page forever.
+                group.HasMoreConversations = result.HasMore && result.Sessions.Count > 0;
+                group.HasLoadedConversations = true;
+                group.RefreshConversationState();
+                SortConversations();
+                RefreshConversationState();
+                RefreshSessionGroupPageState();
+            });
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            var message = FormatExceptionMessage(exception);
+            await RunOnUiThreadAsync(() => SessionGroupStatusText = message);
+            _showToast(message);
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() =>
+            {
+                // Only the newest load clears the flags; a cancelled one leaves them to the load
+                // that replaced it.
+                if (!ReferenceEquals(_sessionGroupConversationLoadCts, cts))
+                {
+                    return;
+                }
+
+                group.IsLoadingConversations = false;
+                if (ReferenceEquals(SelectedSessionGroup, group) || SelectedSessionGroup is null)
+                {
+                    IsSessionGroupConversationLoading = false;
+                }
+
+                RefreshSessionGroupPageState();
+            });
+        }
+    }
+
+    /// <summary>
+    /// Called by the group page when its list is scrolled near the bottom: the next page of the
+    /// selected group loads, unless it is already loading or has no more.
+    /// </summary>
+    public Task LoadMoreSessionGroupConversationsAsync()
+    {
+        var group = SelectedSessionGroup;
+        if (group is null
+            || !group.HasLoadedConversations
+            || !group.HasMoreConversations
+            || group.IsLoadingConversations
+            || IsSessionGroupConversationLoading)
+        {
+            return Task.CompletedTask;
+        }
+
+        return LoadSessionGroupConversationsAsync(group, resetPage: false);
+    }
 }
