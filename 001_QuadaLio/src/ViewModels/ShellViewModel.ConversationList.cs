@@ -154,7 +154,11 @@ public sealed partial class ShellViewModel
     {
         RefreshConversationFilter();
         RefreshSessionGroupSummaries();
-        _totalUnreadCount = Conversations.Where(conversation => !conversation.IsMuted).Sum(conversation => conversation.UnreadCount);
+        // Channel rows (chat type 3) are counted separately in _channelUnreadCount, which the
+        // badge adds on top.
+        _totalUnreadCount = Conversations
+            .Where(conversation => !conversation.IsMuted && conversation.ChatType != 3)
+            .Sum(conversation => conversation.UnreadCount);
         RefreshTotalUnreadBadge();
     }
 }

@@ -143,11 +143,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private ChannelsPageViewModel? _observedDiscussion;
     private ChannelsPageViewModel? _activeComposerSnapshot;
     /// <summary>
-    /// Nullable tuple. Null means no composer snapshot is held. When set, it records the source
-    /// discussion together with the text and menu states.
+    /// Nullable tuple. Null means no composer snapshot is held. When set, it records the active
+    /// channel composer together with its draft, publish, sending, pending and quote states, as
+    /// RefreshChannelComposer compares them.
     /// </summary>
-    private (ChannelsPageViewModel source, string text, bool isTyping, bool mentionMenuOpen, bool emojiMenuOpen,
-        bool expressionPanelOpen, string mentionFingerprint, string generation)? _composerSnapshot;
+    private (ChannelsPageViewModel? Channel, string Text, bool CanPublish, bool Sending, bool Pending,
+        bool QuoteVisible, string QuoteSender, string QuotePreview)? _composerSnapshot;
     private int _channelUnreadCount;
     private bool _supportDebugRecordStatsEnabled;
     private bool _debugRecordCountRefreshQueued;
