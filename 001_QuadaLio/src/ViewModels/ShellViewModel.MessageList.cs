@@ -47,7 +47,7 @@ public sealed partial class ShellViewModel
 
     private ChatMessageItemViewModel CreateChatMessageViewModel(HistoryMessageItem message, string currentUserId)
     {
-        return new ChatMessageItemViewModel(message, currentUserId);
+        return new ChatMessageItemViewModel(message, currentUserId, ResolveStickerCatalogItemAsync);
     }
 
     /// <summary>
