@@ -87,6 +87,27 @@ public sealed partial class SessionService
         await SendAsync<JsonElement>(request, "删除会话", cancellationToken);
     }
 
+    /// <summary>
+    /// Clears the conversation's history for this account on every device: the server records
+    /// the newest sequence as the clear point and returns it (0 when it sent none). Messages at or
+    /// below it are no longer delivered.
+    /// </summary>
+    public async Task<long> ClearHistoryAsync(LoginSession session, int chatType, string targetId, CancellationToken cancellationToken = default)
+    {
+        var id = NormalizeRequired(targetId, "会话无效");
+        using var request = CreateRequest(session, HttpMethod.Post, "/messages/clear");
+        request.Content = JsonContent.Create(new { chat_type = chatType, target_id = id }, options: RequestJsonOptions);
+        var data = await SendAsync<JsonElement>(request, "清空聊天记录", cancellationToken);
+        if (data.ValueKind == JsonValueKind.Object
+            && data.TryGetProperty("clear_seq", out var clearSeq)
+            && long.TryParse(clearSeq.ToString(), out var value))
+        {
+            return value;
+        }
+
+        return 0;
+    }
+
     private async Task UpdateSettingAsync(LoginSession session, int chatType, string targetId, object payload, string operationName, CancellationToken cancellationToken)
     {
         var id = NormalizeRequired(targetId, "会话无效");
