@@ -155,6 +155,13 @@ public sealed partial class ShellViewModel
             return;
         }
 
+        // The game entry opens its own window and is never a page of the shell.
+        if (item.Id == DoudizhuMenuId)
+        {
+            OpenDoudizhuGame();
+            return;
+        }
+
         if (item.Id == AIAssistantMenuId)
         {
             OpenAIAssistantConversation();

@@ -1,4 +1,5 @@
 using QuadaLio.Infrastructure.Friends;
+using QuadaLio.Infrastructure.Messages;
 
 namespace QuadaLio.ViewModels;
 
@@ -222,6 +223,56 @@ public sealed partial class ShellViewModel
         finally
         {
             await RunOnUiThreadAsync(() => setSaving(false));
+        }
+    }
+
+    /// <summary>
+    /// Asks before clearing the open chat's history. The server records the clear point for this
+    /// account; applying it to the clear store removes the cleared messages from the view and the
+    /// local store (see OnConversationHistoryCleared), here and on the account's other devices.
+    /// </summary>
+    private void RequestClearChatHistory()
+    {
+        var conversation = SelectedConversation;
+        if (conversation is not { ChatType: 1 or 2, IsAIAssistant: false })
+        {
+            return;
+        }
+
+        ShowConfirmDialog(
+            T("清空聊天记录"),
+            string.Format(T("确定清空与“{0}”的聊天记录吗？清空后无法恢复。"), FirstNonEmpty(ChatPeerDisplayName, conversation.Name)),
+            T("清空"),
+            () => ClearChatHistoryAsync(conversation));
+    }
+
+    private async Task ClearChatHistoryAsync(ConversationItemViewModel conversation)
+    {
+        var session = _session;
+        try
+        {
+            var clearSeq = await _sessionService.ClearHistoryAsync(session, conversation.ChatType, conversation.TargetId, ShellLifetimeToken);
+            // A server without a clear point in its reply clears through what the list knows.
+            if (clearSeq <= 0)
+            {
+                clearSeq = conversation.LatestSeq;
+            }
+
+            ConversationClearStore.Apply(session, conversation.ChatType, conversation.TargetId, clearSeq);
+            await RunOnUiThreadAsync(() =>
+            {
+                conversation.ApplySessionSnapshot(string.Empty, conversation.Time, conversation.LatestTimestamp, 0, string.Empty, conversation.LatestSeq);
+                RefreshConversationState();
+                _showToast(T("聊天记录已清空"));
+            });
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            var message = FormatExceptionMessage(exception);
+            await RunOnUiThreadAsync(() => _showToast(message));
         }
     }
 
