@@ -81,6 +81,19 @@ public sealed partial class ShellViewModel
         ChatGroupMembers.Clear();
         FilteredChatGroupMembers.Clear();
         ChatGroupPreviewSlots.Clear();
+        // The assistant drawer belongs to the assistant chat; switching away hides it at once.
+        if (_isAIAssistantDrawerHostVisible)
+        {
+            _isAIAssistantDrawerOpen = false;
+            _isAIAssistantDrawerHostVisible = false;
+            AIAssistantDrawerOffset = AIAssistantDrawerWidth;
+            AIAssistantDrawerOverlayOpacity = 0;
+            _aiAssistantDrawerMode = "Welcome";
+            _aiAssistantDrawerMessage = null;
+            OnPropertyChanged(nameof(IsAIAssistantDrawerOpen));
+            RaiseAIAssistantDrawerContentChanged();
+        }
+
         RefreshChatHeaderState();
     }
 
