@@ -863,4 +863,81 @@ public sealed partial class ShellViewModel
         value = string.Empty;
         return false;
     }
+
+    /// <summary>
+    /// Strings, numbers and booleans as text; placeholders and other kinds count as empty.
+    /// </summary>
+    private static string ReadElementAsText(JsonElement element)
+    {
+        var text = element.ValueKind switch
+        {
+            JsonValueKind.String => element.GetString(),
+            JsonValueKind.Number => element.GetRawText(),
+            JsonValueKind.True => "true",
+            JsonValueKind.False => "false",
+            _ => null,
+        };
+        return CleanRawMetaText(text);
+    }
+
+    /// <summary>
+    /// A region stored as a JSON object from an IP lookup: a ready-made region string under one
+    /// of the usual keys wins; otherwise country, province and city are joined, skipping repeats
+    /// (so "中国 / 北京 / 北京" reads "中国 北京").
+    /// </summary>
+    private static bool TryReadRegionFromJson(string raw, out string region)
+    {
+        region = string.Empty;
+        if (TryReadJsonString(raw, out var direct, "region_text", "location", "address", "addr", "region"))
+        {
+            region = direct.Contains('|', StringComparison.Ordinal) ? CompactPipeRegion(direct) : direct;
+            if (!string.IsNullOrWhiteSpace(region) && !LooksLikeJson(region))
+            {
+                return true;
+            }
+        }
+
+        var parts = new List<string>();
+        foreach (var keys in new[]
+                 {
+                     new[] { "country", "country_name", "countryName" },
+                     new[] { "province", "regionName", "region_name", "pro", "state" },
+                     new[] { "city", "city_name", "cityName" },
+                 })
+        {
+            if (TryReadJsonString(raw, out var part, keys) && !parts.Contains(part, StringComparer.Ordinal))
+            {
+                parts.Add(part);
+            }
+        }
+
+        region = string.Join(" ", parts);
+        return region.Length > 0;
+    }
+
+    /// <summary>
+    /// Compacts "country|area|province|city|ISP" strings such as "中国|0|广东省|深圳市|电信" to
+    /// "中国 广东省 深圳市": placeholder parts and repeats are dropped, and the trailing ISP of a
+    /// five-part value is left out.
+    /// </summary>
+    private static string CompactPipeRegion(string value)
+    {
+        var parts = value.Split('|');
+        if (parts.Length >= 5)
+        {
+            parts = parts[..4];
+        }
+
+        var kept = new List<string>();
+        foreach (var part in parts)
+        {
+            var cleaned = CleanRawMetaText(part);
+            if (cleaned.Length > 0 && !kept.Contains(cleaned, StringComparer.Ordinal))
+            {
+                kept.Add(cleaned);
+            }
+        }
+
+        return string.Join(" ", kept);
+    }
 }

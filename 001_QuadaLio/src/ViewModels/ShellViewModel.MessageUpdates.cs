@@ -1,5 +1,6 @@
 using System;
 using System.Text.Json;
+using System.Threading;
 using QuadaLio.Infrastructure.Messages;
 
 namespace QuadaLio.ViewModels;
@@ -28,6 +29,13 @@ public sealed partial class ShellViewModel
         "join_requires_approval",
         "group_type",
     ];
+
+    /// <summary>
+    /// Lock that keeps red packet state memos, their queued store writes and the registration of
+    /// message bodies atomic with each other; created on first use.
+    /// </summary>
+    private object MessageBodyRegistrationGate =>
+        LazyInitializer.EnsureInitialized(ref _messageBodyRegistrationGate, static () => new object())!;
 
     /// <summary>
     /// A known message changed state (a red packet was claimed or ran out): the list row shows
