@@ -661,7 +661,7 @@ public sealed class LoginViewModel : ViewModelBase
         try
         {
             var endpoint = PrepareRuntimeEndpointForAuth();
-            var qrLogin = await _authService.CreateQrLoginAsync(ServerAddress, cancellationToken: cts.Token, runtimeEndpoint: endpoint);
+            var qrLogin = await _authService.CreateQrLoginAsync(ServerAddress, cancellationToken: cts.Token, endpointConfig: endpoint);
             // The create call can finish after the user refreshed or left QR mode; only the source
             // that is still current may publish an image and start polling, otherwise a stale code
             // would replace the new one.
@@ -975,7 +975,7 @@ public sealed class LoginViewModel : ViewModelBase
                 IsRegisterMobileMode,
                 smsCode,
                 cancellationToken: CancellationToken.None,
-                runtimeEndpoint: runtimeEndpoint);
+                endpointConfig: runtimeEndpoint);
 
             // 注册成功后直接登录，用注册的账号密码
             var session = await _authService.LoginAsync(ServerAddress, account, password, CancellationToken.None, runtimeEndpoint);

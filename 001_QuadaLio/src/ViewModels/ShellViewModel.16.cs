@@ -604,9 +604,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                     conversation.TargetId,
                     before.ToString(CultureInfo.InvariantCulture),
                     recentOnly ? 80 : 50,
-                    token,
-                    persistLocal: false);
-                // The session is compared by reference. A page fetched under a session that has
+                    token);
+                // MessageService only fetches; nothing reaches the local store until the commit
+                // below. The session is compared by reference. A page fetched under a session that has
                 // since been replaced is thrown away and never written to the local store.
                 if (!CanApplyConversationWork(version, conversation, token) || !ReferenceEquals(requestSession, _session))
                 {
@@ -643,7 +643,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                         page.Messages,
                         pageOldestSequence,
                         complete,
-                        preserveSelfSeq: !recentOnly,
+                        advanceProgress: !recentOnly,
                         token))
                 {
                     return;

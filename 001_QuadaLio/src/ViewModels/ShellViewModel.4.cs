@@ -709,7 +709,7 @@ namespace QuadaLio.ViewModels
                 // request goes to the group service.
                 var qrJoinResult = string.IsNullOrWhiteSpace(_groupCardProfileQrToken)
                     ? null
-                    : await _qrCodeService.JoinGroupAsync(_session, _groupCardProfileQrToken, T("申请加入群聊"));
+                    : await _qrCodeService.JoinGroupAsync(_session, _groupCardProfileQrToken, T("申请加入群聊"), ShellLifetimeToken);
                 if (qrJoinResult is not null)
                 {
                     // After a QR attempt the QR path is spent. A non-joined result shows the

@@ -854,7 +854,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 message.MessageId,
                 conversation.ChatType,
                 conversation.TargetId,
-                text);
+                text,
+                ShellLifetimeToken);
             await RunOnUiThreadAsync(() =>
             {
                 // The edit has already been applied on the server. If the user has switched chats,

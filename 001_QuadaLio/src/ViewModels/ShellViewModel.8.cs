@@ -150,7 +150,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                     _session,
                     message.MessageId,
                     conversation.ChatType,
-                    conversation.TargetId);
+                    conversation.TargetId,
+                    ShellLifetimeToken);
                 await RunOnUiThreadAsync(() => RemovePinnedMessageByMessageId(message.MessageId));
                 return;
             }
@@ -159,7 +160,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 _session,
                 message.MessageId,
                 conversation.ChatType,
-                conversation.TargetId);
+                conversation.TargetId,
+                ShellLifetimeToken);
             RefreshPinnedMessagesForCurrentConversation();
         }
         catch (Exception ex)
@@ -217,7 +219,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 message.MessageId,
                 message.SenderUserId,
                 conversation.ChatType,
-                conversation.TargetId);
+                conversation.TargetId,
+                ShellLifetimeToken);
             _showToast(T("举报已提交"));
         }
         catch (Exception ex)

@@ -637,6 +637,7 @@ public sealed partial class ShellViewModel
                 _session,
                 conversation.TargetId,
                 filePath,
+                progress: null,
                 cancellationToken: CancellationToken.None);
             // Detail is applied to the chat view only if the same conversation object is still
             // selected after the await. The contact snapshot is always updated.
@@ -706,7 +707,7 @@ public sealed partial class ShellViewModel
             // the server reports more.
             for (var page = 1; page <= 20; page++)
             {
-                var result = await _mediaUploadService.ListMyStickersAsync(_session, page, 100);
+                var result = await _mediaUploadService.ListMyStickersAsync(_session, page, 100, ShellLifetimeToken);
                 all.AddRange(result.Items);
                 if (!result.HasMore)
                 {
@@ -803,7 +804,7 @@ public sealed partial class ShellViewModel
 
         try
         {
-            await _mediaUploadService.DeleteMyStickerAsync(_session, item.Payload);
+            await _mediaUploadService.DeleteMyStickerAsync(_session, item.Payload, ShellLifetimeToken);
             MyExpressionItems.Remove(item);
             CloseUserExpressionPreview();
             _showToast("表情已删除");
