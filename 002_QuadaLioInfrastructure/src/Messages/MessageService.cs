@@ -60,6 +60,39 @@ public sealed class MessageService
         }
     }
 
+    /// <summary>
+    /// Searches the user's text messages in every conversation (GET /search), newest first, one
+    /// page at a time.
+    /// </summary>
+    public async Task<HistoryMessagesPage> SearchMessagesAsync(
+        LoginSession session,
+        string keyword,
+        int page,
+        int pageSize,
+        CancellationToken cancellationToken)
+    {
+        page = Math.Max(1, page);
+        pageSize = Math.Clamp(pageSize, 1, 100);
+        var requestUri = $"{session.ApiBaseUrl}/search?keyword={Uri.EscapeDataString((keyword ?? string.Empty).Trim())}&type=message&page={page}&page_size={pageSize}";
+        using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
+
+        try
+        {
+            using var response = await _httpClient.SendAsync(request, cancellationToken);
+            var envelope = await ApiResponseReader.ReadAsync<JsonElement>(response, JsonOptions, "搜索聊天记录", cancellationToken);
+            return ParseMessagesPage(envelope.Data, session, pageSize);
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw new ApiRequestException("搜索聊天记录超时，请稍后重试");
+        }
+        catch (HttpRequestException exception)
+        {
+            throw new ApiRequestException("网络连接失败：" + exception.Message);
+        }
+    }
+
     public async Task<HistoryMessagesPage> GetHistoryByDirectionAsync(
         LoginSession session,
         int chatType,
