@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;
 
@@ -22,6 +24,7 @@ public sealed partial class ShellViewModel
                 OnPropertyChanged(nameof(IsConversationSearchActive));
                 _conversationFilterDirty = true;
                 RefreshConversationFilter();
+                QueueRemoteConversationSearch(_conversationSearchText);
             }
         }
     }
@@ -160,5 +163,122 @@ public sealed partial class ShellViewModel
             .Where(conversation => !conversation.IsMuted && conversation.ChatType != 3)
             .Sum(conversation => conversation.UnreadCount);
         RefreshTotalUnreadBadge();
+    }
+
+    /// <summary>
+    /// Besides the local match on names and previews, a search also asks the server for messages
+    /// containing the keyword; conversations with hits join the shown list. The request waits for
+    /// typing to pause, and a newer keyword cancels the older search.
+    /// </summary>
+    private void QueueRemoteConversationSearch(string text)
+    {
+        CancelAndDispose(ref _conversationSearchCts);
+        var keyword = text.Trim();
+        if (!string.Equals(keyword, _remoteConversationSearchKeyword, StringComparison.Ordinal))
+        {
+            ClearRemoteConversationSearch();
+        }
+
+        if (keyword.Length == 0)
+        {
+            return;
+        }
+
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(ShellLifetimeToken);
+        _conversationSearchCts = cts;
+        _ = RunRemoteConversationSearchAsync(keyword, 1, debounce: true, cts.Token);
+    }
+
+    private void ClearRemoteConversationSearch()
+    {
+        _remoteConversationSearchKeyword = null;
+        _remoteConversationSearchKeys.Clear();
+        _remoteConversationSearchOrderedKeys.Clear();
+        _remoteConversationSearchTypes.Clear();
+        _hasRemoteConversationSearchResults = false;
+        _hasMoreConversationSearch = false;
+        _isConversationSearchLoadingMore = false;
+        _conversationSearchPage = 1;
+        _conversationFilterDirty = true;
+        RefreshConversationFilter();
+    }
+
+    /// <summary>
+    /// The next page of message hits for the current keyword, when the list is scrolled to its
+    /// end during a search.
+    /// </summary>
+    public async Task LoadMoreConversationSearchAsync()
+    {
+        var keyword = _remoteConversationSearchKeyword;
+        if (!IsConversationSearchActive
+            || string.IsNullOrEmpty(keyword)
+            || !_hasMoreConversationSearch
+            || _isConversationSearchLoadingMore
+            || _conversationSearchCts is null)
+        {
+            return;
+        }
+
+        _isConversationSearchLoadingMore = true;
+        try
+        {
+            await RunRemoteConversationSearchAsync(keyword, _conversationSearchPage + 1, debounce: false, _conversationSearchCts.Token);
+        }
+        finally
+        {
+            _isConversationSearchLoadingMore = false;
+        }
+    }
+
+    private async Task RunRemoteConversationSearchAsync(string keyword, int page, bool debounce, CancellationToken token)
+    {
+        try
+        {
+            if (debounce)
+            {
+                await Task.Delay(300, token);
+            }
+
+            var session = _session;
+            var result = await _messageService.SearchMessagesAsync(session, keyword, page, RemoteConversationSearchPageSize, token);
+            await RunOnUiThreadAsync(() =>
+            {
+                if (token.IsCancellationRequested
+                    || !string.Equals(_conversationSearchText.Trim(), keyword, StringComparison.Ordinal))
+                {
+                    return;
+                }
+
+                _remoteConversationSearchKeyword = keyword;
+                _conversationSearchPage = page;
+                _hasMoreConversationSearch = result.HasMore && result.Messages.Count > 0;
+                foreach (var message in result.Messages)
+                {
+                    if (message.ChatType is not (1 or 2))
+                    {
+                        continue;
+                    }
+
+                    var key = $"{message.ChatType}:{ConversationClearStore.Peer(session, message)}";
+                    if (_remoteConversationSearchKeys.Add(key))
+                    {
+                        _remoteConversationSearchOrderedKeys.Add(key);
+                        _remoteConversationSearchTypes[key] = "message";
+                    }
+                }
+
+                _hasRemoteConversationSearchResults = _remoteConversationSearchKeys.Count > 0;
+                _conversationFilterDirty = true;
+                RefreshConversationFilter();
+            });
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            // The local matches stay; a failed remote search is only logged.
+            AppDebugLog.Exception("conversation-search", exception);
+        }
     }
 }
