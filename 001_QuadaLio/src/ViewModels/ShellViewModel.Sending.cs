@@ -311,4 +311,45 @@ public sealed partial class ShellViewModel
         _ = ConfirmCustomMessageSendAsync(conversation!, pendingMessage, messageType, body, displayText);
         return true;
     }
+
+    /// <summary>
+    /// Files dropped on a row of the conversation list: after a confirmation naming the chat and
+    /// the number of files, that chat is opened and the files are sent to it in order, each as
+    /// what its format is.
+    /// </summary>
+    public Task RequestSendDroppedMediaToConversationAsync(ConversationItemViewModel conversation, IReadOnlyList<string> filePaths)
+    {
+        var files = filePaths.Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path)).ToArray();
+        if (files.Length == 0 || conversation.IsSystemNotice || conversation.IsAIAssistant)
+        {
+            return Task.CompletedTask;
+        }
+
+        var fileText = files.Length == 1 ? Path.GetFileName(files[0]) : string.Format(T("{0} 个文件"), files.Length);
+        ShowConfirmDialog(
+            T("发送文件"),
+            string.Format(T("确定将{0}发送给“{1}”吗？"), fileText, conversation.Name),
+            T("发送"),
+            async () =>
+            {
+                if (!Conversations.Contains(conversation))
+                {
+                    return;
+                }
+
+                if (!IsChatWorkspacePageVisible && GetMessageMenuItem() is { } messages)
+                {
+                    SelectedMenuItem = messages;
+                }
+
+                SelectedConversation = conversation;
+                if (!ReferenceEquals(SelectedConversation, conversation))
+                {
+                    return;
+                }
+
+                await SendMediaFilesAsync(files);
+            });
+        return Task.CompletedTask;
+    }
 }
