@@ -30,4 +30,10 @@ public sealed record ExpressionSectionRenderState(ShellViewModel Shell, string S
     public ObservableCollection<ComposerExpressionItemViewModel> BuiltInEmojiItems => Shell.BuiltInEmojiItems;
     public ObservableCollection<ComposerExpressionItemViewModel> MyExpressionItems => Shell.MyExpressionItems;
     public ObservableCollection<ComposerExpressionItemViewModel> SelectedStickerPackItems => Shell.SelectedStickerPackItems;
+    /// <summary>
+    /// The emoji section's two rows as its template names them: "frequent" (the common emoji)
+    /// above "all emoji" (the full set).
+    /// </summary>
+    public ObservableCollection<ComposerExpressionItemViewModel> ComposerToolbarItems => Shell.CommonEmojiItems;
+    public ObservableCollection<ComposerExpressionItemViewModel> ComposerExpressionItems => Shell.BuiltInEmojiItems;
 }
