@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using QuadaLio.Controls;
 
 namespace QuadaLio.ViewModels;
@@ -70,5 +71,64 @@ public sealed partial class ShellViewModel
 
             imageUrls.Add(url);
         }
+    }
+
+    /// <summary>
+    /// Inserts an emoji picked from a text cell into the composer. A glyph or a known name is
+    /// inserted as "[name]", the form messages carry; any other text is inserted as it is.
+    /// </summary>
+    public Task<bool> TryInsertExpressionFromInputAsync(string emojiText)
+    {
+        var text = emojiText?.Trim() ?? string.Empty;
+        if (text.Length == 0 || !EnsureCanSendInCurrentConversation(SelectedConversation))
+        {
+            return Task.FromResult(false);
+        }
+
+        var name = EmojiTextView.EmojiGlyphs.ContainsKey(text)
+            ? text
+            : EmojiTextView.EmojiGlyphs.FirstOrDefault(pair => string.Equals(pair.Value, text, StringComparison.Ordinal)).Key;
+        ComposerText = $"{ComposerText}{(name is null ? text : $"[{name}]")}";
+        return Task.FromResult(true);
+    }
+
+    /// <summary>
+    /// A built-in cell identified by an emoji name inserts that emoji into the composer.
+    /// </summary>
+    public bool TryApplyBuiltInExpressionTemplate(string builtInId)
+    {
+        if (string.IsNullOrWhiteSpace(builtInId)
+            || !EmojiTextView.EmojiGlyphs.ContainsKey(builtInId)
+            || !EnsureCanSendInCurrentConversation(SelectedConversation))
+        {
+            return false;
+        }
+
+        ComposerText = $"{ComposerText}[{builtInId}]";
+        return true;
+    }
+
+    /// <summary>
+    /// A built-in cell identified by a store sticker id sends that sticker, when the sticker is
+    /// in the pack shown or among the user's stickers.
+    /// </summary>
+    public bool TrySelectOfficialExpressionAsset(string builtInId)
+    {
+        if (string.IsNullOrWhiteSpace(builtInId))
+        {
+            return false;
+        }
+
+        var item = SelectedStickerPackItems.FirstOrDefault(candidate => string.Equals(candidate.Payload, builtInId, StringComparison.Ordinal))
+            ?? MyExpressionItems.FirstOrDefault(candidate =>
+                candidate.Kind == ComposerExpressionKind.UserSticker
+                && string.Equals(candidate.Payload, builtInId, StringComparison.Ordinal));
+        if (item is null)
+        {
+            return false;
+        }
+
+        UseExpressionItem(item);
+        return true;
     }
 }
