@@ -131,4 +131,35 @@ public sealed partial class ShellViewModel
         UseExpressionItem(item);
         return true;
     }
+
+    /// <summary>
+    /// Where the composer caret goes after a range ending at <paramref name="deleteEnd"/> was
+    /// removed from <paramref name="textBeforeDeletion"/> (a cut). The composer text already holds
+    /// the shortened text, so the removed length is the difference: a caret before the range
+    /// stays, one after it moves back by the removed length, and one inside it goes to where the
+    /// range began. The result always lies within the current text.
+    /// </summary>
+    public int ResolveDeleteCaretIndex(string textBeforeDeletion, int deleteEnd, int caretIndex)
+    {
+        var before = textBeforeDeletion ?? string.Empty;
+        var current = ComposerText ?? string.Empty;
+        var removed = before.Length - current.Length;
+        int resolved;
+        if (removed <= 0 || deleteEnd > before.Length || deleteEnd < removed)
+        {
+            // The text does not reflect the deletion (yet); the caret only has to stay inside it.
+            resolved = caretIndex;
+        }
+        else
+        {
+            var deleteStart = deleteEnd - removed;
+            resolved = caretIndex <= deleteStart
+                ? caretIndex
+                : caretIndex >= deleteEnd
+                    ? caretIndex - removed
+                    : deleteStart;
+        }
+
+        return Math.Clamp(resolved, 0, current.Length);
+    }
 }

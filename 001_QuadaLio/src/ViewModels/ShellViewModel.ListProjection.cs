@@ -60,8 +60,9 @@ public sealed partial class ShellViewModel
                 _sessionListRows[key] = payload;
             }
 
-            // Conversations the server no longer lists go away, except the open one and those
-            // holding messages still being sent.
+            // Conversations the server no longer lists go away, except the open one, those
+            // holding messages still being sent, and channel rows (chat type 3), which the channel
+            // list owns (see SyncChannelConversations).
             for (var index = Conversations.Count - 1; index >= 0; index--)
             {
                 var conversation = Conversations[index];
@@ -69,6 +70,7 @@ public sealed partial class ShellViewModel
                 if (keys.Contains(key)
                     || ReferenceEquals(conversation, SelectedConversation)
                     || conversation.IsAIAssistant
+                    || conversation.ChatType == 3
                     || _listPendingMessages.ContainsKey(key))
                 {
                     continue;
