@@ -7,15 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using AnimatedImage;
 using CommunityToolkit.Mvvm.Input;
-using QuadaLio.Infrastructure;
-using QuadaLio.Models;
-using QuadaLio.Services;
-using QuadaLio.Services.Desktop;
-using QuadaLio.Services.Desktop.Models;
-using QuadaLio.Shared.Models;
-using QuadaLio.Shared.Protocol.Common;
-using QuadaLio.Shared.Protocol.Jni;
-using QuadaLio.Utilities;
 using QRCoder;
 using ZXing;
 using ZXing.Common;
@@ -979,32 +970,32 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 // shows no error dialog just because the user navigated there.
                 if (IsContactsPageVisible && !_hasLoadedContacts)
                 {
-                    _ = RefreshContactsAsync(showErrors: false);
+                    _ = RefreshContactsAsync(false);
                 }
 
                 if (IsSessionGroupsPageVisible && !_hasLoadedSessionGroupsPage)
                 {
-                    _ = LoadSessionGroupsPageAsync(showErrors: false);
+                    _ = LoadSessionGroupsPageAsync(false);
                 }
 
                 if (IsMyProfilePageVisible && !_hasLoadedMyProfile)
                 {
-                    _ = LoadMyProfileAsync(showErrors: false);
+                    _ = LoadMyProfileAsync(false);
                 }
 
                 if (IsWalletPageVisible && !_hasLoadedWallet)
                 {
-                    _ = LoadWalletAsync(showErrors: false);
+                    _ = LoadWalletAsync(false);
                 }
 
                 if (IsPointsPageVisible && !_hasLoadedPoints)
                 {
-                    _ = LoadPointsAsync(showErrors: false);
+                    _ = LoadPointsAsync(false);
                 }
 
                 if (IsPrettyNumberPageVisible && !_hasLoadedPrettyNumbers)
                 {
-                    _ = LoadPrettyNumbersAsync(showErrors: false);
+                    _ = LoadPrettyNumbersAsync(false);
                 }
 
                 if (IsMomentsPageVisible && !_hasLoadedMoments)

@@ -2,19 +2,14 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Calls;
-using QuadaLio.Infrastructure.Contacts;
-using QuadaLio.Infrastructure.ContentFilters;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Moments;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.PrettyNumbers;
 using QuadaLio.Infrastructure.Realtime;
-using QuadaLio.Infrastructure.Shell;
 using QuadaLio.Infrastructure.Sync;
-using QuadaLio.Infrastructure.User;
 using QuadaLio.Infrastructure.Wallet;
-using QuadaLio.Infrastructure.UI;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;
@@ -329,9 +324,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable {
         }
 
         if (Dispatcher.UIThread.CheckAccess()) {
-            SaveSessionTokenIfAllowed();
+            SaveSessionTokenIfAllowed(e);
         } else {
-            Dispatcher.UIThread.Post(SaveSessionTokenIfAllowed);
+            Dispatcher.UIThread.Post(() => SaveSessionTokenIfAllowed(e));
         }
     }
 
@@ -489,7 +484,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable {
             return;
         }
 
-        _ = _showToast(message);
+        _showToast(message);
     }
 
     private void OnRealtimeMessageReceived(object? sender, HistoryMessageItem message) {

@@ -1,20 +1,13 @@
 using Avalonia.Threading;
-using QuadaLio.ViewModels.AIs;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
-using QuadaLio.Infrastructure.AIs;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Calls;
-using QuadaLio.Infrastructure.Configuration;
-using QuadaLio.Infrastructure.FileTransfers;
 using QuadaLio.Infrastructure.Http;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Moments;
-using QuadaLio.Infrastructure.Presence;
-using QuadaLio.Infrastructure.Profiles;
 using QuadaLio.Infrastructure.Realtime;
-using QuadaLio.Infrastructure.WebView;
 using QuadaLio.Shared;
 using QuadaLio.Windows;
 using System.Net.Http;
@@ -22,9 +15,7 @@ using System.Text.Json;
 using QuadaLio.Infrastructure.PrettyNumbers;
 using System.Globalization;
 using QuadaLio.Controls;
-using QuadaLio.Utils;
 using QuadaLio.Infrastructure.Channels;
-using QuadaLio.Services;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.QrCodes;
 
@@ -157,9 +148,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             });
             // Shop, mine and bills are reloaded one after another after success. The wallet
             // reloads only if it was loaded before.
-            await LoadPrettyNumberShopPageAsync(true);
-            await LoadPrettyNumberMinePageAsync(true);
-            await LoadPrettyNumberBillsPageAsync(true);
+            await LoadPrettyNumberShopPageAsync(true, CancellationToken.None);
+            await LoadPrettyNumberMinePageAsync(true, CancellationToken.None);
+            await LoadPrettyNumberBillsPageAsync(true, CancellationToken.None);
             if (_hasLoadedWallet)
             {
                 LoadWalletAsync(false);
@@ -613,9 +604,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                     conversation.TargetId,
                     before.ToString(CultureInfo.InvariantCulture),
                     recentOnly ? 80 : 50,
-                    token,
-                    persistLocal: false);
-                // The session is compared by reference. A page fetched under a session that has
+                    token);
+                // MessageService only fetches; nothing reaches the local store until the commit
+                // below. The session is compared by reference. A page fetched under a session that has
                 // since been replaced is thrown away and never written to the local store.
                 if (!CanApplyConversationWork(version, conversation, token) || !ReferenceEquals(requestSession, _session))
                 {
@@ -652,7 +643,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                         page.Messages,
                         pageOldestSequence,
                         complete,
-                        preserveSelfSeq: !recentOnly,
+                        advanceProgress: !recentOnly,
                         token))
                 {
                     return;

@@ -13,13 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using QuadaLio.Infrastructure.Auth;
-using QuadaLio.Infrastructure.Contacts;
-using QuadaLio.Infrastructure.Files;
-using QuadaLio.Infrastructure.Logging;
-using QuadaLio.Infrastructure.MessageHistory;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Sessions;
-using QuadaLio.Infrastructure.Setup;
 
 namespace QuadaLio.ViewModels;
 
@@ -114,7 +109,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         // The groups page is fetched lazily, on the first time the navigation is expanded; errors
         // are not shown for this background load.
         if (IsSessionGroupNavExpanded && !_hasLoadedSessionGroupsPage)
-            LoadSessionGroupsPageAsync(showErrors: false);
+            LoadSessionGroupsPageAsync(false);
     }
 
     private void OpenSessionGroupFromNavigation(object? parameter)

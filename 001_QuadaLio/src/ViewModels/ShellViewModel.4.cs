@@ -1,27 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using QuadaLio.Apis;
-using QuadaLio.Platforms;
-using QuadaLio.Infrastructure.App;
-using QuadaLio.Infrastructure.Blacklist;
-using QuadaLio.Infrastructure.Close;
-using QuadaLio.Infrastructure.Conversations;
-using QuadaLio.Infrastructure.Emojis;
-using QuadaLio.Infrastructure.Files;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Moments;
-using QuadaLio.Infrastructure.PrivateCalls;
-using QuadaLio.Infrastructure.Profile;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Sync;
 using QuadaLio.Infrastructure.Updates;
-using QuadaLio.Infrastructure.Voice;
-using QuadaLio.Infrastructure.Requests;
-using QuadaLio.Models;
-using QuadaLio.Constants;
 using QuadaLio.Shared;
 using QuadaLio.Windows;
 using NAudio.Wave;
@@ -723,7 +709,7 @@ namespace QuadaLio.ViewModels
                 // request goes to the group service.
                 var qrJoinResult = string.IsNullOrWhiteSpace(_groupCardProfileQrToken)
                     ? null
-                    : await _qrCodeService.JoinGroupAsync(_session, _groupCardProfileQrToken, T("申请加入群聊"));
+                    : await _qrCodeService.JoinGroupAsync(_session, _groupCardProfileQrToken, T("申请加入群聊"), ShellLifetimeToken);
                 if (qrJoinResult is not null)
                 {
                     // After a QR attempt the QR path is spent. A non-joined result shows the

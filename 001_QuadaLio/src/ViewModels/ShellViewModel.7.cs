@@ -13,12 +13,10 @@ using Avalonia.Threading;
 using Avalonia.Media;
 using QuadaLio.Controls;
 using QuadaLio.Infrastructure.Auth;
-using QuadaLio.Infrastructure.Expressions;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Moments;
 using QuadaLio.Infrastructure.Realtime;
-using QuadaLio.Infrastructure.Storage;
 using QuadaLio.Shared;
 
 namespace QuadaLio.ViewModels;
@@ -856,7 +854,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 message.MessageId,
                 conversation.ChatType,
                 conversation.TargetId,
-                text);
+                text,
+                ShellLifetimeToken);
             await RunOnUiThreadAsync(() =>
             {
                 // The edit has already been applied on the server. If the user has switched chats,
@@ -868,8 +867,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
                 ReplaceRenderedMessage(
                     message,
-                    CreateLocalEditedMessage(conversation, message, text),
-                    persistCursor: false);
+                    CreateLocalEditedMessage(conversation, message, text));
                 ClearComposerEditing();
                 ComposerText = string.Empty;
                 RefreshMessageState();

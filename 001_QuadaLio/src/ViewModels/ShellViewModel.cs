@@ -143,11 +143,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private ChannelsPageViewModel? _observedDiscussion;
     private ChannelsPageViewModel? _activeComposerSnapshot;
     /// <summary>
-    /// Nullable tuple. Null means no composer snapshot is held. When set, it records the source
-    /// discussion together with the text and menu states.
+    /// Nullable tuple. Null means no composer snapshot is held. When set, it records the active
+    /// channel composer together with its draft, publish, sending, pending and quote states, as
+    /// RefreshChannelComposer compares them.
     /// </summary>
-    private (ChannelsPageViewModel source, string text, bool isTyping, bool mentionMenuOpen, bool emojiMenuOpen,
-        bool expressionPanelOpen, string mentionFingerprint, string generation)? _composerSnapshot;
+    private (ChannelsPageViewModel? Channel, string Text, bool CanPublish, bool Sending, bool Pending,
+        bool QuoteVisible, string QuoteSender, string QuotePreview)? _composerSnapshot;
     private int _channelUnreadCount;
     private bool _supportDebugRecordStatsEnabled;
     private bool _debugRecordCountRefreshQueued;
@@ -624,9 +625,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     /// Each entry pairs the raw JSON row with its parsed item. A row can then be compared with the
     /// one already parsed before parsing it again.
     /// </summary>
-    private Dictionary<string, (JsonElement Row, SessionItem Item)> _parsedSessions =
+    private Dictionary<string, (JsonElement Payload, SessionItem Item)> _parsedSessions =
         new(StringComparer.Ordinal);
-    private Dictionary<string, (JsonElement Row, FriendListItem Item)> _parsedFriends =
+    private Dictionary<string, (JsonElement Payload, FriendListItem Item)> _parsedFriends =
         new(StringComparer.Ordinal);
     private long _sessionDataVersion;
     private long _friendDataVersion;
@@ -849,7 +850,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private string _momentsStatusText = string.Empty;
     private string _momentCommentText = string.Empty;
     private string _momentComposerText = string.Empty;
-    private int _momentComposerVisibility = MomentVisibility.Public;
+    private int _momentComposerVisibility = MomentVisibilityTypes.Public;
     private int _momentNotificationUnreadCount;
     private bool _isMarkingMomentNotificationsRead;
     private bool _isMyProfileLoading;

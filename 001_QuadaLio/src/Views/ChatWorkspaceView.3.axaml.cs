@@ -13,13 +13,8 @@ using LibVLCSharp.Avalonia;
 using QuadaLio.ViewModels;
 using QuadaLio.Controls;
 using QuadaLio.Behaviors;
-using QuadaLio.Infrastructure.Desktop;
 using QuadaLio.Infrastructure.Media;
-using QuadaLio.Infrastructure.Session;
 using QuadaLio.Infrastructure.Updates;
-using QuadaLio.Shared.Http;
-using QuadaLio.Shared.Media;
-using QuadaLio.Shared.Models;
 using System.Linq;
 using System.ComponentModel;
 using System.Text.Json;
@@ -73,7 +68,7 @@ public partial class ChatWorkspaceView : UserControl
                         // The anchor item's top moved by delta relative to the viewport. Adding
                         // delta to the offset puts it back at the Y it had when captured, so the
                         // visible text stays still.
-                        var delta = point.Value.Y - anchor.ViewportY;
+                        var delta = point.Value.Y - anchor.Y;
                         _chatScrollViewer.Offset = ClampChatOffset(new Vector(
                             _chatScrollViewer.Offset.X,
                             _chatScrollViewer.Offset.Y + delta));

@@ -62,24 +62,6 @@ public partial class ChatWorkspaceView : UserControl
             e.Handled = true;
     }
 
-    private async void OnVoiceMessagePointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not Control card
-            || card.DataContext is not ChatMessageItemViewModel message
-            || !message.IsVoiceMessage
-            || string.IsNullOrWhiteSpace(message.VoiceUrl))
-        {
-            return;
-        }
-
-        var point = e.GetCurrentPoint(card);
-        if (!point.Properties.IsLeftButtonPressed)
-            return;
-
-        e.Handled = true;
-        await ToggleVoicePlaybackAsync(message);
-    }
-
     private async void OnVoiceRecordHoldPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(VoiceRecordHoldButton);
@@ -206,7 +188,7 @@ public partial class ChatWorkspaceView : UserControl
         {
             // ResponseHeadersRead returns once headers arrive, letting the body stream in 128 KiB
             // chunks instead of being buffered whole before progress starts.
-            using var response = await ConvertAvatarsPage.SharedHttp.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            using var response = await MessageAttachmentHttpClient.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var totalBytes = response.Content.Headers.ContentLength;

@@ -128,7 +128,7 @@ public partial class ChatWorkspaceView : UserControl
         {
             new("剪切", InputCutIcon, () => _ = CutMessageInputSelectionAsync()),
             new("复制", InputCopyIcon, () => _ = CopyMessageInputSelectionAsync()),
-            new("粘贴", InputPasteIcon, () => _ = PasteFromClipboardByMenuAsync()),
+            new("粘贴", InputPasteIcon, () => _ = PasteAndRefocusInputAsync()),
             new("全选", InputSelectAllIcon, SelectAllMessageInput)
         };
 
@@ -242,27 +242,6 @@ public partial class ChatWorkspaceView : UserControl
             : caretIndex;
         editor.Focus();
         UpdateComposerSelectionState();
-    }
-
-    private async Task CopyMessageInputSelectionAsync()
-    {
-        var topLevel = TopLevel.GetTopLevel(this);
-        var clipboard = topLevel?.Clipboard;
-        if (clipboard is null)
-        {
-            return;
-        }
-
-        var editor = MessageInput;
-        var selectionStart = Math.Min(editor.SelectionStart, editor.SelectionEnd);
-        var selectionLength = Math.Abs(editor.SelectionEnd - editor.SelectionStart);
-
-        // With no selection the whole box is copied, not nothing.
-        var textToCopy = selectionLength > 0
-            ? (editor.Text ?? string.Empty).Substring(selectionStart, selectionLength)
-            : editor.Text;
-
-        await clipboard.SetTextAsync(textToCopy ?? string.Empty);
     }
 
     private void SelectAllMessageInput()

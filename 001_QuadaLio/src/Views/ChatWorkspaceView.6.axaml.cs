@@ -18,14 +18,6 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    private const double OlderMessagesMinPrefetchOffset = 360;
-    private bool _isOlderPagingFromScroll;
-    private bool _isNewerPagingFromScroll;
-    private bool _isChatScrollPointerPressed;
-    private DateTimeOffset _lastChatScrollInputAtUtc;
-    private DateTimeOffset _lastChatScrollUpIntentAtUtc;
-    private DateTimeOffset _suppressOlderHistoryPagingUntilUtc;
-
     private static string SanitizeFileName(string fileName, string extension)
     {
         // Runs of invalid characters collapse into single underscores, and empty pieces are
@@ -471,7 +463,7 @@ public partial class ChatWorkspaceView : UserControl
         viewModel.UpdateConversationReadViewport(
             this,
             viewModel.SelectedConversation,
-            windowActive: true,
+            active: true,
             maxVisibleSeq,
             messageIds,
             nearBottom);
@@ -491,7 +483,7 @@ public partial class ChatWorkspaceView : UserControl
     private async void OnScreenshotClicked(object? sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        await CaptureAndSendScreenshotAsync();
+        await CaptureScreenshotAsync();
     }
 
     private void OnScreenshotOptionsClicked(object? sender, RoutedEventArgs e)
@@ -508,7 +500,7 @@ public partial class ChatWorkspaceView : UserControl
         }
 
         e.Handled = true;
-        _ = CaptureAndSendScreenshotAsync();
+        _ = CaptureScreenshotAsync();
     }
 
     private async System.Threading.Tasks.Task CopyScreenshotToClipboardAsync(IClipboard clipboard, string filePath)

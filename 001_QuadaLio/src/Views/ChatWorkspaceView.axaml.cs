@@ -16,15 +16,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using QuadaLio.Controls;
-using QuadaLio.Infrastructure;
 using QuadaLio.Localization;
 using QuadaLio.Media;
-using QuadaLio.Models;
-using QuadaLio.Native;
-using QuadaLio.Runtime;
-using QuadaLio.Services;
 using QuadaLio.ViewModels;
-using IMPCKit.Core.Services;
 using FluentAvalonia.UI.Controls;
 using QRCoder;
 using LibVLCSharp.Avalonia;
@@ -332,23 +326,9 @@ public partial class ChatWorkspaceView : UserControl
 
         // The message is focused before the menu is shown. The controller's callback hides the
         // focus overlay again when the focus ends.
-        _messageFocus.Begin(chatMessage);
+        ShowMessageContextFocus(chatMessage, control);
         var point = e.GetCurrentPoint(this);
-        await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point.Position);
-        e.Handled = true;
-    }
-
-    internal async void OnMessageAvatarContextRequested(object? sender, ContextRequestedEventArgs e)
-    {
-        if (sender is not Control { DataContext: ChatMessageItemViewModel chatMessage } control ||
-            DataContext is not ShellViewModel shell ||
-            e.TryGetPosition(control, out var point) != true)
-        {
-            return;
-        }
-
-        _messageFocus.Begin(chatMessage);
-        await MessageAvatarContextMenuPresenter.ShowAsync(this, shell, chatMessage, point);
+        await ShowMessageAvatarMenuAsync(shell, chatMessage, point.Position);
         e.Handled = true;
     }
 }

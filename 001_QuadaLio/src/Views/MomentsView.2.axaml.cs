@@ -17,11 +17,8 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Rendering;
 using Avalonia.VisualTree;
-using QuadaLio.Shared.Helpers;
-using QuadaLio.Shared.Models;
 using SixLabors.ImageSharp.PixelFormats;
 using System.Collections.Concurrent;
-using TALNONIAApp.CrossCutting.Common.Helpers;
 using SixLabors.ImageSharp;
 using Image = Avalonia.Controls.Image;
 using Avalonia.Controls.Primitives;
@@ -47,6 +44,7 @@ namespace QuadaLio.Views
             public DispatcherTimer timer;
             public EventHandler tick;
             public MomentsView owner;
+            public Control chip;
 
             internal void OnTick(object sender, EventArgs e)
             {

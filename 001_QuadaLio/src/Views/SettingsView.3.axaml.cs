@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
@@ -10,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using FluentAvalonia.UI.Controls;
 using QuadaLio.Localization;
-using QuadaLio.Models;
 using QuadaLio.ViewModels;
 
 namespace QuadaLio.Views

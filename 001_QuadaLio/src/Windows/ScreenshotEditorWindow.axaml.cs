@@ -29,6 +29,7 @@ public partial class ScreenshotEditorWindow : Window
     private bool _hasDialogResult;
     private bool _isSaving;
     private int _annotationFocusGeneration;
+    private readonly List<Control> _annotations = new();
 
     public string? OutputFilePath { get; private set; }
 
@@ -41,6 +42,18 @@ public partial class ScreenshotEditorWindow : Window
             InvalidateAnnotationFocus();
             _sourceBitmap?.Dispose();
         };
+    }
+
+    /// <summary>
+    /// Opens the capture at imagePath for editing; the surface takes the image's pixel size, so
+    /// the saved output keeps the capture's resolution.
+    /// </summary>
+    public ScreenshotEditorWindow(string imagePath) : this()
+    {
+        _sourceBitmap = new Bitmap(imagePath);
+        ScreenshotImage.Source = _sourceBitmap;
+        EditorSurface.Width = _sourceBitmap.PixelSize.Width;
+        EditorSurface.Height = _sourceBitmap.PixelSize.Height;
     }
 
     private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
