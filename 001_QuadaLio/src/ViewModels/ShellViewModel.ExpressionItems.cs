@@ -109,6 +109,18 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
+    /// Built-in burst, long-form, omikuji and greeting expressions: the client holds no catalog of
+    /// these kinds, so no id selects one and the view falls through to its other selectors.
+    /// </summary>
+    public bool TrySelectBuiltInExpressionBurstMarker(string builtInId) => false;
+
+    public bool TrySelectBuiltInExpressionLongForm(string builtInId) => false;
+
+    public bool TrySelectBuiltInExpressionOmikujiMarker(string builtInId) => false;
+
+    public bool TrySelectBuiltInExpressionGreetingMarker(string builtInId) => false;
+
+    /// <summary>
     /// A built-in cell identified by a store sticker id sends that sticker, when the sticker is
     /// in the pack shown or among the user's stickers.
     /// </summary>

@@ -794,6 +794,12 @@ public sealed partial class ShellViewModel
         PreviewExpressionItem = null;
     }
 
+    /// <summary>
+    /// The user sticker whose delete is running; while it is set, the preview stays open when the
+    /// pointer leaves it.
+    /// </summary>
+    public ComposerExpressionItemViewModel? PreviewUserExpression { get; private set; }
+
     public async Task DeletePreviewUserExpressionAsync()
     {
         var item = PreviewExpressionItem;
@@ -802,6 +808,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
+        PreviewUserExpression = item;
         try
         {
             await _mediaUploadService.DeleteMyStickerAsync(_session, item.Payload, ShellLifetimeToken);
@@ -812,6 +819,10 @@ public sealed partial class ShellViewModel
         catch (Exception exception)
         {
             _showToast(FormatExceptionMessage(exception));
+        }
+        finally
+        {
+            PreviewUserExpression = null;
         }
     }
 
