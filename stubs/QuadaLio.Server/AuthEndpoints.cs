@@ -15,7 +15,7 @@ public static class AuthEndpoints
             sms_config = new { sms_verification_enabled = true, sms_code_ttl_seconds = 300, sms_code_resend_interval_seconds = 60, sms_provider = "console" },
             register_config = new
             {
-                input_mode = 0, register_method = 0, allow_username_register = true, allow_mobile_register = true,
+                input_mode = 0, register_method = 2, allow_username_register = true, allow_mobile_register = true,
                 register_ip_limit_enabled = false, register_ip_limit_count = 0, register_ip_limit_window_hours = 0,
                 sms_verification_enabled = true, register_sms_required = true, sms_code_resend_interval_seconds = 60
             },
