@@ -48,17 +48,17 @@ public class JobEntryTests
         await world.PassStartupAsync(host);
         var registered = await world.RegisterAsync(host, mobile, "Bob");
 
-        Run(registered.LogoutCommand);
+        await Run(registered.LogoutCommand);
         await Until(() => host.CurrentPage is LoginViewModel, "login page after logout", host);
         var login = (LoginViewModel)host.CurrentPage;
         login.Account = mobile;
         login.Password = "wrong-password";
-        Run(login.LoginCommand);
+        await Run(login.LoginCommand);
         await Until(() => !login.IsBusy && login.LoginCommand.CanExecute(null), "failed login settles", host);
         Assert.Same(login, host.CurrentPage);
 
         login.Password = "secret123";
-        Run(login.LoginCommand);
+        await Run(login.LoginCommand);
         await Until(() => host.CurrentPage is ShellViewModel, "shell after password login", host);
         var shell = (ShellViewModel)host.CurrentPage;
         await shell.DisposeAsync();
@@ -67,7 +67,7 @@ public class JobEntryTests
         var restarted = world.NewHost();
         var startup = Assert.IsType<StartupEndpointViewModel>(restarted.CurrentPage);
         Assert.Equal(world.Server.EntryUrl.TrimEnd('/'), startup.EndpointDialogUrl.TrimEnd('/'));
-        Run(startup.ApplyEndpointSettingsCommand);
+        await Run(startup.ApplyEndpointSettingsCommand);
         await Until(() => restarted.CurrentPage is ShellViewModel, "shell after restart", restarted);
         Assert.Equal("Bob", ((ShellViewModel)restarted.CurrentPage).DisplayName);
     }
@@ -80,7 +80,7 @@ public class JobEntryTests
         var host = world.NewHost();
         var login = Assert.IsType<LoginViewModel>(await world.PassStartupAsync(host));
 
-        Run(login.ShowQrLoginCommand);
+        await Run(login.ShowQrLoginCommand);
         await Until(() => login.IsQrLoginReady, "QR code shown", host);
         await Task.Delay(1500); // at least one poll while nobody confirmed
         Assert.Same(login, host.CurrentPage);
@@ -100,23 +100,23 @@ public class JobEntryTests
         var mobile = NewMobile();
         var host = world.NewHost();
         await world.PassStartupAsync(host);
-        Run((await world.RegisterAsync(host, mobile, "Dan")).LogoutCommand);
+        await Run((await world.RegisterAsync(host, mobile, "Dan")).LogoutCommand);
         await Until(() => host.CurrentPage is LoginViewModel, "login page after logout", host);
         var login = (LoginViewModel)host.CurrentPage;
 
-        Run(login.ShowForgotPasswordCommand);
+        await Run(login.ShowForgotPasswordCommand);
         login.ForgotPasswordMobile = mobile;
-        Run(login.SendForgotPasswordSmsCodeCommand);
+        await Run(login.SendForgotPasswordSmsCodeCommand);
         await Until(() => world.Server.Store.LastSmsCode(mobile, "forgot_login_password") is not null, "forgot SMS code", host);
         login.ForgotPasswordCode = world.Server.Store.LastSmsCode(mobile, "forgot_login_password")!;
         login.ForgotPasswordNewPassword = "newsecret1";
         login.ForgotPasswordConfirmPassword = "newsecret1";
-        Run(login.SubmitForgotPasswordCommand);
+        await Run(login.SubmitForgotPasswordCommand);
         await Until(() => login.IsLoginMode, "back to login after reset", host);
 
         login.Account = mobile;
         login.Password = "newsecret1";
-        Run(login.LoginCommand);
+        await Run(login.LoginCommand);
         await Until(() => host.CurrentPage is ShellViewModel, "shell with the new password", host);
     }
 }

@@ -2,6 +2,8 @@ using System.Windows.Input;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using QuadaLio.Infrastructure.Auth;
+using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Server;
 using QuadaLio.ViewModels;
 
@@ -36,6 +38,9 @@ public sealed class JobWorld : IAsyncDisposable
     }
 
     public StandInServer Server { get; }
+
+    /// <summary>The last toast of each host, for failure messages.</summary>
+    public string Toasts => string.Join(" | ", _hosts.Select(h => h.ToastMessage));
     public string DataFolder { get; }
 
     public static async Task<JobWorld> StartAsync()
@@ -73,7 +78,7 @@ public sealed class JobWorld : IAsyncDisposable
     {
         var startup = Assert.IsType<StartupEndpointViewModel>(host.CurrentPage);
         startup.EndpointDialogUrl = Server.EntryUrl;
-        Run(startup.ApplyEndpointSettingsCommand);
+        await Run(startup.ApplyEndpointSettingsCommand);
         await Until(() => host.CurrentPage != startup, "startup page left", host);
         return host.CurrentPage;
     }
@@ -82,15 +87,15 @@ public sealed class JobWorld : IAsyncDisposable
     public async Task<ShellViewModel> RegisterAsync(AppHostViewModel host, string mobile, string nickname, string password = "secret123")
     {
         var login = Assert.IsType<LoginViewModel>(host.CurrentPage);
-        Run(login.ShowRegisterCommand);
+        await Run(login.ShowRegisterCommand);
         login.RegisterAccount = mobile;
         login.RegisterNickname = nickname;
         login.RegisterPassword = password;
         login.RegisterPasswordConfirm = password;
-        Run(login.SendRegisterSmsCodeCommand);
+        await Run(login.SendRegisterSmsCodeCommand);
         await Until(() => Server.Store.LastSmsCode(mobile, "register") is not null, "register SMS code sent", host);
         login.RegisterSmsCode = Server.Store.LastSmsCode(mobile, "register")!;
-        Run(login.RegisterCommand);
+        await Run(login.RegisterCommand);
         await Until(() => host.CurrentPage is ShellViewModel, "shell after register", host);
         return (ShellViewModel)host.CurrentPage;
     }
@@ -103,9 +108,27 @@ public sealed class JobWorld : IAsyncDisposable
         return await RegisterAsync(host, mobile ?? NewMobile(), nickname);
     }
 
-    public static void Run(ICommand command, object? parameter = null)
+    /// <summary>Another user, on the services alone (the other side of a job).</summary>
+    public Task<LoginSession> PeerAsync() => TestServer.RegisterAndLoginAsync(Server, new AuthService(), NewMobile());
+
+    /// <summary>The peer applies; the shell's user approves from the applications tab.</summary>
+    public static async Task<ContactApplicationItemViewModel> AcceptFriendAsync(ShellViewModel shell, LoginSession peer)
     {
-        Assert.True(command.CanExecute(parameter), "command can execute");
+        await Until(() => shell.MyProfileUserId != "", "my profile loaded");
+        var me = shell.MyProfileUserId;
+        await new FriendService().SendApplicationAsync(peer, me, "hi", CancellationToken.None);
+        await Run(shell.SelectContactTabCommand, shell.ContactTabs.Single(t => t.Id == "applications"));
+        await Until(() => shell.ContactApplications.Any(a => a.PeerId == peer.UserId), "application listed");
+        var application = shell.ContactApplications.Single(a => a.PeerId == peer.UserId);
+        await Run(shell.ApproveFriendApplicationCommand, application);
+        await Until(() => application.Status == 1, "application approved");
+        return application;
+    }
+
+    /// <summary>Clicks the command once it is enabled, as a user would.</summary>
+    public static async Task Run(ICommand command, object? parameter = null)
+    {
+        await Until(() => command.CanExecute(parameter), "command enabled");
         command.Execute(parameter);
     }
 
