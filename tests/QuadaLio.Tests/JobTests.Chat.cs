@@ -1,5 +1,7 @@
 using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Infrastructure.Realtime;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
@@ -42,5 +44,52 @@ public class JobChatTests
         var history = await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None);
         Assert.Contains(history.Messages, m => m.ContentText == "hello from the shell" && m.FromUserId == shell.MyProfileUserId);
         await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation listed");
+    }
+}
+
+/// <summary>Jobs 13 (realtime list) and 48 (create a group) through the shell.</summary>
+[Collection("Jobs")]
+public class JobConversationTests
+{
+    [AvaloniaFact]
+    public async Task Message_from_a_friend_arrives_in_the_conversation_list_in_real_time()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+
+        var tcp = new TcpMessageClient();
+        await tcp.StartAsync(peer);
+        try
+        {
+            await tcp.SendMessageAsync(peer, 1, shell.MyProfileUserId, 1, "ping from the peer");
+            await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId && c.LastMessage.Contains("ping from the peer") && c.UnreadCount > 0),
+                "incoming message listed with unread count");
+        }
+        finally
+        {
+            await tcp.StopAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Create_group_with_a_friend_opens_its_chat_and_the_friend_is_a_member()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Hikers";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Hikers" }, "group chat open", null);
+
+        var groups = await new GroupService().GetMyGroupsPageAsync(peer, 1, 20, CancellationToken.None);
+        Assert.Contains(groups.Groups, g => g.Id == shell.SelectedConversation!.TargetId);
     }
 }
