@@ -524,7 +524,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         };
     }
 
-    public ObservableCollection<ChatMessageItemViewModel> ForwardBundlePreviewMessages { get; }
+    public ObservableCollection<ChatMessageItemViewModel> ForwardBundlePreviewMessages { get; } = new();
 
     public bool IsForwardBundlePreviewOpen
     {

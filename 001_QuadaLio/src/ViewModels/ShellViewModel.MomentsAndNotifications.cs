@@ -16,7 +16,7 @@ public sealed partial class ShellViewModel
     public ObservableCollection<MomentAudienceFriendItemViewModel> PagedMomentAudienceFriends
     {
         get;
-    }
+    } = new();
 
     public string MomentAudienceSearchText
     {
@@ -95,31 +95,31 @@ public sealed partial class ShellViewModel
     public ObservableCollection<MomentItemViewModel> MomentItems
     {
         get;
-    }
+    } = new();
 
     public ObservableCollection<MomentLikeUserViewModel> SelectedMomentLikes
     {
         get;
-    }
+    } = new();
 
     public ObservableCollection<MomentCommentItemViewModel> SelectedMomentComments
     {
         get;
-    }
+    } = new();
 
     public ObservableCollection<MomentAttachmentDraftViewModel> MomentComposerAttachments
     {
         get;
-    }
+    } = new();
     public ObservableCollection<MomentAudienceFriendItemViewModel> MomentAudienceFriends
     {
         get;
-    }
+    } = new();
 
     public ObservableCollection<MomentNotificationItemViewModel> MomentNotifications
     {
         get;
-    }
+    } = new();
 
     public AsyncRelayCommand RefreshMomentsCommand
     {
