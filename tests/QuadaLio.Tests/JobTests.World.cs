@@ -145,6 +145,17 @@ public sealed class JobWorld : IAsyncDisposable
         }
     }
 
+    /// <summary>Polls an outside check (the server, a peer's services) until it holds.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for: " + what);
+            await Task.Delay(50);
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         foreach (var host in _hosts)

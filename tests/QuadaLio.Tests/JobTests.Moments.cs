@@ -1,0 +1,47 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Moments;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Moments jobs (58-60) through the shell.</summary>
+[Collection("Jobs")]
+public class JobMomentTests
+{
+    [AvaloniaFact]
+    public async Task Posted_moment_shows_in_my_feed_and_a_friends_feed()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ivy");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+
+        await Run(shell.OpenMomentComposerCommand);
+        shell.MomentComposerText = "first moment";
+        await Run(shell.PublishMomentCommand);
+        await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my feed", null);
+
+        var feed = await new MomentService().GetFeedAsync(peer, null, 20, CancellationToken.None);
+        Assert.Contains(feed.List, m => m.Text == "first moment" && m.UserId == shell.MyProfileUserId);
+    }
+
+    [AvaloniaFact]
+    public async Task Liking_a_friends_moment_in_the_feed_reaches_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Jon");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var moments = new MomentService();
+        await moments.CreateAsync(peer, new CreateMomentRequest { Text = "peer moment", Visibility = MomentVisibilityTypes.Public }, CancellationToken.None);
+
+        await Run(shell.RefreshMomentsCommand);
+        await Until(() => shell.MomentItems.Any(m => m.Text == "peer moment"), "friend's moment in the feed");
+        var item = shell.MomentItems.Single(m => m.Text == "peer moment");
+        await Run(shell.ToggleMomentLikeCommand, item);
+        await Until(() => item.IsLiked && item.LikeCount == 1, "liked in the view");
+
+        await UntilAsync(async () => (await moments.GetFeedAsync(peer, null, 20, CancellationToken.None)).List.Single(m => m.Text == "peer moment").LikeCount == 1,
+            "like stored on the server");
+    }
+}
