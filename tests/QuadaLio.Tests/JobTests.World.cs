@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Friends;
+using QuadaLio.Infrastructure.Wallet;
 using QuadaLio.Server;
 using QuadaLio.ViewModels;
 
@@ -110,6 +111,17 @@ public sealed class JobWorld : IAsyncDisposable
 
     /// <summary>Another user, on the services alone (the other side of a job).</summary>
     public Task<LoginSession> PeerAsync() => TestServer.RegisterAndLoginAsync(Server, new AuthService(), NewMobile());
+
+    /// <summary>The same account signed in on a second device, on the services alone.</summary>
+    public Task<LoginSession> SecondDeviceAsync(string mobile, string password = "secret123")
+        => new AuthService().LoginAsync(Server.EntryUrl, mobile, password, CancellationToken.None);
+
+    /// <summary>Recharges through the wallet service; only this test's call marks it paid.</summary>
+    public async Task FundAsync(LoginSession session, string amount)
+    {
+        var order = await new WalletService().CreateRechargeOrderAsync(session, amount, "manual", Guid.NewGuid().ToString("N"), CancellationToken.None);
+        Server.Store.MarkRechargePaid(long.Parse(order.Id));
+    }
 
     /// <summary>The peer applies; the shell's user approves from the applications tab.</summary>
     public static async Task<ContactApplicationItemViewModel> AcceptFriendAsync(ShellViewModel shell, LoginSession peer)

@@ -1,0 +1,50 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Wallet;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Wallet jobs (62, 69) through the shell.</summary>
+[Collection("Jobs")]
+public class JobWalletTests
+{
+    [AvaloniaFact]
+    public async Task Wallet_overview_and_bills_show_a_paid_recharge()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Kim", mobile);
+        await world.FundAsync(await world.SecondDeviceAsync(mobile), "100.00");
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("100.00"), "balance shown");
+        await Run(shell.WalletShowBillsCommand);
+        await Until(() => shell.WalletBills.Count == 1, "one bill listed");
+    }
+
+    [AvaloniaFact]
+    public async Task Red_packet_from_a_friend_is_claimed_in_the_chat()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Lea");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var wallet = new WalletService();
+        await world.FundAsync(peer, "50.00");
+        await wallet.SetPayPasswordAsync(peer, "123456", CancellationToken.None);
+        await wallet.SendRedPacketAsync(peer, new RedPacketSendRequest
+        {
+            TargetId = shell.MyProfileUserId, TotalAmount = "8.00", TotalCount = 1, PayPassword = "123456",
+            Greeting = "for you", ClientRequestId = Guid.NewGuid().ToString("N")
+        }, CancellationToken.None);
+
+        await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation with the packet listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
+        await Until(() => shell.Messages.Any(m => m.IsRedPacketMessage), "red packet message shown");
+        shell.OpenRedPacketMessage(shell.Messages.Single(m => m.IsRedPacketMessage));
+        await Run(shell.OpenRedPacketClaimCommand);
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("8.00"), "claimed amount in the balance");
+    }
+}
