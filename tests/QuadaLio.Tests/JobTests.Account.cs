@@ -1,0 +1,58 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Settings;
+using QuadaLio.ViewModels;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Points (72), my profile (82) and general settings (86) through the shell.</summary>
+[Collection("Jobs")]
+public class JobAccountTests
+{
+    [AvaloniaFact]
+    public async Task Points_sign_in_credits_points_once_a_day()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Max", mobile);
+
+        await Run(shell.RefreshPointsCommand);
+        await Run(shell.PointsSignInCommand);
+        await Until(() => shell.PointsTotalSignDays == 1 && !shell.CanSignInPoints, "signed in today");
+        lock (world.Server.Store.Gate)
+            Assert.True(world.Server.Store.Users[world.UserId(mobile)].Points > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task Saving_my_nickname_updates_the_profile_on_the_server()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Ned", mobile);
+        await Until(() => shell.MyProfileUserId != "", "my profile loaded");
+
+        await Run(shell.StartMyProfileNicknameEditCommand);
+        shell.MyProfileEditNickname = "Ned Renamed";
+        await Run(shell.SaveMyProfileNicknameCommand);
+        await Until(() => !shell.IsMyProfileNicknameEditing, "nickname saved");
+        lock (world.Server.Store.Gate)
+            Assert.Equal("Ned Renamed", world.Server.Store.Users[world.UserId(mobile)].Nickname);
+    }
+
+    [AvaloniaFact]
+    public async Task Font_size_choice_is_saved_and_restored_after_restart()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ola");
+
+        await Run(shell.SelectGeneralFontSizeCommand, "large");
+        Assert.True(shell.IsGeneralFontLargeSelected);
+        await Until(() => new ClientSettingsStore().Load().FontSizeMode == "large", "settings saved");
+        await shell.DisposeAsync();
+
+        var restarted = world.NewHost();
+        await world.PassStartupAsync(restarted);
+        var again = Assert.IsType<ShellViewModel>(restarted.CurrentPage);
+        Assert.True(again.IsGeneralFontLargeSelected);
+    }
+}
