@@ -33,10 +33,14 @@ public sealed class TrExtension : MarkupExtension
     }
 
     /// <summary>
-    /// Gives the key's text at subscription and again after each language switch.
+    /// Gives the key's text at subscription and again after each language switch. Subscribers are
+    /// held weakly, so a control dropped with its bindings still attached can be collected.
     /// </summary>
     private sealed class TranslationObservable : IObservable<string>
     {
+        private static readonly List<(WeakReference<IObserver<string>> Observer, string Key)> Listeners = new();
+        private static bool s_hooked;
+
         private readonly string _key;
 
         public TranslationObservable(string key)
@@ -46,11 +50,47 @@ public sealed class TrExtension : MarkupExtension
 
         public IDisposable Subscribe(IObserver<string> observer)
         {
-            void OnLanguageChanged(object? sender, EventArgs e) => observer.OnNext(LocalizedText.T(_key));
+            var entry = (new WeakReference<IObserver<string>>(observer), _key);
+            lock (Listeners)
+            {
+                if (!s_hooked)
+                {
+                    ClientLocalizer.Instance.LanguageChanged += OnLanguageChanged;
+                    s_hooked = true;
+                }
 
-            ClientLocalizer.Instance.LanguageChanged += OnLanguageChanged;
+                Listeners.Add(entry);
+            }
+
             observer.OnNext(LocalizedText.T(_key));
-            return new Subscription(() => ClientLocalizer.Instance.LanguageChanged -= OnLanguageChanged);
+            return new Subscription(() =>
+            {
+                lock (Listeners)
+                {
+                    Listeners.Remove(entry);
+                }
+            });
+        }
+
+        private static void OnLanguageChanged(object? sender, EventArgs e)
+        {
+            var live = new List<(IObserver<string> Observer, string Key)>();
+            lock (Listeners)
+            {
+                Listeners.RemoveAll(item => !item.Observer.TryGetTarget(out _));
+                foreach (var item in Listeners)
+                {
+                    if (item.Observer.TryGetTarget(out var observer))
+                    {
+                        live.Add((observer, item.Key));
+                    }
+                }
+            }
+
+            foreach (var (observer, key) in live)
+            {
+                observer.OnNext(LocalizedText.T(key));
+            }
         }
     }
 
