@@ -70,6 +70,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         EndpointSettingsStore endpointSettingsStore,
         Action<string> showToast)
     {
+        // The message rows' static icons are Avalonia objects, so their type starts on the UI thread
+        // before rows are built off it.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ChatMessageItemViewModel).TypeHandle);
         _session = session;
         _sessionUpdated = sessionUpdated;
         _sessionService = sessionService;
