@@ -945,7 +945,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     /// MinValue is the "no optimistic sign-in date" value and matches no real day.
     /// </summary>
     private DateTime _pointsOptimisticSignedDate = DateTime.MinValue;
-    private DateTime _pointsDisplayMonth;
+    private DateTime _pointsDisplayMonth = new(DateTime.Today.Year, DateTime.Today.Month, 1);
     /// <summary>
     /// Text shown before points load: a balance of "0" and a status of "not loaded".
     /// </summary>
