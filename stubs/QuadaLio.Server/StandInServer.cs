@@ -91,12 +91,12 @@ public sealed class StandInServer : IAsyncDisposable
         {
             has_update = false,
             version_name = AppConfig.Version,
-            version_code = AppConfig.InternalVersion,
+            version_code = AppConfig.Version,
             build_version = AppConfig.BuildVersion,
             internal_version = AppConfig.InternalVersion,
             release_notes = "",
             download_url = "",
-            update_mode = 0,
+            update_mode = "optional",
             force_update = false
         }), Api.Json));
 
