@@ -41,6 +41,38 @@ namespace QuadaLio.Views
         private bool _isConversationDropActive;
         private DateTimeOffset _lastConversationDropFeedbackAt;
 
+        public ConversationListView()
+        {
+            _refreshRotationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+            _refreshRotationTimer.Tick += OnRefreshRotationTick;
+            _conversationDropWatchdogTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+            _conversationDropWatchdogTimer.Tick += OnConversationDropWatchdogTimerTick;
+            // The layout is built in code; the named controls are then looked up from its name scope.
+            PopulateLayout(new RootObjectServiceProvider(this), this);
+            InitializeComponent(loadXaml: false);
+            if (this.FindControl<Control>("RefreshIcon") is { } refreshIcon)
+            {
+                refreshIcon.RenderTransform = _refreshIconRotateTransform;
+            }
+            ConversationContextMenuHost.MenuClosed += OnConversationContextMenuClosed;
+            ConversationListBox.AddHandler(PointerPressedEvent, OnConversationListPreviewPointerPressed, RoutingStrategies.Tunnel);
+            DragDrop.SetAllowDrop(ConversationListBox, true);
+            ConversationListBox.AddHandler(DragDrop.DragEnterEvent, OnConversationListDragEnter);
+            ConversationListBox.AddHandler(DragDrop.DragOverEvent, OnConversationListDragOver);
+            ConversationListBox.AddHandler(DragDrop.DragLeaveEvent, OnConversationListDragLeave);
+            ConversationListBox.AddHandler(DragDrop.DropEvent, OnConversationListDrop);
+            Loaded += OnLoaded;
+            DataContextChanged += OnDataContextChanged;
+            DetachedFromVisualTree += OnViewDetachedFromVisualTree;
+        }
+
+        private sealed class RootObjectServiceProvider(object root) : IServiceProvider, Avalonia.Markup.Xaml.IRootObjectProvider
+        {
+            public object RootObject => root;
+            public object IntermediateRootObject => root;
+            public object? GetService(Type serviceType) => serviceType == typeof(Avalonia.Markup.Xaml.IRootObjectProvider) ? this : null;
+        }
+
         private void OnLoaded(object? sender, RoutedEventArgs e)
         {
             var scrollViewer = ConversationListBox.GetVisualDescendants()
