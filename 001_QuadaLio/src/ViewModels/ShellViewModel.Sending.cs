@@ -122,6 +122,18 @@ public sealed partial class ShellViewModel
             return false;
         }
 
+        // A channel composer publishes its own draft, as it uploads its own media.
+        if (ActiveChannelComposer is { } channelComposer)
+        {
+            if (!channelComposer.PublishCommand.CanExecute(null))
+            {
+                return false;
+            }
+
+            channelComposer.PublishCommand.Execute(null);
+            return true;
+        }
+
         if (TryGetEditingMessage(out var editingMessage))
         {
             return await SendEditedMessageAsync(editingMessage, text);
