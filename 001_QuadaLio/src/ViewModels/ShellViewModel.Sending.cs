@@ -140,6 +140,12 @@ public sealed partial class ShellViewModel
         }
 
         var conversation = SelectedConversation;
+        // The AI assistant conversation sends its prompt over the assistant chat, not as a message.
+        if (conversation?.IsAIAssistant == true)
+        {
+            return await StartAIAssistantChatAsync(text);
+        }
+
         if (!EnsureCanSendInCurrentConversation(conversation) || !TryValidateTextMessage(text))
         {
             return false;
