@@ -481,9 +481,6 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         CreateGroupMembers = new BulkObservableCollection<CreateGroupMemberItemViewModel>();
         FilteredCreateGroupMembers = new BulkObservableCollection<CreateGroupMemberItemViewModel>();
         Messages = new BulkObservableCollection<ChatMessageItemViewModel>();
-        // Message rows are built on worker threads, but their shared brushes and geometries are
-        // Avalonia objects, which must be made here on the UI thread.
-        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ChatMessageItemViewModel).TypeHandle);
         ChatGroupPreviewSlots = new ObservableCollection<GroupPreviewSlotViewModel>();
         ChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
         FilteredChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
