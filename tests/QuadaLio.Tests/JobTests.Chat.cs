@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Infrastructure.Realtime;
+using QuadaLio.Infrastructure.Auth;
+using QuadaLio.ViewModels;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
@@ -31,19 +33,55 @@ public class JobChatTests
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Fay");
         var peer = await world.PeerAsync();
-        await AcceptFriendAsync(shell, peer);
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await OpenFriendChatAsync(shell, peer);
 
-        shell.SelectedContactFriend = shell.ContactFriends.Single(f => f.FriendId == peer.UserId);
-        await Run(shell.StartContactFriendChatCommand);
-        await Until(() => shell.SelectedConversation?.TargetId == peer.UserId, "chat with the peer open");
         shell.ComposerText = "hello from the shell";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
 
         var history = await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None);
         Assert.Contains(history.Messages, m => m.ContentText == "hello from the shell" && m.FromUserId == shell.MyProfileUserId);
         await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation listed");
+    }
+}
+
+/// <summary>Jobs 26 (edit) and 27 (recall) on a sent message, seen from the peer's side.</summary>
+[Collection("Jobs")]
+public class JobMessageActionTests
+{
+    private static async Task<(ShellViewModel Shell, LoginSession Peer, ChatMessageItemViewModel Sent)> SentTextAsync(JobWorld world, string text)
+    {
+        var shell = await world.NewUserAsync("Quin");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = text;
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => m.IsMine && m.Content == text && !m.IsDeliverySending), "sent bubble shown");
+        return (shell, peer, shell.Messages.Single(m => m.IsMine && m.Content == text));
+    }
+
+    private static async Task<HistoryMessageItem?> PeerSeesAsync(LoginSession peer, string fromId, string messageId)
+        => (await new MessageService().GetHistoryAsync(peer, 1, fromId, "", 20, CancellationToken.None)).Messages.FirstOrDefault(m => m.MessageId == messageId);
+
+    [AvaloniaFact]
+    public async Task Edited_message_reaches_the_peer_with_its_new_text()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "helo");
+
+        shell.StartEditMessage(sent);
+        shell.ComposerText = "hello";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.ContentText == "hello", "edit seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Recalled_message_is_revoked_for_the_peer()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "oops");
+
+        shell.RequestRevokeMessage(sent);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.IsRevoked == true, "recall seen by the peer");
     }
 }
 

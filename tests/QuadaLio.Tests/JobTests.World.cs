@@ -137,6 +137,17 @@ public sealed class JobWorld : IAsyncDisposable
         return application;
     }
 
+    /// <summary>Befriends the peer, then opens the chat with them from the friend list.</summary>
+    public static async Task OpenFriendChatAsync(ShellViewModel shell, LoginSession peer)
+    {
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        shell.SelectedContactFriend = shell.ContactFriends.Single(f => f.FriendId == peer.UserId);
+        await Run(shell.StartContactFriendChatCommand);
+        await Until(() => shell.SelectedConversation?.TargetId == peer.UserId, "chat with the peer open");
+    }
+
     /// <summary>Clicks the command once it is enabled, as a user would.</summary>
     public static async Task Run(ICommand command, object? parameter = null)
     {
