@@ -70,9 +70,10 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         EndpointSettingsStore endpointSettingsStore,
         Action<string> showToast)
     {
-        // The message rows' static icons are Avalonia objects, so their type starts on the UI thread
-        // before rows are built off it.
+        // The message rows' static icons and the shell's own static brushes are Avalonia objects,
+        // so both types start on the UI thread before background work first reads them.
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ChatMessageItemViewModel).TypeHandle);
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ShellViewModel).TypeHandle);
         _session = session;
         _sessionUpdated = sessionUpdated;
         _sessionService = sessionService;
