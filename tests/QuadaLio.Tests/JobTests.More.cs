@@ -1,0 +1,74 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Friends;
+using QuadaLio.ViewModels;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Add a friend (42), pin a conversation (15), change the login password (83).</summary>
+[Collection("Jobs")]
+public class JobMoreTests
+{
+    [AvaloniaFact]
+    public async Task Found_user_gets_a_friend_application_and_approving_it_lists_them()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Rae");
+        var peer = await world.PeerAsync();
+
+        await Run(shell.OpenAddFriendDialogCommand);
+        shell.AddFriendSearchText = peer.UserId;
+        await Until(() => shell.FriendSearchResults.Any(r => r.UserId == peer.UserId), "peer found");
+        await Run(shell.RequestFriendApplicationCommand, shell.FriendSearchResults.Single(r => r.UserId == peer.UserId));
+        await Run(shell.SubmitFriendApplicationCommand);
+
+        var friends = new FriendService();
+        FriendApplicationItem? application = null;
+        await UntilAsync(async () => (application = (await friends.GetApplicationsPageAsync(peer, 1, 20, CancellationToken.None)).Applications
+            .FirstOrDefault(a => a.FromUserId == shell.MyProfileUserId)) is not null, "application reaches the peer");
+        await friends.HandleApplicationAsync(peer, application!.Id, true, CancellationToken.None);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Pinned_conversation_stays_pinned_on_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Sam");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = "hi";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        var conversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
+
+        await shell.ToggleConversationPinnedAsync(conversation);
+        Assert.True(conversation.IsPinned);
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        lock (world.Server.Store.Gate)
+            Assert.True(world.Server.Store.SessionState(me, world.Server.Store.Conversations[QuadaLio.Server.Store.PrivateConversationId(me, other)].Id).Pinned);
+    }
+
+    [AvaloniaFact]
+    public async Task Changed_login_password_signs_out_and_the_new_one_signs_in()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var host = world.NewHost();
+        await world.PassStartupAsync(host);
+        var shell = await world.RegisterAsync(host, mobile, "Tia");
+
+        await Run(shell.OpenChangeLoginPasswordDialogCommand);
+        shell.ChangeLoginPasswordOld = "secret123";
+        shell.ChangeLoginPasswordNew = "brandnew9";
+        shell.ChangeLoginPasswordConfirm = "brandnew9";
+        await Run(shell.SubmitChangeLoginPasswordCommand);
+        await Until(() => host.CurrentPage is LoginViewModel && host.IsForcedLogoutDialogVisible, "signed out with a notice", host);
+
+        var login = (LoginViewModel)host.CurrentPage;
+        login.Account = mobile;
+        login.Password = "brandnew9";
+        await Run(login.LoginCommand);
+        await Until(() => host.CurrentPage is ShellViewModel, "shell with the new password", host);
+    }
+}
