@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using QuadaLio.Infrastructure.Friends;
+using QuadaLio.Infrastructure.Groups;
 using QuadaLio.ViewModels;
 using static QuadaLio.Tests.JobWorld;
 
@@ -70,5 +71,43 @@ public class JobMoreTests
         login.Password = "brandnew9";
         await Run(login.LoginCommand);
         await Until(() => host.CurrentPage is ShellViewModel, "shell with the new password", host);
+    }
+}
+
+/// <summary>Delete a friend (45) and leave a group (56), both behind the shell's confirm dialog.</summary>
+[Collection("Jobs")]
+public class JobRemovalTests
+{
+    [AvaloniaFact]
+    public async Task Deleting_a_friend_from_the_chat_ends_the_friendship()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Uma");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+
+        await Run(shell.DeleteFriendCommand);
+        Assert.True(shell.IsConfirmDialogVisible);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.AreFriends(me, other)); }, "friendship removed");
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.All(f => f.FriendId != peer.UserId), "peer gone from the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Leaving_a_group_from_the_chat_removes_me_from_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Vic");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var group = await new GroupService().CreateAsync(peer, "Club", [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.ChatType == 2 && c.TargetId == group.Id), "group in the conversation list");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.ChatType == 2 && c.TargetId == group.Id);
+
+        await Run(shell.LeaveOrDissolveGroupCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.Groups[long.Parse(group.Id)].Members.ContainsKey(long.Parse(shell.MyProfileUserId))); }, "left the group");
     }
 }

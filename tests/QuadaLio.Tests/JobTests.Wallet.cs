@@ -47,4 +47,30 @@ public class JobWalletTests
         await Run(shell.RefreshWalletCommand);
         await Until(() => shell.WalletBalanceDisplayText.Contains("8.00"), "claimed amount in the balance");
     }
+
+    [AvaloniaFact]
+    public async Task Red_packet_sent_from_the_chat_is_paid_and_posted_to_the_friend()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Mia", mobile);
+        var peer = await world.PeerAsync();
+        var me = await world.SecondDeviceAsync(mobile);
+        await world.FundAsync(me, "50.00");
+        await new WalletService().SetPayPasswordAsync(me, "246810", CancellationToken.None);
+        await OpenFriendChatAsync(shell, peer);
+
+        await Run(shell.OpenPersonalRedPacketDialogCommand);
+        await Until(() => shell.RedPacketBalanceText.Contains("50"), "balance shown in the red packet dialog");
+        shell.RedPacketAmountText = "5.00";
+        await Run(shell.RedPacketNextStepCommand);
+        foreach (var digit in "246810")
+            await Run(shell.RedPacketPayDigitCommand, digit.ToString());
+        await Until(() => !shell.IsRedPacketDialogOpen, "dialog closes after paying", null);
+
+        lock (world.Server.Store.Gate)
+            Assert.Equal(45m, world.Server.Store.Users[world.UserId(mobile)].Balance);
+        await UntilAsync(async () => (await new QuadaLio.Infrastructure.Messages.MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.MessageType == 8), "red packet message reaches the friend");
+    }
 }
