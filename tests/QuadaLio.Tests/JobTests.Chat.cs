@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 26 (edit) and 27 (recall) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 26 (edit), 27 (recall), 28 (pin) and 29 (reaction) on a sent message, seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -72,6 +72,31 @@ public class JobMessageActionTests
         shell.ComposerText = "hello";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
         await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.ContentText == "hello", "edit seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Pinned_message_is_listed_in_the_peers_pins()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "remember this");
+
+        shell.PinMessage(sent);
+        await UntilAsync(async () => (await new MessageService().GetPinnedMessagesAsync(peer, 1, shell.MyProfileUserId, CancellationToken.None))
+            .Any(p => p.MessageId == sent.MessageId), "pin seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Reaction_set_on_a_message_is_stored_for_it()
+    {
+        await using var world = await StartAsync();
+        var (shell, _, sent) = await SentTextAsync(world, "nice");
+
+        shell.SetMessageReaction(sent, "👍");
+        await UntilAsync(() =>
+        {
+            lock (world.Server.Store.Gate)
+                return Task.FromResult(world.Server.Store.Messages[long.Parse(sent.MessageId)].Reactions.ContainsValue("👍"));
+        }, "reaction stored");
     }
 
     [AvaloniaFact]

@@ -73,4 +73,25 @@ public class JobWalletTests
         await UntilAsync(async () => (await new QuadaLio.Infrastructure.Messages.MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
             .Messages.Any(m => m.MessageType == 8), "red packet message reaches the friend");
     }
+
+    [AvaloniaFact]
+    public async Task Pay_password_set_on_the_keypad_is_stored()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Nia", mobile);
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => !shell.IsWalletLoading, "wallet loaded");
+
+        await Run(shell.OpenWalletPayPasswordDialogCommand);
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => shell.WalletPayPasswordStepText.Contains("2/2"), "confirm step");
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => !shell.IsWalletPayPasswordDialogOpen, "dialog closes once set", null);
+
+        lock (world.Server.Store.Gate)
+            world.Server.Store.CheckPayPassword(world.Server.Store.Users[world.UserId(mobile)], "135790");
+    }
 }
