@@ -111,3 +111,28 @@ public class JobRemovalTests
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.Groups[long.Parse(group.Id)].Members.ContainsKey(long.Parse(shell.MyProfileUserId))); }, "left the group");
     }
 }
+
+/// <summary>Conversation folders (16) through the shell.</summary>
+[Collection("Jobs")]
+public class JobSessionGroupTests
+{
+    [AvaloniaFact]
+    public async Task Conversation_moved_into_a_new_folder_is_listed_there()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Wes");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = "hi";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+
+        await Run(shell.OpenCreateSessionGroupDialogCommand);
+        shell.SessionGroupDialogName = "Work";
+        await Run(shell.SubmitSessionGroupDialogCommand);
+        await Until(() => shell.SessionGroupItems.Any(g => g.Name == "Work"), "folder listed");
+        var folder = shell.SessionGroupItems.Single(g => g.Name == "Work");
+
+        await shell.MoveConversationToSessionGroupAsync(shell.Conversations.Single(c => c.TargetId == peer.UserId), folder.Id);
+        await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
+    }
+}
