@@ -56,3 +56,30 @@ public class JobAccountTests
         Assert.True(again.IsGeneralFontLargeSelected);
     }
 }
+
+/// <summary>Logged-in devices (84) through the shell's settings.</summary>
+[Collection("Jobs")]
+public class JobDeviceTests
+{
+    [AvaloniaFact]
+    public async Task Other_device_is_listed_and_terminating_it_signs_it_out()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Xan", mobile);
+        var other = await world.SecondDeviceAsync(mobile);
+
+        await Run(shell.RefreshDeviceSettingsCommand);
+        await Until(() => shell.DeviceSessionItems.Count == 2, "both devices listed");
+        await Run(shell.TerminateOtherDevicesCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+
+        await UntilAsync(async () =>
+        {
+            try { await new QuadaLio.Infrastructure.Users.UserService().GetMeAsync(other, CancellationToken.None); return false; }
+            catch (QuadaLio.Infrastructure.Http.ApiRequestException) { return true; }
+        }, "other device signed out");
+        await Run(shell.RefreshDeviceSettingsCommand);
+        await Until(() => shell.DeviceSessionItems.Count == 1, "only this device left");
+    }
+}
