@@ -110,7 +110,7 @@ public class JobMessageActionTests
     }
 }
 
-/// <summary>Jobs 13 (realtime list) and 48 (create a group) through the shell.</summary>
+/// <summary>Jobs 13 (realtime list), 48 (create a group) and 53 (group notice) through the shell.</summary>
 [Collection("Jobs")]
 public class JobConversationTests
 {
@@ -154,5 +154,28 @@ public class JobConversationTests
 
         var groups = await new GroupService().GetMyGroupsPageAsync(peer, 1, 20, CancellationToken.None);
         Assert.Contains(groups.Groups, g => g.Id == shell.SelectedConversation!.TargetId);
+    }
+
+    [AvaloniaFact]
+    public async Task Group_notice_saved_by_the_owner_reaches_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Yul");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Mine";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Mine" } && shell.CanEditGroupNotice, "own group open and editable");
+        var mine = long.Parse(shell.SelectedConversation!.TargetId);
+
+        await Run(shell.StartGroupNoticeEditCommand);
+        shell.GroupNoticeEditText = "meet at 8";
+        await Run(shell.SaveGroupNoticeCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Groups[mine].Notice == "meet at 8"); }, "notice stored");
     }
 }
