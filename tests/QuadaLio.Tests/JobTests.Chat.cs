@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 26 (edit), 27 (recall), 28 (pin) and 29 (reaction) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 26 (edit), 27 (recall), 28 (pin), 29 (reaction) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -97,6 +97,18 @@ public class JobMessageActionTests
             lock (world.Server.Store.Gate)
                 return Task.FromResult(world.Server.Store.Messages[long.Parse(sent.MessageId)].Reactions.ContainsValue("👍"));
         }, "reaction stored");
+    }
+
+    [AvaloniaFact]
+    public async Task Cleared_history_leaves_my_chat_empty_but_not_the_peers()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "old talk");
+
+        await Run(shell.ClearChatHistoryCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        await Until(() => shell.Messages.All(m => m.MessageId != sent.MessageId), "bubble gone from my chat");
+        Assert.NotNull(await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId));
     }
 
     [AvaloniaFact]
