@@ -25,3 +25,23 @@ public class JobChannelTests
         await Until(() => shell.Channels.Posts.Any(p => p.Text == "first post"), "post shown in the channel");
     }
 }
+
+/// <summary>The AI assistant conversation (77) through the shell's composer.</summary>
+[Collection("Jobs")]
+public class JobAIAssistantTests
+{
+    [AvaloniaFact]
+    public async Task Question_to_the_assistant_gets_an_answer_in_its_chat()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Zed");
+        await Until(() => shell.IsAIAssistantFeatureEnabled, "assistant enabled");
+
+        await Run(shell.OpenAIAssistantConversationCommand);
+        await Until(() => shell.SelectedConversation?.IsAIAssistant == true, "assistant chat open");
+        shell.ComposerText = "what is two plus two";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two")) && !shell.IsAIAssistantGenerating,
+            "answer shown and generation finished");
+    }
+}
