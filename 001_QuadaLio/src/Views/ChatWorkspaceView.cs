@@ -607,7 +607,7 @@ public partial class ChatWorkspaceView : UserControl
                     }
 
                     if (DataContext is ShellViewModel viewModel &&
-                        viewModel.PreviewUserExpression is null)
+                        viewModel.PreviewExpressionItem is null)
                     {
                         viewModel.CloseUserExpressionPreview();
                     }
