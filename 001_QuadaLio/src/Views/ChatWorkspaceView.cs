@@ -607,7 +607,7 @@ public partial class ChatWorkspaceView : UserControl
                     }
 
                     if (DataContext is ShellViewModel viewModel &&
-                        viewModel.PreviewExpressionItem is null)
+                        viewModel.PreviewUserExpression is null)
                     {
                         viewModel.CloseUserExpressionPreview();
                     }
