@@ -49,6 +49,8 @@ public sealed class Call(HttpContext context, JsonObject body, IFormCollection? 
         var node = Node(names);
         if (node is JsonValue value)
         {
+            // Form fields are plain string values, not JSON elements.
+            if (value.TryGetValue<string>(out var text)) return text;
             var element = value.GetValue<JsonElement>();
             return element.ValueKind switch
             {
