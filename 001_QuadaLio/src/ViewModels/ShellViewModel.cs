@@ -548,7 +548,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private string _addGroupMembersLoadProgressText = string.Empty;
     private string _addGroupMembersStatusText = string.Empty;
     private string _addGroupMemberSearchText = string.Empty;
-    private HashSet<string>? _addGroupMemberExistingIds;
+    private HashSet<string>? _addGroupMemberExistingIds = [];
     private int _chatGroupMessageRateLimit;
     private bool _groupMessageRateSaving;
     private bool _applyingGroupMessageRateState;
