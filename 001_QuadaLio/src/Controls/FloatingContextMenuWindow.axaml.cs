@@ -31,6 +31,17 @@ public partial class FloatingContextMenuWindow : Window
     private DateTimeOffset _quickReactionAnimationStartedAt;
     private const double QuickReactionAnimationDurationMs = 2000;
 
+    public FloatingContextMenuWindow()
+    {
+        InitializeComponent();
+        // About 60 frames a second for the quick reaction wobble.
+        _quickReactionMotionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        _quickReactionMotionTimer.Tick += OnQuickReactionMotionTick;
+        Deactivated += OnWindowDeactivated;
+        Closed += OnWindowClosed;
+        KeyDown += OnWindowKeyDown;
+    }
+
     public void ShowAt(Window owner, PixelPoint pointerPosition, IReadOnlyList<FloatingContextMenuItem> items)
     {
         // An empty list closes any menu still showing instead of opening an empty one.
