@@ -108,14 +108,14 @@ public static class WalletEndpoints
         api.On("GET", "/wallet/sms-config", _ => new { sms_verification_enabled = true, sms_code_resend_interval_seconds = 60 });
         api.On("GET", "/wallet/bills", c => Api.Page(c, s.Bills.Where(b => b.UserId == c.Me.Id).OrderByDescending(b => b.Id).Select(BillJson)));
         api.On("GET", "/wallet/bills/{id:long}", c => BillJson(s.Bills.FirstOrDefault(b => b.Id == c.RouteLong("id") && b.UserId == c.Me.Id) ?? throw new ApiError("账单不存在", 404, 404)));
-        object Channel(string code, string name) => new { code, name, description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
+        object Channel(string code, string name) => new { code, display_name = name, description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new
         {
             recharge_enabled = true, withdraw_enabled = true, recharge_min_amount = "1.00", recharge_max_amount = "50000.00",
             recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual", "人工转账") },
             withdraw_min_amount = "1.00", withdraw_max_amount = "50000.00", daily_count_limit = 10, daily_amount_limit = "50000.00",
             fixed_fee = "0.00", fee_rate_bps = 0, min_fee = "0.00", max_fee = "0.00", fee_mode = "deduct", arrival_notice = "",
-            withdraw_channels = new[] { Channel("bank", "银行卡") }, withdraw_banks = new[] { new { code = "demo", name = "示例银行", logo_url = "", common = true, sort = 1 } }
+            withdraw_channels = new[] { Channel("bank", "银行卡") }, withdraw_banks = new[] { new { code = "demo", display_name = "示例银行", logo_url = "", common = true, sort = 1 } }
         });
 
         object OrderJson(Order o)
@@ -124,7 +124,7 @@ public static class WalletEndpoints
             var status = o.Kind == "recharge" ? (o.Status == 2 ? "已到账" : o.Status == 1 ? "待审核" : "待支付") : (o.Status == 2 ? "已打款" : "处理中");
             return new
             {
-                id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = o.Channel, amount = Store.Money(o.Amount), payment_url = "",
+                id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = o.Channel, amount = Store.Money(o.Amount), payment_url = o.Kind == "recharge" ? s.Urls.Entry + "/pay/" + o.No : "",
                 remark = "", status = o.Status, payment_status = o.Kind == "recharge" && o.Status == 2 ? 1 : 0, payout_status = o.Kind == "withdraw" && o.Status == 2 ? 1 : 0,
                 provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status switch { 2 => "completed", 1 => "reviewing", _ => "pending" },
                 expire_at = Store.Iso(o.CreatedAt + 1800), completed_at = o.CompletedAt == 0 ? null : Store.Iso(o.CompletedAt),
