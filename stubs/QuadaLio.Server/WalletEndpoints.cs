@@ -9,7 +9,7 @@ namespace QuadaLio.Server;
 public sealed class Bill
 {
     public long Id, UserId, CreatedAt = Store.Now();
-    public int ChangeType, BizType; // change 1 in, 2 out
+    public int ChangeType, BizType; // change 1 out, 2 in (as the client reads it)
     public decimal Amount, BalanceAfter;
     public string RelatedType = "", RelatedId = "", Remark = "";
 }
@@ -60,7 +60,7 @@ public sealed partial class Store
         u.Balance += signedAmount;
         Bills.Add(new Bill
         {
-            Id = NextId(), UserId = u.Id, ChangeType = signedAmount >= 0 ? 1 : 2, BizType = bizType, Amount = Math.Abs(signedAmount),
+            Id = NextId(), UserId = u.Id, ChangeType = signedAmount >= 0 ? 2 : 1, BizType = bizType, Amount = Math.Abs(signedAmount),
             BalanceAfter = u.Balance, RelatedType = relatedType, RelatedId = relatedId.ToString(), Remark = remark
         });
     }
@@ -81,7 +81,7 @@ public sealed partial class Store
             order.Status = 2;
             order.CompletedAt = Now();
             Ledger(Users[order.UserId], order.Amount, 1, "recharge_order", order.Id, "充值");
-            Hub.Push(order.UserId, "wallet.order.updated", new { order_type = "recharge", order_id = order.Id.ToString(), order_no = order.No, status = 2, payment_status = 1, payout_status = 0 });
+            Hub.Push(order.UserId, "wallet.order.updated", new { order_type = "recharge", order_id = order.Id.ToString(), order_no = order.No, status = 1, payment_status = 2, payout_status = 0 });
         }
     }
 }
@@ -96,8 +96,8 @@ public static class WalletEndpoints
         {
             id = b.Id.ToString(), user_id = b.UserId.ToString(), wallet_id = b.UserId.ToString(), change_type = b.ChangeType, amount = Store.Money(b.Amount),
             balance_after = Store.Money(b.BalanceAfter), frozen_after = "0.00", biz_type = b.BizType, related_type = b.RelatedType, related_id = b.RelatedId,
-            remark = b.Remark, change_type_text = b.ChangeType == 1 ? "收入" : "支出", biz_type_text = bizTexts[b.BizType],
-            display_text = (b.ChangeType == 1 ? "+" : "-") + Store.Money(b.Amount), payment_method = "余额", status_text = "成功",
+            remark = b.Remark, change_type_text = b.ChangeType == 2 ? "收入" : "支出", biz_type_text = bizTexts[b.BizType],
+            display_text = (b.ChangeType == 2 ? "+" : "-") + Store.Money(b.Amount), payment_method = "余额", status_text = "成功",
             transaction_no = "T" + b.Id, created_at = Store.Iso(b.CreatedAt)
         };
         api.On("GET", "/wallet", c => new
@@ -125,8 +125,8 @@ public static class WalletEndpoints
             return new
             {
                 id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = o.Channel, amount = Store.Money(o.Amount), payment_url = o.Kind == "recharge" ? s.Urls.Entry + "/pay/" + o.No : "",
-                remark = "", status = o.Status, payment_status = o.Kind == "recharge" && o.Status == 2 ? 1 : 0, payout_status = o.Kind == "withdraw" && o.Status == 2 ? 1 : 0,
-                provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status switch { 2 => "completed", 1 => "reviewing", _ => "pending" },
+                remark = "", status = o.Status == 2 ? 1 : 0, payment_status = o.Kind == "recharge" ? o.Status : 0, payout_status = o.Kind == "withdraw" ? (o.Status == 2 ? 3 : 1) : 0,
+                provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status switch { 2 => "success", 1 => "reviewing", _ => o.Kind == "recharge" ? "pending" : "payout_pending" },
                 expire_at = Store.Iso(o.CreatedAt + 1800), completed_at = o.CompletedAt == 0 ? null : Store.Iso(o.CompletedAt),
                 created_at = Store.Iso(o.CreatedAt), updated_at = Store.Iso(o.CreatedAt), payout_mode = "manual",
                 fee_amount = Store.Money(o.Fee), net_amount = Store.Money(o.Amount - o.Fee), withdraw_account_id = o.AccountId.ToString(),
