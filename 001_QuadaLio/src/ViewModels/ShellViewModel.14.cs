@@ -668,7 +668,13 @@ public sealed partial class ShellViewModel
     public bool IsPrettyNumberPayDialogOpen
     {
         get => _isPrettyNumberPayDialogOpen;
-        private set => SetProperty(ref _isPrettyNumberPayDialogOpen, value);
+        private set
+        {
+            if (SetProperty(ref _isPrettyNumberPayDialogOpen, value))
+            {
+                OnPropertyChanged(nameof(IsPrettyNumberKeyboardEnabled));
+            }
+        }
     }
 
     public bool IsPrettyNumberBuyDialogOpen

@@ -993,7 +993,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private int _prettyNumberMinePage;
     private int _prettyNumberBillsPage;
     private string? _prettyNumberSearchText;
-    private string? _selectedPrettyNumberSectionId;
+    private string? _selectedPrettyNumberSectionId = "shop";
     private string? _selectedPrettyNumberTagId;
     /// <summary>
     /// Status text shown before the premium number page loads. Wallet status starts with the same
