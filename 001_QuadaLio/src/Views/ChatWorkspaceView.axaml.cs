@@ -169,6 +169,29 @@ public partial class ChatWorkspaceView : UserControl
 
         InitializeComponent();
         InitializeReadViewport();
+        // The shared body selector takes the red-packet and transfer bubbles this view builds.
+        if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var bodySelector) && bodySelector is ChatMessageBodyTemplateSelector selector)
+        {
+            selector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
+            {
+                var bubble = new Border
+                {
+                    Width = 220, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(8), Background = Brushes.OrangeRed,
+                    Cursor = new Cursor(StandardCursorType.Hand),
+                    Child = new StackPanel
+                    {
+                        Children =
+                        {
+                            new TextBlock { [!TextBlock.TextProperty] = new Binding("RedPacketTitle"), Foreground = Brushes.White },
+                            new TextBlock { [!TextBlock.TextProperty] = new Binding("RedPacketStatusText"), Foreground = Brushes.White, FontSize = 11 }
+                        }
+                    }
+                };
+                bubble.AddHandler(PointerPressedEvent, OnRedPacketMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+                return bubble;
+            });
+            selector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildTransferMessageContextCard());
+        }
         // The shortcut text in the tooltip depends on the platform: Control+Command+A on macOS,
         // Alt+A elsewhere.
         ToolTip.SetTip(ScreenshotButton, $"{LocalizedText.T("截图")} ({(OperatingSystem.IsMacOS() ? "Control+Command+A" : "Alt+A")})");
