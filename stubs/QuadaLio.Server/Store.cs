@@ -173,7 +173,7 @@ public sealed partial class Store
     public User RequireUser(long id) => Users.GetValueOrDefault(id) ?? throw new ApiError("用户不存在", 404, 404);
     public Group RequireGroup(long id) => Groups.GetValueOrDefault(id) is { Dissolved: false } group ? group : throw new ApiError("群聊不可用", 404, 404);
 
-    public string AvatarUrl(string path) => path.Length == 0 || path.StartsWith("http") ? path : Urls.Static + path;
+    public string AvatarUrl(string path) => path.Length == 0 || path.StartsWith("http") ? path : Urls.Static + (path.StartsWith("/static/") ? path["/static".Length..] : path);
 
     public string IssueToken(User user, Call call)
     {
