@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using QuadaLio.Infrastructure.Messages;
 using QuadaLio.Shared;
 
@@ -157,18 +158,20 @@ public sealed partial class ShellViewModel
             .OrderBy(message => ParseConversationSeq(message.ConversationSeq))
             .ThenBy(message => message.SendTimestamp)
             .ToList();
-        var viewModels = await Task.Run(() => ordered.Select(message =>
-        {
-            var viewModel = CreateChatMessageViewModel(EnsureGroupMessageRoleBadgeData(message, conversation), _session.UserId);
-            ApplySingleChatDeliveryStatus(viewModel, message, _session.UserId, peerLastReadSeq);
-            return viewModel;
-        }).ToList());
         await RunOnUiThreadAsync(() =>
         {
             if (!IsCurrentMessageLoad(conversation, version))
             {
                 return;
             }
+
+            // Message view models hold Avalonia geometry, so they are built on the UI thread.
+            var viewModels = ordered.Select(message =>
+            {
+                var viewModel = CreateChatMessageViewModel(EnsureGroupMessageRoleBadgeData(message, conversation), _session.UserId);
+                ApplySingleChatDeliveryStatus(viewModel, message, _session.UserId, peerLastReadSeq);
+                return viewModel;
+            }).ToList();
 
             // Messages still being sent stay at the end of the list.
             var pending = Messages.Where(item => item.IsDeliverySending).ToList();
@@ -265,12 +268,12 @@ public sealed partial class ShellViewModel
             {
                 var page = await _messageService.GetHistoryByDirectionAsync(
                     _session, conversation.ChatType, conversation.TargetId, anchorSeq, "up", RemoteConversationPageSize, cancellationToken);
-                var viewModels = page.Messages
-                    .Select(message => CreateChatMessageViewModel(EnsureGroupMessageRoleBadgeData(message, conversation), _session.UserId))
-                    .ToList();
                 _ = StoreLocalMessagesAsync(page.Messages, cancellationToken);
                 await RunOnUiThreadAsync(() =>
                 {
+                    var viewModels = page.Messages
+                        .Select(message => CreateChatMessageViewModel(EnsureGroupMessageRoleBadgeData(message, conversation), _session.UserId))
+                        .ToList();
                     if (version == _messageLoadVersion
                         && string.Equals(_olderMessagesPrefetchKey, key, StringComparison.Ordinal)
                         && string.Equals(_olderMessagesPrefetchAnchorSeq, anchorSeq, StringComparison.Ordinal))
@@ -304,9 +307,9 @@ public sealed partial class ShellViewModel
         var before = ParseConversationSeq(beforeConversationSeq);
         List<(HistoryMessageItem First, ChatMessageItemViewModel Second)> pairs = prefetch is not null
             ? prefetch.Messages.Zip(prefetch.ViewModels).ToList()
-            : await Task.Run(() => page.Messages
+            : await Dispatcher.UIThread.InvokeAsync(() => page.Messages
                 .Select(message => (message, CreateChatMessageViewModel(EnsureGroupMessageRoleBadgeData(message, conversation), _session.UserId)))
-                .ToList(), cancellationToken);
+                .ToList());
         var added = 0;
         await RunOnUiThreadAsync(() =>
         {
