@@ -168,6 +168,13 @@ public partial class ChatWorkspaceView : UserControl
         });
 
         InitializeComponent();
+        // The Gomoku card is declared in this view's resources; the shared body selector takes it from here.
+        if (Resources.TryGetResource("SharedChatMessageBodyTemplateSelector", null, out var bodySelector) &&
+            bodySelector is ChatMessageBodyTemplateSelector selector &&
+            Resources.TryGetResource("GomokuMessageTemplate", null, out var gomokuTemplate))
+        {
+            selector.GomokuTemplate = gomokuTemplate as Avalonia.Controls.Templates.IDataTemplate;
+        }
         InitializeReadViewport();
         // The shortcut text in the tooltip depends on the platform: Control+Command+A on macOS,
         // Alt+A elsewhere.
