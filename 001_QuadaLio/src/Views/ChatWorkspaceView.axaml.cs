@@ -168,6 +168,13 @@ public partial class ChatWorkspaceView : UserControl
         });
 
         InitializeComponent();
+        // The Gomoku card is declared in this view's resources; the shared body selector takes it from here.
+        if (Resources.TryGetResource("SharedChatMessageBodyTemplateSelector", null, out var bodySelector) &&
+            bodySelector is ChatMessageBodyTemplateSelector selector &&
+            Resources.TryGetResource("GomokuMessageTemplate", null, out var gomokuTemplate))
+        {
+            selector.GomokuTemplate = gomokuTemplate as Avalonia.Controls.Templates.IDataTemplate;
+        }
         InitializeReadViewport();
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
         if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var bodySelector) && bodySelector is ChatMessageBodyTemplateSelector selector)
