@@ -177,9 +177,9 @@ public partial class ChatWorkspaceView : UserControl
         }
         InitializeReadViewport();
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
-        if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var bodySelector) && bodySelector is ChatMessageBodyTemplateSelector selector)
+        if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var packetBodySelector) && packetBodySelector is ChatMessageBodyTemplateSelector packetSelector)
         {
-            selector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
+            packetSelector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var bubble = new Border
                 {
@@ -197,7 +197,7 @@ public partial class ChatWorkspaceView : UserControl
                 bubble.AddHandler(PointerPressedEvent, OnRedPacketMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 return bubble;
             });
-            selector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildTransferMessageContextCard());
+            packetSelector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildTransferMessageContextCard());
         }
         // The shortcut text in the tooltip depends on the platform: Control+Command+A on macOS,
         // Alt+A elsewhere.

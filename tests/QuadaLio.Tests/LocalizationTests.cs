@@ -8,17 +8,9 @@ using QuadaLio.Appearance;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.Localization;
 
-[assembly: AvaloniaTestApplication(typeof(QuadaLio.Tests.App3HeadlessApp))]
-
 namespace QuadaLio.Tests;
 
-public sealed class App3HeadlessApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App3HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
-
-public class App3LocalizationTests
+public class LocalizationTests
 {
     /// <summary>
     /// The language setting goes through ClientLanguageManager; texts bound through {loc:Tr} follow
