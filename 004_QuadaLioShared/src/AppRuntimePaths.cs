@@ -17,12 +17,12 @@ public static class AppRuntimePaths
         : AppConfig.AppDataFolderName;
 
     public static string AppDataDirectory => EnsureMigrated(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         AppDataFolderName),
         GetLegacyDirectories(Environment.SpecialFolder.ApplicationData, IsVirtualInstance));
 
     public static string LocalDataDirectory => EnsureMigrated(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         AppDataFolderName),
         GetLegacyDirectories(Environment.SpecialFolder.LocalApplicationData, IsVirtualInstance));
 
@@ -30,7 +30,7 @@ public static class AppRuntimePaths
     /// Always the non-virtual folder, so every instance shares this location.
     /// </summary>
     public static string SharedAppDataDirectory => EnsureMigrated(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         AppConfig.AppDataFolderName),
         GetLegacyDirectories(Environment.SpecialFolder.ApplicationData, isVirtualInstance: false));
 
