@@ -8,7 +8,7 @@ using QuadaLio.Appearance;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.Localization;
 
-[assembly: AvaloniaTestApplication(typeof(QuadaLio.Tests.App3HeadlessApp))]
+// One headless application serves the assembly: the program's own App (JobTests.World.cs).
 
 namespace QuadaLio.Tests;
 
