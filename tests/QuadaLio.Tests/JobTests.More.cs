@@ -136,3 +136,24 @@ public class JobSessionGroupTests
         await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
     }
 }
+
+/// <summary>Blacklist (46) from the chat's peer details.</summary>
+[Collection("Jobs")]
+public class JobBlacklistTests
+{
+    [AvaloniaFact]
+    public async Task Blocked_friend_shows_in_the_blacklist()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Abe");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+
+        shell.PeerDetailIsBlack = true;
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Friends[(me, other)].Black); }, "blocked on the server");
+        await Run(shell.SelectSettingsSectionCommand, shell.SettingsSections.Single(x => x.Id == "account-security"));
+        await Run(shell.OpenBlacklistDrawerCommand);
+        await Until(() => shell.BlacklistItems.Any(b => b.FriendId == peer.UserId), "peer in the blacklist");
+    }
+}
