@@ -44,4 +44,24 @@ public class JobMomentTests
         await UntilAsync(async () => (await moments.GetFeedAsync(peer, null, 20, CancellationToken.None)).List.Single(m => m.Text == "peer moment").LikeCount == 1,
             "like stored on the server");
     }
+
+    [AvaloniaFact]
+    public async Task Comment_on_a_friends_moment_shows_in_its_detail_and_on_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Bea");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var moments = new MomentService();
+        await moments.CreateAsync(peer, new CreateMomentRequest { Text = "peer news", Visibility = MomentVisibilityTypes.Public }, CancellationToken.None);
+        await Run(shell.RefreshMomentsCommand);
+        await Until(() => shell.MomentItems.Any(m => m.Text == "peer news"), "friend's moment in the feed");
+
+        await Run(shell.OpenMomentDetailCommand, shell.MomentItems.Single(m => m.Text == "peer news"));
+        shell.MomentCommentText = "congrats";
+        await Run(shell.SubmitMomentCommentCommand);
+        await Until(() => shell.SelectedMomentComments.Any(c => c.Content == "congrats"), "comment in the detail");
+        var feed = await moments.GetFeedAsync(peer, null, 20, CancellationToken.None);
+        Assert.Equal(1, feed.List.Single(m => m.Text == "peer news").CommentCount);
+    }
 }
