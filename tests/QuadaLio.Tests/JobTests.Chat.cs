@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 26 (edit), 27 (recall), 28 (pin), 29 (reaction) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -109,6 +109,19 @@ public class JobMessageActionTests
         await Run(shell.ConfirmDialogConfirmCommand);
         await Until(() => shell.Messages.All(m => m.MessageId != sent.MessageId), "bubble gone from my chat");
         Assert.NotNull(await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId));
+    }
+
+    [AvaloniaFact]
+    public async Task Quoted_reply_reaches_the_peer_as_a_quote()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "question");
+
+        shell.StartQuoteMessage(sent);
+        shell.ComposerText = "answer";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.MessageType == 15 && m.RawContent.Contains(sent.MessageId)), "quote seen by the peer");
     }
 
     [AvaloniaFact]
