@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -122,6 +122,21 @@ public class JobMessageActionTests
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
         await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
             .Messages.Any(m => m.MessageType == 15 && m.RawContent.Contains(sent.MessageId)), "quote seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Message_forwarded_to_another_friend_reaches_them()
+    {
+        await using var world = await StartAsync();
+        var (shell, _, sent) = await SentTextAsync(world, "pass it on");
+        var other = await world.PeerAsync();
+        await AcceptFriendAsync(shell, other);
+
+        shell.ForwardMessage(sent);
+        await Until(() => shell.ForwardTargetFriendItems.Any(t => t.Id == other.UserId), "other friend offered as a target");
+        await Run(shell.SendForwardToTargetCommand, shell.ForwardTargetFriendItems.Single(t => t.Id == other.UserId));
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(other, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.ContentText == "pass it on"), "forward seen by the other friend");
     }
 
     [AvaloniaFact]

@@ -130,6 +130,7 @@ public sealed class JobWorld : IAsyncDisposable
         var me = shell.MyProfileUserId;
         await new FriendService().SendApplicationAsync(peer, me, "hi", CancellationToken.None);
         await Run(shell.SelectContactTabCommand, shell.ContactTabs.Single(t => t.Id == "applications"));
+        await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactApplications.Any(a => a.PeerId == peer.UserId), "application listed");
         var application = shell.ContactApplications.Single(a => a.PeerId == peer.UserId);
         await Run(shell.ApproveFriendApplicationCommand, application);
