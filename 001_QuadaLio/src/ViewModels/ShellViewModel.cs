@@ -548,7 +548,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private string _addGroupMembersLoadProgressText = string.Empty;
     private string _addGroupMembersStatusText = string.Empty;
     private string _addGroupMemberSearchText = string.Empty;
-    private HashSet<string>? _addGroupMemberExistingIds;
+    private HashSet<string>? _addGroupMemberExistingIds = [];
     private int _chatGroupMessageRateLimit;
     private bool _groupMessageRateSaving;
     private bool _applyingGroupMessageRateState;
@@ -993,7 +993,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private int _prettyNumberMinePage;
     private int _prettyNumberBillsPage;
     private string? _prettyNumberSearchText;
-    private string? _selectedPrettyNumberSectionId;
+    private string? _selectedPrettyNumberSectionId = "shop";
     private string? _selectedPrettyNumberTagId;
     /// <summary>
     /// Status text shown before the premium number page loads. Wallet status starts with the same
