@@ -122,12 +122,30 @@ public sealed partial class ShellViewModel
             return false;
         }
 
+        // A channel composer publishes its own draft, as it uploads its own media.
+        if (ActiveChannelComposer is { } channelComposer)
+        {
+            if (!channelComposer.PublishCommand.CanExecute(null))
+            {
+                return false;
+            }
+
+            channelComposer.PublishCommand.Execute(null);
+            return true;
+        }
+
         if (TryGetEditingMessage(out var editingMessage))
         {
             return await SendEditedMessageAsync(editingMessage, text);
         }
 
         var conversation = SelectedConversation;
+        // The AI assistant conversation sends its prompt over the assistant chat, not as a message.
+        if (conversation?.IsAIAssistant == true)
+        {
+            return await StartAIAssistantChatAsync(text);
+        }
+
         if (!EnsureCanSendInCurrentConversation(conversation) || !TryValidateTextMessage(text))
         {
             return false;

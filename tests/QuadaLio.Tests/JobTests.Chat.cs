@@ -1,0 +1,193 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Groups;
+using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Infrastructure.Realtime;
+using QuadaLio.Infrastructure.Auth;
+using QuadaLio.ViewModels;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Contacts and chat jobs (13, 17, 19, 39, 44) through the shell's own commands.</summary>
+[Collection("Jobs")]
+public class JobChatTests
+{
+    [AvaloniaFact]
+    public async Task Friend_application_approved_in_the_shell_makes_both_friends()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Erin");
+        var peer = await world.PeerAsync();
+
+        await AcceptFriendAsync(shell, peer);
+
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        lock (world.Server.Store.Gate)
+            Assert.True(world.Server.Store.Friends.ContainsKey((long.Parse(peer.UserId), long.Parse(shell.MyProfileUserId))));
+    }
+
+    [AvaloniaFact]
+    public async Task Text_sent_to_a_friend_reaches_the_peer_and_lists_the_conversation()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Fay");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+
+        shell.ComposerText = "hello from the shell";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+
+        var history = await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None);
+        Assert.Contains(history.Messages, m => m.ContentText == "hello from the shell" && m.FromUserId == shell.MyProfileUserId);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation listed");
+    }
+}
+
+/// <summary>Jobs 26 (edit), 27 (recall), 28 (pin), 29 (reaction) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+[Collection("Jobs")]
+public class JobMessageActionTests
+{
+    private static async Task<(ShellViewModel Shell, LoginSession Peer, ChatMessageItemViewModel Sent)> SentTextAsync(JobWorld world, string text)
+    {
+        var shell = await world.NewUserAsync("Quin");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = text;
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => m.IsMine && m.Content == text && !m.IsDeliverySending), "sent bubble shown");
+        return (shell, peer, shell.Messages.Single(m => m.IsMine && m.Content == text));
+    }
+
+    private static async Task<HistoryMessageItem?> PeerSeesAsync(LoginSession peer, string fromId, string messageId)
+        => (await new MessageService().GetHistoryAsync(peer, 1, fromId, "", 20, CancellationToken.None)).Messages.FirstOrDefault(m => m.MessageId == messageId);
+
+    [AvaloniaFact]
+    public async Task Edited_message_reaches_the_peer_with_its_new_text()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "helo");
+
+        shell.StartEditMessage(sent);
+        shell.ComposerText = "hello";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.ContentText == "hello", "edit seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Pinned_message_is_listed_in_the_peers_pins()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "remember this");
+
+        shell.PinMessage(sent);
+        await UntilAsync(async () => (await new MessageService().GetPinnedMessagesAsync(peer, 1, shell.MyProfileUserId, CancellationToken.None))
+            .Any(p => p.MessageId == sent.MessageId), "pin seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Reaction_set_on_a_message_is_stored_for_it()
+    {
+        await using var world = await StartAsync();
+        var (shell, _, sent) = await SentTextAsync(world, "nice");
+
+        shell.SetMessageReaction(sent, "👍");
+        await UntilAsync(() =>
+        {
+            lock (world.Server.Store.Gate)
+                return Task.FromResult(world.Server.Store.Messages[long.Parse(sent.MessageId)].Reactions.ContainsValue("👍"));
+        }, "reaction stored");
+    }
+
+    [AvaloniaFact]
+    public async Task Cleared_history_leaves_my_chat_empty_but_not_the_peers()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "old talk");
+
+        await Run(shell.ClearChatHistoryCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        await Until(() => shell.Messages.All(m => m.MessageId != sent.MessageId), "bubble gone from my chat");
+        Assert.NotNull(await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId));
+    }
+
+    [AvaloniaFact]
+    public async Task Recalled_message_is_revoked_for_the_peer()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "oops");
+
+        shell.RequestRevokeMessage(sent);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.IsRevoked == true, "recall seen by the peer");
+    }
+}
+
+/// <summary>Jobs 13 (realtime list), 48 (create a group) and 53 (group notice) through the shell.</summary>
+[Collection("Jobs")]
+public class JobConversationTests
+{
+    [AvaloniaFact]
+    public async Task Message_from_a_friend_arrives_in_the_conversation_list_in_real_time()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+
+        var tcp = new TcpMessageClient();
+        await tcp.StartAsync(peer);
+        try
+        {
+            await tcp.SendMessageAsync(peer, 1, shell.MyProfileUserId, 1, "ping from the peer");
+            await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId && c.LastMessage.Contains("ping from the peer") && c.UnreadCount > 0),
+                "incoming message listed with unread count");
+        }
+        finally
+        {
+            await tcp.StopAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Create_group_with_a_friend_opens_its_chat_and_the_friend_is_a_member()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Hikers";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Hikers" }, "group chat open", null);
+
+        var groups = await new GroupService().GetMyGroupsPageAsync(peer, 1, 20, CancellationToken.None);
+        Assert.Contains(groups.Groups, g => g.Id == shell.SelectedConversation!.TargetId);
+    }
+
+    [AvaloniaFact]
+    public async Task Group_notice_saved_by_the_owner_reaches_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Yul");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Mine";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Mine" } && shell.CanEditGroupNotice, "own group open and editable");
+        var mine = long.Parse(shell.SelectedConversation!.TargetId);
+
+        await Run(shell.StartGroupNoticeEditCommand);
+        shell.GroupNoticeEditText = "meet at 8";
+        await Run(shell.SaveGroupNoticeCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Groups[mine].Notice == "meet at 8"); }, "notice stored");
+    }
+}

@@ -1,0 +1,97 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Wallet;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Wallet jobs (62, 69) through the shell.</summary>
+[Collection("Jobs")]
+public class JobWalletTests
+{
+    [AvaloniaFact]
+    public async Task Wallet_overview_and_bills_show_a_paid_recharge()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Kim", mobile);
+        await world.FundAsync(await world.SecondDeviceAsync(mobile), "100.00");
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("100.00"), "balance shown");
+        await Run(shell.WalletShowBillsCommand);
+        await Until(() => shell.WalletBills.Count == 1, "one bill listed");
+    }
+
+    [AvaloniaFact]
+    public async Task Red_packet_from_a_friend_is_claimed_in_the_chat()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Lea");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var wallet = new WalletService();
+        await world.FundAsync(peer, "50.00");
+        await wallet.SetPayPasswordAsync(peer, "123456", CancellationToken.None);
+        await wallet.SendRedPacketAsync(peer, new RedPacketSendRequest
+        {
+            TargetId = shell.MyProfileUserId, TotalAmount = "8.00", TotalCount = 1, PayPassword = "123456",
+            Greeting = "for you", ClientRequestId = Guid.NewGuid().ToString("N")
+        }, CancellationToken.None);
+
+        await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation with the packet listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
+        await Until(() => shell.Messages.Any(m => m.IsRedPacketMessage), "red packet message shown");
+        shell.OpenRedPacketMessage(shell.Messages.Single(m => m.IsRedPacketMessage));
+        await Run(shell.OpenRedPacketClaimCommand);
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("8.00"), "claimed amount in the balance");
+    }
+
+    [AvaloniaFact]
+    public async Task Red_packet_sent_from_the_chat_is_paid_and_posted_to_the_friend()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Mia", mobile);
+        var peer = await world.PeerAsync();
+        var me = await world.SecondDeviceAsync(mobile);
+        await world.FundAsync(me, "50.00");
+        await new WalletService().SetPayPasswordAsync(me, "246810", CancellationToken.None);
+        await OpenFriendChatAsync(shell, peer);
+
+        await Run(shell.OpenPersonalRedPacketDialogCommand);
+        await Until(() => shell.RedPacketBalanceText.Contains("50"), "balance shown in the red packet dialog");
+        shell.RedPacketAmountText = "5.00";
+        await Run(shell.RedPacketNextStepCommand);
+        foreach (var digit in "246810")
+            await Run(shell.RedPacketPayDigitCommand, digit.ToString());
+        await Until(() => !shell.IsRedPacketDialogOpen, "dialog closes after paying", null);
+
+        lock (world.Server.Store.Gate)
+            Assert.Equal(45m, world.Server.Store.Users[world.UserId(mobile)].Balance);
+        await UntilAsync(async () => (await new QuadaLio.Infrastructure.Messages.MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.MessageType == 8), "red packet message reaches the friend");
+    }
+
+    [AvaloniaFact]
+    public async Task Pay_password_set_on_the_keypad_is_stored()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Nia", mobile);
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => !shell.IsWalletLoading, "wallet loaded");
+
+        await Run(shell.OpenWalletPayPasswordDialogCommand);
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => shell.WalletPayPasswordStepText.Contains("2/2"), "confirm step");
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => !shell.IsWalletPayPasswordDialogOpen, "dialog closes once set", null);
+
+        lock (world.Server.Store.Gate)
+            world.Server.Store.CheckPayPassword(world.Server.Store.Users[world.UserId(mobile)], "135790");
+    }
+}
