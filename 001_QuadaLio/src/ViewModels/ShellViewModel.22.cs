@@ -481,6 +481,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         ChatGroupPreviewSlots = new ObservableCollection<GroupPreviewSlotViewModel>();
         ChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
         FilteredChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
+        MomentItems = new ObservableCollection<MomentItemViewModel>();
+        SelectedMomentLikes = new ObservableCollection<MomentLikeUserViewModel>();
+        SelectedMomentComments = new ObservableCollection<MomentCommentItemViewModel>();
+        MomentComposerAttachments = new ObservableCollection<MomentAttachmentDraftViewModel>();
+        MomentAudienceFriends = new ObservableCollection<MomentAudienceFriendItemViewModel>();
+        PagedMomentAudienceFriends = new ObservableCollection<MomentAudienceFriendItemViewModel>();
+        MomentNotifications = new ObservableCollection<MomentNotificationItemViewModel>();
         CommonEmojiItems = new ObservableCollection<ComposerExpressionItemViewModel>();
         BuiltInEmojiItems = new ObservableCollection<ComposerExpressionItemViewModel>();
         MyExpressionItems = new ObservableCollection<ComposerExpressionItemViewModel>();
