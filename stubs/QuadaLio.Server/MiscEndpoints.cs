@@ -221,7 +221,16 @@ public static class MiscEndpoints
         }
         api.On("GET", "/moments/feed", c => Feed(c, s.Moments.Values));
         api.On("GET", "/moments/users/{uid:long}", c => Feed(c, s.Moments.Values.Where(m => m.UserId == c.RouteLong("uid"))));
-        api.On("GET", "/moments/{id:long}", c => Json(Get(c), c.Me.Id));
+        api.On("GET", "/moments/{id:long}", c =>
+        {
+            var m = Get(c);
+            return new
+            {
+                moment = Json(m, c.Me.Id),
+                likes = m.Likes.Select(uid => new { user_id = uid.ToString(), nickname = s.Users[uid].Nickname, avatar = s.AvatarUrl(s.Users[uid].Avatar) }).ToList(),
+                comments = m.Comments.Take(20).Select(x => CommentJson(m, x)).ToList()
+            };
+        });
         api.On("GET", "/moments/{id:long}/comments", c =>
         {
             var m = Get(c);
