@@ -39,7 +39,7 @@ public sealed class Transfer
     public long Id, From, To, MessageId, CreatedAt = Store.Now(), CompletedAt;
     public decimal Amount;
     public string Remark = "", ConversationId = "", ClientRequestId = "";
-    public int Status;
+    public int Status = 1; // 1 pending, 2 received (as the client reads it)
 }
 
 public sealed partial class Store
@@ -347,6 +347,9 @@ public static class WalletEndpoints
             var t = new Transfer { Id = s.NextId(), From = c.Me.Id, To = to.Id, Amount = amount, Remark = c.Str("remark"), ClientRequestId = c.Str("client_request_id") };
             s.Ledger(c.Me, -amount, 6, "transfer", t.Id, "转账给" + to.Nickname);
             s.Transfers[t.Id] = t;
+            // The client has no receive step, so the payee is credited at once (status 2 received).
+            (t.Status, t.CompletedAt) = (2, Store.Now());
+            s.Ledger(to, amount, 7, "transfer", t.Id, "收到转账");
             var message = s.Post(c.Me, 1, to.Id.ToString(), 9, TransferContent(t));
             (t.MessageId, t.ConversationId) = (message.Id, message.ConversationId);
             return TransferJson(t);
@@ -356,9 +359,9 @@ public static class WalletEndpoints
         {
             var t = MyTransfer(c);
             if (t.To != c.Me.Id) throw new ApiError("只有收款人可以收款");
-            if (t.Status == 0)
+            if (t.Status == 1)
             {
-                t.Status = 1;
+                t.Status = 2;
                 t.CompletedAt = Store.Now();
                 s.Ledger(c.Me, t.Amount, 7, "transfer", t.Id, "收到转账");
                 var message = s.Messages[t.MessageId];
