@@ -190,7 +190,24 @@ public partial class ChatWorkspaceView : UserControl
                 bubble.AddHandler(PointerPressedEvent, OnRedPacketMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 return bubble;
             });
-            selector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildTransferMessageContextCard());
+            selector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
+            {
+                var card = new Border
+                {
+                    Width = 220, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(8), Background = Brushes.DarkOrange,
+                    Cursor = new Cursor(StandardCursorType.Hand),
+                    Child = new StackPanel
+                    {
+                        Children =
+                        {
+                            new TextBlock { [!TextBlock.TextProperty] = new Binding("TransferAmountText"), Foreground = Brushes.White, FontSize = 16 },
+                            new TextBlock { [!TextBlock.TextProperty] = new Binding("TransferStatusText"), Foreground = Brushes.White, FontSize = 11 }
+                        }
+                    }
+                };
+                card.AddHandler(PointerPressedEvent, OnTransferMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+                return card;
+            });
         }
         // The shortcut text in the tooltip depends on the platform: Control+Command+A on macOS,
         // Alt+A elsewhere.
