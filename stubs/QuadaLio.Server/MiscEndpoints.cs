@@ -393,6 +393,7 @@ public static class MiscEndpoints
             if (call.Status == 3) throw new ApiError("群通话已结束");
             call.Members[c.Me.Id] = (true, call.Type == 2, Store.Now());
             calls.Notify(call, "call.group.member_joined", calls.Everyone(call).Where(uid => uid != c.Me.Id), new { session_id = call.Id.ToString(), group_id = call.GroupId.ToString(), member = new { user_id = c.Me.Id.ToString(), nickname = c.Me.Nickname, avatar = s.AvatarUrl(c.Me.Avatar), mic_enabled = true, camera_enabled = call.Type == 2 } });
+            calls.Notify(call, "call.group.presence", calls.Everyone(call));
             return calls.Json(call, c.Me.Id);
         });
         api.On("POST", "/calls/group/leave", c =>
@@ -405,6 +406,7 @@ public static class MiscEndpoints
                 call.Status = 3;
                 calls.Notify(call, "call.group.ended", calls.Everyone(call));
             }
+            calls.Notify(call, "call.group.presence", calls.Everyone(call));
             return calls.Json(call, c.Me.Id);
         });
         api.On("POST", "/calls/group/status", c => calls.Json(calls.Require(c.Me, c.Str("session_id")), c.Me.Id));
