@@ -231,6 +231,11 @@ public sealed partial class ShellViewModel
         OnPropertyChanged(nameof(MyProfileBanReason));
         OnPropertyChanged(nameof(MyProfileEditNickname));
         OnPropertyChanged(nameof(MyProfileEditBio));
+        OnPropertyChanged(nameof(MyProfileAddFriendRequiresVerification));
+        OnPropertyChanged(nameof(MyProfileAllowSearchByOthers));
+        OnPropertyChanged(nameof(MyProfileAllowAddByQrCode));
+        OnPropertyChanged(nameof(MyProfileAllowAddByUserId));
+        OnPropertyChanged(nameof(MyProfileAllowAddByUsername));
         RefreshMyProfileEditState();
     }
 
@@ -321,6 +326,37 @@ public sealed partial class ShellViewModel
         }
 
         _ = SaveMyProfileFieldsAsync(new { bio = _myProfileEditBio.Trim() }, () => IsMyProfileBioEditing = false);
+    }
+
+    // Privacy flags of the profile; each change is sent on its own to PUT /users/profile.
+    public bool MyProfileAddFriendRequiresVerification
+    {
+        get => _myProfileAddFriendRequiresVerification;
+        set => _ = SaveMyProfileFieldsAsync(new { add_friend_requires_verification = value }, () => { });
+    }
+
+    public bool MyProfileAllowSearchByOthers
+    {
+        get => _myProfileAllowSearchByOthers;
+        set => _ = SaveMyProfileFieldsAsync(new { allow_search_by_others = value }, () => { });
+    }
+
+    public bool MyProfileAllowAddByQrCode
+    {
+        get => _myProfileAllowAddByQrCode;
+        set => _ = SaveMyProfileFieldsAsync(new { allow_add_by_qr_code = value }, () => { });
+    }
+
+    public bool MyProfileAllowAddByUserId
+    {
+        get => _myProfileAllowAddByUserId;
+        set => _ = SaveMyProfileFieldsAsync(new { allow_add_by_user_id = value }, () => { });
+    }
+
+    public bool MyProfileAllowAddByUsername
+    {
+        get => _myProfileAllowAddByUsername;
+        set => _ = SaveMyProfileFieldsAsync(new { allow_add_by_username = value }, () => { });
     }
 
     /// <summary>
