@@ -15,6 +15,13 @@ public sealed partial class ShellViewModel
             return;
         }
 
+        // A channel's details are the channel page's own profile panel.
+        if (SelectedConversation.ChatType == 3)
+        {
+            Channels?.OpenDetailsCommand.Execute(null);
+            return;
+        }
+
         _isPeerDetailDrawerHostVisible = true;
         IsPeerDetailDrawerOpen = true;
         OnPropertyChanged(nameof(IsPeerDetailOverlayVisible));
