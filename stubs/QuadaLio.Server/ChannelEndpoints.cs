@@ -124,7 +124,6 @@ public static class ChannelEndpoints
         ChannelState Create(User owner, string name, string description, bool isPublic, long parentId = 0, long parentPostSeq = 0)
         {
             var ch = new ChannelState { Id = s.NextId(), OwnerId = owner.Id, Name = name, Description = description, IsPublic = isPublic, ParentId = parentId, ParentPostSeq = parentPostSeq };
-            ch.Number = N(ch.Id);
             ch.Subs[owner.Id] = Touch(new ChannelSub { UserId = owner.Id, Role = 3, Permissions = 63 });
             s.Channels[ch.Id] = ch;
             return ch;
