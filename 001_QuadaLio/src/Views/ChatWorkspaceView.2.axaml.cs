@@ -302,6 +302,23 @@ public partial class ChatWorkspaceView : UserControl
     private IReadOnlyList<FloatingContextMenuItem> BuildMessageBubbleMenuItems(ShellViewModel viewModel, ChatMessageItemViewModel? message)
     {
         List<FloatingContextMenuItem> items = new();
+        // A channel post is edited and revoked through the channel page.
+        if (viewModel.SelectedConversation?.ChatType == 3)
+        {
+            ChannelPostRow? row = viewModel.Channels?.Posts.FirstOrDefault(post => ReferenceEquals(post.Bubble, message));
+            if (row?.CanEdit == true)
+            {
+                items.Add(new FloatingContextMenuItem("编辑消息", EditIcon, () => viewModel.Channels!.OpenEdit(row)));
+            }
+
+            if (row?.CanDelete == true)
+            {
+                items.Add(new FloatingContextMenuItem("撤回消息", RevokeIcon, () => viewModel.Channels!.OpenDelete(row)));
+            }
+
+            return items;
+        }
+
         if (!viewModel.CanShowMessageContextMenu(message))
         {
             return items;

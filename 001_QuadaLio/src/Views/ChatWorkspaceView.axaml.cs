@@ -272,6 +272,7 @@ public partial class ChatWorkspaceView : UserControl
         MessagesListBox.Loaded += (_, _) => AttachChatScrollViewer();
         MessagesListBox.AddHandler(PointerPressedEvent, OnMessagesPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         MessagesListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+        ChannelPostsListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
         _voiceRecordTimer.Tick += OnVoiceRecordTimerTick;
         _noticeTickerTimer.Tick += OnNoticeTickerTimerTick;
         _dropUploadWatchdogTimer.Tick += OnDropUploadWatchdogTimerTick;
