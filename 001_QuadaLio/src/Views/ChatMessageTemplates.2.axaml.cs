@@ -59,13 +59,13 @@ namespace QuadaLio.Views
                 new Binding("CardAvatarUrl")
             );
             cardMessageAvatar.Bind(global::QuadaLio.Controls.AvatarView.FallbackTextProperty,
-                new Binding("CardAvatarFallback")
+                new Binding("CardAvatarText")
             );
             TextBlock txtCardMessageName = new TextBlock();
             cardMessageHeader.Children.Add(txtCardMessageName);
             Grid.SetColumn(txtCardMessageName, 1);
             txtCardMessageName.Bind(TextBlock.TextProperty,
-                new Binding("CardDisplayName")
+                new Binding("CardTitle")
             );
             // Font size and line height follow resources through observables, so a change to the
             // app's font resources updates the card without rebuilding it.
@@ -89,7 +89,7 @@ namespace QuadaLio.Views
             TextBlock txtCardMessageDetail = new TextBlock();
             cardMessageStack.Children.Add(txtCardMessageDetail);
             txtCardMessageDetail.Bind(TextBlock.TextProperty,
-                new Binding("CardDetailText")
+                new Binding("CardKindText")
             );
             txtCardMessageDetail.Bind(TextBlock.FontSizeProperty,
                 txtCardMessageDetail.GetResourceObservable("AppFontSize11")

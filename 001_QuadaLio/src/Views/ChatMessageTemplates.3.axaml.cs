@@ -51,16 +51,16 @@ namespace QuadaLio.Views
                 MessageSendMotion.SetIsEnabled(root, true);
 
                 // The recall notice and the message share this one cell of the grid. They are
-                // bound to IsRecalled and IsNotRecalled, so only one of them should show at a
+                // bound to IsTipMessage and IsMessageRow, so only one of them should show at a
                 // time.
                 var row = new Grid
                 {
-                    [!Visual.OpacityProperty] = new Binding("MessageOpacity"),
+                    [!Visual.OpacityProperty] = new Binding("ContextFocusOpacity"),
                     Transitions = new Transitions
                     {
                         new DoubleTransition
                         {
-                            // Changes to MessageOpacity fade over 120 ms rather than jumping to
+                            // Changes to ContextFocusOpacity fade over 120 ms rather than jumping to
                             // the new value.
                             Property = Visual.OpacityProperty,
                             Duration = TimeSpan.FromMilliseconds(120),
@@ -72,7 +72,7 @@ namespace QuadaLio.Views
                 // Recall notice
                 var recalledTip = new Grid
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("IsRecalled"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsTipMessage"),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     MaxWidth = 420,
                 };
@@ -86,7 +86,7 @@ namespace QuadaLio.Views
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("TipBackgroundBrush"),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("RecalledPreview"),
+                        [!TextBlock.TextProperty] = new Binding("Content"),
                         [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("AppFontSize11"),
                         [!TextBlock.LineHeightProperty] = new DynamicResourceExtension("AppLineHeight17"),
                         TextWrapping = TextWrapping.Wrap,
@@ -109,8 +109,8 @@ namespace QuadaLio.Views
                 var messageRow = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
-                    [!Visual.IsVisibleProperty] = new Binding("IsNotRecalled"),
-                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageAlignment"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsMessageRow"),
+                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("BubbleAlignment"),
                     Spacing = 8,
                 };
                 row.Children.Add(messageRow);
@@ -184,7 +184,7 @@ namespace QuadaLio.Views
                     Width = 30,
                     Height = 30,
                     Margin = new Thickness(0, 18, 0, 0),
-                    [!Visual.IsVisibleProperty] = new Binding("HasSenderAvatar"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowIncomingAvatar"),
                 };
                 senderAvatarButton.Classes.Add("message-avatar-button");
                 // The pointer and context handlers are added both here and to the AvatarView
@@ -213,13 +213,13 @@ namespace QuadaLio.Views
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
-                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageAlignment"),
-                    [!Visual.IsVisibleProperty] = new Binding("IsForwardSelectionMode"),
+                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("BubbleAlignment"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowSenderHeader"),
                 };
                 messageColumn.Children.Add(header);
                 header.Children.Add(new Border
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("HasSenderName"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowSenderName"),
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("ChatWallpaperLabelBackingBrush"),
                     [!Decorator.PaddingProperty] = new DynamicResourceExtension("ChatWallpaperLabelPadding"),
                     CornerRadius = new CornerRadius(4),
@@ -233,27 +233,27 @@ namespace QuadaLio.Views
                 });
                 header.Children.Add(new Border
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("HasSenderLabel"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowSenderRoleBadge"),
                     Padding = new Thickness(6, 1, 6, 1),
                     CornerRadius = new CornerRadius(8),
-                    [!Border.BackgroundProperty] = new Binding("SenderLabelBackground"),
+                    [!Border.BackgroundProperty] = new Binding("SenderRoleBadgeBrush"),
                     VerticalAlignment = VerticalAlignment.Center,
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("SenderLabelText"),
+                        [!TextBlock.TextProperty] = new Binding("SenderRoleText"),
                         [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("AppFontSize10"),
                         [!TextBlock.LineHeightProperty] = new DynamicResourceExtension("AppLineHeight13"),
                         FontWeight = FontWeight.SemiBold,
-                        [!TextBlock.ForegroundProperty] = new Binding("SenderLabelForeground"),
+                        [!TextBlock.ForegroundProperty] = new Binding("SenderRoleTextBrush"),
                     },
                 });
 
                 // MetaText is bound here and again in the status row. The two copies show at the
-                // same time whenever HasMetaText and HasStatusRow are both true.
+                // same time whenever ShowNoticeTimeAbove and ShowMessageMetaBelow are both true.
                 messageColumn.Children.Add(new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding("MetaText"),
-                    [!Visual.IsVisibleProperty] = new Binding("HasMetaText"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowNoticeTimeAbove"),
                     Margin = new Thickness(0, 0, 0, 6),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("AppFontSize10"),
@@ -264,7 +264,7 @@ namespace QuadaLio.Views
                 // Body
                 var bodyHost = new Grid
                 {
-                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageAlignment"),
+                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("BubbleAlignment"),
                 };
                 messageColumn.Children.Add(bodyHost);
 
@@ -272,7 +272,7 @@ namespace QuadaLio.Views
                 {
                     Name = "MessageBody",
                     [!ContentControl.ContentProperty] = new Binding(),
-                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageAlignment"),
+                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("BubbleAlignment"),
                 };
                 // The name is registered in this row's scope so that FindControl and styles can
                 // find "MessageBody".
@@ -296,9 +296,9 @@ namespace QuadaLio.Views
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     MinHeight = 22,
-                    [!Visual.IsVisibleProperty] = new Binding("HasStatusRow"),
-                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("StatusAlignment"),
-                    [!Layoutable.MarginProperty] = new Binding("StatusMargin"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowMessageMetaBelow"),
+                    [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageMetaAlignment"),
+                    [!Layoutable.MarginProperty] = new Binding("MessageMetaMargin"),
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 messageColumn.Children.Add(statusRow);
@@ -308,7 +308,7 @@ namespace QuadaLio.Views
                 statusRow.Children.Add(new ItemsControl
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("ReactionItems"),
-                    [!Visual.IsVisibleProperty] = new Binding("HasReactionItems"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasReactions"),
                     VerticalAlignment = VerticalAlignment.Center,
                     MaxWidth = 360,
                     ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_6(serviceProvider)),
@@ -335,19 +335,19 @@ namespace QuadaLio.Views
                     Text = "!",
                     FontWeight = FontWeight.Bold,
                     Foreground = new ImmutableSolidColorBrush(0xFFDC3545),
-                    [!Visual.IsVisibleProperty] = new Binding("IsSendFailed"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsDeliveryTextLimitBlocked"),
                 };
                 // The tooltip always shows this one length-limit message, whatever made the send
                 // fail.
                 SetToolTip(failedMark, new TrExtension { Key = "文字消息最多5000字，请缩短后重试，输入内容已保留" }.ProvideValue(serviceProvider));
                 statusRow.Children.Add(failedMark);
 
-                // IsRunning is bound to IsSending together with visibility, so the ring stops
+                // IsRunning is bound to IsDeliverySending together with visibility, so the ring stops
                 // animating while it is hidden.
                 statusRow.Children.Add(new LoadingRing
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("IsSending"),
-                    [!LoadingRing.IsRunningProperty] = new Binding("IsSending"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsDeliverySending"),
+                    [!LoadingRing.IsRunningProperty] = new Binding("IsDeliverySending"),
                     Width = 12,
                     Height = 12,
                     [!LoadingRing.StrokeProperty] = new DynamicResourceExtension("MutedInkBrush"),
@@ -361,7 +361,7 @@ namespace QuadaLio.Views
                 sentCanvas.Children.Add(CreateStatusCheck("M1 5.4 L4.5 8.6 L12 1.4"));
                 statusRow.Children.Add(new Viewbox
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("IsSent"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsDeliveryUnread"),
                     Width = 13,
                     Height = 10,
                     VerticalAlignment = VerticalAlignment.Center,
@@ -375,7 +375,7 @@ namespace QuadaLio.Views
                 deliveredCanvas.Children.Add(CreateStatusCheck("M6 5.4 L9.5 8.6 L17 1.4"));
                 statusRow.Children.Add(new Viewbox
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("IsDelivered"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsDeliveryRead"),
                     Width = 18,
                     Height = 10,
                     VerticalAlignment = VerticalAlignment.Center,
@@ -383,11 +383,11 @@ namespace QuadaLio.Views
                 });
 
                 // The row's own avatar goes last in the horizontal row, on the opposite side from
-                // the sender avatar button. It binds to the same sender fields and shows when
-                // AvatarVisible is true.
+                // the sender avatar button. It binds to the same avatar fields and shows when
+                // ShowOutgoingAvatar is true.
                 var ownAvatar = CreateAvatarView(templates);
                 ownAvatar.Margin = new Thickness(0, 18, 0, 0);
-                ownAvatar.Bind(Visual.IsVisibleProperty, new Binding("AvatarVisible"));
+                ownAvatar.Bind(Visual.IsVisibleProperty, new Binding("ShowOutgoingAvatar"));
                 messageRow.Children.Add(ownAvatar);
 
                 // Completing the scope seals it, so no names can be registered after this.
@@ -420,7 +420,7 @@ namespace QuadaLio.Views
             }
 
             /// <summary>
-            /// Every avatar binds to the Sender* fields of the row's data context, so any two
+            /// Every avatar binds to the Avatar* fields of the row's data context, so any two
             /// avatars in a row show the same person.
             /// </summary>
             private static AvatarView CreateAvatarView(ChatMessageTemplates? templates)
@@ -429,10 +429,10 @@ namespace QuadaLio.Views
                 {
                     Width = 30,
                     Height = 30,
-                    [!AvatarView.ImageUrlProperty] = new Binding("SenderAvatarUrl"),
-                    [!AvatarView.FallbackTextProperty] = new Binding("SenderFallback"),
-                    [!AvatarView.FallbackBackgroundProperty] = new Binding("SenderFallbackBackground"),
-                    [!AvatarView.FallbackForegroundProperty] = new Binding("SenderFallbackForeground"),
+                    [!AvatarView.ImageUrlProperty] = new Binding("AvatarUrl"),
+                    [!AvatarView.FallbackTextProperty] = new Binding("AvatarText"),
+                    [!AvatarView.FallbackBackgroundProperty] = new Binding("AvatarBackgroundBrush"),
+                    [!AvatarView.FallbackForegroundProperty] = new Binding("AvatarForegroundBrush"),
                 };
                 avatar.Classes.Add("message-avatar-view");
                 AttachAvatarHandlers(avatar, templates);
@@ -455,7 +455,7 @@ namespace QuadaLio.Views
             }
 
             /// <summary>
-            /// The stroke is bound to MetaForegroundBrush, so the ticks follow the meta text color.
+            /// The stroke is bound to DeliveryStatusBrush, so the ticks follow the meta text color.
             /// The path is not stretched, so it draws at its own coordinates on the canvas.
             /// </summary>
             private static Path CreateStatusCheck(string data)
@@ -463,7 +463,7 @@ namespace QuadaLio.Views
                 return new Path
                 {
                     Data = Geometry.Parse(data),
-                    [!Shape.StrokeProperty] = new Binding("MetaForegroundBrush"),
+                    [!Shape.StrokeProperty] = new Binding("DeliveryStatusBrush"),
                     StrokeThickness = 1.6,
                     StrokeLineCap = PenLineCap.Round,
                 };

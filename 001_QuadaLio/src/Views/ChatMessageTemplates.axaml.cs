@@ -35,8 +35,8 @@ namespace QuadaLio.Views
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
             bubble.Classes.Add("message-context-surface");
-            bubble.Bind(Layoutable.WidthProperty, new Binding("BubbleWidth"));
-            bubble.Bind(Border.BackgroundProperty, new Binding("BubbleBackground"));
+            bubble.Bind(Layoutable.WidthProperty, new Binding("FileBubbleWidth"));
+            bubble.Bind(Border.BackgroundProperty, new Binding("BubbleBrush"));
             bubble.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("BubbleAlignment"));
             // Registered with AddHandler so the handler also runs when a child such as the icon or
             // a text block is the press source; setting Handled in the handler stops the press
@@ -64,8 +64,8 @@ namespace QuadaLio.Views
                 Height = 42,
                 Stretch = Stretch.Uniform
             };
-            icon.Bind(Image.SourceProperty, new Binding("FileIcon"));
-            icon.Bind(ToolTip.TipProperty, new Binding("FilePath"));
+            icon.Bind(Image.SourceProperty, new Binding("FileIconBitmap"));
+            icon.Bind(ToolTip.TipProperty, new Binding("FileName"));
             fileRow.Children.Add(icon);
 
             var info = new StackPanel
@@ -88,14 +88,14 @@ namespace QuadaLio.Views
             fileName.Bind(Layoutable.MaxWidthProperty, new Binding("FileNameMaxWidth"));
             fileName.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize13"));
             fileName.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight18"));
-            fileName.Bind(TextBlock.ForegroundProperty, new Binding("MessageForeground"));
+            fileName.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
             info.Children.Add(fileName);
 
             var fileSize = new TextBlock { Opacity = 0.62 };
             fileSize.Bind(TextBlock.TextProperty, new Binding("FileSizeText"));
             fileSize.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize11"));
             fileSize.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight15"));
-            fileSize.Bind(TextBlock.ForegroundProperty, new Binding("MessageForeground"));
+            fileSize.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
             info.Children.Add(fileSize);
 
             // The overlay shares the header Grid cell with fileRow, so it is drawn on top of the
@@ -110,7 +110,7 @@ namespace QuadaLio.Views
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             };
-            uploadOverlay.Bind(Visual.IsVisibleProperty, new Binding("IsUploading"));
+            uploadOverlay.Bind(Visual.IsVisibleProperty, new Binding("IsUploadOverlayVisible"));
             header.Children.Add(uploadOverlay);
 
             var uploadPanel = new StackPanel
@@ -138,7 +138,7 @@ namespace QuadaLio.Views
                 Foreground = new ImmutableSolidColorBrush(Colors.White),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            uploadStatus.Bind(TextBlock.TextProperty, new Binding("UploadStatusText"));
+            uploadStatus.Bind(TextBlock.TextProperty, new Binding("UploadProgressText"));
             uploadStatus.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize12"));
             uploadStatus.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight17"));
             uploadPanel.Children.Add(uploadStatus);
@@ -196,12 +196,12 @@ namespace QuadaLio.Views
             };
             // The caption collapses when the message has no text, so the StackPanel's 8 spacing is
             // not added below the header.
-            caption.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
-            caption.Bind(EmojiTextView.TextProperty, new Binding("Text"));
+            caption.Bind(Visual.IsVisibleProperty, new Binding("HasAttachmentCaption"));
+            caption.Bind(EmojiTextView.TextProperty, new Binding("AttachmentCaption"));
             caption.Bind(EmojiTextView.TextFontSizeProperty, new DynamicResourceExtension("AppFontSize13"));
             caption.Bind(EmojiTextView.TextLineHeightProperty, new DynamicResourceExtension("AppLineHeight19"));
-            caption.Bind(Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty, new Binding("MessageForeground"));
-            caption.Bind(EmojiTextView.LinkBrushProperty, new Binding("LinkBrush"));
+            caption.Bind(Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty, new Binding("TextBrush"));
+            caption.Bind(EmojiTextView.LinkBrushProperty, new Binding("WebLinkBrush"));
             content.Children.Add(caption);
 
             return bubble;
