@@ -37,7 +37,16 @@ public partial class ChatMessageTemplates
         var text = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 420 };
         text.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.Content)));
         text.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
-        bubble.Child = text;
+        var quote = new Button { Padding = new Thickness(8, 4), HorizontalAlignment = HorizontalAlignment.Stretch, Cursor = new Cursor(StandardCursorType.Hand) };
+        quote.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowQuotePreview)));
+        quote.Bind(TemplatedControl.BackgroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteCardBrush)));
+        quote.Bind(Button.CommandProperty, new Binding("DataContext.OpenQuotedMessageCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
+        quote.Bind(Button.CommandParameterProperty, new Binding());
+        var quoteText = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 400 };
+        quoteText.Bind(TextBlock.TextProperty, new MultiBinding { StringFormat = "{0}: {1}", Bindings = { new Binding(nameof(ChatMessageItemViewModel.QuoteSenderName)), new Binding(nameof(ChatMessageItemViewModel.QuotePreview)) } });
+        quoteText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteLabelBrush)));
+        quote.Content = quoteText;
+        bubble.Child = new StackPanel { Spacing = 6, Children = { quote, text } };
         return bubble;
     }
 
@@ -51,7 +60,15 @@ public partial class ChatMessageTemplates
         image.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleAlignment)));
         image.Bind(InputElement.CursorProperty, new Binding(nameof(ChatMessageItemViewModel.MediaCursor)));
         image.AddHandler(InputElement.PointerPressedEvent, OnMediaPreviewPointerPressed, BodyHandlerRoutes);
-        return image;
+        var caption = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(10, 6) };
+        caption.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.AttachmentCaption)));
+        caption.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
+        caption.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.HasAttachmentCaption)));
+        var surface = new Border { Child = new StackPanel { Children = { image, caption } } };
+        surface.Bind(Border.BackgroundProperty, new Binding(nameof(ChatMessageItemViewModel.AttachmentSurfaceBrush)));
+        surface.Bind(Border.CornerRadiusProperty, new Binding(nameof(ChatMessageItemViewModel.AttachmentCornerRadius)));
+        surface.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleAlignment)));
+        return surface;
     }
 
     private Control BuildVoiceMessageBody()
