@@ -994,6 +994,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             _ = ClearFriendApplicationUnreadAsync();
         }
 
+        if (string.Equals(tab.Id, "batch-send", StringComparison.Ordinal) && !_hasLoadedBatchSendTargets)
+        {
+            _ = LoadBatchSendTargetsAsync();
+        }
+
         _ = RefreshContactsAsync(false);
     }
 

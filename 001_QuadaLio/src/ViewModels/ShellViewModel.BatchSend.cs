@@ -1,3 +1,5 @@
+using QuadaLio.Infrastructure.Groups;
+using QuadaLio.Infrastructure.Messages;
 using System.Collections.ObjectModel;
 
 namespace QuadaLio.ViewModels;
@@ -242,5 +244,113 @@ public sealed partial class ShellViewModel
                 || ContainsKeyword(target.TargetId, keyword)
                 || ContainsKeyword(target.MetaText, keyword))));
         RefreshBatchSendState();
+    }
+
+    private RelayCommand? _loadBatchSendTargetsCommand;
+    private RelayCommand? _submitBatchSendCommand;
+    private RelayCommand? _selectBatchSendTargetTabCommand;
+
+    public RelayCommand LoadBatchSendTargetsCommand => _loadBatchSendTargetsCommand ??= new RelayCommand(_ => _ = LoadBatchSendTargetsAsync());
+
+    public RelayCommand SubmitBatchSendCommand => _submitBatchSendCommand ??= new RelayCommand(_ => _ = SubmitBatchSendAsync());
+
+    public RelayCommand SelectBatchSendTargetTabCommand => _selectBatchSendTargetTabCommand ??= new RelayCommand(parameter =>
+    {
+        _selectedBatchSendTargetTab = parameter as string == "groups" ? "groups" : "friends";
+        ApplyBatchSendTargetFilter();
+    });
+
+    /// <summary>
+    /// Loads every friend and group as a batch target, keeping selections by id.
+    /// </summary>
+    private async Task LoadBatchSendTargetsAsync()
+    {
+        if (IsBatchSendTargetsLoading)
+        {
+            return;
+        }
+
+        var scope = BeginFriendPicker(FriendPickerKind.Batch);
+        IsBatchSendTargetsLoading = true;
+        try
+        {
+            await EnsurePickerFriendsAsync(scope);
+            var groups = new List<GroupListItem>();
+            for (var pageIndex = 1; ; pageIndex++)
+            {
+                var page = await _groupService.GetMyGroupsPageAsync(_session, pageIndex, BatchSendTargetPageSize, scope.Token);
+                groups.AddRange(page.Groups.Where(group => !string.IsNullOrWhiteSpace(group.Id)));
+                if (!page.HasMore)
+                {
+                    break;
+                }
+            }
+
+            await OnFriendPickerUiAsync(scope, () =>
+            {
+                var selected = BatchSendTargets.Where(item => item.IsSelected).Select(item => $"{item.ChatType}:{item.TargetId}").ToHashSet(StringComparer.Ordinal);
+                var items = _pickerFriends.Values.Select(MergeListFriendProfile).Select(friend => new BatchSendTargetItemViewModel(friend, _session.ApiBaseUrl, RefreshBatchSendState))
+                    .Concat(groups.Select(group => new BatchSendTargetItemViewModel(group, _session.ApiBaseUrl, RefreshBatchSendState)))
+                    .ToList();
+                foreach (var item in items)
+                {
+                    item.IsSelected = selected.Contains($"{item.ChatType}:{item.TargetId}");
+                }
+
+                ReplaceItems(BatchSendTargets, items);
+                _hasLoadedBatchSendTargets = true;
+            });
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            await RunOnUiThreadAsync(() => BatchSendStatusText = ex.Message);
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() => IsBatchSendTargetsLoading = false);
+        }
+    }
+
+    /// <summary>
+    /// Sends the composed text to every selected target through POST /messages/batch-send.
+    /// </summary>
+    private async Task SubmitBatchSendAsync()
+    {
+        if (!CanSubmitBatchSend)
+        {
+            return;
+        }
+
+        var targets = BatchSendTargets.Where(item => item.IsSelected)
+            .Select(item => new BatchSendTargetRequest { ChatType = item.ChatType, ToId = item.TargetId, ClientMessageId = Guid.NewGuid().ToString("N") })
+            .ToList();
+        IsBatchSendSubmitting = true;
+        BatchSendProgress = 0d;
+        try
+        {
+            var result = await _messageService.SendBatchTextAsync(_session, targets, _batchSendText, ShellLifetimeToken);
+            await RunOnUiThreadAsync(() =>
+            {
+                BatchSendProgress = 1d;
+                BatchSendResultText = $"{T("已发送")} {result.Messages.Count}/{targets.Count}";
+                BatchSendStatusText = T("群发完成");
+                BatchSendText = string.Empty;
+                if (result.Task is not null)
+                {
+                    BatchSendTasks.Insert(0, new BatchSendTaskItemViewModel(result.Task));
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            await RunOnUiThreadAsync(() => BatchSendStatusText = ex.Message);
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() => IsBatchSendSubmitting = false);
+        }
     }
 }
