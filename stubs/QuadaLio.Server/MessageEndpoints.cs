@@ -142,12 +142,13 @@ public static class MessageEndpoints
             }
             var task = (s.NextId(), c.Me.Id, c.Str("client_batch_id"), Store.Now(), items);
             tasks.Add(task);
-            return BatchJson(task);
+            return new { batch_id = task.Item1.ToString(), task = BatchJson(task), messages = items.Where(i => i.Item3 == "success").Select(i => new { chat_type = i.Item2, to_id = i.Item1, msg_id = i.Item5 }) };
         });
         object BatchJson((long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items) t) => new
         {
             task_id = t.Id.ToString(), id = t.Id.ToString(), batch_id = t.Id.ToString(), client_batch_id = t.ClientBatchId, status = "completed",
             total_count = t.Items.Count, success_count = t.Items.Count(i => i.Status == "success"), failed_count = t.Items.Count(i => i.Status != "success"),
+            total_targets = t.Items.Count, processed_targets = t.Items.Count, failure_count = t.Items.Count(i => i.Status != "success"),
             created_at = Store.Iso(t.CreatedAt)
         };
         api.On("GET", "/messages/batch-send/tasks", c => Api.Page(c, tasks.Where(t => t.Owner == c.Me.Id).OrderByDescending(t => t.Id).Select(BatchJson)));
