@@ -59,6 +59,16 @@ public sealed partial class Store
         }
         if (clientMsgId.Length > 0 && conversation.Messages.FirstOrDefault(m => m.ClientMsgId == clientMsgId && m.From == from.Id) is { } existing)
             return existing;
+        // A quote carries quote_message_id and quote_snapshot; the client reads them back as a "quote" object.
+        if (type == 15 && JsonNode.Parse(content) is JsonObject body && body["quote_snapshot"] is JsonObject snap)
+        {
+            body["quote"] = new JsonObject
+            {
+                ["msg_id"] = body["quote_message_id"]?.ToString() ?? "", ["msg_type"] = snap["message_type"]?.DeepClone(),
+                ["from_nickname"] = snap["from_nickname"]?.DeepClone(), ["content_snapshot"] = snap["content"]?.DeepClone(),
+            };
+            content = body.ToJsonString();
+        }
         var message = new Message
         {
             Id = NextId(), From = from.Id, ConversationId = conversation.Id, Conv = conversation, Seq = conversation.LastSeq + 1, ChatType = chatType,
