@@ -157,3 +157,27 @@ public class JobBlacklistTests
         await Until(() => shell.BlacklistItems.Any(b => b.FriendId == peer.UserId), "peer in the blacklist");
     }
 }
+
+/// <summary>My group nickname (54) from the group chat.</summary>
+[Collection("Jobs")]
+public class JobGroupNicknameTests
+{
+    [AvaloniaFact]
+    public async Task My_nickname_in_a_group_is_saved_for_that_group()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Cal");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var group = await new GroupService().CreateAsync(peer, "Choir", [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.ChatType == 2 && c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.ChatType == 2 && c.TargetId == group.Id);
+
+        await Run(shell.EditMyGroupNicknameCommand);
+        shell.MyGroupNicknameEditText = "Tenor";
+        await Run(shell.SaveMyGroupNicknameCommand);
+        await Until(() => !shell.IsMyGroupNicknameEditing, "nickname saved", null);
+        lock (world.Server.Store.Gate)
+            Assert.Equal("Tenor", world.Server.Store.Groups[long.Parse(group.Id)].Members[long.Parse(shell.MyProfileUserId)].Nickname);
+    }
+}
