@@ -373,7 +373,7 @@ public sealed partial class ShellViewModel
                 CloseMomentComposer();
                 _showToast(T("动态已发布"));
             });
-            await LoadMomentsAsync(false);
+            await LoadMomentsAsync(true);
         }
         catch (OperationCanceledException)
         {
