@@ -958,7 +958,7 @@ namespace QuadaLio.ViewModels
                 status,
                 expireAt = packet.ExpireAt,
                 senderId = _session.UserId
-            });
+            }, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
             return new HistoryMessageItem
             {
                 MessageId = NormalizeRedPacketIdentifier(packet.MessageId),
