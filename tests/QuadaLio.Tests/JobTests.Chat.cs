@@ -1,5 +1,9 @@
 using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Groups;
 using QuadaLio.Infrastructure.Messages;
+using QuadaLio.Infrastructure.Realtime;
+using QuadaLio.Infrastructure.Auth;
+using QuadaLio.ViewModels;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
@@ -29,18 +33,189 @@ public class JobChatTests
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Fay");
         var peer = await world.PeerAsync();
-        await AcceptFriendAsync(shell, peer);
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await OpenFriendChatAsync(shell, peer);
 
-        shell.SelectedContactFriend = shell.ContactFriends.Single(f => f.FriendId == peer.UserId);
-        await Run(shell.StartContactFriendChatCommand);
-        await Until(() => shell.SelectedConversation?.TargetId == peer.UserId, "chat with the peer open");
         shell.ComposerText = "hello from the shell";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
 
         var history = await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None);
         Assert.Contains(history.Messages, m => m.ContentText == "hello from the shell" && m.FromUserId == shell.MyProfileUserId);
         await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation listed");
+    }
+}
+
+/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+[Collection("Jobs")]
+public class JobMessageActionTests
+{
+    private static async Task<(ShellViewModel Shell, LoginSession Peer, ChatMessageItemViewModel Sent)> SentTextAsync(JobWorld world, string text)
+    {
+        var shell = await world.NewUserAsync("Quin");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = text;
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => m.IsMine && m.Content == text && !m.IsDeliverySending), "sent bubble shown");
+        return (shell, peer, shell.Messages.Single(m => m.IsMine && m.Content == text));
+    }
+
+    private static async Task<HistoryMessageItem?> PeerSeesAsync(LoginSession peer, string fromId, string messageId)
+        => (await new MessageService().GetHistoryAsync(peer, 1, fromId, "", 20, CancellationToken.None)).Messages.FirstOrDefault(m => m.MessageId == messageId);
+
+    [AvaloniaFact]
+    public async Task Edited_message_reaches_the_peer_with_its_new_text()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "helo");
+
+        shell.StartEditMessage(sent);
+        shell.ComposerText = "hello";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.ContentText == "hello", "edit seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Pinned_message_is_listed_in_the_peers_pins()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "remember this");
+
+        shell.PinMessage(sent);
+        await UntilAsync(async () => (await new MessageService().GetPinnedMessagesAsync(peer, 1, shell.MyProfileUserId, CancellationToken.None))
+            .Any(p => p.MessageId == sent.MessageId), "pin seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Reaction_set_on_a_message_is_stored_for_it()
+    {
+        await using var world = await StartAsync();
+        var (shell, _, sent) = await SentTextAsync(world, "nice");
+
+        shell.SetMessageReaction(sent, "👍");
+        await UntilAsync(() =>
+        {
+            lock (world.Server.Store.Gate)
+                return Task.FromResult(world.Server.Store.Messages[long.Parse(sent.MessageId)].Reactions.ContainsValue("👍"));
+        }, "reaction stored");
+    }
+
+    [AvaloniaFact]
+    public async Task Cleared_history_leaves_my_chat_empty_but_not_the_peers()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "old talk");
+
+        await Run(shell.ClearChatHistoryCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        await Until(() => shell.Messages.All(m => m.MessageId != sent.MessageId), "bubble gone from my chat");
+        Assert.NotNull(await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId));
+    }
+
+    [AvaloniaFact]
+    public async Task Quoted_reply_reaches_the_peer_as_a_quote()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "question");
+
+        shell.StartQuoteMessage(sent);
+        shell.ComposerText = "answer";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.MessageType == 15 && m.RawContent.Contains(sent.MessageId)), "quote seen by the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Message_forwarded_to_another_friend_reaches_them()
+    {
+        await using var world = await StartAsync();
+        var (shell, _, sent) = await SentTextAsync(world, "pass it on");
+        var other = await world.PeerAsync();
+        await AcceptFriendAsync(shell, other);
+
+        shell.ForwardMessage(sent);
+        await Until(() => shell.ForwardTargetFriendItems.Any(t => t.Id == other.UserId), "other friend offered as a target");
+        await Run(shell.SendForwardToTargetCommand, shell.ForwardTargetFriendItems.Single(t => t.Id == other.UserId));
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(other, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.ContentText == "pass it on"), "forward seen by the other friend");
+    }
+
+    [AvaloniaFact]
+    public async Task Recalled_message_is_revoked_for_the_peer()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "oops");
+
+        shell.RequestRevokeMessage(sent);
+        await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.IsRevoked == true, "recall seen by the peer");
+    }
+}
+
+/// <summary>Jobs 13 (realtime list), 48 (create a group) and 53 (group notice) through the shell.</summary>
+[Collection("Jobs")]
+public class JobConversationTests
+{
+    [AvaloniaFact]
+    public async Task Message_from_a_friend_arrives_in_the_conversation_list_in_real_time()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+
+        var tcp = new TcpMessageClient();
+        await tcp.StartAsync(peer);
+        try
+        {
+            await tcp.SendMessageAsync(peer, 1, shell.MyProfileUserId, 1, "ping from the peer");
+            await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId && c.LastMessage.Contains("ping from the peer") && c.UnreadCount > 0),
+                "incoming message listed with unread count");
+        }
+        finally
+        {
+            await tcp.StopAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Create_group_with_a_friend_opens_its_chat_and_the_friend_is_a_member()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Hikers";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Hikers" }, "group chat open", null);
+
+        var groups = await new GroupService().GetMyGroupsPageAsync(peer, 1, 20, CancellationToken.None);
+        Assert.Contains(groups.Groups, g => g.Id == shell.SelectedConversation!.TargetId);
+    }
+
+    [AvaloniaFact]
+    public async Task Group_notice_saved_by_the_owner_reaches_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Yul");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Mine";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Mine" } && shell.CanEditGroupNotice, "own group open and editable");
+        var mine = long.Parse(shell.SelectedConversation!.TargetId);
+
+        await Run(shell.StartGroupNoticeEditCommand);
+        shell.GroupNoticeEditText = "meet at 8";
+        await Run(shell.SaveGroupNoticeCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Groups[mine].Notice == "meet at 8"); }, "notice stored");
     }
 }

@@ -1,65 +1,97 @@
 using Avalonia.Headless.XUnit;
 using QuadaLio.Infrastructure.Wallet;
-using QuadaLio.Views;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (63, 67, 70) through the shell's own commands.</summary>
+/// <summary>Wallet jobs (62, 69) through the shell.</summary>
 [Collection("Jobs")]
 public class JobWalletTests
 {
-    private static async Task TypePayPasswordAsync(System.Windows.Input.ICommand digit, string password)
+    [AvaloniaFact]
+    public async Task Wallet_overview_and_bills_show_a_paid_recharge()
     {
-        foreach (var d in password)
-            await Run(digit, d.ToString());
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Kim", mobile);
+        await world.FundAsync(await world.SecondDeviceAsync(mobile), "100.00");
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("100.00"), "balance shown");
+        await Run(shell.WalletShowBillsCommand);
+        await Until(() => shell.WalletBills.Count == 1, "one bill listed");
     }
 
     [AvaloniaFact]
-    public async Task Recharge_stays_unpaid_until_the_channel_pays_then_reads_as_success()
+    public async Task Red_packet_from_a_friend_is_claimed_in_the_chat()
     {
         await using var world = await StartAsync();
-        var shell = await world.NewUserAsync("Gil");
-        var service = new WalletService();
-
-        var order = await service.CreateRechargeOrderAsync(shell.WalletDrawerSession, "20.00", "manual", "r-" + Guid.NewGuid().ToString("N"));
-        Assert.NotEqual("success", WalletOrderStatus.ResolveRecharge(order).Code);
-        Assert.False(string.IsNullOrWhiteSpace(order.PaymentUrl));
-
-        world.Server.Store.MarkRechargePaid(long.Parse(order.Id));
-        var paid = (await service.GetRechargeOrdersAsync(shell.WalletDrawerSession, 1, 20)).Items.Single(o => o.Id == order.Id);
-        Assert.Equal("success", WalletOrderStatus.ResolveRecharge(paid).Code);
-        Assert.Equal(2, (await service.GetBillsPageAsync(shell.WalletDrawerSession, 1, 20)).Items.Single().ChangeType);
-    }
-
-    [AvaloniaFact]
-    public async Task Transfer_sent_from_the_chat_with_the_set_pay_password_reaches_the_friend()
-    {
-        await using var world = await StartAsync();
-        var shell = await world.NewUserAsync("Hal");
+        var shell = await world.NewUserAsync("Lea");
         var peer = await world.PeerAsync();
         await AcceptFriendAsync(shell, peer);
-        var service = new WalletService();
-        var order = await service.CreateRechargeOrderAsync(shell.WalletDrawerSession, "50.00", "manual", "r-" + Guid.NewGuid().ToString("N"));
-        world.Server.Store.MarkRechargePaid(long.Parse(order.Id));
+        var wallet = new WalletService();
+        await world.FundAsync(peer, "50.00");
+        await wallet.SetPayPasswordAsync(peer, "123456", CancellationToken.None);
+        await wallet.SendRedPacketAsync(peer, new RedPacketSendRequest
+        {
+            TargetId = shell.MyProfileUserId, TotalAmount = "8.00", TotalCount = 1, PayPassword = "123456",
+            Greeting = "for you", ClientRequestId = Guid.NewGuid().ToString("N")
+        }, CancellationToken.None);
+
+        await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation with the packet listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
+        await Until(() => shell.Messages.Any(m => m.IsRedPacketMessage), "red packet message shown");
+        shell.OpenRedPacketMessage(shell.Messages.Single(m => m.IsRedPacketMessage));
+        await Run(shell.OpenRedPacketClaimCommand);
+
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("8.00"), "claimed amount in the balance");
+    }
+
+    [AvaloniaFact]
+    public async Task Red_packet_sent_from_the_chat_is_paid_and_posted_to_the_friend()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Mia", mobile);
+        var peer = await world.PeerAsync();
+        var me = await world.SecondDeviceAsync(mobile);
+        await world.FundAsync(me, "50.00");
+        await new WalletService().SetPayPasswordAsync(me, "246810", CancellationToken.None);
+        await OpenFriendChatAsync(shell, peer);
+
+        await Run(shell.OpenPersonalRedPacketDialogCommand);
+        await Until(() => shell.RedPacketBalanceText.Contains("50"), "balance shown in the red packet dialog");
+        shell.RedPacketAmountText = "5.00";
+        await Run(shell.RedPacketNextStepCommand);
+        foreach (var digit in "246810")
+            await Run(shell.RedPacketPayDigitCommand, digit.ToString());
+        await Until(() => !shell.IsRedPacketDialogOpen, "dialog closes after paying", null);
+
+        lock (world.Server.Store.Gate)
+            Assert.Equal(45m, world.Server.Store.Users[world.UserId(mobile)].Balance);
+        await UntilAsync(async () => (await new QuadaLio.Infrastructure.Messages.MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
+            .Messages.Any(m => m.MessageType == 8), "red packet message reaches the friend");
+    }
+
+    [AvaloniaFact]
+    public async Task Pay_password_set_on_the_keypad_is_stored()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Nia", mobile);
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => !shell.IsWalletLoading, "wallet loaded");
 
         await Run(shell.OpenWalletPayPasswordDialogCommand);
-        await TypePayPasswordAsync(shell.WalletPayPasswordDigitCommand, "135790");
-        await Until(() => shell.WalletPayPasswordStepText.Contains("2/"), "confirm step");
-        await TypePayPasswordAsync(shell.WalletPayPasswordDigitCommand, "135790");
-        await Until(() => !shell.IsWalletPayPasswordDialogOpen, "pay password set");
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => shell.WalletPayPasswordStepText.Contains("2/2"), "confirm step");
+        foreach (var digit in "135790")
+            await Run(shell.WalletPayPasswordDigitCommand, digit.ToString());
+        await Until(() => !shell.IsWalletPayPasswordDialogOpen, "dialog closes once set", null);
 
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
-        shell.SelectedContactFriend = shell.ContactFriends.Single(f => f.FriendId == peer.UserId);
-        await Run(shell.StartContactFriendChatCommand);
-        await Until(() => shell.SelectedConversation?.TargetId == peer.UserId, "chat with the peer open");
-        await Run(shell.OpenPersonalTransferDialogCommand);
-        shell.TransferAmountText = "12.5";
-        await Run(shell.TransferNextStepCommand);
-        await TypePayPasswordAsync(shell.TransferPayDigitCommand, "135790");
-        await Until(() => !shell.IsTransferDialogOpen, "transfer sent");
-
-        Assert.Equal("12.50", (await service.GetOverviewAsync(peer)).Balance);
+        lock (world.Server.Store.Gate)
+            world.Server.Store.CheckPayPassword(world.Server.Store.Users[world.UserId(mobile)], "135790");
     }
 }

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Friends;
+using QuadaLio.Infrastructure.Wallet;
 using QuadaLio.Server;
 using QuadaLio.ViewModels;
 
@@ -111,6 +112,17 @@ public sealed class JobWorld : IAsyncDisposable
     /// <summary>Another user, on the services alone (the other side of a job).</summary>
     public Task<LoginSession> PeerAsync() => TestServer.RegisterAndLoginAsync(Server, new AuthService(), NewMobile());
 
+    /// <summary>The same account signed in on a second device, on the services alone.</summary>
+    public Task<LoginSession> SecondDeviceAsync(string mobile, string password = "secret123")
+        => new AuthService().LoginAsync(Server.EntryUrl, mobile, password, CancellationToken.None);
+
+    /// <summary>Recharges through the wallet service; only this test's call marks it paid.</summary>
+    public async Task FundAsync(LoginSession session, string amount)
+    {
+        var order = await new WalletService().CreateRechargeOrderAsync(session, amount, "manual", Guid.NewGuid().ToString("N"), CancellationToken.None);
+        Server.Store.MarkRechargePaid(long.Parse(order.Id));
+    }
+
     /// <summary>The peer applies; the shell's user approves from the applications tab.</summary>
     public static async Task<ContactApplicationItemViewModel> AcceptFriendAsync(ShellViewModel shell, LoginSession peer)
     {
@@ -118,11 +130,23 @@ public sealed class JobWorld : IAsyncDisposable
         var me = shell.MyProfileUserId;
         await new FriendService().SendApplicationAsync(peer, me, "hi", CancellationToken.None);
         await Run(shell.SelectContactTabCommand, shell.ContactTabs.Single(t => t.Id == "applications"));
+        await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactApplications.Any(a => a.PeerId == peer.UserId), "application listed");
         var application = shell.ContactApplications.Single(a => a.PeerId == peer.UserId);
         await Run(shell.ApproveFriendApplicationCommand, application);
         await Until(() => application.Status == 1, "application approved");
         return application;
+    }
+
+    /// <summary>Befriends the peer, then opens the chat with them from the friend list.</summary>
+    public static async Task OpenFriendChatAsync(ShellViewModel shell, LoginSession peer)
+    {
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        shell.SelectedContactFriend = shell.ContactFriends.Single(f => f.FriendId == peer.UserId);
+        await Run(shell.StartContactFriendChatCommand);
+        await Until(() => shell.SelectedConversation?.TargetId == peer.UserId, "chat with the peer open");
     }
 
     /// <summary>Clicks the command once it is enabled, as a user would.</summary>
@@ -142,6 +166,17 @@ public sealed class JobWorld : IAsyncDisposable
                 Assert.Fail("Timed out waiting for: " + what + (host is null ? "" : " (last toast: " + host.ToastMessage + ")"));
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
+        }
+    }
+
+    /// <summary>Polls an outside check (the server, a peer's services) until it holds.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for: " + what);
+            await Task.Delay(50);
         }
     }
 

@@ -70,9 +70,10 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         EndpointSettingsStore endpointSettingsStore,
         Action<string> showToast)
     {
-        // The message rows' static icons are Avalonia objects, so their type starts on the UI thread
-        // before rows are built off it.
+        // The message rows' static icons and the shell's own static brushes are Avalonia objects,
+        // so both types start on the UI thread before background work first reads them.
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ChatMessageItemViewModel).TypeHandle);
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ShellViewModel).TypeHandle);
         _session = session;
         _sessionUpdated = sessionUpdated;
         _sessionService = sessionService;
@@ -481,12 +482,16 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         CreateGroupMembers = new BulkObservableCollection<CreateGroupMemberItemViewModel>();
         FilteredCreateGroupMembers = new BulkObservableCollection<CreateGroupMemberItemViewModel>();
         Messages = new BulkObservableCollection<ChatMessageItemViewModel>();
-        // Message rows are built on worker threads, but their shared brushes and geometries are
-        // Avalonia objects, which must be made here on the UI thread.
-        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ChatMessageItemViewModel).TypeHandle);
         ChatGroupPreviewSlots = new ObservableCollection<GroupPreviewSlotViewModel>();
         ChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
         FilteredChatGroupMembers = new ObservableCollection<GroupMemberItemViewModel>();
+        MomentItems = new ObservableCollection<MomentItemViewModel>();
+        SelectedMomentLikes = new ObservableCollection<MomentLikeUserViewModel>();
+        SelectedMomentComments = new ObservableCollection<MomentCommentItemViewModel>();
+        MomentComposerAttachments = new ObservableCollection<MomentAttachmentDraftViewModel>();
+        MomentAudienceFriends = new ObservableCollection<MomentAudienceFriendItemViewModel>();
+        PagedMomentAudienceFriends = new ObservableCollection<MomentAudienceFriendItemViewModel>();
+        MomentNotifications = new ObservableCollection<MomentNotificationItemViewModel>();
         CommonEmojiItems = new ObservableCollection<ComposerExpressionItemViewModel>();
         BuiltInEmojiItems = new ObservableCollection<ComposerExpressionItemViewModel>();
         MyExpressionItems = new ObservableCollection<ComposerExpressionItemViewModel>();

@@ -168,11 +168,18 @@ public partial class ChatWorkspaceView : UserControl
         });
 
         InitializeComponent();
+        // The Gomoku card is declared in this view's resources; the shared body selector takes it from here.
+        if (Resources.TryGetResource("SharedChatMessageBodyTemplateSelector", null, out var bodySelector) &&
+            bodySelector is ChatMessageBodyTemplateSelector selector &&
+            Resources.TryGetResource("GomokuMessageTemplate", null, out var gomokuTemplate))
+        {
+            selector.GomokuTemplate = gomokuTemplate as Avalonia.Controls.Templates.IDataTemplate;
+        }
         InitializeReadViewport();
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
-        if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var bodySelector) && bodySelector is ChatMessageBodyTemplateSelector selector)
+        if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var packetBodySelector) && packetBodySelector is ChatMessageBodyTemplateSelector packetSelector)
         {
-            selector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
+            packetSelector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var bubble = new Border
                 {
@@ -190,7 +197,7 @@ public partial class ChatWorkspaceView : UserControl
                 bubble.AddHandler(PointerPressedEvent, OnRedPacketMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 return bubble;
             });
-            selector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
+            packetSelector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var card = new Border
                 {

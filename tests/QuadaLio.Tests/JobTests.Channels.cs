@@ -1,0 +1,47 @@
+using Avalonia.Headless.XUnit;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Channel jobs (74-76) through the shell's channel page.</summary>
+[Collection("Jobs")]
+public class JobChannelTests
+{
+    [AvaloniaFact]
+    public async Task Created_channel_is_listed_and_takes_a_post()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Pia");
+        await Until(() => shell.ChannelsEnabled, "channels enabled by the server's features");
+
+        await Run(shell.OpenCreateChannelCommand);
+        shell.Channels.FormName = "News";
+        await Run(shell.Channels.SaveDialogCommand);
+        await Until(() => shell.Channels.Selected?.Name == "News", "new channel selected");
+        await Until(() => shell.Conversations.Any(c => c.ChatType == 3 && c.TargetId == shell.Channels.Selected!.Id), "channel in the conversation list");
+
+        shell.Channels.Draft = "first post";
+        await Run(shell.Channels.PublishCommand);
+        await Until(() => shell.Channels.Posts.Any(p => p.Text == "first post"), "post shown in the channel");
+    }
+}
+
+/// <summary>The AI assistant conversation (77) through the shell's composer.</summary>
+[Collection("Jobs")]
+public class JobAIAssistantTests
+{
+    [AvaloniaFact]
+    public async Task Question_to_the_assistant_gets_an_answer_in_its_chat()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Zed");
+        await Until(() => shell.IsAIAssistantFeatureEnabled, "assistant enabled");
+
+        await Run(shell.OpenAIAssistantConversationCommand);
+        await Until(() => shell.SelectedConversation?.IsAIAssistant == true, "assistant chat open");
+        shell.ComposerText = "what is two plus two";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two")) && !shell.IsAIAssistantGenerating,
+            "answer shown and generation finished");
+    }
+}

@@ -1,0 +1,183 @@
+using Avalonia.Headless.XUnit;
+using QuadaLio.Infrastructure.Friends;
+using QuadaLio.Infrastructure.Groups;
+using QuadaLio.ViewModels;
+using static QuadaLio.Tests.JobWorld;
+
+namespace QuadaLio.Tests;
+
+/// <summary>Add a friend (42), pin a conversation (15), change the login password (83).</summary>
+[Collection("Jobs")]
+public class JobMoreTests
+{
+    [AvaloniaFact]
+    public async Task Found_user_gets_a_friend_application_and_approving_it_lists_them()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Rae");
+        var peer = await world.PeerAsync();
+
+        await Run(shell.OpenAddFriendDialogCommand);
+        shell.AddFriendSearchText = peer.UserId;
+        await Until(() => shell.FriendSearchResults.Any(r => r.UserId == peer.UserId), "peer found");
+        await Run(shell.RequestFriendApplicationCommand, shell.FriendSearchResults.Single(r => r.UserId == peer.UserId));
+        await Run(shell.SubmitFriendApplicationCommand);
+
+        var friends = new FriendService();
+        FriendApplicationItem? application = null;
+        await UntilAsync(async () => (application = (await friends.GetApplicationsPageAsync(peer, 1, 20, CancellationToken.None)).Applications
+            .FirstOrDefault(a => a.FromUserId == shell.MyProfileUserId)) is not null, "application reaches the peer");
+        await friends.HandleApplicationAsync(peer, application!.Id, true, CancellationToken.None);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Pinned_conversation_stays_pinned_on_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Sam");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = "hi";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        var conversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
+
+        await shell.ToggleConversationPinnedAsync(conversation);
+        Assert.True(conversation.IsPinned);
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        lock (world.Server.Store.Gate)
+            Assert.True(world.Server.Store.SessionState(me, world.Server.Store.Conversations[QuadaLio.Server.Store.PrivateConversationId(me, other)].Id).Pinned);
+    }
+
+    [AvaloniaFact]
+    public async Task Changed_login_password_signs_out_and_the_new_one_signs_in()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var host = world.NewHost();
+        await world.PassStartupAsync(host);
+        var shell = await world.RegisterAsync(host, mobile, "Tia");
+
+        await Run(shell.OpenChangeLoginPasswordDialogCommand);
+        shell.ChangeLoginPasswordOld = "secret123";
+        shell.ChangeLoginPasswordNew = "brandnew9";
+        shell.ChangeLoginPasswordConfirm = "brandnew9";
+        await Run(shell.SubmitChangeLoginPasswordCommand);
+        await Until(() => host.CurrentPage is LoginViewModel && host.IsForcedLogoutDialogVisible, "signed out with a notice", host);
+
+        var login = (LoginViewModel)host.CurrentPage;
+        login.Account = mobile;
+        login.Password = "brandnew9";
+        await Run(login.LoginCommand);
+        await Until(() => host.CurrentPage is ShellViewModel, "shell with the new password", host);
+    }
+}
+
+/// <summary>Delete a friend (45) and leave a group (56), both behind the shell's confirm dialog.</summary>
+[Collection("Jobs")]
+public class JobRemovalTests
+{
+    [AvaloniaFact]
+    public async Task Deleting_a_friend_from_the_chat_ends_the_friendship()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Uma");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+
+        await Run(shell.DeleteFriendCommand);
+        Assert.True(shell.IsConfirmDialogVisible);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.AreFriends(me, other)); }, "friendship removed");
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.All(f => f.FriendId != peer.UserId), "peer gone from the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Leaving_a_group_from_the_chat_removes_me_from_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Vic");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var group = await new GroupService().CreateAsync(peer, "Club", [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.ChatType == 2 && c.TargetId == group.Id), "group in the conversation list");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.ChatType == 2 && c.TargetId == group.Id);
+
+        await Run(shell.LeaveOrDissolveGroupCommand);
+        await Run(shell.ConfirmDialogConfirmCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.Groups[long.Parse(group.Id)].Members.ContainsKey(long.Parse(shell.MyProfileUserId))); }, "left the group");
+    }
+}
+
+/// <summary>Conversation folders (16) through the shell.</summary>
+[Collection("Jobs")]
+public class JobSessionGroupTests
+{
+    [AvaloniaFact]
+    public async Task Conversation_moved_into_a_new_folder_is_listed_there()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Wes");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        shell.ComposerText = "hi";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+
+        await Run(shell.OpenCreateSessionGroupDialogCommand);
+        shell.SessionGroupDialogName = "Work";
+        await Run(shell.SubmitSessionGroupDialogCommand);
+        await Until(() => shell.SessionGroupItems.Any(g => g.Name == "Work"), "folder listed");
+        var folder = shell.SessionGroupItems.Single(g => g.Name == "Work");
+
+        await shell.MoveConversationToSessionGroupAsync(shell.Conversations.Single(c => c.TargetId == peer.UserId), folder.Id);
+        await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
+    }
+}
+
+/// <summary>Blacklist (46) from the chat's peer details.</summary>
+[Collection("Jobs")]
+public class JobBlacklistTests
+{
+    [AvaloniaFact]
+    public async Task Blocked_friend_shows_in_the_blacklist()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Abe");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+
+        shell.PeerDetailIsBlack = true;
+        long me = long.Parse(shell.MyProfileUserId), other = long.Parse(peer.UserId);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Friends[(me, other)].Black); }, "blocked on the server");
+        await Run(shell.SelectSettingsSectionCommand, shell.SettingsSections.Single(x => x.Id == "account-security"));
+        await Run(shell.OpenBlacklistDrawerCommand);
+        await Until(() => shell.BlacklistItems.Any(b => b.FriendId == peer.UserId), "peer in the blacklist");
+    }
+}
+
+/// <summary>My group nickname (54) from the group chat.</summary>
+[Collection("Jobs")]
+public class JobGroupNicknameTests
+{
+    [AvaloniaFact]
+    public async Task My_nickname_in_a_group_is_saved_for_that_group()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Cal");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var group = await new GroupService().CreateAsync(peer, "Choir", [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.ChatType == 2 && c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.ChatType == 2 && c.TargetId == group.Id);
+
+        await Run(shell.EditMyGroupNicknameCommand);
+        shell.MyGroupNicknameEditText = "Tenor";
+        await Run(shell.SaveMyGroupNicknameCommand);
+        await Until(() => !shell.IsMyGroupNicknameEditing, "nickname saved", null);
+        lock (world.Server.Store.Gate)
+            Assert.Equal("Tenor", world.Server.Store.Groups[long.Parse(group.Id)].Members[long.Parse(shell.MyProfileUserId)].Nickname);
+    }
+}
