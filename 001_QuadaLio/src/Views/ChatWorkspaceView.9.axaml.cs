@@ -21,6 +21,7 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
+#if FOREIGN_MESSAGE_LIST // another program's message list and chat list; their types and view model members are declared nowhere here
     private const double ScrollFollowThreshold = 48;
     private const int OlderPageRemeasureAttempts = 5;
     private const int OlderPageInitialAlignmentPasses = 3;
@@ -707,6 +708,7 @@ public partial class ChatWorkspaceView : UserControl
                 extentUpdates++;
         }
     }
+#endif
 
     private static ImageBrush CreateRedPacketBubbleInactiveArtwork()
     {
@@ -726,7 +728,7 @@ public partial class ChatWorkspaceView : UserControl
     {
         var inactiveOverlay = new Border
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsRedPacketInactive"),
+            [!Visual.IsVisibleProperty] = new Binding("IsRedPacketDimmed"),
             Background = this.FindResource("RedPacketBubbleInactiveArtwork") as IBrush,
             CornerRadius = new CornerRadius(8),
             IsHitTestVisible = false
@@ -734,15 +736,15 @@ public partial class ChatWorkspaceView : UserControl
 
         var titleText = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("RedPacketTitle"),
+            [!TextBlock.TextProperty] = new Binding("RedPacketGreeting"),
             FontSize = 12,
             LineHeight = 16,
             FontWeight = FontWeight.Normal,
-            [!TextBlock.ForegroundProperty] = new Binding("RedPacketTitleForeground"),
+            [!TextBlock.ForegroundProperty] = new Binding("RedPacketTextBrushValue"),
             TextWrapping = TextWrapping.Wrap,
             MaxLines = 2,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!ToolTip.TipProperty] = new Binding("RedPacketTitle")
+            [!ToolTip.TipProperty] = new Binding("RedPacketGreeting")
         };
 
         var statusText = new TextBlock
@@ -751,7 +753,7 @@ public partial class ChatWorkspaceView : UserControl
             FontSize = 10.5,
             LineHeight = 14,
             FontWeight = FontWeight.Normal,
-            [!TextBlock.ForegroundProperty] = new Binding("RedPacketStatusForeground"),
+            [!TextBlock.ForegroundProperty] = new Binding("RedPacketStatusBrushValue"),
             MaxLines = 1,
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -772,18 +774,18 @@ public partial class ChatWorkspaceView : UserControl
             Height = 0.5,
             Margin = new Thickness(12, 0, 12, 0),
             VerticalAlignment = VerticalAlignment.Bottom,
-            [!Border.BackgroundProperty] = new Binding("RedPacketDividerBrush")
+            [!Border.BackgroundProperty] = new Binding("RedPacketDividerBrushValue")
         };
 
         var footerText = new TextBlock
         {
             Margin = new Thickness(12, 0, 12, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("RedPacketFooterText"),
+            [!TextBlock.TextProperty] = new Binding("RedPacketBrandText"),
             FontSize = 10,
             LineHeight = 13,
             FontWeight = FontWeight.Normal,
-            [!TextBlock.ForegroundProperty] = new Binding("RedPacketFooterForeground"),
+            [!TextBlock.ForegroundProperty] = new Binding("RedPacketBrandBrushValue"),
             MaxLines = 1,
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -811,9 +813,9 @@ public partial class ChatWorkspaceView : UserControl
             Width = 196,
             Height = 84,
             CornerRadius = new CornerRadius(8),
-            Background = this.FindResource("RedPacketBubbleArtwork") as IBrush,
+            [!Border.BackgroundProperty] = new Binding("RedPacketCardBrushValue"),
             ClipToBounds = true,
-            [!Layoutable.HorizontalAlignmentProperty] = new Binding("MessageHorizontalAlignment"),
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("BubbleAlignment"),
             Cursor = new Cursor(StandardCursorType.Hand),
             Child = layoutGrid
         };
@@ -829,8 +831,10 @@ public partial class ChatWorkspaceView : UserControl
         return bubble;
     }
 
+#if FOREIGN_MESSAGE_LIST // another program's message list and chat list; their types and view model members are declared nowhere here
     private FuncDataTemplate<ChatMessageItemViewModel> CreateChatMessageTemplate()
     {
         return new FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildChatMessageTemplateContent());
     }
+#endif
 }

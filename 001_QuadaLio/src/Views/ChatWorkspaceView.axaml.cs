@@ -179,24 +179,8 @@ public partial class ChatWorkspaceView : UserControl
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
         if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var packetBodySelector) && packetBodySelector is ChatMessageBodyTemplateSelector packetSelector)
         {
-            packetSelector.RedPacketTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
-            {
-                var bubble = new Border
-                {
-                    Width = 220, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(8), Background = Brushes.OrangeRed,
-                    Cursor = new Cursor(StandardCursorType.Hand),
-                    Child = new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock { [!TextBlock.TextProperty] = new Binding("RedPacketTitle"), Foreground = Brushes.White },
-                            new TextBlock { [!TextBlock.TextProperty] = new Binding("RedPacketStatusText"), Foreground = Brushes.White, FontSize = 11 }
-                        }
-                    }
-                };
-                bubble.AddHandler(PointerPressedEvent, OnRedPacketMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-                return bubble;
-            });
+            Resources["RedPacketBubbleInactiveArtwork"] = CreateRedPacketBubbleInactiveArtwork();
+            packetSelector.RedPacketTemplate = CreateRedPacketMessageTemplate();
             packetSelector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var card = new Border
