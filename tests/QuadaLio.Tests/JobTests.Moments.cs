@@ -18,11 +18,15 @@ public class JobMomentTests
 
         await Run(shell.OpenMomentComposerCommand);
         shell.MomentComposerText = "first moment";
+        var picture = Path.Combine(world.DataFolder, "moment.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8))
+            await SixLabors.ImageSharp.ImageExtensions.SaveAsPngAsync(image, picture);
+        await shell.AddMomentImageFilesAsync([picture]);
         await Run(shell.PublishMomentCommand);
         await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my feed", null);
 
         var feed = await new MomentService().GetFeedAsync(peer, null, 20, CancellationToken.None);
-        Assert.Contains(feed.List, m => m.Text == "first moment" && m.UserId == shell.MyProfileUserId);
+        Assert.Contains(feed.List, m => m.Text == "first moment" && m.UserId == shell.MyProfileUserId && m.Images is { Count: 1 });
     }
 
     [AvaloniaFact]
