@@ -106,6 +106,7 @@ public sealed class Api(WebApplication app, Store store)
     /// <summary>Maps a route under /api/v1; the handler runs under the store lock.</summary>
     public void On(string method, string pattern, Func<Call, object?> handler, bool anonymous = false)
     {
+        if (method == "GET") Store.GetRoutes.Add((pattern, handler));
         app.MapMethods("/api/v1" + pattern, [method], async Task (HttpContext context) =>
         {
             var body = new JsonObject();

@@ -1,6 +1,6 @@
 // Stand-in backend for the QuadaLio client: the commands TcpMessageClient sends over the realtime
 // connection (auth, ping, message send/revoke, AI assistant chat, group call sync, Gomoku,
-// channel watches). Runs under the store lock.
+// channel watches and pulls, list probe and hydrate) and token renewal. Runs under the store lock.
 using System.Text.Json.Nodes;
 using QuadaLio.Shared;
 
@@ -15,6 +15,15 @@ public sealed class GomokuGame
     public char[] Board = new string('0', Size * Size).ToCharArray();
 }
 
+public sealed partial class Store
+{
+    /// <summary>A renewed token stays usable for a while as its successor, for requests already under way.</summary>
+    public readonly Dictionary<string, (string Token, long Until)> RenewedTokens = [];
+    public readonly Dictionary<string, long> TokenRenewedAt = [];
+
+    public string RenewedToken(string token) => RenewedTokens.TryGetValue(token, out var renewed) && renewed.Until > Now() ? renewed.Token : token;
+}
+
 public static class RealtimeCommands
 {
     public static object? Handle(Store s, Connection connection, string command, JsonObject data)
@@ -24,11 +33,16 @@ public static class RealtimeCommands
         {
             var user = s.UserByToken(Str("token")) ?? throw new ApiError("登录已失效，请重新登录", 401, 401);
             var wasOnline = s.Online(user.Id);
-            (connection.UserId, connection.Token, connection.DeviceId) = (user.Id, Str("token"), Str("device_id"));
+            (connection.UserId, connection.Token, connection.DeviceId) = (user.Id, s.RenewedToken(Str("token")), Str("device_id"));
+            RenewToken(s, connection, Str("token"));
             if (!wasOnline) s.PresenceChanged(user.Id, true);
             return new { user_id = user.Id.ToString(), server_time = Store.Now() };
         }
-        if (command == "ping") return new { server_time = Store.Now() };
+        if (command == "ping")
+        {
+            if (connection.UserId != 0 && s.Tokens.ContainsKey(connection.Token)) RenewToken(s, connection, connection.Token);
+            return new { server_time = Store.Now() };
+        }
         var me = connection.UserId != 0 && s.Tokens.ContainsKey(connection.Token) ? s.Users[connection.UserId] : throw new ApiError("登录已失效，请重新登录", 401, 401);
         switch (command)
         {
@@ -102,8 +116,38 @@ public static class RealtimeCommands
                 return Gomoku(s, me, data);
             case "channel.control":
                 return ChannelEndpoints.Control(s, connection, data);
+            case "list.probe":
+                return new { protocol = 1 };
+            case "list.hydrate":
+                return s.Get(me, connection.Token, Str("path"));
+            case "channel.pull":
+            {
+                // The frame ChannelTransport reads: the HTTP events page as data, or an error it knows.
+                var cid = Str("channel_id");
+                try { return new { protocol = 1, channel_id = cid, data = s.Get(me, connection.Token, $"/channels/{cid}/events?after={Uri.EscapeDataString(Str("after"))}&limit=100") }; }
+                catch (ApiError error) { return new { protocol = 1, channel_id = cid, error = error.Status == 403 ? "forbidden" : "unavailable" }; }
+            }
         }
         throw new ApiError("unsupported", 404, 404);
+    }
+
+    /// <summary>
+    /// A token past the renewal age is replaced for its device. The connection is told its token
+    /// ("auth.token.refreshed") whenever it differs from the one the client holds.
+    /// </summary>
+    private static void RenewToken(Store s, Connection connection, string held)
+    {
+        var device = s.Tokens[connection.Token];
+        if (Store.Now() - s.TokenRenewedAt.GetValueOrDefault(device.Token, device.CreatedAt) >= s.Options.TokenRenewSeconds)
+        {
+            var fresh = Store.Secret() + Store.Secret();
+            s.Tokens.Remove(device.Token);
+            s.RenewedTokens[device.Token] = (fresh, Store.Now() + 300);
+            s.TokenRenewedAt[fresh] = Store.Now();
+            s.Tokens[device.Token = connection.Token = fresh] = device;
+            s.Options.Console($"[token] renewed for user {device.UserId}");
+        }
+        if (connection.Token != held) s.Hub.Send(connection, "auth.token.refreshed", new { user_id = device.UserId.ToString(), token = connection.Token });
     }
 
     private static object Gomoku(Store s, User me, JsonObject data)

@@ -11,6 +11,8 @@ public sealed class StandInServerOptions
     public int ApiPort { get; set; } = AppConfig.ApiPort;
     public int StaticPort { get; set; } = AppConfig.StaticPort;
     public int TcpPort { get; set; } = AppConfig.TcpPort;
+    /// <summary>A token this old is renewed over the realtime connection (at auth or ping).</summary>
+    public long TokenRenewSeconds { get; set; } = 7 * 86400;
     /// <summary>HTTPS port of the Doudizhu stand-in page (the game contract needs an https origin); 0 = free port.</summary>
     public int GamePort { get; set; }
     /// <summary>Holds the server identity key and uploaded files.</summary>
@@ -106,6 +108,7 @@ public sealed class StandInServer : IAsyncDisposable
         SocialEndpoints.Map(api);
         WalletEndpoints.Map(api);
         MiscEndpoints.Map(api);
+        ListSyncEndpoints.Map(api);
 
         await app.StartAsync();
         hub.Start(options.TcpPort);

@@ -157,7 +157,7 @@ public sealed partial class Store
     public User? UserByToken(string authorization)
     {
         var token = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? authorization[7..].Trim() : authorization.Trim();
-        if (token.Length == 0 || !Tokens.TryGetValue(token, out var device)) return null;
+        if (token.Length == 0 || !Tokens.TryGetValue(RenewedToken(token), out var device)) return null;
         device.LastActive = Now();
         return Users.GetValueOrDefault(device.UserId);
     }
