@@ -111,8 +111,25 @@ public static class AuthEndpoints
             s.Tokens.Remove(c.Token);
             return new { };
         });
-        api.On("POST", "/auth/debug-login/activate", _ => throw new ApiError("调试二维码或一次性调试码无效"));
-        api.On("POST", "/auth/debug-login/end", _ => new { });
+        // Support debug: a staff member's token plus a one-time ticket (issued only by Store.IssueDebugTicket) signs in as the ticket's user.
+        api.On("POST", "/auth/debug-login/activate", c =>
+        {
+            if (!s.DebugTickets.Remove(c.Str("ticket"), out var issued) || issued.ExpiresAt < Store.Now()) throw new ApiError("调试二维码或一次性调试码无效");
+            var user = s.RequireUser(issued.UserId);
+            var token = s.IssueToken(user, c);
+            s.DebugTokens.Add(token);
+            return new
+            {
+                token, expires_at = Store.Iso(Store.Now() + 3600), user = s.Profile(user), debug_session_id = s.NextId().ToString(),
+                actor_user_id = c.Me.Id.ToString(), admin_username = c.Me.Username, watermark = "调试模式 · " + c.Me.Username
+            };
+        });
+        api.On("POST", "/auth/debug-login/end", c =>
+        {
+            if (!s.DebugTokens.Remove(c.Token)) throw new ApiError("当前不在调试模式");
+            s.Tokens.Remove(c.Token);
+            return new { };
+        });
 
         api.On("GET", "/auth/devices", c => Api.Page(c, s.Tokens.Values.Where(d => d.UserId == c.Me.Id).OrderByDescending(d => d.LastActive).Select(d => new
         {

@@ -1,5 +1,5 @@
 // Stand-in backend for the QuadaLio client: command-line entry.
-// Ports: --api-port, --static-port, --tcp-port, --game-port (0 = free port); --data <folder>.
+// Ports: --api-port, --static-port, --tcp-port, --game-port (0 = free port); --data <folder>; --latest-version <version> (the newest release it holds).
 using QuadaLio.Server;
 
 var options = new StandInServerOptions();
@@ -12,6 +12,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
         case "--tcp-port": options.TcpPort = int.Parse(args[i + 1]); break;
         case "--game-port": options.GamePort = int.Parse(args[i + 1]); break;
         case "--data": options.DataDirectory = Path.GetFullPath(args[i + 1]); break;
+        case "--latest-version": options.LatestVersion = args[i + 1]; break;
     }
 }
 

@@ -15,6 +15,8 @@ public sealed class StandInServerOptions
     public int GamePort { get; set; }
     /// <summary>Holds the server identity key and uploaded files.</summary>
     public string DataDirectory { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), ".server-data");
+    /// <summary>The newest client release the stand-in holds (--latest-version); /version/latest compares the asked version with it.</summary>
+    public string LatestVersion { get; set; } = AppConfig.Version;
     /// <summary>Where SMS codes are "sent" (printed); tests may hook it.</summary>
     public Action<string> Console { get; set; } = System.Console.WriteLine;
 }
@@ -87,18 +89,26 @@ public sealed class StandInServer : IAsyncDisposable
         app.MapGet("/games/doudizhu", () => Results.Content(
             "<!doctype html><html><head><meta charset=\"utf-8\"><title>斗地主</title></head><body><p>斗地主（本地替身服务，暂无游戏）</p></body></html>",
             "text/html; charset=utf-8"));
-        app.MapGet("/api/v1/version/latest", (HttpContext context) => Results.Json(Api.Envelope(new
+        // The held release's download is a plain placeholder file under /static/downloads.
+        var download = $"/downloads/IMPC-{options.LatestVersion}.txt";
+        Directory.CreateDirectory(Path.Combine(StaticFiles.Root(store), "downloads"));
+        File.WriteAllText(Path.Combine(StaticFiles.Root(store), download.TrimStart('/')), $"IMPC {options.LatestVersion}: stand-in placeholder, no installer.\n");
+        app.MapGet("/api/v1/version/latest", (HttpContext context) =>
         {
-            has_update = false,
-            version_name = AppConfig.Version,
-            version_code = AppConfig.Version,
-            build_version = AppConfig.BuildVersion,
-            internal_version = AppConfig.InternalVersion,
-            release_notes = "",
-            download_url = "",
-            update_mode = "optional",
-            force_update = false
-        }), Api.Json));
+            var newer = IsNewer(options.LatestVersion, context.Request.Query["version"].ToString());
+            return Results.Json(Api.Envelope(new
+            {
+                has_update = newer,
+                version_name = newer ? "v" + options.LatestVersion : AppConfig.Version,
+                version_code = newer ? options.LatestVersion : AppConfig.Version,
+                build_version = newer ? "" : AppConfig.BuildVersion,
+                internal_version = newer ? 0 : AppConfig.InternalVersion,
+                release_notes = newer ? "新版本（本地替身服务）" : "",
+                download_url = newer ? urls.Static + download : "",
+                update_mode = "optional",
+                force_update = false
+            }), Api.Json);
+        });
 
         var api = new Api(app, store);
         AuthEndpoints.Map(api);
@@ -130,6 +140,19 @@ public sealed class StandInServer : IAsyncDisposable
             System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
         using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         return System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), null);
+    }
+
+    /// <summary>Compares the digit runs of two versions ("1.2.0" is newer than "1.1.4").</summary>
+    private static bool IsNewer(string latest, string asked)
+    {
+        static long[] Parts(string value) => System.Text.RegularExpressions.Regex.Matches(value, "\\d+").Select(m => long.Parse(m.Value)).ToArray();
+        var (a, b) = (Parts(latest), Parts(asked));
+        for (var i = 0; i < Math.Max(a.Length, b.Length); i++)
+        {
+            var (x, y) = (i < a.Length ? a[i] : 0, i < b.Length ? b[i] : 0);
+            if (x != y) return x > y;
+        }
+        return false;
     }
 
     private static int FreePort()

@@ -107,6 +107,8 @@ public sealed partial class Store
     public readonly Dictionary<string, Device> Tokens = [];
     public readonly Dictionary<string, (string Code, long ExpiresAt)> SmsCodes = [];
     public readonly Dictionary<string, QrTicket> QrTickets = [];
+    public readonly Dictionary<string, (long UserId, long ExpiresAt)> DebugTickets = [];
+    public readonly HashSet<string> DebugTokens = [];
     public readonly Dictionary<string, Conversation> Conversations = [];
     public readonly Dictionary<long, Message> Messages = [];
     public readonly Dictionary<long, Group> Groups = [];
@@ -248,6 +250,17 @@ public sealed partial class Store
             if (!QrTickets.TryGetValue(ticket, out var qr) || qr.Status is not ("pending" or "scanned")) throw new ApiError("二维码已失效");
             qr.UserId = userId;
             qr.Status = "confirmed";
+        }
+    }
+
+    /// <summary>Test hook: support staff issue a one-time debug ticket for a user, as the back office would.</summary>
+    public string IssueDebugTicket(long userId)
+    {
+        lock (Gate)
+        {
+            var ticket = Secret() + Secret();
+            DebugTickets[ticket] = (RequireUser(userId).Id, Now() + 300);
+            return ticket;
         }
     }
 }
