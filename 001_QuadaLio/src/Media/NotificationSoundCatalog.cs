@@ -7,7 +7,7 @@ namespace QuadaLio.Media;
 
 /// <summary>
 /// The notification sounds shipped in the app's "mp3" folder; the title is the file name without
-/// its extension.
+/// its extension, in the current language.
 /// </summary>
 internal static class NotificationSoundCatalog
 {
@@ -22,7 +22,7 @@ internal static class NotificationSoundCatalog
 
         return Directory.EnumerateFiles(SoundDirectory, "*.mp3")
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
-            .Select(path => new NotificationSoundEntry(Path.GetFileNameWithoutExtension(path), Path.GetFileName(path), path))
+            .Select(path => new NotificationSoundEntry(QuadaLio.Localization.LocalizedText.T(Path.GetFileNameWithoutExtension(path)), Path.GetFileName(path), path))
             .ToList();
     }
 
