@@ -144,18 +144,20 @@ public sealed partial class ShellViewModel
         IsFriendApplySubmitting = true;
         try
         {
+            var added = false;
             if (!string.IsNullOrWhiteSpace(_pendingFriendApplyQrToken))
             {
                 await _qrCodeService.ApplyFriendAsync(_session, _pendingFriendApplyQrToken, message, ShellLifetimeToken);
             }
             else
             {
-                await _friendService.SendApplicationAsync(_session, target.UserId, message, ShellLifetimeToken);
+                added = await _friendService.SendApplicationAsync(_session, target.UserId, message, ShellLifetimeToken);
             }
 
             IsFriendApplySubmitting = false;
             CancelFriendApplication();
-            _showToast(T("好友申请已发送"));
+            // A user who asks no verification is added at once: no application waits for them.
+            _showToast(T(added ? "已添加为好友" : "好友申请已发送"));
         }
         catch (Exception exception)
         {

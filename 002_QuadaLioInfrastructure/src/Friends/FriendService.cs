@@ -96,12 +96,17 @@ public sealed class FriendService
         };
     }
 
-    public async Task SendApplicationAsync(LoginSession session, string userId, string message, CancellationToken cancellationToken)
+    /// <summary>
+    /// True when the server added the friend at once (the user asks no verification), false when
+    /// an application now waits for them.
+    /// </summary>
+    public async Task<bool> SendApplicationAsync(LoginSession session, string userId, string message, CancellationToken cancellationToken)
     {
         var id = NormalizeRequired(userId, "用户 ID 无效");
         using var request = CreateRequest(session, HttpMethod.Post, "/friends/applications");
         request.Content = JsonContent.Create(new { to_user_id = id, message = (message ?? string.Empty).Trim() }, options: JsonOptions);
-        await SendAsync<JsonElement>(request, "发送好友申请", cancellationToken);
+        var data = await SendAsync<JsonElement>(request, "发送好友申请", cancellationToken);
+        return data.ValueKind == JsonValueKind.Object && data.TryGetProperty("added", out var added) && added.ValueKind == JsonValueKind.True;
     }
 
     public async Task HandleApplicationAsync(LoginSession session, string applicationId, bool approved, CancellationToken cancellationToken)
