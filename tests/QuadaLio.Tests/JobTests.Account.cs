@@ -40,6 +40,20 @@ public class JobAccountTests
     }
 
     [AvaloniaFact]
+    public async Task Uploaded_avatar_shows_on_the_navigation_rail()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ava");
+        var file = Path.Combine(world.DataFolder, "avatar.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8))
+            await SixLabors.ImageSharp.ImageExtensions.SaveAsPngAsync(image, file);
+
+        await shell.UploadMyProfileAvatarAsync(file);
+        Assert.NotEqual("", shell.MyProfileAvatarUrl);
+        Assert.Equal(shell.MyProfileAvatarUrl, shell.UserAvatarUrl);
+    }
+
+    [AvaloniaFact]
     public async Task Font_size_choice_is_saved_and_restored_after_restart()
     {
         await using var world = await StartAsync();

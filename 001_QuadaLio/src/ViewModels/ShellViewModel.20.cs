@@ -760,6 +760,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         OnPropertyChanged(nameof(GroupQrDescriptionText));
         OnPropertyChanged(nameof(GroupMembersStatusText));
         OnPropertyChanged(nameof(ConfirmDialogConfirmText));
+        OnPropertyChanged(nameof(SelectedSettingsSectionTitle));
+        OnPropertyChanged(nameof(SelectedSettingsSectionDescription));
+        OnPropertyChanged(nameof(EndpointButtonText));
+        OnPropertyChanged(nameof(ApplyEndpointButtonText));
+        OnPropertyChanged(nameof(SwitchEndpointButtonText));
+        LoadNotificationSoundItems();
         foreach (var item in MenuItems)
         {
             item.RefreshLocalization();

@@ -191,6 +191,9 @@ public sealed partial class ShellViewModel
         _myProfileNickname = profile.Nickname?.Trim() ?? string.Empty;
         _myProfileAvatarUrl = MediaUrlResolver.ResolveAvatarUrl(profile.Avatar, _session.ApiBaseUrl);
         _myProfileAvatarText = BuildAvatarText(FirstNonEmpty(profile.Nickname, profile.Username));
+        // The navigation rail shows the same avatar, so an upload shows there too.
+        UserAvatarUrl = FirstNonEmpty(_myProfileAvatarUrl, UserAvatarUrl);
+        UserAvatarText = FirstNonEmpty(_myProfileAvatarText, UserAvatarText);
         _myProfilePrettyNumber = profile.PrettyNumber?.Trim() ?? string.Empty;
         _myProfileMobile = profile.Mobile?.Trim() ?? string.Empty;
         _myProfileBio = profile.Bio?.Trim() ?? string.Empty;
