@@ -9,7 +9,7 @@ namespace QuadaLio.Tests;
 public class JobMomentTests
 {
     [AvaloniaFact]
-    public async Task Posted_moment_shows_in_my_feed_and_a_friends_feed()
+    public async Task Posted_moment_shows_in_my_feed_my_section_and_a_friends_feed()
     {
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Ivy");
@@ -24,6 +24,8 @@ public class JobMomentTests
         await shell.AddMomentImageFilesAsync([picture]);
         await Run(shell.PublishMomentCommand);
         await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my feed", null);
+        await Run(shell.SelectMomentsSectionCommand, "mine");
+        await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my own section (job 58)", null);
 
         var feed = await new MomentService().GetFeedAsync(peer, null, 20, CancellationToken.None);
         Assert.Contains(feed.List, m => m.Text == "first moment" && m.UserId == shell.MyProfileUserId && m.Images is { Count: 1 });

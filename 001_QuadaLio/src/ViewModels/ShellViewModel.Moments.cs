@@ -203,7 +203,7 @@ public sealed partial class ShellViewModel
         OnPropertyChanged(nameof(IsMomentsMineSelected));
         OnPropertyChanged(nameof(MomentsSectionTitle));
         OnPropertyChanged(nameof(MomentsSectionSubtitle));
-        _ = LoadMomentsAsync(false);
+        _ = LoadMomentsAsync(true);
     }
 
     /// <summary>
