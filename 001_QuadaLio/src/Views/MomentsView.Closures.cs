@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 
 namespace QuadaLio.Views;
@@ -19,5 +20,25 @@ public partial class MomentsView
                 : new Border();
 
         public static object Build_5(IServiceProvider serviceProvider) => CreateMomentTextTemplate().Build(null)!;
+    }
+
+    /// <summary>
+    /// Gives the feed its moment cards (with delete), the composer its attachment tiles (with
+    /// remove) and the audience picker its friend tiles.
+    /// </summary>
+    private void UseMomentTemplates()
+    {
+        MomentFeedListBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_2(new RootServices(this)));
+        MomentAttachmentsList.ItemTemplate = MomentAttachmentTemplate;
+        MomentAttachmentsList.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
+        MomentAudienceFriendsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMomentAudienceFriendItem());
+        MomentAudienceFriendsList.ItemsPanel = new FuncTemplate<Panel?>(BuildMomentAudienceFriendsPanel);
+    }
+
+    private sealed class RootServices(MomentsView root) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => root;
+        public object IntermediateRootObject => root;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 }

@@ -30,6 +30,7 @@ public partial class MomentsView : UserControl
     public MomentsView()
     {
         InitializeComponent();
+        UseMomentTemplates();
         AttachedToVisualTree += (_, _) => AttachScrollViewer();
         DetachedFromVisualTree += (_, _) => DetachScrollViewer();
     }
