@@ -461,6 +461,8 @@ public partial class WalletDrawerView
                 DrawerToken);
             WithdrawPayPasswordPrompt.Close();
             PrimaryStatusText.Text = "提现申请已提交，订单号 " + _withdrawOrder.OrderNo;
+            // The withdrawn amount has left the balance, so the wallet page reloads it.
+            _ = _viewModel?.RefreshWalletAfterOrderCompletedAsync();
             await OpenHistoryAsync(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
