@@ -108,6 +108,9 @@ public static class WalletEndpoints
         api.On("GET", "/wallet/sms-config", _ => new { sms_verification_enabled = true, sms_code_resend_interval_seconds = 60 });
         api.On("GET", "/wallet/bills", c => Api.Page(c, s.Bills.Where(b => b.UserId == c.Me.Id).OrderByDescending(b => b.Id).Select(BillJson)));
         api.On("GET", "/wallet/bills/{id:long}", c => BillJson(s.Bills.FirstOrDefault(b => b.Id == c.RouteLong("id") && b.UserId == c.Me.Id) ?? throw new ApiError("账单不存在", 404, 404)));
+        // Withdraw banks by code; accounts and orders name the bank by its display name.
+        var banks = new Dictionary<string, string> { ["demo"] = "示例银行" };
+        string BankName(Dictionary<string, string> account) => banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
         object Channel(string code, string name) => new { code, display_name = name, description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new
         {
@@ -115,7 +118,7 @@ public static class WalletEndpoints
             recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual", "人工转账") },
             withdraw_min_amount = "1.00", withdraw_max_amount = "50000.00", daily_count_limit = 10, daily_amount_limit = "50000.00",
             fixed_fee = "0.00", fee_rate_bps = 0, min_fee = "0.00", max_fee = "0.00", fee_mode = "deduct", arrival_notice = "",
-            withdraw_channels = new[] { Channel("bank", "银行卡") }, withdraw_banks = new[] { new { code = "demo", display_name = "示例银行", logo_url = "", common = true, sort = 1 } }
+            withdraw_channels = new[] { Channel("bank_card", "银行卡") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
         });
 
         object OrderJson(Order o)
@@ -131,7 +134,7 @@ public static class WalletEndpoints
                 created_at = Store.Iso(o.CreatedAt), updated_at = Store.Iso(o.CreatedAt), payout_mode = "manual",
                 fee_amount = Store.Money(o.Fee), net_amount = Store.Money(o.Amount - o.Fee), withdraw_account_id = o.AccountId.ToString(),
                 account_name = account.GetValueOrDefault("account_name", ""), account_no = account.GetValueOrDefault("account_no", ""),
-                bank_name = account.GetValueOrDefault("bank_code", ""), payout_trade_no = ""
+                bank_name = BankName(account), payout_trade_no = ""
             };
         }
         Order MyOrder(Call c, string kind) => s.Orders.FirstOrDefault(o => o.Id == c.RouteLong("id") && o.UserId == c.Me.Id && o.Kind == kind) ?? throw new ApiError("订单不存在", 404, 404);
@@ -180,7 +183,7 @@ public static class WalletEndpoints
         object AccountJson((long Id, long UserId, Dictionary<string, string> Fields, bool Default, long CreatedAt) a) => new
         {
             id = a.Id.ToString(), channel = a.Fields["channel"], channel_name = a.Fields["channel"], account_name = a.Fields["account_name"], account_no = a.Fields["account_no"],
-            username = a.Fields["account_name"], mobile = a.Fields["mobile"], qr_url = a.Fields["qr_url"], bank_code = a.Fields["bank_code"], bank_name = a.Fields["bank_code"],
+            username = a.Fields["account_name"], mobile = a.Fields["mobile"], qr_url = a.Fields["qr_url"], bank_code = a.Fields["bank_code"], bank_name = BankName(a.Fields),
             bank_logo_url = "", branch_name = a.Fields["branch_name"], is_default = a.Default, created_at = Store.Iso(a.CreatedAt), updated_at = Store.Iso(a.CreatedAt)
         };
         void SetDefault(long userId, long id)

@@ -1,11 +1,15 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using QuadaLio.Infrastructure.Wallet;
 using QuadaLio.Views;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (63, 67, 70) through the shell's own commands.</summary>
+/// <summary>Wallet jobs (63, 65, 67, 70) through the shell's own commands and views.</summary>
 [Collection("Jobs")]
 public class JobWalletOrderTests
 {
@@ -61,5 +65,22 @@ public class JobWalletOrderTests
         await Until(() => !shell.IsTransferDialogOpen, "transfer sent");
 
         Assert.Equal("12.50", (await service.GetOverviewAsync(peer)).Balance);
+    }
+
+    [AvaloniaFact]
+    public async Task Bank_card_account_form_offers_the_servers_banks()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ida");
+        var window = new Window { Content = new ShellView { DataContext = shell } };
+        window.Show();
+        var drawer = window.GetVisualDescendants().OfType<WalletDrawerView>().Single();
+
+        await Run(shell.WalletWithdrawCommand);
+        await Until(() => drawer.FindControl<TextBlock>("WithdrawLimitText")!.Text is { Length: > 0 }, "withdraw settings loaded");
+        drawer.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "添加账户").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => drawer.FindControl<Control>("EditorBankPanel")!.IsVisible, "bank and branch fields shown");
+        await Until(() => drawer.FindControl<ComboBox>("EditorBankBox")!.GetVisualDescendants()
+            .OfType<TextBlock>().Any(t => t.Text == "示例银行"), "bank named by its display name");
     }
 }

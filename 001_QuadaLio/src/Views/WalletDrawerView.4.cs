@@ -101,8 +101,12 @@ namespace QuadaLio.Views
             {
                 // Progress is a fraction from 0 to 1 and is clamped to a whole percent, so 0.456
                 // shows "45%" or "46%" depending on rounding.
+                // A report that arrives after the upload ended (busy cleared) leaves the result label.
                 var progress = new Progress<double>(value =>
-                    EditorQrUploadText.Text = $"正在上传 {Math.Clamp(value * 100d, 0d, 100d):0}%");
+                {
+                    if (_busy)
+                        EditorQrUploadText.Text = $"正在上传 {Math.Clamp(value * 100d, 0d, 100d):0}%";
+                });
                 var upload = await _mediaUploadService.UploadImageAsync(_session, localPath, progress, DrawerToken, "payment");
                 _editorQrUrl = ResolveResourceUrl(upload.DisplayUrl);
                 UpdateEditorQrPreview();
