@@ -225,10 +225,10 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
             _showToast(T("验证码已发送"));
             WalletResetPayPasswordStatusText = T("验证码已发送，请填写验证码并设置新的支付密码");
-            // Falls back to MomentAudiencePageSize as the countdown length when the server returns
-            // no positive resend interval. The countdown start forces at least one second in any
+            // Falls back to the wallet SMS config's resend interval when the server returns no
+            // positive resend interval. The countdown start forces at least one second in any
             // case.
-            StartWalletResetCodeCountdown(result.ResendIntervalSeconds > 0 ? result.ResendIntervalSeconds : MomentAudiencePageSize);
+            StartWalletResetCodeCountdown(result.ResendIntervalSeconds > 0 ? result.ResendIntervalSeconds : _walletResetSmsResendIntervalSeconds);
         }
         catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
         {

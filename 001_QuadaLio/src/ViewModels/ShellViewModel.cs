@@ -1130,6 +1130,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private bool _isWalletPayPasswordSubmitting;
     private bool _isWalletPayPasswordChangeMode;
     private bool _walletPayPasswordResetSmsEnabled;
+    private int _walletResetSmsResendIntervalSeconds = 60;
     private bool _isWalletResetPayPasswordDialogOpen;
     private bool _isWalletResetPayPasswordSubmitting;
     private bool _isWalletResetCodeSending;

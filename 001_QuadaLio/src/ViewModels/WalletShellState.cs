@@ -380,6 +380,7 @@ public sealed partial class ShellViewModel
             {
                 var smsConfig = await _walletService.GetSmsConfigAsync(_session, cancellationToken);
                 resetSmsEnabled = smsConfig.SmsVerificationEnabled;
+                _walletResetSmsResendIntervalSeconds = smsConfig.SmsCodeResendIntervalSeconds > 0 ? smsConfig.SmsCodeResendIntervalSeconds : _walletResetSmsResendIntervalSeconds;
             }
             catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
             {

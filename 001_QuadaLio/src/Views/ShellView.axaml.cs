@@ -54,6 +54,8 @@ public partial class ShellView : UserControl
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
     }
 
+    private bool _walletResetPayPasswordDialogWasOpen;
+
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Only a transition to open moves focus; closing a dialog raises the same property name
@@ -72,8 +74,15 @@ public partial class ShellView : UserControl
             FocusDialogTextBox(RedPacketAmountBox);
         if (e.PropertyName == nameof(ShellViewModel.IsTransferDialogOpen) && _viewModel?.IsTransferDialogOpen == true)
             FocusDialogTextBox(TransferAmountBox);
-        if (e.PropertyName == nameof(ShellViewModel.IsWalletResetPayPasswordDialogOpen) && _viewModel?.IsWalletResetPayPasswordDialogOpen == true)
-            FocusDialogTextBox(WalletResetPayPasswordCodeBox);
+        if (e.PropertyName == nameof(ShellViewModel.IsWalletResetPayPasswordDialogOpen))
+        {
+            // Each refresh of the reset form raises its open flag again (every keystroke and
+            // countdown tick); only the opening moves focus, so typing stays in the field.
+            var opened = _viewModel?.IsWalletResetPayPasswordDialogOpen == true && !_walletResetPayPasswordDialogWasOpen;
+            _walletResetPayPasswordDialogWasOpen = _viewModel?.IsWalletResetPayPasswordDialogOpen == true;
+            if (opened)
+                FocusDialogTextBox(WalletResetPayPasswordCodeBox);
+        }
         if (e.PropertyName == nameof(ShellViewModel.IsSwitchingEndpoint))
             UpdateSwitchEndpointIconAnimation();
     }
