@@ -5,7 +5,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Points (72), my profile (82) and general settings (86) through the shell.</summary>
+/// <summary>Points sign-in and convert (72), my profile (82) and general settings (86) through the shell.</summary>
 [Collection("Jobs")]
 public class JobAccountTests
 {
@@ -21,6 +21,25 @@ public class JobAccountTests
         await Until(() => shell.PointsTotalSignDays == 1 && !shell.CanSignInPoints, "signed in today");
         lock (world.Server.Store.Gate)
             Assert.True(world.Server.Store.Users[world.UserId(mobile)].Points > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task Points_converted_in_the_dialog_reach_the_wallet_balance()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Ola", mobile);
+        // Sign-in gives 10 points a day; converting needs 100, so this test's own store call sets them.
+        lock (world.Server.Store.Gate) world.Server.Store.Users[world.UserId(mobile)].Points = 150;
+
+        await Run(shell.RefreshPointsCommand);
+        await Until(() => shell.IsPointsConvertEntryVisible, "points loaded");
+        await Run(shell.OpenPointsConvertDialogCommand);
+        shell.PointsConvertInput = "100";
+        await Run(shell.SubmitPointsConvertCommand);
+        await Until(() => !shell.IsPointsConvertDialogOpen, "dialog closes once converted");
+        lock (world.Server.Store.Gate)
+            Assert.Equal((50L, 1m), (world.Server.Store.Users[world.UserId(mobile)].Points, world.Server.Store.Users[world.UserId(mobile)].Balance));
     }
 
     [AvaloniaFact]
