@@ -4,7 +4,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (62, 69) through the shell.</summary>
+/// <summary>Wallet jobs (62, 68, 69, 67) and pretty numbers (73) through the shell.</summary>
 [Collection("Jobs")]
 public class JobWalletTests
 {
@@ -93,5 +93,29 @@ public class JobWalletTests
 
         lock (world.Server.Store.Gate)
             world.Server.Store.CheckPayPassword(world.Server.Store.Users[world.UserId(mobile)], "135790");
+    }
+
+    [AvaloniaFact]
+    public async Task Bought_pretty_number_is_sold_in_the_shop_and_its_renewal_shows_prices()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Rex", mobile);
+        var me = await world.SecondDeviceAsync(mobile);
+        await world.FundAsync(me, "50.00");
+        await new WalletService().SetPayPasswordAsync(me, "246810", CancellationToken.None);
+
+        await Run(shell.RefreshPrettyNumberCommand);
+        await Until(() => shell.PrettyNumberShopItems.Any(i => i.NumberText == "888888"), "number in the shop");
+        await Run(shell.OpenPrettyNumberBuyDialogCommand, shell.PrettyNumberShopItems.Single(i => i.NumberText == "888888"));
+        await Run(shell.BuyPrettyNumberCommand);
+        await Until(() => shell.IsPrettyNumberPayDialogOpen, "pay dialog open");
+        foreach (var digit in "246810")
+            await Run(shell.PrettyNumberPayDigitCommand, digit.ToString());
+        await Until(() => shell.PrettyNumberShopItems.Any(i => i.NumberText == "888888" && !i.CanBuy && i.StatusText == "已售"), "marked sold in the shop");
+
+        await Until(() => shell.PrettyNumberMineItems.Count == 1, "number among mine");
+        await Run(shell.OpenPrettyNumberRenewDialogCommand, shell.PrettyNumberMineItems.Single());
+        Assert.Contains(shell.PrettyNumberRenewDurationOptions, o => o.PriceText == "¥10.00");
     }
 }

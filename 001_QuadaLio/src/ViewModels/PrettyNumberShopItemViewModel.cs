@@ -353,8 +353,9 @@ public sealed class PrettyNumberDurationOptionViewModel : ViewModelBase
 {
     private bool _isSelected;
 
-    public PrettyNumberDurationOptionViewModel(PrettyNumberDuration duration, bool isSelected)
+    public PrettyNumberDurationOptionViewModel(PrettyNumberDuration duration, bool isSelected, string? price = null)
     {
+        PriceText = string.IsNullOrWhiteSpace(price) ? string.Empty : PrettyNumberShopItemViewModel.FormatMoney(price);
         Duration = duration;
         DurationId = duration.Id;
         Name = PrettyNumberShopItemViewModel.FirstNonEmpty(duration.Name, "使用时长");
@@ -373,6 +374,8 @@ public sealed class PrettyNumberDurationOptionViewModel : ViewModelBase
     public string Name { get; }
 
     public string SubText { get; }
+
+    public string PriceText { get; }
 
     public bool IsSelected
     {

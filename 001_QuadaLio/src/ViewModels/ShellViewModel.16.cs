@@ -211,7 +211,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         var selected = true;
         foreach (var duration in _prettyNumberDurations)
         {
-            var option = new PrettyNumberDurationOptionViewModel(duration, selected);
+            var price = _selectedPrettyNumberMineForRenew?.Model.Prices.FirstOrDefault(item => item.DurationId == duration.Id)?.Price;
+            var option = new PrettyNumberDurationOptionViewModel(duration, selected, price);
             PrettyNumberRenewDurationOptions.Add(option);
             if (selected)
             {

@@ -134,6 +134,10 @@ public sealed class PrettyNumberShopItem : PrettyNumberItem
 /// </summary>
 public sealed class PrettyNumberMineItem : PrettyNumberItem
 {
+    /// <summary>The renewal prices, by duration.</summary>
+    [JsonPropertyName("prices")]
+    public IReadOnlyList<PrettyNumberPrice> Prices { get; set; } = Array.Empty<PrettyNumberPrice>();
+
     [JsonPropertyName("created_at")]
     public DateTimeOffset? CreatedAt { get; set; }
 
