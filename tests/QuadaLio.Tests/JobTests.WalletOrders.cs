@@ -67,20 +67,54 @@ public class JobWalletOrderTests
         Assert.Equal("12.50", (await service.GetOverviewAsync(peer)).Balance);
     }
 
+    /// <summary>The shell's view in a window; the withdraw command opens its wallet drawer, loaded.</summary>
+    private static async Task<WalletDrawerView> OpenWithdrawDrawerAsync(QuadaLio.ViewModels.ShellViewModel shell)
+    {
+        var window = new Window { Content = new ShellView { DataContext = shell } };
+        window.Show();
+        await Run(shell.WalletWithdrawCommand);
+        var drawer = window.GetVisualDescendants().OfType<WalletDrawerView>().Single();
+        await Until(() => drawer.FindControl<TextBlock>("WithdrawLimitText")!.Text is { Length: > 0 }, "withdraw settings loaded");
+        return drawer;
+    }
+
+    private static void Click(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().Last(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     [AvaloniaFact]
     public async Task Bank_card_account_form_offers_the_servers_banks()
     {
         await using var world = await StartAsync();
-        var shell = await world.NewUserAsync("Ida");
-        var window = new Window { Content = new ShellView { DataContext = shell } };
-        window.Show();
-        var drawer = window.GetVisualDescendants().OfType<WalletDrawerView>().Single();
+        var drawer = await OpenWithdrawDrawerAsync(await world.NewUserAsync("Ida"));
 
-        await Run(shell.WalletWithdrawCommand);
-        await Until(() => drawer.FindControl<TextBlock>("WithdrawLimitText")!.Text is { Length: > 0 }, "withdraw settings loaded");
-        drawer.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "添加账户").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(drawer, "添加账户");
         await Until(() => drawer.FindControl<Control>("EditorBankPanel")!.IsVisible, "bank and branch fields shown");
         await Until(() => drawer.FindControl<ComboBox>("EditorBankBox")!.GetVisualDescendants()
             .OfType<TextBlock>().Any(t => t.Text == "示例银行"), "bank named by its display name");
+    }
+
+    [AvaloniaFact]
+    public async Task Withdraw_from_the_drawer_lowers_the_wallet_pages_balance()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Jay", mobile);
+        var me = await world.SecondDeviceAsync(mobile);
+        var service = new WalletService();
+        await world.FundAsync(me, "50.00");
+        await service.SetPayPasswordAsync(me, "135790", CancellationToken.None);
+        await service.CreateWithdrawAccountAsync(me, new WalletWithdrawAccountInput { Channel = "bank_card", AccountName = "Jay", AccountNo = "6222000011112222", BankCode = "demo", BranchName = "Main" });
+        await Run(shell.RefreshWalletCommand);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("50.00"), "balance shown");
+
+        var drawer = await OpenWithdrawDrawerAsync(shell);
+        await Until(() => drawer.FindControl<TextBlock>("WithdrawAccountNameText")!.Text == "示例银行", "account chosen");
+        drawer.FindControl<TextBox>("WithdrawAmountBox")!.Text = "20";
+        drawer.FindControl<Button>("PrimarySubmitButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var prompt = drawer.FindControl<Control>("WithdrawPayPasswordPrompt")!;
+        await Until(() => prompt.IsVisible, "pay password asked");
+        foreach (var digit in "135790")
+            Click(prompt, digit.ToString());
+        await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "balance lowered on the wallet page");
     }
 }
