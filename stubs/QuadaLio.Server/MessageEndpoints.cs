@@ -60,7 +60,7 @@ public static class MessageEndpoints
         api.On("GET", "/messages/pins", c =>
         {
             var conv = Conv(c);
-            return Api.Page(c, conv.Pins.Keys.Select(id => s.Messages[id]).Where(m => !m.Revoked).OrderByDescending(m => m.Seq).Select(m => PinJson(s, m, conv, c.Me.Id)));
+            return Api.Page(c, conv.Pins.Keys.Select(id => s.Messages[id]).Where(m => !m.Revoked && m.Seq > conv.ClearSeq.GetValueOrDefault(c.Me.Id)).OrderByDescending(m => m.Seq).Select(m => PinJson(s, m, conv, c.Me.Id)));
         });
         foreach (var pin in new[] { true, false })
             api.On(pin ? "PUT" : "DELETE", "/messages/{id}/pin", c =>
@@ -269,7 +269,7 @@ public static class MessageEndpoints
     {
         id = m.Id.ToString(), msg_id = m.Id.ToString(), chat_type = conv.ChatType, target_id = s.TargetFor(conv, viewer), conversation_id = conv.Id,
         from_uid = m.From.ToString(), from_nickname = s.Users[m.From].Nickname, msg_type = m.Type, content = m.Content,
-        preview = Store.Preview(m), pinned_by = conv.Pins.GetValueOrDefault(m.Id).ToString(), pinned_at = Store.Iso(Store.Now()),
+        content_preview = Store.Preview(m), pinned_by = conv.Pins.GetValueOrDefault(m.Id).ToString(), pinned_at = Store.Iso(Store.Now()),
         updated_at = Store.Iso(Store.Now()), conversation_seq = m.Seq.ToString()
     };
 
