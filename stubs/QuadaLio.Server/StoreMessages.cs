@@ -116,6 +116,8 @@ public sealed partial class Store
             operator_uid = m.OperatorId == 0 ? "" : m.OperatorId.ToString(), operator_nickname = Users.GetValueOrDefault(m.OperatorId)?.Nickname ?? "",
             content = m.Revoked ? "" : m.Content, send_time = m.SendTime, is_read = m.From == viewer ? peerRead >= m.Seq : conversation.ReadSeq.GetValueOrDefault(viewer) >= m.Seq,
             is_revoke = m.Revoked, version = m.Version.ToString(), client_msg_id = m.ClientMsgId,
+            // A recalled message reads as its recall notice in the session list (content_text).
+            content_text = !m.Revoked ? "" : m.OperatorId == viewer ? "你撤回了一条消息" : Users.GetValueOrDefault(m.OperatorId)?.Nickname + "撤回了一条消息",
             reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer)
         };
     }
