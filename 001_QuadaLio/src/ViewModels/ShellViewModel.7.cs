@@ -765,6 +765,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         }
 
         _editingMessage = message;
+        OnPropertyChanged(nameof(IsComposerEditing));
         ClearComposerQuote();
         IsExpressionPanelOpen = false;
         ComposerText = message.Content;
@@ -825,7 +826,19 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     private void ClearComposerEditing()
     {
         _editingMessage = null;
+        OnPropertyChanged(nameof(IsComposerEditing));
     }
+
+    /// <summary>The composer holds a sent message being edited; cancelling empties it again.</summary>
+    public bool IsComposerEditing => _editingMessage is not null;
+
+    public RelayCommand CancelComposerEditCommand => _cancelComposerEditCommand ??= new RelayCommand(() =>
+    {
+        ClearComposerEditing();
+        ComposerText = string.Empty;
+    });
+
+    private RelayCommand? _cancelComposerEditCommand;
 
     private bool TryGetQuoteMessage(out ChatMessageItemViewModel message)
     {

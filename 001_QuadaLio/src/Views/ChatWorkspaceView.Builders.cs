@@ -46,6 +46,9 @@ public partial class ChatWorkspaceView
             return false;
         }
 
+        // Rows just merged in above the realized ones leave the panel's start position unknown until
+        // a layout pass; scrolling before it arranges at NaN (Avalonia #20085) and the jump is lost.
+        MessagesListBox.UpdateLayout();
         for (var attempt = 0; attempt < ScrollTargetMaxAttempts; attempt++)
         {
             if (requestId != _scrollMessageIntoViewRequestId)
