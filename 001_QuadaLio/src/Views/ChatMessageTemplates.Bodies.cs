@@ -37,6 +37,16 @@ public partial class ChatMessageTemplates
         var text = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 420 };
         text.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.Content)));
         text.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
+        text.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(ChatMessageItemViewModel.ShowEmojiContent)));
+        // Text with emoji tokens, mentions or links: glyphs for the tokens, links that open on click.
+        var rich = new EmojiTextView { LinksEnabled = true, MaxWidth = 420 };
+        rich.Bind(EmojiTextView.TextProperty, new Binding(nameof(ChatMessageItemViewModel.Content)));
+        rich.Bind(TemplatedControl.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
+        rich.Bind(EmojiTextView.LinkBrushProperty, new Binding(nameof(ChatMessageItemViewModel.WebLinkBrush)));
+        rich.Bind(EmojiTextView.MentionBrushProperty, new Binding(nameof(ChatMessageItemViewModel.MentionBrush)));
+        rich.Bind(EmojiTextView.HighlightedMentionsProperty, new Binding(nameof(ChatMessageItemViewModel.HighlightedMentions)));
+        rich.Bind(EmojiTextView.TextFontSizeProperty, text.GetObservable(TextBlock.FontSizeProperty));
+        rich.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowEmojiContent)));
         var quote = new Button { Padding = new Thickness(8, 4), HorizontalAlignment = HorizontalAlignment.Stretch, Cursor = new Cursor(StandardCursorType.Hand) };
         quote.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowQuotePreview)));
         quote.Bind(TemplatedControl.BackgroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteCardBrush)));
@@ -46,7 +56,7 @@ public partial class ChatMessageTemplates
         quoteText.Bind(TextBlock.TextProperty, new MultiBinding { StringFormat = "{0}: {1}", Bindings = { new Binding(nameof(ChatMessageItemViewModel.QuoteSenderName)), new Binding(nameof(ChatMessageItemViewModel.QuotePreview)) } });
         quoteText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteLabelBrush)));
         quote.Content = quoteText;
-        bubble.Child = new StackPanel { Spacing = 6, Children = { quote, text } };
+        bubble.Child = new StackPanel { Spacing = 6, Children = { quote, text, rich } };
         return bubble;
     }
 
