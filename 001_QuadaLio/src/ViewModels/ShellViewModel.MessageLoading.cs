@@ -201,6 +201,8 @@ public sealed partial class ShellViewModel
             MessageStatusText = Messages.Count == 0 ? T("暂无消息") : string.Empty;
             RefreshMessageState();
             PreloadMessageImages(viewModels, fromRealtime: false);
+            // A page from a cache carries the reactions it had then: ask for the current ones.
+            QueueLoadMessageReactions(conversation, ordered, version);
             new ScheduleInitialScrollLocal { version = version, vm = this, conversation = conversation }.ShowIfCurrent();
         });
     }
@@ -437,11 +439,13 @@ public sealed partial class ShellViewModel
 
     /// <summary>
     /// Shows the conversation's cached first page again (for instance after the local history
-    /// was cleared), or reloads it when nothing is cached.
+    /// was cleared), or reloads it when nothing is cached. A list already showing the conversation
+    /// is kept: realtime and the catch-up sync keep it current, while the cached page may hold older
+    /// reactions and edits, and redrawing would move the reader to the end.
     /// </summary>
     private async Task RefreshCachedMessagesAsync(ConversationItemViewModel conversation, bool deferInitialFallback)
     {
-        if (!ReferenceEquals(SelectedConversation, conversation))
+        if (!ReferenceEquals(SelectedConversation, conversation) || Messages.Count > 0)
         {
             return;
         }
