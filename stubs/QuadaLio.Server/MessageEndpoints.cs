@@ -89,12 +89,11 @@ public static class MessageEndpoints
                     s.Hub.Push(uid, "message.reaction.changed", ReactionEvent(s, m, conv, c.Me, uid));
                 return ReactionEvent(s, m, conv, c.Me, c.Me.Id);
             });
-        api.On("POST", "/messages/reactions/batch", c => new
-        {
-            list = c.List("msg_ids").Select(id => long.TryParse(id, out var mid) ? s.Messages.GetValueOrDefault(mid) : null)
+        // The client reads the batch's data as the list of summaries itself.
+        api.On("POST", "/messages/reactions/batch", c =>
+            c.List("msg_ids").Select(id => long.TryParse(id, out var mid) ? s.Messages.GetValueOrDefault(mid) : null)
                 .Where(m => m is not null && s.Participants(m.Conv).Contains(c.Me.Id))
-                .Select(m => s.ReactionSummary(m!, c.Me.Id)).ToList()
-        });
+                .Select(m => s.ReactionSummary(m!, c.Me.Id)).ToList());
 
         api.On("PUT", "/messages/{id}/edit", c =>
         {
