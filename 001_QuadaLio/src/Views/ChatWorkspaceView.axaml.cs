@@ -199,6 +199,14 @@ public partial class ChatWorkspaceView : UserControl
                 card.AddHandler(PointerPressedEvent, OnTransferMessagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 return card;
             });
+            // A merged bundle shows as a text bubble of its summary lines; a click opens its preview.
+            packetSelector.ForwardBundleTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((message, _) =>
+            {
+                var bubble = packetSelector.StandardTemplate!.Build(message)!;
+                bubble.Cursor = new Cursor(StandardCursorType.Hand);
+                bubble.AddHandler(PointerPressedEvent, OnForwardBundlePreviewPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
+                return bubble;
+            });
         }
         // The shortcut text in the tooltip depends on the platform: Control+Command+A on macOS,
         // Alt+A elsewhere.
