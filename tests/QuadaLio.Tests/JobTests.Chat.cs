@@ -83,6 +83,7 @@ public class JobMessageActionTests
         shell.PinMessage(sent);
         await UntilAsync(async () => (await new MessageService().GetPinnedMessagesAsync(peer, 1, shell.MyProfileUserId, CancellationToken.None))
             .Any(p => p.MessageId == sent.MessageId), "pin seen by the peer");
+        await Until(() => shell.CurrentPinnedMessageText.Contains("remember this"), "pinned bar shows the message");
     }
 
     [AvaloniaFact]
