@@ -110,13 +110,14 @@ public sealed partial class Store
             msg_id = m.Id.ToString(), id = m.Id.ToString(), conversation_id = m.ConversationId, conversation_seq = m.Seq.ToString(),
             chat_type = m.ChatType, to_id = m.ToId, target_id = TargetFor(conversation, viewer),
             group_id = m.ChatType == 2 ? conversation.GroupId.ToString() : null,
-            msg_type = m.Type, from_uid = m.From.ToString(), from_nickname = member?.Nickname is { Length: > 0 } nick ? nick : from?.Nickname ?? "",
+            msg_type = m.Type, from_uid = m.From.ToString(), from_nickname = m.Revoked ? "" : member?.Nickname is { Length: > 0 } nick ? nick : from?.Nickname ?? "",
             from_avatar = AvatarUrl(from?.Avatar ?? ""), from_system_type = from?.SystemType ?? "",
             from_role = member?.Role ?? 0, from_role_label = RoleLabel(member?.Role ?? 0),
             operator_uid = m.OperatorId == 0 ? "" : m.OperatorId.ToString(), operator_nickname = Users.GetValueOrDefault(m.OperatorId)?.Nickname ?? "",
             content = m.Revoked ? "" : m.Content, send_time = m.SendTime, is_read = m.From == viewer ? peerRead >= m.Seq : conversation.ReadSeq.GetValueOrDefault(viewer) >= m.Seq,
             is_revoke = m.Revoked, version = m.Version.ToString(), client_msg_id = m.ClientMsgId,
-            // A recalled message reads as its recall notice in the session list (content_text).
+            // A recalled message reads as its recall notice in the session list (content_text); the notice
+            // names who recalled it, so the row carries no sender name for the list to put before it.
             content_text = !m.Revoked ? "" : m.OperatorId == viewer ? "你撤回了一条消息" : Users.GetValueOrDefault(m.OperatorId)?.Nickname + "撤回了一条消息",
             reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer)
         };
