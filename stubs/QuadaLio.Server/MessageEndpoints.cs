@@ -60,7 +60,7 @@ public static class MessageEndpoints
         api.On("GET", "/messages/pins", c =>
         {
             var conv = Conv(c);
-            return Api.Page(c, conv.Pins.Keys.Select(id => s.Messages[id]).Where(m => !m.Revoked).OrderByDescending(m => m.Seq).Select(m => PinJson(s, m, conv, c.Me.Id)));
+            return Api.Page(c, conv.Pins.Keys.Select(id => s.Messages[id]).Where(m => !m.Revoked && m.Seq > conv.ClearSeq.GetValueOrDefault(c.Me.Id)).OrderByDescending(m => m.Seq).Select(m => PinJson(s, m, conv, c.Me.Id)));
         });
         foreach (var pin in new[] { true, false })
             api.On(pin ? "PUT" : "DELETE", "/messages/{id}/pin", c =>
@@ -89,12 +89,11 @@ public static class MessageEndpoints
                     s.Hub.Push(uid, "message.reaction.changed", ReactionEvent(s, m, conv, c.Me, uid));
                 return ReactionEvent(s, m, conv, c.Me, c.Me.Id);
             });
-        api.On("POST", "/messages/reactions/batch", c => new
-        {
-            list = c.List("msg_ids").Select(id => long.TryParse(id, out var mid) ? s.Messages.GetValueOrDefault(mid) : null)
+        // The client reads the batch's data as the list of summaries itself.
+        api.On("POST", "/messages/reactions/batch", c =>
+            c.List("msg_ids").Select(id => long.TryParse(id, out var mid) ? s.Messages.GetValueOrDefault(mid) : null)
                 .Where(m => m is not null && s.Participants(m.Conv).Contains(c.Me.Id))
-                .Select(m => s.ReactionSummary(m!, c.Me.Id)).ToList()
-        });
+                .Select(m => s.ReactionSummary(m!, c.Me.Id)).ToList());
 
         api.On("PUT", "/messages/{id}/edit", c =>
         {
@@ -269,7 +268,7 @@ public static class MessageEndpoints
     {
         id = m.Id.ToString(), msg_id = m.Id.ToString(), chat_type = conv.ChatType, target_id = s.TargetFor(conv, viewer), conversation_id = conv.Id,
         from_uid = m.From.ToString(), from_nickname = s.Users[m.From].Nickname, msg_type = m.Type, content = m.Content,
-        preview = Store.Preview(m), pinned_by = conv.Pins.GetValueOrDefault(m.Id).ToString(), pinned_at = Store.Iso(Store.Now()),
+        content_preview = Store.Preview(m), pinned_by = conv.Pins.GetValueOrDefault(m.Id).ToString(), pinned_at = Store.Iso(Store.Now()),
         updated_at = Store.Iso(Store.Now()), conversation_seq = m.Seq.ToString()
     };
 
