@@ -42,6 +42,8 @@ public sealed partial class ShellViewModel
         CloseGroupManagementDrawer();
         CloseGroupQrCodeDrawer();
         CloseGroupMembersDrawer();
+        CloseAddGroupMembersDrawer();
+        CloseRemoveGroupMembersDrawer();
         if (!_isPeerDetailDrawerHostVisible)
         {
             return;
