@@ -842,13 +842,10 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         try
         {
             await _groupService.RemoveMembersAsync(_session, conversation.TargetId, selectedIds);
-            // The group detail is reloaded, and the member drawer too if it is open, before
-            // closing, so counts reflect the removal.
+            // The group detail and the member list are reloaded before closing, so counts and the
+            // add drawer (which leaves out listed members) reflect the removal.
             await LoadChatGroupDetailOnceAsync(conversation, CancellationToken.None, true);
-            if (IsGroupMembersDrawerVisible)
-            {
-                await LoadGroupMembersAsync(conversation);
-            }
+            await LoadGroupMembersAsync(conversation);
             CloseRemoveGroupMembersDrawer();
         }
         catch (Exception ex)

@@ -251,6 +251,7 @@ public sealed partial class ShellViewModel
             {
                 AddGroupMembersLoadProgress = 1;
                 AddGroupMembersLoadProgressText = "100%";
+                ApplyAddGroupMemberFilter();
             }).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
