@@ -289,8 +289,9 @@ public static class SocialEndpoints
             var mine = Mine(c, g, 2);
             var removed = c.List("user_ids", "member_ids").Select(x => long.TryParse(x, out var id) ? g.Members.GetValueOrDefault(id) : null)
                 .Where(m => m is not null && m.Role < mine.Role).ToList();
-            foreach (var m in removed) g.Members.Remove(m!.UserId);
+            // The notice goes out while the removed are still members, so they are told too.
             if (removed.Count > 0) s.GroupNotice(g, c.Me, $"{string.Join("、", removed.Select(m => s.Users[m!.UserId].Nickname))} 被移出了群聊", removed.Select(m => m!.UserId).ToArray());
+            foreach (var m in removed) g.Members.Remove(m!.UserId);
             return s.GroupJson(g, c.Me.Id);
         });
         api.On("PUT", "/groups/{id:long}/my-nickname", c =>
@@ -344,8 +345,9 @@ public static class SocialEndpoints
             var g = G(c);
             var m = Mine(c, g);
             if (m.Role == 3) throw new ApiError("群主不能退出群聊，请先解散");
-            g.Members.Remove(c.Me.Id);
+            // Posted as the leaver while still a member, so the notice is accepted.
             s.GroupNotice(g, c.Me, $"{c.Me.Nickname} 退出了群聊", c.Me.Id);
+            g.Members.Remove(c.Me.Id);
             return new { };
         });
         api.On("POST", "/groups/{id:long}/dissolve", c =>
@@ -353,6 +355,8 @@ public static class SocialEndpoints
             var g = G(c);
             Mine(c, g, 3);
             s.GroupNotice(g, c.Me, "群聊已解散");
+            // Dissolving removes every member, so the group leaves everyone's conversation list.
+            g.Members.Clear();
             g.Dissolved = true;
             return new { };
         });
