@@ -116,7 +116,9 @@ public sealed partial class Store
             operator_uid = m.OperatorId == 0 ? "" : m.OperatorId.ToString(), operator_nickname = Users.GetValueOrDefault(m.OperatorId)?.Nickname ?? "",
             content = m.Revoked ? "" : m.Content, send_time = m.SendTime, is_read = m.From == viewer ? peerRead >= m.Seq : conversation.ReadSeq.GetValueOrDefault(viewer) >= m.Seq,
             is_revoke = m.Revoked, version = m.Version.ToString(), client_msg_id = m.ClientMsgId,
-            reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer)
+            reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer),
+            // A group change made by an operator carries the group as it is now, so open chats follow it.
+            group_info = m.ChatType == 2 && m.OperatorId != 0 && Groups.TryGetValue(conversation.GroupId, out var group) ? GroupJson(group, viewer) : null
         };
     }
 
