@@ -104,6 +104,8 @@ public sealed partial class ShellViewModel
         try
         {
             await _friendService.SetBlacklistedAsync(_session, conversation.TargetId, isBlack, ShellLifetimeToken);
+            // The blacklist drawer loads again on its next open, so the change shows there.
+            _hasLoadedBlacklist = false;
         }
         catch (Exception exception)
         {
