@@ -73,6 +73,7 @@ public sealed class RemoveGroupMemberItemViewModel : ViewModelBase
     public string AvatarUrl { get; }
     public string AvatarText { get; }
     public string RoleLabel { get; }
+    public string RoleDisplayText => L(RoleLabel);
     public IBrush RoleCapsuleBrush { get; }
     public IBrush RoleTextBrush { get; }
 
