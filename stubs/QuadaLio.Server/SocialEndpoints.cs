@@ -76,10 +76,11 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group and a list refresh for every member.</summary>
+    /// <summary>A group change: a notice message in the group and a list refresh for every member; the extra users (those just removed) get the notice too.</summary>
     public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
     {
-        Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        var notice = Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        foreach (var uid in extraUsers.Where(uid => !g.Members.ContainsKey(uid))) Hub.Push(uid, "message.new", MessageJson(notice, uid));
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
     }
 
@@ -289,9 +290,8 @@ public static class SocialEndpoints
             var mine = Mine(c, g, 2);
             var removed = c.List("user_ids", "member_ids").Select(x => long.TryParse(x, out var id) ? g.Members.GetValueOrDefault(id) : null)
                 .Where(m => m is not null && m.Role < mine.Role).ToList();
-            // The notice goes out while the removed are still members, so they are told too.
-            if (removed.Count > 0) s.GroupNotice(g, c.Me, $"{string.Join("、", removed.Select(m => s.Users[m!.UserId].Nickname))} 被移出了群聊", removed.Select(m => m!.UserId).ToArray());
             foreach (var m in removed) g.Members.Remove(m!.UserId);
+            if (removed.Count > 0) s.GroupNotice(g, c.Me, $"{string.Join("、", removed.Select(m => s.Users[m!.UserId].Nickname))} 被移出了群聊", removed.Select(m => m!.UserId).ToArray());
             return s.GroupJson(g, c.Me.Id);
         });
         api.On("PUT", "/groups/{id:long}/my-nickname", c =>
