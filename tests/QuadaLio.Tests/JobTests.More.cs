@@ -109,6 +109,7 @@ public class JobRemovalTests
         await Run(shell.LeaveOrDissolveGroupCommand);
         await Run(shell.ConfirmDialogConfirmCommand);
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.Groups[long.Parse(group.Id)].Members.ContainsKey(long.Parse(shell.MyProfileUserId))); }, "left the group");
+        await Until(() => shell.Conversations.All(c => c.TargetId != group.Id), "group gone from my list");
     }
 }
 
