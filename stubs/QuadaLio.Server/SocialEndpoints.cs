@@ -76,10 +76,11 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group and a list refresh for every member.</summary>
+    /// <summary>A group change: a notice message in the group and a list refresh for every member; the extra users (those just removed) get the notice too.</summary>
     public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
     {
-        Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        var notice = Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        foreach (var uid in extraUsers.Where(uid => !g.Members.ContainsKey(uid))) Hub.Push(uid, "message.new", MessageJson(notice, uid));
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
     }
 
@@ -344,8 +345,9 @@ public static class SocialEndpoints
             var g = G(c);
             var m = Mine(c, g);
             if (m.Role == 3) throw new ApiError("群主不能退出群聊，请先解散");
-            g.Members.Remove(c.Me.Id);
+            // Posted as the leaver while still a member, so the notice is accepted.
             s.GroupNotice(g, c.Me, $"{c.Me.Nickname} 退出了群聊", c.Me.Id);
+            g.Members.Remove(c.Me.Id);
             return new { };
         });
         api.On("POST", "/groups/{id:long}/dissolve", c =>
@@ -353,6 +355,8 @@ public static class SocialEndpoints
             var g = G(c);
             Mine(c, g, 3);
             s.GroupNotice(g, c.Me, "群聊已解散");
+            // Dissolving removes every member, so the group leaves everyone's conversation list.
+            g.Members.Clear();
             g.Dissolved = true;
             return new { };
         });

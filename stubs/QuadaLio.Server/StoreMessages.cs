@@ -119,7 +119,9 @@ public sealed partial class Store
             // A recalled message reads as its recall notice in the session list (content_text); the notice
             // names who recalled it, so the row carries no sender name for the list to put before it.
             content_text = !m.Revoked ? "" : m.OperatorId == viewer ? "你撤回了一条消息" : Users.GetValueOrDefault(m.OperatorId)?.Nickname + "撤回了一条消息",
-            reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer)
+            reactions = m.Reactions.Count == 0 ? null : ReactionSummary(m, viewer),
+            // A group change made by an operator carries the group as it is now, so open chats follow it.
+            group_info = m.ChatType == 2 && m.OperatorId != 0 && Groups.TryGetValue(conversation.GroupId, out var group) ? GroupJson(group, viewer) : null
         };
     }
 
