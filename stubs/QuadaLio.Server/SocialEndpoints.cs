@@ -199,7 +199,7 @@ public static class SocialEndpoints
             foreach (var a in s.Applications.Where(a => a.To == c.Me.Id)) a.Read = true;
             return new { unread_count = 0 };
         });
-        api.On("GET", "/friends/qr-code", c => new { token = s.QrToken("friend", c.Me.Id), qr_content = "impc://friend?token=" + s.QrToken("friend", c.Me.Id), user = s.Brief(c.Me) });
+        api.On("GET", "/friends/qr-code", c => new { qr_token = s.QrToken("friend", c.Me.Id), qr_content = "impc://friend?token=" + s.QrToken("friend", c.Me.Id), user = s.Brief(c.Me) });
         User QrUser(Call c) => s.QrTokens.GetValueOrDefault(c.Str("token")) is ("friend", var uid) ? s.RequireUser(uid) : throw new ApiError("二维码无效或已过期");
         api.On("POST", "/friends/qr-code/resolve", c =>
         {
