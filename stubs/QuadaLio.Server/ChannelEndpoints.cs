@@ -63,10 +63,12 @@ public static class ChannelEndpoints
         {
             var author = s.Users[p.AuthorId];
             var discussion = s.Channels.GetValueOrDefault(p.DiscussionId);
+            // A comment shows its author's role in the discussed channel: commenters hold role 2
+            // in the discussion only so that they may post there.
             return new
             {
                 id = N(p.Id), channel_id = N(ch.Id), post_seq = N(p.PostSeq), author_id = N(p.AuthorId), author_nickname = author.Nickname,
-                author_avatar = s.AvatarUrl(author.Avatar), author_role = ch.Subs.GetValueOrDefault(p.AuthorId)?.Role ?? 1, is_revoke = p.Revoked,
+                author_avatar = s.AvatarUrl(author.Avatar), author_role = (s.Channels.GetValueOrDefault(ch.ParentId) ?? ch).Subs.GetValueOrDefault(p.AuthorId)?.Role ?? 1, is_revoke = p.Revoked,
                 operator_uid = N(p.OperatorId), operator_nickname = s.Users.GetValueOrDefault(p.OperatorId)?.Nickname ?? "", client_msg_id = p.ClientMsgId,
                 msg_type = p.MsgType, content = p.Content, version = N(p.Version), deleted = p.Deleted, created_at = N(p.CreatedAt), updated_at = N(p.UpdatedAt),
                 comments_enabled = ch.CommentsEnabled, comment_count = N(discussion?.Posts.Count(x => !x.Deleted && !x.Revoked) ?? 0), discussion_id = N(p.DiscussionId)
@@ -376,11 +378,15 @@ public static class ChannelEndpoints
         {
             var ch = Channel(c);
             if (Member(c, ch).Role != 3) throw new ApiError("只有频道主可以解散频道", 403, 403);
-            ch.Status = 2;
-            ch.Version++;
-            foreach (var sub in ch.Subs.Values.Where(x => x.Status == 1))
+            // The posts' discussions go with their channel.
+            foreach (var gone in s.Channels.Values.Where(x => x.Id == ch.Id || x.ParentId == ch.Id).ToList())
             {
-                Touch(sub);
+                gone.Status = 2;
+                gone.Version++;
+                foreach (var sub in gone.Subs.Values.Where(x => x.Status == 1))
+                {
+                    Touch(sub);
+                }
             }
             return new { };
         });

@@ -23,6 +23,10 @@ public class JobChannelTests
         shell.Channels.Draft = "first post";
         await Run(shell.Channels.PublishCommand);
         await Until(() => shell.Channels.Posts.Any(p => p.Text == "first post"), "post shown in the channel");
+
+        // The list shows its bottom (the view calls this as it scrolls or its posts change): the
+        // channel is read up to the post on the server.
+        await Until(() => { shell.Channels.ReadVisibleBottom(); lock (world.Server.Store.Gate) return world.Server.Store.Channels.Values.Single().Subs.Values.Single().ReadPostSeq == 1; }, "read state on the server");
     }
 }
 

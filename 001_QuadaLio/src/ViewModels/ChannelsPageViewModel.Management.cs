@@ -56,7 +56,8 @@ public sealed partial class ChannelsPageViewModel
                 return;
             }
 
-            var rows = entries.Select(entry => new ChannelRow(entry)).ToArray();
+            // A post's discussion (a child channel) is opened from its post, not listed as a channel.
+            var rows = entries.Where(entry => entry.Channel.ParentChannelId == "0").Select(entry => new ChannelRow(entry)).ToArray();
             var changed = !_directoryLoaded
                 || !_rows.OrderBy(r => r.Id, StringComparer.Ordinal).SequenceEqual(rows.OrderBy(r => r.Id, StringComparer.Ordinal));
             _rows = rows;

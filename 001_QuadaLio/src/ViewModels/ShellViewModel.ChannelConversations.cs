@@ -144,6 +144,13 @@ public sealed partial class ShellViewModel
         _channelUnreadCount = (int)Math.Min(int.MaxValue, channelUnread);
         SortConversations();
         RefreshConversationState();
+        // An open channel's header follows a rename (a channel loads no peer detail of its own).
+        if (SelectedConversation is { ChatType: 3 } open)
+        {
+            _chatPeerDisplayName = open.Name;
+            _chatCopyText = open.Name;
+            RefreshChatHeaderState();
+        }
     }
 
     /// <summary>

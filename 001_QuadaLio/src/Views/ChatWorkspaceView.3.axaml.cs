@@ -381,6 +381,12 @@ public partial class ChatWorkspaceView : UserControl
             ResetNoticeTicker();
         }
 
+        // The placeholder follows the chat (a discussion's, a channel's, a chat's) while the input is not focused.
+        if (e.PropertyName == nameof(ShellViewModel.ComposerWatermark) && !MessageInput.IsFocused)
+        {
+            RestoreMessageInputWatermark();
+        }
+
         if (e.PropertyName == nameof(ShellViewModel.SelectedConversation))
         {
             GroupMemberMenuHost.Hide();

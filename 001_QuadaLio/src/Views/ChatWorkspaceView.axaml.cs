@@ -257,6 +257,18 @@ public partial class ChatWorkspaceView : UserControl
         MessagesListBox.AddHandler(PointerPressedEvent, OnMessagesPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         MessagesListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
         ChannelPostsListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+        // A channel (or discussion) is read up to its newest post while its list shows the bottom:
+        // checked when the list scrolls and after its posts change (a post replacing its pending
+        // copy leaves the extent as it was).
+        void ReadChannelBottom()
+        {
+            if (ChannelPostsListBox.Scroll is ScrollViewer viewer && viewer.Offset.Y + viewer.Viewport.Height >= viewer.Extent.Height - 2)
+            {
+                _viewModel?.ActiveChannelComposer?.ReadVisibleBottom();
+            }
+        }
+        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => ReadChannelBottom());
+        ChannelPostsListBox.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(ReadChannelBottom, DispatcherPriority.Background);
         _voiceRecordTimer.Tick += OnVoiceRecordTimerTick;
         _noticeTickerTimer.Tick += OnNoticeTickerTimerTick;
         _dropUploadWatchdogTimer.Tick += OnDropUploadWatchdogTimerTick;
