@@ -115,7 +115,10 @@ public static class RealtimeCommands
             if (peer.Id == me.Id || peer.SystemType.Length > 0) throw new ApiError("不能邀请该用户");
             var created = new GomokuGame { Id = s.NextId(), Inviter = me.Id, Invitee = peer.Id, Black = me.Id, White = peer.Id };
             s.Games[created.Id] = created;
-            created.MessageId = s.Post(me, 1, peer.Id.ToString(), 17, GomokuContent(created)).Id;
+            var invitation = s.Post(me, 1, peer.Id.ToString(), 17, GomokuContent(created));
+            created.MessageId = invitation.Id;
+            // The inviter's devices show the card as well: the server, not they, sent the message.
+            s.Hub.Push(me.Id, "message.new", s.MessageJson(invitation, me.Id));
             return GameJson(created);
         }
         var game = long.TryParse(data["game_id"]?.ToString(), out var id) ? s.Games.GetValueOrDefault(id) : null;
