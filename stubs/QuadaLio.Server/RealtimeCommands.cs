@@ -1,6 +1,6 @@
 // Stand-in backend for the QuadaLio client: the commands TcpMessageClient sends over the realtime
 // connection (auth, ping, message send/revoke, AI assistant chat, group call sync, Gomoku,
-// channel watches). Runs under the store lock.
+// channel watches). Runs under the store lock; an AI answer streams afterwards and takes the lock itself.
 using System.Text.Json.Nodes;
 using QuadaLio.Shared;
 
@@ -13,6 +13,21 @@ public sealed class GomokuGame
     public string Status = "pending";
     public int StatusCode = 1, MoveCount, LastRow = -1, LastColumn = -1;
     public char[] Board = new string('0', Size * Size).ToCharArray();
+}
+
+/// <summary>An assistant answer being given: what has been sent so far, and how to stop it.</summary>
+public sealed class AIRequest
+{
+    public readonly CancellationTokenSource Stop = new();
+    public bool Deep, Web;
+    public int Sequence;
+    public string Content = "", Reasoning = "";
+    public object[] Sources = [];
+}
+
+public sealed partial class Store
+{
+    public readonly Dictionary<string, AIRequest> AIRequests = [];
 }
 
 public static class RealtimeCommands
@@ -68,24 +83,35 @@ public static class RealtimeCommands
                 if (prompt.Length == 0) throw new ApiError("请输入问题");
                 var prompted = s.Post(me, 1, AppConfig.AIAssistantUserId, 1, Store.Json(new { text = prompt }), requestId);
                 s.Hub.Push(me.Id, "message.new", s.MessageJson(prompted, me.Id));
-                var options = new { request_id = requestId, deep_thinking = data["deep_thinking"]?.GetValue<bool>() == true, web_search = false };
+                var request = s.AIRequests[requestId] = new AIRequest { Deep = data["deep_thinking"]?.GetValue<bool>() == true, Web = data["web_search"]?.GetValue<bool>() == true };
+                var options = new { request_id = requestId, deep_thinking = request.Deep, web_search = request.Web };
                 s.Hub.Push(me.Id, "ai.chat.accepted", new { options.request_id, options.deep_thinking, options.web_search, prompt_message_id = prompted.Id.ToString() });
                 s.Hub.Push(me.Id, "ai.chat.started", options);
-                // A plain stand-in answer: no model runs behind this server.
-                var answer = "这是本地替身服务的自动回复，没有接入 AI 模型。你的问题是：" + prompt;
-                s.Hub.Push(me.Id, "ai.chat.delta", new { request_id = requestId, sequence = 1, content_delta = answer, reasoning_delta = "" });
-                s.Post(s.Users[long.Parse(AppConfig.AIAssistantUserId)], 1, me.Id.ToString(), 1, Store.Json(new { text = answer }));
-                s.Hub.Push(me.Id, "ai.chat.completed", new { request_id = requestId, status = "completed" });
+                _ = AnswerAsync(s, me, requestId, prompt, request);
                 return new { request_id = requestId, status = "accepted" };
             }
             case "ai.chat.cancel":
-                s.Hub.Push(me.Id, "ai.chat.cancel.result", new { request_id = Str("request_id"), ok = true, status = "completed" });
+            {
+                var running = s.AIRequests.GetValueOrDefault(Str("request_id"));
+                running?.Stop.Cancel();
+                s.Hub.Push(me.Id, "ai.chat.cancel.result", new { request_id = Str("request_id"), ok = true, status = running is null ? "completed" : "cancelling" });
                 return new { request_id = Str("request_id") };
+            }
             case "ai.chat.sync":
-                s.Hub.Push(me.Id, "ai.chat.sync.result", new { request_id = Str("request_id"), ok = true, status = "completed" });
-                return new { request_id = Str("request_id"), status = "completed" };
+            {
+                var running = s.AIRequests.GetValueOrDefault(Str("request_id"));
+                var sync = new
+                {
+                    request_id = Str("request_id"), ok = true, status = running is null ? "completed" : "streaming", sequence = running?.Sequence ?? 0,
+                    content = running?.Content ?? "", reasoning = running?.Reasoning ?? "", deep_thinking = running?.Deep == true, web_search = running?.Web == true,
+                    search_sources = running?.Sources ?? []
+                };
+                s.Hub.Push(me.Id, "ai.chat.sync.result", sync);
+                return sync;
+            }
             case "ai.chat.capabilities":
-                var capabilities = new { ok = true, available = true, mode = "local", provider_key = "stand-in", model_key = "echo", supports_deep_thinking = false, supports_web_search = false };
+                // What the stand-in's answers honour: deep thinking (its reasoning) and web search (its sources).
+                var capabilities = new { ok = true, available = true, mode = "cloud", provider_key = "stand-in", model_key = "echo", supports_deep_thinking = true, supports_web_search = true };
                 s.Hub.Push(me.Id, "ai.chat.capabilities.result", capabilities);
                 return capabilities;
             case "group_call.presence":
@@ -104,6 +130,50 @@ public static class RealtimeCommands
                 return ChannelEndpoints.Control(s, connection, data);
         }
         throw new ApiError("unsupported", 404, 404);
+    }
+
+    /// <summary>
+    /// A plain stand-in answer, as no model runs behind this server: it repeats the question in
+    /// pieces, so that it can be stopped. Deep thinking adds its reasoning; web search gives as its
+    /// source the address of a web search for the question. The finished answer is kept as the
+    /// assistant's message.
+    /// </summary>
+    private static async Task AnswerAsync(Store s, User me, string requestId, string prompt, AIRequest request)
+    {
+        var answer = "这是本地替身服务的自动回复，没有接入 AI 模型。你的问题是：" + prompt;
+        var reasoning = request.Deep ? "替身服务不做推理，只复述问题：" + prompt : "";
+        if (request.Web)
+            request.Sources = [new { index = 1, title = "网页搜索：" + prompt, url = "https://www.bing.com/search?q=" + Uri.EscapeDataString(prompt), query = prompt }];
+        try
+        {
+            lock (s.Gate) if (request.Web) s.Hub.Push(me.Id, "ai.chat.search.sources", new { request_id = requestId, search_sources = request.Sources });
+            foreach (var piece in answer.Chunk(8))
+            {
+                await Task.Delay(200, request.Stop.Token);
+                lock (s.Gate)
+                {
+                    var thought = request.Sequence == 0 ? reasoning : "";
+                    (request.Content, request.Reasoning) = (request.Content + new string(piece), request.Reasoning + thought);
+                    s.Hub.Push(me.Id, "ai.chat.delta", new { request_id = requestId, sequence = ++request.Sequence, content_delta = new string(piece), reasoning_delta = thought });
+                }
+            }
+            lock (s.Gate)
+            {
+                s.Post(s.Users[long.Parse(AppConfig.AIAssistantUserId)], 1, me.Id.ToString(), 1, Store.Json(new
+                {
+                    text = answer, ai_answer = answer, ai_reasoning = reasoning, ai_deep_thinking = request.Deep, ai_web_search = request.Web, ai_search_sources = request.Sources
+                }));
+                s.Hub.Push(me.Id, "ai.chat.completed", new { request_id = requestId, status = "completed" });
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            lock (s.Gate) s.Hub.Push(me.Id, "ai.chat.cancelled", new { request_id = requestId, status = "cancelled" });
+        }
+        finally
+        {
+            lock (s.Gate) s.AIRequests.Remove(requestId);
+        }
     }
 
     private static object Gomoku(Store s, User me, JsonObject data)

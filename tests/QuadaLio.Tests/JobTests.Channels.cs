@@ -42,10 +42,11 @@ public class JobAIAssistantTests
         await Until(() => shell.IsAIAssistantFeatureEnabled, "assistant enabled");
 
         await Run(shell.OpenAIAssistantConversationCommand);
-        await Until(() => shell.SelectedConversation?.IsAIAssistant == true, "assistant chat open");
+        await Until(() => shell.IsAIAssistantSuggestionsVisible && shell.IsAIAssistantWebSearchAvailable, "suggestions and web search offered");
+        shell.IsAIAssistantWebSearchEnabled = true;
         shell.ComposerText = "what is two plus two";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
-        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two")) && !shell.IsAIAssistantGenerating,
-            "answer shown and generation finished");
+        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two") && m.AIAssistantSearchSourceCount > 0) && !shell.IsAIAssistantGenerating,
+            "answer with its sources shown and generation finished");
     }
 }

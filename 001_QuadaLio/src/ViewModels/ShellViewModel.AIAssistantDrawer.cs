@@ -21,6 +21,8 @@ public sealed partial class ShellViewModel
 
     public RelayCommand OpenAIAssistantSourceCommand { get; private set; } = null!;
 
+    public RelayCommand OpenAIAssistantSourcesCommand { get; private set; } = null!;
+
     /// <summary>
     /// Follows the host flag, so the drawer stays on screen while it slides shut.
     /// </summary>
@@ -82,6 +84,8 @@ public sealed partial class ShellViewModel
         CloseAIAssistantDrawerCommand = new RelayCommand(CloseAIAssistantDrawer);
         OpenAIAssistantDetailDrawerCommand = new RelayCommand(OpenAIAssistantDetailDrawer, initialCooldownMilliseconds: AsyncRelayCommand.SubmitCooldownMilliseconds);
         OpenAIAssistantSourceCommand = new RelayCommand(OpenAIAssistantSource);
+        // The sources of the latest answer that has any (or of the answer being streamed).
+        OpenAIAssistantSourcesCommand = new RelayCommand(() => OpenAIAssistantSourcesDrawer(Messages.LastOrDefault(message => message.AIAssistantSearchSourceCount > 0)));
     }
 
     private void OpenAIAssistantDetailDrawer()
@@ -92,7 +96,7 @@ public sealed partial class ShellViewModel
     /// <summary>
     /// Shows the web sources of an answer bubble in the drawer.
     /// </summary>
-    private void OpenAIAssistantSourcesDrawer(ChatMessageItemViewModel message)
+    private void OpenAIAssistantSourcesDrawer(ChatMessageItemViewModel? message)
     {
         OpenAIAssistantDrawer("Sources", message);
     }

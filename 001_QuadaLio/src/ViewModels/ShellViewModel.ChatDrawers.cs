@@ -22,6 +22,13 @@ public sealed partial class ShellViewModel
             return;
         }
 
+        // The assistant's details are its own drawer, not a friend's.
+        if (IsAIAssistantConversation)
+        {
+            OpenAIAssistantDetailDrawerCommand.Execute(null);
+            return;
+        }
+
         _isPeerDetailDrawerHostVisible = true;
         IsPeerDetailDrawerOpen = true;
         OnPropertyChanged(nameof(IsPeerDetailOverlayVisible));

@@ -138,6 +138,8 @@ public sealed partial class ShellViewModel
                 {
                     IsMessageLoading = false;
                     RefreshMessageState();
+                    // The assistant's chat then shows its suggestions or its running answer.
+                    HandleAIAssistantMessageLoadFinished(conversation);
                 }
             });
         }
