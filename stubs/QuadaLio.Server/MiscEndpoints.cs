@@ -7,7 +7,7 @@ namespace QuadaLio.Server;
 
 public sealed class CallSession
 {
-    public long Id, Caller, Callee, GroupId, CreatedAt = Store.Now();
+    public long Id, Caller, Callee, GroupId, CreatedAt = Store.Now(), MessageId;
     public int Type = 1, Status = 1; // 1 ringing, 2 active, 3 ended
     public string EndReason = "", ActiveDevice = "";
     public Dictionary<long, (bool Mic, bool Camera, long Seen)> Members = [];
@@ -319,10 +319,31 @@ public static class MiscEndpoints
     private static void MapCalls(Api api, Store s)
     {
         var calls = s.Calls;
-        void CallMessage(CallSession call, string status, long duration)
+        // A call record in the chat, with the statuses the client draws (3 rejected, 4 cancelled,
+        // 5 ended, 6 not answered); the caller's own devices get it too, as it was not sent by them.
+        void CallMessage(CallSession call, int status, long duration, long operatorId)
         {
             if (call.GroupId != 0) return;
-            s.Post(s.Users[call.Caller], 1, call.Callee.ToString(), 12, Store.Json(new { call_type = call.Type, status, duration_seconds = duration }));
+            var record = s.Post(s.Users[call.Caller], 1, call.Callee.ToString(), 12, Store.Json(new
+            {
+                call_type = call.Type, status, duration_seconds = duration, caller_uid = call.Caller.ToString(), callee_uid = call.Callee.ToString(),
+                operator_uid = operatorId.ToString(), end_reason = call.EndReason
+            }));
+            s.Hub.Push(call.Caller, "message.new", s.MessageJson(record, call.Caller));
+        }
+        // A group call is announced in the group as a record members can join from; it reads as ended once the call is.
+        void GroupCallMessage(CallSession call, User starter, string clientMsgId)
+        {
+            var content = Store.Json(new { scope = "group", call_type = call.Type, call_session_id = call.Id.ToString(), status = call.Status == 3 ? 2 : 1, ended = call.Status == 3 });
+            if (s.Messages.GetValueOrDefault(call.MessageId) is { } record)
+            {
+                (record.Content, record.Version) = (content, record.Version + 1);
+                foreach (var uid in s.Participants(record.Conv)) s.Hub.Push(uid, "message.edited", s.MessageJson(record, uid));
+                return;
+            }
+            record = s.Post(starter, 2, call.GroupId.ToString(), 12, content, clientMsgId);
+            call.MessageId = record.Id;
+            s.Hub.Push(starter.Id, "message.new", s.MessageJson(record, starter.Id));
         }
         api.On("POST", "/calls/private/start", c =>
         {
@@ -341,7 +362,7 @@ public static class MiscEndpoints
             var talked = call.Status == 2 ? Store.Now() - call.CreatedAt : 0;
             (call.Status, call.EndReason) = (3, reason);
             calls.Notify(call, eventName, calls.Everyone(call).Where(uid => uid != me.Id));
-            CallMessage(call, eventName switch { "call.rejected" => "rejected", "call.canceled" => "canceled", _ => "ended" }, talked);
+            CallMessage(call, eventName switch { "call.rejected" => 3, "call.canceled" => reason == "timeout" ? 6 : 4, _ => 5 }, talked, me.Id);
         }
         api.On("POST", "/calls/private/accept", c =>
         {
@@ -382,6 +403,7 @@ public static class MiscEndpoints
             {
                 call = new CallSession { Id = s.NextId(), Caller = c.Me.Id, GroupId = group.Id, Type = c.Int("call_type") == 2 ? 2 : 1, Status = 2 };
                 calls.Sessions[call.Id] = call;
+                GroupCallMessage(call, c.Me, c.Str("client_msg_id"));
             }
             call.Members[c.Me.Id] = (true, call.Type == 2, Store.Now());
             calls.Notify(call, "call.group.presence", calls.Everyone(call));
@@ -405,6 +427,7 @@ public static class MiscEndpoints
             {
                 call.Status = 3;
                 calls.Notify(call, "call.group.ended", calls.Everyone(call));
+                GroupCallMessage(call, c.Me, "");
             }
             calls.Notify(call, "call.group.presence", calls.Everyone(call));
             return calls.Json(call, c.Me.Id);

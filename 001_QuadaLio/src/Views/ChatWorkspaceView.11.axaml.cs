@@ -19,8 +19,8 @@ public partial class ChatWorkspaceView : UserControl
         surface.Width = 246.0;
         surface.Padding = new Thickness(12.0, 10.0, 12.0, 10.0);
         surface.CornerRadius = new CornerRadius(15.0, 15.0, 15.0, 15.0);
-        surface.Bind(Border.BackgroundProperty, new Binding("BackgroundBrush"));
-        surface.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("HorizontalAlignment"));
+        surface.Bind(Border.BackgroundProperty, new Binding("BubbleBrush"));
+        surface.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("BubbleAlignment"));
         surface.Cursor = new Cursor(StandardCursorType.Hand);
         // Direct plus Bubble, with handledEventsToo false, lets a press on the icon or a text line
         // reach this handler while the surface is still the sender; a press already marked handled
@@ -42,9 +42,9 @@ public partial class ChatWorkspaceView : UserControl
         iconCircle.Width = 34.0;
         iconCircle.Height = 34.0;
         iconCircle.CornerRadius = new CornerRadius(17.0, 17.0, 17.0, 17.0);
-        // The circle binds the same brush as the card, so the icon disc takes the entry's colour
-        // and stands out only by shape and the white glyph.
-        iconCircle.Bind(Border.BackgroundProperty, new Binding("BackgroundBrush"));
+        // The disc takes the record's accent (green, or rose for a missed call) behind the white
+        // glyph.
+        iconCircle.Bind(Border.BackgroundProperty, new Binding("CallIconBrush"));
         iconCircle.VerticalAlignment = VerticalAlignment.Center;
 
         var iconBox = new Viewbox();
@@ -58,7 +58,7 @@ public partial class ChatWorkspaceView : UserControl
 
         var iconPath = new Avalonia.Controls.Shapes.Path();
         iconBox.Child = iconPath;
-        iconPath.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("IconData"));
+        iconPath.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("CallIconData"));
         // uint.MaxValue is ARGB 0xFFFFFFFF, so the glyph is always opaque white whatever the
         // entry's colours.
         iconPath.Fill = new ImmutableSolidColorBrush(uint.MaxValue);
@@ -72,32 +72,32 @@ public partial class ChatWorkspaceView : UserControl
 
         var labelText = new TextBlock();
         textPanel.Children.Add(labelText);
-        labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+        labelText.Bind(TextBlock.TextProperty, new Binding("CallTitle"));
         // Sizes come from dynamic resources, so changing the app font scale restyles cards already
         // shown.
         labelText.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize12"));
         labelText.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight16"));
         labelText.FontWeight = FontWeight.SemiBold;
-        labelText.Bind(TextBlock.ForegroundProperty, new Binding("ForegroundBrush"));
+        labelText.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
 
         var headlineText = new TextBlock();
         textPanel.Children.Add(headlineText);
-        headlineText.Bind(TextBlock.TextProperty, new Binding("PreviewHeadline"));
+        headlineText.Bind(TextBlock.TextProperty, new Binding("CallStatusText"));
         headlineText.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize13"));
         headlineText.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight18"));
         headlineText.TextTrimming = TextTrimming.CharacterEllipsis;
-        headlineText.Bind(TextBlock.ForegroundProperty, new Binding("ForegroundBrush"));
+        headlineText.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
 
         var detailText = new TextBlock();
         textPanel.Children.Add(detailText);
-        detailText.Bind(TextBlock.TextProperty, new Binding("PreviewDetail"));
-        // Hiding the detail line when HasPreviewDetail is false also drops its 2 px spacing,
+        detailText.Bind(TextBlock.TextProperty, new Binding("CallMetaText"));
+        // Hiding the detail line when ShowMetaText is false also drops its 2 px spacing,
         // keeping a two-line card compact.
-        detailText.Bind(Visual.IsVisibleProperty, new Binding("HasPreviewDetail"));
+        detailText.Bind(Visual.IsVisibleProperty, new Binding("ShowMetaText"));
         detailText.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontSize11"));
         detailText.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension("AppLineHeight15"));
         detailText.TextTrimming = TextTrimming.CharacterEllipsis;
-        detailText.Bind(TextBlock.ForegroundProperty, new Binding("ForegroundBrush"));
+        detailText.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
         detailText.Opacity = 0.62;
 
         return surface;

@@ -187,6 +187,8 @@ public partial class ChatWorkspaceView : UserControl
         {
             Resources["RedPacketBubbleInactiveArtwork"] = CreateRedPacketBubbleInactiveArtwork();
             packetSelector.RedPacketTemplate = CreateRedPacketMessageTemplate();
+            // Call records: the card redials (or rejoins a group call) when clicked.
+            packetSelector.CallTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildCallContextMenuItem());
             packetSelector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var card = new Border
