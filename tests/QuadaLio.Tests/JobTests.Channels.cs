@@ -23,6 +23,10 @@ public class JobChannelTests
         shell.Channels.Draft = "first post";
         await Run(shell.Channels.PublishCommand);
         await Until(() => shell.Channels.Posts.Any(p => p.Text == "first post"), "post shown in the channel");
+
+        // The list shows its bottom (the view calls this as it scrolls or its posts change): the
+        // channel is read up to the post on the server.
+        await Until(() => { shell.Channels.ReadVisibleBottom(); lock (world.Server.Store.Gate) return world.Server.Store.Channels.Values.Single().Subs.Values.Single().ReadPostSeq == 1; }, "read state on the server");
     }
 }
 
@@ -38,10 +42,11 @@ public class JobAIAssistantTests
         await Until(() => shell.IsAIAssistantFeatureEnabled, "assistant enabled");
 
         await Run(shell.OpenAIAssistantConversationCommand);
-        await Until(() => shell.SelectedConversation?.IsAIAssistant == true, "assistant chat open");
+        await Until(() => shell.IsAIAssistantSuggestionsVisible && shell.IsAIAssistantWebSearchAvailable, "suggestions and web search offered");
+        shell.IsAIAssistantWebSearchEnabled = true;
         shell.ComposerText = "what is two plus two";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
-        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two")) && !shell.IsAIAssistantGenerating,
-            "answer shown and generation finished");
+        await Until(() => shell.Messages.Any(m => !m.IsMine && m.Content.Contains("what is two plus two") && m.AIAssistantSearchSourceCount > 0) && !shell.IsAIAssistantGenerating,
+            "answer with its sources shown and generation finished");
     }
 }

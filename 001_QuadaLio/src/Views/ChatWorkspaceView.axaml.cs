@@ -176,11 +176,19 @@ public partial class ChatWorkspaceView : UserControl
             selector.GomokuTemplate = gomokuTemplate as Avalonia.Controls.Templates.IDataTemplate;
         }
         InitializeReadViewport();
+        // The assistant's suggestion cards, two by two; each sends its question.
+        foreach (var suggestions in new[] { AIAssistantSuggestionsItems, AIAssistantDrawerSuggestionsItems })
+        {
+            suggestions.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => (Panel)XamlClosure_10.Build_39(null!));
+            suggestions.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) => (Control)XamlClosure_10.Build_40(null!));
+        }
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
         if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var packetBodySelector) && packetBodySelector is ChatMessageBodyTemplateSelector packetSelector)
         {
             Resources["RedPacketBubbleInactiveArtwork"] = CreateRedPacketBubbleInactiveArtwork();
             packetSelector.RedPacketTemplate = CreateRedPacketMessageTemplate();
+            // Call records: the card redials (or rejoins a group call) when clicked.
+            packetSelector.CallTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) => BuildCallContextMenuItem());
             packetSelector.TransferTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ChatMessageItemViewModel>((_, _) =>
             {
                 var card = new Border
@@ -265,6 +273,18 @@ public partial class ChatWorkspaceView : UserControl
         MessagesListBox.AddHandler(PointerPressedEvent, OnMessagesPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         MessagesListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
         ChannelPostsListBox.AddHandler(Control.ContextRequestedEvent, OnMessagesContextRequested, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+        // A channel (or discussion) is read up to its newest post while its list shows the bottom:
+        // checked when the list scrolls and after its posts change (a post replacing its pending
+        // copy leaves the extent as it was).
+        void ReadChannelBottom()
+        {
+            if (ChannelPostsListBox.Scroll is ScrollViewer viewer && viewer.Offset.Y + viewer.Viewport.Height >= viewer.Extent.Height - 2)
+            {
+                _viewModel?.ActiveChannelComposer?.ReadVisibleBottom();
+            }
+        }
+        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => ReadChannelBottom());
+        ChannelPostsListBox.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(ReadChannelBottom, DispatcherPriority.Background);
         _voiceRecordTimer.Tick += OnVoiceRecordTimerTick;
         _noticeTickerTimer.Tick += OnNoticeTickerTimerTick;
         _dropUploadWatchdogTimer.Tick += OnDropUploadWatchdogTimerTick;
