@@ -20,8 +20,8 @@ namespace QuadaLio.Views
     public partial class ConversationListView : UserControl
     {
         private const double ConversationJumpTopThreshold = 120;
-        private static readonly Geometry PinIcon = Geometry.Parse("M7 3 H17 L15.4 10.2 L18 13.2 V15 H13.1 V21 H10.9 V15 H6 V13.2 L8.6 10.2 Z");
-        private static readonly Geometry BellIcon = Geometry.Parse("M5 10 C5 7.8 6.2 6 8 5.3 V4.6 C8 3.7 8.7 3 9.6 3 C10.5 3 11.2 3.7 11.2 4.6 V5.3 C13 6 14.2 7.8 14.2 10 V12.5 L16 14.3 H3.2 L5 12.5 V10 Z M7.4 16 C7.8 16.9 8.6 17.5 9.6 17.5 C10.6 17.5 11.4 16.9 11.8 16");
+        internal static readonly Geometry PinIcon = Geometry.Parse("M7 3 H17 L15.4 10.2 L18 13.2 V15 H13.1 V21 H10.9 V15 H6 V13.2 L8.6 10.2 Z");
+        internal static readonly Geometry BellIcon = Geometry.Parse("M5 10 C5 7.8 6.2 6 8 5.3 V4.6 C8 3.7 8.7 3 9.6 3 C10.5 3 11.2 3.7 11.2 4.6 V5.3 C13 6 14.2 7.8 14.2 10 V12.5 L16 14.3 H3.2 L5 12.5 V10 Z M7.4 16 C7.8 16.9 8.6 17.5 9.6 17.5 C10.6 17.5 11.4 16.9 11.8 16");
         private static readonly Geometry FolderIcon = Geometry.Parse("M4 7.5 C4 6.7 4.7 6 5.5 6 H10 L12 8 H18.5 C19.3 8 20 8.7 20 9.5 V17.5 C20 18.3 19.3 19 18.5 19 H5.5 C4.7 19 4 18.3 4 17.5 V7.5 Z");
         private static readonly Geometry CheckIcon = Geometry.Parse("M5 12.5 L9.5 17 L19 7");
         private static readonly Geometry DeleteIcon = Geometry.Parse("M7 6 H17 M9 6 V4 H15 V6 M8 9 V19 M12 9 V19 M16 9 V19 M6 6 L7 21 H17 L18 6");

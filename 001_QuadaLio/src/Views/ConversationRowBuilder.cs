@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using QuadaLio.Controls;
 using QuadaLio.ViewModels;
@@ -45,10 +47,26 @@ internal static class ConversationRowBuilder
         time.Bind(TextBlock.TextProperty, new Binding(nameof(ConversationItemViewModel.Time)));
         var unread = new TextBlock { FontSize = 11, Foreground = Brushes.Red, HorizontalAlignment = HorizontalAlignment.Right };
         unread.Bind(TextBlock.TextProperty, new Binding(nameof(ConversationItemViewModel.UnreadText)));
-        unread.Bind(Visual.IsVisibleProperty, new Binding(nameof(ConversationItemViewModel.HasUnread)));
+        unread.Bind(Visual.IsVisibleProperty, new Binding(nameof(ConversationItemViewModel.IsUnreadBadgeVisible)));
+        // Muted rows show a dot in the badge's colour; pinned and muted rows carry their mark.
+        var dot = new Avalonia.Controls.Shapes.Ellipse { Width = 8, Height = 8 };
+        dot.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, new Binding(nameof(TextBlock.Foreground)) { Source = unread });
+        dot.Bind(Visual.IsVisibleProperty, new Binding(nameof(ConversationItemViewModel.IsUnreadDotVisible)));
+        var marks = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
+        marks.Children.Add(Mark(ConversationListView.PinIcon, nameof(ConversationItemViewModel.IsPinned)));
+        marks.Children.Add(Mark(ConversationListView.BellIcon, nameof(ConversationItemViewModel.IsMuted)));
+        marks.Children.Add(dot);
+        marks.Children.Add(unread);
         meta.Children.Add(time);
-        meta.Children.Add(unread);
+        meta.Children.Add(marks);
         row.Children.Add(meta);
         return row;
+    }
+
+    private static PathIcon Mark(Geometry icon, string flag)
+    {
+        var mark = new PathIcon { Data = icon, Width = 11, Height = 11, [!TemplatedControl.ForegroundProperty] = new DynamicResourceExtension("MutedInkBrush") };
+        mark.Bind(Visual.IsVisibleProperty, new Binding(flag));
+        return mark;
     }
 }
