@@ -243,6 +243,8 @@ public static class MessageEndpoints
         {
             var name = c.Str("name").Trim();
             if (name.Length == 0) throw new ApiError("请输入分组名称");
+            // A name already in use answers that group: 同名分组不会重复创建.
+            if (Groups(c).FindIndex(g => g.Name == name) is var same and >= 0) return GroupRow(c, Groups(c)[same]);
             var group = (s.NextId().ToString(), name, c.Int("sort"));
             Groups(c).Add(group);
             return GroupRow(c, group);

@@ -128,8 +128,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         if (shouldCloseCurrentConversation)
             CloseCurrentConversation();
         RefreshSessionGroupPageState();
-        if (!group.HasLoadedConversations)
-            _ = LoadSessionGroupConversationsAsync(group, resetPage: true);
+        // Reloaded on each opening: a move made while another folder was selected left this
+        // folder's loaded list stale.
+        _ = LoadSessionGroupConversationsAsync(group, resetPage: true);
     }
 
     private void OpenSessionGroupCreateDialog()

@@ -375,7 +375,7 @@ namespace QuadaLio.Views
             foreach (var choice in groupChoices)
             {
                 groupMenuItems.Add(new FloatingContextMenuItem(
-                    choice.DisplayName,
+                    choice.Name,
                     choice.IsCurrent ? CheckIcon : FolderIcon,
                     () => { _ = viewModel.MoveConversationToSessionGroupAsync(conversation, choice.GroupId); }));
             }
