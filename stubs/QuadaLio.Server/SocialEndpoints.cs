@@ -76,10 +76,10 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group and a list refresh for every member.</summary>
+    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip) and a list refresh for every member.</summary>
     public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
     {
-        Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        Post(actor, 2, g.Id.ToString(), 2, Json(new { text }), operatorId: actor.Id);
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
     }
 

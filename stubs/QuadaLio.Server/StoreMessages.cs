@@ -232,7 +232,7 @@ public sealed partial class Store
 
     public static string Preview(Message m) => m.Type switch
     {
-        1 or 7 => TextOf(m.Content), 3 => "[图片]", 4 => "[语音]", 5 => "[视频]", 6 => "[文件]", 8 => "[红包]", 9 => "[转账]",
+        1 or 2 or 7 => TextOf(m.Content), 3 => "[图片]", 4 => "[语音]", 5 => "[视频]", 6 => "[文件]", 8 => "[红包]", 9 => "[转账]",
         10 => "[名片]", 11 => "[表情]", 12 => "[通话]", 13 => "[骰子]", 14 => "[石头剪刀布]", 15 => TextOf(m.Content), 16 => "[聊天记录]", _ => "[消息]"
     };
 
