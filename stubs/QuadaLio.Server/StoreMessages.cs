@@ -69,6 +69,13 @@ public sealed partial class Store
             };
             content = body.ToJsonString();
         }
+        // An own sticker is sent as {"id"}; the message carries what the client draws it from.
+        if (type == 11 && JsonNode.Parse(content) is JsonObject sticker && sticker["user_sticker_id"] is null && sticker["sticker_id"] is null
+            && MySticker.FirstOrDefault(x => x.Id.ToString() == sticker["id"]?.ToString() && x.UserId == from.Id) is { File: { } file })
+        {
+            (sticker["user_sticker_id"], sticker["url"], sticker["path"], sticker["file_name"]) = (file.Id, file.Url, file.Path, file.Name);
+            content = sticker.ToJsonString();
+        }
         var message = new Message
         {
             Id = NextId(), From = from.Id, ConversationId = conversation.Id, Conv = conversation, Seq = conversation.LastSeq + 1, ChatType = chatType,
