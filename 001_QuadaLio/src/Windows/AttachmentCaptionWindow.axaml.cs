@@ -99,15 +99,18 @@ public partial class AttachmentCaptionWindow : Window
             {
                 var rawContent = await Task.Run(() => JsonSerializer.Serialize(new
                 {
-                    filename = Path.GetFileName(_filePath),
+                    name = Path.GetFileName(_filePath),
                     size = new FileInfo(_filePath).Length
                 }), token);
                 // Task.Run can finish after the window closes, so the view model is not attached
                 // to a closed window.
                 if (!_closed)
+                {
                     FilePreview.DataContext = new ChatMessageItemViewModel(
                         new HistoryMessageItem { MessageType = 6, FromUserId = "preview", RawContent = rawContent },
                         "preview", null, "");
+                    FilePreview.IsVisible = true;
+                }
             }
             else if (_messageType == 3)
             {
@@ -125,6 +128,7 @@ public partial class AttachmentCaptionWindow : Window
                 }
                 _posterPath = poster;
                 if (!string.IsNullOrWhiteSpace(poster)) MediaImage.ImageUrl = new Uri(Path.GetFullPath(poster)).AbsoluteUri;
+                VideoPlayButton.IsVisible = true;
             }
         }
         catch (OperationCanceledException)
