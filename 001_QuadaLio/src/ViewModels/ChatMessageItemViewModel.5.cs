@@ -148,7 +148,7 @@ public sealed partial class ChatMessageItemViewModel : ViewModelBase
             case 5:
                 BubbleTitle = L("视频");
                 MediaPreviewUrl = ResolveMedia(payload.Text("url"), message.ApiBaseUrl);
-                PreviewImageUrl = ResolveMedia(FirstNonEmpty(payload.Text("thumb_url"), payload.Text("url")), message.ApiBaseUrl);
+                PreviewImageUrl = ResolveMedia(FirstNonEmpty(payload.Text("thumb_url"), payload.Text("thumb"), payload.Text("url")), message.ApiBaseUrl);
                 // A video with no thumbnail or URL yet shows a "processing" line instead of an
                 // empty bubble.
                 Content = string.IsNullOrWhiteSpace(PreviewImageUrl) ? L("正在处理视频") : string.Empty;

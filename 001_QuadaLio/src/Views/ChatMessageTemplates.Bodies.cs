@@ -53,7 +53,7 @@ public partial class ChatMessageTemplates
     private Control BuildMediaMessageBody()
     {
         var image = new RemoteImageView();
-        image.Bind(RemoteImageView.ImageUrlProperty, new Binding(nameof(ChatMessageItemViewModel.MediaPreviewUrl)));
+        image.Bind(RemoteImageView.ImageUrlProperty, new Binding(nameof(ChatMessageItemViewModel.PreviewImageUrl)));
         image.Bind(RemoteImageView.ImageStretchProperty, new Binding(nameof(ChatMessageItemViewModel.MediaImageStretch)));
         image.Bind(Layoutable.WidthProperty, new Binding(nameof(ChatMessageItemViewModel.MediaWidth)));
         image.Bind(Layoutable.HeightProperty, new Binding(nameof(ChatMessageItemViewModel.MediaHeight)));
