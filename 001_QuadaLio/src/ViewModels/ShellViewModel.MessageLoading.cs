@@ -322,7 +322,11 @@ public sealed partial class ShellViewModel
                 .Where(pair => before <= 0 || ParseConversationSeq(pair.First.ConversationSeq) < before)
                 .OrderBy(pair => ParseConversationSeq(pair.First.ConversationSeq))
                 .Where(pair => RememberMessage(pair.First))
-                .Select(pair => pair.Second)
+                .Select(pair =>
+                {
+                    ApplySingleChatDeliveryStatus(pair.Second, pair.First, _session.UserId, page.PeerLastReadSeq);
+                    return pair.Second;
+                })
                 .ToList();
             var insertAt = Messages.Count > 0 && string.Equals(Messages[0].MessageId, "history-end-tip", StringComparison.Ordinal) ? 1 : 0;
             foreach (var viewModel in older)
