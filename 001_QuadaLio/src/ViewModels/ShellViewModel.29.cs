@@ -260,14 +260,18 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         public int version;
         public ShellViewModel vm;
         public ConversationItemViewModel? conversation;
+        public string? firstUnreadMessageId;
 
         internal void ShowIfCurrent()
         {
             // A newer load or a switch of conversation makes this scroll stale, so it is skipped.
             if (version != vm._messageLoadVersion || vm.SelectedConversation != conversation) return;
             vm.ShowMessagesRequested?.Invoke(vm, EventArgs.Empty);
-            // The view is shown either way; only the bottom scroll can be held back.
-            if (!vm.ShouldDeferInitialMessageScroll(conversation))
+            // The view is shown either way; only the bottom scroll can be held back. A chat with
+            // unread messages opens at the first of them instead.
+            if (!string.IsNullOrEmpty(firstUnreadMessageId))
+                _ = vm.RequestScrollMessageIntoViewAsync(firstUnreadMessageId);
+            else if (!vm.ShouldDeferInitialMessageScroll(conversation))
                 vm.ScrollMessagesToBottomRequested?.Invoke(vm, EventArgs.Empty);
         }
     }

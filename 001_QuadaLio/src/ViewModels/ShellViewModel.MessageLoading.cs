@@ -201,7 +201,11 @@ public sealed partial class ShellViewModel
             MessageStatusText = Messages.Count == 0 ? T("暂无消息") : string.Empty;
             RefreshMessageState();
             PreloadMessageImages(viewModels, fromRealtime: false);
-            new ScheduleInitialScrollLocal { version = version, vm = this, conversation = conversation }.ShowIfCurrent();
+            new ScheduleInitialScrollLocal
+            {
+                version = version, vm = this, conversation = conversation,
+                firstUnreadMessageId = ordered.FirstOrDefault(message => !message.IsRead && message.FromUserId != _session.UserId)?.MessageId
+            }.ShowIfCurrent();
         });
     }
 
@@ -440,12 +444,14 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Shows the conversation's cached first page again (for instance after the local history
-    /// was cleared), or reloads it when nothing is cached.
+    /// Shows the conversation's cached first page again when its list is empty (for instance
+    /// after the local history was cleared), or reloads it when nothing is cached. A list that
+    /// shows messages is left alone: the history repair calls this after each page it stores,
+    /// and showing the first page again dropped the older pages being read and moved the view.
     /// </summary>
     private async Task RefreshCachedMessagesAsync(ConversationItemViewModel conversation, bool deferInitialFallback)
     {
-        if (!ReferenceEquals(SelectedConversation, conversation))
+        if (!ReferenceEquals(SelectedConversation, conversation) || Messages.Count > 0)
         {
             return;
         }

@@ -686,7 +686,19 @@ public partial class ChatWorkspaceView : UserControl
                 return true;
             }
 
-            await PreserveReadingPositionAsync(anchor, previousExtentHeight, previousOffset, loadedCount);
+            // The rows went in above the one being read, which is scrolled out of reach; the
+            // preservation step moves the view by the grown extent, then puts that row back where
+            // it was. (PreserveReadingPositionAsync did nothing while this flag was held, and only
+            // used the growth at the very top.)
+            var preserve = CreateScrollPreservationStep(++_preserveScrollRequestId, previousExtentHeight, loadedCount, anchor, previousOffset);
+            for (var attempt = 0; attempt < 8; attempt++)
+            {
+                await WaitForChatRenderAsync();
+                if (preserve() <= 0.5 && attempt > 0)
+                {
+                    break;
+                }
+            }
         }
         finally
         {

@@ -46,7 +46,11 @@ public partial class ChatWorkspaceView
             return false;
         }
 
-        for (var attempt = 0; attempt < ScrollTargetMaxAttempts; attempt++)
+        // A bottom scroll still settling would pull the list away from the target; it is stopped
+        // and the flags it holds are let go here.
+        _scrollToBottomRequestId++;
+        var found = false;
+        for (var attempt = 0; attempt < ScrollTargetMaxAttempts && !found; attempt++)
         {
             if (requestId != _scrollMessageIntoViewRequestId)
             {
@@ -55,13 +59,18 @@ public partial class ChatWorkspaceView
 
             MessagesListBox.ScrollIntoView(message);
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Render);
-            if (MessagesListBox.ContainerFromItem(message) is not null)
+            if (MessagesListBox.ContainerFromItem(message) is ListBoxItem container)
             {
-                return true;
+                CenterMessageContainer(container);
+                found = true;
             }
         }
 
-        return false;
+        _isRestoringScrollOffset = false;
+        _isReloadingViewport = false;
+        MessagesListBox.Opacity = 1;
+        UpdateChatBottomState();
+        return found;
     }
 
     private Control BuildComposerExpressionItem()
