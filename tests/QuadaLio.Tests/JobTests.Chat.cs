@@ -150,7 +150,7 @@ public class JobMessageActionTests
     }
 }
 
-/// <summary>Jobs 13 (realtime list), 48 (create a group) and 53 (group notice) through the shell.</summary>
+/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip) and 53 (group notice) through the shell.</summary>
 [Collection("Jobs")]
 public class JobConversationTests
 {
@@ -191,6 +191,7 @@ public class JobConversationTests
         await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
         await Run(shell.SubmitCreateGroupCommand);
         await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Hikers" }, "group chat open", null);
+        await Until(() => shell.Messages.Any(m => m.IsTipMessage && m.Content.Contains("加入了群聊")), "invite shown as a tip");
 
         var groups = await new GroupService().GetMyGroupsPageAsync(peer, 1, 20, CancellationToken.None);
         Assert.Contains(groups.Groups, g => g.Id == shell.SelectedConversation!.TargetId);

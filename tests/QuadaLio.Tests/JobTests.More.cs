@@ -112,7 +112,7 @@ public class JobRemovalTests
     }
 }
 
-/// <summary>Conversation folders (16) through the shell.</summary>
+/// <summary>Conversation folders (16) through the shell: a move seen from the rail, no second folder of a name.</summary>
 [Collection("Jobs")]
 public class JobSessionGroupTests
 {
@@ -126,14 +126,26 @@ public class JobSessionGroupTests
         shell.ComposerText = "hi";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
 
-        await Run(shell.OpenCreateSessionGroupDialogCommand);
-        shell.SessionGroupDialogName = "Work";
-        await Run(shell.SubmitSessionGroupDialogCommand);
-        await Until(() => shell.SessionGroupItems.Any(g => g.Name == "Work"), "folder listed");
+        async Task CreateAsync(string name)
+        {
+            await Task.Delay(AsyncRelayCommand.SubmitCooldownMilliseconds); // a repeated click sooner is dropped
+            await Run(shell.OpenCreateSessionGroupDialogCommand);
+            shell.SessionGroupDialogName = name;
+            await Run(shell.SubmitSessionGroupDialogCommand);
+            await Until(() => shell.SelectedSessionGroup?.Name == name && !shell.IsSessionGroupActionBusy, "folder " + name + " saved");
+        }
+        await CreateAsync("Work");
+        await CreateAsync("Home");
         var folder = shell.SessionGroupItems.Single(g => g.Name == "Work");
 
+        // Moved while another folder is selected, then opened from the rail.
         await shell.MoveConversationToSessionGroupAsync(shell.Conversations.Single(c => c.TargetId == peer.UserId), folder.Id);
+        var settled = DateTime.UtcNow.AddSeconds(1); // the list sync the move starts settles, as before a user opens the folder
+        await Until(() => DateTime.UtcNow > settled, "list sync settled");
+        await Run(shell.OpenSessionGroupFromNavigationCommand, folder);
         await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
+        await CreateAsync("Work");
+        Assert.Single(shell.SessionGroupItems, g => g.Name == "Work");
     }
 }
 
