@@ -76,10 +76,10 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group and a list refresh for every member; the extra users (those just removed) get the notice too.</summary>
+    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip) and a list refresh for every member; the extra users (those just removed) get the notice too.</summary>
     public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
     {
-        var notice = Post(actor, 2, g.Id.ToString(), 7, Json(new { text }), operatorId: actor.Id);
+        var notice = Post(actor, 2, g.Id.ToString(), 2, Json(new { text }), operatorId: actor.Id);
         foreach (var uid in extraUsers.Where(uid => !g.Members.ContainsKey(uid))) Hub.Push(uid, "message.new", MessageJson(notice, uid));
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
     }

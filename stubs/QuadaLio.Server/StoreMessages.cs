@@ -69,6 +69,13 @@ public sealed partial class Store
             };
             content = body.ToJsonString();
         }
+        // An own sticker is sent as {"id"}; the message carries what the client draws it from.
+        if (type == 11 && JsonNode.Parse(content) is JsonObject sticker && sticker["user_sticker_id"] is null && sticker["sticker_id"] is null
+            && MySticker.FirstOrDefault(x => x.Id.ToString() == sticker["id"]?.ToString() && x.UserId == from.Id) is { File: { } file })
+        {
+            (sticker["user_sticker_id"], sticker["url"], sticker["path"], sticker["file_name"]) = (file.Id, file.Url, file.Path, file.Name);
+            content = sticker.ToJsonString();
+        }
         var message = new Message
         {
             Id = NextId(), From = from.Id, ConversationId = conversation.Id, Conv = conversation, Seq = conversation.LastSeq + 1, ChatType = chatType,
@@ -237,7 +244,7 @@ public sealed partial class Store
 
     public static string Preview(Message m) => m.Type switch
     {
-        1 or 7 => TextOf(m.Content), 3 => "[图片]", 4 => "[语音]", 5 => "[视频]", 6 => "[文件]", 8 => "[红包]", 9 => "[转账]",
+        1 or 2 or 7 => TextOf(m.Content), 3 => "[图片]", 4 => "[语音]", 5 => "[视频]", 6 => "[文件]", 8 => "[红包]", 9 => "[转账]",
         10 => "[名片]", 11 => "[表情]", 12 => "[通话]", 13 => "[骰子]", 14 => "[石头剪刀布]", 15 => TextOf(m.Content), 16 => "[聊天记录]", _ => "[消息]"
     };
 

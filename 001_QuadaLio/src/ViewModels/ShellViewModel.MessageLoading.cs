@@ -205,7 +205,11 @@ public sealed partial class ShellViewModel
             PreloadMessageImages(viewModels, fromRealtime: false);
             // A page from a cache carries the reactions it had then: ask for the current ones.
             QueueLoadMessageReactions(conversation, ordered, version);
-            new ScheduleInitialScrollLocal { version = version, vm = this, conversation = conversation }.ShowIfCurrent();
+            new ScheduleInitialScrollLocal
+            {
+                version = version, vm = this, conversation = conversation,
+                firstUnreadMessageId = ordered.FirstOrDefault(message => !message.IsRead && message.FromUserId != _session.UserId)?.MessageId
+            }.ShowIfCurrent();
         });
     }
 
@@ -326,7 +330,11 @@ public sealed partial class ShellViewModel
                 .Where(pair => before <= 0 || ParseConversationSeq(pair.First.ConversationSeq) < before)
                 .OrderBy(pair => ParseConversationSeq(pair.First.ConversationSeq))
                 .Where(pair => RememberMessage(pair.First))
-                .Select(pair => pair.Second)
+                .Select(pair =>
+                {
+                    ApplySingleChatDeliveryStatus(pair.Second, pair.First, _session.UserId, page.PeerLastReadSeq);
+                    return pair.Second;
+                })
                 .ToList();
             var insertAt = Messages.Count > 0 && string.Equals(Messages[0].MessageId, "history-end-tip", StringComparison.Ordinal) ? 1 : 0;
             foreach (var viewModel in older)
@@ -440,10 +448,10 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Shows the conversation's cached first page again (for instance after the local history
-    /// was cleared), or reloads it when nothing is cached. A list already showing the conversation
-    /// is kept: realtime and the catch-up sync keep it current, while the cached page may hold older
-    /// reactions and edits, and redrawing would move the reader to the end.
+    /// Shows the conversation's cached first page again when its list is empty (for instance
+    /// after the local history was cleared), or reloads it when nothing is cached. A list that
+    /// shows messages is left alone: the history repair calls this after each page it stores,
+    /// and showing the first page again dropped the older pages being read and moved the view.
     /// </summary>
     private async Task RefreshCachedMessagesAsync(ConversationItemViewModel conversation, bool deferInitialFallback)
     {

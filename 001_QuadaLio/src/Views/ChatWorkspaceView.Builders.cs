@@ -48,8 +48,12 @@ public partial class ChatWorkspaceView
 
         // Rows just merged in above the realized ones leave the panel's start position unknown until
         // a layout pass; scrolling before it arranges at NaN (Avalonia #20085) and the jump is lost.
+        // A bottom scroll still settling would pull the list away from the target; it is stopped
+        // and the flags it holds are let go here.
+        _scrollToBottomRequestId++;
         MessagesListBox.UpdateLayout();
-        for (var attempt = 0; attempt < ScrollTargetMaxAttempts; attempt++)
+        var found = false;
+        for (var attempt = 0; attempt < ScrollTargetMaxAttempts && !found; attempt++)
         {
             if (requestId != _scrollMessageIntoViewRequestId)
             {
@@ -58,13 +62,18 @@ public partial class ChatWorkspaceView
 
             MessagesListBox.ScrollIntoView(message);
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Render);
-            if (MessagesListBox.ContainerFromItem(message) is not null)
+            if (MessagesListBox.ContainerFromItem(message) is ListBoxItem container)
             {
-                return true;
+                CenterMessageContainer(container);
+                found = true;
             }
         }
 
-        return false;
+        _isRestoringScrollOffset = false;
+        _isReloadingViewport = false;
+        MessagesListBox.Opacity = 1;
+        UpdateChatBottomState();
+        return found;
     }
 
     private Control BuildComposerExpressionItem()
