@@ -76,11 +76,12 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip) and a list refresh for every member; the extra users (those just removed) get the notice too.</summary>
+    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip) and a list refresh for every member; the extra users (those leaving) get the notice too, and the actor gets it unless leaving.</summary>
     public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
     {
         var notice = Post(actor, 2, g.Id.ToString(), 2, Json(new { text }), operatorId: actor.Id);
         foreach (var uid in extraUsers.Where(uid => !g.Members.ContainsKey(uid))) Hub.Push(uid, "message.new", MessageJson(notice, uid));
+        if (!extraUsers.Contains(actor.Id)) Hub.Push(actor.Id, "message.new", MessageJson(notice, actor.Id));
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
     }
 
@@ -354,7 +355,7 @@ public static class SocialEndpoints
         {
             var g = G(c);
             Mine(c, g, 3);
-            s.GroupNotice(g, c.Me, "群聊已解散");
+            s.GroupNotice(g, c.Me, "群聊已解散", c.Me.Id);
             // Dissolving removes every member, so the group leaves everyone's conversation list.
             g.Members.Clear();
             g.Dissolved = true;
