@@ -55,11 +55,10 @@ public sealed partial class Store
         var log = FriendLogs.TryGetValue(me.Id, out var found) ? found : FriendLogs[me.Id] = new FriendRevisions();
         var rows = FriendIds(me.Id).Where(id => !Friends[(me.Id, id)].Black)
             .ToDictionary(id => id.ToString(), id => (JsonObject)JsonSerializer.SerializeToNode(FriendJson(me, Users[id]), Api.Json)!);
-        // Presence fields change on their own (and reach the client as presence events): not a list change.
+        // offline_at is stamped at each read: not a change. A friend going on- or offline is (the list shows it).
         string Stable(JsonObject row)
         {
             var copy = (JsonObject)row.DeepClone();
-            copy.Remove("online_status");
             copy.Remove("offline_at");
             return copy.ToJsonString();
         }

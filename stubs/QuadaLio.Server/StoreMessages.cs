@@ -239,7 +239,11 @@ public sealed partial class Store
     public void PresenceChanged(long userId, bool online)
     {
         foreach (var friend in FriendIds(userId))
+        {
             Hub.Push(friend, "user.presence", new { recipient = friend.ToString(), target_user_id = userId.ToString(), online, version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(), last_seen_at = Now() });
+            // The friend rows carry presence (online_status), so the friends list has changed too.
+            ListChanged("friends", friend);
+        }
     }
 
     public static string Preview(Message m) => m.Type switch

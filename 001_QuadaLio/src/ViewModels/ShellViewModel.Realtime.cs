@@ -104,7 +104,7 @@ public sealed partial class ShellViewModel
 
     /// <summary>
     /// Presence pushes for the followed peer update the chat header; an older version than the
-    /// one shown is ignored. Any friend's push reloads the friend list, whose rows carry presence.
+    /// one shown is ignored.
     /// </summary>
     private void OnUserPresenceChanged(object? sender, UserPresenceNotification notification)
     {
@@ -112,8 +112,6 @@ public sealed partial class ShellViewModel
         {
             return;
         }
-
-        HintListSync("friends");
 
         _ = RunOnUiThreadAsync(() =>
         {
