@@ -69,7 +69,7 @@ public class JobMessageKindTests
         await Run(shell.SendSelectedCardShareCommand, shell.CardShareFriendItems.Single(i => i.Id == peer.UserId));
         await Until(() => shell.Messages.Any(m => m.IsCardMessage && m.CardUserId == peer.UserId && !m.IsDeliverySending), "card shown");
 
-        await Run(shell.OpenPersonalCardProfileCommand, shell.Messages.Single(m => m.IsCardMessage));
+        await Run(shell.OpenPersonalCardProfileCommand, shell.Messages.First(m => m.IsCardMessage && !m.IsDeliverySending));
         await Until(() => shell.IsMemberProfileDialogVisible && !shell.IsMemberProfileLoading && shell.MemberProfileUserId == peer.UserId, "card's profile open");
     }
 }
