@@ -41,6 +41,7 @@ public sealed partial class ShellViewModel
         }
 
         IsEndpointSettingsOpen = false;
+        IsEndpointNodeListOpen = false;
         EndpointDialogUrl = EndpointEntryUrl;
     }
 
