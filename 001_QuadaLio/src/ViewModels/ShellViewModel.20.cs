@@ -742,6 +742,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         OnPropertyChanged(nameof(TransferTitleText));
         OnPropertyChanged(nameof(TransferTargetSubtitleText));
         OnPropertyChanged(nameof(TransferSubmitText));
+        OnPropertyChanged(nameof(ChangeLoginPasswordSubmitText));
         OnPropertyChanged(nameof(GroupCardProfileGroupIdText));
         OnPropertyChanged(nameof(GroupCardProfileName));
         OnPropertyChanged(nameof(GroupCardProfileActionText));
