@@ -52,7 +52,7 @@ public class JobMomentTests
     }
 
     [AvaloniaFact]
-    public async Task Comment_on_a_friends_moment_shows_in_its_detail_and_on_the_server()
+    public async Task Comment_on_a_friends_moment_shows_in_its_detail_and_on_the_server_until_deleted()
     {
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Bea");
@@ -69,5 +69,10 @@ public class JobMomentTests
         await Until(() => shell.SelectedMomentComments.Any(c => c.Content == "congrats"), "comment in the detail");
         var feed = await moments.GetFeedAsync(peer, null, 20, CancellationToken.None);
         Assert.Equal(1, feed.List.Single(m => m.Text == "peer news").CommentCount);
+
+        await Run(shell.DeleteMomentCommentCommand, shell.SelectedMomentComments.Single(c => c.Content == "congrats"));
+        await Until(() => shell.SelectedMomentComments.Count == 0, "own comment deleted from the detail");
+        feed = await moments.GetFeedAsync(peer, null, 20, CancellationToken.None);
+        Assert.Equal(0, feed.List.Single(m => m.Text == "peer news").CommentCount);
     }
 }

@@ -174,7 +174,7 @@ public sealed class MomentItemViewModel : ViewModelBase
         PreviewComments.Clear();
         foreach (var comment in item.CommentPreview ?? Enumerable.Empty<MomentComment>())
         {
-            PreviewComments.Add(new MomentCommentItemViewModel(comment, _apiBaseUrl));
+            PreviewComments.Add(new MomentCommentItemViewModel(comment, _apiBaseUrl, _currentUserId));
         }
         OnPropertyChanged(nameof(HasPreviewComments));
     }
@@ -289,8 +289,9 @@ public sealed class MomentVideoItemViewModel
 
 public sealed class MomentCommentItemViewModel
 {
-    public MomentCommentItemViewModel(MomentComment comment, string apiBaseUrl)
+    public MomentCommentItemViewModel(MomentComment comment, string apiBaseUrl, string currentUserId)
     {
+        IsMine = string.Equals(comment.UserId, currentUserId, StringComparison.Ordinal);
         CommentId = comment.CommentId;
         MomentId = comment.MomentId;
         UserId = comment.UserId;
@@ -312,6 +313,7 @@ public sealed class MomentCommentItemViewModel
     public string ReplyUserId { get; }
     public string ReplyNickname { get; }
     public DateTimeOffset CreatedAt { get; }
+    public bool IsMine { get; }
     /// <summary>
     /// Without a reply target: "A：text"; with one: "A 回复 B：text".
     /// </summary>

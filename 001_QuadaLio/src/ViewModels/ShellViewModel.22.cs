@@ -359,6 +359,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         // Delete is enabled only when the resolved moment, either the parameter or the selection,
         // reports CanDelete.
         DeleteMomentCommand = new RelayCommand(item => DeleteMomentAsync(item as MomentItemViewModel ?? SelectedMoment), item => (item as MomentItemViewModel ?? SelectedMoment) is { CanDelete: true });
+        DeleteMomentCommentCommand = new RelayCommand(item => DeleteMomentCommentAsync(item as MomentCommentItemViewModel), item => item is MomentCommentItemViewModel { IsMine: true });
         OpenMomentNotificationsCommand = new AsyncRelayCommand(OpenMomentNotificationsAsync, () => !IsMomentNotificationsLoading);
         LoadMoreMomentNotificationsCommand = new AsyncRelayCommand(() => LoadMomentNotificationsAsync(false), () => HasMoreMomentNotifications && !IsMomentNotificationsLoading && !IsMoreMomentNotificationsLoading);
         CloseMomentNotificationsCommand = new RelayCommand(() => IsMomentNotificationsPanelVisible = false);

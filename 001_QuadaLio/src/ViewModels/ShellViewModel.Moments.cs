@@ -430,7 +430,7 @@ public sealed partial class ShellViewModel
                 SelectedMomentComments.Clear();
                 foreach (var comment in detail.Comments)
                 {
-                    SelectedMomentComments.Add(new MomentCommentItemViewModel(comment, _session.ApiBaseUrl));
+                    SelectedMomentComments.Add(new MomentCommentItemViewModel(comment, _session.ApiBaseUrl, _session.UserId));
                 }
 
                 _momentCommentsNextCursor = detail.Comments.LastOrDefault()?.CommentId ?? string.Empty;
@@ -471,7 +471,7 @@ public sealed partial class ShellViewModel
 
                 foreach (var comment in page.List.Where(comment => SelectedMomentComments.All(existing => existing.CommentId != comment.CommentId)))
                 {
-                    SelectedMomentComments.Add(new MomentCommentItemViewModel(comment, _session.ApiBaseUrl));
+                    SelectedMomentComments.Add(new MomentCommentItemViewModel(comment, _session.ApiBaseUrl, _session.UserId));
                 }
 
                 _momentCommentsNextCursor = page.List.LastOrDefault()?.CommentId ?? _momentCommentsNextCursor;
@@ -545,6 +545,26 @@ public sealed partial class ShellViewModel
                 MomentCommentText = string.Empty;
                 moment.CommentCount++;
             });
+            await LoadMomentDetailAsync(moment);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _showToast(FormatExceptionMessage(exception));
+        }
+    }
+
+    private async Task DeleteMomentCommentAsync(MomentCommentItemViewModel? comment)
+    {
+        var moment = SelectedMoment;
+        if (moment is null || comment is not { IsMine: true })
+        {
+            return;
+        }
+
+        try
+        {
+            await _momentService.DeleteCommentAsync(_session, comment.MomentId, comment.CommentId, ShellLifetimeToken);
+            await RunOnUiThreadAsync(() => moment.CommentCount--);
             await LoadMomentDetailAsync(moment);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)

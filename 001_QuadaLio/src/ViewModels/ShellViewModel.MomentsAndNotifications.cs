@@ -205,6 +205,12 @@ public sealed partial class ShellViewModel
         private set;
     } = null!;
 
+    public RelayCommand DeleteMomentCommentCommand
+    {
+        get;
+        private set;
+    } = null!;
+
     public AsyncRelayCommand OpenMomentNotificationsCommand
     {
         get;
