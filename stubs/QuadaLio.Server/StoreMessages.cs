@@ -65,7 +65,10 @@ public sealed partial class Store
             body["quote"] = new JsonObject
             {
                 ["msg_id"] = body["quote_message_id"]?.ToString() ?? "", ["msg_type"] = snap["message_type"]?.DeepClone(),
-                ["from_nickname"] = snap["from_nickname"]?.DeepClone(), ["content_snapshot"] = snap["content"]?.DeepClone(),
+                // The quoted message's sender by name: the client's snapshot calls its own messages "我".
+                ["from_nickname"] = long.TryParse(body["quote_message_id"]?.ToString(), out var quotedId) && Messages.GetValueOrDefault(quotedId) is { } quoted
+                    ? Users[quoted.From].Nickname : snap["from_nickname"]?.DeepClone(),
+                ["content_snapshot"] = snap["content"]?.DeepClone(),
             };
             content = body.ToJsonString();
         }
