@@ -253,6 +253,7 @@ public static class MessageEndpoints
             var list = Groups(c);
             var index = list.FindIndex(g => g.Id == c.Route("id"));
             if (index < 0) throw new ApiError("分组不存在", 404, 404);
+            if (list.Any(g => g.Id != list[index].Id && g.Name == c.Str("name").Trim())) throw new ApiError("分组名称已存在");
             list[index] = (list[index].Id, c.Str("name").Trim() is { Length: > 0 } n ? n : list[index].Name, c.Node("sort") is null ? list[index].Sort : c.Int("sort"));
             return GroupRow(c, list[index]);
         });

@@ -113,7 +113,7 @@ public class JobRemovalTests
     }
 }
 
-/// <summary>Conversation folders (16) through the shell: a move seen from the rail, no second folder of a name.</summary>
+/// <summary>Conversation folders (16) through the shell: a move seen from the rail, no second folder of a name, by create or rename.</summary>
 [Collection("Jobs")]
 public class JobSessionGroupTests
 {
@@ -147,6 +147,13 @@ public class JobSessionGroupTests
         await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
         await CreateAsync("Work");
         Assert.Single(shell.SessionGroupItems, g => g.Name == "Work");
+
+        // Nor by renaming another folder to it.
+        await Task.Delay(AsyncRelayCommand.SubmitCooldownMilliseconds);
+        await Run(shell.OpenRenameSessionGroupDialogCommand, shell.SessionGroupItems.Single(g => g.Name == "Home"));
+        shell.SessionGroupDialogName = "Work";
+        await Run(shell.SubmitSessionGroupDialogCommand);
+        await Until(() => world.Toasts.Contains("分组名称已存在"), "rename refused");
     }
 }
 
