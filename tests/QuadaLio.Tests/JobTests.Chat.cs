@@ -122,7 +122,8 @@ public class JobMessageActionTests
         shell.ComposerText = "answer";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
         await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None))
-            .Messages.Any(m => m.MessageType == 15 && m.RawContent.Contains(sent.MessageId)), "quote seen by the peer");
+            .Messages.Any(m => m.MessageType == 15 && m.RawContent.Contains(sent.MessageId) && m.RawContent.Contains("\"from_nickname\":\"Quin\"")),
+            "quote seen by the peer, from its sender by name");
     }
 
     [AvaloniaFact]
