@@ -302,18 +302,19 @@ public partial class ChatWorkspaceView : UserControl
     private IReadOnlyList<FloatingContextMenuItem> BuildMessageBubbleMenuItems(ShellViewModel viewModel, ChatMessageItemViewModel? message)
     {
         List<FloatingContextMenuItem> items = new();
-        // A channel post is edited and revoked through the channel page.
+        // A channel post, or a comment in its open discussion, is edited and revoked through the page listing it.
         if (viewModel.SelectedConversation?.ChatType == 3)
         {
-            ChannelPostRow? row = viewModel.Channels?.Posts.FirstOrDefault(post => ReferenceEquals(post.Bubble, message));
+            var channel = viewModel.ActiveChannelComposer;
+            ChannelPostRow? row = channel?.Posts.FirstOrDefault(post => ReferenceEquals(post.Bubble, message));
             if (row?.CanEdit == true)
             {
-                items.Add(new FloatingContextMenuItem("编辑消息", EditIcon, () => viewModel.Channels!.OpenEdit(row)));
+                items.Add(new FloatingContextMenuItem("编辑消息", EditIcon, () => channel!.OpenEdit(row)));
             }
 
             if (row?.CanDelete == true)
             {
-                items.Add(new FloatingContextMenuItem("撤回消息", RevokeIcon, () => viewModel.Channels!.OpenDelete(row)));
+                items.Add(new FloatingContextMenuItem("撤回消息", RevokeIcon, () => channel!.OpenDelete(row)));
             }
 
             return items;
