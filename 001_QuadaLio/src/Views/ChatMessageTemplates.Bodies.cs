@@ -4,10 +4,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using QuadaLio.Controls;
 using QuadaLio.ViewModels;
@@ -56,7 +58,32 @@ public partial class ChatMessageTemplates
         quoteText.Bind(TextBlock.TextProperty, new MultiBinding { StringFormat = "{0}: {1}", Bindings = { new Binding(nameof(ChatMessageItemViewModel.QuoteSenderName)), new Binding(nameof(ChatMessageItemViewModel.QuotePreview)) } });
         quoteText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteLabelBrush)));
         quote.Content = quoteText;
-        bubble.Child = new StackPanel { Spacing = 6, Children = { quote, text, rich } };
+        // The assistant's reasoning (deep thinking): shown while it runs, then opened with a click on its title.
+        var reasoning = new ToggleButton { Padding = new Thickness(8, 4), Cursor = new Cursor(StandardCursorType.Hand) };
+        reasoning.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowAIAssistantReasoning)));
+        reasoning.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ChatMessageItemViewModel.CanOpenAIAssistantReasoning)));
+        reasoning.Bind(ToolTip.TipProperty, new Binding(nameof(ChatMessageItemViewModel.AIAssistantReasoningHint)));
+        var reasoningTitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        reasoningTitle.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.AIAssistantReasoningTitle)));
+        var reasoningRing = new LoadingRing
+        {
+            Width = 12, Height = 12, StrokeThickness = 1.6, VerticalAlignment = VerticalAlignment.Center,
+            [!Visual.IsVisibleProperty] = new Binding(nameof(ChatMessageItemViewModel.IsAIAssistantReasoningActive)),
+            [!LoadingRing.IsRunningProperty] = new Binding(nameof(ChatMessageItemViewModel.IsAIAssistantReasoningActive)),
+            [!LoadingRing.StrokeProperty] = new DynamicResourceExtension("MutedInkBrush"),
+        };
+        reasoning.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { reasoningRing, reasoningTitle } };
+        var reasoningHint = new TextBlock { [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MutedInkBrush") };
+        reasoningHint.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.AIAssistantReasoningHint)));
+        reasoningHint.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowAIAssistantReasoningPlaceholder)));
+        var reasoningText = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 420, [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MutedInkBrush") };
+        reasoningText.Bind(TextBlock.TextProperty, new Binding(nameof(ChatMessageItemViewModel.AIAssistantReasoning)));
+        reasoningText.Bind(Visual.IsVisibleProperty, new MultiBinding
+        {
+            Converter = BoolConverters.Or,
+            Bindings = { new Binding(nameof(ChatMessageItemViewModel.IsAIAssistantReasoningActive)), new Binding(nameof(ToggleButton.IsChecked)) { Source = reasoning } }
+        });
+        bubble.Child = new StackPanel { Spacing = 6, Children = { quote, reasoning, reasoningHint, reasoningText, text, rich } };
         return bubble;
     }
 
