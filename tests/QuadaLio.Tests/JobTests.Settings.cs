@@ -1,13 +1,18 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.VisualTree;
+using QuadaLio.Appearance;
 using QuadaLio.Infrastructure.Friends;
 using QuadaLio.Infrastructure.Media;
 using QuadaLio.Infrastructure.Settings;
 using QuadaLio.ViewModels;
+using QuadaLio.Views;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Entry settings (7), support debug (8), version update (11), privacy (85), sounds (87), storage (88).</summary>
+/// <summary>Entry settings (7), support debug (8), version update (11), privacy (85), chat wallpaper (86), sounds (87), storage (88).</summary>
 [Collection("Jobs")]
 public class JobSettingsTests
 {
@@ -72,6 +77,31 @@ public class JobSettingsTests
         Assert.True(await new FriendService().SendApplicationAsync(peer, shell.MyProfileUserId, "hi", CancellationToken.None));
         await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer listed without an application");
+    }
+
+    [AvaloniaFact]
+    public async Task Chat_wallpaper_picture_is_drawn_behind_the_messages_after_restart_until_default()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Wen");
+        var picture = Path.Combine(world.DataFolder, "wall.png");
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8))
+            await SixLabors.ImageSharp.ImageExtensions.SaveAsPngAsync(image, picture);
+        await shell.SetChatWallpaperAsync(picture);
+        await shell.DisposeAsync();
+
+        var restarted = world.NewHost();
+        await world.PassStartupAsync(restarted);
+        var again = Assert.IsType<ShellViewModel>(restarted.CurrentPage);
+        var window = new Window { Content = new ShellView { DataContext = again } };
+        window.Show();
+        var messages = (Panel)window.GetVisualDescendants().OfType<ListBox>().Single(l => l.Name == "MessagesListBox").GetVisualParent()!;
+        Assert.IsType<ImageBrush>(messages.Background);
+
+        var photo = ChatAppearanceManager.Store.PhotoPath(again.ChatAppearanceUserId, ChatAppearanceManager.Current.Photo)!;
+        await again.SetChatWallpaperAsync(null);
+        Assert.IsNotType<ImageBrush>(messages.Background);
+        Assert.False(File.Exists(photo));
     }
 
     [AvaloniaFact]

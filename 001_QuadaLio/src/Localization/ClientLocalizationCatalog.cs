@@ -125,6 +125,8 @@ public static class ClientLocalizationCatalog
         Register("通用", "通用", "General");
         Register("聊天设置", "聊天设置", "Chat settings");
         Register("默认", "默认", "Default");
+        Register("聊天背景", "聊天背景", "Chat background");
+        Register("选择图片", "选择图片", "Choose picture");
         Register("入口设置", "入口设置", "Entry settings");
         Register("打开新实例", "打开新实例", "Open new instance");
         Register("切换节点", "切换节点", "Switch node");

@@ -12,6 +12,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using QuadaLio.Appearance;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.Infrastructure.Realtime;
 using QuadaLio.Infrastructure.Sessions;
@@ -578,6 +579,24 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     public bool IsGeneralSettingsVisible => SelectedSettingsSection?.Id == "general";
     public bool IsChatAppearanceSettingsVisible => SelectedSettingsSection?.Id == "chat-appearance";
     public string ChatAppearanceUserId => _session.UserId;
+
+    /// <summary>
+    /// A picture from disk becomes this account's chat wallpaper, copied beside its appearance
+    /// file under a fresh name (ApplyAsync then removes the previous photo); null goes back to the
+    /// default background.
+    /// </summary>
+    public async Task SetChatWallpaperAsync(string? photoPath)
+    {
+        var settings = ChatAppearanceManager.Current with { Background = "default" };
+        if (photoPath is not null)
+        {
+            var photo = Guid.NewGuid().ToString("N") + Path.GetExtension(photoPath);
+            File.Copy(photoPath, ChatAppearanceManager.Store.PhotoPath(_session.UserId, photo)!);
+            settings = settings with { Background = "photo", Photo = photo };
+        }
+        await ChatAppearanceManager.ApplyAsync(_session.UserId, settings);
+    }
+
     /// <summary>
     /// The blank placeholder shows when the selected id matches none of the known sections,
     /// including when nothing is selected.

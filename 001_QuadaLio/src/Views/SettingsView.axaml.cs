@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using QuadaLio.Appearance;
 using QuadaLio.Localization;
@@ -23,8 +25,8 @@ public partial class SettingsView : UserControl
     }
 
     /// <summary>
-    /// One choice per bubble palette of the catalogue (and the default look); a click applies it
-    /// to this account's chat appearance.
+    /// One choice per bubble palette of the catalogue (and the default look), then the wallpaper
+    /// choices; a click applies it to this account's chat appearance.
     /// </summary>
     private void ShowChatPalettes()
     {
@@ -41,6 +43,46 @@ public partial class SettingsView : UserControl
             {
                 if (DataContext is ShellViewModel shell)
                     await ChatAppearanceManager.ApplyAsync(shell.ChatAppearanceUserId, ChatAppearanceManager.Current with { Palette = option.Id });
+            };
+            ChatPalettePanel.Children.Add(choice);
+        }
+        // The wallpaper behind the messages: the default background or a picture from disk. The
+        // choices are built again afterwards, so a cancelled picker leaves the current one checked.
+        ChatPalettePanel.Children.Add(new TextBlock { Text = LocalizedText.T("聊天背景"), Margin = new Thickness(0, 8, 0, 0) });
+        foreach (var photo in new[] { false, true })
+        {
+            var choice = new RadioButton
+            {
+                GroupName = "ChatBackground",
+                Content = LocalizedText.T(photo ? "选择图片" : "默认"),
+                IsChecked = (ChatAppearanceManager.Current.Background == "photo") == photo
+            };
+            choice.Click += async (_, _) =>
+            {
+                if (DataContext is not ShellViewModel shell)
+                    return;
+                if (!photo)
+                    await shell.SetChatWallpaperAsync(null);
+                else if (TopLevel.GetTopLevel(this)?.StorageProvider is { } storage)
+                {
+                    var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
+                    {
+                        Title = LocalizedText.T("选择图片"),
+                        AllowMultiple = false,
+                        FileTypeFilter =
+                        [
+                            new FilePickerFileType(LocalizedText.T("图片"))
+                            {
+                                Patterns = ["*.jpg", "*.jpeg", "*.png", "*.webp", "*.bmp"],
+                                AppleUniformTypeIdentifiers = ["public.image"],
+                                MimeTypes = ["image/*"]
+                            }
+                        ]
+                    });
+                    if (files.FirstOrDefault()?.TryGetLocalPath() is { Length: > 0 } path)
+                        await shell.SetChatWallpaperAsync(path);
+                }
+                ShowChatPalettes();
             };
             ChatPalettePanel.Children.Add(choice);
         }
