@@ -317,6 +317,7 @@ namespace QuadaLio.Views
 
                 statusRow.Children.Add(new Border
                 {
+                    [!Visual.IsVisibleProperty] = new Binding("MetaText") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("ChatWallpaperLabelBackingBrush"),
                     [!Decorator.PaddingProperty] = new DynamicResourceExtension("ChatWallpaperLabelPadding"),
                     CornerRadius = new CornerRadius(4),
