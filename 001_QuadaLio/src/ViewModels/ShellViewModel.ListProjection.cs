@@ -359,6 +359,9 @@ public sealed partial class ShellViewModel
             }
         }
 
+        // The next delta page starts from this list, not from the last snapshot.
+        lock (_listParseGate) _parsedFriends = items.ToDictionary(pair => pair.Key, pair => (_friendListRows.GetValueOrDefault(pair.Key), pair.Value), StringComparer.Ordinal);
+
         PublishContactFriends(items.Values);
         _friendListVersion = state.Version;
         _friendDataVersion = state.DataVersion;
