@@ -76,10 +76,10 @@ public sealed partial class Store
         ListChanged("friends", a, b);
     }
 
-    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip) and a list refresh for every member; the extra users (those leaving) get the notice too, and the actor gets it unless leaving.</summary>
-    public void GroupNotice(Group g, User actor, string text, params long[] extraUsers)
+    /// <summary>A group change: a notice message in the group (type 2, which the client draws as a tip; a JsonObject is sent as the tip itself) and a list refresh for every member; the extra users (those leaving) get the notice too, and the actor gets it unless leaving.</summary>
+    public void GroupNotice(Group g, User actor, object text, params long[] extraUsers)
     {
-        var notice = Post(actor, 2, g.Id.ToString(), 2, Json(new { text }), operatorId: actor.Id);
+        var notice = Post(actor, 2, g.Id.ToString(), 2, text is JsonObject tip ? tip.ToJsonString() : Json(new { text }), operatorId: actor.Id);
         foreach (var uid in extraUsers.Where(uid => !g.Members.ContainsKey(uid))) Hub.Push(uid, "message.new", MessageJson(notice, uid));
         if (!extraUsers.Contains(actor.Id)) Hub.Push(actor.Id, "message.new", MessageJson(notice, actor.Id));
         foreach (var uid in g.Members.Keys.Concat(extraUsers)) ListChanged("sessions", uid);
@@ -112,7 +112,9 @@ public static class SocialEndpoints
             var peer = Peer(c);
             s.Friends.Remove((c.Me.Id, peer.Id));
             s.Friends.Remove((peer.Id, c.Me.Id));
+            s.SessionState(c.Me.Id, s.Conversation(c.Me, 1, peer.Id.ToString()).Id).Hidden = true;
             s.ListChanged("friends", c.Me.Id, peer.Id);
+            s.ListChanged("sessions", c.Me.Id);
             return new { };
         });
         api.On("PUT", "/friends/{id:long}/black", c =>
@@ -255,7 +257,7 @@ public static class SocialEndpoints
             var g = G(c);
             Mine(c, g, 2);
             foreach (var (key, value) in c.Body) g.Settings[SettingName(key)] = value?.DeepClone();
-            foreach (var uid in g.Members.Keys) s.ListChanged("sessions", uid);
+            s.GroupNotice(g, c.Me, new JsonObject { ["text"] = $"{c.Me.Nickname} 修改了群设置", ["settings"] = new JsonObject(c.Body.Select(kv => KeyValuePair.Create(SettingName(kv.Key), kv.Value?.DeepClone()))) });
             return s.GroupJson(g, c.Me.Id);
         });
         api.On("POST", "/groups/{id:long}/avatar", c =>
