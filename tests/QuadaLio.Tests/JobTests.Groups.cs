@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group members (51), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile (57, 43), group members (51), mute-all (53), blacklist (46) and presence (47) through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {
@@ -90,6 +90,22 @@ public class JobGroupMemberTests
 
         await groups.AddMembersAsync(owner, group.Id, [third.UserId], CancellationToken.None);
         await Until(() => shell.ChatPeerDisplayName.Contains('3'), "three members in the header", null, 5000);
+    }
+
+    [AvaloniaFact]
+    public async Task Mute_all_set_by_the_owner_closes_the_open_chats_composer()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ora");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Quiet", [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+        await Until(() => shell.ChatPeerDisplayName.Contains('2') && shell.IsComposerInputEnabled, "group detail loaded, composer open");
+
+        await groups.UpdateSettingsAsync(owner, group.Id, new { allMuted = true }, CancellationToken.None);
+        await Until(() => !shell.IsComposerInputEnabled, "composer closed by mute-all", null, 5000);
     }
 
     [AvaloniaFact]

@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Add a friend (42), pin a conversation (15), change the login password (83).</summary>
+/// <summary>Add a friend (42), the friend list (39), pin a conversation (15), change the login password (83).</summary>
 [Collection("Jobs")]
 public class JobMoreTests
 {
@@ -30,6 +30,21 @@ public class JobMoreTests
         await friends.HandleApplicationAsync(peer, application!.Id, true, CancellationToken.None);
         await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Second_friend_added_while_running_leaves_the_first_listed()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ivy");
+        var first = await world.PeerAsync();
+        var second = await world.PeerAsync();
+        await AcceptFriendAsync(shell, first);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == first.UserId), "first friend listed");
+
+        await AcceptFriendAsync(shell, second);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == second.UserId), "second friend listed");
+        Assert.Contains(shell.ContactFriends, f => f.FriendId == first.UserId);
     }
 
     [AvaloniaFact]
@@ -93,6 +108,9 @@ public class JobRemovalTests
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.AreFriends(me, other)); }, "friendship removed");
         await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactFriends.All(f => f.FriendId != peer.UserId), "peer gone from the friend list");
+        await Run(shell.RefreshConversationsCommand);
+        await Until(() => shell.RefreshConversationsCommand.CanExecute(null), "conversations refreshed");
+        Assert.DoesNotContain(shell.Conversations, c => c.ChatType == 1 && c.TargetId == peer.UserId);
     }
 
     [AvaloniaFact]
