@@ -57,7 +57,12 @@ public partial class ChatMessageTemplates
         var quoteText = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 400 };
         quoteText.Bind(TextBlock.TextProperty, new MultiBinding { StringFormat = "{0}: {1}", Bindings = { new Binding(nameof(ChatMessageItemViewModel.QuoteSenderName)), new Binding(nameof(ChatMessageItemViewModel.QuotePreview)) } });
         quoteText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.QuoteLabelBrush)));
-        quote.Content = quoteText;
+        quoteText.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowQuotePlainPreview)));
+        // A quoted text with emoji tokens or links draws them as the bubble body does.
+        var quoteRich = new EmojiTextView { MaxWidth = 400, [!Visual.IsVisibleProperty] = new Binding(nameof(ChatMessageItemViewModel.ShowQuoteEmojiPreview)) };
+        quoteRich.Bind(EmojiTextView.TextProperty, quoteText.GetObservable(TextBlock.TextProperty));
+        quoteRich.Bind(TemplatedControl.ForegroundProperty, quoteText.GetObservable(TextBlock.ForegroundProperty));
+        quote.Content = new Panel { Children = { quoteText, quoteRich } };
         // The assistant's reasoning (deep thinking): shown while it runs, then opened with a click on its title.
         var reasoning = new ToggleButton { Padding = new Thickness(8, 4), Cursor = new Cursor(StandardCursorType.Hand) };
         reasoning.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.ShowAIAssistantReasoning)));
