@@ -85,6 +85,9 @@ public partial class FloatingContextMenuWindow : Window
         Position = CalculatePosition(owner, pointerPosition, Width, Height);
         Show(owner);
         Activate();
+        // Keys go to the focused element, which stays in the owner unless the menu takes focus
+        // itself; taking it lets Escape reach OnWindowKeyDown.
+        Focus();
     }
 
     private static PixelPoint CalculatePosition(Window owner, PixelPoint pointerPosition, double width, double height)
