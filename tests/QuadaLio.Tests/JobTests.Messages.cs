@@ -29,7 +29,7 @@ public class JobMessageKindTests
         var sent = shell.Messages.Single(m => m.IsMine && m.Content.StartsWith("see "));
         var body = ((IDataTemplate)new ChatMessageTemplates()["SharedChatMessageBodyTemplateSelector"]!).Build(sent)!;
         body.DataContext = sent;
-        Assert.True(body.GetLogicalDescendants().OfType<EmojiTextView>().Single().IsVisible);
+        Assert.Single(body.GetLogicalDescendants().OfType<EmojiTextView>(), v => v.IsVisible);
         Assert.False(body.GetLogicalDescendants().OfType<SelectableTextBlock>().Single(t => t.Text == sent.Content).IsVisible);
     }
 
