@@ -23,6 +23,22 @@ public class JobWalletTests
     }
 
     [AvaloniaFact]
+    public async Task Wallet_bills_of_a_new_user_show_the_empty_text()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ned");
+        var shown = false;
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(shell.IsWalletBillsLoading) && shell.IsWalletBillsLoading) shown = false;
+            if (e.PropertyName == nameof(shell.IsWalletBillEmptyVisible)) shown = shell.IsWalletBillEmptyVisible;
+        };
+
+        await Run(shell.WalletShowBillsCommand);
+        await Until(() => shown, "暂无账单 raised once the bills have loaded");
+    }
+
+    [AvaloniaFact]
     public async Task Red_packet_from_a_friend_is_claimed_in_the_chat()
     {
         await using var world = await StartAsync();

@@ -78,7 +78,9 @@ public sealed partial class ShellViewModel
             if (SetProperty(ref _isWalletBillsLoading, value))
             {
                 OnPropertyChanged(nameof(IsWalletBillsLoadingVisible));
+                OnPropertyChanged(nameof(IsWalletBillEmptyVisible));
                 LoadMoreWalletBillsCommand?.NotifyCanExecuteChanged();
+                WalletShowBillsCommand?.NotifyCanExecuteChanged();
             }
         }
     }
