@@ -111,14 +111,15 @@ public static class WalletEndpoints
         // Withdraw banks by code; accounts and orders name the bank by its display name.
         var banks = new Dictionary<string, string> { ["demo"] = "示例银行" };
         string BankName(Dictionary<string, string> account) => banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
-        object Channel(string code, string name) => new { code, display_name = name, description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
+        var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["bank_card"] = "银行卡" };
+        object Channel(string code) => new { code, display_name = channels[code], description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new
         {
             recharge_enabled = true, withdraw_enabled = true, recharge_min_amount = "1.00", recharge_max_amount = "50000.00",
-            recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual", "人工转账") },
+            recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual") },
             withdraw_min_amount = "1.00", withdraw_max_amount = "50000.00", daily_count_limit = 10, daily_amount_limit = "50000.00",
             fixed_fee = "0.00", fee_rate_bps = 0, min_fee = "0.00", max_fee = "0.00", fee_mode = "deduct", arrival_notice = "",
-            withdraw_channels = new[] { Channel("bank_card", "银行卡") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
+            withdraw_channels = new[] { Channel("bank_card") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
         });
 
         object OrderJson(Order o)
@@ -127,7 +128,7 @@ public static class WalletEndpoints
             var status = o.Kind == "recharge" ? (o.Status == 2 ? "已到账" : o.Status == 1 ? "待审核" : "待支付") : (o.Status == 2 ? "已打款" : "处理中");
             return new
             {
-                id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = o.Channel, amount = Store.Money(o.Amount), payment_url = o.Kind == "recharge" ? s.Urls.Entry + "/pay/" + o.No : "",
+                id = o.Id.ToString(), order_no = o.No, channel = o.Channel, channel_name = channels.GetValueOrDefault(o.Channel, o.Channel), amount = Store.Money(o.Amount), payment_url = o.Kind == "recharge" ? s.Urls.Entry + "/pay/" + o.No : "",
                 remark = "", status = o.Status == 2 ? 1 : 0, payment_status = o.Kind == "recharge" ? o.Status : 0, payout_status = o.Kind == "withdraw" ? (o.Status == 2 ? 3 : 1) : 0,
                 provider_trade_no = "", evidence_url = o.EvidenceUrl, evidence_trade_no = "", display_status = status, display_status_code = o.Status switch { 2 => "success", 1 => "reviewing", _ => o.Kind == "recharge" ? "pending" : "payout_pending" },
                 expire_at = Store.Iso(o.CreatedAt + 1800), completed_at = o.CompletedAt == 0 ? null : Store.Iso(o.CompletedAt),
@@ -182,7 +183,7 @@ public static class WalletEndpoints
         string[] accountFields = ["channel", "account_name", "account_no", "mobile", "qr_url", "bank_code", "branch_name"];
         object AccountJson((long Id, long UserId, Dictionary<string, string> Fields, bool Default, long CreatedAt) a) => new
         {
-            id = a.Id.ToString(), channel = a.Fields["channel"], channel_name = a.Fields["channel"], account_name = a.Fields["account_name"], account_no = a.Fields["account_no"],
+            id = a.Id.ToString(), channel = a.Fields["channel"], channel_name = channels.GetValueOrDefault(a.Fields["channel"], a.Fields["channel"]), account_name = a.Fields["account_name"], account_no = a.Fields["account_no"],
             username = a.Fields["account_name"], mobile = a.Fields["mobile"], qr_url = a.Fields["qr_url"], bank_code = a.Fields["bank_code"], bank_name = BankName(a.Fields),
             bank_logo_url = "", branch_name = a.Fields["branch_name"], is_default = a.Default, created_at = Store.Iso(a.CreatedAt), updated_at = Store.Iso(a.CreatedAt)
         };
