@@ -2,6 +2,7 @@
 // sessions and their realtime pushes.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using QuadaLio.Shared;
 
 namespace QuadaLio.Server;
@@ -50,12 +51,18 @@ public sealed partial class Store
             var peer = long.Parse(targetId);
             if (Friends.TryGetValue((peer, from.Id), out var reverse) && reverse.Black) throw new ApiError("消息已发出，但被对方拒收了");
         }
-        if (chatType == 2)
+        // The send rules bind what members send; a group tip (with an operator) is the server's own.
+        if (chatType == 2 && operatorId == 0)
         {
             var group = Groups[conversation.GroupId];
             var member = group.Members[from.Id];
             if (member.MutedUntil > Now()) throw new ApiError("你已被禁言");
             if (group.Settings["all_muted"]?.GetValue<bool>() == true && member.Role == 1) throw new ApiError("全员禁言中");
+            if (member.Role == 1 && group.Settings["forbid_links"]?.GetValue<bool>() == true && (type == 1 || type == 15)
+                && Regex.IsMatch(TextOf(content), @"https?://|www\.", RegexOptions.IgnoreCase)) throw new ApiError("本群已禁止发送链接");
+            var rate = group.Settings["message_rate_limit"] is JsonValue limit && limit.TryGetValue<int>(out var perMinute) ? perMinute : 0;
+            if (member.Role == 1 && rate > 0 && conversation.Messages.Count(m => m.From == from.Id && m.OperatorId == 0 && Now() - m.SendTime < 60) >= rate)
+                throw new ApiError($"本群已开启发言频率限制，每分钟最多发言{rate}条");
         }
         if (clientMsgId.Length > 0 && conversation.Messages.FirstOrDefault(m => m.ClientMsgId == clientMsgId && m.From == from.Id) is { } existing)
             return existing;

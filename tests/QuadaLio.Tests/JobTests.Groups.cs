@@ -109,6 +109,24 @@ public class JobGroupMemberTests
     }
 
     [AvaloniaFact]
+    public async Task Link_sent_in_a_group_that_forbids_links_is_refused_with_its_reason()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Lin");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "NoLinks", [shell.MyProfileUserId], CancellationToken.None);
+        await groups.UpdateSettingsAsync(owner, group.Id, new { forbidLinks = true }, CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+        await Until(() => shell.IsComposerInputEnabled, "composer open");
+
+        shell.ComposerText = "see https://example.com";
+        await shell.SendTextMessageAsync();
+        await Until(() => world.Toasts.Contains("本群已禁止发送链接"), "refusal shown");
+    }
+
+    [AvaloniaFact]
     public async Task Friend_unblocked_in_the_friend_drawer_leaves_the_blacklist()
     {
         await using var world = await StartAsync();
