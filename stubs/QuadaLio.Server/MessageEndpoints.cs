@@ -124,7 +124,7 @@ public static class MessageEndpoints
             return new { message = s.MessageJson(message, c.Me.Id) };
         });
 
-        var tasks = new List<(long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items)>();
+        var tasks = new List<(long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items, int Type, string Content)>();
         api.On("POST", "/messages/batch-send", c =>
         {
             var items = new List<(string, int, string, string, string)>();
@@ -139,16 +139,16 @@ public static class MessageEndpoints
                 }
                 catch (ApiError error) { items.Add((targetId, chatType, "failed", error.Message, "")); }
             }
-            var task = (s.NextId(), c.Me.Id, c.Str("client_batch_id"), Store.Now(), items);
+            var task = (s.NextId(), c.Me.Id, c.Str("client_batch_id"), Store.Now(), items, c.Int("message_type", "msg_type"), c.Str("content"));
             tasks.Add(task);
             return new { batch_id = task.Item1.ToString(), task = BatchJson(task), messages = items.Where(i => i.Item3 == "success").Select(i => new { chat_type = i.Item2, to_id = i.Item1, msg_id = i.Item5 }) };
         });
-        object BatchJson((long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items) t) => new
+        object BatchJson((long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items, int Type, string Content) t) => new
         {
             task_id = t.Id.ToString(), id = t.Id.ToString(), batch_id = t.Id.ToString(), client_batch_id = t.ClientBatchId, status = "completed",
             total_count = t.Items.Count, success_count = t.Items.Count(i => i.Status == "success"), failed_count = t.Items.Count(i => i.Status != "success"),
             total_targets = t.Items.Count, processed_targets = t.Items.Count, failure_count = t.Items.Count(i => i.Status != "success"),
-            created_at = Store.Iso(t.CreatedAt)
+            msg_type = t.Type, content = t.Content, content_preview = t.Type == 1 ? Store.TextOf(t.Content) : "", created_at = Store.Iso(t.CreatedAt)
         };
         api.On("GET", "/messages/batch-send/tasks", c => Api.Page(c, tasks.Where(t => t.Owner == c.Me.Id).OrderByDescending(t => t.Id).Select(BatchJson)));
         api.On("GET", "/messages/batch-send/tasks/{id}", c =>

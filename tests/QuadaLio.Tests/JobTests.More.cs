@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Add a friend (42), the friend list (39), pin a conversation (15), change the login password (83).</summary>
+/// <summary>Add a friend (42), the friend list (39), batch send (36), pin a conversation (15), change the login password (83).</summary>
 [Collection("Jobs")]
 public class JobMoreTests
 {
@@ -30,6 +30,24 @@ public class JobMoreTests
         await friends.HandleApplicationAsync(peer, application!.Id, true, CancellationToken.None);
         await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+    }
+
+    [AvaloniaFact]
+    public async Task Batch_send_to_a_friend_lists_its_task_with_the_text_sent()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Bea");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+
+        await Run(shell.SelectContactTabCommand, shell.ContactTabs.Single(t => t.Id == "batch-send"));
+        await Until(() => shell.FilteredBatchSendTargets.Any(t => t.TargetId == peer.UserId), "friend offered as a target");
+        shell.FilteredBatchSendTargets.Single(t => t.TargetId == peer.UserId).IsSelected = true;
+        shell.BatchSendText = "notice to all";
+        await Run(shell.SubmitBatchSendCommand);
+        await Until(() => shell.BatchSendTasks.Any(t => t.ContentText == "notice to all"), "task listed with its text");
     }
 
     [AvaloniaFact]
