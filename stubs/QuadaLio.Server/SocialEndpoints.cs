@@ -50,7 +50,7 @@ public sealed partial class Store
             group_owner_admin_invite_tip_enabled = Flag("group_owner_admin_invite_tip_enabled"),
             my_send_muted_until = me is { MutedUntil: > 0 } && me.MutedUntil > Now() ? Iso(me.MutedUntil) : null,
             is_send_muted = me is not null && me.MutedUntil > Now(), my_nickname = me?.Nickname ?? "", my_send_mute_reason = me?.MuteReason ?? "",
-            apply_blocked_reason = "", member_count = g.Members.Count.ToString(), created_at = Iso(g.CreatedAt), updated_at = Iso(g.CreatedAt),
+            apply_blocked_reason = "", member_count = Flag("show_member_count", true) || me?.Role >= 2 ? g.Members.Count.ToString() : "", created_at = Iso(g.CreatedAt), updated_at = Iso(g.CreatedAt),
             preview_members = g.Members.Values.OrderByDescending(m => m.Role).Take(9).Select(m => new
             {
                 user_id = m.UserId.ToString(), nickname = m.Nickname.Length > 0 ? m.Nickname : Users[m.UserId].Nickname,

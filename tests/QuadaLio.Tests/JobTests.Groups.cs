@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group members (51), mute-all (53), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile (57, 43), group members (51), mute-all, links and member count (53), blacklist (46) and presence (47) through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {
@@ -106,6 +106,23 @@ public class JobGroupMemberTests
 
         await groups.UpdateSettingsAsync(owner, group.Id, new { allMuted = true }, CancellationToken.None);
         await Until(() => !shell.IsComposerInputEnabled, "composer closed by mute-all", null, 5000);
+    }
+
+    [AvaloniaFact]
+    public async Task Member_count_hidden_by_the_owner_leaves_a_members_header_without_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Quiet", [shell.MyProfileUserId], CancellationToken.None);
+        await groups.UpdateSettingsAsync(owner, group.Id, new { showMemberCount = false }, CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+
+        await Until(() => !shell.PeerDetailGroupShowMemberCount, "group detail loaded");
+        Assert.Equal("Quiet", shell.ChatPeerDisplayName);
+        Assert.Equal("成员数未公开", shell.PeerDetailGroupMemberCountText);
     }
 
     [AvaloniaFact]
