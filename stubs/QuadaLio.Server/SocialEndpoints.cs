@@ -374,9 +374,12 @@ public static class SocialEndpoints
         {
             var g = QrGroup(c);
             var member = g.Members.ContainsKey(c.Me.Id);
-            return new { id = g.Id.ToString(), name = g.Name, avatar = s.AvatarUrl(g.Avatar), description = g.Description, member_count = g.Members.Count, is_member = member, can_apply = !member, apply_blocked_reason = member ? "你已在群聊中" : "" };
+            var closed = !QrOpen(g);
+            return new { id = g.Id.ToString(), name = g.Name, avatar = s.AvatarUrl(g.Avatar), description = g.Description, member_count = g.Members.Count, is_member = member, can_apply = !member && !closed, apply_blocked_reason = member ? "你已在群聊中" : closed ? "该群已关闭二维码入群" : "" };
         });
-        api.On("POST", "/groups/qr-code/join", c => Join(c, QrGroup(c)));
+        // 启用群二维码 off stops joining through a code; the owner's code shows, but no longer lets anyone in.
+        bool QrOpen(Group g) => g.Settings["enable_group_qr_code"] is not JsonValue v || v.GetValue<bool>();
+        api.On("POST", "/groups/qr-code/join", c => QrOpen(QrGroup(c)) ? Join(c, QrGroup(c)) : throw new ApiError("该群已关闭二维码入群"));
     }
 
     /// <summary>camelCase setting keys to the GroupListItem field names.</summary>

@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group members (51), mute-all, links and member count (53), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile (57, 43), group QR code (55), group members (51), mute-all, links and member count (53), blacklist (46) and presence (47) through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {
@@ -43,6 +43,23 @@ public class JobGroupMemberTests
         await Run(shell.SubmitFriendApplicationCommand);
         await UntilAsync(async () => (await new FriendService().GetApplicationsPageAsync(peer, 1, 20, CancellationToken.None)).Applications
             .Any(a => a.FromUserId == shell.MyProfileUserId), "application reaches the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Scanned_group_qr_code_of_a_group_that_closed_it_offers_no_join()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Shut", [], CancellationToken.None);
+        var token = (await groups.GetQrCodeAsync(owner, group.Id, CancellationToken.None)).QrToken;
+        await groups.UpdateSettingsAsync(owner, group.Id, new { enableGroupQRCode = false }, CancellationToken.None);
+
+        shell.ShowQrCodeGroupProfile(await shell.ResolveGroupQrCodeAsync(token, CancellationToken.None), token);
+        await Until(() => shell.GroupCardProfileActionText == "暂不可加入", "join refused on the card");
+        Assert.False(shell.CanUseGroupCardProfileAction);
+        Assert.Equal("该群已关闭二维码入群", shell.GroupCardProfileStatusText);
     }
 
     [AvaloniaFact]
