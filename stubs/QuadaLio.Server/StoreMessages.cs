@@ -144,11 +144,13 @@ public sealed partial class Store
 
     public static string RoleLabel(int role) => role switch { 3 => "群主", 2 => "管理员", _ => "" };
 
-    /// <summary>Messages the viewer may see (after their clear point), in sequence order.</summary>
+    /// <summary>Messages the viewer may see (after their clear point, and in a group that hides history from new members, since they joined), in sequence order.</summary>
     public List<Message> Visible(Conversation c, long viewer)
     {
         var clear = c.ClearSeq.GetValueOrDefault(viewer);
-        return c.Messages.Where(m => m.Seq > clear).ToList();
+        var joined = c.ChatType == 2 && Groups.GetValueOrDefault(c.GroupId) is { } g && g.Settings["new_member_history_enabled"] is JsonValue v && !v.GetValue<bool>()
+            ? g.Members.GetValueOrDefault(viewer)?.JoinedAt ?? 0 : 0;
+        return c.Messages.Where(m => m.Seq > clear && m.SendTime >= joined).ToList();
     }
 
     public object HistoryPage(Conversation c, long viewer, IEnumerable<Message> page, bool hasMore, bool withGroupInfo)
