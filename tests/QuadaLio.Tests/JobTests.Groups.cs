@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group members (51), mute-all (53), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile (57, 43), group QR code (55), group members (51), mute-all, links, member count and new members' history (53), blacklist (46) and presence (47) through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {
@@ -43,6 +43,23 @@ public class JobGroupMemberTests
         await Run(shell.SubmitFriendApplicationCommand);
         await UntilAsync(async () => (await new FriendService().GetApplicationsPageAsync(peer, 1, 20, CancellationToken.None)).Applications
             .Any(a => a.FromUserId == shell.MyProfileUserId), "application reaches the peer");
+    }
+
+    [AvaloniaFact]
+    public async Task Scanned_group_qr_code_of_a_group_that_closed_it_offers_no_join()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Shut", [], CancellationToken.None);
+        var token = (await groups.GetQrCodeAsync(owner, group.Id, CancellationToken.None)).QrToken;
+        await groups.UpdateSettingsAsync(owner, group.Id, new { enableGroupQRCode = false }, CancellationToken.None);
+
+        shell.ShowQrCodeGroupProfile(await shell.ResolveGroupQrCodeAsync(token, CancellationToken.None), token);
+        await Until(() => shell.GroupCardProfileActionText == "暂不可加入", "join refused on the card");
+        Assert.False(shell.CanUseGroupCardProfileAction);
+        Assert.Equal("该群已关闭二维码入群", shell.GroupCardProfileStatusText);
     }
 
     [AvaloniaFact]
@@ -106,6 +123,59 @@ public class JobGroupMemberTests
 
         await groups.UpdateSettingsAsync(owner, group.Id, new { allMuted = true }, CancellationToken.None);
         await Until(() => !shell.IsComposerInputEnabled, "composer closed by mute-all", null, 5000);
+    }
+
+    [AvaloniaFact]
+    public async Task Member_count_hidden_by_the_owner_leaves_a_members_header_without_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Quiet", [shell.MyProfileUserId], CancellationToken.None);
+        await groups.UpdateSettingsAsync(owner, group.Id, new { showMemberCount = false }, CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+
+        await Until(() => !shell.PeerDetailGroupShowMemberCount, "group detail loaded");
+        Assert.Equal("Quiet", shell.ChatPeerDisplayName);
+        Assert.Equal("成员数未公开", shell.PeerDetailGroupMemberCountText);
+    }
+
+    [AvaloniaFact]
+    public async Task Member_added_to_a_group_that_hides_history_sees_only_what_came_after()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Nia");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "Fresh", [], CancellationToken.None);
+        await groups.UpdateSettingsAsync(owner, group.Id, new { newMemberHistoryEnabled = false }, CancellationToken.None);
+        await Task.Delay(1100); // joining is stamped in whole seconds
+        await groups.AddMembersAsync(owner, group.Id, [shell.MyProfileUserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+
+        await Until(() => shell.Messages.Any(m => m.Content == "已加载完所有历史消息") && shell.Messages.Any(m => m.Content.Contains("加入了群聊")), "history loaded");
+        Assert.DoesNotContain(shell.Messages, m => m.Content.Contains("创建了群聊") || m.Content.Contains("修改了群设置"));
+    }
+
+    [AvaloniaFact]
+    public async Task Link_sent_in_a_group_that_forbids_links_is_refused_with_its_reason()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Lin");
+        var owner = await world.PeerAsync();
+        var groups = new GroupService();
+        var group = await groups.CreateAsync(owner, "NoLinks", [shell.MyProfileUserId], CancellationToken.None);
+        await groups.UpdateSettingsAsync(owner, group.Id, new { forbidLinks = true }, CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+        await Until(() => shell.IsComposerInputEnabled, "composer open");
+
+        shell.ComposerText = "see https://example.com";
+        await shell.SendTextMessageAsync();
+        await Until(() => world.Toasts.Contains("本群已禁止发送链接"), "refusal shown");
     }
 
     [AvaloniaFact]
