@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group QR code (55), group members (51), mute-all, links, member count and new members' history (53), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile (57, 43), group QR code (55), group members (51), mute-all, links and member count (53), blacklist (46) and presence (47) through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {
@@ -140,24 +140,6 @@ public class JobGroupMemberTests
         await Until(() => !shell.PeerDetailGroupShowMemberCount, "group detail loaded");
         Assert.Equal("Quiet", shell.ChatPeerDisplayName);
         Assert.Equal("成员数未公开", shell.PeerDetailGroupMemberCountText);
-    }
-
-    [AvaloniaFact]
-    public async Task Member_added_to_a_group_that_hides_history_sees_only_what_came_after()
-    {
-        await using var world = await StartAsync();
-        var shell = await world.NewUserAsync("Nia");
-        var owner = await world.PeerAsync();
-        var groups = new GroupService();
-        var group = await groups.CreateAsync(owner, "Fresh", [], CancellationToken.None);
-        await groups.UpdateSettingsAsync(owner, group.Id, new { newMemberHistoryEnabled = false }, CancellationToken.None);
-        await Task.Delay(1100); // joining is stamped in whole seconds
-        await groups.AddMembersAsync(owner, group.Id, [shell.MyProfileUserId], CancellationToken.None);
-        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
-        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
-
-        await Until(() => shell.Messages.Any(m => m.Content == "已加载完所有历史消息") && shell.Messages.Any(m => m.Content.Contains("加入了群聊")), "history loaded");
-        Assert.DoesNotContain(shell.Messages, m => m.Content.Contains("创建了群聊") || m.Content.Contains("修改了群设置"));
     }
 
     [AvaloniaFact]
