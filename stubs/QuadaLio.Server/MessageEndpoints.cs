@@ -118,7 +118,7 @@ public static class MessageEndpoints
             {
                 title,
                 items = items.Select(m => new { msg_id = m!.Id.ToString(), from_uid = m.From.ToString(), from_nickname = s.Users[m.From].Nickname, msg_type = m.Type, content = m.Content, send_time = m.SendTime, preview = Store.Preview(m) }).ToList(),
-                preview = items.Take(3).Select(m => s.Users[m!.From].Nickname + ": " + Store.Preview(m)).ToList()
+                summary = items.Take(3).Select(m => s.Users[m!.From].Nickname + ": " + Store.Preview(m)).ToList()
             });
             var message = s.Post(c.Me, c.Int("target_chat_type"), c.Str("target_id"), 16, content, c.Str("client_msg_id"));
             return new { message = s.MessageJson(message, c.Me.Id) };

@@ -142,6 +142,20 @@ public class JobMessageActionTests
     }
 
     [AvaloniaFact]
+    public async Task Messages_forwarded_as_a_bundle_show_their_lines_in_its_bubble()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "line one");
+
+        shell.SelectForwardMessages(sent);
+        await Run(shell.ContinueForwardTargetSelectCommand);
+        await Until(() => shell.ForwardTargetFriendItems.Any(t => t.Id == peer.UserId), "peer offered as a target");
+        shell.ForwardTargetFriendItems.Single(t => t.Id == peer.UserId).IsSelected = true;
+        await Run(shell.SendForwardToSelectedTargetsCommand);
+        await Until(() => shell.Messages.Any(m => m.MessageType == 16 && m.Content.Contains("Quin: line one")), "bundle bubble lists the forwarded line");
+    }
+
+    [AvaloniaFact]
     public async Task Recalled_message_is_revoked_for_the_peer()
     {
         await using var world = await StartAsync();
