@@ -166,7 +166,7 @@ public class JobMessageActionTests
     }
 }
 
-/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip) and 53 (group notice) through the shell.</summary>
+/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip), 53 (group notice) and 33 (@everyone) through the shell.</summary>
 [Collection("Jobs")]
 public class JobConversationTests
 {
@@ -234,5 +234,26 @@ public class JobConversationTests
         shell.GroupNoticeEditText = "meet at 8";
         await Run(shell.SaveGroupNoticeCommand);
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Groups[mine].Notice == "meet at 8"); }, "notice stored");
+    }
+
+    [AvaloniaFact]
+    public async Task Mention_of_everyone_from_the_owner_is_marked_as_such()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Uma");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "All";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "All" } && shell.CanMentionAllFromComposer, "own group open");
+
+        shell.InsertMentionAllFromComposer();
+        shell.ComposerText += "meeting";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => m.IsMine && m.HighlightedMentions.Contains("@所有人")), "@所有人 marked in the sent bubble");
     }
 }

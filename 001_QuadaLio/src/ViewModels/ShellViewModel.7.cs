@@ -513,7 +513,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         rawContent = JsonSerializer.Serialize(new
         {
             text,
-            all = mentionAll,
+            at_all = mentionAll,
             mentions,
         });
         return true;
