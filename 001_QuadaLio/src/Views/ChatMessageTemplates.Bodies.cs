@@ -107,6 +107,8 @@ public partial class ChatMessageTemplates
         caption.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ChatMessageItemViewModel.TextBrush)));
         caption.Bind(Visual.IsVisibleProperty, new Binding(nameof(ChatMessageItemViewModel.HasAttachmentCaption)));
         var surface = new Border { Child = new StackPanel { Children = { image, caption } } };
+        // Right-click on an image or video opens the message menu, as on the other bubbles.
+        surface.Classes.Add("message-context-surface");
         surface.Bind(Border.BackgroundProperty, new Binding(nameof(ChatMessageItemViewModel.AttachmentSurfaceBrush)));
         surface.Bind(Border.CornerRadiusProperty, new Binding(nameof(ChatMessageItemViewModel.AttachmentCornerRadius)));
         surface.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(ChatMessageItemViewModel.BubbleAlignment)));
