@@ -147,6 +147,8 @@ Height = 30d,
 Padding = new Thickness(0d)
 };
 Grid.SetColumn(closeButton, 1);
+// Drawn as the toolbar buttons are: the default dark label was lost on the dark header.
+closeButton.Classes.Add("preview-toolbar-button");
 SetTranslated(closeButton, ContentControl.ContentProperty, "L0035");
 closeButton.Click += OnCloseClicked;
 headerGrid.Children.Add(closeButton);
