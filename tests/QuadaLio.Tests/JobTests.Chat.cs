@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward), 35 (clear history) and 36 (batch send), seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -153,6 +153,26 @@ public class JobMessageActionTests
         shell.ForwardTargetFriendItems.Single(t => t.Id == peer.UserId).IsSelected = true;
         await Run(shell.SendForwardToSelectedTargetsCommand);
         await Until(() => shell.Messages.Any(m => m.MessageType == 16 && m.Content.Contains("Quin: line one")), "bundle bubble lists the forwarded line");
+    }
+
+    [AvaloniaFact]
+    public async Task Batch_send_reaches_the_friend_and_is_listed_among_past_tasks()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Vic");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.LoadBatchSendTargetsCommand);
+        await Until(() => shell.BatchSendTargets.Any(t => t.TargetId == peer.UserId), "friend offered as a target");
+
+        shell.BatchSendTargets.Single(t => t.TargetId == peer.UserId).IsSelected = true;
+        shell.BatchSendText = "to everyone";
+        await Run(shell.SubmitBatchSendCommand);
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None)).Messages.Any(m => m.ContentText == "to everyone"), "batch text seen by the friend");
+        await Until(() => !shell.IsBatchSendSubmitting, "send finished");
+        shell.BatchSendTasks.Clear();
+        await Run(shell.LoadBatchSendTargetsCommand);
+        await Until(() => shell.BatchSendTasks.Count == 1, "past task listed on reload");
     }
 
     [AvaloniaFact]

@@ -261,7 +261,7 @@ public sealed partial class ShellViewModel
     });
 
     /// <summary>
-    /// Loads every friend and group as a batch target, keeping selections by id.
+    /// Loads every friend and group as a batch target, keeping selections by id, and the past tasks.
     /// </summary>
     private async Task LoadBatchSendTargetsAsync()
     {
@@ -286,8 +286,11 @@ public sealed partial class ShellViewModel
                 }
             }
 
+            // The past tasks, newest first, under the composer.
+            var tasks = await _messageService.GetBatchSendTasksPageAsync(_session, _batchSendTaskPage, BatchSendTargetPageSize, scope.Token);
             await OnFriendPickerUiAsync(scope, () =>
             {
+                ReplaceItems(BatchSendTasks, tasks.Tasks.Select(task => new BatchSendTaskItemViewModel(task)));
                 var selected = BatchSendTargets.Where(item => item.IsSelected).Select(item => $"{item.ChatType}:{item.TargetId}").ToHashSet(StringComparer.Ordinal);
                 var items = _pickerFriends.Values.Select(MergeListFriendProfile).Select(friend => new BatchSendTargetItemViewModel(friend, _session.ApiBaseUrl, RefreshBatchSendState))
                     .Concat(groups.Select(group => new BatchSendTargetItemViewModel(group, _session.ApiBaseUrl, RefreshBatchSendState)))
