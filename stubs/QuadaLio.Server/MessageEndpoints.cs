@@ -135,19 +135,20 @@ public static class MessageEndpoints
                 try
                 {
                     var m = s.Post(c.Me, chatType, targetId, c.Int("message_type", "msg_type"), c.Str("content"), target?["client_message_id"]?.ToString() ?? "");
-                    items.Add((targetId, chatType, "success", "", m.Id.ToString()));
+                    items.Add((targetId, chatType, "sent", "", m.Id.ToString()));
                 }
                 catch (ApiError error) { items.Add((targetId, chatType, "failed", error.Message, "")); }
             }
             var task = (s.NextId(), c.Me.Id, c.Str("client_batch_id"), Store.Now(), items);
             tasks.Add(task);
-            return new { batch_id = task.Item1.ToString(), task = BatchJson(task), messages = items.Where(i => i.Item3 == "success").Select(i => new { chat_type = i.Item2, to_id = i.Item1, msg_id = i.Item5 }) };
+            return new { batch_id = task.Item1.ToString(), task = BatchJson(task), messages = items.Where(i => i.Item3 == "sent").Select(i => new { chat_type = i.Item2, to_id = i.Item1, msg_id = i.Item5 }) };
         });
         object BatchJson((long Id, long Owner, string ClientBatchId, long CreatedAt, List<(string Target, int ChatType, string Status, string Error, string MessageId)> Items) t) => new
         {
             task_id = t.Id.ToString(), id = t.Id.ToString(), batch_id = t.Id.ToString(), client_batch_id = t.ClientBatchId, status = "completed",
-            total_count = t.Items.Count, success_count = t.Items.Count(i => i.Status == "success"), failed_count = t.Items.Count(i => i.Status != "success"),
-            total_targets = t.Items.Count, processed_targets = t.Items.Count, failure_count = t.Items.Count(i => i.Status != "success"),
+            total_count = t.Items.Count, success_count = t.Items.Count(i => i.Status == "sent"), failed_count = t.Items.Count(i => i.Status != "sent"),
+            total_targets = t.Items.Count, processed_targets = t.Items.Count, failure_count = t.Items.Count(i => i.Status != "sent"),
+            content_preview = t.Items.Where(i => i.MessageId.Length > 0).Select(i => Store.Preview(s.Messages[long.Parse(i.MessageId)])).FirstOrDefault() ?? "",
             created_at = Store.Iso(t.CreatedAt)
         };
         api.On("GET", "/messages/batch-send/tasks", c => Api.Page(c, tasks.Where(t => t.Owner == c.Me.Id).OrderByDescending(t => t.Id).Select(BatchJson)));
@@ -158,10 +159,10 @@ public static class MessageEndpoints
             var status = c.Query("status");
             var page = (dynamic)Api.Page(c, task.Items.Where(i => status.Length == 0 || i.Status == status).Select(i => new
             {
-                target_id = i.Target, chat_type = i.ChatType, status = i.Status, error = i.Error, msg_id = i.MessageId,
+                to_id = i.Target, chat_type = i.ChatType, status = i.Status, error = i.Error, msg_id = i.MessageId,
                 name = i.ChatType == 2 ? s.Groups.GetValueOrDefault(long.Parse(i.Target))?.Name ?? "" : s.Users.GetValueOrDefault(long.Parse(i.Target))?.Nickname ?? ""
             }));
-            return new { task = BatchJson(task), list = page.list, total = page.total, page = page.page, page_size = page.page_size, has_more = page.has_more };
+            return new { task = BatchJson(task), items = page.list, total = page.total, page = page.page, page_size = page.page_size, has_more = page.has_more };
         });
 
         api.On("POST", "/reports", c => new { report_id = s.NextId().ToString(), status = "received" });

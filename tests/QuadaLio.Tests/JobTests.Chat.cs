@@ -156,12 +156,14 @@ public class JobMessageActionTests
     }
 
     [AvaloniaFact]
-    public async Task Batch_send_reaches_the_friend_and_is_listed_among_past_tasks()
+    public async Task Batch_send_reaches_the_friend_and_its_task_lists_who_got_it()
     {
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Vic");
         var peer = await world.PeerAsync();
         await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
         await Run(shell.LoadBatchSendTargetsCommand);
         await Until(() => shell.BatchSendTargets.Any(t => t.TargetId == peer.UserId), "friend offered as a target");
 
@@ -173,6 +175,8 @@ public class JobMessageActionTests
         shell.BatchSendTasks.Clear();
         await Run(shell.LoadBatchSendTargetsCommand);
         await Until(() => shell.BatchSendTasks.Count == 1, "past task listed on reload");
+        shell.SelectedBatchSendTask = shell.BatchSendTasks[0];
+        await Until(() => shell.BatchSendTaskDetails.Any(d => d.TargetId == peer.UserId && d.StatusText == "已发送"), "task detail shows the friend as sent");
     }
 
     [AvaloniaFact]

@@ -34,6 +34,7 @@ public sealed partial class ShellViewModel
                 if (value is not null)
                 {
                     value.IsActive = true;
+                    _ = LoadBatchSendTaskDetailsAsync(value);
                 }
 
                 RefreshBatchSendState();
@@ -314,6 +315,37 @@ public sealed partial class ShellViewModel
         finally
         {
             await RunOnUiThreadAsync(() => IsBatchSendTargetsLoading = false);
+        }
+    }
+
+    /// <summary>
+    /// Lists the targets of the chosen task with how each one went, named as in the target list.
+    /// </summary>
+    private async Task LoadBatchSendTaskDetailsAsync(BatchSendTaskItemViewModel task)
+    {
+        IsBatchSendTaskDetailLoading = true;
+        try
+        {
+            var page = await _messageService.GetBatchSendTaskDetailAsync(_session, task.TaskId, _batchSendTaskDetailPage, BatchSendTargetPageSize, null, ShellLifetimeToken);
+            await RunOnUiThreadAsync(() =>
+            {
+                if (!ReferenceEquals(SelectedBatchSendTask, task))
+                {
+                    return;
+                }
+
+                ReplaceItems(BatchSendTaskDetails, page.DetailItems.Select(item => new BatchSendTaskDetailItemViewModel(item,
+                    BatchSendTargets.FirstOrDefault(target => target.ChatType == item.ChatType && target.TargetId == item.ToId)?.Name ?? string.Empty)));
+                _hasMoreBatchSendTaskDetails = page.HasMore;
+            });
+        }
+        catch (Exception ex)
+        {
+            await RunOnUiThreadAsync(() => BatchSendStatusText = ex.Message);
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() => IsBatchSendTaskDetailLoading = false);
         }
     }
 
