@@ -44,7 +44,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward) and 35 (clear history) on a sent message, seen from the peer's side.</summary>
+/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward), 35 (clear history) and 36 (batch send), seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -142,6 +142,44 @@ public class JobMessageActionTests
     }
 
     [AvaloniaFact]
+    public async Task Messages_forwarded_as_a_bundle_show_their_lines_in_its_bubble()
+    {
+        await using var world = await StartAsync();
+        var (shell, peer, sent) = await SentTextAsync(world, "line one");
+
+        shell.SelectForwardMessages(sent);
+        await Run(shell.ContinueForwardTargetSelectCommand);
+        await Until(() => shell.ForwardTargetFriendItems.Any(t => t.Id == peer.UserId), "peer offered as a target");
+        shell.ForwardTargetFriendItems.Single(t => t.Id == peer.UserId).IsSelected = true;
+        await Run(shell.SendForwardToSelectedTargetsCommand);
+        await Until(() => shell.Messages.Any(m => m.MessageType == 16 && m.Content.Contains("Quin: line one")), "bundle bubble lists the forwarded line");
+    }
+
+    [AvaloniaFact]
+    public async Task Batch_send_reaches_the_friend_and_its_task_lists_who_got_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Vic");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await Run(shell.LoadBatchSendTargetsCommand);
+        await Until(() => shell.BatchSendTargets.Any(t => t.TargetId == peer.UserId), "friend offered as a target");
+
+        shell.BatchSendTargets.Single(t => t.TargetId == peer.UserId).IsSelected = true;
+        shell.BatchSendText = "to everyone";
+        await Run(shell.SubmitBatchSendCommand);
+        await UntilAsync(async () => (await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None)).Messages.Any(m => m.ContentText == "to everyone"), "batch text seen by the friend");
+        await Until(() => !shell.IsBatchSendSubmitting, "send finished");
+        shell.BatchSendTasks.Clear();
+        await Run(shell.LoadBatchSendTargetsCommand);
+        await Until(() => shell.BatchSendTasks.Count == 1 && shell.BatchSendTasks[0].ContentText == "to everyone", "past task listed on reload with its text");
+        shell.SelectedBatchSendTask = shell.BatchSendTasks[0];
+        await Until(() => shell.BatchSendTaskDetails.Any(d => d.TargetId == peer.UserId && d.StatusText == "已发送"), "task detail shows the friend as sent");
+    }
+
+    [AvaloniaFact]
     public async Task Recalled_message_is_revoked_for_the_peer()
     {
         await using var world = await StartAsync();
@@ -152,7 +190,7 @@ public class JobMessageActionTests
     }
 }
 
-/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip) and 53 (group notice) through the shell.</summary>
+/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip), 53 (group notice) and 33 (@everyone) through the shell.</summary>
 [Collection("Jobs")]
 public class JobConversationTests
 {
@@ -220,5 +258,26 @@ public class JobConversationTests
         shell.GroupNoticeEditText = "meet at 8";
         await Run(shell.SaveGroupNoticeCommand);
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Groups[mine].Notice == "meet at 8"); }, "notice stored");
+    }
+
+    [AvaloniaFact]
+    public async Task Mention_of_everyone_from_the_owner_is_marked_as_such()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Uma");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "All";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "All" } && shell.CanMentionAllFromComposer, "own group open");
+
+        shell.InsertMentionAllFromComposer();
+        shell.ComposerText += "meeting";
+        Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        await Until(() => shell.Messages.Any(m => m.IsMine && m.HighlightedMentions.Contains("@所有人")), "@所有人 marked in the sent bubble");
     }
 }

@@ -34,6 +34,7 @@ public sealed partial class ShellViewModel
                 if (value is not null)
                 {
                     value.IsActive = true;
+                    _ = LoadBatchSendTaskDetailsAsync(value);
                 }
 
                 RefreshBatchSendState();
@@ -261,7 +262,7 @@ public sealed partial class ShellViewModel
     });
 
     /// <summary>
-    /// Loads every friend and group as a batch target, keeping selections by id.
+    /// Loads every friend and group as a batch target, keeping selections by id, and the past tasks.
     /// </summary>
     private async Task LoadBatchSendTargetsAsync()
     {
@@ -286,8 +287,11 @@ public sealed partial class ShellViewModel
                 }
             }
 
+            // The past tasks, newest first, under the composer.
+            var tasks = await _messageService.GetBatchSendTasksPageAsync(_session, _batchSendTaskPage, BatchSendTargetPageSize, scope.Token);
             await OnFriendPickerUiAsync(scope, () =>
             {
+                ReplaceItems(BatchSendTasks, tasks.Tasks.Select(task => new BatchSendTaskItemViewModel(task)));
                 var selected = BatchSendTargets.Where(item => item.IsSelected).Select(item => $"{item.ChatType}:{item.TargetId}").ToHashSet(StringComparer.Ordinal);
                 var items = _pickerFriends.Values.Select(MergeListFriendProfile).Select(friend => new BatchSendTargetItemViewModel(friend, _session.ApiBaseUrl, RefreshBatchSendState))
                     .Concat(groups.Select(group => new BatchSendTargetItemViewModel(group, _session.ApiBaseUrl, RefreshBatchSendState)))
@@ -311,6 +315,37 @@ public sealed partial class ShellViewModel
         finally
         {
             await RunOnUiThreadAsync(() => IsBatchSendTargetsLoading = false);
+        }
+    }
+
+    /// <summary>
+    /// Lists the targets of the chosen task with how each one went, named as in the target list.
+    /// </summary>
+    private async Task LoadBatchSendTaskDetailsAsync(BatchSendTaskItemViewModel task)
+    {
+        IsBatchSendTaskDetailLoading = true;
+        try
+        {
+            var page = await _messageService.GetBatchSendTaskDetailAsync(_session, task.TaskId, _batchSendTaskDetailPage, BatchSendTargetPageSize, null, ShellLifetimeToken);
+            await RunOnUiThreadAsync(() =>
+            {
+                if (!ReferenceEquals(SelectedBatchSendTask, task))
+                {
+                    return;
+                }
+
+                ReplaceItems(BatchSendTaskDetails, page.DetailItems.Select(item => new BatchSendTaskDetailItemViewModel(item,
+                    BatchSendTargets.FirstOrDefault(target => target.ChatType == item.ChatType && target.TargetId == item.ToId)?.Name ?? string.Empty)));
+                _hasMoreBatchSendTaskDetails = page.HasMore;
+            });
+        }
+        catch (Exception ex)
+        {
+            await RunOnUiThreadAsync(() => BatchSendStatusText = ex.Message);
+        }
+        finally
+        {
+            await RunOnUiThreadAsync(() => IsBatchSendTaskDetailLoading = false);
         }
     }
 
