@@ -129,7 +129,7 @@ public sealed partial class ShellViewModel
 
     public string SessionGroupNavUnreadText => SessionGroupNavUnreadCount > 99 ? "99+" : SessionGroupNavUnreadCount.ToString();
 
-    public bool IsSessionGroupWelcomeVisible => SelectedSessionGroup is null;
+    public bool IsSessionGroupWelcomeVisible => SelectedSessionGroup is null && HasSessionGroups;
 
     public bool IsSessionGroupContentVisible => SelectedSessionGroup is not null;
 
