@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Jobs 17 (open at the first unread), 18 (read ticks on older pages), 20 (video), 23 (own sticker), 24 (dice).</summary>
+/// <summary>Jobs 17 (open at the first unread), 18 (read ticks on older pages and around a quoted one), 20 (video), 23 (own sticker), 24 (dice).</summary>
 [Collection("Jobs")]
 public class JobChatMediaTests
 {
@@ -50,6 +50,23 @@ public class JobChatMediaTests
         var (shell, _) = await ChatWithPostsAsync(world, 55, 1, i => new { text = "news " + i }, mineFirst: true);
 
         Assert.True(await shell.LoadOlderMessagesAsync() > 0, world.Toasts);
+        Assert.True(shell.Messages.Single(m => m.Content == "mine").IsDeliveryRead);
+    }
+
+    [AvaloniaFact]
+    public async Task Jump_to_a_quoted_older_message_shows_that_the_friend_read_it()
+    {
+        await using var world = await StartAsync();
+        var (shell, posted) = await ChatWithPostsAsync(world, 55, 1, i => new { text = "news " + i }, mineFirst: true);
+        lock (world.Server.Store.Gate)
+            world.Server.Store.Post(world.Server.Store.Users[posted[1].From], 1, shell.MyProfileUserId, 15, Store.Json(new
+            {
+                text = "about that", quote_message_id = posted[0].Id.ToString(), quote_snapshot = new { message_type = 1, content = "mine" }
+            }));
+        await Until(() => shell.Messages.Any(m => m.MessageType == 15), "reply shown");
+
+        await Run(shell.OpenQuotedMessageCommand, shell.Messages.Single(m => m.MessageType == 15));
+        await Until(() => shell.Messages.Any(m => m.Content == "mine"), "quoted message loaded");
         Assert.True(shell.Messages.Single(m => m.Content == "mine").IsDeliveryRead);
     }
 

@@ -68,13 +68,19 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Builds rows for the messages in order, from the given index on.
+    /// Builds rows for the messages in order, from the given index on; the user's own private
+    /// messages show their read or unread tick.
     /// </summary>
     private Task<List<ChatMessageItemViewModel>> BuildMessageViewModelsAsync(IReadOnlyList<HistoryMessageItem> messages, string currentUserId, int startIndex)
     {
         return Task.Run(() => messages
             .Skip(Math.Max(0, startIndex))
-            .Select(message => CreateChatMessageViewModel(message, currentUserId))
+            .Select(message =>
+            {
+                var viewModel = CreateChatMessageViewModel(message, currentUserId);
+                ApplySingleChatDeliveryStatus(viewModel, message, currentUserId);
+                return viewModel;
+            })
             .ToList());
     }
 
