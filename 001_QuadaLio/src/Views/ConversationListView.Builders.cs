@@ -29,8 +29,9 @@ public partial class ConversationListView
         return row;
     }
 
+    // The chips wrap onto a second line when their badges make them wider than the list.
     private static Panel BuildConversationFilterItemsPanel(IServiceProvider serviceProvider) =>
-        new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        new WrapPanel { Orientation = Orientation.Horizontal, ItemSpacing = 6, LineSpacing = 6 };
 
     private static Control BuildConversationFilterItem(IServiceProvider serviceProvider)
     {
