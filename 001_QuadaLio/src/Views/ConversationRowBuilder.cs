@@ -35,7 +35,7 @@ internal static class ConversationRowBuilder
         Grid.SetColumn(texts, 1);
         var name = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
         name.Bind(TextBlock.TextProperty, new Binding(nameof(ConversationItemViewModel.Name)));
-        var last = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+        var last = new TextBlock { FontSize = 12, MaxLines = 1, TextTrimming = TextTrimming.CharacterEllipsis };
         last.Bind(TextBlock.TextProperty, new Binding(nameof(ConversationItemViewModel.DisplayLastMessage)));
         texts.Children.Add(name);
         texts.Children.Add(last);
