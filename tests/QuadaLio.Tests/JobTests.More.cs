@@ -163,6 +163,9 @@ public class JobSessionGroupTests
         await Until(() => DateTime.UtcNow > settled, "list sync settled");
         await Run(shell.OpenSessionGroupFromNavigationCommand, folder);
         await Until(() => folder.Conversations.Any(c => c.TargetId == peer.UserId), "conversation inside the folder");
+        await Run(shell.RefreshSessionGroupsCommand); // the server now counts it there, as after a restart
+        await shell.MoveConversationToSessionGroupAsync(shell.Conversations.Single(c => c.TargetId == peer.UserId), "");
+        await Until(() => shell.SessionGroupItems.Single(g => g.Name == "Work").SessionCount == 0, "folder counted empty once the conversation left it");
         await CreateAsync("Work");
         Assert.Single(shell.SessionGroupItems, g => g.Name == "Work");
 

@@ -260,6 +260,9 @@ public sealed partial class ShellViewModel
                 _conversationGroupsDirty = true;
                 RefreshSessionGroupSummaries();
             });
+            // A folder left with no conversation known here shows the server's count, so it is read again.
+            await EnsureSessionGroupsLoadedAsync(forceReload: true, showErrors: false);
+            await RunOnUiThreadAsync(RefreshSessionGroupSummaries);
         }
         catch (Exception exception)
         {
