@@ -10,7 +10,7 @@ namespace QuadaLio.Server;
 public sealed class ChannelSub
 {
     public long UserId, Version = 1, ReadPostSeq, Revision, JoinedAt = Store.Now();
-    public int Status = 1, Role = 1, Permissions; // role 1 reader, 2 member with permissions, 3 owner
+    public int Status = 1, Role = 1, Permissions; // status 1 subscribed, 2 restricted, 3 left or removed; role 1 reader, 2 member with permissions, 3 owner
     public bool Muted, Pinned;
 }
 
@@ -132,7 +132,7 @@ public static class ChannelEndpoints
         }
         void Subscribe(ChannelState ch, long userId, int role = 1, int permissions = 0)
         {
-            if (ch.Subs.TryGetValue(userId, out var sub) && sub.Status == 1) return;
+            if (ch.Subs.TryGetValue(userId, out var sub) && sub.Status is 1 or 2) return;
             sub ??= ch.Subs[userId] = new ChannelSub { UserId = userId };
             (sub.Status, sub.Role, sub.Permissions, sub.JoinedAt, sub.ReadPostSeq) = (1, role, permissions, Store.Now(), ch.PostSeq);
             Touch(sub);
@@ -370,7 +370,7 @@ public static class ChannelEndpoints
             var ch = Channel(c);
             var sub = Member(c, ch);
             if (sub.Role == 3) throw new ApiError("频道主不能退订，请先解散频道");
-            sub.Status = 2;
+            sub.Status = 3;
             Touch(sub);
             return Sub(ch, sub);
         });
@@ -403,6 +403,77 @@ public static class ChannelEndpoints
             var invited = c.List("user_ids").Select(x => long.TryParse(x, out var v) ? v : 0).Where(id => s.AreFriends(c.Me.Id, id)).ToList();
             foreach (var id in invited) Subscribe(ch, id);
             return new { invited_count = invited.Count };
+        });
+
+        // Members by rising user id (status 1 subscribed, 2 restricted); staff (owner and admins) for every subscriber.
+        object Members(Call c, bool staffOnly)
+        {
+            var ch = Channel(c);
+            if (Member(c, ch).Role < 2 && !staffOnly) throw new ApiError("没有权限", 403, 403);
+            var (status, after, keyword) = (c.QueryInt("status", 1), c.QueryLong("after"), c.Query("keyword").Trim());
+            var limit = Math.Clamp(c.QueryInt("limit", 50), 1, 50);
+            var all = ch.Subs.Values.Where(x => x.Status == status && x.UserId > after && (!staffOnly || x.Role >= 2)
+                && (keyword.Length == 0 || N(x.UserId) == keyword || s.Users[x.UserId].Nickname.Contains(keyword))).OrderBy(x => x.UserId).ToList();
+            var page = all.Take(limit).ToList();
+            return new
+            {
+                protocol = 1, channel_id = N(ch.Id), status, staff_only = staffOnly, keyword, has_more = all.Count > limit,
+                next_after = page.Count == 0 ? "0" : N(page[^1].UserId),
+                list = page.Select(x => new
+                {
+                    user_id = N(x.UserId), version = N(x.Version), status = x.Status, role = x.Role, permissions = x.Permissions,
+                    nickname = s.Users[x.UserId].Nickname, avatar = s.AvatarUrl(s.Users[x.UserId].Avatar)
+                }).ToList()
+            };
+        }
+        api.On("GET", "/channels/{cid:long}/members", c => Members(c, false));
+        api.On("GET", "/channels/{cid:long}/staff", c => Members(c, true));
+        // Acting on a member: the owner promotes and demotes; managing members (8) restricts and removes, never the owner or self, nor an admin unless owner.
+        ChannelSub Target(Call c, ChannelState ch, bool ownerOnly)
+        {
+            var me = Member(c, ch, ownerOnly ? 0 : 8);
+            if (ownerOnly && me.Role != 3) throw new ApiError("只有频道主可以设置管理员", 403, 403);
+            var sub = ch.Subs.GetValueOrDefault(c.RouteLong("uid")) ?? throw new ApiError("成员不存在", 404, 404);
+            if (sub.UserId == me.UserId || sub.Role == 3 || sub.Role == 2 && me.Role != 3) throw new ApiError("没有权限", 403, 403);
+            if (c.Node("version") is not null && c.Long("version") != sub.Version) throw new ApiError("成员资料已更新，请刷新后重试", 409, 409);
+            return sub;
+        }
+        object Changed(ChannelState ch, ChannelSub sub) { Touch(sub); Updated(ch); return Sub(ch, sub); }
+        api.On("PUT", "/channels/{cid:long}/members/{uid:long}/admin", c =>
+        {
+            var ch = Channel(c);
+            var sub = Target(c, ch, true);
+            if (sub.Status != 1) throw new ApiError("成员未订阅");
+            (sub.Role, sub.Permissions) = (2, (int)c.Long("permissions") & 63);
+            return Changed(ch, sub);
+        });
+        api.On("DELETE", "/channels/{cid:long}/members/{uid:long}/admin", c =>
+        {
+            var ch = Channel(c);
+            var sub = Target(c, ch, true);
+            (sub.Role, sub.Permissions) = (1, 0);
+            return Changed(ch, sub);
+        });
+        api.On("POST", "/channels/{cid:long}/members/{uid:long}/ban", c =>
+        {
+            var ch = Channel(c);
+            var sub = Target(c, ch, false);
+            (sub.Status, sub.Role, sub.Permissions) = (2, 1, 0);
+            return Changed(ch, sub);
+        });
+        api.On("DELETE", "/channels/{cid:long}/members/{uid:long}/ban", c =>
+        {
+            var ch = Channel(c);
+            var sub = Target(c, ch, false);
+            if (sub.Status == 2) sub.Status = 3;
+            return Changed(ch, sub);
+        });
+        api.On("DELETE", "/channels/{cid:long}/members/{uid:long}", c =>
+        {
+            var ch = Channel(c);
+            var sub = Target(c, ch, false);
+            (sub.Status, sub.Role, sub.Permissions) = (3, 1, 0);
+            return Changed(ch, sub);
         });
     }
 

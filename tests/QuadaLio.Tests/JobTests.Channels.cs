@@ -28,6 +28,34 @@ public class JobChannelTests
         // channel is read up to the post on the server.
         await Until(() => { shell.Channels.ReadVisibleBottom(); lock (world.Server.Store.Gate) return world.Server.Store.Channels.Values.Single().Subs.Values.Single().ReadPostSeq == 1; }, "read state on the server");
     }
+
+    [AvaloniaFact]
+    public async Task Owner_lists_members_and_makes_a_subscriber_admin()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ola");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Until(() => shell.ChannelsEnabled, "channels enabled by the server's features");
+        await Run(shell.OpenCreateChannelCommand);
+        shell.Channels.FormName = "Staff";
+        await Run(shell.Channels.SaveDialogCommand);
+        await Until(() => shell.Channels.CanInvite, "own channel open");
+
+        await Run(shell.Channels.OpenInviteCommand);
+        await Until(() => shell.Channels.InviteChoices.Any(c => c.Id == peer.UserId), "friend offered");
+        shell.Channels.InviteChoices.Single(c => c.Id == peer.UserId).Selected = true;
+        await Run(shell.Channels.SaveDialogCommand);
+        await Run(shell.Channels.OpenMembersCommand);
+        await Until(() => shell.Channels.ManagementRows.Count == 2, "owner and subscriber listed");
+
+        await Run(shell.Channels.ManagementRows.Single(r => r.Member.UserId == peer.UserId).EditCommand);
+        shell.Channels.MemberRights[0].Enabled = true;
+        await Run(shell.Channels.SaveDialogCommand);
+        await Until(() => shell.Channels.ManagementRows.Any(r => r.Member.UserId == peer.UserId && r.Summary.StartsWith("管理员")), "subscriber listed as admin");
+        lock (world.Server.Store.Gate)
+            Assert.Equal((2, 1), world.Server.Store.Channels.Values.Single().Subs[long.Parse(peer.UserId)] is var sub ? (sub.Role, sub.Permissions) : default);
+    }
 }
 
 /// <summary>The AI assistant conversation (77) through the shell's composer.</summary>
