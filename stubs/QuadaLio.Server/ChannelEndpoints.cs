@@ -372,6 +372,7 @@ public static class ChannelEndpoints
             if (sub.Role == 3) throw new ApiError("频道主不能退订，请先解散频道");
             sub.Status = 3;
             Touch(sub);
+            Updated(ch);
             return Sub(ch, sub);
         });
         api.On("POST", "/channels/{cid:long}/dissolve", c =>
@@ -402,6 +403,7 @@ public static class ChannelEndpoints
             Member(c, ch);
             var invited = c.List("user_ids").Select(x => long.TryParse(x, out var v) ? v : 0).Where(id => s.AreFriends(c.Me.Id, id)).ToList();
             foreach (var id in invited) Subscribe(ch, id);
+            if (invited.Count > 0) Updated(ch);
             return new { invited_count = invited.Count };
         });
 
