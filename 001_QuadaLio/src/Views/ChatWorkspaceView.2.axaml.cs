@@ -302,11 +302,25 @@ public partial class ChatWorkspaceView : UserControl
     private IReadOnlyList<FloatingContextMenuItem> BuildMessageBubbleMenuItems(ShellViewModel viewModel, ChatMessageItemViewModel? message)
     {
         List<FloatingContextMenuItem> items = new();
-        // A channel post, or a comment in its open discussion, is edited and revoked through the page listing it.
+        // A channel post, or a comment in its open discussion, is quoted, forwarded, edited and revoked through the page listing it.
         if (viewModel.SelectedConversation?.ChatType == 3)
         {
             var channel = viewModel.ActiveChannelComposer;
             ChannelPostRow? row = channel?.Posts.FirstOrDefault(post => ReferenceEquals(post.Bubble, message));
+            if (row is not null && channel!.CanQuote(row))
+            {
+                items.Add(new FloatingContextMenuItem("引用消息", QuoteIcon, () =>
+                {
+                    channel.StartQuote(row);
+                    FocusMessageInput();
+                }));
+            }
+
+            if (row is not null && channel!.IsCurrentPost(row) && QuadaLio.Infrastructure.Channels.ChannelPostActions.CanForward(row.Post))
+            {
+                items.Add(new FloatingContextMenuItem("转发", ForwardIcon, () => viewModel.OpenChannelForwardTargetDialog(row.Bubble, channel.CapturePostAction(row))));
+            }
+
             if (row?.CanEdit == true)
             {
                 items.Add(new FloatingContextMenuItem("编辑消息", EditIcon, () => channel!.OpenEdit(row)));
