@@ -176,7 +176,7 @@ public static class ChannelEndpoints
                 {
                     var sub = ch!.Subs[c.Me.Id];
                     var latest = ch.Posts.LastOrDefault(p => !p.Deleted);
-                    var text = latest is null ? "" : latest.Revoked ? "[已撤回]" : latest.MsgType == 1 ? Store.TextOf(latest.Content) : "[消息]";
+                    var text = latest is null ? "" : latest.Revoked ? "[已撤回]" : latest.MsgType is 1 or 15 ? Store.TextOf(latest.Content) : "[消息]";
                     return new
                     {
                         channel = Info(ch), subscription = Sub(ch, sub),
@@ -270,6 +270,12 @@ public static class ChannelEndpoints
             // Text arrives as plain text; posts keep it as {"text": ...}.
             if (type == 1 && !content.TrimStart().StartsWith('{')) content = Store.Json(new { text = content });
             if (type == 1 && Store.TextOf(content).Trim().Length == 0) throw new ApiError("请输入有效的频道内容");
+            // A quote names the quoted post by quote_msg_id; the post carries it as a "quote" object, as chat quotes do.
+            if (type == 15 && JsonNode.Parse(content) is JsonObject body && ch.Posts.FirstOrDefault(p => N(p.Id) == body["quote_msg_id"]?.ToString() && !p.Deleted && !p.Revoked) is { } quoted)
+            {
+                body["quote"] = new JsonObject { ["msg_id"] = N(quoted.Id), ["msg_type"] = quoted.MsgType, ["from_nickname"] = s.Users[quoted.AuthorId].Nickname, ["content_snapshot"] = quoted.Content };
+                content = body.ToJsonString();
+            }
             var post = new ChannelPostState { Id = s.NextId(), AuthorId = c.Me.Id, PostSeq = ++ch.PostSeq, MsgType = type, Content = content, ClientMsgId = c.Str("client_msg_id") };
             ch.Posts.Add(post);
             Event(ch, post.PostSeq, post.Version, "post.created");

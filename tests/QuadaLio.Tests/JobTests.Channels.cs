@@ -30,6 +30,27 @@ public class JobChannelTests
     }
 
     [AvaloniaFact]
+    public async Task Quoted_post_shows_the_quote_in_its_bubble()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Quin");
+        await Until(() => shell.ChannelsEnabled, "channels enabled by the server's features");
+        await Run(shell.OpenCreateChannelCommand);
+        shell.Channels.FormName = "Quotes";
+        await Run(shell.Channels.SaveDialogCommand);
+        await Until(() => shell.Channels.CanPublish, "own channel open");
+        shell.Channels.Draft = "original";
+        await Run(shell.Channels.PublishCommand);
+        await Until(() => shell.Channels.Posts.Any(p => p.Text == "original"), "post shown");
+
+        shell.Channels.StartQuote(shell.Channels.Posts.Single(p => p.Text == "original"));
+        Assert.True(shell.Channels.IsQuoteVisible);
+        shell.Channels.Draft = "reply";
+        await Run(shell.Channels.PublishCommand);
+        await Until(() => shell.Channels.Posts.Any(p => p.Post.MsgType == 15 && p.Bubble.QuotePreview == "original"), "reply shows the quoted post");
+    }
+
+    [AvaloniaFact]
     public async Task Owner_lists_members_and_makes_a_subscriber_admin()
     {
         await using var world = await StartAsync();

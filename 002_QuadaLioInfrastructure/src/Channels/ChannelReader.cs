@@ -230,7 +230,7 @@ public sealed class ChannelReader : IAsyncDisposable
         return PublishContentAsync(15, JsonSerializer.Serialize(new
         {
             text,
-            quoted_post_id = post.Id
+            quote_msg_id = post.Id
         }), post);
     }
     public Task RetryPendingAsync()
