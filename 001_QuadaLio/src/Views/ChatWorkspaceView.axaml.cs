@@ -283,7 +283,17 @@ public partial class ChatWorkspaceView : UserControl
                 _viewModel?.ActiveChannelComposer?.ReadVisibleBottom();
             }
         }
-        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => ReadChannelBottom());
+        // Scrolling up at its top (by the scroll bar or the wheel) loads the channel's older posts.
+        void LoadChannelHistory(bool up)
+        {
+            if (up && ChannelPostsListBox.Scroll is ScrollViewer viewer && viewer.Offset.Y <= 2
+                && _viewModel?.ActiveChannelComposer?.HistoryCommand is { } history && history.CanExecute(null))
+            {
+                history.Execute(null);
+            }
+        }
+        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, e) => { ReadChannelBottom(); LoadChannelHistory(e.OffsetDelta.Y < 0); });
+        ChannelPostsListBox.AddHandler(PointerWheelChangedEvent, (_, e) => LoadChannelHistory(e.Delta.Y > 0), RoutingStrategies.Tunnel, handledEventsToo: true);
         ChannelPostsListBox.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(ReadChannelBottom, DispatcherPriority.Background);
         _voiceRecordTimer.Tick += OnVoiceRecordTimerTick;
         _noticeTickerTimer.Tick += OnNoticeTickerTimerTick;
