@@ -337,6 +337,24 @@ public partial class ChatWorkspaceView : UserControl
     /// Unsubscribes from the previous view model before subscribing to the new one, so events never
     /// reach this view twice or from a stale model.
     /// </summary>
+    // The channel list follows its newest post while it shows the bottom (an opened channel
+    // starts there), and after the user publishes.
+    private bool _channelPostsAtBottom;
+
+    private void OnChannelPostsUpdating(object? sender, EventArgs e)
+        => _channelPostsAtBottom = ChannelPostsListBox.Scroll is not ScrollViewer viewer || viewer.Offset.Y + viewer.Viewport.Height >= viewer.Extent.Height - 2;
+
+    private void OnChannelPostsUpdated(object? sender, EventArgs e)
+    {
+        if (_channelPostsAtBottom)
+        {
+            OnChannelPublished(sender, e);
+        }
+    }
+
+    private void OnChannelPublished(object? sender, EventArgs e)
+        => Dispatcher.UIThread.Post(() => (ChannelPostsListBox.Scroll as ScrollViewer)?.ScrollToEnd(), DispatcherPriority.Background);
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         CancelQueuedRealtimeBottomScroll();
@@ -351,6 +369,12 @@ public partial class ChatWorkspaceView : UserControl
             _viewModel.ScrollMessageIntoViewRequested -= OnScrollMessageIntoViewRequested;
             _viewModel.ShowMessagesRequested -= OnShowMessagesRequested;
             _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            if (_viewModel.Channels is { } channels)
+            {
+                channels.PostsUpdating -= OnChannelPostsUpdating;
+                channels.PostsUpdated -= OnChannelPostsUpdated;
+                channels.Published -= OnChannelPublished;
+            }
         }
 
         _viewModel = DataContext as ShellViewModel;
@@ -363,6 +387,12 @@ public partial class ChatWorkspaceView : UserControl
             _viewModel.ScrollMessageIntoViewRequested += OnScrollMessageIntoViewRequested;
             _viewModel.ShowMessagesRequested += OnShowMessagesRequested;
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            if (_viewModel.Channels is { } channels)
+            {
+                channels.PostsUpdating += OnChannelPostsUpdating;
+                channels.PostsUpdated += OnChannelPostsUpdated;
+                channels.Published += OnChannelPublished;
+            }
         }
 
         ResetNoticeTicker();
