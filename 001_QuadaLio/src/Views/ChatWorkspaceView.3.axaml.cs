@@ -333,10 +333,6 @@ public partial class ChatWorkspaceView : UserControl
         }
     }
 
-    /// <summary>
-    /// Unsubscribes from the previous view model before subscribing to the new one, so events never
-    /// reach this view twice or from a stale model.
-    /// </summary>
     // The channel list follows its newest post while it shows the bottom (an opened channel
     // starts there), and after the user publishes.
     private bool _channelPostsAtBottom;
@@ -355,6 +351,10 @@ public partial class ChatWorkspaceView : UserControl
     private void OnChannelPublished(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => (ChannelPostsListBox.Scroll as ScrollViewer)?.ScrollToEnd(), DispatcherPriority.Background);
 
+    /// <summary>
+    /// Unsubscribes from the previous view model before subscribing to the new one, so events never
+    /// reach this view twice or from a stale model.
+    /// </summary>
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         CancelQueuedRealtimeBottomScroll();
