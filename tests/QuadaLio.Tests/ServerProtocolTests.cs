@@ -16,14 +16,28 @@ namespace QuadaLio.Tests;
 public static class TestServer
 {
     // One folder across runs keeps the server identity stable, so the client's pin store stays valid.
-    public static Task<StandInServer> StartAsync() => StandInServer.StartAsync(new StandInServerOptions
+    // A free port the server picks can be taken by another connection before it binds: then it
+    // starts again on fresh ports.
+    public static async Task<StandInServer> StartAsync()
     {
-        ApiPort = 0,
-        StaticPort = 0,
-        TcpPort = 0,
-        DataDirectory = Path.Combine(Path.GetTempPath(), "quadalio-stand-in-tests"),
-        Console = _ => { }
-    });
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await StandInServer.StartAsync(new StandInServerOptions
+                {
+                    ApiPort = 0,
+                    StaticPort = 0,
+                    TcpPort = 0,
+                    DataDirectory = Path.Combine(Path.GetTempPath(), "quadalio-stand-in-tests"),
+                    Console = _ => { }
+                });
+            }
+            catch (Exception e) when (attempt < 3 && e is IOException or System.Net.Sockets.SocketException)
+            {
+            }
+        }
+    }
 
     public static async Task<LoginSession> RegisterAndLoginAsync(StandInServer server, AuthService auth, string mobile, string password = "secret123")
     {
