@@ -125,6 +125,8 @@ public sealed class Api(WebApplication app, Store store)
                 {
                     var me = Store.UserByToken(context.Request.Headers.Authorization.ToString());
                     if (me is null && !anonymous) throw new ApiError("登录已失效，请重新登录", 401, 401);
+                    // A renewed token's predecessor acts as the device's current token.
+                    if (me is not null) context.Request.Headers.Authorization = "Bearer " + Store.RenewedToken(new Call(context, body, form, me).Token);
                     result = handler(new Call(context, body, form, me));
                 }
                 await (result as IResult ?? Results.Json(Envelope(result), Json)).ExecuteAsync(context);

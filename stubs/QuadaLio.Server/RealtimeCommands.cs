@@ -29,11 +29,18 @@ public sealed class AIRequest
 public sealed partial class Store
 {
     public readonly Dictionary<string, AIRequest> AIRequests = [];
-    /// <summary>A renewed token stays usable for a while as its successor, for requests already under way.</summary>
-    public readonly Dictionary<string, (string Token, long Until)> RenewedTokens = [];
+    /// <summary>
+    /// A renewed token stays usable as its successor, through any number of renewals, for as long as
+    /// its device is logged in: what ends the session removes the newest token, and with it the chain.
+    /// </summary>
+    public readonly Dictionary<string, string> RenewedTokens = [];
     public readonly Dictionary<string, long> TokenRenewedAt = [];
 
-    public string RenewedToken(string token) => RenewedTokens.TryGetValue(token, out var renewed) && renewed.Until > Now() ? renewed.Token : token;
+    public string RenewedToken(string token)
+    {
+        while (RenewedTokens.TryGetValue(token, out var renewed)) token = renewed;
+        return token;
+    }
 }
 
 public static class RealtimeCommands
@@ -50,6 +57,7 @@ public static class RealtimeCommands
             if (!wasOnline) s.PresenceChanged(user.Id, true);
             return new { user_id = user.Id.ToString(), server_time = Store.Now() };
         }
+        connection.Token = s.RenewedToken(connection.Token);
         if (command == "ping")
         {
             if (connection.UserId != 0 && s.Tokens.ContainsKey(connection.Token)) RenewToken(s, connection, connection.Token);
@@ -165,7 +173,7 @@ public static class RealtimeCommands
         {
             var fresh = Store.Secret() + Store.Secret();
             s.Tokens.Remove(device.Token);
-            s.RenewedTokens[device.Token] = (fresh, Store.Now() + 300);
+            s.RenewedTokens[device.Token] = fresh;
             s.TokenRenewedAt[fresh] = Store.Now();
             s.Tokens[device.Token = connection.Token = fresh] = device;
             s.Options.Console($"[token] renewed for user {device.UserId}");

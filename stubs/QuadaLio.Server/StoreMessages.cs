@@ -46,11 +46,7 @@ public sealed partial class Store
     public Message Post(User from, int chatType, string targetId, int type, string content, string clientMsgId = "", long operatorId = 0)
     {
         var conversation = Conversation(from, chatType, targetId);
-        if (chatType == 1 && from.SystemType.Length == 0)
-        {
-            var peer = long.Parse(targetId);
-            if (Friends.TryGetValue((peer, from.Id), out var reverse) && reverse.Black) throw new ApiError("消息已发出，但被对方拒收了");
-        }
+        if (chatType == 1 && operatorId == 0) CheckPrivateSend(from, long.Parse(targetId));
         // The send rules bind what members send; a group tip (with an operator) is the server's own.
         if (chatType == 2 && operatorId == 0)
         {
@@ -100,6 +96,14 @@ public sealed partial class Store
             ListChanged("sessions", uid);
         }
         return message;
+    }
+
+    /// <summary>A private message goes between friends only, unless it is a system account's or the assistant's; a blacklisted sender is refused.</summary>
+    public void CheckPrivateSend(User from, long peer)
+    {
+        if (from.SystemType.Length > 0 || Users.GetValueOrDefault(peer)?.SystemType.Length > 0 || peer == from.Id) return;
+        if (Friends.TryGetValue((peer, from.Id), out var reverse) && reverse.Black) throw new ApiError("消息已发出，但被对方拒收了");
+        if (!Friends.ContainsKey((from.Id, peer))) throw new ApiError("你们已不是好友，请先添加好友");
     }
 
     public Message RequireMessage(Call call, long messageId)

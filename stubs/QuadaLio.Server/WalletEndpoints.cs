@@ -111,7 +111,7 @@ public static class WalletEndpoints
         // Withdraw banks by code; accounts and orders name the bank by its display name.
         var banks = new Dictionary<string, string> { ["demo"] = "示例银行" };
         string BankName(Dictionary<string, string> account) => banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
-        var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["bank_card"] = "银行卡" };
+        var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["bank_card"] = "银行卡", ["alipay"] = "支付宝", ["wechat"] = "微信" };
         object Channel(string code) => new { code, display_name = channels[code], description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new
         {
@@ -119,7 +119,7 @@ public static class WalletEndpoints
             recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual") },
             withdraw_min_amount = "1.00", withdraw_max_amount = "50000.00", daily_count_limit = 10, daily_amount_limit = "50000.00",
             fixed_fee = "0.00", fee_rate_bps = 0, min_fee = "0.00", max_fee = "0.00", fee_mode = "deduct", arrival_notice = "",
-            withdraw_channels = new[] { Channel("bank_card") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
+            withdraw_channels = new[] { Channel("bank_card"), Channel("alipay"), Channel("wechat") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
         });
 
         object OrderJson(Order o)
@@ -290,6 +290,7 @@ public static class WalletEndpoints
             if (total > 20000) throw new ApiError("红包金额超出范围");
             s.CheckPayPassword(c.Me, c.Str("pay_password"));
             var conversation = s.Conversation(c.Me, scene, c.Str("target_id"));
+            if (scene == 1) s.CheckPrivateSend(c.Me, conversation.Pair.First(id => id != c.Me.Id));
             var packet = new RedPacket
             {
                 Id = s.NextId(), Sender = c.Me.Id, Type = type, Scene = scene, Count = count, TargetId = c.Str("target_id"), Total = total,
@@ -347,6 +348,7 @@ public static class WalletEndpoints
             var to = s.RequireUser(c.Long("to_user_id"));
             var amount = c.Dec("amount");
             if (amount < 0.01m || to.Id == c.Me.Id) throw new ApiError("转账参数无效");
+            s.CheckPrivateSend(c.Me, to.Id);
             s.CheckPayPassword(c.Me, c.Str("pay_password"));
             var t = new Transfer { Id = s.NextId(), From = c.Me.Id, To = to.Id, Amount = amount, Remark = c.Str("remark"), ClientRequestId = c.Str("client_request_id") };
             s.Ledger(c.Me, -amount, 6, "transfer", t.Id, "转账给" + to.Nickname);

@@ -39,6 +39,28 @@ public class JobGamesCallsTests
     }
 
     [AvaloniaFact]
+    public async Task Call_starts_with_the_token_of_the_login_after_two_renewals()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Ren");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        // Each realtime sign-in renews the device's token; the call coordinator keeps the login's.
+        world.Server.Store.Options.TokenRenewSeconds = 0;
+        var login = new QuadaLio.Infrastructure.Auth.LoginSession { ApiBaseUrl = world.Server.ApiBaseUrl, TcpBaseUrl = world.Server.TcpBaseUrl, Token = shell.SessionToken, UserId = shell.MyProfileUserId };
+        for (var renewals = 1; renewals <= 2; renewals++)
+        {
+            var client = new QuadaLio.Infrastructure.Realtime.TcpMessageClient();
+            await client.StartAsync(login);
+            await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.RenewedTokens.Count >= renewals); }, "token renewed");
+            await client.StopAsync();
+        }
+
+        await Run(shell.StartVoiceCallCommand);
+        await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(world.Server.Store.Calls.Sessions.Count == 1); }, "call started");
+    }
+
+    [AvaloniaFact]
     public async Task Group_call_is_announced_in_the_group_chat()
     {
         await using var world = await StartAsync();

@@ -108,6 +108,16 @@ public class JobRemovalTests
         await UntilAsync(() => { lock (world.Server.Store.Gate) return Task.FromResult(!world.Server.Store.AreFriends(me, other)); }, "friendship removed");
         await Run(shell.RefreshContactsCommand);
         await Until(() => shell.ContactFriends.All(f => f.FriendId != peer.UserId), "peer gone from the friend list");
+        // The former friend's message is refused and brings the chat back to no one.
+        var client = new QuadaLio.Infrastructure.Realtime.TcpMessageClient();
+        await client.StartAsync(peer);
+        try
+        {
+            var refused = await Assert.ThrowsAsync<QuadaLio.Infrastructure.Http.ApiRequestException>(() =>
+                client.SendMessageAsync(peer, 1, shell.MyProfileUserId, 1, "{\"text\":\"still there?\"}", "c-1", CancellationToken.None));
+            Assert.Contains("不是好友", refused.Message);
+        }
+        finally { await client.StopAsync(); }
         await Run(shell.RefreshConversationsCommand);
         await Until(() => shell.RefreshConversationsCommand.CanExecute(null), "conversations refreshed");
         Assert.DoesNotContain(shell.Conversations, c => c.ChatType == 1 && c.TargetId == peer.UserId);

@@ -82,7 +82,7 @@ public class JobWalletOrderTests
         root.GetLogicalDescendants().OfType<Button>().Last(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task Bank_card_account_form_offers_the_servers_banks()
+    public async Task Account_form_offers_the_servers_banks_and_a_wechat_account()
     {
         await using var world = await StartAsync();
         var drawer = await OpenWithdrawDrawerAsync(await world.NewUserAsync("Ida"));
@@ -91,6 +91,14 @@ public class JobWalletOrderTests
         await Until(() => drawer.FindControl<Control>("EditorBankPanel")!.IsVisible, "bank and branch fields shown");
         await Until(() => drawer.FindControl<ComboBox>("EditorBankBox")!.GetVisualDescendants()
             .OfType<TextBlock>().Any(t => t.Text == "示例银行"), "bank named by its display name");
+
+        drawer.FindControl<Panel>("EditorChannelsPanel")!.Children.OfType<Button>().Single(b => (b.Tag as WalletPaymentChannel)?.Code == "wechat")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => drawer.FindControl<Control>("EditorMobilePanel")!.IsVisible, "WeChat mobile field shown");
+        drawer.FindControl<TextBox>("EditorAccountNameBox")!.Text = "Ida";
+        drawer.FindControl<TextBox>("EditorMobileBox")!.Text = "13900001234";
+        drawer.FindControl<Button>("SaveAccountButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => { lock (world.Server.Store.Gate) return world.Server.Store.Accounts.Any(a => a.Fields["channel"] == "wechat" && a.Fields["mobile"] == "13900001234"); }, "WeChat account saved");
     }
 
     [AvaloniaFact]

@@ -60,6 +60,15 @@ public static class TestServer
 
 public class ServerProtocolTests
 {
+    /// <summary>Private messages go between friends: the first applies, the second approves.</summary>
+    private static async Task BefriendAsync(LoginSession from, LoginSession to)
+    {
+        var friends = new QuadaLio.Infrastructure.Friends.FriendService();
+        await friends.SendApplicationAsync(from, to.UserId, "hi", CancellationToken.None);
+        var application = (await friends.GetApplicationsPageAsync(to, 1, 20, CancellationToken.None)).Applications.Single();
+        await friends.HandleApplicationAsync(to, application.Id, true, CancellationToken.None);
+    }
+
     private static string NewMobile() => "139" + Random.Shared.Next(10000000, 99999999);
 
     [Fact]
@@ -148,6 +157,7 @@ public class ServerProtocolTests
         var auth = new AuthService();
         var alice = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
         var bob = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        await BefriendAsync(alice, bob);
         var aliceClient = new TcpMessageClient();
         var bobClient = new TcpMessageClient();
         var received = new TaskCompletionSource<HistoryMessageItem>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -163,7 +173,7 @@ public class ServerProtocolTests
             var sent = await aliceClient.SendMessageAsync(alice, 1, bob.UserId, 1, JsonSerializer.Serialize(new { text = "你好" }), "c-1", CancellationToken.None);
             var got = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
-            Assert.Equal("1", sent!.ConversationSeq);
+            Assert.Equal("2", sent!.ConversationSeq); // after the stand-in's greeting on befriending
             Assert.Equal(sent.MessageId, got.MessageId);
             Assert.Equal(alice.UserId, got.FromUserId);
             Assert.Equal("你好", got.ContentText);
@@ -211,6 +221,7 @@ public class ServerProtocolTests
         var auth = new AuthService();
         var alice = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
         var bob = await TestServer.RegisterAndLoginAsync(server, auth, NewMobile());
+        await BefriendAsync(alice, bob);
         var aliceClient = new TcpMessageClient();
         var bobClient = new TcpMessageClient();
         try

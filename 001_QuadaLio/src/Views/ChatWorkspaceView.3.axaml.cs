@@ -333,8 +333,8 @@ public partial class ChatWorkspaceView : UserControl
         }
     }
 
-    // The channel list follows its newest post while it shows the bottom (an opened channel
-    // starts there), and after the user publishes.
+    // The channel list follows its newest post while it shows the bottom (an opened channel, and
+    // one returned to from a discussion, starts there), and after the user publishes.
     private bool _channelPostsAtBottom;
 
     private void OnChannelPostsUpdating(object? sender, EventArgs e)
@@ -423,6 +423,12 @@ public partial class ChatWorkspaceView : UserControl
             HideMessageContextFocusOverlay(true);
             MessageSendMotion.CancelWithin(MessagesListBox);
             CancelVoiceRecording(true);
+        }
+
+        // The list swaps to a discussion's posts and back: each starts at its newest post, as an opened channel does.
+        if (e.PropertyName == nameof(ShellViewModel.ActiveChannelComposer))
+        {
+            OnChannelPublished(sender, e);
         }
 
         if (e.PropertyName == nameof(ShellViewModel.ActiveChannelComposer) &&
