@@ -108,9 +108,11 @@ public static class WalletEndpoints
         api.On("GET", "/wallet/sms-config", _ => new { sms_verification_enabled = true, sms_code_resend_interval_seconds = 60 });
         api.On("GET", "/wallet/bills", c => Api.Page(c, s.Bills.Where(b => b.UserId == c.Me.Id).OrderByDescending(b => b.Id).Select(BillJson)));
         api.On("GET", "/wallet/bills/{id:long}", c => BillJson(s.Bills.FirstOrDefault(b => b.Id == c.RouteLong("id") && b.UserId == c.Me.Id) ?? throw new ApiError("账单不存在", 404, 404)));
-        // Withdraw banks by code; accounts and orders name the bank by its display name.
+        // Withdraw banks by code; bank-card accounts and their orders name the bank by its display name
+        // (the account form sends its preselected bank with every channel).
         var banks = new Dictionary<string, string> { ["demo"] = "示例银行" };
-        string BankName(Dictionary<string, string> account) => banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
+        string BankName(Dictionary<string, string> account) => account.GetValueOrDefault("channel") != "bank_card" ? ""
+            : banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
         var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["bank_card"] = "银行卡", ["alipay"] = "支付宝", ["wechat"] = "微信" };
         object Channel(string code) => new { code, display_name = channels[code], description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new

@@ -85,7 +85,8 @@ public class JobWalletOrderTests
     public async Task Account_form_offers_the_servers_banks_and_a_wechat_account()
     {
         await using var world = await StartAsync();
-        var drawer = await OpenWithdrawDrawerAsync(await world.NewUserAsync("Ida"));
+        var mobile = NewMobile();
+        var drawer = await OpenWithdrawDrawerAsync(await world.NewUserAsync("Ida", mobile));
 
         Click(drawer, "添加账户");
         await Until(() => drawer.FindControl<Control>("EditorBankPanel")!.IsVisible, "bank and branch fields shown");
@@ -99,6 +100,8 @@ public class JobWalletOrderTests
         drawer.FindControl<TextBox>("EditorMobileBox")!.Text = "13900001234";
         drawer.FindControl<Button>("SaveAccountButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Until(() => { lock (world.Server.Store.Gate) return world.Server.Store.Accounts.Any(a => a.Fields["channel"] == "wechat" && a.Fields["mobile"] == "13900001234"); }, "WeChat account saved");
+        var account = Assert.Single(await new WalletService().GetWithdrawAccountsAsync(await world.SecondDeviceAsync(mobile)));
+        Assert.Equal("微信", account.DisplayName);
     }
 
     [AvaloniaFact]
