@@ -169,7 +169,10 @@ public static class WalletEndpoints
         api.On("POST", "/wallet/withdraw-orders", c =>
         {
             var amount = c.Dec("amount");
-            if (amount < 1) throw new ApiError("提现金额超出范围");
+            if (amount < 1 || amount > 50000) throw new ApiError("提现金额超出范围");
+            // The limits payment-settings announces: 10 withdrawals and 50000.00 a day.
+            var today = s.Orders.Where(o => o.UserId == c.Me.Id && o.Kind == "withdraw" && o.CreatedAt / 86400 == Store.Now() / 86400).ToList();
+            if (today.Count >= 10 || today.Sum(o => o.Amount) + amount > 50000) throw new ApiError("超出每日提现限额");
             s.CheckPayPassword(c.Me, c.Str("pay_password"));
             var account = s.Accounts.FirstOrDefault(a => a.Id == c.Long("withdraw_account_id") && a.UserId == c.Me.Id);
             if (account.Fields is null) throw new ApiError("请选择提现账户");
@@ -388,7 +391,7 @@ public static class WalletEndpoints
             {
                 points_balance = c.Me.Points, today_signed = days.Contains(Today()), continuous_sign_days = Continuous(days), total_sign_days = days.Count,
                 signed_days = days.Where(d => d.StartsWith(month)).ToList(), current_month = month,
-                next_rule = new { continuous_days = Continuous(days) + 1, award_points = Award(Continuous(days) + 1) },
+                next_rule = new { continuous_days = 1, award_points = Award(Continuous(days) + 1) }, // days still to go (the client shows "再连续签到{0}天")
                 settings = new { sign_in_enabled = true, convert_enabled = true, convert_points_per_yuan = 100, copy = new { success_text = "签到成功", already_text = "今天已签到", disabled_text = "签到未开放" } },
                 recent_logs = days.OrderDescending().Take(10).Select((d, i) => new { id = d, sign_date = d, award_points = 10, remark = "每日签到", created_at = d + "T00:00:00Z" }).ToList()
             };
@@ -466,6 +469,8 @@ public static class WalletEndpoints
             var action = c.Int("action_type") == 2 ? 2 : 1;
             if (action == 1 && owner.Owner != 0 && owner.Owner != c.Me.Id && (owner.ExpiresAt == 0 || owner.ExpiresAt > Store.Now())) throw new ApiError("该靓号已售出");
             if (action == 2 && owner.Owner != c.Me.Id) throw new ApiError("只能续费自己的靓号");
+            // An unpaid order holds its number for reserve_seconds (the client shows its pay deadline).
+            if (orders.Any(o => o.NumberId == number.Id && o.User != c.Me.Id && o.Status == 0 && o.At + 900 > Store.Now())) throw new ApiError("该靓号已被他人锁定，请稍后再试");
             var order = (s.NextId(), c.Me.Id, number.Id, duration.Id, action, duration.Price, 0, Store.Now());
             orders.Add(order);
             return PrettyOrderJson(order);
@@ -476,6 +481,7 @@ public static class WalletEndpoints
             if (index < 0) throw new ApiError("订单不存在", 404, 404);
             var o = orders[index];
             if (o.Status == 1) return PrettyOrderJson(o);
+            if (o.At + 900 < Store.Now()) throw new ApiError("订单已过期，请重新下单");
             s.CheckPayPassword(c.Me, c.Str("pay_password"));
             s.Ledger(c.Me, -o.Amount, 9, "pretty_number", o.Id, "靓号");
             var d = durations.First(x => x.Id == o.DurationId);
