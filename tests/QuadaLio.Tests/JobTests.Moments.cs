@@ -4,7 +4,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Moments jobs (58-60) through the shell.</summary>
+/// <summary>Moments jobs (58-61) through the shell.</summary>
 [Collection("Jobs")]
 public class JobMomentTests
 {
@@ -74,5 +74,26 @@ public class JobMomentTests
         await Until(() => shell.SelectedMomentComments.Count == 0, "own comment deleted from the detail");
         feed = await moments.GetFeedAsync(peer, null, 20, CancellationToken.None);
         Assert.Equal(0, feed.List.Single(m => m.Text == "peer news").CommentCount);
+    }
+    [AvaloniaFact]
+    public async Task Friends_like_arrives_as_a_notification_that_opens_the_moment()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Ada", mobile);
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        var moments = new MomentService();
+        var id = await moments.CreateAsync(await world.SecondDeviceAsync(mobile), new CreateMomentRequest { Text = "my news", Visibility = MomentVisibilityTypes.Public }, CancellationToken.None);
+        await Run(shell.RefreshMomentsCommand);
+
+        await moments.LikeAsync(peer, id, CancellationToken.None);
+        await Until(() => shell.HasMomentUnreadBanner, "unread banner raised by the realtime notification");
+        await Run(shell.OpenMomentNotificationsCommand);
+        await Until(() => shell.MomentNotifications.Any(n => n.FromUserId == peer.UserId && n.InteractionType == 1), "like listed");
+        await Run(shell.OpenMomentNotificationMomentCommand, shell.MomentNotifications.Single());
+        await Until(() => shell.SelectedMoment?.Text == "my news", "the liked moment opened");
+        var me = await world.SecondDeviceAsync(mobile);
+        await UntilAsync(async () => await moments.GetNotificationUnreadCountAsync(me, CancellationToken.None) == 0, "notifications marked read on the server");
     }
 }

@@ -9,7 +9,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (63, 65, 67, 70) through the shell's own commands and views.</summary>
+/// <summary>Wallet jobs (63, 65, 67, 70, 71) through the shell's own commands and views.</summary>
 [Collection("Jobs")]
 public class JobWalletOrderTests
 {
@@ -127,5 +127,25 @@ public class JobWalletOrderTests
         foreach (var digit in "135790")
             Click(prompt, digit.ToString());
         await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "balance lowered on the wallet page");
+    }
+    [AvaloniaFact]
+    public async Task Recharge_paid_while_its_cashier_is_open_refreshes_the_wallet()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Ola", mobile);
+        var window = new Window { Content = new ShellView { DataContext = shell } };
+        window.Show();
+        await Run(shell.WalletRechargeCommand);
+        var drawer = window.GetVisualDescendants().OfType<WalletDrawerView>().Single();
+        await Until(() => drawer.FindControl<TextBlock>("RechargeLimitText")!.Text is { Length: > 0 }, "recharge settings loaded");
+        drawer.FindControl<TextBox>("RechargeAmountBox")!.Text = "30";
+        drawer.FindControl<Button>("PrimarySubmitButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => drawer.FindControl<Control>("RechargeCashierPanel")!.IsVisible, "cashier shown");
+
+        long order;
+        lock (world.Server.Store.Gate) order = world.Server.Store.Orders.Single(o => o.UserId == world.UserId(mobile)).Id;
+        world.Server.Store.MarkRechargePaid(order);
+        await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "wallet refreshed by wallet.order.updated");
     }
 }
