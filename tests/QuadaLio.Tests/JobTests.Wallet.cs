@@ -134,4 +134,40 @@ public class JobWalletTests
         await Run(shell.OpenPrettyNumberRenewDialogCommand, shell.PrettyNumberMineItems.Single());
         Assert.Contains(shell.PrettyNumberRenewDurationOptions, o => o.PriceText == "¥10.00");
     }
+    [AvaloniaFact]
+    public async Task Lucky_group_red_packet_sent_from_the_chat_lists_both_members_claims()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Uma", mobile);
+        var (first, second) = (await world.PeerAsync(), await world.PeerAsync());
+        await AcceptFriendAsync(shell, first);
+        await AcceptFriendAsync(shell, second);
+        var me = await world.SecondDeviceAsync(mobile);
+        var wallet = new WalletService();
+        await world.FundAsync(me, "20.00");
+        await wallet.SetPayPasswordAsync(me, "246810", CancellationToken.None);
+        var group = await new QuadaLio.Infrastructure.Groups.GroupService().CreateAsync(me, "Pals", [first.UserId, second.UserId], CancellationToken.None);
+        await Until(() => shell.Conversations.Any(c => c.TargetId == group.Id), "group listed");
+        shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == group.Id);
+
+        await Run(shell.OpenPersonalRedPacketDialogCommand);
+        await Run(shell.SelectRedPacketTypeCommand, "lucky");
+        shell.RedPacketAmountText = "6.00";
+        shell.RedPacketCountText = "2";
+        await Run(shell.RedPacketNextStepCommand);
+        foreach (var digit in "246810")
+            await Run(shell.RedPacketPayDigitCommand, digit.ToString());
+        await Until(() => !shell.IsRedPacketDialogOpen, "group packet paid");
+        string packetId;
+        lock (world.Server.Store.Gate) packetId = world.Server.Store.RedPackets.Values.Single(p => p.Scene == 2 && p.Type == 2 && p.Count == 2).Id.ToString();
+        await wallet.ClaimRedPacketAsync(first, packetId, CancellationToken.None);
+        await wallet.ClaimRedPacketAsync(second, packetId, CancellationToken.None);
+
+        await Until(() => shell.Messages.Any(m => m.IsRedPacketMessage), "packet shown in the group");
+        shell.OpenRedPacketMessage(shell.Messages.Single(m => m.IsRedPacketMessage));
+        await Until(() => shell.RedPacketCoverOpenButtonText == "看", "cover of a packet claimed out");
+        await Run(shell.OpenRedPacketClaimCommand);
+        await Until(() => shell.RedPacketClaimItems.Select(i => i.UserId).Order().SequenceEqual(new[] { first.UserId, second.UserId }.Order()), "both members' claims listed");
+    }
 }
