@@ -9,7 +9,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (63, 65, 67, 70, 71) through the shell's own commands and views.</summary>
+/// <summary>Wallet jobs (63, 65, 66, 67, 70, 71) through the shell's own commands and views.</summary>
 [Collection("Jobs")]
 public class JobWalletOrderTests
 {
@@ -147,5 +147,26 @@ public class JobWalletOrderTests
         lock (world.Server.Store.Gate) order = world.Server.Store.Orders.Single(o => o.UserId == world.UserId(mobile)).Id;
         world.Server.Store.MarkRechargePaid(order);
         await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "wallet refreshed by wallet.order.updated");
+    }
+    [AvaloniaFact]
+    public async Task Withdraw_order_is_listed_in_the_history_and_opens_its_detail()
+    {
+        await using var world = await StartAsync();
+        var mobile = NewMobile();
+        var shell = await world.NewUserAsync("Pia", mobile);
+        var me = await world.SecondDeviceAsync(mobile);
+        var service = new WalletService();
+        await world.FundAsync(me, "50.00");
+        await service.SetPayPasswordAsync(me, "135790", CancellationToken.None);
+        var account = await service.CreateWithdrawAccountAsync(me, new WalletWithdrawAccountInput { Channel = "alipay", AccountName = "Pia", AccountNo = "pia@pay" });
+        var order = await service.CreateWithdrawOrderAsync(me, "20.00", "alipay", account.Id, "135790", Guid.NewGuid().ToString("N"));
+
+        var drawer = await OpenWithdrawDrawerAsync(shell);
+        ((Button)drawer.FindControl<TextBlock>("PrimaryHistoryText")!.Parent!).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var history = drawer.FindControl<Panel>("HistoryItemsPanel")!;
+        await Until(() => history.Children.OfType<Button>().Count() == 1, "the order listed");
+        history.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => drawer.FindControl<TextBlock>("OrderDetailAmountText")!.Text?.Contains("20.00") == true
+            && drawer.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == order.OrderNo), "detail of the order shown");
     }
 }
