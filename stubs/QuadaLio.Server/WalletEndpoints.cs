@@ -113,12 +113,15 @@ public static class WalletEndpoints
         var banks = new Dictionary<string, string> { ["demo"] = "示例银行" };
         string BankName(Dictionary<string, string> account) => account.GetValueOrDefault("channel") != "bank_card" ? ""
             : banks.GetValueOrDefault(account.GetValueOrDefault("bank_code", ""), account.GetValueOrDefault("bank_code", ""));
-        var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["bank_card"] = "银行卡", ["alipay"] = "支付宝", ["wechat"] = "微信" };
-        object Channel(string code) => new { code, display_name = channels[code], description = "本地替身通道（不会真正付款）", qr_url = "", instructions = "", sort = 1, tag = "", under_maintain = false };
+        var channels = new Dictionary<string, string> { ["manual"] = "人工转账", ["manual_qr"] = "支付码支付", ["bank_card"] = "银行卡", ["alipay"] = "支付宝", ["wechat"] = "微信" };
+        // The client's manual channel ("manual_qr") shows a static payment code (blank placeholder art) and is confirmed by the payer.
+        Directory.CreateDirectory(Path.Combine(StaticFiles.Root(s), "pay"));
+        File.WriteAllBytes(Path.Combine(StaticFiles.Root(s), "pay", "manual-qr.png"), MiscEndpoints.BlankPng);
+        object Channel(string code) => new { code, display_name = channels[code], description = "本地替身通道（不会真正付款）", qr_url = code == "manual_qr" ? s.Urls.Static + "/pay/manual-qr.png" : "", instructions = "", sort = 1, tag = "", under_maintain = false };
         api.On("GET", "/wallet/payment-settings", _ => new
         {
             recharge_enabled = true, withdraw_enabled = true, recharge_min_amount = "1.00", recharge_max_amount = "50000.00",
-            recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual") },
+            recharge_preset_amounts = new[] { "10.00", "50.00", "100.00", "500.00" }, recharge_channels = new[] { Channel("manual"), Channel("manual_qr") },
             withdraw_min_amount = "1.00", withdraw_max_amount = "50000.00", daily_count_limit = 10, daily_amount_limit = "50000.00",
             fixed_fee = "0.00", fee_rate_bps = 0, min_fee = "0.00", max_fee = "0.00", fee_mode = "deduct", arrival_notice = "",
             withdraw_channels = new[] { Channel("bank_card"), Channel("alipay"), Channel("wechat") }, withdraw_banks = banks.Select(b => new { code = b.Key, display_name = b.Value, logo_url = "", common = true, sort = 1 })
