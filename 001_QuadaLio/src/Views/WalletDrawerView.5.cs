@@ -197,6 +197,7 @@ public partial class WalletDrawerView : UserControl
         {
             await _service.ConfirmRechargeOrderAsync(_session, _rechargeOrder.Id, string.Empty, DrawerToken);
             _manualRechargeSubmitted = true;
+            PrimaryStatusText.Text = string.Empty;
             CashierStatusText.Text = "已提交，等待到账确认";
             CashierHintText.Text = "处理结果会通过订单状态实时更新，请勿重复提交。";
             BackToRechargeButton.IsVisible = false;
