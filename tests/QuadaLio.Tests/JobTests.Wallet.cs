@@ -112,7 +112,7 @@ public class JobWalletTests
     }
 
     [AvaloniaFact]
-    public async Task Bought_pretty_number_is_sold_in_the_shop_and_its_renewal_shows_prices()
+    public async Task Bought_pretty_number_is_sold_in_the_shop_and_renewing_it_adds_a_month()
     {
         await using var world = await StartAsync();
         var mobile = NewMobile();
@@ -133,6 +133,12 @@ public class JobWalletTests
         await Until(() => shell.PrettyNumberMineItems.Count == 1, "number among mine");
         await Run(shell.OpenPrettyNumberRenewDialogCommand, shell.PrettyNumberMineItems.Single());
         Assert.Contains(shell.PrettyNumberRenewDurationOptions, o => o.PriceText == "¥10.00");
+        await Run(shell.SelectPrettyNumberRenewDurationCommand, shell.PrettyNumberRenewDurationOptions.First(o => o.PriceText == "¥10.00"));
+        await Run(shell.SubmitPrettyNumberRenewCommand);
+        await Until(() => shell.IsPrettyNumberPayDialogOpen, "renewal pay dialog open");
+        foreach (var digit in "246810")
+            await Run(shell.PrettyNumberPayDigitCommand, digit.ToString());
+        await Until(() => { lock (world.Server.Store.Gate) return world.Server.Store.PrettyOwners[1].ExpiresAt > QuadaLio.Server.Store.Now() + 59 * 86400; }, "renewed month added to the bought one");
     }
     [AvaloniaFact]
     public async Task Lucky_group_red_packet_sent_from_the_chat_lists_both_members_claims()
