@@ -232,3 +232,64 @@ public class JobGroupNicknameTests
             Assert.Equal("Tenor", world.Server.Store.Groups[long.Parse(group.Id)].Members[long.Parse(shell.MyProfileUserId)].Nickname);
     }
 }
+
+/// <summary>Friend remark and tags (41) from the chat's peer details, listed in the tags tab (40).</summary>
+[Collection("Jobs")]
+public class JobFriendRemarkTests
+{
+    [AvaloniaFact]
+    public async Task Remark_and_tag_saved_in_the_friend_drawer_list_the_friend_under_the_tag()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Gus");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        await Until(() => shell.PeerDetailUsernameText != "暂无", "friend drawer loaded");
+
+        await Run(shell.StartPeerRemarkEditCommand);
+        shell.PeerRemarkEditText = "Coach";
+        await Run(shell.SavePeerRemarkCommand);
+        await Until(() => shell.PeerDetailRemarkText == "Coach", "remark shown");
+        await Run(shell.StartPeerTagsEditCommand);
+        shell.PeerTagsEditText = "golf";
+        await Run(shell.SavePeerTagsCommand);
+        await Until(() => shell.PeerDetailTagsText.Contains("golf"), "tag shown");
+
+        await Run(shell.SelectContactTabCommand, shell.ContactTabs.Single(t => t.Id == "tags"));
+        await Until(() => shell.ContactTags.Any(t => t.Name == "golf"), "tag listed");
+        shell.SelectedContactTag = shell.ContactTags.Single(t => t.Name == "golf");
+        await Until(() => shell.ContactTagFriends.Any(f => f.FriendId == peer.UserId && f.Name == "Coach"), "friend listed under the tag by remark");
+    }
+}
+
+/// <summary>Admin role and member mute (52) from the group members drawer.</summary>
+[Collection("Jobs")]
+public class JobGroupAdminTests
+{
+    [AvaloniaFact]
+    public async Task Member_made_admin_and_muted_by_the_owner_is_so_on_the_server()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Una");
+        var peer = await world.PeerAsync();
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = "Crew";
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Crew" } && shell.ChatGroupPreviewSlots.Any(s => s.Kind == "remove"), "own group open");
+        var group = long.Parse(shell.SelectedConversation!.TargetId);
+        await Run(shell.OpenGroupMembersDrawerCommand);
+        await Until(() => shell.ChatGroupMembers.Any(m => m.UserId == peer.UserId), "members listed");
+        QuadaLio.Server.Member Stored() { lock (world.Server.Store.Gate) return world.Server.Store.Groups[group].Members[long.Parse(peer.UserId)]; }
+
+        shell.SetGroupMemberAdmin(shell.ChatGroupMembers.Single(m => m.UserId == peer.UserId), true);
+        await Until(() => shell.ChatGroupMembers.Any(m => m.UserId == peer.UserId && m.IsAdmin), "member shown as admin");
+        Assert.Equal(2, Stored().Role);
+        shell.SetMemberMute(shell.ChatGroupMembers.Single(m => m.UserId == peer.UserId), TimeSpan.FromMinutes(5));
+        await Until(() => shell.ChatGroupMembers.Any(m => m.UserId == peer.UserId && m.IsMuted), "member shown muted");
+        Assert.True(Stored().MutedUntil > QuadaLio.Server.Store.Now());
+    }
+}
