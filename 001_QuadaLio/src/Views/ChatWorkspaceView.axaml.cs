@@ -389,8 +389,10 @@ public partial class ChatWorkspaceView : UserControl
     {
         if (sender is not Control { DataContext: ChatMessageItemViewModel chatMessage } control ||
             DataContext is not ShellViewModel shell ||
-            !e.GetCurrentPoint(control).Properties.IsLeftButtonPressed)
+            !e.GetCurrentPoint(control).Properties.IsLeftButtonPressed ||
+            shell.ResolveMessageSenderGroupMember(chatMessage) is null)
         {
+            // No group member, no menu: the press is left to the avatar button, whose click opens the sender's profile.
             return;
         }
 
