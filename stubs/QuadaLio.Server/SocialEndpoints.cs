@@ -348,9 +348,9 @@ public static class SocialEndpoints
             var g = G(c);
             var m = Mine(c, g);
             if (m.Role == 3) throw new ApiError("群主不能退出群聊，请先解散");
-            // Posted as the leaver while still a member, so the notice is accepted.
-            s.GroupNotice(g, c.Me, $"{c.Me.Nickname} 退出了群聊", c.Me.Id);
+            // Posted after leaving, so the group info the notice carries counts the members left.
             g.Members.Remove(c.Me.Id);
+            s.GroupNotice(g, c.Me, $"{c.Me.Nickname} 退出了群聊", c.Me.Id);
             return new { };
         });
         api.On("POST", "/groups/{id:long}/dissolve", c =>

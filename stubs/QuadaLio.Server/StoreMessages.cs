@@ -11,15 +11,15 @@ public sealed partial class Store
 {
     public static string PrivateConversationId(long a, long b) => $"p_{Math.Min(a, b)}_{Math.Max(a, b)}";
 
-    /// <summary>The conversation between the caller and a target (1 private, 2 group).</summary>
-    public Conversation Conversation(User me, int chatType, string targetId)
+    /// <summary>The conversation between the caller and a target (1 private, 2 group); a group tip may name one who just left.</summary>
+    public Conversation Conversation(User me, int chatType, string targetId, bool tip = false)
     {
         if (!long.TryParse(targetId, out var target)) throw new ApiError("会话目标无效");
         string key;
         if (chatType == 2)
         {
             var group = RequireGroup(target);
-            if (!group.Members.ContainsKey(me.Id)) throw new ApiError("你不是群成员", 403, 403);
+            if (!tip && !group.Members.ContainsKey(me.Id)) throw new ApiError("你不是群成员", 403, 403);
             key = "g_" + target;
         }
         else if (chatType == 1)
@@ -45,7 +45,7 @@ public sealed partial class Store
 
     public Message Post(User from, int chatType, string targetId, int type, string content, string clientMsgId = "", long operatorId = 0)
     {
-        var conversation = Conversation(from, chatType, targetId);
+        var conversation = Conversation(from, chatType, targetId, operatorId != 0);
         if (chatType == 1 && operatorId == 0) CheckPrivateSend(from, long.Parse(targetId));
         // The send rules bind what members send; a group tip (with an operator) is the server's own.
         if (chatType == 2 && operatorId == 0)
