@@ -178,7 +178,7 @@ public sealed partial class Store
     public int Unread(Conversation c, long viewer)
     {
         var read = Math.Max(c.ReadSeq.GetValueOrDefault(viewer), c.ClearSeq.GetValueOrDefault(viewer));
-        return c.Messages.Count(m => m.Seq > read && m.From != viewer && !m.Revoked);
+        return Visible(c, viewer).Count(m => m.Seq > read && m.From != viewer && !m.Revoked);
     }
 
     /// <summary>Session rows of a user: every conversation with messages they can see, unless deleted.</summary>
