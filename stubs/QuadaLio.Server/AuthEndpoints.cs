@@ -186,6 +186,7 @@ public static class AuthEndpoints
         api.On("POST", "/users/avatar", c =>
         {
             c.Me.Avatar = StaticFiles.Save(s, c, "avatars").Path;
+            s.ListChanged("friends", s.FriendIds(c.Me.Id).ToArray());
             return s.Profile(c.Me);
         });
     }
