@@ -312,7 +312,9 @@ public partial class EmojiTextView : UserControl
         length = url.Length;
         if (!LinksEnabled)
         {
-            inline = new Run(url) { Foreground = LinkBrush, TextDecorations = TextDecorations.Underline };
+            // Without a link brush the run keeps the text colour (a null brush would draw nothing).
+            inline = new Run(url) { TextDecorations = TextDecorations.Underline };
+            if (LinkBrush is not null) inline.Foreground = LinkBrush;
             return true;
         }
 

@@ -62,6 +62,7 @@ public partial class ChatMessageTemplates
         var quoteRich = new EmojiTextView { MaxWidth = 400, [!Visual.IsVisibleProperty] = new Binding(nameof(ChatMessageItemViewModel.ShowQuoteEmojiPreview)) };
         quoteRich.Bind(EmojiTextView.TextProperty, quoteText.GetObservable(TextBlock.TextProperty));
         quoteRich.Bind(TemplatedControl.ForegroundProperty, quoteText.GetObservable(TextBlock.ForegroundProperty));
+        quoteRich.Bind(EmojiTextView.LinkBrushProperty, new Binding(nameof(ChatMessageItemViewModel.WebLinkBrush)));
         quote.Content = new Panel { Children = { quoteText, quoteRich } };
         // The assistant's reasoning (deep thinking): shown while it runs, then opened with a click on its title.
         var reasoning = new ToggleButton { Padding = new Thickness(8, 4), Cursor = new Cursor(StandardCursorType.Hand) };
