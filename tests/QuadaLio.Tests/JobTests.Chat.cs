@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Contacts and chat jobs (13, 17, 19, 39, 44) through the shell's own commands.</summary>
+/// <summary>Contacts and chat jobs (13, 14, 17, 19, 39, 44) through the shell's own commands.</summary>
 [Collection("Jobs")]
 public class JobChatTests
 {
@@ -41,6 +41,26 @@ public class JobChatTests
         var history = await new MessageService().GetHistoryAsync(peer, 1, shell.MyProfileUserId, "", 20, CancellationToken.None);
         Assert.Contains(history.Messages, m => m.ContentText == "hello from the shell" && m.FromUserId == shell.MyProfileUserId);
         await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation listed");
+    }
+
+    [AvaloniaFact]
+    public async Task Search_finds_a_conversation_by_an_older_message_and_the_group_filter_hides_it()
+    {
+        await using var world = await StartAsync();
+        var shell = await world.NewUserAsync("Hal");
+        var peer = await world.PeerAsync();
+        await OpenFriendChatAsync(shell, peer);
+        foreach (var text in new[] { "the needle is here", "later words" })
+        {
+            shell.ComposerText = text;
+            Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        }
+        await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId && c.LastMessage.Contains("later words")), "newest message listed");
+
+        shell.ConversationSearchText = "needle";
+        await Until(() => shell.FilteredConversations.Any(c => c.TargetId == peer.UserId), "older message found by the search");
+        shell.SelectConversationFilterCommand.Execute("group");
+        Assert.DoesNotContain(shell.FilteredConversations, c => c.TargetId == peer.UserId);
     }
 }
 
