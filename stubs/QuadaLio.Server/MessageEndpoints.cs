@@ -200,7 +200,7 @@ public static class MessageEndpoints
             var keyword = c.Query("keyword").Trim();
             if (keyword.Length == 0) return new { list = new List<object>(), total = 0 };
             var hits = s.Conversations.Values.Where(conv => s.Participants(conv).Contains(c.Me.Id))
-                .SelectMany(conv => s.Visible(conv, c.Me.Id).Where(m => !m.Revoked && m.Type is 1 or 15 && Store.TextOf(m.Content).Contains(keyword, StringComparison.OrdinalIgnoreCase)))
+                .SelectMany(conv => s.Visible(conv, c.Me.Id).Where(m => !m.Revoked && m.Type is 1 or 7 or 15 && Store.TextOf(m.Content).Contains(keyword, StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(m => m.SendTime).Select(m => s.MessageJson(m, c.Me.Id)).ToList();
             return Api.Page(c, hits);
         });

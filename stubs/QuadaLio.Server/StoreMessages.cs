@@ -54,7 +54,7 @@ public sealed partial class Store
             var member = group.Members[from.Id];
             if (member.MutedUntil > Now()) throw new ApiError("你已被禁言");
             if (group.Settings["all_muted"]?.GetValue<bool>() == true && member.Role == 1) throw new ApiError("全员禁言中");
-            if (member.Role == 1 && group.Settings["forbid_links"]?.GetValue<bool>() == true && (type == 1 || type == 15)
+            if (member.Role == 1 && group.Settings["forbid_links"]?.GetValue<bool>() == true && (type == 1 || type == 7 || type == 15)
                 && Regex.IsMatch(TextOf(content), @"https?://|www\.", RegexOptions.IgnoreCase)) throw new ApiError("本群已禁止发送链接");
             var rate = group.Settings["message_rate_limit"] is JsonValue limit && limit.TryGetValue<int>(out var perMinute) ? perMinute : 0;
             if (member.Role == 1 && rate > 0 && conversation.Messages.Count(m => m.From == from.Id && m.OperatorId == 0 && Now() - m.SendTime < 60) >= rate)
