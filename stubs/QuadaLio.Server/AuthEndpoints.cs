@@ -180,7 +180,7 @@ public static class AuthEndpoints
             var password = c.Str("new_password");
             if (password.Length < 6) throw new ApiError("密码至少 6 位");
             c.Me.Password = Store.HashPassword(password);
-            KickAll(s, c.Me.Id, c.Token);
+            KickAll(s, c.Me.Id, null);
             return new { };
         });
         api.On("POST", "/users/avatar", c =>
