@@ -47,8 +47,10 @@ public class JobChatTests
     public async Task Search_finds_a_conversation_by_an_older_message_and_the_group_filter_hides_it()
     {
         await using var world = await StartAsync();
-        var shell = await world.NewUserAsync("Hal");
+        // The peer registers first, so this pair of ids differs from the clear-history test's,
+        // whose boundary the process keeps in memory across worlds.
         var peer = await world.PeerAsync();
+        var shell = await world.NewUserAsync("Hal");
         await OpenFriendChatAsync(shell, peer);
         foreach (var text in new[] { "the needle is here", "later words" })
         {
