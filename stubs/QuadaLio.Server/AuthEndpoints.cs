@@ -180,12 +180,13 @@ public static class AuthEndpoints
             var password = c.Str("new_password");
             if (password.Length < 6) throw new ApiError("密码至少 6 位");
             c.Me.Password = Store.HashPassword(password);
-            KickAll(s, c.Me.Id, c.Token);
+            KickAll(s, c.Me.Id, null);
             return new { };
         });
         api.On("POST", "/users/avatar", c =>
         {
             c.Me.Avatar = StaticFiles.Save(s, c, "avatars").Path;
+            s.ListChanged("friends", s.FriendIds(c.Me.Id).ToArray());
             return s.Profile(c.Me);
         });
     }
