@@ -78,7 +78,7 @@ public static class AuthEndpoints
 
         api.On("POST", "/auth/qr-login/create", c =>
         {
-            var qr = new QrTicket { Ticket = Store.Secret(), Secret = Store.Secret(), ExpiresAt = Store.Now() + 120 };
+            var qr = new QrTicket { Ticket = Store.Secret(), Secret = Store.Secret(), ExpiresAt = Store.Now() + 120, Device = Store.DeviceOf(c) };
             s.QrTickets[qr.Ticket] = qr;
             return new { ticket = qr.Ticket, receipt_secret = qr.Secret, qr_content = "impc://qr-login?ticket=" + qr.Ticket, expires_at = Store.Iso(qr.ExpiresAt), poll_interval_ms = 1000 };
         }, anonymous: true);
@@ -91,7 +91,7 @@ public static class AuthEndpoints
             if (qr.Status == "confirmed")
             {
                 var user = s.RequireUser(qr.UserId);
-                qr.Token = qr.Token.Length > 0 ? qr.Token : s.IssueToken(user, c);
+                qr.Token = qr.Token.Length > 0 ? qr.Token : s.IssueToken(user, qr.Device);
                 login = new { token = qr.Token, user = s.Profile(user) };
                 qr.Status = "consumed";
                 return new { status = "confirmed", expires_at = Store.Iso(qr.ExpiresAt), login };

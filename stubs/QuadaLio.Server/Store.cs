@@ -93,6 +93,7 @@ public sealed class QrTicket
     public string Ticket = "", Secret = "", Status = "pending";
     public long ExpiresAt, UserId;
     public string Token = "";
+    public Device Device = new();
 }
 
 public sealed partial class Store
@@ -177,17 +178,27 @@ public sealed partial class Store
 
     public string AvatarUrl(string path) => path.Length == 0 || path.StartsWith("http") ? path : Urls.Static + (path.StartsWith("/static/") ? path["/static".Length..] : path);
 
-    public string IssueToken(User user, Call call)
+    public string IssueToken(User user, Call call) => IssueToken(user, DeviceOf(call));
+
+    /// <summary>The device a login call describes (a QR login keeps the one its create call described).</summary>
+    public static Device DeviceOf(Call call)
     {
-        var token = Secret() + Secret();
         var deviceId = call.Str("device_id");
         if (deviceId.Length == 0) deviceId = call.Context.Request.Headers["X-Device-Id"].ToString();
-        Tokens[token] = new Device
+        return new Device
         {
-            Token = token, UserId = user.Id, DeviceId = deviceId, DeviceType = call.Str("device_type"),
+            DeviceId = deviceId, DeviceType = call.Str("device_type"),
             DeviceName = call.Str("device_name"), AppVersion = call.Str("app_version"), OsVersion = call.Str("os_version")
         };
-        return token;
+    }
+
+    public string IssueToken(User user, Device device)
+    {
+        device.Token = Secret() + Secret();
+        device.UserId = user.Id;
+        device.CreatedAt = device.LastActive = Now();
+        Tokens[device.Token] = device;
+        return device.Token;
     }
 
     public object Profile(User u) => new
