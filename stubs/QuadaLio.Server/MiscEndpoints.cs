@@ -405,18 +405,21 @@ public static class MiscEndpoints
                 calls.Sessions[call.Id] = call;
                 GroupCallMessage(call, c.Me, c.Str("client_msg_id"));
             }
-            call.Members[c.Me.Id] = (true, call.Type == 2, Store.Now());
-            calls.Notify(call, "call.group.presence", calls.Everyone(call));
-            return calls.Json(call, c.Me.Id);
+            // Starting where a call already runs joins it, so the others hear of the new member.
+            return Joined(call, c.Me);
         });
+        object Joined(CallSession call, User me)
+        {
+            call.Members[me.Id] = (true, call.Type == 2, Store.Now());
+            calls.Notify(call, "call.group.member_joined", calls.Everyone(call).Where(uid => uid != me.Id), new { session_id = call.Id.ToString(), group_id = call.GroupId.ToString(), member = new { user_id = me.Id.ToString(), nickname = me.Nickname, avatar = s.AvatarUrl(me.Avatar), mic_enabled = true, camera_enabled = call.Type == 2 } });
+            calls.Notify(call, "call.group.presence", calls.Everyone(call));
+            return calls.Json(call, me.Id);
+        }
         api.On("POST", "/calls/group/join", c =>
         {
             var call = calls.Require(c.Me, c.Str("session_id"));
             if (call.Status == 3) throw new ApiError("群通话已结束");
-            call.Members[c.Me.Id] = (true, call.Type == 2, Store.Now());
-            calls.Notify(call, "call.group.member_joined", calls.Everyone(call).Where(uid => uid != c.Me.Id), new { session_id = call.Id.ToString(), group_id = call.GroupId.ToString(), member = new { user_id = c.Me.Id.ToString(), nickname = c.Me.Nickname, avatar = s.AvatarUrl(c.Me.Avatar), mic_enabled = true, camera_enabled = call.Type == 2 } });
-            calls.Notify(call, "call.group.presence", calls.Everyone(call));
-            return calls.Json(call, c.Me.Id);
+            return Joined(call, c.Me);
         });
         api.On("POST", "/calls/group/leave", c =>
         {
