@@ -57,7 +57,7 @@ public static class ChannelEndpoints
         object Sub(ChannelState ch, ChannelSub sub) => new
         {
             channel_id = N(ch.Id), user_id = N(sub.UserId), status = sub.Status, role = sub.Role, permissions = sub.Permissions, version = N(sub.Version),
-            read_post_seq = N(sub.ReadPostSeq), muted = sub.Muted, pinned = sub.Pinned, greeting = ch.Greeting, joined_at = N(sub.JoinedAt)
+            read_post_seq = N(sub.ReadPostSeq), muted = sub.Muted, pinned = sub.Pinned, greeting = ch.Greeting, joined_at = Store.Iso(sub.JoinedAt)
         };
         object Post(ChannelState ch, ChannelPostState p)
         {
@@ -70,7 +70,7 @@ public static class ChannelEndpoints
                 id = N(p.Id), channel_id = N(ch.Id), post_seq = N(p.PostSeq), author_id = N(p.AuthorId), author_nickname = author.Nickname,
                 author_avatar = s.AvatarUrl(author.Avatar), author_role = (s.Channels.GetValueOrDefault(ch.ParentId) ?? ch).Subs.GetValueOrDefault(p.AuthorId)?.Role ?? 1, is_revoke = p.Revoked,
                 operator_uid = N(p.OperatorId), operator_nickname = s.Users.GetValueOrDefault(p.OperatorId)?.Nickname ?? "", client_msg_id = p.ClientMsgId,
-                msg_type = p.MsgType, content = p.Content, version = N(p.Version), deleted = p.Deleted, created_at = N(p.CreatedAt), updated_at = N(p.UpdatedAt),
+                msg_type = p.MsgType, content = p.Content, version = N(p.Version), deleted = p.Deleted, created_at = Store.Iso(p.CreatedAt), updated_at = Store.Iso(p.UpdatedAt),
                 comments_enabled = ch.CommentsEnabled, comment_count = N(discussion?.Posts.Count(x => !x.Deleted && !x.Revoked) ?? 0), discussion_id = N(p.DiscussionId)
             };
         }
