@@ -1,11 +1,12 @@
 using Avalonia.Headless.XUnit;
 using QuadaLio.Infrastructure.Calls;
+using QuadaLio.Infrastructure.Games;
 using QuadaLio.Infrastructure.Groups;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Gomoku (78), private calls (80) and group calls (81) from the chat.</summary>
+/// <summary>Gomoku (78), the Doudizhu sign-in (79), private calls (80) and group calls (81) from the chat.</summary>
 [Collection("Jobs")]
 public class JobGamesCallsTests
 {
@@ -20,6 +21,20 @@ public class JobGamesCallsTests
 
         await Run(shell.StartGomokuCommand);
         await Until(() => shell.Messages.Any(m => m.IsGomokuMessage && m.IsMine && m.GomokuActionText == "等待接受"), "my invitation card in the chat");
+    }
+
+    [AvaloniaFact]
+    public async Task Doudizhu_launch_gives_a_ticket_for_the_pages_transaction()
+    {
+        await using var world = await StartAsync();
+        var me = await world.PeerAsync();
+        using var bridge = new GameBridgeService();
+        var config = await bridge.GetConfigAsync(me, CancellationToken.None);
+        Assert.True(config.Enabled);
+
+        var request = new GameSsoRequest(new string('r', 16), new string('t', 16), new string('s', 16), new string('c', 43), config.ProjectId, config.GameOrigin);
+        var ticket = await bridge.LaunchAsync(me, request, CancellationToken.None);
+        Assert.Equal(request.TransactionId, ticket.TransactionId);
     }
 
     [AvaloniaFact]
