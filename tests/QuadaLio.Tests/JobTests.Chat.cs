@@ -265,15 +265,8 @@ public class JobConversationTests
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Yul");
         var peer = await world.PeerAsync();
-        await AcceptFriendAsync(shell, peer);
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
-
-        await Run(shell.OpenCreateGroupDialogCommand);
-        shell.CreateGroupName = "Mine";
-        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
-        await Run(shell.SubmitCreateGroupCommand);
-        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Mine" } && shell.CanEditGroupNotice, "own group open and editable");
+        await CreateGroupWithAsync(shell, peer, "Mine");
+        await Until(() => shell.CanEditGroupNotice, "own group open and editable");
         var mine = long.Parse(shell.SelectedConversation!.TargetId);
 
         await Run(shell.StartGroupNoticeEditCommand);
@@ -288,14 +281,8 @@ public class JobConversationTests
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Uma");
         var peer = await world.PeerAsync();
-        await AcceptFriendAsync(shell, peer);
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
-        await Run(shell.OpenCreateGroupDialogCommand);
-        shell.CreateGroupName = "All";
-        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
-        await Run(shell.SubmitCreateGroupCommand);
-        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "All" } && shell.CanMentionAllFromComposer, "own group open");
+        await CreateGroupWithAsync(shell, peer, "All");
+        await Until(() => shell.CanMentionAllFromComposer, "own group open");
 
         shell.InsertMentionAllFromComposer();
         shell.ComposerText += "meeting";

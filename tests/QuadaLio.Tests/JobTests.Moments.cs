@@ -75,6 +75,7 @@ public class JobMomentTests
         feed = await moments.GetFeedAsync(peer, null, 20, CancellationToken.None);
         Assert.Equal(0, feed.List.Single(m => m.Text == "peer news").CommentCount);
     }
+
     [AvaloniaFact]
     public async Task Friends_like_arrives_as_a_notification_that_opens_the_moment()
     {

@@ -272,14 +272,8 @@ public class JobGroupAdminTests
         await using var world = await StartAsync();
         var shell = await world.NewUserAsync("Una");
         var peer = await world.PeerAsync();
-        await AcceptFriendAsync(shell, peer);
-        await Run(shell.RefreshContactsCommand);
-        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
-        await Run(shell.OpenCreateGroupDialogCommand);
-        shell.CreateGroupName = "Crew";
-        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
-        await Run(shell.SubmitCreateGroupCommand);
-        await Until(() => shell.SelectedConversation is { ChatType: 2, Name: "Crew" } && shell.ChatGroupPreviewSlots.Any(s => s.Kind == "remove"), "own group open");
+        await CreateGroupWithAsync(shell, peer, "Crew");
+        await Until(() => shell.ChatGroupPreviewSlots.Any(s => s.Kind == "remove"), "own group open");
         var group = long.Parse(shell.SelectedConversation!.TargetId);
         await Run(shell.OpenGroupMembersDrawerCommand);
         await Until(() => shell.ChatGroupMembers.Any(m => m.UserId == peer.UserId), "members listed");

@@ -140,6 +140,7 @@ public class JobWalletTests
             await Run(shell.PrettyNumberPayDigitCommand, digit.ToString());
         await Until(() => { lock (world.Server.Store.Gate) return world.Server.Store.PrettyOwners[1].ExpiresAt > QuadaLio.Server.Store.Now() + 59 * 86400; }, "renewed month added to the bought one");
     }
+
     [AvaloniaFact]
     public async Task Lucky_group_red_packet_sent_from_the_chat_lists_both_members_claims()
     {

@@ -128,6 +128,7 @@ public class JobWalletOrderTests
             Click(prompt, digit.ToString());
         await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "balance lowered on the wallet page");
     }
+
     [AvaloniaFact]
     public async Task Recharge_paid_while_its_cashier_is_open_refreshes_the_wallet()
     {
@@ -148,6 +149,7 @@ public class JobWalletOrderTests
         world.Server.Store.MarkRechargePaid(order);
         await Until(() => shell.WalletBalanceDisplayText.Contains("30.00"), "wallet refreshed by wallet.order.updated");
     }
+
     [AvaloniaFact]
     public async Task Withdraw_order_is_listed_in_the_history_and_opens_its_detail()
     {

@@ -138,6 +138,19 @@ public sealed class JobWorld : IAsyncDisposable
         return application;
     }
 
+    /// <summary>Befriends the peer, then creates a group with them from the create-group dialog; its chat opens.</summary>
+    public static async Task CreateGroupWithAsync(ShellViewModel shell, LoginSession peer, string name)
+    {
+        await AcceptFriendAsync(shell, peer);
+        await Run(shell.RefreshContactsCommand);
+        await Until(() => shell.ContactFriends.Any(f => f.FriendId == peer.UserId), "peer in the friend list");
+        await Run(shell.OpenCreateGroupDialogCommand);
+        shell.CreateGroupName = name;
+        await Run(shell.ToggleCreateGroupMemberCommand, shell.CreateGroupMembers.Single(m => m.FriendId == peer.UserId));
+        await Run(shell.SubmitCreateGroupCommand);
+        await Until(() => shell.SelectedConversation is { ChatType: 2 } group && group.Name == name, "own group open");
+    }
+
     /// <summary>Befriends the peer, then opens the chat with them from the friend list.</summary>
     public static async Task OpenFriendChatAsync(ShellViewModel shell, LoginSession peer)
     {
