@@ -45,7 +45,7 @@ public class JobSettingsTests
         await Until(() => host.IsSupportDebugActive && host.CurrentPage is ShellViewModel s && s.ChatAppearanceUserId == user.UserId, "debug shell of the user", host);
 
         await Run(host.EndSupportDebugCommand);
-        await Until(() => !host.IsSupportDebugActive && host.CurrentPage is ShellViewModel s && s.ChatAppearanceUserId == mine.ChatAppearanceUserId, "back to my account", host);
+        await Until(() => !host.IsSupportDebugActive && host.CurrentPage is ShellViewModel s && s.ChatAppearanceUserId == mine.ChatAppearanceUserId, "back to my account", host, 20000); // the end notice alone may take 8 s
         lock (world.Server.Store.Gate) Assert.Empty(world.Server.Store.DebugTokens);
     }
 
