@@ -101,6 +101,7 @@ public class JobGroupMemberTests
 
         await groups.AddMembersAsync(owner, group.Id, [third.UserId], CancellationToken.None);
         await Until(() => shell.ChatPeerDisplayName.Contains('3'), "three members in the header", null, 5000);
+        await Until(() => shell.ChatGroupPreviewSlots.Any(s => s.UserId == third.UserId), "new member in the drawer's slots", null, 5000);
     }
 
     [AvaloniaFact]

@@ -123,7 +123,7 @@ public sealed partial class ShellViewModel
     private async Task PollChatPeerDetailAsync(ConversationItemViewModel conversation, CancellationToken token)
     {
         // The first pass for a group includes preview members, so the member strip is filled;
-        // later passes only refresh the detail and keep the slots.
+        // later passes keep the slots unless the group's members changed.
         var first = true;
         try
         {

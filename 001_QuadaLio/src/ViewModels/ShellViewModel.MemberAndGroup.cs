@@ -232,10 +232,14 @@ public sealed partial class ShellViewModel
         _chatPeerIsMuted = groupMute;
         _chatPeerMetaText = string.Empty;
         _chatPeerGender = 0;
-        // A full rebuild is done only when preview members were requested. Otherwise the existing
-        // member slots are kept and only the add and remove buttons are rebuilt for the current
-        // permissions.
-        if (includePreviewMembers)
+        // A full rebuild is done when preview members were requested or when the detail's members
+        // differ from the member slots (a member joined, left or was removed). Otherwise the
+        // existing member slots are kept and only the add and remove buttons are rebuilt for the
+        // current permissions.
+        if (includePreviewMembers
+            || (detail.PreviewMembers is { Count: > 0 } previewMembers
+                && !previewMembers.Take(8).Select(member => member.UserId)
+                    .SequenceEqual(ChatGroupPreviewSlots.Where(slot => slot.IsMember).Select(slot => slot.UserId))))
         {
             RefreshGroupPreviewSlots(detail.PreviewMembers);
         }
