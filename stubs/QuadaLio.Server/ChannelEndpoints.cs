@@ -99,6 +99,9 @@ public static class ChannelEndpoints
                 @event = "channel.changed", protocol = 1, channel_id = N(ch.Id), subscription_id = subscription, generation = Generation,
                 event_seq = N(ch.EventSeq), post_seq = N(ch.PostSeq)
             });
+            // A discussion's comment created, deleted or revoked changes its post's comment count.
+            if (kind is "post.created" or "post.deleted" or "post.revoked" && ch.ParentId != 0 && s.Channels.GetValueOrDefault(ch.ParentId) is { } parent)
+                s.Hub.PushChannel(N(parent.Id), "channel.comments.changed", subscription => new { @event = "channel.comments.changed", protocol = 1, channel_id = N(parent.Id), subscription_id = subscription, generation = Generation });
         }
         void Updated(ChannelState ch)
         {
@@ -279,8 +282,6 @@ public static class ChannelEndpoints
             var post = new ChannelPostState { Id = s.NextId(), AuthorId = c.Me.Id, PostSeq = ++ch.PostSeq, MsgType = type, Content = content, ClientMsgId = c.Str("client_msg_id") };
             ch.Posts.Add(post);
             Event(ch, post.PostSeq, post.Version, "post.created");
-            if (ch.ParentId != 0 && s.Channels.GetValueOrDefault(ch.ParentId) is { } parent)
-                s.Hub.PushChannel(N(parent.Id), "channel.comments.changed", subscription => new { @event = "channel.comments.changed", protocol = 1, channel_id = N(parent.Id), subscription_id = subscription, generation = Generation });
             return Post(ch, post);
         });
         api.On("PUT", "/channels/{cid:long}/posts/{seq:long}", c =>
