@@ -432,9 +432,11 @@ public static class WalletEndpoints
         {
             var owner = s.PrettyOwners.GetValueOrDefault(long.Parse(n.Id));
             var taken = owner.Owner != 0 && (owner.ExpiresAt == 0 || owner.ExpiresAt > Store.Now());
+            // Another user's unpaid order holds the number for its pay deadline: not buyable to others meanwhile.
+            var held = orders.Any(o => o.NumberId == n.Id && o.User != viewer && o.Status == 0 && o.At + 900 > Store.Now());
             return new
             {
-                id = n.Id, number = n.Number, title = n.Tag.Name + " " + n.Number, description = "", status = taken ? 2 : 1, status_text = taken ? "已售" : "可购买",
+                id = n.Id, number = n.Number, title = n.Tag.Name + " " + n.Number, description = "", status = taken ? 2 : held ? 3 : 1, status_text = taken ? "已售" : held ? null : "可购买",
                 tag = new { id = n.Tag.Id, name = n.Tag.Name, color = n.Tag.Color },
                 prices = durations.Select(d => new { id = d.Id, tag_id = n.Tag.Id, duration_type = d.Type, months = d.Months, duration_id = d.Id, duration_name = d.Name, price = Store.Money(d.Price), original_price = Store.Money(d.Price), status = 1 }).ToList(),
                 permanent = owner.Owner == viewer && owner.ExpiresAt == 0, expires_at = owner.Owner == viewer && owner.ExpiresAt > 0 ? Store.Iso(owner.ExpiresAt) : null,

@@ -112,7 +112,7 @@ public class JobWalletTests
     }
 
     [AvaloniaFact]
-    public async Task Bought_pretty_number_is_sold_in_the_shop_and_renewing_it_adds_a_month()
+    public async Task Bought_pretty_number_is_held_then_sold_in_the_shop_and_renewing_it_adds_a_month()
     {
         await using var world = await StartAsync();
         var mobile = NewMobile();
@@ -126,6 +126,8 @@ public class JobWalletTests
         await Run(shell.OpenPrettyNumberBuyDialogCommand, shell.PrettyNumberShopItems.Single(i => i.NumberText == "888888"));
         await Run(shell.BuyPrettyNumberCommand);
         await Until(() => shell.IsPrettyNumberPayDialogOpen, "pay dialog open");
+        var held = await new QuadaLio.Infrastructure.PrettyNumbers.PrettyNumberService().GetShopPageAsync(await world.PeerAsync(), 1, 30, null, "888888");
+        Assert.NotEqual(1, held.Items.Single().Status);
         foreach (var digit in "246810")
             await Run(shell.PrettyNumberPayDigitCommand, digit.ToString());
         await Until(() => shell.PrettyNumberShopItems.Any(i => i.NumberText == "888888" && !i.CanBuy && i.StatusText == "已售"), "marked sold in the shop");
