@@ -43,7 +43,7 @@ public class JobAccountTests
     }
 
     [AvaloniaFact]
-    public async Task Saving_my_nickname_updates_the_profile_on_the_server()
+    public async Task Saving_my_nickname_updates_the_profile_on_the_server_and_my_display_name()
     {
         await using var world = await StartAsync();
         var mobile = NewMobile();
@@ -56,6 +56,7 @@ public class JobAccountTests
         await Until(() => !shell.IsMyProfileNicknameEditing, "nickname saved");
         lock (world.Server.Store.Gate)
             Assert.Equal("Ned Renamed", world.Server.Store.Users[world.UserId(mobile)].Nickname);
+        Assert.Equal("Ned Renamed", shell.DisplayName);
     }
 
     [AvaloniaFact]

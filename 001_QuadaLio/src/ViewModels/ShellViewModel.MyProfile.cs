@@ -376,6 +376,9 @@ public sealed partial class ShellViewModel
             {
                 closeEditor();
                 ApplyMyProfile(profile);
+                _session = _session with { DisplayName = FirstNonEmpty(profile.Nickname, profile.Username, _session.DisplayName) };
+                DisplayName = string.IsNullOrWhiteSpace(_session.DisplayName) ? "IMPC" : _session.DisplayName;
+                _sessionUpdated?.Invoke(_session);
                 _showToast(T("个人资料已保存"));
             });
         }

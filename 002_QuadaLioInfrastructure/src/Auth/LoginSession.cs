@@ -4,7 +4,7 @@ namespace QuadaLio.Infrastructure.Auth;
 /// The signed-in account with the service addresses it was issued for. AuthSessionStore keeps it
 /// on disk with the Web JSON defaults, so property names are written in camelCase.
 /// </summary>
-public sealed class LoginSession
+public sealed record LoginSession
 {
     public string ApiBaseUrl { get; init; } = string.Empty;
     public string StaticBaseUrl { get; init; } = string.Empty;
