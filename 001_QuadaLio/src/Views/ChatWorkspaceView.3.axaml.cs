@@ -340,6 +340,22 @@ public partial class ChatWorkspaceView : UserControl
     private void OnChannelPostsUpdating(object? sender, EventArgs e)
         => _channelPostsAtBottom = ChannelPostsListBox.Scroll is not ScrollViewer viewer || viewer.Offset.Y + viewer.Viewport.Height >= viewer.Extent.Height - 2;
 
+    // A scroll to the end lands on the list's size of that moment, before the posts it brings in
+    // have their true height or the title button has left after a discussion. So while the list
+    // follows, a change of its extent or viewport that did not move it up scrolls to the end
+    // again; any other change (a scroll by the user) tells anew whether it shows the bottom.
+    private void OnChannelPostsScrollChanged(ScrollChangedEventArgs e)
+    {
+        if (_channelPostsAtBottom && e.OffsetDelta.Y >= 0 && (e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0))
+        {
+            (ChannelPostsListBox.Scroll as ScrollViewer)?.ScrollToEnd();
+        }
+        else
+        {
+            OnChannelPostsUpdating(this, e);
+        }
+    }
+
     private void OnChannelPostsUpdated(object? sender, EventArgs e)
     {
         if (_channelPostsAtBottom)
@@ -349,7 +365,10 @@ public partial class ChatWorkspaceView : UserControl
     }
 
     private void OnChannelPublished(object? sender, EventArgs e)
-        => Dispatcher.UIThread.Post(() => (ChannelPostsListBox.Scroll as ScrollViewer)?.ScrollToEnd(), DispatcherPriority.Background);
+    {
+        _channelPostsAtBottom = true;
+        Dispatcher.UIThread.Post(() => (ChannelPostsListBox.Scroll as ScrollViewer)?.ScrollToEnd(), DispatcherPriority.Background);
+    }
 
     /// <summary>
     /// Unsubscribes from the previous view model before subscribing to the new one, so events never

@@ -292,7 +292,7 @@ public partial class ChatWorkspaceView : UserControl
                 history.Execute(null);
             }
         }
-        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, e) => { ReadChannelBottom(); LoadChannelHistory(e.OffsetDelta.Y < 0); });
+        ChannelPostsListBox.AddHandler(ScrollViewer.ScrollChangedEvent, (_, e) => { OnChannelPostsScrollChanged(e); ReadChannelBottom(); LoadChannelHistory(e.OffsetDelta.Y < 0); });
         ChannelPostsListBox.AddHandler(PointerWheelChangedEvent, (_, e) => LoadChannelHistory(e.Delta.Y > 0), RoutingStrategies.Tunnel, handledEventsToo: true);
         ChannelPostsListBox.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(ReadChannelBottom, DispatcherPriority.Background);
         _voiceRecordTimer.Tick += OnVoiceRecordTimerTick;
