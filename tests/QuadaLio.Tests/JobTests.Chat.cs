@@ -89,10 +89,13 @@ public class JobMessageActionTests
     {
         await using var world = await StartAsync();
         var (shell, peer, sent) = await SentTextAsync(world, "helo");
+        await new MessageService().SetReactionAsync(peer, sent.MessageId, 1, shell.MyProfileUserId, "👍", CancellationToken.None);
+        await Until(() => sent.HasReactions, "peer's reaction shown");
 
         shell.StartEditMessage(sent);
         shell.ComposerText = "hello";
         Assert.True(await shell.SendTextMessageAsync(), world.Toasts);
+        Assert.True(shell.Messages.Single(m => m.MessageId == sent.MessageId).HasReactions);
         await UntilAsync(async () => (await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId))?.ContentText == "hello", "edit seen by the peer");
     }
 

@@ -270,7 +270,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
     /// <summary>
     /// Builds the local copy of an edited message, always as type 1 with a JSON body holding only
-    /// the text, while keeping the original id, sequence and sender.
+    /// the text, while keeping the original id, sequence, sender and reactions.
     /// </summary>
     private HistoryMessageItem CreateLocalEditedMessage(ConversationItemViewModel conversation, ChatMessageItemViewModel message, string text)
     {
@@ -290,7 +290,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             ContentText = text,
             RawContent = JsonSerializer.Serialize(new { text }),
             ApiBaseUrl = _session.ApiBaseUrl,
-            SendTimeText = message.SendTime
+            SendTimeText = message.SendTime,
+            Reactions = BuildReactionSummaryFromMessage(message)
         };
     }
 
