@@ -181,7 +181,7 @@ public sealed partial class Store
         return Visible(c, viewer).Count(m => m.Seq > read && m.From != viewer && !m.Revoked);
     }
 
-    /// <summary>Session rows of a user: every conversation with messages they can see, unless deleted.</summary>
+    /// <summary>Session rows of a user: every conversation with messages they can see or whose history they cleared, unless deleted.</summary>
     public List<object> SessionRows(User me, string sessionGroupId = "")
     {
         var rows = new List<(long Time, bool Pinned, object Row)>();
@@ -190,7 +190,7 @@ public sealed partial class Store
             if (!Participants(c).Contains(me.Id)) continue;
             var state = Sessions.GetValueOrDefault((me.Id, c.Id)) ?? new SessionState();
             var visible = Visible(c, me.Id);
-            if (state.Hidden || visible.Count == 0 && !state.Pinned || sessionGroupId.Length > 0 && state.GroupId != sessionGroupId) continue;
+            if (state.Hidden || visible.Count == 0 && !state.Pinned && !c.ClearSeq.ContainsKey(me.Id) || sessionGroupId.Length > 0 && state.GroupId != sessionGroupId) continue;
             var last = visible.LastOrDefault();
             var target = TargetFor(c, me.Id);
             string name, avatar;

@@ -132,6 +132,11 @@ public class JobMessageActionTests
         await Run(shell.ConfirmDialogConfirmCommand);
         await Until(() => shell.Messages.All(m => m.MessageId != sent.MessageId), "bubble gone from my chat");
         Assert.NotNull(await PeerSeesAsync(peer, shell.MyProfileUserId, sent.MessageId));
+        shell.SelectedMenuItem = shell.MenuItems.Single(m => m.Id == "contacts"); // closes the chat
+        await AcceptFriendAsync(shell, await world.PeerAsync()); // the list changes
+        await Run(shell.RefreshConversationsCommand);
+        await Until(() => shell.RefreshConversationsCommand.CanExecute(null), "list refreshed");
+        Assert.Contains(shell.Conversations, c => c.TargetId == peer.UserId);
     }
 
     [AvaloniaFact]
