@@ -105,6 +105,9 @@ public partial class MessageContextFocusWindow : Window
 
     private void OnOverlayPointerPressed(object sender, PointerPressedEventArgs e)
     {
+        // The dismiss closes this window before the press's release can reach it, so the press's
+        // capture is let go here; left on the closed window, it would take the owner's next click.
+        e.Pointer.Capture(null);
         DismissRequested?.Invoke(this, EventArgs.Empty);
         // Marks the press handled so it does not also act on whatever lies under the overlay.
         e.Handled = true;
