@@ -223,7 +223,9 @@ public partial class ChatWorkspaceView : UserControl
     {
         if (DataContext is ShellViewModel viewModel)
         {
-            _messageFocus.Show(this, MessagesListBox, messageSurface, message, viewModel.Messages);
+            // The hole is kept within the list that shows the message: the chat list is hidden (and
+            // keeps its last size) while a channel's posts are listed.
+            _messageFocus.Show(this, MessagesListBox.IsVisible ? MessagesListBox : ChannelPostsListBox, messageSurface, message, viewModel.Messages);
         }
     }
 
