@@ -396,7 +396,7 @@ public static class WalletEndpoints
                 signed_days = days.Where(d => d.StartsWith(month)).ToList(), current_month = month,
                 next_rule = new { continuous_days = 1, award_points = Award(Continuous(days) + 1) }, // days still to go (the client shows "再连续签到{0}天")
                 settings = new { sign_in_enabled = true, convert_enabled = true, convert_points_per_yuan = 100, copy = new { success_text = "签到成功", already_text = "今天已签到", disabled_text = "签到未开放" } },
-                recent_logs = days.OrderDescending().Take(10).Select((d, i) => new { id = d, sign_date = d, award_points = 10, remark = "每日签到", created_at = d + "T00:00:00Z" }).ToList()
+                recent_logs = days.OrderDescending().Take(10).Select((d, i) => new { id = d, sign_date = d, award_points = Award(Continuous(days, DateTime.ParseExact(d, "yyyy-MM-dd", CultureInfo.InvariantCulture))), remark = "每日签到", created_at = d + "T00:00:00Z" }).ToList()
             };
         }
         api.On("GET", "/points/sign-in", c => SignInState(c, c.Query("month") is { Length: 7 } m ? m : Today()[..7]));
@@ -502,10 +502,11 @@ public static class WalletEndpoints
     private static string Today() => DateTime.UtcNow.ToString("yyyy-MM-dd");
     private static int Award(int continuousDays) => Math.Min(50, 10 + 5 * (continuousDays - 1));
 
-    private static int Continuous(List<string> days)
+    /// <summary>The run of signed days ending on the given day (unless given: today, or yesterday while today is not signed yet).</summary>
+    private static int Continuous(List<string> days, DateTime? end = null)
     {
         var count = 0;
-        for (var day = DateTime.UtcNow.Date; days.Contains(day.ToString("yyyy-MM-dd")); day = day.AddDays(-1)) count++;
+        for (var day = end ?? DateTime.UtcNow.Date.AddDays(days.Contains(Today()) ? 0 : -1); days.Contains(day.ToString("yyyy-MM-dd")); day = day.AddDays(-1)) count++;
         return count;
     }
 

@@ -15,10 +15,12 @@ public class JobAccountTests
         await using var world = await StartAsync();
         var mobile = NewMobile();
         var shell = await world.NewUserAsync("Max", mobile);
+        lock (world.Server.Store.Gate) world.Server.Store.SignIns[world.UserId(mobile)] = [DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd")];
 
         await Run(shell.RefreshPointsCommand);
+        await Until(() => shell.PointsContinuousSignDays == 1, "yesterday's sign-in still counts before today's");
         await Run(shell.PointsSignInCommand);
-        await Until(() => shell.PointsTotalSignDays == 1 && !shell.CanSignInPoints, "signed in today");
+        await Until(() => shell.PointsTotalSignDays == 2 && !shell.CanSignInPoints, "signed in today");
         lock (world.Server.Store.Gate)
             Assert.True(world.Server.Store.Users[world.UserId(mobile)].Points > 0);
     }
