@@ -80,7 +80,7 @@ public class JobGroupMemberTests
         await Run(shell.ToggleRemoveGroupMemberCommand, shell.RemoveGroupMembers.Single(m => m.UserId == peer.UserId));
         await Run(shell.SubmitRemoveGroupMembersCommand);
         await Run(shell.ConfirmDialogConfirmCommand);
-        await Until(() => !shell.IsRemoveGroupMembersDrawerVisible, "remove drawer closed", null, 15000);
+        await Until(() => !shell.IsRemoveGroupMembersSubmitting && !shell.ChatGroupPreviewSlots.Any(s => s.UserId == peer.UserId), "removal done", null, 15000);
 
         await Run(shell.GroupPreviewSlotCommand, shell.ChatGroupPreviewSlots.Single(s => s.Kind == "add"));
         await Until(() => shell.FilteredAddGroupMembers.Any(m => m.FriendId == peer.UserId), "removed peer offered again (" + shell.AddGroupMembersStatusText + ")");
