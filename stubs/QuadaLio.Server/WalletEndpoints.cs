@@ -428,12 +428,13 @@ public static class WalletEndpoints
         var durations = new[] { (Id: "1", Name: "1个月", Type: 1, Months: 1, Price: 10m), (Id: "2", Name: "12个月", Type: 2, Months: 12, Price: 100m), (Id: "3", Name: "永久", Type: 3, Months: 0, Price: 500m) };
         var numbers = new[] { "888888", "666666", "123456", "234567", "999999", "345678" }.Select((n, i) => (Id: (i + 1).ToString(), Number: n, Tag: n.Distinct().Count() == 1 ? tags[0] : tags[1])).ToArray();
         var orders = new List<(long Id, long User, string NumberId, string DurationId, int Action, decimal Amount, int Status, long At)>();
+        // An unpaid order holds its number for reserve_seconds (the client shows its pay deadline): not for others meanwhile.
+        bool HeldFromOthers(string numberId, long viewer) => orders.Any(o => o.NumberId == numberId && o.User != viewer && o.Status == 0 && o.At + 900 > Store.Now());
         object NumberJson((string Id, string Number, (string Id, string Name, string Color) Tag) n, long viewer)
         {
             var owner = s.PrettyOwners.GetValueOrDefault(long.Parse(n.Id));
             var taken = owner.Owner != 0 && (owner.ExpiresAt == 0 || owner.ExpiresAt > Store.Now());
-            // Another user's unpaid order holds the number for its pay deadline: not buyable to others meanwhile.
-            var held = orders.Any(o => o.NumberId == n.Id && o.User != viewer && o.Status == 0 && o.At + 900 > Store.Now());
+            var held = HeldFromOthers(n.Id, viewer);
             return new
             {
                 id = n.Id, number = n.Number, title = n.Tag.Name + " " + n.Number, description = "", status = taken ? 2 : held ? 3 : 1, status_text = taken ? "已售" : held ? null : "可购买",
@@ -474,8 +475,7 @@ public static class WalletEndpoints
             var action = c.Int("action_type") == 2 ? 2 : 1;
             if (action == 1 && owner.Owner != 0 && owner.Owner != c.Me.Id && (owner.ExpiresAt == 0 || owner.ExpiresAt > Store.Now())) throw new ApiError("该靓号已售出");
             if (action == 2 && owner.Owner != c.Me.Id) throw new ApiError("只能续费自己的靓号");
-            // An unpaid order holds its number for reserve_seconds (the client shows its pay deadline).
-            if (orders.Any(o => o.NumberId == number.Id && o.User != c.Me.Id && o.Status == 0 && o.At + 900 > Store.Now())) throw new ApiError("该靓号已被他人锁定，请稍后再试");
+            if (HeldFromOthers(number.Id, c.Me.Id)) throw new ApiError("该靓号已被他人锁定，请稍后再试");
             var order = (s.NextId(), c.Me.Id, number.Id, duration.Id, action, duration.Price, 0, Store.Now());
             orders.Add(order);
             return PrettyOrderJson(order);
