@@ -76,6 +76,14 @@ public class JobChannelTests
         await Until(() => shell.Channels.ManagementRows.Any(r => r.Member.UserId == peer.UserId && r.Summary.StartsWith("管理员")), "subscriber listed as admin");
         lock (world.Server.Store.Gate)
             Assert.Equal((2, 1), world.Server.Store.Channels.Values.Single().Subs[long.Parse(peer.UserId)] is var sub ? (sub.Role, sub.Permissions) : default);
+
+        // Dissolving: the dialog form (bound to !DialogBusy) is told it is no longer busy.
+        var busy = new List<bool>();
+        shell.Channels.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(shell.Channels.DialogBusy)) busy.Add(shell.Channels.DialogBusy); };
+        await Run(shell.Channels.OpenDissolveCommand);
+        await Run(shell.Channels.SaveDialogCommand);
+        await Until(() => shell.Channels.Selected is null && shell.Channels.Channels.Count == 0, "channel dissolved");
+        Assert.False(busy.Last());
     }
 }
 

@@ -459,7 +459,7 @@ public sealed partial class ChannelsPageViewModel : ViewModelBase, IAsyncDisposa
         FormText="";
         NotifyDialog(); }
     private void CloseDialog(){ if(_dialogBusy) return; _dialog=""; _dialogPost=null; DialogError=""; ResetManagement(); ResetProfileDialog(); NotifyDialog(); }
-    private void NotifyDialog(){ foreach(var name in new[]{nameof(DialogVisible),nameof(IsCreate),nameof(IsProfile),nameof(IsNameForm),nameof(IsEdit),nameof(IsConfirmation),nameof(DialogTitle),nameof(Confirmation)}) OnPropertyChanged(name); SaveDialogCommand.NotifyCanExecuteChanged(); NotifyManagement(); NotifyProfileDialog(); }
+    private void NotifyDialog(){ foreach(var name in new[]{nameof(DialogBusy),nameof(DialogVisible),nameof(IsCreate),nameof(IsProfile),nameof(IsNameForm),nameof(IsEdit),nameof(IsConfirmation),nameof(DialogTitle),nameof(Confirmation)}) OnPropertyChanged(name); SaveDialogCommand.NotifyCanExecuteChanged(); CloseDialogCommand.NotifyCanExecuteChanged(); NotifyManagement(); NotifyProfileDialog(); }
     /// <summary>
     /// Creation reuses one client id until it is confirmed, so a retry after an unknown result
     /// cannot create a duplicate. The form is locked to the first attempt's content through the
