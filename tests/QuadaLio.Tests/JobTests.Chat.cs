@@ -90,7 +90,9 @@ public class JobMessageActionTests
         await using var world = await StartAsync();
         var (shell, peer, sent) = await SentTextAsync(world, "helo");
         await new MessageService().SetReactionAsync(peer, sent.MessageId, 1, shell.MyProfileUserId, "👍", CancellationToken.None);
-        await Until(() => sent.HasReactions, "peer's reaction shown");
+        // The chat's first page may land after the send and rebuild the bubble: look it up anew.
+        await Until(() => shell.Messages.Any(m => m.MessageId == sent.MessageId && m.HasReactions), "peer's reaction shown");
+        sent = shell.Messages.Single(m => m.MessageId == sent.MessageId);
 
         shell.StartEditMessage(sent);
         shell.ComposerText = "hello";
