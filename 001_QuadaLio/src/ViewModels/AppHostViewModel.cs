@@ -937,6 +937,9 @@ public sealed class AppHostViewModel : ViewModelBase
                 AppDebugLog.Exception("support-debug.end", exception);
             }
         }
+        // The debug shell is let go before debug mode is cleared, so an expiry of the ended debug
+        // token seen in between finds no shell instead of logging the original account out.
+        await DetachCurrentShellAsync();
         _supportDebugSessionStore.Clear();
         _supportDebugState = null;
         IsSupportDebugActive = false;
