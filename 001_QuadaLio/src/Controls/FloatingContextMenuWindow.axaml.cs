@@ -80,8 +80,8 @@ public partial class FloatingContextMenuWindow : Window
         // Sized before Position is computed so CalculatePosition flips and clamps against the real
         // menu height, e.g. two 40-high items with reactions give 80 + 12 + 42 = 134.
         Height = _rootMenuHeight;
-        // Position is in screen pixels while Width and Height are in layout units; the sizes are
-        // used as pixels here without any scaling.
+        // Position is in screen pixels while Width and Height are in layout units; CalculatePosition
+        // scales the sizes by the screen's scaling.
         Position = CalculatePosition(owner, pointerPosition, Width, Height);
         Show(owner);
         Activate();
@@ -99,8 +99,9 @@ public partial class FloatingContextMenuWindow : Window
 
         var x = pointerPosition.X + MenuOffset;
         var y = pointerPosition.Y + MenuOffset;
-        var menuWidth = (int)Math.Ceiling(width);
-        var menuHeight = (int)Math.Ceiling(height);
+        var scaling = screen?.Scaling ?? 1.0;
+        var menuWidth = (int)Math.Ceiling(width * scaling);
+        var menuHeight = (int)Math.Ceiling(height * scaling);
 
         if (workingArea is { } area)
         {
@@ -116,10 +117,10 @@ public partial class FloatingContextMenuWindow : Window
                 y = pointerPosition.Y - menuHeight - MenuOffset;
             }
 
-            // If the menu is wider than the working area minus padding, the clamp bounds cross and
-            // Math.Clamp throws.
-            x = Math.Clamp(x, area.X + MenuPadding, area.Right - menuWidth - MenuPadding);
-            y = Math.Clamp(y, area.Y + MenuPadding, area.Bottom - menuHeight - MenuPadding);
+            // If the menu is larger than the working area minus padding, it is kept at the top-left
+            // padding edge.
+            x = Math.Max(area.X + MenuPadding, Math.Min(x, area.Right - menuWidth - MenuPadding));
+            y = Math.Max(area.Y + MenuPadding, Math.Min(y, area.Bottom - menuHeight - MenuPadding));
         }
 
         return new PixelPoint(x, y);
