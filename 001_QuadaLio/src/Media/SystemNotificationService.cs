@@ -674,7 +674,8 @@ internal static partial class SystemNotificationService
             var propertyStore = (IPropertyStore)shellLink;
             using var appIdValue = PropVariantHandle.FromString("IMPC.Desktop");
             var key = PropertyKeys.AppUserModelId;
-            propertyStore.SetValue(ref key, appIdValue.Value);
+            var propValue = appIdValue.Value;
+            propertyStore.SetValue(ref key, ref propValue);
             propertyStore.Commit();
 
             var persistFile = (IPersistFile)shellLink;
@@ -775,7 +776,7 @@ internal static partial class SystemNotificationService
             void GetCount(out uint cProps);
             void GetAt(uint iProp, out PropertyKey pkey);
             void GetValue(ref PropertyKey key, out PropVariantValue value);
-            void SetValue(ref PropertyKey key, PropVariantValue value);
+            void SetValue(ref PropertyKey key, [In] ref PropVariantValue value);
             void Commit();
         }
 
