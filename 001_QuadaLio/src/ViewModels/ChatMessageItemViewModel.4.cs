@@ -199,7 +199,8 @@ public sealed partial class ChatMessageItemViewModel : ViewModelBase
 
         // Absolute links pass through. Only root-relative links are joined to the API base, and
         // anything else is returned as given.
-        if (Uri.TryCreate(link, UriKind.Absolute, out var absolute))
+        if (!link.StartsWith("/", StringComparison.Ordinal) &&
+            Uri.TryCreate(link, UriKind.Absolute, out var absolute))
         {
             return absolute.ToString();
         }
@@ -672,7 +673,8 @@ public sealed partial class ChatMessageItemViewModel : ViewModelBase
                 // are dropped, so they never show a chip.
                 if (string.IsNullOrWhiteSpace(item.Reaction) ||
                     !long.TryParse(item.Count, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) ||
-                    count <= 0)
+                    count <= 0 ||
+                    ContainsReaction(counts, item.Reaction))
                 {
                     continue;
                 }
