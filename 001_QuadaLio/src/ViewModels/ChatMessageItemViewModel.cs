@@ -704,6 +704,8 @@ public sealed partial class ChatMessageItemViewModel : ViewModelBase
         ChannelCommentsTitle = count == "0" ? "留言" : $"{count} 条评论";
         OpenChannelCommentsCommand = command;
         OnPropertyChanged(nameof(ChannelCommentsTitle));
+        OnPropertyChanged(nameof(ShowChannelComments));
+        OnPropertyChanged(nameof(OpenChannelCommentsCommand));
     }
 
     public bool IsContextFocusActive
