@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using QuadaLio.Infrastructure.Auth;
 using QuadaLio.ViewModels;
@@ -79,6 +80,19 @@ public class JobEntryTests
         var phone = await TestServer.RegisterAndLoginAsync(world.Server, new AuthService(), NewMobile());
         var host = world.NewHost();
         var login = Assert.IsType<LoginViewModel>(await world.PassStartupAsync(host));
+
+        // A registration that fails, then a switch back to login, leaves the QR button enabled.
+        var qrButton = new Button { Command = login.ShowQrLoginCommand };
+        new Window { Content = qrButton }.Show();
+        await Run(login.ShowRegisterCommand);
+        login.RegisterAccount = NewMobile();
+        login.RegisterNickname = "Nobody";
+        login.RegisterPassword = login.RegisterPasswordConfirm = "secret123";
+        login.RegisterSmsCode = "000000";
+        await Run(login.RegisterCommand);
+        await Until(() => !login.IsBusy, "failed registration finished", host);
+        await Run(login.ShowLoginCommand);
+        Assert.True(qrButton.IsEffectivelyEnabled);
 
         await Run(login.ShowQrLoginCommand);
         await Until(() => login.IsQrLoginReady, "QR code shown", host);

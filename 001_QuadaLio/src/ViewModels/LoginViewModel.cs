@@ -298,6 +298,9 @@ public sealed class LoginViewModel : ViewModelBase
                 OnPropertyChanged(nameof(AuthModeSwitchHint));
                 OnPropertyChanged(nameof(AuthModeSwitchText));
                 NotifyRegisterCommandState();
+                ShowQrLoginCommand.NotifyCanExecuteChanged();
+                ShowPasswordLoginCommand.NotifyCanExecuteChanged();
+                RefreshQrLoginCommand.NotifyCanExecuteChanged();
             }
         }
     }
