@@ -359,12 +359,8 @@ namespace QuadaLio.ViewModels
                                 if (index.Remove(id, out var item) && selected(item))
                                 {
                                     select(item, false);
-                                    // Losing a selected friend flags the selection as changed only
-                                    // when nothing is left in the index.
-                                    if (index.Count == 0)
-                                    {
-                                        _pickerSelectionInvalidated.Add(scope.Kind);
-                                    }
+                                    // Losing a selected friend flags the selection as changed.
+                                    MarkPickerSelectionInvalidated(scope.Kind, id);
                                 }
                             }
                             foreach (var id in ids)
