@@ -120,6 +120,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         {
             return member;
         }
+        if (SelectedConversation?.ChatType != ConversationChatType.Group
+            || !string.Equals(SelectedConversation.TargetId, groupId, StringComparison.Ordinal))
+        {
+            return null;
+        }
         return ChatGroupMembers.FirstOrDefault(item =>
             string.Equals(item.UserId, userId, StringComparison.Ordinal));
     }
