@@ -826,7 +826,10 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        var loaded = ChatGroupMembers.FirstOrDefault(item => string.Equals(item.UserId, userId, StringComparison.Ordinal));
+        var loaded = SelectedConversation?.ChatType == 2
+                     && string.Equals(SelectedConversation.TargetId, groupId, StringComparison.Ordinal)
+            ? ChatGroupMembers.FirstOrDefault(item => string.Equals(item.UserId, userId, StringComparison.Ordinal))
+            : null;
         if (loaded != null)
         {
             CacheGroupMemberSendMuteState(groupId, loaded, mutedUntil, reason);
