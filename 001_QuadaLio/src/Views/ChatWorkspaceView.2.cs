@@ -187,6 +187,12 @@ public partial class ChatWorkspaceView : UserControl
         }
         catch (OperationCanceledException)
         {
+            // A newer start request owns the recorder, flags and overlay; this one leaves them alone.
+            if (requestId != _voiceRecordingRequestId)
+            {
+                return;
+            }
+
             // Both failure paths reset all press and release flags so the next press starts from a
             // clean state.
             _voiceRecorder.Cancel();
