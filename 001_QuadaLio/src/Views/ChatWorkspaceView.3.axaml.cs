@@ -36,13 +36,15 @@ public partial class ChatWorkspaceView : UserControl
         Vector previousOffset,
         int insertedCount)
     {
+        var requestId = _preserveScrollRequestId;
+
         // Lets the inserted items reach layout before measuring; the extent is still stale without
         // it.
         await Task.Delay(40);
 
         // The flag stops overlapping restores; another restore or a reload (which clears the flag)
         // wins over this call.
-        if (_isRestoringScrollOffset || _chatScrollViewer is null)
+        if (requestId != _preserveScrollRequestId || _isRestoringScrollOffset || _chatScrollViewer is null)
         {
             return;
         }
@@ -95,6 +97,11 @@ public partial class ChatWorkspaceView : UserControl
                 }
 
                 await Task.Delay(40);
+
+                if (requestId != _preserveScrollRequestId || _chatScrollViewer is null)
+                {
+                    return;
+                }
             }
 
             // If neither path worked, the old offset is reapplied (clamped) so the view doesn't
