@@ -578,7 +578,7 @@ public partial class ChatWorkspaceView : UserControl
     {
         // Leaving the input only for a child of the input is ignored. A real leave falls back to
         // the idle overlay if files are still dragged, or hides it if not.
-        if (ComposerInputDropSurface.Bounds.Contains(e.GetPosition(ComposerInputDropSurface)))
+        if (new Rect(ComposerInputDropSurface.Bounds.Size).Contains(e.GetPosition(ComposerInputDropSurface)))
         {
             return;
         }
@@ -653,7 +653,7 @@ public partial class ChatWorkspaceView : UserControl
             return false;
         }
 
-        return ComposerInputDropSurface.Bounds.Contains(e.GetPosition(ComposerInputDropSurface));
+        return new Rect(ComposerInputDropSurface.Bounds.Size).Contains(e.GetPosition(ComposerInputDropSurface));
     }
 
     /// <summary>
