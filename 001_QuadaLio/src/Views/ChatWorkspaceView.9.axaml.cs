@@ -118,7 +118,7 @@ public partial class ChatWorkspaceView : UserControl
             && (_trackedMessages?.Count ?? 0) > _observedMessageCount;
         _observedMessageCount = _trackedMessages?.Count ?? 0;
 
-        if (appendedMessage)
+        if (appendedMessage && (_autoFollowEnabled || _initialScrollPending))
             ScrollMessageListToBottom();
     }
 
@@ -547,9 +547,10 @@ public partial class ChatWorkspaceView : UserControl
     {
         // Deferred to Input priority so the view model opens the chat after the press finishes,
         // and focus is moved to the new selection.
+        StyledElement? source = e.Source as StyledElement;
         Dispatcher.UIThread.Post(() =>
         {
-            if (sender is Border { DataContext: ChatSummary chat })
+            if (source is { DataContext: ChatSummary chat })
             {
                 _viewModel?.OpenChat(chat);
                 FocusSelectedChatListItem();
