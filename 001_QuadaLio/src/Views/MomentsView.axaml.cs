@@ -32,6 +32,7 @@ public partial class MomentsView : UserControl
         InitializeComponent();
         UseMomentTemplates();
         AttachedToVisualTree += (_, _) => AttachScrollViewer();
+        MomentFeedListBox.TemplateApplied += (_, _) => AttachScrollViewer();
         DetachedFromVisualTree += (_, _) => DetachScrollViewer();
     }
 
