@@ -20,8 +20,8 @@ public partial class SettingsView : UserControl
     protected override void OnPointerMoved(PointerEventArgs e)
     {
         base.OnPointerMoved(e);
-        // Runs on every pointer move over the view, so the search box regains focus whenever focus
-        // has left it.
+        // Runs on every pointer move over the view, so the search box regains focus whenever no
+        // control in the view holds focus.
         FocusProtocolSearchBoxForTextInput();
     }
 
@@ -41,11 +41,11 @@ public partial class SettingsView : UserControl
         // reference is kept.
         _protocolSearchBox ??= this.FindControl<TextBox>("ProtocolSearchBox");
 
-        // Skips a hidden box, since focusing it would send input nowhere visible, and skips one
-        // that already holds focus, so repeated pointer events don't refocus it.
+        // Skips a hidden box, since focusing it would send input nowhere visible, and skips when
+        // focus is already in the view (the box or another control), so it isn't taken away.
         if (_protocolSearchBox is null ||
             !_protocolSearchBox.IsEffectivelyVisible ||
-            _protocolSearchBox.IsKeyboardFocusWithin)
+            IsKeyboardFocusWithin)
         {
             return;
         }
