@@ -638,7 +638,7 @@ public partial class WalletDrawerView : UserControl
         try
         {
             // There is no lifetime or session check after this await, so the result is applied
-            // even if the drawer closed meanwhile. Cancellation is rethrown past the catch.
+            // even if the drawer closed meanwhile. Cancellation is caught and ignored.
             _withdrawAccounts = await _service.GetWithdrawAccountsAsync(_session, DrawerToken);
             RenderAccountRows(_withdrawAccounts);
             AccountsStatusText.Text = _withdrawAccounts.Count == 0 ? string.Empty : $"共 {_withdrawAccounts.Count} 个收款账户";
@@ -646,6 +646,9 @@ public partial class WalletDrawerView : UserControl
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             AccountsStatusText.Text = ex.Message;
+        }
+        catch (OperationCanceledException)
+        {
         }
         finally
         {
