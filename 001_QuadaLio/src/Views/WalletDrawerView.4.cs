@@ -116,6 +116,9 @@ namespace QuadaLio.Views
             {
                 EditorStatusText.Text = ex.Message;
             }
+            catch (OperationCanceledException)
+            {
+            }
             finally
             {
                 // Busy is always cleared, even after a failure, so the save button is enabled
