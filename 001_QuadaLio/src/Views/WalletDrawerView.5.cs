@@ -162,6 +162,10 @@ public partial class WalletDrawerView : UserControl
             // rather than deleting at once.
             _pendingDeleteId = string.Empty;
         }
+        catch (OperationCanceledException) when (DrawerToken.IsCancellationRequested)
+        {
+            return;
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             AccountsStatusText.Text = ex.Message;
@@ -209,6 +213,9 @@ public partial class WalletDrawerView : UserControl
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             PrimaryStatusText.Text = ex.Message;
+        }
+        catch (OperationCanceledException)
+        {
         }
         finally
         {
