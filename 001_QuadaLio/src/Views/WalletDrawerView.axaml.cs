@@ -310,7 +310,7 @@ public partial class WalletDrawerView : UserControl
         {
             return string.Empty;
         }
-        if (Uri.TryCreate(value, UriKind.Absolute, out _))
+        if (!value.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(value, UriKind.Absolute, out _))
         {
             return value;
         }
