@@ -470,6 +470,10 @@ public partial class WalletDrawerView
             PrimaryStatusText.Text = string.Empty;
             WithdrawPayPasswordPrompt.ResetForRetry(ex.Message);
         }
+        catch (OperationCanceledException)
+        {
+            WithdrawPayPasswordPrompt.Close();
+        }
         finally
         {
             SetPrimaryBusy(false, null);
@@ -507,6 +511,9 @@ public partial class WalletDrawerView
             {
                 PrimaryStatusText.Text = ex.Message;
             }
+        }
+        catch (OperationCanceledException)
+        {
         }
         finally
         {
