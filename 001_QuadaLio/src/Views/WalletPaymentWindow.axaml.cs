@@ -501,11 +501,13 @@ public partial class WalletPaymentWindow : Window
         // before submitting.
         if (_withdrawQuote is null || !string.Equals(_quotedAmount, amount, StringComparison.Ordinal))
         {
+            SetBusy(true);
             await LoadWithdrawQuoteAsync(amount, showError: true);
             // LoadWithdrawQuoteAsync leaves _withdrawQuote null on failure or on a stale reply,
             // and then nothing is submitted.
             if (_withdrawQuote is null)
             {
+                SetBusy(false);
                 return;
             }
         }
@@ -865,7 +867,7 @@ public partial class WalletPaymentWindow : Window
     /// </summary>
     private string ResolveResourceUrl(string value)
     {
-        if (Uri.TryCreate(value, UriKind.Absolute, out _))
+        if (!value.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(value, UriKind.Absolute, out _))
         {
             return value;
         }
