@@ -506,28 +506,35 @@ public partial class MediaPreviewWindow : Window
 
     private async void OnSaveAsClicked(object? sender, RoutedEventArgs e)
     {
-        var sourcePath = await EnsureLocalFileAsync();
-        if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
+        try
         {
-            LoadingTextBlock.Text = LocalizedText.T("文件尚未缓存完成");
-            return;
-        }
+            var sourcePath = await EnsureLocalFileAsync();
+            if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
+            {
+                LoadingTextBlock.Text = LocalizedText.T("文件尚未缓存完成");
+                return;
+            }
 
-        var target = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            SuggestedFileName = BuildSuggestedFileName(sourcePath),
-            Title = LocalizedText.T("另存为")
-        });
-        if (target is null)
-        {
-            return;
-        }
+            var target = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+            {
+                SuggestedFileName = BuildSuggestedFileName(sourcePath),
+                Title = LocalizedText.T("另存为")
+            });
+            if (target is null)
+            {
+                return;
+            }
 
-        // The cached file is streamed to the picked target, so large videos are not loaded whole
-        // into memory.
-        await using var source = File.OpenRead(sourcePath);
-        await using var output = await target.OpenWriteAsync();
-        await source.CopyToAsync(output);
+            // The cached file is streamed to the picked target, so large videos are not loaded whole
+            // into memory.
+            await using var source = File.OpenRead(sourcePath);
+            await using var output = await target.OpenWriteAsync();
+            await source.CopyToAsync(output);
+        }
+        catch (Exception ex)
+        {
+            AppDebugLog.Exception("media.preview.saveas", ex);
+        }
     }
 
     private async void OnRevealInFolderClicked(object? sender, RoutedEventArgs e)
