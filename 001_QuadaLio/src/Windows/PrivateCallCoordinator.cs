@@ -87,7 +87,7 @@ public sealed class PrivateCallCoordinator : IAsyncDisposable
 
     private void OnClientFeaturesUpdatedReceived(object? sender, ClientFeaturesUpdatedNotification notification)
     {
-        _ = RefreshFeaturesAsync();
+        Dispatcher.UIThread.Post(() => _ = RefreshFeaturesAsync());
     }
 
     public async Task StartAsync(string peerId, string peerName, string? peerAvatarUrl, int callType)
