@@ -55,7 +55,7 @@ public sealed class AccountListSyncStore:IDisposable { private sealed class Leas
         }
         // With no change list, this is a full snapshot. Existing rows and deletions for the domain
         // are purged first, so entries missing from the snapshot do not survive.
-        if(changes==null){using(var purge=c.CreateCommand()){purge.Transaction=t;purge.CommandText="DELETE FROM list_rows WHERE domain=$domain; DELETE FROM list_deletions WHERE domain=$domain;";purge.Parameters.AddWithValue("$domain",state.Domain);purge.ExecuteNonQuery();}foreach(var item in state.Items)WriteRow(item,false);}
+        if(changes==null){using(var purge=c.CreateCommand()){purge.Transaction=t;purge.CommandText="DELETE FROM list_rows WHERE domain=$domain; DELETE FROM list_deletions WHERE domain=$domain;";purge.Parameters.AddWithValue("$domain",state.Domain);purge.ExecuteNonQuery();}foreach(var deletion in state.Deletions.Values)WriteRow(deletion,true);foreach(var item in state.Items)WriteRow(item,false);}
         else foreach(var change in changes){var deleted=ListSyncProtocol.String(change,"operation")=="delete";WriteRow(deleted?change:change.GetProperty(state.Domain=="friends"?"friend":"session"),deleted);}
         using var update=c.CreateCommand();update.Transaction=t;update.CommandText="INSERT INTO lists VALUES($domain,$payload,$checksum,$count) ON CONFLICT(domain) DO UPDATE SET payload=excluded.payload, checksum=excluded.checksum,item_count=excluded.item_count";
         update.Parameters.AddWithValue("$domain",state.Domain);update.Parameters.AddWithValue("$payload",metadataJson);update.Parameters.AddWithValue("$checksum",metadataChecksum);update.Parameters.AddWithValue("$count",state.ItemCount);update.ExecuteNonQuery();
