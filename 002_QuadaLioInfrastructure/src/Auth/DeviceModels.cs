@@ -118,6 +118,8 @@ internal sealed class DeviceSessionsPayload
 
 internal sealed class AuthFlexibleStringJsonConverter : JsonConverter<string>
 {
+    public override bool HandleNull => true;
+
     public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         // Server fields may arrive as strings, numbers, booleans or null; each is turned into a
