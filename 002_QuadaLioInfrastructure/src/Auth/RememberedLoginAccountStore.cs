@@ -102,8 +102,15 @@ public sealed class RememberedLoginAccountStore
         try
         {
             // The list is re-read inside the gate so concurrent saves do not drop each other's
-            // entries.
-            var accounts = Load().ToList();
+            // entries. A file that cannot be read is kept as it is rather than replaced by a partial
+            // list.
+            var loaded = LoadForWrite();
+            if (loaded is null)
+            {
+                return;
+            }
+
+            var accounts = loaded.ToList();
             var existingIndex = accounts.FindIndex(item =>
                 string.Equals(item.Account, normalizedAccount, StringComparison.OrdinalIgnoreCase));
             var nextAccount = new RememberedLoginAccount
@@ -139,7 +146,13 @@ public sealed class RememberedLoginAccountStore
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            var accounts = Load()
+            var loaded = LoadForWrite();
+            if (loaded is null)
+            {
+                return;
+            }
+
+            var accounts = loaded
                 .Where(item => !string.Equals(
                     item.Account,
                     normalizedAccount,
@@ -175,6 +188,41 @@ public sealed class RememberedLoginAccountStore
     private void Clear()
     {
         SecureLocalFileStore.Delete(_storePath, _legacyStorePath);
+    }
+
+    /// <summary>
+    /// Like Load, but returns null when an existing file cannot be read. A file that cannot be
+    /// decrypted holds no account usable here, so it is still replaced.
+    /// </summary>
+    private IReadOnlyList<RememberedLoginAccount>? LoadForWrite()
+    {
+        if (!File.Exists(_storePath) && !File.Exists(_legacyStorePath))
+        {
+            return Array.Empty<RememberedLoginAccount>();
+        }
+
+        try
+        {
+            var state = SecureLocalFileStore.ReadJson<RememberedLoginAccountState>(
+                _storePath,
+                _legacyStorePath,
+                JsonOptions,
+                "remembered-login-accounts");
+            return Normalize(state?.Accounts);
+        }
+        catch (JsonException)
+        {
+            Clear();
+            return Array.Empty<RememberedLoginAccount>();
+        }
+        catch (CryptographicException)
+        {
+            return Array.Empty<RememberedLoginAccount>();
+        }
+        catch (IOException)
+        {
+            return null;
+        }
     }
 
     private static IReadOnlyList<RememberedLoginAccount> Normalize(
