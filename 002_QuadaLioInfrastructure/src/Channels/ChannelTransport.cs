@@ -60,7 +60,7 @@ public sealed class ChannelTransport(Func<LoginSession> session,IChannelRealtime
             // Uses "status" if present, otherwise a numeric "code". When both exist, "code" is
             // then read as the string error code.
             var statusValue=element.TryGetProperty("status",out var status)?status.GetInt32():element.GetProperty("code").GetInt32();
-            var code=element.TryGetProperty("code",out var c)?c.GetString()??"":"";
+            var code=element.TryGetProperty("code",out var c)&&c.ValueKind==JsonValueKind.String?c.GetString()??"":"";
             if(statusValue==429)DeferBusyRead(element);
             if(statusValue<200||statusValue>=300)throw new ApiRequestException(element.TryGetProperty("message",out var m)?m.GetString()??code:code,(HttpStatusCode)statusValue,null);
             var data=element.GetProperty("data");
