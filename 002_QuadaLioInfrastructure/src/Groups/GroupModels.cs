@@ -308,6 +308,8 @@ public sealed class GroupQrCodeInfo
 /// </summary>
 internal sealed class FlexibleStringJsonConverter : JsonConverter<string>
 {
+    public override bool HandleNull => true;
+
     public override string Read(
         ref Utf8JsonReader reader,
         Type typeToConvert,
