@@ -89,6 +89,7 @@ public sealed class MediaCompressionService
                 using var image = await SixLabors.ImageSharp.Image.LoadAsync(normalizedPath, cancellationToken);
                 // EXIF is cleared before encoding, so the re-encoded copy carries no camera or
                 // location tags.
+                image.Mutate(context => context.AutoOrient());
                 image.Metadata.ExifProfile = null;
                 // ResizeMode.Max keeps the aspect ratio inside a 1024 box, e.g. 4000x3000 becomes
                 // 1024x768; smaller images keep their size.
