@@ -1432,7 +1432,7 @@ public sealed class MessageService
 
     private static long? ReadInt64(JsonElement item, string propertyName)
     {
-        if (!item.TryGetProperty(propertyName, out var element))
+        if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty(propertyName, out var element))
         {
             return null;
         }
