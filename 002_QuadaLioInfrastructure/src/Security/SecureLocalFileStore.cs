@@ -153,10 +153,9 @@ public static class SecureLocalFileStore
 
     private static bool IsEncrypted(ReadOnlySpan<byte> bytes)
     {
-        // Needs at least one ciphertext byte beyond the 39-byte header (11 + 1 + 12 + 16), so
-        // empty plaintext written by Encrypt is 39 bytes, fails this check, and reads back as
-        // plaintext.
-        return bytes.Length > Magic.Length + 1 + NonceSize + TagSize &&
+        // Needs at least the 40-byte header (11 + 1 + 12 + 16), so empty plaintext written by
+        // Encrypt is 40 bytes, passes this check, and is decrypted like any other file.
+        return bytes.Length >= Magic.Length + 1 + NonceSize + TagSize &&
                bytes[..Magic.Length].SequenceEqual(Magic);
     }
 
