@@ -185,11 +185,10 @@ public static class MessageEndpoints
             };
         });
         // Sessions use the legacy paged reads; friends the revision snapshot and delta (ListSync.cs).
-        // The client reads "protocol" on the envelope data and again on the domains object.
         api.On("GET", "/sync/capabilities", _ => new
         {
             protocol = 1,
-            domains = new { protocol = 1, sessions = new { snapshot = false, recent_preview = true }, friends = new { snapshot = true, relationship_delta = true } }
+            domains = new { sessions = new { snapshot = false, recent_preview = true }, friends = new { snapshot = true, relationship_delta = true } }
         });
 
         api.On("GET", "/sessions", c => Api.Page(c, s.SessionRows(c.Me, c.Query("session_group_id")), 100));

@@ -157,7 +157,7 @@ public sealed partial class AccountListSynchronizer : IDisposable
     {
         // A missing `recent_preview` flag, or any value other than JSON true, leaves preview
         // disabled.
-        try{var c=await GetAsync("/sync/capabilities").ConfigureAwait(false);var domains=c.GetProperty("domains");ListSyncProtocol.Require(c.GetProperty("protocol").GetInt32()==1,"capabilities protocol");_sessionPreviewSupported=domains.GetProperty("sessions").TryGetProperty("recent_preview",out var preview)&&preview.ValueKind==JsonValueKind.True;return domains;}
+        try{var c=await GetAsync("/sync/capabilities").ConfigureAwait(false);var domains=c.GetProperty("domains");ListSyncProtocol.Require(c.GetProperty("protocol").GetInt32()==1,"capabilities protocol");_sessionPreviewSupported=domains.GetProperty("sessions").TryGetProperty("recent_preview",out var preview)&&preview.ValueKind==JsonValueKind.True;return c;}
         catch(Exception ex) when(ex.HttpStatus() is 404 or 429)
         {
             lock(_gate)
@@ -188,7 +188,7 @@ public sealed partial class AccountListSynchronizer : IDisposable
         // Null capabilities send every domain down the legacy paged path.
         if(caps is null) return false;
         var value=caps.Value;ListSyncProtocol.Require(value.GetProperty("protocol").GetInt32()==1,"unknown capabilities protocol");
-        var d=value.GetProperty(domain);
+        var d=value.GetProperty("domains").GetProperty(domain);
         if(domain=="sessions") _sessionPreviewSupported=d.TryGetProperty("recent_preview",out var preview)&&preview.ValueKind==JsonValueKind.True;
         if(!ListSyncProtocol.Bool(d,"snapshot"))return false;
         if(domain=="friends")return ListSyncProtocol.Bool(d,"relationship_delta");
