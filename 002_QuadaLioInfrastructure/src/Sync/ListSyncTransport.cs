@@ -16,6 +16,7 @@ public sealed class ListSyncTransport : IListSyncTransport, IListSyncCommitObser
     private volatile bool _realtimeSupported;
     private volatile bool _pushSupported;
     private long _realtimeRetryAfter;
+    private long _realtimeBackoff;
 
     public void Committed(LoginSession session, string domain, string from,
         JsonElement page, CancellationToken token)
@@ -113,19 +114,23 @@ public sealed class ListSyncTransport : IListSyncTransport, IListSyncCommitObser
         {
             if (ex is ListRealtimeProtocolException rpe && !_pushSupported)
             {
-                // Protocol errors double the deadline value, clamped to 30000..320000 first; for
-                // example 30000 becomes 60000.
-                Interlocked.Exchange(ref _realtimeRetryAfter, (long)Math.Min(320000,
-                    Math.Max(30000, Interlocked.Read(ref _realtimeRetryAfter))) * 2);
+                // Protocol errors double the backoff delay, clamped to 30000..320000 first, and set
+                // the deadline that far ahead; for example 30000 becomes 60000.
+                var protocolBackoff = (long)Math.Min(320000,
+                    Math.Max(30000, Interlocked.Read(ref _realtimeBackoff))) * 2;
+                Interlocked.Exchange(ref _realtimeBackoff, protocolBackoff);
+                Interlocked.Exchange(ref _realtimeRetryAfter, Environment.TickCount64 + protocolBackoff);
                 _realtimeSupported = false;
                 Log.Warn($"ListSync realtime -> HTTP ({ListRealtimeTransport.ErrorClass(ex)}; {rpe.StatusCode?.ToString() ?? "protocol"})");
                 return null;
             }
-            // Any other failure disables push and doubles the deadline value clamped to
+            // Any other failure disables push and doubles the backoff delay clamped to
             // 500..15000. Errors classified as non-fallback are rethrown, because the server may
             // already have applied the request and an HTTP retry could repeat it.
             _pushSupported = false;
-            Interlocked.Exchange(ref _realtimeRetryAfter, (long)Math.Min(15000, Math.Max(500, Interlocked.Read(ref _realtimeRetryAfter))) * 2);
+            var backoff = (long)Math.Min(15000, Math.Max(500, Interlocked.Read(ref _realtimeBackoff))) * 2;
+            Interlocked.Exchange(ref _realtimeBackoff, backoff);
+            Interlocked.Exchange(ref _realtimeRetryAfter, Environment.TickCount64 + backoff);
             var classification = ListRealtimeTransport.Classify(ex);
             if (classification.fallback)
                 Log.Warn($"ListSync realtime -> HTTP ({ListRealtimeTransport.ErrorClass(ex)})");
