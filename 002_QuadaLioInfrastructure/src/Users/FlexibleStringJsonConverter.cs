@@ -10,6 +10,8 @@ namespace QuadaLio.Infrastructure.Users;
 /// </summary>
 internal sealed class FlexibleStringJsonConverter : JsonConverter<string>
 {
+    public override bool HandleNull => true;
+
     public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         // Null maps to empty so the non-nullable string properties never hold null.
