@@ -122,6 +122,9 @@ namespace QuadaLio.Views
             {
                 EditorStatusText.Text = error.Message;
             }
+            catch (OperationCanceledException)
+            {
+            }
             finally
             {
                 SetEditorBusy(false);
@@ -151,6 +154,10 @@ namespace QuadaLio.Views
             catch (Exception error) when (error is not OperationCanceledException)
             {
                 AccountsStatusText.Text = error.Message;
+            }
+            catch (OperationCanceledException) when (DrawerToken.IsCancellationRequested)
+            {
+                return;
             }
             finally
             {
@@ -195,6 +202,9 @@ namespace QuadaLio.Views
             catch (Exception error) when (error is not OperationCanceledException)
             {
                 OrderDetailLoadStatusText.Text = error.Message;
+            }
+            catch (OperationCanceledException)
+            {
             }
         }
     }
