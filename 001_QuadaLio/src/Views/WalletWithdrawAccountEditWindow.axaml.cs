@@ -253,7 +253,7 @@ namespace QuadaLio.Views
         /// </summary>
         private string ResolveResourceUrl(string value)
         {
-            if (Uri.TryCreate(value, UriKind.Absolute, out _)) return value;
+            if (!value.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(value, UriKind.Absolute, out _)) return value;
             return (_session?.StaticBaseUrl ?? string.Empty).TrimEnd('/') + "/" + value.TrimStart('/');
         }
 

@@ -345,7 +345,7 @@ public partial class WalletWithdrawAccountsWindow : Window
 
     private string ResolveResourceUrl(string value)
     {
-        if (Uri.TryCreate(value, UriKind.Absolute, out _))
+        if (!value.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(value, UriKind.Absolute, out _))
         {
             return value;
         }
