@@ -66,7 +66,7 @@ public class JobChatTests
     }
 }
 
-/// <summary>Jobs 25 (quote), 26 (edit), 27 (recall), 28 (pin), 29 (reaction), 31 (forward), 35 (clear history) and 36 (batch send), seen from the peer's side.</summary>
+/// <summary>Quote, edit, recall, pin, reaction, forward, clear history and batch send, seen from the peer's side.</summary>
 [Collection("Jobs")]
 public class JobMessageActionTests
 {
@@ -222,7 +222,7 @@ public class JobMessageActionTests
     }
 }
 
-/// <summary>Jobs 13 (realtime list), 48 (create a group, its invite shown as a tip), 53 (group notice) and 33 (@everyone) through the shell.</summary>
+/// <summary>The realtime list, creating a group (its invite shown as a tip), the group notice and @everyone through the shell.</summary>
 [Collection("Jobs")]
 public class JobConversationTests
 {

@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Jobs 17 (open at the first unread), 18 (read ticks on older pages and around a quoted one), 20 (video), 23 (own sticker), 24 (dice).</summary>
+/// <summary>Opening at the first unread, read ticks on older pages and around a quoted one, video, own sticker and dice.</summary>
 [Collection("Jobs")]
 public class JobChatMediaTests
 {

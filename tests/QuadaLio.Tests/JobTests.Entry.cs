@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Jobs 1-6 and 12: the way in, driven through the program's own view models.</summary>
+/// <summary>The way in (startup entry, register, login, QR login, forgotten password), driven through the program's own view models.</summary>
 [Collection("Jobs")]
 public class JobEntryTests
 {

@@ -9,7 +9,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Jobs 23/38 (emoji and links in a bubble), 30 (report) and 32 (personal card) through the shell.</summary>
+/// <summary>Emoji and links in a bubble, report and personal card through the shell.</summary>
 [Collection("Jobs")]
 public class JobMessageKindTests
 {

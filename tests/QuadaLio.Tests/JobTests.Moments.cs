@@ -25,7 +25,7 @@ public class JobMomentTests
         await Run(shell.PublishMomentCommand);
         await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my feed", null);
         await Run(shell.SelectMomentsSectionCommand, "mine");
-        await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my own section (job 58)", null);
+        await Until(() => shell.MomentItems.Any(m => m.Text == "first moment"), "moment in my own section", null);
 
         var feed = await new MomentService().GetFeedAsync(peer, null, 20, CancellationToken.None);
         Assert.Contains(feed.List, m => m.Text == "first moment" && m.UserId == shell.MyProfileUserId && m.Images is { Count: 1 });
