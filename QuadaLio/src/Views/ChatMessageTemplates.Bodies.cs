@@ -138,7 +138,7 @@ public partial class ChatMessageTemplates
 
     private Control BuildCardMessageBody() => BuildPersonalCardMessageTemplate();
 
-    private Control BuildChatMessageRowLayout() => (Control)XamlClosure_9.Build_5(new RootServices(this));
+    private Control BuildChatMessageRowLayout() => (Control)TemplateBuilders.BuildMessageRowLayout(new RootServices(this));
 
     private static Border CreateBubble()
     {

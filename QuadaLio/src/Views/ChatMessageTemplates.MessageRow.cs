@@ -22,7 +22,7 @@ namespace QuadaLio.Views
 {
     public partial class ChatMessageTemplates : global::Avalonia.Controls.ResourceDictionary
     {
-        private partial class XamlClosure_9
+        private partial class TemplateBuilders
         {
             /// <summary>
             /// Direct covers a handler on the element that raised the event, Bubble covers events
@@ -37,7 +37,7 @@ namespace QuadaLio.Views
             /// and then the avatars get no pointer, context or click handlers, though the rest of
             /// the row still builds.
             /// </summary>
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildMessageRowLayout(IServiceProvider serviceProvider)
             {
                 var templates = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as ChatMessageTemplates;
                 // Names in this row go into its own scope, so each row's "MessageBody" resolves to
@@ -311,8 +311,8 @@ namespace QuadaLio.Views
                     [!Visual.IsVisibleProperty] = new Binding("HasReactions"),
                     VerticalAlignment = VerticalAlignment.Center,
                     MaxWidth = 360,
-                    ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_6(serviceProvider)),
-                    ItemTemplate = new FuncDataTemplate<ChatMessageReactionItemViewModel>((item, scope) => (Control)Build_7(serviceProvider)),
+                    ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildReactionItemsPanel(serviceProvider)),
+                    ItemTemplate = new FuncDataTemplate<ChatMessageReactionItemViewModel>((item, scope) => (Control)BuildReactionChip(serviceProvider)),
                 });
 
                 statusRow.Children.Add(new Border

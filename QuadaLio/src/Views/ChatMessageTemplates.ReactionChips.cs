@@ -16,9 +16,9 @@ namespace QuadaLio.Views;
 
 public partial class ChatMessageTemplates : ResourceDictionary
 {
-    private partial class XamlClosure_9
+    private partial class TemplateBuilders
     {
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildReactionItemsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority lets a style or a local value override this orientation.
@@ -29,7 +29,7 @@ public partial class ChatMessageTemplates : ResourceDictionary
         /// <summary>
         /// Each call builds a new chip tree, so each reaction gets its own controls.
         /// </summary>
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildReactionChip(IServiceProvider serviceProvider)
         {
             var button = new Button
             {

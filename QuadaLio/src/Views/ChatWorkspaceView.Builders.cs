@@ -158,12 +158,12 @@ public partial class ChatWorkspaceView
     private static ChatWorkspaceView? RootView(IServiceProvider? serviceProvider) =>
         (serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as ChatWorkspaceView;
 
-    private partial class XamlClosure_10
+    private partial class TemplateBuilders
     {
-        public static object Build_24(IServiceProvider serviceProvider) => BuildExpressionItem(serviceProvider);
+        public static object BuildExpressionToolbarItem(IServiceProvider serviceProvider) => BuildExpressionItem(serviceProvider);
 
-        public static object Build_25(IServiceProvider serviceProvider) => new WrapPanel();
+        public static object BuildExpressionWrapPanel(IServiceProvider serviceProvider) => new WrapPanel();
 
-        public static object Build_26(IServiceProvider serviceProvider) => BuildExpressionItem(serviceProvider);
+        public static object BuildExpressionSectionItem(IServiceProvider serviceProvider) => BuildExpressionItem(serviceProvider);
     }
 }

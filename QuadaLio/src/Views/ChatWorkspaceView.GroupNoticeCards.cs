@@ -19,8 +19,8 @@ namespace QuadaLio.Views {
     using Path = Avalonia.Controls.Shapes.Path;
 
     public partial class ChatWorkspaceView : Avalonia.Controls.UserControl {
-        private partial class XamlClosure_10 {
-            public static object Build_15(System.IServiceProvider i) {
+        private partial class TemplateBuilders {
+            public static object BuildGroupNoticeCards(System.IServiceProvider i) {
                 var rootProvider = (IRootObjectProvider)i.GetService(typeof(IRootObjectProvider));
                 var view = (ChatWorkspaceView)rootProvider.RootObject;
 

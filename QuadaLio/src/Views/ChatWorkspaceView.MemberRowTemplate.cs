@@ -14,14 +14,14 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one member row; the bindings resolve against the row's DataContext, which
         /// supplies AvatarUrl, AvatarText, DisplayName, JoinedAtText, RoleCapsuleBrush,
         /// RoleDisplayText and RoleTextBrush.
         /// </summary>
-        public static object Build_42(IServiceProvider serviceProvider)
+        public static object BuildGroupMemberRow(IServiceProvider serviceProvider)
         {
             var rowBorder = new Border();
             rowBorder.Bind(Border.BackgroundProperty, rowBorder.GetResourceObservable("PanelBrush"));

@@ -15,16 +15,16 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class TemplateBuilders
     {
-        public static object Build_33(IServiceProvider serviceProvider)
+        public static object BuildCenteredWrapPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             panel.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
             return panel;
         }
 
-        public static object Build_34(IServiceProvider serviceProvider)
+        public static object BuildExpressionCellButton(IServiceProvider serviceProvider)
         {
             var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as ChatWorkspaceView;
 
@@ -47,7 +47,7 @@ public partial class ChatWorkspaceView : UserControl
             return button;
         }
 
-        public static object Build_35(IServiceProvider serviceProvider)
+        public static object BuildContentPresenter(IServiceProvider serviceProvider)
         {
             var presenter = new ContentPresenter
             {
@@ -63,14 +63,14 @@ public partial class ChatWorkspaceView : UserControl
             return presenter;
         }
 
-        public static object Build_36(IServiceProvider serviceProvider)
+        public static object BuildTallCacheVirtualizingPanel(IServiceProvider serviceProvider)
         {
             var panel = new VirtualizingStackPanel();
             panel.SetValue(VirtualizingStackPanel.CacheLengthProperty, 1.7, BindingPriority.Template);
             return panel;
         }
 
-        public static object Build_37(IServiceProvider serviceProvider)
+        public static object BuildHorizontalStackPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -78,7 +78,7 @@ public partial class ChatWorkspaceView : UserControl
             return panel;
         }
 
-        public static object Build_38(IServiceProvider serviceProvider)
+        public static object BuildTabButton(IServiceProvider serviceProvider)
         {
             var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as ChatWorkspaceView;
 
@@ -95,7 +95,7 @@ public partial class ChatWorkspaceView : UserControl
             return button;
         }
 
-        public static object Build_39(IServiceProvider serviceProvider)
+        public static object BuildAISuggestionGrid(IServiceProvider serviceProvider)
         {
             var grid = new UniformGrid();
             grid.SetValue(UniformGrid.ColumnsProperty, 2, BindingPriority.Template);
@@ -103,7 +103,7 @@ public partial class ChatWorkspaceView : UserControl
             return grid;
         }
 
-        public static object Build_40(IServiceProvider serviceProvider)
+        public static object BuildAISuggestionCard(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("ai-suggestion-card");
@@ -156,7 +156,7 @@ public partial class ChatWorkspaceView : UserControl
             return button;
         }
 
-        public static object Build_41(IServiceProvider serviceProvider)
+        public static object BuildVirtualizingPanel(IServiceProvider serviceProvider)
         {
             var panel = new VirtualizingStackPanel();
             panel.SetValue(VirtualizingStackPanel.CacheLengthProperty, 1.25, BindingPriority.Template);

@@ -14,9 +14,9 @@ namespace QuadaLio.Views;
 
 public partial class ChatWorkspaceView : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class TemplateBuilders
     {
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static object BuildMessageBodyTemplateSelector(IServiceProvider serviceProvider)
         {
             var selector = new ChatMessageBodyTemplateSelector();
             // Every template is fetched when the selector is built, so each key must already be
@@ -35,7 +35,7 @@ public partial class ChatWorkspaceView : UserControl
             return selector;
         }
 
-        public static object Build_17(IServiceProvider serviceProvider)
+        public static object BuildMessageRowTemplate(IServiceProvider serviceProvider)
         {
             var rowTemplate = new ChatMessageRowTemplate();
             rowTemplate.RowTemplate = FindTemplate(serviceProvider, "ChatMessageRowLayout");
@@ -45,7 +45,7 @@ public partial class ChatWorkspaceView : UserControl
             return rowTemplate;
         }
 
-        public static object Build_18(IServiceProvider serviceProvider)
+        public static object BuildExpressionSectionTemplateSelector(IServiceProvider serviceProvider)
         {
             var selector = new ExpressionSectionTemplateSelector();
             // Covers the empty section case, so a section with no items still gets a view.
@@ -56,24 +56,24 @@ public partial class ChatWorkspaceView : UserControl
             return selector;
         }
 
-        public static object Build_19(IServiceProvider serviceProvider)
+        public static object BuildBlankTemplate(IServiceProvider serviceProvider)
         {
             // The predicate matches every item and the built control is an empty Panel, so
             // whatever is passed in shows as blank space.
-            return new FuncDataTemplate(_ => true, (_, _) => (Control)Build_20(serviceProvider));
+            return new FuncDataTemplate(_ => true, (_, _) => (Control)BuildBlankPanel(serviceProvider));
         }
 
-        public static object Build_20(IServiceProvider serviceProvider)
+        public static object BuildBlankPanel(IServiceProvider serviceProvider)
         {
             return new Panel();
         }
 
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildExpressionSectionDataTemplate(IServiceProvider serviceProvider)
         {
-            return new FuncDataTemplate<ExpressionSectionRenderState>((_, _) => (Control)Build_22(serviceProvider));
+            return new FuncDataTemplate<ExpressionSectionRenderState>((_, _) => (Control)BuildExpressionSection(serviceProvider));
         }
 
-        public static object Build_22(IServiceProvider serviceProvider)
+        public static object BuildExpressionSection(IServiceProvider serviceProvider)
         {
             var scrollViewer = new ScrollViewer();
             scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -95,8 +95,8 @@ public partial class ChatWorkspaceView : UserControl
             // The binding path is relative to the DataContext, which the typed template expects to
             // be an ExpressionSectionRenderState.
             toolbarItems.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(ExpressionSectionRenderState.ComposerToolbarItems)));
-            toolbarItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_23(serviceProvider));
-            toolbarItems.ItemTemplate = new FuncDataTemplate<ComposerExpressionItemViewModel>((_, _) => (Control)Build_24(serviceProvider));
+            toolbarItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildExpressionToolbarPanel(serviceProvider));
+            toolbarItems.ItemTemplate = new FuncDataTemplate<ComposerExpressionItemViewModel>((_, _) => (Control)BuildExpressionToolbarItem(serviceProvider));
             stackPanel.Children.Add(toolbarItems);
 
             var expressionHeader = new TextBlock();
@@ -111,14 +111,14 @@ public partial class ChatWorkspaceView : UserControl
 
             var expressionItems = new ItemsControl();
             expressionItems.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(ExpressionSectionRenderState.ComposerExpressionItems)));
-            expressionItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_25(serviceProvider));
-            expressionItems.ItemTemplate = new FuncDataTemplate<ComposerExpressionItemViewModel>((_, _) => (Control)Build_26(serviceProvider));
+            expressionItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildExpressionWrapPanel(serviceProvider));
+            expressionItems.ItemTemplate = new FuncDataTemplate<ComposerExpressionItemViewModel>((_, _) => (Control)BuildExpressionSectionItem(serviceProvider));
             stackPanel.Children.Add(expressionItems);
 
             return scrollViewer;
         }
 
-        public static object Build_23(IServiceProvider serviceProvider)
+        public static object BuildExpressionToolbarPanel(IServiceProvider serviceProvider)
         {
             var wrapPanel = new WrapPanel();
             // Set at Template priority, so a local value or style on the panel can override the

@@ -179,8 +179,8 @@ public partial class ChatWorkspaceView : UserControl
         // The assistant's suggestion cards, two by two; each sends its question.
         foreach (var suggestions in new[] { AIAssistantSuggestionsItems, AIAssistantDrawerSuggestionsItems })
         {
-            suggestions.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => (Panel)XamlClosure_10.Build_39(null!));
-            suggestions.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) => (Control)XamlClosure_10.Build_40(null!));
+            suggestions.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => (Panel)TemplateBuilders.BuildAISuggestionGrid(null!));
+            suggestions.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) => (Control)TemplateBuilders.BuildAISuggestionCard(null!));
         }
         // The shared body selector takes the red-packet and transfer bubbles this view builds.
         if (this.TryFindResource("SharedChatMessageBodyTemplateSelector", out var packetBodySelector) && packetBodySelector is ChatMessageBodyTemplateSelector packetSelector)

@@ -18,9 +18,9 @@ namespace QuadaLio.Views {
         // Height of the drawer action buttons.
         private const double DrawerAnimationOffset = 30d;
         
-        private partial class XamlClosure_12
+        private partial class TemplateBuilders
         {
-            public static object Build_12(global::System.IServiceProvider serviceProvider)
+            public static object BuildFriendApplicationCard(global::System.IServiceProvider serviceProvider)
             {
                 var border = new Border();
                 border.Bind(Border.BackgroundProperty, new DynamicResourceExtension("PanelBrush"));

@@ -11,13 +11,13 @@ namespace QuadaLio.Views
 {
     public partial class ContactsView : UserControl
     {
-        private partial class XamlClosure_12
+        private partial class TemplateBuilders
         {
             /// <summary>
             /// Builds the visual tree for one contact row; every binding path is resolved against
             /// the row's data context, so the item type must expose these property names.
             /// </summary>
-            public static object Build_18(IServiceProvider serviceProvider)
+            public static object BuildSelectableContactRow(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {

@@ -10,13 +10,13 @@ namespace QuadaLio.Views;
 
 public partial class ContactsView : UserControl
 {
-    private partial class XamlClosure_12
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one task row as a three-row grid: file name and status, then the result, then
         /// creation time and progress. Each call returns a new tree, so rows never share controls.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildBatchTaskRow(IServiceProvider serviceProvider)
         {
             // Background and title, status and meta colours come from bindings to the row's data
             // context, so each task can recolour itself by state. The border brush and font sizes
@@ -127,7 +127,7 @@ public partial class ContactsView : UserControl
         /// Returns a fresh panel on each call, because a panel instance can be the items host of
         /// only one list.
         /// </summary>
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildVirtualizingPanel(IServiceProvider serviceProvider)
         {
             var panel = new VirtualizingStackPanel();
             // The cache length is applied at Template priority, so a style or local value set on

@@ -11,13 +11,13 @@ namespace QuadaLio.Views;
 
 public partial class ContactsView : UserControl
 {
-    private partial class XamlClosure_12
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds the visual tree for one contact-list item; every binding resolves against the
         /// item's data context, so the returned panel holds no state of its own.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildContactListItem(IServiceProvider serviceProvider)
         {
             var root = new StackPanel();
 

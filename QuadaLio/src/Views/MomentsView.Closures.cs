@@ -9,17 +9,17 @@ namespace QuadaLio.Views;
 // The image grid and comment pieces the moment card builder calls.
 public partial class MomentsView
 {
-    private partial class XamlClosure_18
+    private partial class TemplateBuilders
     {
-        public static object Build_3(IServiceProvider serviceProvider) => new UniformGrid { Columns = 3 };
+        public static object BuildImageGridPanel(IServiceProvider serviceProvider) => new UniformGrid { Columns = 3 };
 
         /// <summary>One grid image; the press handler needs the view as the root object.</summary>
-        public static object Build_4(IServiceProvider serviceProvider) =>
+        public static object BuildMomentImage(IServiceProvider serviceProvider) =>
             (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject is MomentsView view
                 ? view.CreateMomentImageTemplate().Build(null)!
                 : new Border();
 
-        public static object Build_5(IServiceProvider serviceProvider) => CreateMomentTextTemplate().Build(null)!;
+        public static object BuildMomentText(IServiceProvider serviceProvider) => CreateMomentTextTemplate().Build(null)!;
     }
 
     /// <summary>
@@ -28,7 +28,7 @@ public partial class MomentsView
     /// </summary>
     private void UseMomentTemplates()
     {
-        MomentFeedListBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_2(new RootServices(this)));
+        MomentFeedListBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)TemplateBuilders.BuildMomentCard(new RootServices(this)));
         MomentAttachmentsList.ItemTemplate = MomentAttachmentTemplate;
         MomentAttachmentsList.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
         MomentAudienceFriendsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMomentAudienceFriendItem());

@@ -20,14 +20,14 @@ namespace QuadaLio.Views;
 
 public partial class MomentsView : UserControl
 {
-    private partial class XamlClosure_18
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds the visual tree of one moment card. Its data context is a single moment item, and
-        /// the same serviceProvider is handed to Build_3, Build_4 and Build_5 for the image panel,
+        /// the same serviceProvider is handed to BuildImageGridPanel, BuildMomentImage and BuildMomentText for the image panel,
         /// the image cells and the preview comment rows.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildMomentCard(IServiceProvider serviceProvider)
         {
             // The view is taken from the root object provider so the handlers attached below point
             // at the hosting MomentsView instance. Every card built from this template shares that
@@ -234,8 +234,8 @@ public partial class MomentsView : UserControl
                                     Classes = { "moment-image-grid" },
                                     [!ItemsControl.ItemsSourceProperty] = new Binding("Images"),
                                     [!Visual.IsVisibleProperty] = new Binding("HasImages"),
-                                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_3(serviceProvider)),
-                                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_4(serviceProvider))
+                                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildImageGridPanel(serviceProvider)),
+                                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildMomentImage(serviceProvider))
                                 },
                                 videoBorder,
                                 new Border
@@ -247,7 +247,7 @@ public partial class MomentsView : UserControl
                                     Child = new ItemsControl
                                     {
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("PreviewComments"),
-                                        ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_5(serviceProvider))
+                                        ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildMomentText(serviceProvider))
                                     }
                                 },
                                 new Grid

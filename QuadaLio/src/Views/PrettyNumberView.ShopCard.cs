@@ -12,13 +12,13 @@ namespace QuadaLio.Views;
 
 public partial class PrettyNumberView : UserControl
 {
-    private partial class XamlClosure_21
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one card from its data context; all bindings are relative to the item, so the
         /// same tree serves every number in the list.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildShopCard(IServiceProvider serviceProvider)
         {
             var card = new Border();
             card.Classes.Add("pretty-number-card");
@@ -119,7 +119,7 @@ public partial class PrettyNumberView : UserControl
         /// Items panel for the card list; two columns gives two cards per row, with rows added as
         /// items grow.
         /// </summary>
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildTwoColumnPanel(IServiceProvider serviceProvider)
         {
             var panel = new UniformGrid();
             // Set at template priority so a style or local value on the panel can still override

@@ -11,13 +11,13 @@ namespace QuadaLio.Views;
 
 public partial class PrettyNumberView : UserControl
 {
-    private partial class XamlClosure_21
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one card for a single list item; every text is bound by name against that item's
         /// data context, so a renamed property leaves its field blank rather than failing.
         /// </summary>
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildMyNumberCard(IServiceProvider serviceProvider)
         {
             var card = new Border();
             card.Classes.Add("pretty-number-card");
@@ -140,7 +140,7 @@ public partial class PrettyNumberView : UserControl
             return card;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildVirtualizingPanel(IServiceProvider serviceProvider)
         {
             var panel = new VirtualizingStackPanel();
             // Template priority lets a style or local value on the panel still override this cache

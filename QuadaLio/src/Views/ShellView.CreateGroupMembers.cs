@@ -14,9 +14,9 @@ namespace QuadaLio.Views;
 
 public partial class ShellView : UserControl
 {
-    private partial class XamlClosure_25
+    private partial class TemplateBuilders
     {
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildCreateGroupMemberItem(IServiceProvider serviceProvider)
         {
             // Transparent background keeps the whole row hit-testable for clicks while the
             // bordered shell inside supplies the visible look; zero padding and border leave the
@@ -138,7 +138,7 @@ public partial class ShellView : UserControl
         /// <summary>
         /// Virtualizing keeps only visible member rows realized, so long contact lists stay cheap.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildVirtualizingPanel(IServiceProvider serviceProvider)
         {
             return new VirtualizingStackPanel();
         }
