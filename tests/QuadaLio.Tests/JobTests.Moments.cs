@@ -1,10 +1,14 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using QuadaLio.Infrastructure.Moments;
+using QuadaLio.Views;
 using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Moments jobs (58-61) through the shell.</summary>
+/// <summary>Moments jobs through the shell.</summary>
 [Collection("Jobs")]
 public class JobMomentTests
 {
@@ -39,10 +43,21 @@ public class JobMomentTests
         var peer = await world.PeerAsync();
         await AcceptFriendAsync(shell, peer);
         var moments = new MomentService();
+        for (var i = 1; i <= 20; i++)
+            await moments.CreateAsync(peer, new CreateMomentRequest { Text = $"older {i}", Visibility = MomentVisibilityTypes.Public }, CancellationToken.None);
         await moments.CreateAsync(peer, new CreateMomentRequest { Text = "peer moment", Visibility = MomentVisibilityTypes.Public }, CancellationToken.None);
+        var window = new Window { Width = 1000, Height = 800, Content = new ShellView { DataContext = shell } };
+        window.Show();
+        shell.SelectedMenuItem = shell.MenuItems.Single(m => m.Id == "moments");
 
         await Run(shell.RefreshMomentsCommand);
         await Until(() => shell.MomentItems.Any(m => m.Text == "peer moment"), "friend's moment in the feed");
+        // Scrolling the feed to its end loads the next page.
+        var feed = window.GetVisualDescendants().OfType<MomentsView>().Single()
+            .FindControl<ListBox>("MomentFeedListBox")!.GetVisualDescendants().OfType<ScrollViewer>().First();
+        await Until(() => feed.Extent.Height > feed.Viewport.Height && !shell.IsMomentsLoading, "feed laid out");
+        feed.Offset = new Vector(0, feed.Extent.Height);
+        await Until(() => shell.MomentItems.Any(m => m.Text == "older 1"), "next page loaded by scrolling");
         var item = shell.MomentItems.Single(m => m.Text == "peer moment");
         await Run(shell.ToggleMomentLikeCommand, item);
         await Until(() => item.IsLiked && item.LikeCount == 1, "liked in the view");
