@@ -5,7 +5,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Points sign-in and convert (72), my profile (82) and general settings (86) through the shell.</summary>
+/// <summary>Points sign-in and convert, my profile and general settings through the shell.</summary>
 [Collection("Jobs")]
 public class JobAccountTests
 {
@@ -93,7 +93,7 @@ public class JobAccountTests
     }
 }
 
-/// <summary>Logged-in devices (84) through the shell's settings.</summary>
+/// <summary>Logged-in devices through the shell's settings.</summary>
 [Collection("Jobs")]
 public class JobDeviceTests
 {

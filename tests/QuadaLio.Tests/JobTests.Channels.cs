@@ -3,7 +3,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Channel jobs (74-76) through the shell's channel page.</summary>
+/// <summary>Channel jobs through the shell's channel page.</summary>
 [Collection("Jobs")]
 public class JobChannelTests
 {
@@ -87,7 +87,7 @@ public class JobChannelTests
     }
 }
 
-/// <summary>The AI assistant conversation (77) through the shell's composer.</summary>
+/// <summary>The AI assistant conversation through the shell's composer.</summary>
 [Collection("Jobs")]
 public class JobAIAssistantTests
 {

@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Contacts and chat jobs (13, 14, 17, 19, 39, 44) through the shell's own commands.</summary>
+/// <summary>Contacts and chat jobs through the shell's own commands.</summary>
 [Collection("Jobs")]
 public class JobChatTests
 {

@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Gomoku (78), the Doudizhu sign-in (79), private calls (80) and group calls (81) from the chat.</summary>
+/// <summary>Gomoku, the Doudizhu sign-in, private calls and group calls from the chat.</summary>
 [Collection("Jobs")]
 public class JobGamesCallsTests
 {

@@ -8,7 +8,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Member profile (57, 43), group QR code (55), group members (51), mute-all, links and member count (53), blacklist (46) and presence (47) through the shell.</summary>
+/// <summary>Member profile, group QR code, group members, mute-all, links and member count, blacklist and presence through the shell.</summary>
 [Collection("Jobs")]
 public class JobGroupMemberTests
 {

@@ -6,7 +6,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Add a friend (42), the friend list (39), pin a conversation (15), change the login password (83).</summary>
+/// <summary>Add a friend, the friend list, pin a conversation, change the login password.</summary>
 [Collection("Jobs")]
 public class JobMoreTests
 {
@@ -89,7 +89,7 @@ public class JobMoreTests
     }
 }
 
-/// <summary>Delete a friend (45) and leave a group (56), both behind the shell's confirm dialog.</summary>
+/// <summary>Delete a friend and leave a group, both behind the shell's confirm dialog.</summary>
 [Collection("Jobs")]
 public class JobRemovalTests
 {
@@ -141,7 +141,7 @@ public class JobRemovalTests
     }
 }
 
-/// <summary>Conversation folders (16) through the shell: a move seen from the rail, no second folder of a name, by create or rename.</summary>
+/// <summary>Conversation folders through the shell: a move seen from the rail, no second folder of a name, by create or rename.</summary>
 [Collection("Jobs")]
 public class JobSessionGroupTests
 {
@@ -188,7 +188,7 @@ public class JobSessionGroupTests
     }
 }
 
-/// <summary>Blacklist (46) from the chat's peer details.</summary>
+/// <summary>Blacklist from the chat's peer details.</summary>
 [Collection("Jobs")]
 public class JobBlacklistTests
 {
@@ -209,7 +209,7 @@ public class JobBlacklistTests
     }
 }
 
-/// <summary>My group nickname (54) from the group chat.</summary>
+/// <summary>My group nickname from the group chat.</summary>
 [Collection("Jobs")]
 public class JobGroupNicknameTests
 {
@@ -233,7 +233,7 @@ public class JobGroupNicknameTests
     }
 }
 
-/// <summary>Friend remark and tags (41) from the chat's peer details, listed in the tags tab (40).</summary>
+/// <summary>Friend remark and tags from the chat's peer details, listed in the tags tab.</summary>
 [Collection("Jobs")]
 public class JobFriendRemarkTests
 {
@@ -262,7 +262,7 @@ public class JobFriendRemarkTests
     }
 }
 
-/// <summary>Admin role and member mute (52) from the group members drawer.</summary>
+/// <summary>Admin role and member mute from the group members drawer.</summary>
 [Collection("Jobs")]
 public class JobGroupAdminTests
 {

@@ -5,7 +5,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Lists (13, 39) and channel reads (75) over the shell's realtime connection.</summary>
+/// <summary>Lists and channel reads over the shell's realtime connection.</summary>
 [Collection("Jobs")]
 public class JobRealtimeTests
 {

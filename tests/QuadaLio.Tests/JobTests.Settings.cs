@@ -12,7 +12,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Entry settings (7), support debug (8), version update (11), privacy (85), chat wallpaper (86), sounds (87), storage (88).</summary>
+/// <summary>Entry settings, support debug, version update, privacy, chat wallpaper, sounds, storage.</summary>
 [Collection("Jobs")]
 public class JobSettingsTests
 {

@@ -4,7 +4,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (62, 68, 69, 67) and pretty numbers (73) through the shell.</summary>
+/// <summary>Wallet jobs and pretty numbers through the shell.</summary>
 [Collection("Jobs")]
 public class JobWalletTests
 {

@@ -9,7 +9,7 @@ using static QuadaLio.Tests.JobWorld;
 
 namespace QuadaLio.Tests;
 
-/// <summary>Wallet jobs (63, 65, 66, 67, 70, 71) through the shell's own commands and views.</summary>
+/// <summary>Wallet jobs through the shell's own commands and views.</summary>
 [Collection("Jobs")]
 public class JobWalletOrderTests
 {
