@@ -485,9 +485,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         internal void ShowPending()
         {
             // The preview is always updated; the list only changes when the chat is open.
-            var flag = vm.IsChatWorkspacePageVisible && vm.SelectedConversation == conversation;
-            vm.UpdateConversationPreview(pendingMessage!, flag);
-            if (flag)
+            var isChatOpen = vm.IsChatWorkspacePageVisible && vm.SelectedConversation == conversation;
+            vm.UpdateConversationPreview(pendingMessage!, isChatOpen);
+            if (isChatOpen)
             {
                 vm.RemoveHistoryEndTip();
                 if (vm.RememberMessage(pendingMessage!))
@@ -499,7 +499,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
             // The expression panel closes whether or not the chat is visible.
             vm.IsExpressionPanelOpen = false;
-            if (!flag) return;
+            if (!isChatOpen) return;
             vm.MessageStatusText = string.Empty;
             vm.RefreshMessageState();
             vm.ScrollMessagesToBottomRequested?.Invoke(vm, EventArgs.Empty);
@@ -525,23 +525,23 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
         internal void ShowSent()
         {
-            var flag = locals.vm.IsChatWorkspacePageVisible &&
+            var isChatOpen = locals.vm.IsChatWorkspacePageVisible &&
                        locals.vm.SelectedConversation == locals.conversation;
-            locals.vm.UpdateConversationPreview(message!, flag);
-            if (flag)
+            locals.vm.UpdateConversationPreview(message!, isChatOpen);
+            if (isChatOpen)
             {
                 locals.vm.RemoveHistoryEndTip();
                 // The sent message takes the place of its pending copy where one is found.
-                var flag2 = locals.vm.TryReplacePendingMessage(locals.pendingMessage, message!, viewModel);
+                var replacedPending = locals.vm.TryReplacePendingMessage(locals.pendingMessage, message!, viewModel);
                 // With no pending copy it is added once; if already present in a single chat it is
                 // marked sent.
-                if (!flag2 && locals.vm.RememberMessage(message!))
+                if (!replacedPending && locals.vm.RememberMessage(message!))
                     locals.vm.Messages.Add(viewModel);
-                else if (!flag2 && locals.conversation!.ChatType == 1)
+                else if (!replacedPending && locals.conversation!.ChatType == 1)
                     locals.vm.MarkExistingMessageAsSent(message!);
             }
 
-            if (!flag) return;
+            if (!isChatOpen) return;
             locals.vm.MessageStatusText = string.Empty;
             locals.vm.RefreshMessageState();
             locals.vm.ScrollMessagesToBottomRequested?.Invoke(locals.vm, EventArgs.Empty);
@@ -594,24 +594,24 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         {
             if (!locals.IsStillCurrent()) return;
             var vm = locals.vm;
-            var num = ParseConversationSeq(vm.ResolveOldestConversationSeq());
-            var num2 = vm.ResolveNewestConversationSeq();
-            var flag = false;
+            var oldestSeq = ParseConversationSeq(vm.ResolveOldestConversationSeq());
+            var newestSeq = vm.ResolveNewestConversationSeq();
+            var merged = false;
             foreach (var historyMessageItem in page.Messages)
             {
-                var num3 = ParseConversationSeq(historyMessageItem.ConversationSeq);
+                var messageSeq = ParseConversationSeq(historyMessageItem.ConversationSeq);
                 // Only messages inside the loaded sequence range are merged, so no gap opens in
                 // the shown history.
-                if (num3 >= num && num3 <= num2 && vm.RememberMessage(historyMessageItem))
+                if (messageSeq >= oldestSeq && messageSeq <= newestSeq && vm.RememberMessage(historyMessageItem))
                 {
                     var chatMessageItemViewModel = vm.CreateChatMessageViewModel(historyMessageItem, locals.requestSession.UserId);
                     vm.ApplySingleChatDeliveryStatus(chatMessageItemViewModel, historyMessageItem);
                     vm.InsertMessageInConversationOrder(chatMessageItemViewModel);
-                    flag = true;
+                    merged = true;
                 }
             }
 
-            if (!flag) return;
+            if (!merged) return;
             // The cached first page is dropped once the list changes, so it does not hide the
             // merged messages.
             vm._firstPageMessageCache.Remove(GetConversationCacheKey(locals.conversation));
