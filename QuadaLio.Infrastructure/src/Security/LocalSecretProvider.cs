@@ -66,7 +66,13 @@ internal static class LocalSecretProvider
 
             // Reached only when no candidate could read the file, which includes a file that
             // exists but fails to decrypt; it is then overwritten with a new key, and data under
-            // the old key can be read only through the legacy secrets.
+            // the old key can be read only through the legacy secrets. A file that cannot be read
+            // at all throws here instead, so the catch below keeps it and uses the fallback key.
+            if (File.Exists(secretPath))
+            {
+                _ = File.ReadAllBytes(secretPath);
+            }
+
             var secret = CreateSecret();
             Directory.CreateDirectory(Path.GetDirectoryName(secretPath) ?? AppRuntimePaths.SharedAppDataDirectory);
             var protectedBytes = ProtectWithDpapi(secret, currentEntropy);
@@ -174,14 +180,16 @@ internal static class LocalSecretProvider
 
     private static bool TryWriteMacKeychainSecret(string service, byte[] secret)
     {
-        // "-U" updates an existing entry rather than failing. The key is passed base64-encoded as
-        // a process argument.
+        // Without "-U" an existing entry is never overwritten; the write then fails. A bare "-w"
+        // at the end makes the tool prompt for the key and its retype, so the base64 key is
+        // written twice to standard input and never appears in the process arguments.
+        var encodedSecret = Convert.ToBase64String(secret);
         var result = RunSecurityCommand(
+            $"{encodedSecret}\n{encodedSecret}\n",
             "add-generic-password",
-            "-U",
             "-a", KeychainAccount,
             "-s", service,
-            "-w", Convert.ToBase64String(secret));
+            "-w");
         if (result.ExitCode == 0)
         {
             return true;
@@ -208,6 +216,7 @@ internal static class LocalSecretProvider
     {
         secret = Array.Empty<byte>();
         var result = RunSecurityCommand(
+            null,
             "find-generic-password",
             "-a", KeychainAccount,
             "-s", service,
@@ -241,7 +250,7 @@ internal static class LocalSecretProvider
         }
     }
 
-    private static (int ExitCode, string Output, string Error) RunSecurityCommand(params string[] arguments)
+    private static (int ExitCode, string Output, string Error) RunSecurityCommand(string? standardInput, params string[] arguments)
     {
         using var process = new Process();
         process.StartInfo.FileName = "/usr/bin/security";
@@ -253,7 +262,14 @@ internal static class LocalSecretProvider
         process.StartInfo.RedirectStandardError = true;
         process.StartInfo.UseShellExecute = false;
         process.StartInfo.CreateNoWindow = true;
+        process.StartInfo.RedirectStandardInput = standardInput is not null;
         process.Start();
+        if (standardInput is not null)
+        {
+            process.StandardInput.Write(standardInput);
+            process.StandardInput.Close();
+        }
+
         // stdout is read to the end before stderr; the 5 second timeout is checked only after both
         // streams close.
         var output = process.StandardOutput.ReadToEnd();
@@ -283,6 +299,13 @@ internal static class LocalSecretProvider
             if (TryReadFallbackSecret(secretPath, out var existingSecret))
             {
                 return existingSecret;
+            }
+
+            // Only a missing file or one that holds no key is replaced; a file that cannot be read
+            // throws here, so the catch below keeps it and uses the built-in secret for this run.
+            if (File.Exists(secretPath))
+            {
+                _ = File.ReadAllText(secretPath);
             }
 
             var secret = CreateSecret();
