@@ -27,6 +27,17 @@ public class JobChannelTests
         // The list shows its bottom (the view calls this as it scrolls or its posts change): the
         // channel is read up to the post on the server.
         await Until(() => { shell.Channels.ReadVisibleBottom(); lock (world.Server.Store.Gate) return world.Server.Store.Channels.Values.Single().Subs.Values.Single().ReadPostSeq == 1; }, "read state on the server");
+
+        // Leaving the channel while a post is in flight leaves the composer usable on return.
+        shell.Channels.Draft = "second post";
+        await Run(shell.Channels.PublishCommand);
+        Assert.True(shell.Channels.Sending);
+        var channel = shell.Channels.Selected;
+        shell.Channels.Selected = null;
+        shell.Channels.Selected = channel;
+        shell.Channels.Draft = "third post";
+        await Run(shell.Channels.PublishCommand);
+        await Until(() => shell.Channels.Posts.Any(p => p.Text == "third post"), "post sent after coming back to the channel");
     }
 
     [AvaloniaFact]

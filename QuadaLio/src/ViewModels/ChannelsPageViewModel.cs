@@ -156,7 +156,7 @@ public sealed partial class ChannelsPageViewModel : ViewModelBase, IAsyncDisposa
     public string Search { get => _search; set { if (SetProperty(ref _search, value)) Filter(); } }
     private ChannelRow? _selected;
     public ChannelRow? Selected { get => _selected; set
-    { if (_changingList) return; if (value?.Id == _selected?.Id) { if (value is not null) SetProperty(ref _selected, value); return; } CloseDiscussion(); _epoch++; SetProperty(ref _selected, value); ResetReader(); ClearQuote(); _dialogBusy = false; CloseDialog(); DetailsVisible = false; _pendingMuted = _pendingPinned = _pendingComments = null; SettingsBusy = false; Draft = ""; _view = new(null, null, value is not null, false, "0", false, ""); NotifyView(); SelectionChanged?.Invoke(this, EventArgs.Empty); if (_active && !IsDiscussion) _ = RenewHeadsSafe(); if (_active && value is not null) _ = OpenReaderAsync(value.Id);
+    { if (_changingList) return; if (value?.Id == _selected?.Id) { if (value is not null) SetProperty(ref _selected, value); return; } CloseDiscussion(); _epoch++; SetProperty(ref _selected, value); ResetReader(); ClearQuote(); _dialogBusy = false; CloseDialog(); DetailsVisible = false; _pendingMuted = _pendingPinned = _pendingComments = null; SettingsBusy = false; Sending = false; Draft = ""; _view = new(null, null, value is not null, false, "0", false, ""); NotifyView(); SelectionChanged?.Invoke(this, EventArgs.Empty); if (_active && !IsDiscussion) _ = RenewHeadsSafe(); if (_active && value is not null) _ = OpenReaderAsync(value.Id);
     } }
 
     /// <summary>
@@ -170,7 +170,7 @@ public sealed partial class ChannelsPageViewModel : ViewModelBase, IAsyncDisposa
     /// stop and their results are ignored. A shared store belongs to the parent and is not disposed
     /// here.
     /// </summary>
-    public void Pause(){ CloseDiscussion(); if (_active && !IsDiscussion) StopHeadWatches(); _active = false; _epoch++; _visible?.Cancel(); ResetReader(); if (_sharedStore is null) _store?.Dispose(); _store = null; _selected = null; _rows = Array.Empty<ChannelRow>(); Channels.Clear(); _view = new(null, null, false, false, "0", false, ""); Draft = ""; ClearQuote(); _dialogBusy = false; CloseDialog(); DetailsVisible = false; _pendingMuted = _pendingPinned = _pendingComments = null; SettingsBusy = false; Error = ""; Loading = false; NotifyView(); NotifyCommands(); }
+    public void Pause(){ CloseDiscussion(); if (_active && !IsDiscussion) StopHeadWatches(); _active = false; _epoch++; _visible?.Cancel(); ResetReader(); if (_sharedStore is null) _store?.Dispose(); _store = null; _selected = null; _rows = Array.Empty<ChannelRow>(); Channels.Clear(); _view = new(null, null, false, false, "0", false, ""); Draft = ""; ClearQuote(); _dialogBusy = false; CloseDialog(); DetailsVisible = false; _pendingMuted = _pendingPinned = _pendingComments = null; SettingsBusy = false; Sending = false; Error = ""; Loading = false; NotifyView(); NotifyCommands(); }
     /// <summary>
     /// Besides the epoch, the store must belong to the current session's account. A login switch
     /// then makes all pending results stale, even when the epoch is unchanged.
