@@ -57,7 +57,12 @@ public class JobWalletTests
         await Until(() => shell.Conversations.Any(c => c.TargetId == peer.UserId), "conversation with the packet listed");
         shell.SelectedConversation = shell.Conversations.Single(c => c.TargetId == peer.UserId);
         await Until(() => shell.Messages.Any(m => m.IsRedPacketMessage), "red packet message shown");
-        shell.OpenRedPacketMessage(shell.Messages.Single(m => m.IsRedPacketMessage));
+        var packet = shell.Messages.Single(m => m.IsRedPacketMessage);
+        shell.OpenRedPacketMessage(packet);
+        await Run(shell.OpenRedPacketClaimCommand);
+        // Opened again while the claim's animation runs: the new viewer can claim.
+        Assert.True(shell.IsRedPacketClaiming);
+        shell.OpenRedPacketMessage(packet);
         await Run(shell.OpenRedPacketClaimCommand);
 
         await Run(shell.RefreshWalletCommand);

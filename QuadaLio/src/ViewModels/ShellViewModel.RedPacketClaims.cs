@@ -111,6 +111,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         // packet opened earlier cannot write its detail or claims into this one.
         _redPacketViewerCts?.Cancel();
         _redPacketViewerCts = new CancellationTokenSource();
+        // A claim cancelled here leaves its flag and button transform as they are, so this viewer
+        // takes them over and resets them.
+        IsRedPacketClaiming = false;
+        RedPacketOpenButtonAngle = 0;
+        RedPacketOpenButtonScaleX = 1;
         // For group packets, the status override is recorded before any request, so the packet's
         // stored state is in place before the detail response comes back.
         if (message.ChatType == 2)
@@ -299,7 +304,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         finally
         {
             // After a cancelled claim, the claiming flag and the button transform are left as they
-            // are. A reset here could race a new viewer that has already started.
+            // are, for the new viewer to reset. A reset here could race a viewer that has already
+            // started.
             if (!cancellationToken.IsCancellationRequested)
             {
                 IsRedPacketClaiming = false;
