@@ -402,8 +402,11 @@ internal sealed class VoiceRecorderService : IDisposable
                 _capture.DataAvailable -= OnDataAvailable;
                 _capture.RecordingStopped -= OnRecordingStopped;
                 _writer.Dispose();
-                _capture.Dispose();
             }
+
+            // Disposed outside the lock: disposing waits for the capture thread, which may be
+            // waiting on this lock in OnDataAvailable. Only the first call gets this far.
+            _capture.Dispose();
         }
 
         private static void EnsureWindowsMicrophoneAvailable()
