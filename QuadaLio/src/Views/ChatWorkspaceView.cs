@@ -131,6 +131,13 @@ public partial class ChatWorkspaceView : UserControl
             if (startupCts.IsCancellationRequested || !_isVoicePressActive || requestId != _voiceRecordingRequestId)
             {
                 _voiceRecorder.Cancel();
+                // A newer start that replaced this one's source owns the flags and the overlay;
+                // this one only releases the recorder.
+                if (!ReferenceEquals(_voiceRecordingStartCts, startupCts))
+                {
+                    return;
+                }
+
                 _isVoiceRecording = false;
                 _isVoicePressActive = false;
                 _voiceReleaseRequested = false;
@@ -167,6 +174,11 @@ public partial class ChatWorkspaceView : UserControl
             if (startupCts.IsCancellationRequested)
             {
                 _voiceRecorder.Cancel();
+                if (!ReferenceEquals(_voiceRecordingStartCts, startupCts))
+                {
+                    return;
+                }
+
                 _isVoiceRecording = false;
                 _isVoicePressActive = false;
                 _voiceReleaseRequested = false;
@@ -190,17 +202,17 @@ public partial class ChatWorkspaceView : UserControl
         }
         finally
         {
-            // Clear the field only if it still holds this start's source, since a newer start may
-            // already have replaced it.
+            // Clear the field and the busy flag only if the field still holds this start's source,
+            // since a newer start may already have replaced it and now owns the flag. Otherwise the
+            // flag is cleared on every path, success, cancel or failure, so the next press can
+            // start again.
             if (ReferenceEquals(_voiceRecordingStartCts, startupCts))
             {
                 _voiceRecordingStartCts = null;
+                _isVoiceRecorderBusy = false;
             }
 
             startupCts.Dispose();
-            // The busy flag is cleared on every path, success, cancel or failure, so the next
-            // press can start again.
-            _isVoiceRecorderBusy = false;
         }
     }
 
