@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -179,12 +180,17 @@ public static class ScreenshotCaptureService
 
         try
         {
-            using var process = Process.Start(new ProcessStartInfo
+            // A protocol link opened through the shell normally yields no process handle, so a
+            // null result is not a failure; a link that cannot be opened throws instead.
+            try
             {
-                FileName = "ms-screenclip:",
-                UseShellExecute = true
-            });
-            if (process == null)
+                using var process = Process.Start(new ProcessStartInfo
+                {
+                    FileName = "ms-screenclip:",
+                    UseShellExecute = true
+                });
+            }
+            catch (Win32Exception)
             {
                 return Failed(LocalizedText.T("无法启动系统截图工具"));
             }
