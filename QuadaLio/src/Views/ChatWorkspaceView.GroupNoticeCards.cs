@@ -48,7 +48,7 @@ namespace QuadaLio.Views {
                 openingCard.Child = openingBody;
 
                 var openingHeader = new Grid {
-                    Height = VoiceSlideCancelThreshold,
+                    Height = 58D,
                     ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                     Margin = new Thickness(16D, 0D, 16D, 0D)
                 };
