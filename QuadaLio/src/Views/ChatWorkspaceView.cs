@@ -202,10 +202,9 @@ public partial class ChatWorkspaceView : UserControl
         }
         finally
         {
-            // Clear the field and the busy flag only if the field still holds this start's source,
-            // since a newer start may already have replaced it and now owns the flag. Otherwise the
-            // flag is cleared on every path, success, cancel or failure, so the next press can
-            // start again.
+            // The field and the busy flag are cleared only while the field still holds this start's
+            // source, since a newer start that replaced it owns the flag. Then the flag is cleared
+            // on every path, success, cancel or failure, so the next press can start again.
             if (ReferenceEquals(_voiceRecordingStartCts, startupCts))
             {
                 _voiceRecordingStartCts = null;
