@@ -23,6 +23,12 @@ public sealed partial class ShellViewModel
 
     private void HandleAuthKicked(string title, string message)
     {
+        // A kick posted before disposal but run after it belongs to a shell the host has already
+        // replaced (such as an ended debug session), so it must not log out the current one.
+        if (Volatile.Read(ref _disposeStarted) != 0)
+        {
+            return;
+        }
         new HandleAuthenticationInvalidatedLocal { vm = this, title = title, message = message }.RequestForcedLogout();
     }
 
