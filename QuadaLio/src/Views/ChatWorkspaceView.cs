@@ -202,9 +202,9 @@ public partial class ChatWorkspaceView : UserControl
         }
         finally
         {
-            // The field and the busy flag are cleared only while the field still holds this start's
-            // source, since a newer start that replaced it owns the flag. Then the flag is cleared
-            // on every path, success, cancel or failure, so the next press can start again.
+            // While the field still holds this start's source, the field and the busy flag are
+            // cleared on every path (success, cancel or failure), so the next press can start
+            // again; a newer start that replaced the source owns the flag.
             if (ReferenceEquals(_voiceRecordingStartCts, startupCts))
             {
                 _voiceRecordingStartCts = null;
